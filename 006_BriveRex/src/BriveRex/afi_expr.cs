@@ -1,0 +1,5 @@
+using CT ;
+
+namespace BriveRex 
+{
+}

@@ -1,0 +1,9 @@
+using System;
+using CT;
+
+namespace BriveRex {
+    public interface ITestScript {
+        void ToTryScripting(Func<CTDataProviderBase> establishcontext);
+        void RunScriptAgain();
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+namespace BriveRex {
+    public interface IToolTipTopical {
+        string UseInToolTip { get; }
+    }
+}

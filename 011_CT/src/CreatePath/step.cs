@@ -1,0 +1,9 @@
+namespace CreatePath
+{
+    /// <summary>
+    /// This type has no members.
+    /// </summary>
+    public class Step
+    {
+    }
+}

@@ -1,0 +1,33 @@
+using CT;
+
+/// <summary>
+/// Represents internal sealed class g.
+/// </summary>
+internal sealed class g
+{
+    /// <summary>
+    /// Internal static function <c>ComputeStringHash</c> performs an action.
+    /// </summary>
+    /// <param name="s">The s.</param>
+    /// <returns>The result of the operation.</returns>
+    internal static uint ComputeStringHash(string s)
+    {
+        uint ___returnValue = default;
+        // Null yields 0, while an empty string yields the starting value, so the two hash
+        // differently.
+        if (s != null)
+        {
+            ___returnValue = 2166136261u;
+
+            int index = 0;
+            while (index < s.Length)
+            {
+                // 32-bit FNV-1a step; the multiply wraps on overflow unless the build enables
+                // checked arithmetic.
+                ___returnValue = (s[index] ^ ___returnValue) * 16777619U;
+                index++;
+            }
+        }
+        return ___returnValue;
+    }
+}

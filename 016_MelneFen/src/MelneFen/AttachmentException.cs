@@ -1,0 +1,23 @@
+using System;
+using CT;
+using CT.Net;
+using CT.Windows;
+using DoScript;
+
+
+namespace MelneFen
+{
+    /// <summary>
+    /// Carries an AttachmentError code alongside the message.
+    /// </summary>
+    public class AttachmentException : Exception
+    {
+        public AttachmentError code;
+
+        public AttachmentException(string s, AttachmentError e) : base(s)
+        {
+            code = e; 
+        }
+
+    }
+}

@@ -1,0 +1,24 @@
+using System.Windows.Markup;
+using System.Windows;
+using System.Windows.Controls;
+using CT;
+using CTData;
+using CTIL;
+using CTTables;
+using CTCommon;
+using System.IO.Compression;
+using CommonExtensions;
+using BriveRex;
+using BackendDispatch;
+using FocusCollectionGadgets;
+using AttachmentManager;
+
+namespace MelneFenView
+{
+	public static class AssemblyLoader
+	{
+		public static void Load()
+		{
+		}
+	}
+}
