@@ -6,6 +6,7 @@ using System.Linq;
 
 namespace CT
 {
+	using Math = System.Math;
 	public class DeadLockException : Exception
 	{
 		public DeadLockException(): base("Deadlock detected in objectlocks, thread id "+Thread.CurrentThread.ManagedThreadId) { }
@@ -22,10 +23,10 @@ namespace CT
 				var stack = string.Empty;
 				if (thr != Thread.CurrentThread) {
 					// Another thread's stack can only be captured while it is suspended. It is
-					// resumed right after.
+					// resumed on every path, also when the runtime can't take its stack.
 					thr.Suspend();
-					stack = new System.Diagnostics.StackTrace(thr,true).ToString();
-					thr.Resume();
+					try { stack = new System.Diagnostics.StackTrace(thr,true).ToString(); }
+					finally { thr.Resume(); }
 				}
 				var ownedby = kvp.Value;
 				return "  ---- Thread involved in near-deadlock, id "+thr.ManagedThreadId+" ------\r\n"+
