@@ -7,8 +7,6 @@ using System.Net.Mail;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 
-using CT.Data;
-using DBNetProvider;
 
 namespace Math
 {
