@@ -40,6 +40,11 @@ namespace CT
 		public NumericOp()
 		{
 		}
+		// A plain int such as new NumericOp(0) would otherwise match both the decimal and the
+		// TriState constructor.
+		public NumericOp(int numi) : this((decimal)numi)
+		{
+		}
 		public NumericOp(TriState st)
 		{
 			State = st;

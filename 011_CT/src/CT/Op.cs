@@ -1,5 +1,5 @@
 using System;
-using Enhanced;
+using static CT.Enhanced;
 
 
 namespace CT {

@@ -127,7 +127,7 @@ public class Compiler {
 							break;
 						// generic stats
 						case "~":
-							if (lds.typeofcompare!=OperandType.number || lds.defined==false) {
+							if (lds.typeofcompare!=OperandType.numeric || lds.defined==false) {
 								reportTo.SemErr(t.line, t.col, "Interpolation statistic (~) must be applied to calculated, numeric question");
 								return;
 							}
@@ -168,7 +168,7 @@ public class Compiler {
 			case tokentype.coeftoken:
 				var wsym = checkques(t.val,t.line, t.col);
 				if (wsym == null) return;
-				if (wsym.typeofcompare != OperandType.number) {
+				if (wsym.typeofcompare != OperandType.numeric) {
 					reportTo.SemErr(t.line, t.col, "Coefficient ID must be numeric question");
 					break;
 				}
@@ -874,7 +874,7 @@ public class Compiler {
 		// else string.
 		if (code.StartsWith("@")) {
 			if (code.Length>1 && code[1]=='#') {
-				if (expect!=OperandType.number) {
+				if (expect!=OperandType.numeric) {
 					errorsAndWarnings = new string[] { "ERROR: scripted formula intended to match a return type of number" };
 					return false;
 				}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using RENLEZA.Net;
+using CT;
 using CommonExtensions;
 namespace RENLEZA
 {
