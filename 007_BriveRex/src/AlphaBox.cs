@@ -6,6 +6,7 @@ using System.Windows.Input;
 using CTDev;
 namespace BriveRex
 {
+	using Math = System.Math;
 	/// <summary>
 	///     A TextBox that adapts to the ControlTower internal non-artifact data types.
 	///     Optionally returns only digits, or applies automatic capitalisation.

@@ -13,6 +13,7 @@ using System.Windows.Markup;
 
 namespace BriveRex
 {
+	using Math = System.Math;
 	/// <summary>
 	/// The text is two-way bound to a RawDataBinding. Return, Tab and focus loss commit, and Escape
 	/// reloads. Subclasses shape input through PreviewKey, KeyFilter and a value converter.

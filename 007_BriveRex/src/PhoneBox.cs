@@ -11,6 +11,7 @@ using CT;
 
 namespace BriveRex
 {
+	using Math = System.Math;
     /// <summary>
     /// Text box that keeps only digits in the bound value and shows them grouped as 3-3-rest. The
     /// caret is held at the same distance from the end while dashes come and go.

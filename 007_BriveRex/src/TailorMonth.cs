@@ -6,6 +6,7 @@ using System.Xml.Linq;
 
 namespace BriveRex
 {
+	using Math = System.Math;
 public class TailorMonth : PropertyNotifier
 {
 	public enum Mode

@@ -7,6 +7,7 @@ using System.Windows.Media;
 
 namespace BriveRex
 {
+	using Math = System.Math;
 	[DoScript.Extension]
 	public static class TextWrapped
 	{

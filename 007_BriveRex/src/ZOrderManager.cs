@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace BriveRex {
+	using Math = System.Math;
     /// <summary>
     ///Puts form elements in Z Order so that the one that's most recently brought to top
     ///is the one that is visibly on top.

@@ -98,7 +98,7 @@ using ExtendedDataSpace;
 					if (!decimal.TryParse (att.ToString (), out d))
 						d = 0;
 					if (p.EndsWith ("K") && d > 0) {
-						d = Math.Round (d / 1024, MidpointRounding.AwayFromZero);
+						d = System.Math.Round (d / 1024, MidpointRounding.AwayFromZero);
 						if (d == 0)
 							d = 1;
 					}

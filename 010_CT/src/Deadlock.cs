@@ -530,3 +530,8 @@ namespace CT
 		}
 	}
 }
+
+// Callers import the locks under these names; the locks themselves stand in CT.
+namespace Deadlock { }
+namespace Deadlock.Integration { }
+namespace DeadLock { }

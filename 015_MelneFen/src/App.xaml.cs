@@ -37,6 +37,7 @@ using Dictum;
 
 namespace MelneFen
 {
+	using Math = System.Math;
     [DoScript.Extension]
     public partial class App
     {

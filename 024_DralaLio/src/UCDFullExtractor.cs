@@ -17,6 +17,7 @@ using System.Xml.Linq;
 
 namespace DralaLio
 {
+	using Math = System.Math;
 	/// <summary>
 	/// The class handles the printing of the UCD form, taking the data from the UCD
 	/// and passing it through an UCD submission service to obtain the respective XML.

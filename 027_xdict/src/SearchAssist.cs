@@ -7,6 +7,7 @@ using System.Xml.Linq;
 
 namespace xdict
 {
+	using Math = System.Math;
 	public class SearchAssist
 	{
 		public static XName SysString = XName.Get("String", "clr-namespace:System;assembly=mscorlib");

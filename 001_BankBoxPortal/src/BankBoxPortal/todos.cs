@@ -5,6 +5,7 @@ using System.Xml.Linq;
 
 namespace BankBoxPortal
 {
+	using Math = System.Math;
     public class TodoItem : ITodo
     {
         XElement x;

@@ -6,6 +6,7 @@ using System.Xml.Linq;
 
 namespace CT
 {
+	using Math = System.Math;
 	public class DateCursor
 	{
 		public int midmonth;

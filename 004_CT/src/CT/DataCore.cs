@@ -55,10 +55,33 @@ namespace CT
 		Error = 40, // a change is needed
 		Fatal = 50, // the trouble notification is fatal to the graph
 		Undetermined = 100,
+		// Finer codes that trouble sources give, placed on the same scale of severity
+		Questionable = 15,
+		OrdinalAlreadyAssigned = 21,
+		AskUser = 22,
+		OrdinalNoncontig = 23,
+		OrdinalOutOfOrder = 24,
+		OrdinalInductionMissing = 26,
+		NoFonts = 27,
+		DRMSecured = 28,
+		Missing = 35,
+		NoData = 42,
+		Infected = 44,
+		PartiallyDeleted = 45,
+		Contagious = 46,
+		RemovedDocSpots = 47,
+		CantFix = 48,
+		// Names that callers use for the codes above
+		NoError = None,
+		IsWarning = Warning,
+		InError = Error,
+		ERROR = Error,
+		SEVERE = Fatal,
+		Lethal = Fatal,
 	}
 
 	[Flags]
-	public enum SetFlags
+	public enum SetFlags : ulong
 	{
 		Dispatch =0, // default, no other flags set
 		WaitResult = 1, // don't set the value until the caller can get the affected result
@@ -85,6 +108,78 @@ namespace CT
 		Probe = 4097, // just 1 and the max probes depth bit
 		Remove = 8192,
 		SuppressBusinessRules = 16384,
+		// Bits that the data spaces read
+		SuppressNotify = 1UL << 15,
+		Create = 1UL << 16,
+		NoAutoCreate = 1UL << 17,
+		Recursed = 1UL << 18,
+		AllowSuspicious = 1UL << 19,
+		Probe_noExpandSuggest = 1UL << 20,
+		Probe_noExpandNotSuggest = 1UL << 21,
+		Probe_newFolderIndicated = 1UL << 22,
+		DemandEntire = 1UL << 23,
+		ZeroOnMismatch = 1UL << 24,
+		CheckDataEntryRules = 1UL << 25,
+		CheckSystemRules = 1UL << 26,
+		NoFilter = 1UL << 27,
+		RestructOnly = 1UL << 28,
+		NoAutoPad = 1UL << 29,
+		CTResetsGeoState = 1UL << 30,
+		CTAlsoSetParentsOfThisNode = 1UL << 31,
+		Init = 1UL << 32,
+		NativeRequired = 1UL << 33,
+		Notify = 1UL << 34,
+		Emulation = 1UL << 35,
+		Add = 1UL << 36,
+		CreatePath = 1UL << 37,
+		IgnoreBlankValue = 1UL << 38,
+		Force = 1UL << 39,
+		Clone = 1UL << 40,
+		Append = 1UL << 41,
+		Transfer = 1UL << 42,
+		Preset = 1UL << 43,
+		NoInvoke = 1UL << 44,
+		NoRefresh = 1UL << 45,
+		UseSet = 1UL << 46,
+		Uncorrected = 1UL << 47,
+		SkipMockVal = 1UL << 48,
+		ShouldDispatch = 1UL << 49,
+		PreSerialize = 1UL << 50,
+		PlanToRefreshNow = 1UL << 51,
+		OldMethod = 1UL << 52,
+		NoWarningDialog = 1UL << 53,
+		NoFocusChange = 1UL << 54,
+		JustProbeMatches = 1UL << 55,
+		FromScript = 1UL << 56,
+		EvalOnFailure = 1UL << 57,
+		DoesInvalidate = 1UL << 58,
+		DoParse = 1UL << 59,
+		AnyCase = 1UL << 60,
+		AutoPopulate = 1UL << 61,
+		AutoAddChild = 1UL << 62,
+		// Names that callers use for the same bits
+		None = Dispatch,
+		Default = Dispatch,
+		DefaultNoSignals = SuppressNotify,
+		Quiet = SuppressNotify,
+		Silent = SuppressNotify,
+		DontTell = SuppressNotify,
+		Unlock = UnLock,
+		LockMine = Lock,
+		UnlockMine = UnLock,
+		WhereLock = Lock | UnLock,
+		ForceLock = Force | Lock,
+		ForceUnlock = Force | UnLock,
+		Anticipated = Anticipate,
+		Delete = Remove,
+		Enforce = Force,
+		// Flags that callers only ever pass together
+		MarkDirty = Notify,
+		IgnoreReadOnly = IgnoreBlankValue,
+		JustProbeExpandOnPathFailure = JustProbeMatches,
+		EvalShortCircuitFailures = EvalOnFailure,
+		RequireVariance = ShouldDispatch,
+		ShouldComputeIfWasntSetThisTime = ShouldDispatch,
 		// there are other bits in the "max probe depth" section
 	}
 
@@ -127,11 +222,6 @@ namespace CT
 		ISymbol SymbolFor(IHandle h, string nmsppathfinal);
 	}
 
-	public interface IWimpyTarget
-	{
-		bool weak { get; }
-	}
-
     public interface IDirty
     {
         bool Dirty { get; }
@@ -150,11 +240,6 @@ namespace CT
 	{
 		bool NeedsCleaning { get; }
 		void CleanCalc();
-	}
-
-	public interface IAlive
-	{
-		bool IsAlive { get; }
 	}
 
 	public interface IRestartableResource

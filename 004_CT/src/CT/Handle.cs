@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Xml.Schema;
 using CT;
-using CT.DataStructure;
 using CT.Net;
 
 namespace CT

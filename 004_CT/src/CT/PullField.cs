@@ -27,6 +27,8 @@ namespace CT
         /// ForceWait reads without subscribing. Every other caller is subscribed and reads under
         /// the same lock, so no Set can slip between the subscription and the read.
         /// </summary>
+        public T Get() { return Get(null); }
+
         public T Get(IMarkDirty env)
         {
             if (env is ForceWait)

@@ -9,6 +9,7 @@ using CommonExtensions;
 
 namespace CT
 {
+	using Math = System.Math;
   public class TrackedJob
   {
     

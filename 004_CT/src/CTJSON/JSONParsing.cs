@@ -1,4 +1,4 @@
-using RENLEZA;
+using CT;
 using System;
 using System.Collections.Generic;
 using System.Linq;

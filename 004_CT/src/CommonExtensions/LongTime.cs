@@ -2,6 +2,7 @@ using System;
 
 namespace CommonExtensions
 {
+	using Math = System.Math;
 	public static class LongTime
 	{
 		internal static DateTime Baseline = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -1,4 +1,4 @@
-using RENLEZA;
+using CT;
 using System;
 
 namespace CommonExtensions

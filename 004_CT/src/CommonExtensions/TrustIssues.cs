@@ -1,5 +1,4 @@
-using RENLEZA;
-using Mechanics;
+using CT;
 using System;
 using System.Collections.Generic;
 using System.Linq;

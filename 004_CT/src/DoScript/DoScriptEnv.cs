@@ -1,11 +1,8 @@
-using RENLEZA;
+using CT;
 using Policy;
 using CommonExtensions;
-using RENLEZA.DataServices;
-using Mechanics;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Runtime;
 using CTJSON;
 
 namespace DoScript

@@ -1,4 +1,4 @@
-using RENLEZA;
+using CT;
 using CTJSON;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+global using RENLEZA = CT;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +13,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 
-namespace RENLEZA
+namespace CT
 	{
 	/// <summary>
 	/// An IMarkDirty object with a stored (cached) value of type T, whose calculation is relatively expensive, and that
@@ -366,6 +367,11 @@ namespace RENLEZA
 		/// a normal dirtying of this field's dependents.
 		/// </summary>
 		/// <returns></returns>
+		/// <summary>
+		/// Reads the value without subscribing a dependent.
+		/// </summary>
+		public T Get() { return Get(null); }
+
 		public T Get(IMarkDirty env)
 			{
 			IPullContext	ctx=owner as IPullContext;
@@ -951,6 +957,8 @@ namespace RENLEZA
 			{ if (m!=null) m.Indeterminate=true; return retval; }
 		public static T IndetDefault<T>(this IMarkDirty m)
 			{ return m.Indet(default(T)); }
+		public static Handle GetHandle(this IMarkDirty m)
+			{ return MarkDirty.GetHandle(m); }
 		}
 
 	/// <summary>

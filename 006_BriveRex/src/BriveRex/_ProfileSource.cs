@@ -9,6 +9,7 @@ using System.Threading;
 using Geo;
 
 namespace BriveRex {
+	using Math = System.Math;
 		public partial class _ProfileSource : CT.PropertyNotifier, CT.IPullPropertySource {
 				/// <summary>
 				/// Fetches master profiles for one target and company when constructed, with one

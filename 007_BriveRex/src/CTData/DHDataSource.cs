@@ -6,9 +6,9 @@ using System.Linq.Expressions;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using RENLEZA;
-using RENLEZA.Net;
-using RENLEZA.XmlChanges;
+using CT;
+using CT.Net;
+using static CT.XmlChanges;
 using BriveRex;
 
 namespace CTData

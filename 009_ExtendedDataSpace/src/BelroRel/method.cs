@@ -5,6 +5,7 @@ using CT;
 
 namespace BelroRel
 {
+	using Math = System.Math;
     public static class roots
     {
         #region Types

@@ -8,6 +8,7 @@ using BriveRex;
 
 namespace BizDaysNS
 {
+	using Math = System.Math;
 	public class BitInfo
 	{
 		/// <summary>

@@ -20,6 +20,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DoScript
 {
+	using Math = System.Math;
  //==============================================================================
  public partial class Environment : Dictionary<string,object>, IDoEnvironment
  {

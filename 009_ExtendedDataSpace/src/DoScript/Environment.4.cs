@@ -18,6 +18,7 @@ using BriveRex.CTDataProviderExtensions;
 
 namespace DoScript
 {
+	using Math = System.Math;
 	public partial class Environment : Dictionary<string,object>, IDoEnvironment, System.ComponentModel.INotifyPropertyChanged
 	{
 		#region Build-In functions

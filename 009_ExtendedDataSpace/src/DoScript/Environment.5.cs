@@ -27,6 +27,7 @@ using BelroRel;
 namespace DoScript
 
 {
+	using Math = System.Math;
 
 	public partial class Environment : Dictionary<string,object>, IDoEnvironment, INotifyPropertyChanged
 

@@ -10,6 +10,7 @@ using System.Xml.Linq;
 
 namespace ExtendedDataSpace
 {
+	using Math = System.Math;
   ///<summary> 
   ///This dataprovider highlights differences between page (data entry) authority and
   ///the current (live) database. 

@@ -15,6 +15,7 @@ using MeldeTro;
 
 namespace ExtendedDataSpace
 {
+	using Math = System.Math;
 	[Provider]
 	[DoScript.Extension]
 	public class OutputDS:BriveRex.CTDataProviderWrapper, ILookupSymbol

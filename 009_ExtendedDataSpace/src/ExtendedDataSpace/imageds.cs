@@ -12,6 +12,7 @@ using CT.Net;
 
 namespace ExtendedDataSpace
 {
+	using Math = System.Math;
     [Provider]
     public class ImageDS : CTDataProviderWrapper, ILookupSymbol
     {

@@ -10,6 +10,7 @@ using Sim;
 
 namespace Mort
 {
+	using Math = System.Math;
 	public class MipInfo
 	{
 		public decimal financed;

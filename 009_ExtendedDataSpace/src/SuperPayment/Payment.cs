@@ -5,6 +5,7 @@ using CT;
 
 namespace SuperPayment
   {
+	using Math = System.Math;
   /// <summary>
   /// Collects the factors over the schedule so that a level payment can be solved from the loan
   /// amount.

@@ -3,6 +3,7 @@ using CT;
 
 namespace SuperPayment 
   {
+	using Math = System.Math;
   using CommonExtensions;
     public class Related
     {

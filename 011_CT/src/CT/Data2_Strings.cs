@@ -6,6 +6,7 @@ using System.Collections;
 
 namespace CT
 {
+	using Math = System.Math;
     public class StringFunctions
     {
         public class PuncField

@@ -8,6 +8,7 @@ using ExtendedDataSpace;
 
 namespace CT
 {
+	using Math = System.Math;
   public class Platform : ILookupTran, ILookupSymbol
   {
     /// <summary>

@@ -1,5 +1,6 @@
 namespace DictManager
 {
+	using Math = System.Math;
     using System;
     using System.Collections.Generic;
     using System.Linq;

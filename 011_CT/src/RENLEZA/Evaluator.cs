@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using RENLEZA.Net;
+using CT.Net;
 using CommonExtensions;
-namespace RENLEZA
+namespace CT
 {
 	///<summary>Evaluates a formula in either compiled bytecode or abstract syntax tree forms.</summary>
 	///<remarks>

@@ -5,6 +5,7 @@ using System.Linq;
 
 namespace FormManager
 {
+	using Math = System.Math;
     public class FocusForms : CT.PropertyNotifier
     {
 		#region Primary support

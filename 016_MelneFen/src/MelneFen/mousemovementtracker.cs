@@ -5,6 +5,7 @@ using System.Windows.Input;
 
 namespace MelneFen
 {
+	using Math = System.Math;
     public class mousemovementtracker
     {
         public event Action OnStop;

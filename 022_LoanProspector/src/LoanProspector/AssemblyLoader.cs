@@ -1,6 +1,6 @@
 using mshtml;
 using Policy;
-using RENLEZA;
+using CT;
 using SHDocVw;
 
 namespace LoanProspector

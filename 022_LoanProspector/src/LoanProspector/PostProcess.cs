@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Linq;
 using System.Linq;
-using RENLEZA;
+using CT;
 using BriveRex;
 using CommonExtensions;
 
