@@ -797,7 +797,7 @@ namespace Mort
             if (rez == null)
                 throw new Exception("No resolver provided for FZ allocation.");
             string errors = null;
-            string newsym = Dictum.Dictum.Allocate(rez.OnDebugString,rez, "64000T", difdef, out errors);
+            string newsym = Dictum.Dictum.Allocate(rez.OnDebugString,rez, "64000T", difdef, ref errors);
             if (!string.IsNullOrEmpty(errors))
                 throw new Exception("Unable to allocate new symbol for permanent cache flow projection: " + errors);
             return newsym;

@@ -170,6 +170,22 @@ namespace CT
       return this.OnLookupQuestion(xx, sym);
     }
 
+    /// <summary>
+    /// As Platform.SymbolFor: "name:rest" goes to the lookup registered under name, any other path
+    /// resolves its last part.
+    /// </summary>
+    public ISymbol SymbolFor(IHandle h, string str)
+    {
+      if (string.IsNullOrEmpty(str)) return null;
+      if (str.Contains(':'))
+      {
+        string[] p = str.Split(new[] { ':' }, 2);
+        ExtendedDataSpace.InitAttribute.LookupFunc lf = ExtendedDataSpace.InitAttribute.MapLookup(p[0]);
+        return lf == null ? null : lf(h, p[1], this);
+      }
+      return LookupSymbol(h, str.Split('/').Last());
+    }
+
 
     static public Tran OnLookupTran(Repository sess, string sym)
     {

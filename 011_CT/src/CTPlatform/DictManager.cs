@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CT;
-using CT.Data;
-using CT.DB;
 using CT.Net;
 
 namespace CTPlatform

@@ -5,12 +5,10 @@ using System.Threading;
 
 
 using CT;
-using CT.DB;
 using CT.Net;
 
 using Math;
 
-using D = CT.Data;
 
 namespace Dictum
 {
