@@ -55,7 +55,13 @@ namespace MeldeTro
     public class KeepPublicAttribute : WebArgAttribute {}
 
     [AttributeUsage(AttributeTargets.Parameter)]
-    public class FavorHeaderAttribute : WebArgAttribute {}
+    public class FavorHeaderAttribute : WebArgAttribute
+    {
+        /// <summary>The header name browsers and outside callers use for this argument.</summary>
+        public string Header = null;
+        public FavorHeaderAttribute() { }
+        public FavorHeaderAttribute(string header) { Header = header; }
+    }
 
     [AttributeUsage(AttributeTargets.Parameter)]
     public class OptionalAttribute : WebArgAttribute { }

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 
 using CommonExtensions;
 using MeldeTro;
+using CT.Net;
 
 namespace AgentData {
   public class AgentDataClient : CTWebClient, IAgentData {
