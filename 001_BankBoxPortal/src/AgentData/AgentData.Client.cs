@@ -12,7 +12,7 @@ using MeldeTro;
 using CT.Net;
 
 namespace AgentData {
-  public class AgentDataClient : CTWebClient, IAgentData {
+  public partial class AgentDataClient : CTWebClient, IAgentData {
     protected string _wamsjwt = null;
 
     public AgentDataClient() {

@@ -1,0 +1,90 @@
+// Part of the local replacement server: xdict.aspx (IXDict) and focussupport.aspx
+// (IFocusSupportWS), answering from the data files under the server's Root:
+// xdict/*.xml hold entries with a key attribute "target:form/page/ord";
+// forms/<target>.xml hold <Form number=...> elements with their <focus setting OptOut> choices.
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+using MeldeTro;
+
+namespace MelneFenServer
+{
+	public class XDictService
+	{
+		readonly LocalServer server;
+		public XDictService(LocalServer s) { server = s; }
+
+		XElement[] Entries()
+		{
+			string dir = Path.Combine(server.Root, "xdict");
+			if (!Directory.Exists(dir)) return new XElement[0];
+			return Directory.GetFiles(dir, "*.xml").SelectMany(f => XElement.Load(f).Elements()).Where(e => e.Attribute("key") != null).ToArray();
+		}
+
+		/// <summary>list: comma-separated keys or key prefixes; the matching entries, in an &lt;xdict&gt;.</summary>
+		public XElement Lookup(string list)
+		{
+			var want = list.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+			return new XElement("xdict", Entries().Where(e => want.Any(w => ((string)e.Attribute("key")).StartsWith(w))));
+		}
+
+		/// <summary>list: comma-separated column names, each optionally name:type (xs type names); an
+		/// import schema of rows of those columns.</summary>
+		public XElement GetSimpleSchema(string list)
+		{
+			XNamespace xs = "http://www.w3.org/2001/XMLSchema";
+			var cols = list.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).Select(s => s.Split(':'));
+			return new XElement(xs + "schema", new XAttribute(XNamespace.Xmlns + "xs", xs),
+				new XElement(xs + "element", new XAttribute("name", "data"), new XElement(xs + "complexType", new XElement(xs + "sequence",
+					new XElement(xs + "element", new XAttribute("name", "row"), new XAttribute("minOccurs", 0), new XAttribute("maxOccurs", "unbounded"),
+						new XElement(xs + "complexType", new XElement(xs + "sequence",
+							cols.Select(c => new XElement(xs + "element", new XAttribute("name", XmlConvertName(c[0])), new XAttribute("type", "xs:" + (c.Length > 1 ? c[1] : "string")))))))))));
+		}
+
+		static string XmlConvertName(string s) { return System.Xml.XmlConvert.EncodeLocalName(s); }
+	}
+
+	public class FocusSupportService
+	{
+		readonly LocalServer server;
+		public FocusSupportService(LocalServer s) { server = s; }
+
+		XElement[] Forms(string target)
+		{
+			string file = Path.Combine(server.Root, "forms", target + ".xml");
+			return File.Exists(file) ? XElement.Load(file).Elements("Form").ToArray() : new XElement[0];
+		}
+
+		/// <summary>A form fits one focus of the query when its focus of that setting allows one of the choices.</summary>
+		static bool Fits(XElement form, XElement focus)
+		{
+			var choices = focus.Elements("choice").Select(c => (string)c.Attribute("value")).ToList();
+			var mine = form.Elements("focus").FirstOrDefault(f => (string)f.Attribute("setting") == (string)focus.Attribute("setting"));
+			if (mine == null) return false;
+			if ((string)mine.Attribute("OptOut") == "True")
+				return choices.Any(c => !mine.Elements("notchoice").Any(n => (string)n.Attribute("value") == c));
+			return choices.Any(c => mine.Elements("choice").Any(n => (string)n.Attribute("value") == c));
+		}
+
+		public XElement FindFocusForms(XElement criteria)
+		{
+			return new XElement("found", criteria, Forms((string)criteria.Attribute("target")).Where(f => criteria.Elements("focus").All(q => Fits(f, q))));
+		}
+		public XElement FindForms(XElement criteria) { return FindFocusForms(criteria); }
+
+		/// <summary>The forms of the number list (a notfound for each missing one), plus the startup forms when asked.</summary>
+		public XElement GetFormSetForTarget(string target, bool includeStartup, string numbers)
+		{
+			var forms = Forms(target);
+			var nums = (numbers ?? string.Empty).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			var ret = new XElement("forms", new XAttribute("target", target));
+			foreach (string n in nums)
+				ret.Add(forms.FirstOrDefault(f => (string)f.Attribute("number") == n) ?? new XElement("notfound", new XAttribute("number", n)));
+			if (includeStartup)
+				ret.Add(forms.Where(f => (string)f.Attribute("startup") == "True" && !nums.Contains((string)f.Attribute("number"))));
+			return ret;
+		}
+	}
+}

@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Xml.Linq;
+using CT.Net;
+using MeldeTro;
+using MelneFenServer;
+using Xunit;
+
+namespace MelneFen.Tests
+{
+	/// <summary>The local replacement server on a temporary folder, trusted by its certificate.</summary>
+	public class LocalServerFixture : IDisposable
+	{
+		public readonly LocalServer Server;
+		public readonly string Root = Path.Combine(Path.GetTempPath(), "melnefen-net-" + Guid.NewGuid().ToString("N"));
+
+		public LocalServerFixture()
+		{
+			Directory.CreateDirectory(Path.Combine(Root, "forms"));
+			File.WriteAllText(Path.Combine(Root, "hello.txt"), "hello from the local server");
+			new XElement("forms",
+				new XElement("Form", new XAttribute("number", 10), new XAttribute("startup", "True"), new XElement("focus", new XAttribute("setting", "Type"), new XElement("choice", new XAttribute("value", "FHA")))),
+				new XElement("Form", new XAttribute("number", 11), new XElement("focus", new XAttribute("setting", "Type"), new XAttribute("OptOut", "True"), new XElement("notchoice", new XAttribute("value", "FHA")))))
+				.Save(Path.Combine(Root, "forms", "loan.xml"));
+			Server = LocalServer.Start(Root);
+			string thumb = Server.Certificate.Thumbprint;
+			ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, err) => err == System.Net.Security.SslPolicyErrors.None || new System.Security.Cryptography.X509Certificates.X509Certificate2(cert).Thumbprint == thumb;
+		}
+
+		public string Http(string page) { return "http://" + Server.ServicePath + "/" + page; }
+		public string Https(string page) { return "https://" + Server.ServicePath + "/" + page; }
+
+		public void Dispose() { Server.Stop(); try { Directory.Delete(Root, true); } catch { } }
+	}
+
+	public class NetTests : IClassFixture<LocalServerFixture>
+	{
+		readonly LocalServerFixture fx;
+		public NetTests(LocalServerFixture f) { fx = f; }
+
+		[Fact]
+		public void WebManagerGetsAFileAndPostsACall()
+		{
+			var get = new WebManager("get") { Url = fx.Http("hello.txt") };
+			Assert.Equal("hello from the local server", get.FetchOrThrow());
+			Assert.StartsWith("200", get.Status);
+
+			var post = new WebManager("post") { Url = fx.Http("xdict.aspx") };
+			post.AppendData("method=GetSimpleSchema&list=" + Uri.EscapeDataString("amount:decimal,name"));
+			XElement schema = post.FetchXmlOrThrow();
+			Assert.Equal(new[] { "amount", "name" }, schema.Descendants().Where(e => e.Name.LocalName == "element").Select(e => (string)e.Attribute("name")).Skip(2));
+		}
+
+		[Fact]
+		public void WebManagerReportsTheServersErrorAfterItsRetries()
+		{
+			int errors = 0;
+			WebManager.OnEveryError = (ex, canretry, man) => { if (man.Url.Contains("focussupport")) Interlocked.Increment(ref errors); };
+			try
+			{
+				var wm = new WebManager("bad call") { Url = fx.Http("focussupport.aspx"), RetryCount = 1 };
+				wm.SetParam("method", "NoSuchMethod");
+				wm.Fetch(out Exception ex);
+				Assert.IsType<WebException>(ex);
+				Assert.Equal("Unknown method: NoSuchMethod", ex.Message);
+				Assert.Equal(2, errors);
+			}
+			finally { WebManager.OnEveryError = null; }
+		}
+
+		[Fact]
+		public void CallMethodRoundTripsThroughTheMeldeTroDispatch()
+		{
+			var ws = new FocusSupportClient.ClientWS("http://" + fx.Server.ServicePath + "/");
+			XElement set = ws.GetFormSetForTarget("loan", true, "11,99");
+			Assert.Equal(new[] { "11", "10" }, set.Elements("Form").Select(f => (string)f.Attribute("number")));
+			Assert.Equal("99", (string)set.Element("notfound").Attribute("number"));
+
+			var q = new XElement("query", new XAttribute("target", "loan"), new XElement("focus", new XAttribute("setting", "Type"), new XElement("choice", new XAttribute("value", "VA"))));
+			Assert.Equal(new[] { "11" }, ws.FindFocusForms(q).Elements("Form").Select(f => (string)f.Attribute("number")));
+		}
+
+		[Fact]
+		public void BeginCallDeliversAndCancelEndsWithCancelException()
+		{
+			var ws = new FocusSupportClient.ClientWS("http://" + fx.Server.ServicePath + "/");
+			var done = new ManualResetEventSlim();
+			XElement got = null;
+			ws.BeginGetFormSetForTarget(new AsyncScope<XElement>(x => { got = x; done.Set(); }), "loan", false, "10");
+			Assert.True(done.Wait(20000));
+			Assert.Equal("10", (string)got.Element("Form").Attribute("number"));
+
+			var cancelled = new ManualResetEventSlim();
+			Exception err = null;
+			bool delivered = false;
+			ReplyHandler h = ws.BeginGetFormSetForTarget(new AsyncScope<XElement>(x => delivered = true) { OnException = e => { err = e; cancelled.Set(); } }, "loan", false, "10");
+			h.Cancel();
+			Assert.True(cancelled.Wait(20000));
+			Assert.IsType<CancelException>(err);
+			Assert.False(delivered);
+		}
+
+		[Fact]
+		public void AuthenticatedMethodRefusesMissingOrWrongCredentialsAndMetaDocuments()
+		{
+			var none = new WebManager { Url = fx.Https("agentdata.aspx") };
+			none.SetParam("method", "GetMyUserInfo");
+			none.Fetch(out Exception ex);
+			Assert.Equal("Required parameter not found: user", ex?.Message);
+
+			var wrong = new WebManager { Url = fx.Https("agentdata.aspx") };
+			wrong.SetParam("method", "GetMyUserInfo");
+			wrong.SetHeader("CT-PARAM-user", "nobody@example.com");
+			wrong.SetHeader("CT-PARAM-password", "not-a-token");
+			wrong.Fetch(out ex);
+			Assert.Equal("permission denied", ex?.Message);
+
+			var meta = new WebManager { Url = fx.Http("xdict.aspx") };
+			meta.SetParam("method", "meta");
+			XElement lookup = meta.FetchXmlOrThrow().Elements("method").Single(m => (string)m.Attribute("name") == "Lookup");
+			Assert.Contains("Lookup form/page/ordinal", lookup.Nodes().OfType<XComment>().Single().Value);
+			Assert.Equal("list", (string)lookup.Elements("parameter").Single(p => (bool?)p.Attribute("getsBig") == true).Attribute("name"));
+		}
+	}
+}
