@@ -2,10 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using CT;
-using CT.ClientServices;
-using meldetro_client;
-using WListColumn = CT.ClientServices.WorklistBase.WListColumn;
-using WListRow = CT.ClientServices.WorklistBase.WListRow;
 
 using Newtonsoft.Json;
 

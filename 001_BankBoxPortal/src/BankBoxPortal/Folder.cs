@@ -23,7 +23,7 @@ namespace BankBoxPortal
         public PullField<Guid> pullf_uuid = new PullField<Guid>(Guid.Empty);
         internal PullField<bool> pullf_seed = new PullField<bool>();
         XElement _xdata = null;
-        PullField<bool> pullf_fieldscurrent = new PullField<bool>(MarkDirty.DoNothing);
+        PullField<bool> pullf_fieldscurrent = new PullField<bool>() { MainThreadNotify = MarkDirty.DoNothing };
         string _error = string.Empty;
         string _status = string.Empty;
         PullField<long> pullf_checkedoutby = new PullField<long>();
@@ -43,16 +43,16 @@ namespace BankBoxPortal
         public PullField<DateTime?> pullf_nextaction = new PullField<DateTime?>();
         public PullField<bool?> pullf_viable = new PullField<bool?>();
         long _length = 0;
-        PullField<bool> pullf_fetching = new PullField<bool>(MarkDirty.DoNothing);
+        PullField<bool> pullf_fetching = new PullField<bool>() { MainThreadNotify = MarkDirty.DoNothing };
         PullField<bool> pullf_loaded = new PullField<bool>();
         public PullProperty<bool> pull_loaded = new PullProperty<bool>();
         PullProperty<bool> pull_checkedout = new PullProperty<bool>();
         PullProperty<bool> pull_checkedouttoother = new PullProperty<bool>();
         PullProperty<string> pull_checkoutdetails = new PullProperty<string>();
-        PullField<bool> pullf_checkingout = new PullField<bool>(MarkDirty.DoNothing);
-        PullField<bool> pullf_checkingin = new PullField<bool>(MarkDirty.DoNothing);
+        PullField<bool> pullf_checkingout = new PullField<bool>() { MainThreadNotify = MarkDirty.DoNothing };
+        PullField<bool> pullf_checkingin = new PullField<bool>() { MainThreadNotify = MarkDirty.DoNothing };
         PullProperty<bool> pull_checkedouttome = new PullProperty<bool>();
-        PullField<bool> pullf_postingnew = new PullField<bool>(MarkDirty.DoNothing);
+        PullField<bool> pullf_postingnew = new PullField<bool>() { MainThreadNotify = MarkDirty.DoNothing };
         PullProperty<string> pull_state = new PullProperty<string>();
         public PullProperty<DateTime> pull_accessed = new PullProperty<DateTime>(DateTime.MinValue);
         public session iface { get { return pullf_iface.Look; } set { pullf_iface.Set(value); raiseall(); } }
@@ -199,6 +199,8 @@ namespace BankBoxPortal
         /// Any len below 1 succeeds, even with no data. Otherwise only the presence of Data
         /// matters, so DataAtLeast(1) and DataAtLeast(1000) give the same result.
         /// </summary>
+        /// <summary>Data levels for DataAtLeast.</summary>
+        public static class ElementLevel { public const int AboveFields = 8; }
         public bool DataAtLeast(int len)
         {
             if (len < 1) return true;

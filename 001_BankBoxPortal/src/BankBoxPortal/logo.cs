@@ -1,6 +1,6 @@
 using System;
 using CT;
-using CT.ImageSupport;
+using static CT.ImageSupport;
 
 namespace BankBoxPortal
 {
