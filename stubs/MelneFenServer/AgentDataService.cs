@@ -64,7 +64,11 @@ namespace MelneFenServer
 		public object AuthenticationIdentity { get { return me; } }
 		public void SetSession(string sessionid) { mysession = sessionid; }
 
-		static XElement UserX(Account a) { return new XElement("user", new XAttribute("id", a.id), new XAttribute("login", a.login), new XAttribute("email", a.login), new XAttribute("company", a.company)); }
+		static XElement UserX(Account a)
+		{
+			return new XElement("user", new XAttribute("id", a.id), new XAttribute("username", a.login), new XAttribute("name", a.login), new XAttribute("email", a.login),
+				new XAttribute("companyid", a.company), new XAttribute("role", a.roles.FirstOrDefault() ?? string.Empty));
+		}
 
 		public XElement OLogin(string username, string password)
 		{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -123,6 +124,79 @@ namespace MelneFen.Tests
 			XElement lookup = meta.FetchXmlOrThrow().Elements("method").Single(m => (string)m.Attribute("name") == "Lookup");
 			Assert.Contains("Lookup form/page/ordinal", lookup.Nodes().OfType<XComment>().Single().Value);
 			Assert.Equal("list", (string)lookup.Elements("parameter").Single(p => (bool?)p.Attribute("getsBig") == true).Attribute("name"));
+		}
+	}
+}
+
+namespace MelneFen.Tests
+{
+	/// <summary>The agent service's jobs through AgentDataClient, with ServicePath on the local server.</summary>
+	public class AgentDataTests : IClassFixture<LocalServerFixture>
+	{
+		readonly LocalServerFixture fx;
+		public AgentDataTests(LocalServerFixture f)
+		{
+			fx = f;
+			CT.Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "ann@example.com"))
+				fx.Server.AgentData.AddUser("ann@example.com", "secret", 7, "processor");
+		}
+
+		[Fact]
+		public void Login2GetsATokenAndAWrongPasswordGetsTheRefusal()
+		{
+			var c = new AgentData.AgentDataClient();
+			XElement ok = c.Login2("ann@example.com", "secret");
+			Assert.False(string.IsNullOrEmpty(c.AuthenticationToken));
+			Assert.Equal((string)ok.Attribute("token"), c.AuthenticationToken);
+			Assert.Equal("ann@example.com", (string)c.GetMyUserInfo().Attribute("username"));
+
+			var bad = new AgentData.AgentDataClient();
+			XElement no = bad.Login2("ann@example.com", "wrong");
+			Assert.Equal("error", no.Name.LocalName);
+			Assert.Equal("Login refused: unknown login name or wrong password", no.Value);
+			Assert.Null(bad.AuthenticationToken);
+		}
+
+		[Fact]
+		public void XDictLookupAnswersTheEntriesTheServerHolds()
+		{
+			Directory.CreateDirectory(Path.Combine(fx.Root, "xdict"));
+			new XElement("xdict", new XElement("e", new XAttribute("key", "loan:1003/1/5"), new XAttribute("box", "CT9813")), new XElement("e", new XAttribute("key", "loan:1003/2/1")))
+				.Save(Path.Combine(fx.Root, "xdict", "loan.xml"));
+			XElement found = new xdict.XDirenleVex().Lookup("loan:1003/1/");
+			Assert.Equal("CT9813", (string)found.Elements("e").Single().Attribute("box"));
+		}
+
+		[Fact]
+		public void PostedAttachmentAndItsPartComeBackTheSame()
+		{
+			var c = new AgentData.AgentDataClient();
+			c.Login2("ann@example.com", "secret");
+			var part = System.Text.Encoding.UTF8.GetBytes("<snapshot a=\"1\"/>");
+			var ms = new MemoryStream();
+			using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+			using (var s = zip.CreateEntry("Documents/1/DataSnapshot.xml").Open()) s.Write(part, 0, part.Length);
+			byte[] package = ms.ToArray();
+			Guid key = Guid.NewGuid();
+			Assert.True(c.PostAttachment(key, package, "snapshot", "xps", 1, 3, Guid.Empty, null));
+			Assert.Equal(package, c.RetrieveAttachment(key));
+			Assert.Equal(part, c.RetrievePart(key, "/Documents/1/DataSnapshot.xml"));
+		}
+
+		[Fact]
+		public void PublishedMessageReachesTheTypedHandlerUntilUnsubscribed()
+		{
+			PubSub.Notifs.publishkey = "pub"; PubSub.Notifs.subscribekey = "sub";
+			var got = new System.Collections.Concurrent.BlockingCollection<int>();
+			Action<Dictionary<string, int>, string, long> h = (d, ch, t) => got.Add(d["n"]);
+			PubSub.Notifs.subscribe("to#ann", h, true);
+			PubSub.Notifs.publish("to#ann", new Dictionary<string, int> { { "n", 5 } });
+			Assert.True(got.TryTake(out int n, 20000));
+			Assert.Equal(5, n);
+			PubSub.Notifs.unsubscribe("to#ann", h, true);
+			PubSub.Notifs.publish("to#ann", new Dictionary<string, int> { { "n", 6 } });
+			Assert.False(got.TryTake(out n, 1000));
 		}
 	}
 }
