@@ -9,9 +9,10 @@ using Newtonsoft.Json;
 
 using CommonExtensions;
 using MeldeTro;
+using CT.Net;
 
 namespace AgentData {
-  public class AgentDataClient : CTWebClient, IAgentData {
+  public partial class AgentDataClient : CTWebClient, IAgentData {
     protected string _wamsjwt = null;
 
     public AgentDataClient() {
