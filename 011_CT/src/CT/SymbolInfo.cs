@@ -89,6 +89,7 @@ namespace CT
     }
 
     Op dflt = null;
+    OperandType dflttype;
     /// <summary>
     /// The value of the symbol where no data is stored, as Resolver.ToOperand gives it for no
     /// value. The one instance is shared: callers that change it clone it first.
@@ -97,10 +98,15 @@ namespace CT
     {
       get
       {
-        Op d = dflt;
-        if (d == null || Resolver.ToOperand(null, typeofcompare, null).GetType() != d.GetType())
-          dflt = d = Resolver.ToOperand(null, typeofcompare, null);
-        return d;
+        lock (this)
+        {
+          if (dflt == null || dflttype != typeofcompare)
+          {
+            dflttype = typeofcompare;
+            dflt = Resolver.ToOperand(null, dflttype, null);
+          }
+          return dflt;
+        }
       }
     }
 
@@ -114,7 +120,8 @@ namespace CT
       NumericOp n = v as NumericOp;
       if (n != null)
       {
-        if (n.constant && n.num != n.num.RoundRightOfDecimal(prec)) n.num = n.num.RoundRightOfDecimal(prec);
+        decimal r = n.num.RoundRightOfDecimal(prec);
+        if (n.constant && r != n.num) n.num = r;
         return;
       }
       StringOp s = v as StringOp;
