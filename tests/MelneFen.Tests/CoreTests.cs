@@ -1,0 +1,291 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using CT;
+using CTJSON;
+using Policy;
+using Xunit;
+
+namespace MelneFen.Tests
+{
+	public class CoreTests
+	{
+		static CoreTests()
+		{
+			// The program sets this to 007's CTUtil.CreateObservableCollection (015 App); that file isn't
+			// in the build yet, so the tests stand in with a factory of SimpleListOf<T>.
+			MarkDirty.CreateCollection = t => Activator.CreateInstance(typeof(SimpleListOf<>).MakeGenericType(t));
+		}
+
+		// Under NoTrackedJobImpl every thread counts as the main thread: Get(null) answers the cache and
+		// computes in the background, so settled values are read through SyncEvalPull.Provide.
+		static T Settle<T>(Func<IMarkDirty, T> pull)
+		{
+			return new SyncEvalPull<T>(pull).Provide(TimeSpan.FromSeconds(10));
+		}
+
+		// Job 1: dataflow
+		[Fact]
+		public void PullPropertyRecomputesOnlyAfterItsSourceIsDirty()
+		{
+			var source = new PullField<int>(2);
+			int runs = 0;
+			var twice = new PullProperty<int> { generate = m => { Interlocked.Increment(ref runs); return source.Get(m) * 2; } };
+			Assert.Equal(4, Settle(twice.Get));
+			Assert.Equal(4, Settle(twice.Get));
+			Assert.Equal(1, runs);
+			source.Set(2); // same value: nobody is told
+			source.Set(5);
+			Assert.Equal(10, Settle(twice.Get));
+			Assert.Equal(2, runs);
+			twice.SetDirty();
+			Assert.Equal(10, Settle(twice.Get));
+			Assert.Equal(3, runs);
+		}
+
+		[Fact]
+		public void ListAndCollectionFollowTheirSource()
+		{
+			var names = new PullField<string[]>(new[] { "a", "b" });
+			var list = new PullListProperty<string> { generate = m => names.Get(m) };
+			var coll = new PullCollection<string> { generate = m => names.Get(m).Reverse() };
+			Assert.Equal(new[] { "a", "b" }, Settle(list.Get));
+			// Read as the screens read it, with the main thread waiting (Settle would churn here: with
+			// every thread counted as main, the collection's inner list re-dirties itself on each pass).
+			using (new MTWaits())
+			{
+				IList<string> shown = coll.collection;
+				Assert.Equal(new[] { "b", "a" }, shown);
+				names.Set(new[] { "c", "d", "e" });
+				Assert.Same(shown, coll.collection); // refilled in place
+				Assert.Equal(new[] { "e", "d", "c" }, shown);
+			}
+			Assert.Equal(new[] { "c", "d", "e" }, Settle(list.Get));
+		}
+
+		[Fact]
+		public void PullFieldModifyStoredNotifiesOnlyWhenTheModifierSaysSo()
+		{
+			var field = new PullField<List<int>>(new List<int> { 1 });
+			int told = 0;
+			var reader = new Handle(() => told++);
+			Assert.Equal(new[] { 1 }, field.Get(reader));
+			Assert.False(field.ModifyStored(f => false));
+			Assert.Equal(0, told);
+			Assert.True(field.ModifyStored(f => { f.Look.Add(2); return true; }));
+			Assert.Equal(1, told);
+			Assert.Equal(new[] { 1, 2 }, field.Get());
+			GC.KeepAlive(reader);
+		}
+
+		// Job 2: repository
+		[Fact]
+		public void RepositorySettingsGeneratorsAndFunctions()
+		{
+			// EstablishSetting persists through CTRegistry (Mono's emulated registry under ~/.mono).
+			const string key = "CoreTestsSetting";
+			string stamp = Guid.NewGuid().ToString();
+			var first = new Repository();
+			first.EstablishSetting(key, "unset");
+			int told = 0;
+			var reader = new Handle(() => told++);
+			first.Get<string>(reader, key);
+			first.SetValue(key, stamp);
+			Assert.Equal(1, told);
+			var second = new Repository();
+			second.EstablishSetting(key, "unset");
+			Assert.Equal(stamp, second.Get<string>(key));
+
+			second.SetValue("Base", 4);
+			second.SetGenerator<int>("Twice", m => 2 * second.Get<int>(MarkDirty.GetHandle(m), "Base"));
+			Assert.Equal(8, second.Pull<int>(null, "Twice"));
+			second.SetFunc<int, int, int>("Add", (a, b) => a + b);
+			Assert.Equal(5, second.Call<int, int, int>("Add", 2, 3));
+			Assert.Equal(0, second.Call<int, int>("NoSuchFunction", 1));
+
+			Repository.InProcess.SetValue("CoreTestsProbe", stamp);
+			Assert.Equal(stamp, EnhancedSyncContext.Cur().Session.Get<string>("CoreTestsProbe"));
+			GC.KeepAlive(reader);
+		}
+
+		// Job 3: scheduling under NoTrackedJobImpl
+		[Fact]
+		public async Task SchedulerRunsJobsAndSyncEvalWaitsForAValue()
+		{
+			var pooled = new ManualResetEventSlim();
+			bool onPool = false;
+			TrackedJob.RunAsync(() => { onPool = Thread.CurrentThread.IsThreadPoolThread; pooled.Set(); });
+			bool background = false;
+			Assert.True(TrackedJob.SchedBackground(() => background = true));
+			Assert.True(background); // no UI: the main-thread queue runs at once
+			Assert.Equal(42, TrackedJob.GetInMainThread(() => 42));
+			var clock = Stopwatch.StartNew();
+			long firedAt = -1;
+			var delayed = new ManualResetEventSlim();
+			TrackedJob.RunDelayed(() => { firedAt = clock.ElapsedMilliseconds; delayed.Set(); }, 200);
+			Assert.True(pooled.Wait(5000) && onPool);
+			Assert.True(delayed.Wait(5000));
+			Assert.True(firedAt >= 150, "ran after " + firedAt + " ms");
+
+			var r = new Repository();
+			TrackedJob.RunDelayed(() => r.SetValue("Answer", 42), 100);
+			Assert.Equal(42, new SyncEval<int>(h => r.Get<int>(h, "Answer")).Provide(TimeSpan.FromSeconds(5)));
+			TrackedJob.RunDelayed(() => r.SetValue("Later", 7), 100);
+			Assert.Equal(7, await new SyncEval<int>(h => r.Get<int>(h, "Later")).Get(TimeSpan.FromSeconds(5)));
+			var never = new SyncEval<int>(h => r.Get<int>(h, "Never")) { ThrowOnTimeout = true };
+			await Assert.ThrowsAsync<TimeoutException>(() => never.Get(TimeSpan.FromMilliseconds(200)));
+		}
+
+		// Job 4: JSON
+		[Fact]
+		public void JsonRoundTripsNestedObjectsAndListsAndReportsBadText()
+		{
+			string text = JSONSerialization.Serialize(new
+			{
+				name = "Ann \"A\"\r\n",
+				count = 3,
+				inner = new { ok = true, none = (string)null },
+				items = new object[] { "x", 1.5m, new { deep = new[] { "y" } } },
+			});
+			var top = (Dictionary<string, object>)JSONParsing.ParseExact(text);
+			Assert.Equal("Ann \"A\"\r\n", top["name"]);
+			Assert.Equal(3m, top["count"]);
+			var inner = (Dictionary<string, object>)top["inner"];
+			Assert.Equal(true, inner["ok"]);
+			Assert.Null(inner["none"]);
+			var items = (object[])top["items"];
+			Assert.Equal("x", items[0]);
+			Assert.Equal(1.5m, items[1]);
+			Assert.Equal(new object[] { "y" }, ((Dictionary<string, object>)items[2])["deep"]);
+			Assert.Equal(2.5e3, JSONParsing.Parse("2.5e3 trailing"));
+
+			Assert.Equal("Expecting ':', not '1'", Assert.ThrowsAny<Exception>(() => JSONParsing.Parse("{\"a\" 1}")).Message);
+			Assert.Equal("End of data expected, not 'x'", Assert.ThrowsAny<Exception>(() => JSONParsing.ParseExact("[1] x")).Message);
+			Assert.Equal("Expecting closing quote for string", Assert.ThrowsAny<Exception>(() => JSONParsing.Parse("[\"open")).Message);
+		}
+
+		// Job 5: casts, dates, rounding
+		[Fact]
+		public void CastsAcceptTheirTextFormsAndRejectOthers()
+		{
+			var was = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+			try
+			{
+				Assert.Equal(string.Empty, Cast.ToString(null));
+				Assert.Equal("12", Cast.ToString(12));
+				Assert.Equal(1234.50m, Cast.ToDecimal("$1,234.50"));
+				Assert.Equal(-12m, Cast.ToDecimal("(12)"));
+				Assert.Equal(3.5m, Cast.ToDecimal(3.5));
+				Assert.Equal(0m, Cast.ToDecimal("twelve"));
+				Assert.Equal(new DateTime(2023, 7, 4, 15, 30, 0), Cast.ToDate("07042023153000"));
+				Assert.Equal(new DateTime(2023, 7, 4), Cast.ToDate("07042023", true));
+				Assert.Equal(new DateTime(2023, 7, 4), Cast.ToDate("July 4, 2023"));
+				Assert.Equal(DateTime.MinValue, Cast.ToDate("1700-01-01"));
+				Assert.Equal(DateTime.MinValue, Cast.ToDate("not a date"));
+			}
+			finally { Thread.CurrentThread.CurrentCulture = was; }
+			Assert.Equal(2.34m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.ToEven));
+			Assert.Equal(2.35m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.AwayFromZero));
+		}
+
+		// Job 6 (exclusion; the opposite-order deadlock is in LockTests)
+		[Fact]
+		public void BetterlockExcludesAndRwlockSharesOnlyReaders()
+		{
+			object guarded = new object();
+			int inside = 0, most = 0;
+			ThreadStart work = () =>
+			{
+				for (int i = 0; i < 200; i++)
+					using (new betterlock(guarded))
+					{
+						most = System.Math.Max(most, Interlocked.Increment(ref inside));
+						Thread.Yield();
+						Interlocked.Decrement(ref inside);
+					}
+			};
+			var threads = Enumerable.Range(0, 3).Select(i => new Thread(work)).ToList();
+			threads.ForEach(t => t.Start());
+			Assert.True(threads.All(t => t.Join(20000)));
+			Assert.Equal(1, most);
+
+			object shared = new object();
+			var held = new ManualResetEventSlim();
+			var release = new ManualResetEventSlim();
+			var reader = new Thread(() => { using (new rwlock(shared, true)) { held.Set(); release.Wait(); } });
+			reader.Start();
+			held.Wait();
+			var second = new RWLock();
+			Assert.True(second.LockRead(shared, 1000));
+			second.UnLock();
+			Assert.False(new RWLock().LockWrite(shared, 200));
+			release.Set();
+			Assert.True(reader.Join(5000));
+			var writer = new RWLock();
+			Assert.True(writer.LockWrite(shared, 1000));
+			writer.UnLock();
+		}
+
+		// Job 7: roles and users
+		class AnswerAtOnce : IHatResolver
+		{
+			public void GetHats(int id, Action<string> onresult) { onresult("Loan Officer\r\n\r\nProcessor"); }
+		}
+
+		[Fact]
+		public void UserReadsItsXmlRecordAndHats()
+		{
+			var u = new User(12, XElement.Parse("<user name='Ann Lee' username='ann' channelType='sms' companyid='7' role='Processor'/>"), new AnswerAtOnce());
+			Assert.Equal("Ann Lee", u.Name);
+			Assert.Equal("sms!ann", u.NonBlankUserName);
+			Assert.Equal(7, u.PrimaryEmployer);
+			Assert.Equal("Processor", u.PrimaryRole);
+			Assert.Null(u.LastLogin);
+			Assert.Equal(new[] { "Loan Officer", "Processor" }, Settle(u.GetHats));
+		}
+
+		[Fact]
+		public void RolesAreBuiltFromTheSettingsXml()
+		{
+			var xml = XElement.Parse(@"<settings><focus setting='Role'>
+				<choice value='Loan Officer'><alias>lo</alias></choice>
+				<choice value='Borrower' employee='False' assumed='True'/>
+				<choice value='Visitor' employee='False'/>
+				</focus></settings>");
+			var r = new Repository();
+			r.SetGenerator<XElement>("FocusSettingsXml", m => xml);
+			r.SetValue("TargetInfo", r); // 015 App uses one repository for target and session
+			var manager = new RoleChManager(r);
+			var owner = new User(12, XElement.Parse("<user name='Ann'/>"), null);
+			r.SetGenerator<User>("OwnerObject", m => owner);
+			r.SetGenerator<List<ProposedRole>>("ProposedRoles", m => new List<ProposedRole>
+				{ new ProposedRole { sname = "lo", companyid = 12 }, new ProposedRole { sname = "Nobody" } });
+			r.SetFunc<IMarkDirty, string, bool>("IsRoleSelected", (m, k) => k == "Loan Officer12");
+			var roles = new RolesPresentation(r);
+			using (new MTWaits()) // as RoleCh does: the reads wait for their values
+			{
+				Assert.Equal(new[] { "Loan Officer", "Borrower", "Administrator", "Software Developer", "Forms Developer", "Compliance Manager" },
+					manager.pull_targetdefs.Get().Select(c => c.simplename));
+				Assert.Equal(new[] { "Borrower", "Loan Officer" }, roles.Offered.Select(c => c.ShowName));
+				Assert.Equal(new[] { "Loan Officer12" }, roles.GetChosen((IMarkDirty)null).Select(c => c.KeyName2));
+				Assert.True(r.Pull<bool>(null, "HasEditAuthority"));
+			}
+		}
+
+		// Job 8: URL building
+		[Fact]
+		public void UrlsFollowTheServicePath()
+		{
+			Values.EditPoint.ServicePath = "127.0.0.1/";
+			Assert.Equal("http://127.0.0.1/login.aspx", Values.PublicWebCall("login.aspx"));
+			Assert.Equal("https://127.0.0.1/agentdata.aspx", Values.AgentTLSServiceAspx);
+			Assert.Equal(Values.StaticDir + "target-one-images/logo_a.png", Values.StaticResource("Target One", "images/logo_a.png"));
+		}
+	}
+}
