@@ -29,6 +29,14 @@ namespace MelneFen.Tests
 			return new SyncEvalPull<T>(pull).Provide(TimeSpan.FromSeconds(10));
 		}
 
+		static void InCulture(string name, Action test)
+		{
+			var was = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+			try { test(); }
+			finally { Thread.CurrentThread.CurrentCulture = was; }
+		}
+
 		// Job 1: dataflow
 		[Fact]
 		public void PullPropertyRecomputesOnlyAfterItsSourceIsDirty()
@@ -163,6 +171,13 @@ namespace MelneFen.Tests
 			Assert.Equal(1.5m, items[1]);
 			Assert.Equal(new object[] { "y" }, ((Dictionary<string, object>)items[2])["deep"]);
 			Assert.Equal(2.5e3, JSONParsing.Parse("2.5e3 trailing"));
+			InCulture("de-DE", () =>
+			{
+				// JSON numbers and dates don't follow the desk's regional settings
+				Assert.Equal("[1.5,\"2023-07-04T15:30:00.0000Z\"]", JSONSerialization.Serialize(new object[] { 1.5m, new DateTime(2023, 7, 4, 15, 30, 0, DateTimeKind.Utc) }).Trim());
+				Assert.Equal(1.5m, JSONParsing.Parse("1.5"));
+			});
+			InCulture("th-TH", () => Assert.Equal("\"2023-07-04T15:30:00.0000Z\"", JSONSerialization.Serialize(new DateTime(2023, 7, 4, 15, 30, 0, DateTimeKind.Utc))));
 
 			Assert.Equal("Expecting ':', not '1'", Assert.ThrowsAny<Exception>(() => JSONParsing.Parse("{\"a\" 1}")).Message);
 			Assert.Equal("End of data expected, not 'x'", Assert.ThrowsAny<Exception>(() => JSONParsing.ParseExact("[1] x")).Message);
@@ -173,9 +188,7 @@ namespace MelneFen.Tests
 		[Fact]
 		public void CastsAcceptTheirTextFormsAndRejectOthers()
 		{
-			var was = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
-			try
+			InCulture("en-US", () =>
 			{
 				Assert.Equal(string.Empty, Cast.ToString(null));
 				Assert.Equal("12", Cast.ToString(12));
@@ -188,8 +201,7 @@ namespace MelneFen.Tests
 				Assert.Equal(new DateTime(2023, 7, 4), Cast.ToDate("July 4, 2023"));
 				Assert.Equal(DateTime.MinValue, Cast.ToDate("1700-01-01"));
 				Assert.Equal(DateTime.MinValue, Cast.ToDate("not a date"));
-			}
-			finally { Thread.CurrentThread.CurrentCulture = was; }
+			});
 			Assert.Equal(2.34m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.ToEven));
 			Assert.Equal(2.35m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.AwayFromZero));
 		}
@@ -266,7 +278,19 @@ namespace MelneFen.Tests
 			r.SetGenerator<User>("OwnerObject", m => owner);
 			r.SetGenerator<List<ProposedRole>>("ProposedRoles", m => new List<ProposedRole>
 				{ new ProposedRole { sname = "lo", companyid = 12 }, new ProposedRole { sname = "Nobody" } });
-			r.SetFunc<IMarkDirty, string, bool>("IsRoleSelected", (m, k) => k == "Loan Officer12");
+			// the chosen flags, kept as 016's RolesSelectedDS keeps them: one PullField per role key
+			var flags = new Dictionary<string, PullField<bool>>();
+			Func<string, PullField<bool>> flag = k =>
+			{
+				lock (flags)
+				{
+					PullField<bool> f;
+					if (!flags.TryGetValue(k, out f)) flags[k] = f = new PullField<bool>(k == "Loan Officer12");
+					return f;
+				}
+			};
+			r.SetFunc<IMarkDirty, string, bool>("IsRoleSelected", (m, k) => flag(k).Get(m));
+			r.SetFunc<string, bool, bool>("ChangeRoleSelected", (k, on) => { bool was = flag(k).Look; flag(k).Set(on); return was != on; });
 			var roles = new RolesPresentation(r);
 			using (new MTWaits()) // as RoleCh does: the reads wait for their values
 			{
@@ -276,6 +300,17 @@ namespace MelneFen.Tests
 				Assert.Equal(new[] { "Loan Officer12" }, roles.GetChosen((IMarkDirty)null).Select(c => c.KeyName2));
 				Assert.True(r.Pull<bool>(null, "HasEditAuthority"));
 			}
+			// turning on an organization role turns the others off; turning the last one off picks another
+			RoleCh borrower = roles.Offered[0];
+			borrower.RoleActive = true;
+			using (new MTWaits())
+			{
+				Assert.Equal(new[] { "Borrower0" }, roles.GetChosen((IMarkDirty)null).Select(c => c.KeyName2));
+				Assert.False(r.Pull<bool>(null, "HasEditAuthority"));
+			}
+			borrower.RoleActive = false;
+			using (new MTWaits())
+				Assert.Equal(new[] { "Loan Officer12" }, roles.GetChosen((IMarkDirty)null).Select(c => c.KeyName2));
 		}
 
 		// Job 8: URL building

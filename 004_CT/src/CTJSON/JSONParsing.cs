@@ -88,11 +88,11 @@ namespace CTJSON
             string s = new string(l.ToArray());
             if (s.Contains('E') || s.Contains('e'))
             {
-                return Convert.ToDouble(s);
+                return Convert.ToDouble(s, System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
-                return Convert.ToDecimal(s);
+                return Convert.ToDecimal(s, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 

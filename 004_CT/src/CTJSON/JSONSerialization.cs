@@ -45,7 +45,7 @@ namespace CTJSON
             {
                 // Every number goes through decimal, so a double outside decimal's range, or NaN,
                 // throws here.
-                return Convert.ToDecimal(a).ToString();
+                return Convert.ToDecimal(a).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             if (a is bool)
             {
@@ -60,7 +60,7 @@ namespace CTJSON
                 DateTime d = ((DateTime)a).ToUniversalTime();
                 // Local times are converted to UTC and written with four fractional digits and a Z
                 // suffix.
-                return "\"" + d.ToString(@"yyyy-MM-dd\THH:mm:ss.ffff") + "Z\"";
+                return "\"" + d.ToString(@"yyyy-MM-dd\THH:mm:ss.ffff", System.Globalization.CultureInfo.InvariantCulture) + "Z\"";
             }
             // IEnumerable<object> only matches sequences of reference types; a List<int> falls
             // through to the member dump below.
