@@ -312,8 +312,13 @@ namespace MelneFen.Tests
 			using (new MTWaits())
 				Assert.Equal(new[] { "Loan Officer12" }, roles.GetChosen((IMarkDirty)null).Select(c => c.KeyName2));
 		}
+	}
 
-		// Job 8: URL building
+	// Job 8: URL building. ServicePath is one setting for the whole process, so the tests that set it
+	// share one collection and don't run side by side.
+	[Collection("ServicePath")]
+	public class ServicePathTests
+	{
 		[Fact]
 		public void UrlsFollowTheServicePath()
 		{

@@ -131,6 +131,7 @@ namespace MelneFen.Tests
 namespace MelneFen.Tests
 {
 	/// <summary>The agent service's jobs through AgentDataClient, with ServicePath on the local server.</summary>
+	[Collection("ServicePath")]
 	public class AgentDataTests : IClassFixture<LocalServerFixture>
 	{
 		readonly LocalServerFixture fx;
