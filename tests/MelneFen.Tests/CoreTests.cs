@@ -54,6 +54,9 @@ namespace MelneFen.Tests
 			twice.SetDirty();
 			Assert.Equal(10, Settle(twice.Get));
 			Assert.Equal(3, runs);
+			twice.Anticipate(99); // a predicted value stands until the next computation
+			Assert.Equal(99, twice.Current);
+			Assert.Equal(10, Settle(twice.Get));
 		}
 
 		[Fact]
@@ -135,7 +138,10 @@ namespace MelneFen.Tests
 			var clock = Stopwatch.StartNew();
 			long firedAt = -1;
 			var delayed = new ManualResetEventSlim();
-			TrackedJob.RunDelayed(() => { firedAt = clock.ElapsedMilliseconds; delayed.Set(); }, 200);
+			int delayedRuns = 0;
+			Action later = () => { Interlocked.Increment(ref delayedRuns); firedAt = clock.ElapsedMilliseconds; delayed.Set(); };
+			TrackedJob.RunDelayed(later, 200);
+			TrackedJob.RunDelayed(later, 200); // the same action while pending: one job, its delay restarted
 			Assert.True(pooled.Wait(5000) && onPool);
 			Assert.True(delayed.Wait(5000));
 			Assert.True(firedAt >= 150, "ran after " + firedAt + " ms");
@@ -147,6 +153,7 @@ namespace MelneFen.Tests
 			Assert.Equal(7, await new SyncEval<int>(h => r.Get<int>(h, "Later")).Get(TimeSpan.FromSeconds(5)));
 			var never = new SyncEval<int>(h => r.Get<int>(h, "Never")) { ThrowOnTimeout = true };
 			await Assert.ThrowsAsync<TimeoutException>(() => never.Get(TimeSpan.FromMilliseconds(200)));
+			Assert.Equal(1, delayedRuns);
 		}
 
 		// Job 4: JSON
@@ -226,6 +233,11 @@ namespace MelneFen.Tests
 			threads.ForEach(t => t.Start());
 			Assert.True(threads.All(t => t.Join(20000)));
 			Assert.Equal(1, most);
+			using (new betterlock(guarded))
+			{
+				using (new betterlock(guarded)) { } // reentrant by default
+				Assert.Throws<Exception>(() => new betterlock(guarded, false));
+			}
 
 			object shared = new object();
 			var held = new ManualResetEventSlim();
