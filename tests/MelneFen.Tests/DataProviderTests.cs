@@ -52,6 +52,17 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void IssueSpotsMatchIgnoringTheEventAndThePageWildcard()
+		{
+			// IssuesDS filters issues with FormPageOrd.ICompareIgnIndex (CursoredDate's FPOCompare).
+			var about = new[] { new FormPageOrd("12[2]/1/x", 0, 0, null), new FormPageOrd("7/1/$", 0, 0, null) };
+			Assert.Contains(new FormPageOrd("12/1/x", 0, 0, null), about, FormPageOrd.ICompareIgnIndex);
+			Assert.Contains(new FormPageOrd("7/1/$exists", 0, 0, null), about, FormPageOrd.ICompareIgnIndex);
+			Assert.DoesNotContain(new FormPageOrd("12/1/y", 0, 0, null), about, FormPageOrd.ICompareIgnIndex);
+			Assert.DoesNotContain(new FormPageOrd("12/1/x", 0, 0, null), about); // plain equality keeps the event
+		}
+
+		[Fact]
 		public void StaticConvertToListTakesOnlyObjects()
 		{
 			var n = new Nothing();
