@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,7 +25,7 @@ namespace MelneFen.Tests
 
 		// Under NoTrackedJobImpl every thread counts as the main thread: Get(null) answers the cache and
 		// computes in the background, so settled values are read through SyncEvalPull.Provide.
-		static T Settle<T>(Func<IMarkDirty, T> pull)
+		internal static T Settle<T>(Func<IMarkDirty, T> pull)
 		{
 			return new SyncEvalPull<T>(pull).Provide(TimeSpan.FromSeconds(10));
 		}
@@ -193,7 +194,7 @@ namespace MelneFen.Tests
 
 		// Job 5: casts, dates, rounding
 		[Fact]
-		public void CastsAcceptTheirTextFormsAndRejectOthers()
+		public void CastsDatesAndRounding()
 		{
 			InCulture("en-US", () =>
 			{
@@ -209,6 +210,20 @@ namespace MelneFen.Tests
 				Assert.Equal(DateTime.MinValue, Cast.ToDate("1700-01-01"));
 				Assert.Equal(DateTime.MinValue, Cast.ToDate("not a date"));
 			});
+			// month steps keep the end-of-month anchor; half-month steps go between the two billing days
+			var due = new CursoredDate(2023, 1, 31);
+			due.AddMonths(1);
+			Assert.Equal(new DateTime(2023, 2, 28), due.Core.Date);
+			due.AddMonths(1);
+			Assert.Equal(new DateTime(2023, 3, 31), due.Core.Date);
+			var pay = new CursoredDate(2023, 3, 1);
+			pay.AddHalfMonth();
+			Assert.Equal(new DateTime(2023, 3, 16), pay.Core.Date);
+			pay.AddHalfMonth();
+			Assert.Equal(new DateTime(2023, 4, 1), pay.Core.Date);
+			pay.SubtractHalfMonth();
+			Assert.Equal(new DateTime(2023, 3, 16), pay.Core.Date);
+			Assert.Equal(31, CursoredDate.DaysBetween(pay, new CursoredDate(2023, 2, 13)));
 			Assert.Equal(2.34m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.ToEven));
 			Assert.Equal(2.35m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.AwayFromZero));
 		}
@@ -326,10 +341,10 @@ namespace MelneFen.Tests
 		}
 	}
 
-	// Job 8: URL building. ServicePath is one setting for the whole process, so the tests that set it
-	// share one collection and don't run side by side.
+	// Job 8: URL building. ServicePath and DevModeSource are one setting for the whole process, so the
+	// tests that set them share one collection and do not run side by side.
 	[Collection("ServicePath")]
-	public class ServicePathTests
+	public class UrlTests
 	{
 		[Fact]
 		public void UrlsFollowTheServicePath()
@@ -338,6 +353,32 @@ namespace MelneFen.Tests
 			Assert.Equal("http://127.0.0.1/login.aspx", Values.PublicWebCall("login.aspx"));
 			Assert.Equal("https://127.0.0.1/agentdata.aspx", Values.AgentTLSServiceAspx);
 			Assert.Equal(Values.StaticDir + "target-one-images/logo_a.png", Values.StaticResource("Target One", "images/logo_a.png"));
+		}
+
+		[Fact]
+		public void TestAlternateFindsTheLocalAlphaFile()
+		{
+			// Alpha test mode: a marker file and replacements under TestSupport.alphadir ("C:/TEST/", a
+			// relative folder under Mono), and the level set on the program's DevModeSource.
+			string page = TestSupport.alphadir + "target/forms/loan.xml";
+			Directory.CreateDirectory(Path.GetDirectoryName(page));
+			File.WriteAllText(TestSupport.alphadir + "enabletest.xml", "<test/>");
+			File.WriteAllText(page, "<forms/>");
+			var dev = new DevModeSource();
+			try
+			{
+				dev.Level = TestSupport.SkipBeta; // alpha only: nothing goes to the beta site
+				Assert.True(CoreTests.Settle(m => dev.pull_alpha.Get(m)));
+				Assert.Equal(page, TestSupport.TestAlternate("http://files.example/target-forms/loan.xml"));
+				Assert.Null(TestSupport.TestAlternate("http://files.example/target-forms/other.xml"));
+				dev.Level = TestSupport.ReleaseOnly;
+				Assert.Null(TestSupport.TestAlternate("http://files.example/target-forms/loan.xml"));
+			}
+			finally
+			{
+				dev.Level = TestSupport.ReleaseOnly;
+				Directory.Delete(TestSupport.alphadir, true);
+			}
 		}
 	}
 }
