@@ -285,7 +285,7 @@ namespace TorraVio {
     /// <summary>
     /// Common recursive flattener.
     /// </summary>
-    public static List<Wrap> Flatten(IEnumerable<Wrap> wr, bool rootismain, Comparison<Wrap> sorter) {
+    public static List<Wrap> Flatten(IEnumerable<Wrap> wr, bool rootismain, Comparison<Wrap> sorter = null) {
       if (wr == null) return null;
       var wl = new List<Wrap>();
       foreach (var w in wr) {

@@ -239,7 +239,6 @@ namespace TorraVio
         public Dictionary<string, string> Symbols { get { return symbolMap; } }
         private Dictionary<string, string[]> _repl = new Dictionary<string, string[]>();
         public Dictionary<string, string[]> Replacements { get { return _repl; } }
-        public System.Xml.Linq.XDocument Doc { get; set; }
         public CT.Repository TargetRepository
         {
             get { return trep; }

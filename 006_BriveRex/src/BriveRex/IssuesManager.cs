@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using CT;
-using CT.XmlChanges;
-using CT.TermsManager;
+using static CT.XmlChanges;
 using TorraVio;
 using System.Threading.Tasks;
 using System;
-using CTData.CTDataPacket;
-using CTData.DataInit;
+using static CTData.DataInit;
 using Deadlock;
 
 
@@ -139,7 +137,7 @@ namespace BriveRex
 			if(top == null) return null;
 			// Listening on the issues root makes edits to the tree recompute the raw list; the
 			// lock stops the tree from changing while descendants are copied.
-			XmlChanges.EventManager.AddListener(top,top_changed);
+			XmlChanges.EventManager.AddWeakListener(top,top_changed);
 			lock(top)
 			{
 				return top.Descendants("issue").ToList();

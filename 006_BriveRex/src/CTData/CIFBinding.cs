@@ -1,5 +1,4 @@
 using System;
-using DataHelpers;
 using CT;
 
 namespace CTData

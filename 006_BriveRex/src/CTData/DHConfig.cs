@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTro;
-using DataHelpers;
-using DataHelpers.Reports;
 using CTData;
 using System.Xml.Linq;
 using BriveRex;

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using CE;
-using DataHelpers;
-using PXNames;
 using ZipCodes;
 using CT;
 

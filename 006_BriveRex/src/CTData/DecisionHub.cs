@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 
 using CT;
-using CT.DataStructs;
 
 // Flatsheet - this is an AllAnswers ranch representation where all scope prerequisites are satisfied (and duplicate Usecases removed, outcome priorities are in effect, etc.)
 

@@ -2,7 +2,6 @@ using CT;
 using CT.Net;
 using BriveRex;
 using CTJSON;
-using DataH;
 using Deadlock;
 using TorraVio;
 using System;

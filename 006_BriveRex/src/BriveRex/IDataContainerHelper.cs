@@ -1,0 +1,57 @@
+using System;
+using CT;
+
+namespace BriveRex
+{
+	/// <summary>
+	/// Typed access to a data container's keys and associations.
+	/// </summary>
+	public static class IDataContainerHelper
+	{
+		public static T GetKey<T>(this IDataContainer dc)
+		{
+			var k = dc?.GetKey(typeof(T));
+			return k is T ? (T)k : default(T);
+		}
+
+		public static T Get<T>(this IDataContainer dc, string nm)
+		{
+			return Get<T>(dc, (IHandle)null, nm);
+		}
+
+		public static T Get<T>(this IDataContainer dc, IHandle h, string nm)
+		{
+			var o = dc?.GetAssoc(h, nm);
+			return o is T ? (T)o : default(T);
+		}
+
+		public static void SetAssoc<T>(this IDataContainer dc, string nm, T v)
+		{
+			dc.SetAssoc(nm, (object)v);
+		}
+
+		/// <summary>The association under nm, made by make and stored when there is none yet.</summary>
+		public static T GetOrCreate<T>(this IDataContainer dc, string nm, Func<T> make)
+		{
+			lock (dc)
+			{
+				var o = dc.GetAssoc((IHandle)null, nm);
+				if (o is T) return (T)o;
+				var t = make();
+				dc.SetAssoc(nm, t);
+				return t;
+			}
+		}
+
+		/// <summary>A container that can't be saved: read-only, not writeable, or a sandbox or variation of another.</summary>
+		public static bool IsUnsaveable(this IDataContainer dc, IMarkDirty m = null)
+		{
+			return dc == null || dc.IsReadOnly || !dc.Writeable || dc.master != null || dc.VariationOf != null;
+		}
+
+		public static bool TestOnly(IDataContainer dc, IMarkDirty m)
+		{
+			return dc != null && dc.TestOnly;
+		}
+	}
+}
