@@ -115,7 +115,7 @@ namespace CT
             {
                 get
                 {
-                    if (command || !field)
+                    if (command || !this.field)
                         return 0;
                     return Convert.ToInt32(v);
                 }

@@ -731,6 +731,10 @@ namespace CT
 				}
 			}
 			_LoadVar(lvt);
+			// Without data the resolver hands back the question's empty default, a constant; a loaded
+			// value still depends on data, as LoadId marks the context's id.
+			if (lvt.statistic == null)
+				PokeState(TriState.NonConst);
 			xtok = xtok.next;
 		}
 		///<summary>Loads an instance variable into the stack (not using the AST model)</summary>
