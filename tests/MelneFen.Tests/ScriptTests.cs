@@ -1,0 +1,39 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace MelneFen.Tests
+{
+	public class ScriptTests
+	{
+		const string SumGrammar =
+			"<grammar mainrule='sum' xmlns:c='charset' xmlns:t='token'>" +
+			"<c:digit>[0-9]</c:digit><t:number>digit+</t:number><t:sign asAttribute='yes'>-</t:sign>" +
+			"<sum><term>[sign] number</term> { '+' term }</sum></grammar>";
+
+		[Fact]
+		public void GrammarLoadsParsesAndNavigates()
+		{
+			var g = new global::Grammar.Grammar();
+			Assert.Null(g.LoadGrammar(SumGrammar));
+			var tree = g.Parse("1 + -22+ 3\n");
+			Assert.Equal("yes", tree.IsValid);
+			Assert.Equal(3, tree.GetCount("//term"));
+			Assert.Equal("22", tree.GetValue("//number", 1));
+			Assert.Equal("-", tree.GetSubTree("//term", 1).GetValue("@sign"));
+			Assert.Equal("1 + 22+ 3\n", tree.GetValue("/sum"));
+			Assert.Equal("no", g.Parse("1 + + 3").IsValid);
+			Assert.Equal("Line 1 Col 2: number or sign expected.", g.Parse(" + 3").GetValue("/grammar/@error"));
+			Assert.Equal("[sign] number", g.AsXml.Elements("term").Single().Value);
+		}
+
+		[Fact]
+		public void GrammarReportsBadDefinitions()
+		{
+			var g = new global::Grammar.Grammar();
+			Assert.StartsWith("Error(s) parsing rule 'a'", g.LoadGrammar("<grammar><a>( b</a><b>'x'</b></grammar>"));
+			Assert.Contains("unknown component: c", g.LoadGrammar("<grammar><a>b c</a><b>'x'</b></grammar>"));
+			Assert.Equal("no", g.Parse("x").IsValid);
+		}
+	}
+}
