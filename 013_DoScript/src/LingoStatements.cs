@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
+using CT;
 
 namespace DoScript {
 
@@ -28,6 +29,9 @@ public class AssignStatement:ValueExpr
 {
     public NameToken Target = null;
     public ValueExpr Source = null;
+    // The names Walker and the script Environment use.
+    public NameToken lhs { get { return Target; } set { Target = value; } }
+    public ValueExpr rhs { get { return Source; } set { Source = value; } }
     public AssignStatement(NameToken lh) 
     {
         Target = lh;

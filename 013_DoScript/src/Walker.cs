@@ -496,7 +496,7 @@ namespace DoScript
 		/// Lists every field path the script could read, taking all branches whose tests are
 		/// unknown; only the Withfunc callbacks below add to the result.
 		/// </summary>
-		public static List<string> GetSymbols(string src,ILookupTran lookup,ITran contextType)
+		public static List<string> GetSymbols(string src,ILookupTran lookup,ITran contextType = null)
 		{
 			Walker walker = new Walker();
 			HashSet<string> result = new HashSet<string>();
@@ -1048,7 +1048,7 @@ namespace DoScript
 			}
 		}
 		
-		public static string Contextualize(string script,int form,int pg,string ordinal,Func<string,string> lookup)
+		public static string Contextualize(string script,int form,int pg,string ordinal,Func<string,string> lookup = null)
 		{
 			if (String.IsNullOrEmpty(script))
 				return script;
