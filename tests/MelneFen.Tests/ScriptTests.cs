@@ -1,11 +1,36 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace MelneFen.Tests
 {
 	public class ScriptTests
 	{
+		[Fact]
+		public void ScannerScansAndPeeks()
+		{
+			var sc = new DoScript.Scanner(new MemoryStream(Encoding.ASCII.GetBytes("x.y = Get('a\\'b') ; note\n:l\\:1: <b k=\"v\">")));
+			Assert.Equal("x.y", sc.Peek().val);
+			Assert.Equal(26, sc.Peek().kind);
+			Assert.Equal(1, sc.Scan().kind);
+			Assert.Equal("=", sc.Scan().val);
+			Assert.Equal("Get", sc.Scan().val);
+			Assert.Equal(27, sc.Scan().kind);
+			var str = sc.Scan();
+			Assert.Equal(7, str.kind);
+			Assert.Equal("'a\\'b'", str.val);
+			Assert.Equal(28, sc.Scan().kind);
+			var label = sc.Scan();
+			Assert.Equal(3, label.kind);
+			Assert.Equal(2, label.line);
+			Assert.Equal(15, sc.Scan().kind);
+			sc.ResetPeek();
+			Assert.Equal("k", sc.Peek().val);
+			Assert.Equal("k", sc.Scan().val);
+		}
+
 		const string SumGrammar =
 			"<grammar mainrule='sum' xmlns:c='charset' xmlns:t='token'>" +
 			"<c:digit>[0-9]</c:digit><t:number>digit+</t:number><t:sign asAttribute='yes'>-</t:sign>" +
