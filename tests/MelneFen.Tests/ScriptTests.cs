@@ -31,6 +31,28 @@ namespace MelneFen.Tests
 			Assert.Equal("k", sc.Scan().val);
 		}
 
+		[Fact]
+		public void CompilerParsesIntoStatementsAndRendersBack()
+		{
+			var c = new DoScript.Compiler { Src = ":top: if Equal(a,'x\\'') { n = \"a\" + b.c(1) } else jump \"top\"\r\n<blk k=\"v\">raw < text</blk>" };
+			Assert.True(c.Parse());
+			Assert.Equal(3, c.Parsed.Count);
+			var ifs = Assert.IsType<DoScript.IfStatement>(c.Parsed[1]);
+			var assign = Assert.IsType<DoScript.AssignStatement>(Assert.IsType<DoScript.CompoundStatement>(ifs.truecase).list.Single());
+			Assert.Equal(new[] { "b", "c" }, Assert.IsType<DoScript.NameToken>(((DoScript.AppendStatement)assign.rhs).tocombine[1]).parts);
+			Assert.Equal("raw < text", ((DoScript.SgmlBlock)c.Parsed[2]).contents);
+			var rendered = string.Join("\n", c.Parsed.Select(d => d.DoLingo()));
+			Assert.Equal(" :top: \n if Equal(a,\"x'\") { n = \"a\" + b.c(\"1\") } else  jump \"top\"\n<blk k=\"v\">raw < text</blk>", rendered);
+			var again = new DoScript.Compiler { Src = rendered };
+			Assert.True(again.Parse());
+			Assert.Equal(rendered, string.Join("\n", again.Parsed.Select(d => d.DoLingo())));
+
+			var bad = new DoScript.Compiler { Src = "x = 1\nwhile ok }" };
+			Assert.False(bad.Parse());
+			Assert.Null(bad.Parsed);
+			Assert.Equal("Error Line 2 Col 10: statement expected, found '}'", bad.Errors[0]);
+		}
+
 		const string SumGrammar =
 			"<grammar mainrule='sum' xmlns:c='charset' xmlns:t='token'>" +
 			"<c:digit>[0-9]</c:digit><t:number>digit+</t:number><t:sign asAttribute='yes'>-</t:sign>" +
