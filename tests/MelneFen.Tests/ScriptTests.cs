@@ -53,6 +53,26 @@ namespace MelneFen.Tests
 			Assert.Equal("Error Line 2 Col 10: statement expected, found '}'", bad.Errors[0]);
 		}
 
+		[Fact]
+		public void GetSymbolsFindsTheFieldsAScriptReads()
+		{
+			var src = "v = GetV(\"app/amount\")\r\nif Equal(v,\"\") Return(GetValueOf(\"rate\" \"loan\")) else x = GetT(First(\"fees\"))\r\n" +
+				"InputBinding = \"no\" GetV(\"unread\")";
+			var syms = DoScript.Walker.GetSymbols(src, null);
+			Assert.Equal(new[] { "app/amount", "fees[position()='0']", "loan/rate" }, syms.OrderBy(k => k).ToArray());
+		}
+
+		[Fact]
+		public void ContextualizeBindsAScriptToItsForm()
+		{
+			string nl = Environment.NewLine;
+			var done = DoScript.Walker.Contextualize("d = FormDate()\r\nif thisFormClass Return(d)", 7, 2, "a");
+			Assert.Equal("script_contextualized=1\r\nthisForm=7 GetFormClass()" + nl + "d = FormDate(\"7\")" + nl + " if thisFormClass Return(d)" + nl, done);
+			Assert.Same(done, DoScript.Walker.Contextualize(done, 7, 2, "a"));
+			Assert.Equal("script_contextualized=1\r\nReturn(1)", DoScript.Walker.Contextualize("Return(1)", 7, 2, "a"));
+			Assert.Equal("if (", DoScript.Walker.Contextualize("if (", 7, 2, "a"));
+		}
+
 		const string SumGrammar =
 			"<grammar mainrule='sum' xmlns:c='charset' xmlns:t='token'>" +
 			"<c:digit>[0-9]</c:digit><t:number>digit+</t:number><t:sign asAttribute='yes'>-</t:sign>" +
