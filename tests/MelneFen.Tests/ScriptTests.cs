@@ -73,6 +73,16 @@ namespace MelneFen.Tests
 			Assert.Equal("if (", DoScript.Walker.Contextualize("if (", 7, 2, "a"));
 		}
 
+		[Fact]
+		public void ContextualizeInlinesCellsAndStopsACircle()
+		{
+			Func<string, string> cells = ord => ord == "c1" ? "Return(\"one\")" : "Return(Cell(\"c3\"))";
+			var done = DoScript.Walker.Contextualize("x = Cell(\"c1\")", 7, 2, "a", cells);
+			Assert.Contains("<cellcall_c1 env=\"n\" >", done);
+			Assert.EndsWith("x = cellcall_c1()" + Environment.NewLine, done);
+			Assert.StartsWith("script_contextualized=1\r\nERROR: Math circularity: Cell(c3)", DoScript.Walker.Contextualize("x = Cell(\"c2\")", 7, 2, "a", cells));
+		}
+
 		const string SumGrammar =
 			"<grammar mainrule='sum' xmlns:c='charset' xmlns:t='token'>" +
 			"<c:digit>[0-9]</c:digit><t:number>digit+</t:number><t:sign asAttribute='yes'>-</t:sign>" +
