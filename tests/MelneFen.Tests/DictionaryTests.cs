@@ -1,6 +1,4 @@
-// The dictionary jobs. They build once 011_CT/src/CT (Platform, SymbolInfo, Tran, Profile, ParseWork) and
-// Dictum are off the Remove list, which waits for BriveRex.CTDataProviderBase and FormPageOrd: then drop this #if.
-#if DICTIONARY_BUILT
+// The dictionary jobs.
 using System;
 using System.IO;
 using System.Linq;
@@ -141,4 +139,3 @@ namespace MelneFen.Tests
 		}
 	}
 }
-#endif
