@@ -7,7 +7,7 @@ using System.Windows.Data;
 using CT;
 using CTData;
 using CTDev;
-using CT.PropertyChanges;
+using static CT.PropertyChanges;
 using System.ComponentModel;
 
 namespace BriveRex

@@ -1,4 +1,3 @@
-using CT.Windows;
 using CTData;
 using BriveRex;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,6 @@
 namespace BriveRex
 {
     using CT;
-    using CT.Expressions;
     using CTData;
     using System;
     using System.Windows;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using CTService;
 using CTDev;
 using BriveRex;
 using CTData;

@@ -339,7 +339,7 @@ namespace BriveRex
 
         #region IOutputExpressor
 
-        private OutputBase implement;
+        protected OutputBase implement;
 
         /// <summary>
         /// Whether this Out should show up or be concealed.

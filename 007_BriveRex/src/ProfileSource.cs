@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 
 using CT;
-using CT.LicenseComponent;
-using CT.Licensing;
 
 namespace BriveRex
 {

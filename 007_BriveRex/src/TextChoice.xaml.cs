@@ -1,5 +1,4 @@
 using CT;
-using CT.Data;
 using CTData;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using CTData.Statics;
 
 namespace BriveRex
 {

@@ -10,7 +10,7 @@ namespace BriveRex
     using System.Xml.Linq;
     using CT;
     using CT.Net;
-    using CT.PropertyChanges;
+    using static CT.PropertyChanges;
     using CTDev;
 
 

@@ -170,8 +170,8 @@ namespace CT
 			}
 		}
 		/// <summary>
-		/// TONORMAL still queues, even at Send priority. Only TONORMALIMMEDIATELY runs
-		/// synchronously and returns the result. TESTIMMEDIATESUPPORT only reports whether the
+		/// SoonAfter still queues, even at Send priority. Only Inline runs
+		/// synchronously and returns the result. TestMainThread only reports whether the
 		/// caller is on the dispatcher thread.
 		/// </summary>
 		object __WhenScheduling(Action act, TrackedJob.Urgency urge)
@@ -179,19 +179,19 @@ namespace CT
 
 			switch (urge)
 			{
-				case TrackedJob.Urgency.TOIDLE :
+				case TrackedJob.Urgency.Lowest :
 						DefaultDispatcher.BeginInvoke(DispatcherPriority.ContextIdle, act);
 						return null;
-				case TrackedJob.Urgency.TOBACKGROUND:
+				case TrackedJob.Urgency.Background:
 						DefaultDispatcher.BeginInvoke(DispatcherPriority.Background, act);
 						return null;
-				case TrackedJob.Urgency.TONORMAL:
+				case TrackedJob.Urgency.SoonAfter:
 						DefaultDispatcher.BeginInvoke(DispatcherPriority.Send, act);
 						return null;
-				case TrackedJob.Urgency.TONORMALIMMEDIATELY :
+				case TrackedJob.Urgency.Inline :
 					return  DefaultDispatcher.ImmediateSend(act);
 
-				case TrackedJob.Urgency.TESTIMMEDIATESUPPORT : return DefaultDispatcher.CheckAccess();
+				case TrackedJob.Urgency.TestMainThread : return DefaultDispatcher.CheckAccess();
 			}
 			return null;
 				
@@ -239,6 +239,14 @@ namespace CT
 			DispatcherTimer t = new DispatcherTimer(DispatcherPriority.Background);
 			t.Interval = TimeSpan.FromMilliseconds(milli);
 			return t;
+		}
+		/// <summary>
+		/// The timer's Tick runs the job; the job's Do unschedules it, which stops the timer.
+		/// </summary>
+		public void SetMainThreadTimerAction(object t, TrackedJob tj)
+		{
+			var casted = t as DispatcherTimer;
+			if (casted != null) casted.Tick += tj.DoTimerEvent;
 		}
 		public void StartMainThreadTimer(object t)
 		{
