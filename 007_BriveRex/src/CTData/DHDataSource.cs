@@ -120,7 +120,7 @@ namespace CTData
 		}
 		public virtual void Prep()
 		{
-			EventManager.AddWeakListener(dh, new XmlChangeEventHandler(dh_Changed));
+			XmlChanges.EventManager.AddWeakListener(dh, new XmlChangeEventHandler(dh_Changed));
 		}
 		void dh_Changed(object sender, XmlChangeArgs e)
 		{
