@@ -141,7 +141,7 @@ namespace CT
 			if (ikd == null) return null;
 			return ikd.Key;
 		}
-		public static Boolean UpdateCollection<TContained>(ObservableCollection<TContained> a, IEnumerable<TContained> b) where TContained : IKeyed
+		public static Boolean UpdateCollection<TContained>(this ObservableCollection<TContained> a, IEnumerable<TContained> b) where TContained : IKeyed
 		{
 			return _UpdateCollection <TContained> (a, b, getikey, false);
 		}
