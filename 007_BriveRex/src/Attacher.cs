@@ -252,10 +252,10 @@ namespace BriveRex
             // red one when visible.
             Grid main = new Grid();
             Content = main;
-            Image im1 = new Image() { Source = ImageLoader.Get("BriveRex;paperclipred.png") };
+            Image im1 = new Image() { Source = ImageLoader.Get("MelneFen;paperclipred.png") };
             im1.ToolTip = "Click here to add an attachment.";
             main.Children.Add(im1);
-            Image im2 = new Image() { Source = ImageLoader.Get("BriveRex;paperclipgreen.png") };
+            Image im2 = new Image() { Source = ImageLoader.Get("MelneFen;paperclipgreen.png") };
             im2.ToolTip = "View attachment";
             main.Children.Add(im2);
             Padding = new Thickness(0);

@@ -169,7 +169,7 @@ namespace BriveRex {
                     // "forms:" is six characters. The remainder is rebuilt with this element's
                     // form number, page number and name, and kept only when the result is not
                     // empty.
-                    var co = new FormPageOrd(path.Substring(6), fe.GetFormNumber(), fe.GetPageNumber(), fe.Name);
+                    var co = new FormPageOrd(path.Substring(6), FormId.GetFormNumber(fe), FormId.GetPageNumber(fe), fe.Name);
                     if (!co.Empty) // fopath may want to valueshadow
                         path = "forms:" + co;
                 }

@@ -283,7 +283,7 @@ namespace BriveRex
             fill.SetBinding(ToolTipProperty, new Binding("ToolTip") { Source = mystar, Mode = BindingMode.OneWay });
             Children.Add(fill);
 
-            myredclip = new Image() { Source = ImageLoader.Get("BriveRex;paperclipred.png") };
+            myredclip = new Image() { Source = ImageLoader.Get("MelneFen;paperclipred.png") };
             myredclip.SetValue(Grid.ColumnProperty, 1);
             myredclip.ToolTip = "Click here to add an attachment.";
             // Collapsed by default, so no clip appears before the attachment lists are known.
@@ -292,7 +292,7 @@ namespace BriveRex
             myredclip.PreviewMouseUp += ReactRedGreen;
             Children.Add(myredclip);
 
-            mygreenclip = new Image() { Source = ImageLoader.Get("BriveRex;paperclipgreen.png") };
+            mygreenclip = new Image() { Source = ImageLoader.Get("MelneFen;paperclipgreen.png") };
             mygreenclip.SetValue(Grid.ColumnProperty, 1);
             mygreenclip.ToolTip = "Click here to view attachment(s)";
             mygreenclip.SetBinding(VisibilityProperty, new Binding("ShowGreenClip") { Source = tsp, FallbackValue = Visibility.Collapsed });

@@ -36,7 +36,7 @@ namespace BriveRex
 			 var lt = LogicalTreeHelper.GetChildren(o).OfType<DependencyObject>();
 			 return lt.Union(VisualChildren(o));
 		 }
-		 public static IEnumerable<DependencyObject> Descendants(DependencyObject o)
+		 public static IEnumerable<DependencyObject> Descendants(this DependencyObject o)
 		 {
 			 if (o == null) return Empty();
 			 var ch = Children(o);
@@ -44,7 +44,7 @@ namespace BriveRex
 			 // the Visual prefix in the method name.
 			 return ch.SelectMany(a => VisualDescendantsOrSelf(a));
 		 }
-		 public static IEnumerable<DependencyObject> VisualDescendantsOrSelf(DependencyObject o)
+		 public static IEnumerable<DependencyObject> VisualDescendantsOrSelf(this DependencyObject o)
 		 {
 			 if (o == null) return Empty();
 			 return Single(o).Concat(Descendants(o));
@@ -88,7 +88,7 @@ namespace BriveRex
 				var s = o as FrameworkElement;
 				return Single(s?.TemplatedParent);
 		 }
-		 public static IEnumerable<DependencyObject> Ancestors(DependencyObject o)
+		 public static IEnumerable<DependencyObject> Ancestors(this DependencyObject o)
 		 {
 			 if (o == null) return Empty();
 			 var parents = Parents(o);
@@ -96,7 +96,7 @@ namespace BriveRex
 			 // meet at the same ancestors.
 			 return parents.SelectMany(item => VisualAncestorsOrSelf(item)).Distinct();
 		 }
-		 public static IEnumerable<DependencyObject> VisualAncestorsOrSelf(DependencyObject o)
+		 public static IEnumerable<DependencyObject> VisualAncestorsOrSelf(this DependencyObject o)
 		 {
 			 if (o == null) return Empty();
 			 return Single(o).Concat(Ancestors(o));
