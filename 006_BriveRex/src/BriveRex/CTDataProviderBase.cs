@@ -14,7 +14,7 @@ namespace BriveRex
 	/// "ns:rest" hands rest to the namespace's provider, and "./" stays on the same object.
 	/// Values and failures are returned, not thrown.
 	/// </summary>
-	public abstract class CTDataProviderBase : ILookupTran, ILookupSymbol
+	public abstract class CTDataProviderBase : ILookupTran, ILookupSymbol, IKeyed
 	{
 		protected abstract object _GetStep(IHandle n, ISymbol s);
 		public abstract object SetStep(ISymbol s, object val, SetFlags flgs);
