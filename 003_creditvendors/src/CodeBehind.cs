@@ -104,7 +104,7 @@ namespace creditvendors
             d.hreq.Headers.Add(HttpRequestHeader.Cookie, "HTTP_COOKIE=");
         }
 
-        internal void IncreaseTimeout(Dictionary<string, object> o)
+        public void IncreaseTimeout(Dictionary<string, object> o)
         {
             ProfileBound d = new ProfileBound(o);
             // Timeout is in milliseconds: 60000 is 60 seconds.

@@ -145,7 +145,7 @@ namespace CT
 		{
 			return _UpdateCollection <TContained> (a, b, getikey, false);
 		}
-		public static Boolean UpdateValueCollection<T>(ObservableCollection<T> a, IEnumerable<T> b)
+		public static Boolean UpdateValueCollection<T>(this ObservableCollection<T> a, IEnumerable<T> b)
 		{
 			// Values serve as their own keys, so equal values count as one item.
 			return _UpdateCollection (a, b, (x => x), false);
