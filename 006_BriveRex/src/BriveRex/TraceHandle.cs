@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace BriveRex
 {
-    public class TraceHandle : Handle
+    public class TraceHandle : Handle, IHandle
     {
         public HashSet<string> traced = new HashSet<string>();
         public void Visited(object obj, string pth)

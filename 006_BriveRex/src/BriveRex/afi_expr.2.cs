@@ -28,7 +28,11 @@ namespace BriveRex
 
   public enum CloneType { SandBox, // used for 'simulations'
             Variation, // used for trouble animals
-            OneTimeCopy  // used for new create
+            OneTimeCopy,  // used for new create
+            NotClone, // an original, no clone
+            // the names the containers use for the same kinds
+            Empty = SandBox, Shallow = OneTimeCopy, Flex = OneTimeCopy, Deep = Variation, VariationContainer = Variation,
+            value = Variation, Ordinary = NotClone, Unsaved = NotClone
   }
 
   public interface TroubleCodeProvider {
@@ -156,7 +160,10 @@ namespace BriveRex
     event EventHandler OnAltered ;
   }
 
-  public enum ModifyStatus { Accepted, MemoryModified, TempSaved }
+  public enum ModifyStatus { Accepted, MemoryModified, TempSaved,
+    // the names the containers and their callers use for the same states
+    NoChange = Accepted, None = Accepted, NoModification = Accepted, Goednooits = Accepted, read = Accepted,
+    Modified = MemoryModified, Dirty = MemoryModified, Initial = MemoryModified, Saved = TempSaved, TempSave = TempSaved }
 
   /// <summary>
   /// Names used as keys for container-level values.

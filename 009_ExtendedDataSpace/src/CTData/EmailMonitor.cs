@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CT;
 using BriveRex;
-using DictionaryManager;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using System.Collections;

@@ -1,12 +1,9 @@
 using CT;
 using CT.Net;
-using CT.RT;
 using CTData;
-using CTDataEval;
 using BriveRex;
 using Deadlock;
 using DictManager;
-using DNA;
 using FormClass;
 using Newtonsoft.Json;
 using System;

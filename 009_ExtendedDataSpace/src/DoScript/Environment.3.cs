@@ -15,7 +15,6 @@ using CTData;
 using CT;
 using BriveRex;
 using CommonExtensions;
-using CT.Components;
 using Newtonsoft.Json.Linq;
 
 namespace DoScript

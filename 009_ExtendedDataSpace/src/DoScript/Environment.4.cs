@@ -14,7 +14,6 @@ using CTData;
 using CommonExtensions;
 using ExtendedDataSpace;
 using BriveRex;
-using BriveRex.CTDataProviderExtensions;
 
 namespace DoScript
 {

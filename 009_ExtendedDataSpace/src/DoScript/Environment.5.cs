@@ -11,18 +11,13 @@ using System.Net.Cache;
 using System.ComponentModel;
 using CT;
 using CT.Net;
-using CT.Data;
-using CT.DataStructures;
 using CommonExtensions;
 using System.Xml.XPath;
-using ContinuumSupport;
 using System.Xml.Serialization;
-using CT.Data.Entities;
 using System.Threading;
 using BriveRex;
 using System.Collections;
 using Policy;
-using DNA;
 using BelroRel;
 namespace DoScript
 

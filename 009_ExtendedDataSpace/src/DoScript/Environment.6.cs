@@ -556,6 +556,7 @@ namespace DoScript
         }
     }
 
+    [Extension]
     public class LocalHost
     {
         static HttpListener mylistener = null;

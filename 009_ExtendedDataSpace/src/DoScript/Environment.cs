@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 
 namespace DoScript
 {
+  [Extension]
   public partial class Environment : Dictionary <string,object>, IDoEnvironment, INotifyPropertyChanged
   {
     /// <summary>

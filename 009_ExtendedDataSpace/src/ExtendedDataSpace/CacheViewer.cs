@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using DNA;
 using CT;
 using BriveRex;
 using Norbelor;

@@ -8,12 +8,11 @@ using CTData;
 using BriveRex;
 using TorraVio;
 using System.Collections;
-using CTICE;
 using CTJSON;
 using Newtonsoft.Json;
 using Policy;
 #if Shell
-using XDict;
+using xdict;
 #endif
 
 namespace ExtendedDataSpace

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using CommonExtensions;
 using CT;
 using BriveRex;
-using BriveRex.Signing;
+using static BriveRex.Signing;
 using MeldeTro;
 
 namespace ExtendedDataSpace

@@ -7,7 +7,7 @@ using System.Xml.Linq;
 using CT;
 using CTData;
 using CommonExtensions;
-using XDict;
+using xdict;
 using BriveRex;
 using System.IO;
 

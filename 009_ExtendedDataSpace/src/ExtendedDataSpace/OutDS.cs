@@ -7,7 +7,6 @@ using BriveRex;
 using DictManager;
 using Store = System.Collections.Generic.Dictionary<string, object>;
 using Deadlock;
-using DNA;
 using System.Xml.XPath;
 using Newtonsoft.Json;
 using DoScript;

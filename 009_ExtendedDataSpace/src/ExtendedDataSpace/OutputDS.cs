@@ -6,7 +6,6 @@ using CT;
 using CTData;
 using Deadlock;
 using Dictum;
-using DNA;
 using DoScript;
 using Newtonsoft.Json;
 using Policy;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CT;
 using CommonExtensions;
-using ContainerDS;
+using static ExtendedDataSpace.ContainerDS;
 using Newtonsoft.Json;
 namespace ExtendedDataSpace
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonExtensions;
-using ContainerDS;
+using static ExtendedDataSpace.ContainerDS;
 using CT;
 using BriveRex;
 

@@ -1,12 +1,8 @@
 using CT;
 using BriveRex;
-using paytowndata = payproxy.payto_wn;
 using System;
-using DNA;
 using System.IO;
 using static Policy.Cast;
-using static Policy.Norbelor;
-using static Policy.Cxp;
 
 namespace ExtendedDataSpace
 {

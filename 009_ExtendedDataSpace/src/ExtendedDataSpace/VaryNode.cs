@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Norbelor;
 using static Policy.Cast;
-using static Policy.Norbelor;
 
 namespace ExtendedDataSpace
 {

@@ -3,7 +3,6 @@ using CT;
 using BriveRex;
 using DeadLock;
 using DictManager;
-using DNAExt;
 using FormClass;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

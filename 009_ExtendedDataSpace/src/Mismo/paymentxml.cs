@@ -4,7 +4,6 @@ namespace Mismo
   using System.Linq;
   using System.Collections.Generic;
   using CT;
-  using Bridges;
   using CommonExtensions;
   using BriveRex;
 

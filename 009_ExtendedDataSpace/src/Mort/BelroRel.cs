@@ -1,6 +1,4 @@
 using Deadlock;
-using Interpreter;
-using MathExtensions.RootFind;
 using System;
 using System.Collections.Generic;
 using System.Linq;

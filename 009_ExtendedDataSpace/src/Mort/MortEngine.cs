@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Sim;
-using ctcompound;
 using CT;
-using Sim.Finance;
 using System.Reflection;
 
 namespace Mort

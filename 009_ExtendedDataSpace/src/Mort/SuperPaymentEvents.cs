@@ -2,7 +2,6 @@ using System;
 using CommonExtensions;
 using System.Linq;
 using Deadlock.Integration;
-using Mg = Mort.MortGlobals;
 
 
 namespace Mort {

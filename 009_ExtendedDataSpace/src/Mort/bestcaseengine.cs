@@ -3,7 +3,6 @@ using CT;
 using CT.Net;
 namespace Mort
 {
-	using MortgageMachine;
   [Sim.SpecialProjection()]
   public class BestCaseEngine : Journal
   {

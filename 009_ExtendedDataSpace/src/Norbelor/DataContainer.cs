@@ -6,7 +6,6 @@ using ExtendedDataSpace;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Policy;
-using DNA;
 using Mismo;
 using BelroRel;
 

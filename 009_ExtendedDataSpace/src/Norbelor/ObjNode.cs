@@ -16,7 +16,7 @@ using Deadlock;
 
 using Source = Norbelor.ObjNode;
 using ScriptManager = Norbelor.ScriptManager;
-using CT.Enhanced;
+using static CT.Enhanced;
 using BizDays;
 using Newtonsoft.Json;
 

@@ -1,7 +1,7 @@
 using System;
 using CT;
 using BriveRex;
-using CT.CompareActions;
+using static CT.CompareActions;
 
 namespace Norbelor
 {
