@@ -1152,6 +1152,113 @@ namespace CT
             public ListExprException(object[] a, Exception detail):base("List Expression Error:"+CTJSON.JSONSerialization.Serialize(a),detail)
             {}
         }
+		/// <summary>
+		/// Reads the list steps at the start of a data path, the form IdealString writes: "*sym"
+		/// (follow back) and "sym[...]" (follow) steps with "[position()='n']", "[position()='last']",
+		/// "[position()='a..b']", "[$$40='type']" and "[sym=X'value']" predicates (X is Ideal's
+		/// one-letter compare code, none for a plain =). Stops before a plain step, a namespace step
+		/// or a step it cannot read; outstr is the rest of the path. Null when no step was read.
+		/// </summary>
+		public static IListExpr ParseDataPathExtensions(CTDataProviderBase b, string instr, out string outstr)
+		{
+			outstr = instr;
+			if (b == null || string.IsNullOrEmpty(instr)) return null;
+			var toks = new List<object> { "LoadThis" };
+			string rem = instr;
+			bool any = false;
+			while (rem.Length > 0)
+			{
+				int slash = PathBreak(rem, '/');
+				string seg = slash < 0 ? rem : rem.Substring(0, slash);
+				int br = PathBreak(seg, '[');
+				string head = br < 0 ? seg : seg.Substring(0, br);
+				// plain steps and namespaces are left to the caller's path walk
+				if (head.Contains(':') || (br < 0 && !head.StartsWith("*"))) break;
+				var steps = new List<object>();
+				string name = head.TrimStart('*');
+				if (name.Length > 0)
+				{
+					var si = b.LookupSymbol(null, name) as SymbolInfo;
+					if (si == null) break;
+					steps.Add(si);
+					steps.Add(head.StartsWith("*") ? "FollowBack" : "Follow");
+				}
+				bool ok = true;
+				while (ok && br >= 0 && br < seg.Length)
+				{
+					int end = PathBreak(seg.Substring(br + 1), ']');
+					if (end < 0) { ok = false; break; }
+					ok = Predicate(b, seg.Substring(br + 1, end), steps);
+					br += end + 2;
+				}
+				if (!ok || steps.Count == 0) break;
+				toks.AddRange(steps);
+				any = true;
+				rem = slash < 0 ? string.Empty : rem.Substring(slash + 1);
+			}
+			if (!any) return null;
+			outstr = rem;
+			var bld = new Builder { startobj = b };
+			bld.Init(toks.ToArray());
+			return bld.Get();
+		}
+		// The first c outside brackets and quotes, or -1.
+		static int PathBreak(string s, char c)
+		{
+			int depth = 0;
+			bool quoted = false;
+			for (int i = 0; i < s.Length; i++)
+			{
+				if (s[i] == '\'' ) quoted = !quoted;
+				else if (quoted) continue;
+				else if (s[i] == c && depth == 0) return i;
+				else if (s[i] == '[' || s[i] == '(') depth++;
+				else if ((s[i] == ']' || s[i] == ')') && depth > 0) depth--;
+			}
+			return -1;
+		}
+		static bool Predicate(CTDataProviderBase b, string inner, List<object> steps)
+		{
+			int eq = inner.IndexOf('=');
+			int q1 = inner.IndexOf('\'');
+			if (eq <= 0 || q1 <= eq || !inner.EndsWith("'") || inner.Length < q1 + 2) return false;
+			string left = inner.Substring(0, eq), code = inner.Substring(eq + 1, q1 - eq - 1);
+			string val = inner.Substring(q1 + 1, inner.Length - q1 - 2);
+			if (left == "position()")
+			{
+				int a, z;
+				var ab = val.Split(new string[] { ".." }, StringSplitOptions.None);
+				if (val == "last") steps.AddRange(new object[] { -1, 1, "Subset" });
+				else if (ab.Length == 1 && int.TryParse(val, out a)) steps.AddRange(new object[] { a, 1, "Subset" });
+				else if (ab.Length == 2 && int.TryParse(ab[0], out a) && int.TryParse(ab[1], out z) && z >= a) steps.AddRange(new object[] { a, z - a + 1, "Subset" });
+				else return false;
+				return true;
+			}
+			if (left == "$$40")
+			{
+				var t = b.LookupTran(val) as Tran;
+				if (t == null) return false;
+				steps.AddRange(new object[] { t, "FilterType" });
+				return true;
+			}
+			var si = b.LookupSymbol(null, left) as SymbolInfo;
+			if (si == null || code.Length > 1) return false;
+			string cmp = "=";
+			bool ign = code.Length == 1 && char.IsLower(code[0]);
+			switch (code.ToUpperInvariant())
+			{
+				case "": case "I": cmp = "="; break;
+				case "U": cmp = "<="; break;
+				case "L": cmp = ">="; break;
+				case "B": cmp = "<"; break;
+				case "A": cmp = ">"; break;
+				case "D": cmp = "|"; break;
+				default: return false;
+			}
+			steps.AddRange(new object[] { si, cmp, val.SlashDecode(), ign, "Filter" });
+			return true;
+		}
+
 		public class Builder
 		{
 			public object[] p = null;
