@@ -17,7 +17,6 @@ using System.Net.Security;
 using CT;
 using BriveRex;
 
-[assembly: ExtendedDataSpace.Init] // the program is one assembly: InitEntryPoints finds its data spaces (credit: and the rest) through this
 
 namespace CreditReport
 {
