@@ -17,8 +17,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using System.Xml.Linq;
 
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace MelneFenServer
 {
@@ -46,8 +48,8 @@ namespace MelneFenServer
 		public string Root;
 		public readonly AgentDataService AgentData = new AgentDataService();
 		public readonly Dictionary<string, MeldeTroHost> Pages = new Dictionary<string, MeldeTroHost>(StringComparer.OrdinalIgnoreCase);
-		/// <summary>Todo lists posted to /MelneFen/issue, by login.</summary>
-		readonly Dictionary<string, List<object>> todos = new Dictionary<string, List<object>>();
+		/// <summary>Todos posted to /MelneFen/issue, by folder: the login that posted and the foldertodo.</summary>
+		readonly Dictionary<Guid, Tuple<string, JObject>> todos = new Dictionary<Guid, Tuple<string, JObject>>();
 
 		TcpListener listener;
 		readonly X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(TestCertificate.Pfx), TestCertificate.Password);
@@ -63,6 +65,7 @@ namespace MelneFenServer
 			s.Pages["agentdata.aspx"] = new MeldeTroHost(typeof(AgentData.IAgentData), s.AgentData);
 			s.Pages["xdict.aspx"] = new MeldeTroHost(typeof(xdict.IXDict), new XDictService(s));
 			s.Pages["focussupport.aspx"] = new MeldeTroHost(Type.GetType("FocusSupportWS.IFocusSupportWS, MelneFen", true), new FocusSupportService(s));
+			s.Pages["datahws2.aspx"] = new MeldeTroHost(typeof(BriveRex.IDataH), new DataHService());
 			s.listener = new TcpListener(IPAddress.Loopback, port);
 			s.listener.Start();
 			s.Port = ((IPEndPoint)s.listener.LocalEndpoint).Port;
@@ -164,8 +167,10 @@ namespace MelneFenServer
 		}
 
 		/// <summary>
-		/// The todo address: a Bearer token from OLogin picks the login; POST stores the JSON list
-		/// sent, GET answers the stored list.
+		/// The todo address, for the login of the Bearer token (from OLogin). POST takes a folder's
+		/// todo (foldertodo JSON: folder, target, company, issues) and keeps it in place of that
+		/// folder's earlier one; GET answers, as XML folder/issue, the todos the login posted or
+		/// whose issues notify it (email!login).
 		/// </summary>
 		Reply Todos(Request r)
 		{
@@ -174,15 +179,17 @@ namespace MelneFenServer
 			if (login == null) return Reply.Error(new UnauthorizedAccessException("A valid bearer token is required"), 401);
 			lock (todos)
 			{
-				List<object> list;
-				if (!todos.TryGetValue(login, out list)) todos[login] = list = new List<object>();
 				if (r.Method == "POST")
 				{
-					var sent = JsonConvert.DeserializeObject<object>(Encoding.UTF8.GetString(r.Body));
-					if (sent is Newtonsoft.Json.Linq.JArray) list.AddRange((Newtonsoft.Json.Linq.JArray)sent);
-					else list.Add(sent);
+					var sent = JObject.Parse(Encoding.UTF8.GetString(r.Body));
+					todos[(Guid)sent["folder"]] = Tuple.Create(login, sent);
+					return Reply.Text(new JObject { ["folder"] = sent["folder"], ["issues"] = (sent["issues"] as JArray)?.Count ?? 0 }.ToString(), "application/json");
 				}
-				return Reply.Text(JsonConvert.SerializeObject(list), "application/json");
+				var mine = todos.Where(t => t.Value.Item1 == login || t.Value.Item2.SelectTokens("issues[*].notify[*]").Any(n => (string)n == "email!" + login));
+				return Reply.Text(new XElement("todos", mine.Select(t => new XElement("folder", new XAttribute("uuid", t.Key.ToString("N")),
+					(t.Value.Item2["issues"] ?? new JArray()).Select(i => new XElement("issue", new XAttribute("description", (string)i["description"] ?? string.Empty),
+						new XAttribute("comment", (string)i["comment"] ?? string.Empty), new XAttribute("satisfied", ((bool?)i["satisfied"] ?? false) ? "true" : "false"),
+						i["noticed"] == null || i["noticed"].Type == JTokenType.Null ? null : new XAttribute("noticed", (DateTime)i["noticed"])))))).ToString(), "text/xml; charset=utf-8");
 			}
 		}
 	}

@@ -1,8 +1,10 @@
-// Part of the local replacement server: xdict.aspx (IXDict) and focussupport.aspx
-// (IFocusSupportWS), answering from the data files under the server's Root:
+// Part of the local replacement server: xdict.aspx (IXDict), focussupport.aspx
+// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, and clock sync;
+// its other methods are not offered here), answering from the data files under the server's Root:
 // xdict/*.xml hold entries with a key attribute "target:form/page/ord";
 // forms/<target>.xml hold <Form number=...> elements with their <focus setting OptOut> choices.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -86,5 +88,30 @@ namespace MelneFenServer
 				ret.Add(forms.Where(f => (string)f.Attribute("startup") == "True" && !nums.Contains((string)f.Attribute("number"))));
 			return ret;
 		}
+	}
+
+	public class DataHService
+	{
+		readonly Dictionary<string, XElement> scoped = new Dictionary<string, XElement>();
+
+		/// <summary>The stored document of the target and company, or an empty one (version 0) when none was set.</summary>
+		public XElement GetScopedData(string target, string company)
+		{
+			lock (scoped)
+				return scoped.TryGetValue(target + "|" + company, out var x) ? x : new XElement("datah", new XAttribute("target", target), new XAttribute("company", company), new XAttribute("version", "0"));
+		}
+
+		/// <summary>Stores the document under its target and company attributes with a new version (base64).</summary>
+		public string SetScopedData(XElement changeto)
+		{
+			string target = (string)changeto.Attribute("target"), company = (string)changeto.Attribute("company");
+			if (string.IsNullOrEmpty(target) || string.IsNullOrEmpty(company)) throw new ServiceException("ERROR: the datah document must name its target and company");
+			string version = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+			changeto.SetAttributeValue("version", version);
+			lock (scoped) scoped[target + "|" + company] = changeto;
+			return "New version:" + version;
+		}
+
+		public int SyncUTC(DateTime utcsent) { return (int)System.Math.Round((DateTime.UtcNow - utcsent.ToUniversalTime()).TotalSeconds); }
 	}
 }
