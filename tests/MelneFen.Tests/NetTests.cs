@@ -131,6 +131,7 @@ namespace MelneFen.Tests
 namespace MelneFen.Tests
 {
 	/// <summary>The agent service's jobs through AgentDataClient, with ServicePath on the local server.</summary>
+	[Collection("ServicePath")]
 	public class AgentDataTests : IClassFixture<LocalServerFixture>
 	{
 		readonly LocalServerFixture fx;
@@ -197,6 +198,153 @@ namespace MelneFen.Tests
 			PubSub.Notifs.unsubscribe("to#ann", h, true);
 			PubSub.Notifs.publish("to#ann", new Dictionary<string, int> { { "n", 6 } });
 			Assert.False(got.TryTake(out n, 1000));
+		}
+	}
+}
+
+namespace MelneFen.Tests
+{
+	using BankBoxPortal;
+
+	/// <summary>The portal session (bankbox) on the local server: folders, totals and todos, profile history.</summary>
+	[Collection("ServicePath")]
+	public class SessionTests : IClassFixture<LocalServerFixture>
+	{
+		readonly LocalServerFixture fx;
+		public SessionTests(LocalServerFixture f)
+		{
+			fx = f;
+			CT.Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			CT.MarkDirty.CreateCollection = t => Activator.CreateInstance(typeof(CT.SimpleListOf<>).MakeGenericType(t));
+		}
+
+		bankbox LoggedIn(string login)
+		{
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == login)) fx.Server.AgentData.AddUser(login, "pw", 9);
+			var bb = new bankbox();
+			Assert.Equal("login", bb.Login(login, "pw").Name.LocalName);
+			return bb;
+		}
+
+		static T Until<T>(Func<T> get, Func<T, bool> done)
+		{
+			T v = get();
+			for (var end = DateTime.Now.AddSeconds(20); !done(v) && DateTime.Now < end; v = get()) Thread.Sleep(100);
+			return v;
+		}
+
+		static XElement Cv(Guid g) { return new XElement("cvagent", new XAttribute("uuid", g.ToString("N")), new XElement("fields")); }
+		/// <summary>The session's folder count and its filtered folders' names, as settled values (the
+		/// filtered list's pull is private: FilteredFolders is only its presentation copy).</summary>
+		static string Names(bankbox bb)
+		{
+			var filtered = (CT.PullCollection<Folder>)typeof(session).GetField("pull_filteredfolders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(bb);
+			int count = new CT.SyncEvalPull<List<Folder>>(m => bb.pull_folders.Get(m)).Provide(TimeSpan.FromSeconds(5)).Count;
+			return count + ":" + string.Join(",", new CT.SyncEvalPull<List<Folder>>(m => filtered.Get(m)).Provide(TimeSpan.FromSeconds(5)).Select(f => f.Name).OrderBy(n => n));
+		}
+
+		[Fact]
+		public async System.Threading.Tasks.Task SessionListsPostedFoldersThroughItsFiltersAndMovesTheirState()
+		{
+			bankbox bb = LoggedIn("dan@example.com");
+			var srv = fx.Server.AgentData;
+			Folder adams = bb.NewFolder(0, Guid.NewGuid());
+			adams.pullf_name.Set("Adams");
+			adams.Data = Cv(adams.UUIDAbs);
+			await adams.PostTaskAsync(false, false);
+			var stored = srv.Folders.Single(f => f.uuid == adams.UUIDAbs);
+			Assert.Equal(adams.IdSync, stored.id);
+			bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Baker", false, false);
+			srv.Folders.Last().viable = false;
+			bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Cole", false, false);
+			srv.Folders.Last().createdon = DateTime.UtcNow.AddDays(-30);
+			bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Seedling", true, false);
+
+			bb.StartSession();
+			Assert.Equal("3:Adams,Baker,Cole", Until(() => Names(bb), n => n == "3:Adams,Baker,Cole"));
+			bb.ViableOnly = true;
+			bb.AgeLimitDays = 7;
+			Assert.Equal("3:Adams", Until(() => Names(bb), n => n == "3:Adams"));
+			bb.JustSeeds = true;
+			Assert.Equal("1:Seedling", Until(() => Names(bb), n => n == "1:Seedling"));
+
+			bb.CheckOut(adams, false);
+			Until(() => adams.Data, d => d != null);
+			Assert.Equal(srv.Accounts.Single(a => a.login == "dan@example.com").id, stored.checkedOutBy);
+			adams.Data.Element("fields").SetAttributeValue("CT9813", "720");
+			await adams.CheckInTaskAsync(true);
+			Assert.Equal(0, stored.checkedOutBy);
+			Assert.Equal("720", (string)stored.data.Element("fields").Attribute("CT9813"));
+
+			await adams.CheckOutTaskAsync(false);
+			bb.UndoCheckout(adams);
+			Assert.Equal("normal", Until(() => stored.status, s => s == "normal"));
+			bb.Fetch(adams);
+			adams.UnloadFast();
+			Assert.Equal("The web request was cancelled", Until(() => adams.Error, e => !string.IsNullOrEmpty(e)));
+		}
+
+		[Fact]
+		public void SavedTotalsAreStoredAndTheTodoReachesTheNotifiedLogin()
+		{
+			var proxy = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", fx.Server.Port) { BypassProxyOnLocal = true };
+			try
+			{
+				bankbox bb = LoggedIn("eve@example.com");
+				Guid g = Guid.NewGuid();
+				int id = bb.CTWebClient.PostNew(Cv(g), "Fisher", false, false);
+				Folder f = bb.NewFolder(id, g);
+				var todo = new CT.foldertodo { folder = g, target = "loan", company = "9" };
+				todo.issues.Add(new CT.issuetodo { uuid = Guid.NewGuid(), serial = "1", description = "Appraisal", comment = "order it", satisfied = false, noticed = DateTime.Now, notify = new List<string> { "email!fay@example.com" } });
+				f.SaveTotals(new XElement("totals", new XAttribute("loan", 1000)), "1", todo);
+				Until(() => bb.HasDataSavesPending, p => !p);
+				Assert.Equal("1000", (string)fx.Server.AgentData.Folders.Single(x => x.id == id).totals.Attribute("loan"));
+
+				bankbox fay = LoggedIn("fay@example.com");
+				var got = Until(() => fay.GetTodos(null, g), l => l != null);
+				Assert.Equal("Appraisal", got.Single().Description);
+				Assert.False(got.Single().Satisfied);
+				Assert.Null(LoggedIn("gus@example.com").GetTodos(null, g));
+			}
+			finally { WebRequest.DefaultWebProxy = proxy; }
+		}
+
+		[Fact]
+		public void HistoryKeepsTheLast25AndComesBackWithTheProfile()
+		{
+			bankbox bb = LoggedIn("hal@example.com");
+			var loan = new CT.Repository();
+			loan.SetValue("Target", "loan");
+			bb.SessionInfo = loan;
+			for (int i = 1; i <= 30; i++) bb.SetHistory(i, new DateTime(2024, 1, i));
+			bb.SaveHistory(true);
+			XElement got = null;
+			bb.FetchProfile("focus.history", "loan", x => got = x);
+			var ids = Until(() => got, x => x != null).Elements("h").Select(h => (int)h.Attribute("id")).ToList();
+			Assert.Equal(Enumerable.Range(6, 25), ids.OrderBy(i => i));
+
+			bankbox again = LoggedIn("hal@example.com");
+			again.SessionInfo = loan;
+			again.StartSession();
+			Assert.Equal(new DateTime(2024, 1, 30), Until(() => again.GetHistory(null, 30), d => d != DateTime.MinValue));
+			Assert.Equal(DateTime.MinValue, again.GetHistory(null, 5));
+		}
+
+		[Fact]
+		public void ScopedDataSetByHandIsWhatTheDataHClientReads()
+		{
+			var set = new WebManager { Url = "https://" + fx.Server.ServicePath + "/datahws2.aspx" };
+			set.SetParam("method", "SetScopedData");
+			set.AppendData("changeto=" + new XElement("datah", new XAttribute("target", "loan"), new XAttribute("company", "9.bizdays"), new XElement("closed", "2024-12-25")));
+			string version = set.FetchOrThrow();
+
+			var done = new ManualResetEventSlim();
+			XElement got = null;
+			new BriveRex.DataHClient().BeginGetScopedData(new AsyncScope<XElement>(x => { got = x; done.Set(); }), "loan", "9.bizdays");
+			Assert.True(done.Wait(20000));
+			Assert.Equal("2024-12-25", (string)got.Element("closed"));
+			Assert.Equal("New version:" + (string)got.Attribute("version"), version);
 		}
 	}
 }

@@ -33,7 +33,8 @@ namespace BankBoxPortal
 
 		/// <summary>
 		/// Logs in through the agent service (Login2). On success the account id and e-mail come
-		/// from the reply, the credentials are kept and LoginSucceeded is raised; a refusal comes
+		/// from the reply, the credentials are kept, the todo list is fetched (and its changes
+		/// followed) and LoginSucceeded is raised; a refusal comes
 		/// back as the client reports it (an "error" element) and changes nothing.
 		/// </summary>
 		public XElement Login (string username, string password) {
@@ -42,6 +43,7 @@ namespace BankBoxPortal
 			CredentialProvider = new NetworkCredential(username, password);
 			EmailAddress = (string)r.Attribute("email") ?? username;
 			AccountId = (int)r.Attribute("id");
+			GetTodos();
 			LoginSucceeded?.Invoke(this, EventArgs.Empty);
 			return r;
 		}
