@@ -186,6 +186,23 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void SearchAssistFindsAControlOfAPageAndFlagsARepeatedOrdinal()
+		{
+			XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+			var page = new XElement("Canvas", new XAttribute(XNamespace.Xmlns + "x", x),
+				new XElement("Grid", new XAttribute(x + "Name", "0")),
+				new XElement("Output", new XAttribute(x + "Name", "1"), new XAttribute("Prompt", "Borrower"), new XAttribute("Width", "90")),
+				new XElement("Blue", new XAttribute(x + "Name", "2"), new XAttribute("Global", "3")),
+				new XElement("Output", new XAttribute(x + "Name", "4")), new XElement("Output", new XAttribute(x + "Name", "4")));
+			var sa = new xdict.SearchAssist(page);
+			XElement e = sa.Find("2", 1003, 1, out int glob);
+			Assert.Equal(new[] { "Global=3", "po=2", "canedit=True", "controltype=Blue" }, e.Attributes().Select(a => a.Name + "=" + a.Value));
+			Assert.Equal("Borrower", (string)sa.Find("1", 1003, 1, out glob).Attribute("Prompt"));
+			Assert.Equal("2", sa.Find("g(3)", 1003, 1, out glob).Value);
+			Assert.Equal("ordinal repeated more than once", (string)sa.Find("4", 1003, 1, out glob).Attribute("error"));
+		}
+
+		[Fact]
 		public void PublishedMessageReachesTheTypedHandlerUntilUnsubscribed()
 		{
 			PubSub.Notifs.publishkey = "pub"; PubSub.Notifs.subscribekey = "sub";
