@@ -164,6 +164,9 @@ namespace CT
       if (h == null || obj == null || string.IsNullOrEmpty(pth)) return;
       h.Visited(obj, pth);
     }
+
+    /// <summary>MarkDirty.GetAction in extension form (006 ListDef, 012, 019 call it so).</summary>
+    public static Action GetAction(this IMarkDirty m) { return MarkDirty.GetAction(m); }
   }
 
   public static class ISymbolExtender

@@ -328,7 +328,7 @@ namespace CTJSON
         /// <summary>
         /// Trailing text after the first value is ignored; ParseExact rejects it.
         /// </summary>
-        public static object Parse(string src)
+        public static object Parse(this string src)
         {
             using (System.IO.StringReader r = new System.IO.StringReader(src))
             {

@@ -13,7 +13,7 @@ namespace CTJSON
         /// the public members of any other object. There is no cycle check, so a self-referencing
         /// graph recurses without end.
         /// </summary>
-        public static string Serialize(object a)
+        public static string Serialize(this object a)
         {
             if (a == null) return "null";
 

@@ -14,6 +14,9 @@ namespace CommonExtensions
 		/// Strips a leading byte order mark that was decoded as three Latin-1 characters instead of
 		/// as one UTF-8 character.
 		/// </summary>
+		/// <summary>TestSupport.TestAlternate in extension form (006 ListDef calls it so).</summary>
+		public static string TestAlternate(this string path) { return CT.TestSupport.TestAlternate(path); }
+
 		public static string RemoveUTF8(this string inpu)
 		{
 			if (inpu.StartsWith("ï»¿")) return inpu.Substring(3);

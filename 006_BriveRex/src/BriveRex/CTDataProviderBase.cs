@@ -189,6 +189,10 @@ namespace BriveRex
 
 		public object GetValueOf(string path) { return GetValueOf(null, path); }
 
+		/// <summary>Which lists are offered (006 DataHMonitor sets them from the presets, ListDef reads them): kept by the container.</summary>
+		public void SetListActivation(Dictionary<string, bool> current) { MyContainer?.SetListActivation(current); }
+		public bool? GetListActivation(IHandle h, string key) { return MyContainer?.GetListActivation(h, key); }
+
 		public virtual object GetValueOf(IHandle h, string path)
 		{
 			if (string.IsNullOrEmpty(path)) return this;

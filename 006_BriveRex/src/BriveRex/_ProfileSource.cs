@@ -1092,6 +1092,9 @@ namespace BriveRex {
 						_Raise("Zips");
 				}
 				PullDefaultProperty<HashSet<int>> pull_zips = new PullDefaultProperty<HashSet<int>>();
+				HashSet<int> compute_zips(IMarkDirty m) {
+						return ZipStateTable.ZipsIn(pull_twopartstate.Get(m).Select(s => s.Abbrev));
+				}
 				PullField<string> pullf_city = new PullField<string>();
 				void CheckCity() {
 						_Raise("City");

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using CT;
 using BriveRex;
+using ZipCodes;
 
 namespace CTData
 {
