@@ -3,7 +3,6 @@ using System.Xml.Linq;
 using System.Data.SqlClient;
 using System.ComponentModel;
 using CT;
-using DataH;
 using BriveRex;
 using CT.XPSConv;
 using CT.DataService;

@@ -1,6 +1,5 @@
 using CT.DataService;
 using CT.Util.XPSUtil;
-using DataH;
 using MeldeTro;
 using System.Xml.Linq;
 

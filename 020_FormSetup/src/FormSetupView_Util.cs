@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.Windows;
 using MeldeTro;
 using BriveRex;
-using DataH;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using CT.Net;

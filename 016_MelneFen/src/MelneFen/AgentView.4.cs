@@ -22,7 +22,6 @@ using Newtonsoft.Json;
 using CT;
 using CT.Net;
 using DoScript;
-using DataH;
 using Policy;
 
 using CommonExtensions;

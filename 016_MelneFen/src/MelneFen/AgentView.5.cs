@@ -36,7 +36,6 @@ using Printing;
 using BillingClasses;
 using DictManager;
 using WebForm;
-using DataH;
 using Calendar;
 using CCmaster;
 namespace MelneFen

@@ -32,7 +32,6 @@ using CTDev.CTDevSupport;
 using CommonDlgs;
 using DictResources = DictManager.DictResources;
 using BindToInput = BriveRex.BindToInput;
-using DataH;
 using ExtendedDataSpace;
 using FocusTables;
 using FPOList = System.Collections.Generic.List<CT.FormPageOrd>;

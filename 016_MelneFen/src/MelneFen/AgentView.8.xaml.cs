@@ -7,7 +7,6 @@ using BriveRex;
 using BelroRel;
 using XDict;
 using DictManager;
-using DataH;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using CT.Net;

@@ -15,7 +15,6 @@ using CT;
 using BriveRex;
 using DoScript;
 using Drivers;
-using DataH;
 using BankBoxPortal;
 using MeldeTro;
 using Newtonsoft.Json;

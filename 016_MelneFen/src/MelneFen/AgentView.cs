@@ -5,7 +5,6 @@ using CTDataExtensionMethods;
 using BriveRex;
 using CTPlatform;
 using CommonExtensions;
-using DataH;
 using ExtendedDataSpace;
 using DralaLio;
 using FocusStored;
