@@ -45,6 +45,7 @@ namespace MelneFenServer
 		public int Port { get; private set; }
 		public string Root;
 		public readonly AgentDataService AgentData = new AgentDataService();
+		public readonly CifService Cif = new CifService();
 		public readonly Dictionary<string, MeldeTroHost> Pages = new Dictionary<string, MeldeTroHost>(StringComparer.OrdinalIgnoreCase);
 		/// <summary>Todo lists posted to /MelneFen/issue, by login.</summary>
 		readonly Dictionary<string, List<object>> todos = new Dictionary<string, List<object>>();
@@ -156,6 +157,7 @@ namespace MelneFenServer
 			string page = r.Path.Split('/').Last();
 			MeldeTroHost host;
 			if (Pages.TryGetValue(page, out host)) return host.Handle(r);
+			if (r.Path.Contains("/cif/")) return Cif.Handle(r);
 			if (r.Path.TrimEnd('/').EndsWith("/MelneFen/issue", StringComparison.OrdinalIgnoreCase)) return Todos(r);
 			if (r.Method != "GET" && r.Method != "HEAD") return Reply.Text("not found", code: 404);
 			string file = Path.GetFullPath(Path.Combine(Root ?? ".", r.Path.TrimStart('/')));

@@ -1,14 +1,112 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml.Linq;
 using BriveRex;
+using CT;
+using CTData;
+using ExtendedDataSpace;
+using Policy;
 using Xunit;
 
 namespace MelneFen.Tests
 {
 	/// <summary>The data model of 006_BriveRex and 012_TorraVio: presets, issues, DNA.</summary>
-	public class DataModelTests
+	public class DataModelTests : IClassFixture<LocalServerFixture>
 	{
+		readonly LocalServerFixture fx;
+		public DataModelTests(LocalServerFixture f) { fx = f; }
+
+		/// <summary>A folder object of a test container: fields by symbol name, every symbol editable.</summary>
+		class Folder : CTDataProviderBase
+		{
+			public Dictionary<string, object> data = new Dictionary<string, object>();
+			public FolderContainer container;
+			protected override object _GetStep(IHandle n, ISymbol s) { object v; return data.TryGetValue(s.SName, out v) ? v : null; }
+			public override object SetStep(ISymbol s, object val, SetFlags flgs) { data[s.SName] = val; return this; }
+			public override ISymbol LookupSymbol(IHandle h, string s) { return new ContainerDS.Sym(this) { nm = s }; }
+			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : base.GetValueOf(h, path); }
+			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
+			public override ITran LookupTran(string s) { return null; }
+			public override ITran MyType { get { return null; } }
+			public override IDataContainer MyContainer { get { return container; } }
+			public override object MyResolver { get { return null; } }
+			public override string Target { get { return "loan"; } }
+			public override IPathCreator PathCreator { get { return null; } }
+			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
+			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
+			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override void RemoveHandlers(params Action[] handlers) { }
+		}
+
+		/// <summary>The container: a session repository (owner ann) and objects by serial.</summary>
+		class FolderContainer : IDataContainer
+		{
+			public Dictionary<string, CTDataProviderBase> serials = new Dictionary<string, CTDataProviderBase>();
+			readonly Dictionary<string, object> assoc = new Dictionary<string, object>();
+			public Repository Session { get; } = new Repository();
+			public FolderContainer() { var owner = new User(12, XElement.Parse("<user username='ann'/>"), null); Session.SetGenerator<User>("OwnerObject", m => owner); }
+			public CTDataProviderBase[] Deserialize(string label) { CTDataProviderBase d; return serials.TryGetValue(label, out d) ? new[] { d } : new CTDataProviderBase[0]; }
+			public object GetAssoc(IHandle h, string nm) { object v; return assoc.TryGetValue(nm, out v) ? v : null; }
+			public object GetAssoc(IMarkDirty m, string nm) { return GetAssoc((IHandle)null, nm); }
+			public object SetAssoc(string nm, object v) { return assoc[nm] = v; }
+			public CTDataProviderBase Root { get; set; }
+			public CTDataProviderBase MainFolder { get { return Root; } }
+			public IDataContainer FindSandbox(string nm) { return null; }
+			public IDataContainer CreateSandbox(string nm) { return null; }
+			public string GetSandboxId(IDataContainer ofc) { return null; }
+			public IDataContainer master { get; set; }
+			public string SandboxId { get { return null; } }
+			public ICTNamespaceResolver NS { get; set; }
+			public Repository TargetRepository { get { return Session; } }
+			public object GetPlatform(IHandle h) { return null; }
+			public bool IsValidObject(object d) { return d is Folder; }
+			public CTDataProviderBase CreateOne(ITran type) { return null; }
+			public IDataContainer CloneContainer(CloneType type, string modifs) { return null; }
+			public IDataContainer VariationOf { get { return null; } }
+			public CloneType KindOfClone { get { return CloneType.SandBox; } }
+			public void PutToBackground(Action a) { }
+			public void TakeFromBackground(Action a) { }
+			public void AddError(Exception ex) { }
+			public object GetKey(Type keytype) { return null; }
+			public bool SetKey(object key) { return false; }
+			public bool IsReadOnly { get { return false; } }
+			public bool Writeable { get { return true; } }
+			public bool Viable { get; set; } = true;
+			public bool TestOnly { get; set; } = true;
+			public bool Discarded { get; set; }
+			public void SetListActivation(Dictionary<string, bool> current) { }
+			public bool? GetListActivation(IHandle h, string key) { return null; }
+			public CTDataProviderBase[] AllocatePseudoObjects(int n) { return null; }
+			public void WhyCreated(CTDataProviderBase src, CTDataProviderBase target, IStep step) { }
+			public void LogAuditRecord(string entity, string ctxt, string symbol, string oldvalue, string newvalue) { }
+			public ModifyStatus Modifications { get; set; }
+			public event EventHandler OnAltered { add { } remove { } }
+		}
+
+		static Folder NewFolder()
+		{
+			var c = new FolderContainer();
+			return (Folder)(c.Root = new Folder { container = c });
+		}
+
+		/// <summary>Fixed outside hosts (static.example, cif-service.example) are sent to the local server.</summary>
+		T ThroughLocalServer<T>(Func<T> f)
+		{
+			var was = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("http://" + fx.Server.ServicePath, true);
+			try { return f(); } finally { WebRequest.DefaultWebProxy = was; }
+		}
+
+		static bool WaitFor(Func<bool> done)
+		{
+			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
+			return done();
+		}
 		static XElement Preset(string u, string v, params XElement[] whens)
 		{
 			return new XElement("Scope", whens, new XElement("u", new XAttribute("q", u), v));
@@ -46,6 +144,67 @@ namespace MelneFen.Tests
 			var res = DHServer.EffectivePresets(raw, "loan", "acme", scope, true);
 
 			Assert.Equal("Suspicion of scope circularity", res.Element("Scope").Element("error").Attribute("msg").Value);
+		}
+	
+		[Fact]
+		public void CifLookupAppliesTheRecordThroughItsDownloadBindings()
+		{
+			var bindings = CIFUpdating.GetDownloadBindings("CT1935");
+			Assert.Contains(bindings, b => b.Source == "First" && b.Target == "CT1932");
+			fx.Server.Cif.Put("ann", new XElement("cif", new XAttribute("key", "123-45-6789"), new XAttribute("First", "Jo"), new XAttribute("Last", "Doe")));
+			var folder = NewFolder();
+			folder.data["presentationDS:IsEmployee"] = "yes";
+			folder.data["CT1933"] = "old middle";
+
+			Assert.True(ThroughLocalServer(() =>
+			{
+				CIFManager.ExecuteLookup("123-45-6789", folder, "", bindings);
+				return WaitFor(() => folder.data.ContainsKey("CT1932"));
+			}));
+			Assert.Equal("Jo", folder.data["CT1932"]);
+			Assert.Equal("Doe", folder.data["CT1934"]);
+			Assert.Null(folder.data["CT1933"]); // a field the record lacks is cleared
+		}
+
+		[Fact]
+		public void PolicyDictionaryLoadsTheTargetsInputPoints()
+		{
+			XNamespace ns = BareInputPoints.ipns;
+			Directory.CreateDirectory(Path.Combine(fx.Root, "loan"));
+			new XElement(ns + "inputpoints",
+				new XElement(ns + "triggers", new XElement(ns + "trigger", new XAttribute("name", "OnSave"), "SetV('CT1','x')")),
+				new XElement(ns + "strings", new XElement(ns + "string", new XAttribute("name", "hello"), "Hello")))
+				.Save(Path.Combine(fx.Root, "loan", "inputpoints.xml"));
+			var repo = new Repository();
+			repo.SetValue("Target", "loan");
+			var policy = new BasePolicyDict();
+
+			var points = ThroughLocalServer(() =>
+			{
+				policy.TargetRepository = repo;
+				WaitFor(() => policy.InputPoints?.IsLoaded == true);
+				return policy.InputPoints;
+			});
+			Assert.Same(policy, repo.Get<BasePolicyDict>("PolicyDictionary"));
+			Assert.Equal("Hello", points.strings["hello"]);
+			var rules = repo.Call<string, BizRule[]>("GetAttachedBusinessRules", "OnSave");
+			Assert.Equal("SetV('CT1','x')", rules.Single().script);
+			Assert.Empty(repo.Call<string, BizRule[]>("GetAttachedBusinessRules", "OnLoad"));
+		}
+
+		[Fact]
+		public void ESignIsAllowedToTheOneIdentityOfTheSignRecord()
+		{
+			var folder = NewFolder();
+			var person = new Folder { container = folder.container };
+			var login = new Folder { container = folder.container };
+			person.data["FA5982"] = new CTDataProviderBase[] { login };
+			login.data["CT9485"] = "jdoe";
+			folder.container.serials["OB7"] = person;
+
+			Assert.Equal("jdoe", Signing.AllowESignBy(null, XElement.Parse("<sign identity='OB7'/>"), folder));
+			Assert.Null(Signing.AllowESignBy(null, XElement.Parse("<sign identity='OB8'/>"), folder)); // no such signer
+			Assert.Null(Signing.AllowESignBy(null, XElement.Parse("<sign/>"), folder));
 		}
 	}
 }
