@@ -100,14 +100,12 @@ namespace TorraVio
 				return new SteppedString(p).mysteps;
 			}
 
-			public string IdChain
+			/// <summary>A method: DnaDocument.ApplyFilter hands it to PeelOne as a Func&lt;string&gt;.</summary>
+			public string IdChain()
 			{
-				get
-				{
-					var s = (Id ?? OrigId ?? 0) + (FilterExpr ?? string.Empty);
-					if (!FilteredChildren.Any()) return s;
-					return s + "/(" + string.Join(",", FilteredChildren.Select(c => c.IdChain).ToArray()) + ")";
-				}
+				var s = (Id ?? OrigId ?? 0) + (FilterExpr ?? string.Empty);
+				if (!FilteredChildren.Any()) return s;
+				return s + "/(" + string.Join(",", FilteredChildren.Select(c => c.IdChain()).ToArray()) + ")";
 			}
 			public string DeepPath
 			{
@@ -192,7 +190,7 @@ namespace TorraVio
 				return x;
 			}
 
-			public override string ToString() { return ElemType + " " + IdChain; }
+			public override string ToString() { return ElemType + " " + IdChain(); }
 		}
 
 		public class Marker

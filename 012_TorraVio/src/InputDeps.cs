@@ -236,7 +236,7 @@ namespace TorraVio
             // Only formulas that return a list produce a list expression; others only fill the
             // collector.
             bool ret = false;
-            if (f.ret == OperandType.LIST) ret = true;
+            if (f.ret == OperandType.list) ret = true;
             Evaluator ev = new Evaluator(f);
 
             MyResolver resolv = new MyResolver(idep.platform, idep.replacements, idep.dreplacements, idep.nodetranslator);
