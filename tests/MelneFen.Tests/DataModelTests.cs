@@ -206,5 +206,24 @@ namespace MelneFen.Tests
 			Assert.Null(Signing.AllowESignBy(null, XElement.Parse("<sign identity='OB8'/>"), folder)); // no such signer
 			Assert.Null(Signing.AllowESignBy(null, XElement.Parse("<sign/>"), folder));
 		}
+
+#if DATAHCLIENT // 012's DnaDocument comes into the build with 006's DataHClient chain (wt-net2); then drop this #if
+		[Fact]
+		public void DnaIsLoadedFromTheStaticHostAndLookedUp()
+		{
+			Directory.CreateDirectory(Path.Combine(fx.Root, "loan"));
+			new XElement("dna", new XElement("o", new XAttribute("id", 5), new XElement("i", new XAttribute("id", 6), new XAttribute("prompt", "Name"))),
+				new XElement("DNU", new XElement("i", new XAttribute("id", 7))))
+				.Save(Path.Combine(fx.Root, "loan", "dna.xml"));
+			var repo = new Repository();
+			repo.SetValue("Target", "loan");
+			var dna = new TorraVio.DnaDocument { TargetRepository = repo };
+
+			Assert.True(ThroughLocalServer(() => dna.Restart() && WaitFor(() => dna.Lookup(6) != null)));
+			Assert.Equal("Name", (string)dna.Lookup(6).Attribute("prompt"));
+			Assert.Null(dna.Lookup(8));
+			Assert.False(TorraVio.DnaDocument.Usable(dna.Lookup(7)));
+		}
+#endif
 	}
 }
