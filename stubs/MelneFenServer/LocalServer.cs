@@ -47,6 +47,7 @@ namespace MelneFenServer
 		public int Port { get; private set; }
 		public string Root;
 		public readonly AgentDataService AgentData = new AgentDataService();
+		public readonly CifService Cif = new CifService();
 		public readonly Dictionary<string, MeldeTroHost> Pages = new Dictionary<string, MeldeTroHost>(StringComparer.OrdinalIgnoreCase);
 		/// <summary>Todos posted to /MelneFen/issue, by folder: the login that posted and the foldertodo.</summary>
 		readonly Dictionary<Guid, Tuple<string, JObject>> todos = new Dictionary<Guid, Tuple<string, JObject>>();
@@ -159,6 +160,7 @@ namespace MelneFenServer
 			string page = r.Path.Split('/').Last();
 			MeldeTroHost host;
 			if (Pages.TryGetValue(page, out host)) return host.Handle(r);
+			if (r.Path.Contains("/cif/")) return Cif.Handle(r);
 			if (r.Path.TrimEnd('/').EndsWith("/MelneFen/issue", StringComparison.OrdinalIgnoreCase)) return Todos(r);
 			if (CreditBureau.Serves(r)) return CreditBureau.Answer(Root, r);
 			if (r.Method != "GET" && r.Method != "HEAD") return Reply.Text("not found", code: 404);
