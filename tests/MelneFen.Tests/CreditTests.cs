@@ -77,6 +77,7 @@ namespace MelneFen.Tests
 		public void Dispose() { Server.Stop(); WebRequest.DefaultWebProxy = null; try { Directory.Delete(Root, true); } catch { } }
 	}
 
+	[Collection("ServicePath")] // sets the process-wide DefaultWebProxy
 	public class CreditTests : IClassFixture<CreditFixture>
 	{
 		readonly CreditFixture fx;

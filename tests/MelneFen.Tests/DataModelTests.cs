@@ -15,6 +15,7 @@ using Xunit;
 namespace MelneFen.Tests
 {
 	/// <summary>The data model of 006_BriveRex and 012_TorraVio: presets, issues, DNA.</summary>
+	[Collection("ServicePath")] // sets the process-wide DefaultWebProxy
 	public class DataModelTests : IClassFixture<LocalServerFixture>
 	{
 		readonly LocalServerFixture fx;
@@ -207,7 +208,6 @@ namespace MelneFen.Tests
 			Assert.Null(Signing.AllowESignBy(null, XElement.Parse("<sign/>"), folder));
 		}
 
-#if DATAHCLIENT // 012's DnaDocument comes into the build with 006's DataHClient chain (wt-net2); then drop this #if
 		[Fact]
 		public void DnaIsLoadedFromTheStaticHostAndLookedUp()
 		{
@@ -224,6 +224,5 @@ namespace MelneFen.Tests
 			Assert.Null(dna.Lookup(8));
 			Assert.False(TorraVio.DnaDocument.Usable(dna.Lookup(7)));
 		}
-#endif
 	}
 }

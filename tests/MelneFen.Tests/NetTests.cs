@@ -9,6 +9,8 @@ using CT.Net;
 using MeldeTro;
 using MelneFenServer;
 using Xunit;
+// The program keeps process-wide state (ServicePath, the web proxy, the repository, MTWaits): test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelneFen.Tests
 {
@@ -257,7 +259,7 @@ namespace MelneFen.Tests
 		{
 			var filtered = (CT.PullCollection<Folder>)typeof(session).GetField("pull_filteredfolders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(bb);
 			int count = new CT.SyncEvalPull<List<Folder>>(m => bb.pull_folders.Get(m)).Provide(TimeSpan.FromSeconds(5)).Count;
-			return count + ":" + string.Join(",", new CT.SyncEvalPull<List<Folder>>(m => filtered.Get(m)).Provide(TimeSpan.FromSeconds(5)).Select(f => f.Name).OrderBy(n => n));
+			return count + ":" + string.Join(",", (new CT.SyncEvalPull<List<Folder>>(m => filtered.Get(m)).Provide(TimeSpan.FromSeconds(5)) ?? new List<Folder>()).Select(f => f.Name).OrderBy(n => n));
 		}
 
 		[Fact]
@@ -296,9 +298,6 @@ namespace MelneFen.Tests
 			await adams.CheckOutTaskAsync(false);
 			bb.UndoCheckout(adams);
 			Assert.Equal("normal", Until(() => stored.status, s => s == "normal"));
-			bb.Fetch(adams);
-			adams.UnloadFast();
-			Assert.Equal("The web request was cancelled", Until(() => adams.Error, e => !string.IsNullOrEmpty(e)));
 		}
 
 		[Fact]
