@@ -103,10 +103,35 @@ namespace MelneFen.Tests
 			try { return f(); } finally { WebRequest.DefaultWebProxy = was; }
 		}
 
+		/// <summary>Puts a file under the local server's root (the static host).</summary>
+		void Serve(string path, XElement x)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(fx.Root, path)));
+			x.Save(Path.Combine(fx.Root, path));
+		}
+		static Repository TargetInfo()
+		{
+			var t = new Repository();
+			t.SetValue("Target", "loan");
+			return t;
+		}
+
 		static bool WaitFor(Func<bool> done)
 		{
 			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
 			return done();
+		}
+		/// <summary>Reads through a fresh handle until the answer is no longer indeterminate.</summary>
+		static T Settled<T>(Func<Handle, T> f)
+		{
+			for (int i = 0; i < 200; i++)
+			{
+				var h = new Handle(MarkDirty.DoNothing) { Ready = MarkDirty.DoNothing };
+				var v = f(h);
+				if (!h.Indeterminate) return v;
+				Thread.Sleep(50);
+			}
+			throw new TimeoutException();
 		}
 		static XElement Preset(string u, string v, params XElement[] whens)
 		{
@@ -223,6 +248,30 @@ namespace MelneFen.Tests
 			Assert.Equal("Name", (string)dna.Lookup(6).Attribute("prompt"));
 			Assert.Null(dna.Lookup(8));
 			Assert.False(TorraVio.DnaDocument.Usable(dna.Lookup(7)));
+		}
+
+		[Fact]
+		public void IssuesTroubleTheirFormsAndMakeTheFoldersTodo()
+		{
+			var folder = NewFolder();
+			folder.data["CT5"] = "";
+			folder.container.SetAssoc("issues", new XElement("issues", new XElement("issue", new XAttribute("uuid", Guid.NewGuid().ToString("N")),
+				new XAttribute("about", "CT5"), new XAttribute("required", "True"), new XAttribute("forms", "12/1/x"), new XAttribute("description", "Name"))));
+			Serve("loan/smartdata.xml", new XElement("smartdata"));
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+			var im = new IssuesManager { MyContainer = folder.container };
+
+			Assert.Equal(TroubleCode.Error, ThroughLocalServer(() => Settled(h => im.Interrogate(h, folder, 12))));
+			Assert.Equal(TroubleCode.None, Settled(h => im.Interrogate(h, folder, 13)));
+
+			var made = im.CreateNewIssue("forms:14/1/y", "Sign the form", null).Result;
+			// an issue's sync accessors answer the last computed value, so a fresh issue shows on a later call
+			Assert.True(WaitFor(() => im.ConnectedToForm(14, 0, null).Result.SequenceEqual(new[] { made })));
+
+			var todo = Settled(h => im.TodoJSON(h, Guid.NewGuid(), "loan"));
+			Assert.Equal("ann", todo.company);
+			Assert.Equal(new[] { "Name", null }, todo.issues.Select(i => i.description));
+			Assert.Equal(new[] { "", "Sign the form" }, todo.issues.Select(i => i.comment));
 		}
 	}
 }

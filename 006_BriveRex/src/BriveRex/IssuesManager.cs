@@ -57,6 +57,7 @@ namespace BriveRex
 				if( mycontainer != null || mycontainer == value ) return;
 				if( value.IsReadOnly ) return;
 				mycontainer = value;
+				pull_provider.SetDirty(); // first read in the constructor, before there was a container
 
 				// The manager registers itself under two association keys so lookups by either
 				// name reach this one instance.
