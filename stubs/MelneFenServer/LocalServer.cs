@@ -163,6 +163,7 @@ namespace MelneFenServer
 			if (r.Path.Contains("/cif/")) return Cif.Handle(r);
 			if (r.Path.TrimEnd('/').EndsWith("/MelneFen/issue", StringComparison.OrdinalIgnoreCase)) return Todos(r);
 			if (CreditBureau.Serves(r)) return CreditBureau.Answer(Root, r);
+			if (DataModelServices.Serves(r)) return DataModelServices.Answer(Root, r);
 			if (r.Method != "GET" && r.Method != "HEAD") return Reply.Text("not found", code: 404);
 			string file = Path.GetFullPath(Path.Combine(Root ?? ".", r.Path.TrimStart('/')));
 			if (Root == null || !file.StartsWith(Path.GetFullPath(Root)) || !File.Exists(file)) return Reply.Text("not found", code: 404);

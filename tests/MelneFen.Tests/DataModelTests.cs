@@ -10,6 +10,7 @@ using CT;
 using CTData;
 using ExtendedDataSpace;
 using Policy;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -19,7 +20,7 @@ namespace MelneFen.Tests
 	public class DataModelTests : IClassFixture<LocalServerFixture>
 	{
 		readonly LocalServerFixture fx;
-		public DataModelTests(LocalServerFixture f) { fx = f; }
+		public DataModelTests(LocalServerFixture f) { fx = f; Values.EditPoint.ServicePath = f.Server.ServicePath; }
 
 		/// <summary>A folder object of a test container: fields by symbol name, every symbol editable.</summary>
 		class Folder : CTDataProviderBase
@@ -272,6 +273,60 @@ namespace MelneFen.Tests
 			Assert.Equal("ann", todo.company);
 			Assert.Equal(new[] { "Name", null }, todo.issues.Select(i => i.description));
 			Assert.Equal(new[] { "", "Sign the form" }, todo.issues.Select(i => i.comment));
+		}
+
+		[Fact]
+		public void GeoKnowsStatesAndCountiesAndAZipLookupAddsItsCity()
+		{
+			Serve("resource/counties.xml", new XElement("states",
+				new XElement("state", new XAttribute("abbrev", "NV"), new XAttribute("full", "Nevada"), new XElement("c", "Washoe"), new XElement("c", "Clark")),
+				new XElement("state", new XAttribute("abbrev", "GU"), new XAttribute("full", "Guam"))));
+			Serve("zips.xml", new XElement("zips", new XElement("zip", new XAttribute("code", "89501"), new XAttribute("State", "NV"), new XAttribute("City", "RENO"), new XAttribute("County", "WASHOE"))));
+
+			Assert.True(ThroughLocalServer(() => WaitFor(() => Geo.GeoInfo.GetStates(null).Any())));
+			Assert.Equal(new[] { "NV" }, Geo.GeoInfo.GetStates(null)); // a state without counties is named but not offered
+			Assert.Equal("Guam", Geo.GeoInfo.GetFullStateName(null, "GU"));
+			Assert.Equal(new[] { "Washoe", "Clark" }, Geo.GeoInfo.CountiesFor(null, "NV"));
+
+			var told = new ManualResetEventSlim();
+			Assert.Null(ZipCodes.ZipStore.FindZip(told.Set, 89501)); // asked of the zip service after 300 ms
+			Assert.True(told.Wait(TimeSpan.FromSeconds(10)));
+			var ccs = ZipCodes.ZipStore.FindZip(null, 89501);
+			Assert.Equal(new[] { "NV", "Reno", "Washoe" }, new[] { ccs.State, ccs.City, ccs.County });
+			Assert.Contains("Reno", Geo.GeoInfo.CitiesFor("NV"));
+		}
+
+		[Fact]
+		public void DataInitIsLoadedOnceForTheTarget()
+		{
+			Serve("loan/datainit.xml", new XElement("datainit", new XElement("init", new XAttribute("path", "MF1/*CT20"), new XAttribute("title", "Agents")),
+				new XElement("init", new XAttribute("path", "MF1/CT30"))));
+			var folder = NewFolder();
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+
+			var di = ThroughLocalServer(() =>
+			{
+				var d = DataInit.FindOrCreateDataInit(null, folder);
+				WaitFor(() => d.Loaded);
+				return d;
+			});
+			Assert.Same(di, DataInit.FindOrCreateDataInit(null, folder));
+			Assert.Equal("MF1/*CT20", di.bytitle["Agents"].Path);
+			Assert.Equal("MF1/CT30", di.bytitle["MF1/CT30"].Title); // a case without a title goes by its path
+		}
+
+		[Fact]
+		public void SmartDataOfASchemeIsLookedUpForTheCompany()
+		{
+			Guid scheme = Guid.NewGuid(), item = Guid.NewGuid(), old = Guid.NewGuid(), other = Guid.NewGuid();
+			Func<Guid, string, DateTime, JObject> entry = (id, owner, end) => new JObject { ["uuid"] = id.ToString(), ["scheme"] = scheme.ToString(), ["owner"] = owner,
+				["descr"] = "entry " + id, ["begin"] = "2001-01-02T00:00:00", ["end"] = end.ToString("s"), ["blob"] = "<cvagent/>" };
+			File.WriteAllText(Path.Combine(fx.Root, "smartdata.json"), new JArray(entry(item, "ann", DateTime.Now.AddYears(1)), entry(old, "ann", DateTime.Now.AddDays(-2)),
+				entry(other, "bob", DateTime.Now.AddYears(1))).ToString());
+
+			var found = ThroughLocalServer(() => Settled(h => SmartItems.LookupShallow(h, new List<Guid> { scheme }, "ann")));
+			Assert.Equal(new[] { item }, found.Select(i => i.uuid)); // in effect and the company's own
+			Assert.Equal(2, SmartItems.LookupShallow(null, new List<Guid> { scheme }, "ann", false).Count);
 		}
 	}
 }
