@@ -35,7 +35,6 @@ namespace BriveRex
 		public static readonly XmlBinder _daysgrace = new XmlBinder("daysgrace");
 		public static readonly XmlBinder _calendar = new XmlBinder("calendar");
 		public static readonly XmlBinder _marked = new XmlBinder("marked") { hide_edit = true };
-		public static readonly XmlBinder _trouble = new XmlBinder("trouble");
 		public static readonly XmlBinder _waiver = new XmlBinder("waiver");
 		public static readonly XmlBinder _doctype = new XmlBinder("doctype");
 		public static readonly XmlBinder _doc = new XmlBinder("doc");
@@ -348,8 +347,8 @@ namespace BriveRex
 		}
 
 		/// <summary>
-		/// None when satisfied, Undetermined while that can't be told, Waived with a waiver; else the
-		/// trouble the issue names, or Fatal when it stops printing, Error when required, Warning otherwise.
+		/// None when satisfied, Undetermined while that can't be told, Waived with a waiver; else
+		/// Fatal when it stops printing, Error when required, Warning otherwise.
 		/// </summary>
 		TroubleCode compute_trouble(IMarkDirty m)
 		{
@@ -357,8 +356,6 @@ namespace BriveRex
 			if (sat == true || pull_markedtorelease.Get(m)) return TroubleCode.None;
 			if (sat == null) return TroubleCode.Undetermined;
 			if (!string.IsNullOrWhiteSpace(_waiver.Get(m, this))) return TroubleCode.Waived;
-			TroubleCode tc;
-			if (Enum.TryParse(_trouble.Get(m, this) ?? string.Empty, out tc)) return tc;
 			if (pull_noprint.Get(m)) return TroubleCode.Fatal;
 			return pull_required.Get(m) ? TroubleCode.Error : TroubleCode.Warning;
 		}
