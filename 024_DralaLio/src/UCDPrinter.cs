@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Navigation;
 using Printing;
 using CT;
-using CT.Data;
 using System.Windows.Input;
 using System.IO;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using CT;
-using CT.Xml;
 using BriveRex;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Linq;
 using CT;
 using CT.Net;
-using CT.Data;
 
 namespace Policy
 {

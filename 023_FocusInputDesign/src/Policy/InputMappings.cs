@@ -5,7 +5,6 @@ using System.Xml.Linq;
 using CT;
 using CT.Net;
 using CommonExtensions;
-using CT.Data;
 
 namespace Policy
 {

@@ -1,5 +1,4 @@
 using CT;
-using CT.Xml;
 using CTData;
 using BriveRex;
 

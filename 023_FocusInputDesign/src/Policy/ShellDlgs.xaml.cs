@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommonExtensions;
 using CT;
-using CT.Data;
 using CTData;
 using BriveRex;
 
