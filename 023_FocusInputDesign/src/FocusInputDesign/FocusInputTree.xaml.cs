@@ -127,7 +127,7 @@ namespace FocusInputDesign
                 // replaces another.
                 bool raise = clippy == null ^ value == null;
                 clippy = value;
-                if (raise) _Raise();
+                if (raise) _Raise(null);
             }
         }
         XElement clippy = null;
@@ -188,7 +188,7 @@ namespace FocusInputDesign
                 return false;
             }
             xprop.SetAttributeValue(prop, value);
-            _Raise();
+            _Raise(null);
             return true;
         }
 

@@ -12,7 +12,7 @@ namespace FocusInputDesign
 {
     public partial class Node : CT.PropertyNotifier
     {
-        public const string ipns =  "http://schemas.lorreriainc.com/2011/inputpoints";
+        public const string ipns =  "http://schemas.jaldavel.com/2011/inputpoints";
         /// <summary>
         /// Only these element names become tree children; others such as "instance" or "new" are
         /// left out of Subs.
