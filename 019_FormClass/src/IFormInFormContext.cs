@@ -100,6 +100,7 @@ namespace FormClass {
 		FinishingError,
 		Shredded,
 		Finishing,
-		Correcting
+		Correcting,
+		LiveCorrected
 	}
 } // end of namespace FormClass

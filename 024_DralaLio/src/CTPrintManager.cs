@@ -544,7 +544,7 @@ namespace DralaLio
             return new CTPaginator(mysynch) { FormToPrint = ifx };            
         }
 
-        public CTPrintJob PrintFormXps(IFormInContext ifx, bool inmemory, Action<CTPrintJob> Handler, bool draft)
+        public CTPrintJob PrintFormXps(IFormInContext ifx, bool inmemory, Action<CTPrintJob> Handler = null, bool draft = false)
         {
             CTPaginator ctpr = PreparePaginator(ifx, Handler);
             if (ctpr == null)

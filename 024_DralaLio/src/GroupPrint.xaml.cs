@@ -6,7 +6,7 @@ namespace DralaLio
     using CT;
     using CTData;
     using BriveRex;
-    using CTPrintManager;
+    using static CTPrintManager;
     using System.Printing;
     using System.Windows.Markup;
     using System.Xml.Serialization;
