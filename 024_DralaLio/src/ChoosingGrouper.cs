@@ -9,9 +9,7 @@ using CT;
 using System.Windows.Markup;
 using CTData;
 using CT.Net;
-using CT.Net.MSExtentions;
 using BriveRex;
-using C3d = CT.Three.D;
 using FormClass;
 using DralaLio;
 

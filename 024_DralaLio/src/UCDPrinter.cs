@@ -17,8 +17,6 @@ using BriveRex;
 using CTData;
 using CT.Net;
 using Microsoft.Win32;
-using CT.Net.MSExtentions;
-using C3d = CT.Three.D;
 using FormClass;
 using DralaLio;
 using CTJSON;
