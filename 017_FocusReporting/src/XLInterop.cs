@@ -20,9 +20,9 @@ namespace FocusReporting
 
         public XLApp()
         {
-            // This CLSID is the Excel Application COM class. Creating it by CLSID avoids depending
-            // on a ProgID lookup.
-            app = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            // The Excel Application COM class (CLSID 00024500-0000-0000-C000-000000000046), created
+            // through the interop's coclass, which names that CLSID, so no ProgID lookup is needed.
+            app = new Microsoft.Office.Interop.Excel.Application();
             // Alerts are turned off so that save and overwrite prompts cannot block unattended
             // automation.
             if (app != null)

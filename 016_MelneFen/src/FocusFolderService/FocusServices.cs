@@ -80,6 +80,9 @@ namespace FormManager
 
 
 
+// repeat of 017_FocusReporting/src/IExcelInterop.cs (IExporter) and IExcelInterface.cs (IExcelApp, IExcelBook,
+// IExcelSheet), which are built
+#if FOCUSREPORTING_REPEAT
 namespace FocusReporting
 {
   /// <summary>
@@ -120,6 +123,7 @@ namespace FocusReporting
     string ImportXmlFile(string filename);
   }
 }
+#endif
 
 namespace ToolTipService
 {

@@ -201,9 +201,8 @@ namespace FocusReporting
 
         public static IExcelApp GetExcelApp()
         {
-            // LoadFrom resolves a relative path against the current directory and throws when the
-            // file is missing; it never returns null.
-            Assembly a = Assembly.LoadFrom("FocusReporting.dll");
+            // FocusReporting is built into this assembly.
+            Assembly a = typeof(Exporting).Assembly;
             if (a == null) return null;
             Type t = a.GetType("FocusReporting.XLApp");
             if (t == null) return null;
@@ -216,7 +215,7 @@ namespace FocusReporting
     }
 
     /// <summary>
-    /// Finds the exporter type in FocusReporting.dll once. Each call creates a fresh instance and
+    /// Finds the exporter type (FocusReporting, built into this assembly) once. Each call creates a fresh instance and
     /// turns exceptions into error text instead of throwing.
     /// </summary>
     class DynamicExporter : IExporter
@@ -291,6 +290,22 @@ namespace FocusReporting
             }
         }
 
+        public string Version
+        {
+            get
+            {
+                if (constructor == null) return complain + Error;
+                try
+                {
+                    return MethodMapper.mapget(constructor.Invoke(null), "Version")?.Call() as string;
+                }
+                catch (Exception e)
+                {
+                    return complain + e.Message;
+                }
+            }
+        }
+
         public void Prepare()
         {
             // ExportToExcel is required and is stored together with the constructor. GetParameters
@@ -298,7 +313,7 @@ namespace FocusReporting
             if (exporttoexcel != null) return;
             try
             {
-                Assembly a = Assembly.LoadFrom("FocusReporting.dll");
+                Assembly a = typeof(Exporting).Assembly;	// FocusReporting is built into this assembly
                 if (a == null) return;
                 Type t = a.GetType("FocusReporting.ExporterClass");
                 if (t == null) return;
