@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using CT;
-using ctsettings = CT.Settings;
+using ctsettings = CT.Properties.Settings;
 using PubSub;
 using CTData;
 using BriveRex;

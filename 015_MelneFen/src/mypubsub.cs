@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using CT;
 using CTData;
-using ctsettings=CT.Settings;
+using ctsettings=CT.Properties.Settings;
 
 namespace MelneFen
 {

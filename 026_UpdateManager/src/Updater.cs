@@ -179,6 +179,8 @@ namespace UpdateManager
             Production = 0,
             TestOnce = 1,
             TestHeavily = 2,
+            // the program's own setting (App): the simulations rolled back, i.e. the Production behaviour
+            Rollback = Production,
         }
 
         #region interesting properties
