@@ -84,7 +84,7 @@ namespace BriveRex
         public class UseAlt { }
         public static UseAlt UseAlternate = new UseAlt();
         public static Action<FrameworkElement, FrameworkElement, object, Action<object>> ShowFloatingControl = null;
-        public static void ShowFloater(FrameworkElement content, FrameworkElement relativeto, object position, Action<object> donefloating)
+        public static void ShowFloater(FrameworkElement content = null, FrameworkElement relativeto = null, object position = null, Action<object> donefloating = null)
         {
             if (ShowFloatingControl != null) ShowFloatingControl(content, relativeto, position, donefloating);
             else

@@ -34,6 +34,7 @@ using PubSub;
 using TorraVio;
 using CommonExtensions;
 using Dictum;
+using Microsoft.AspNet.SignalR.Client;
 
 namespace MelneFen
 {
@@ -157,9 +158,9 @@ namespace MelneFen
 
             string path = wex?.Response?.ResponseUri?.AbsoluteUri ?? man?.FullUrl;
             var cached = TestSupport.CachedNegative(path, ex);
-            if (cached == TestSupport.CacheCheck.Ignore) return;
-            if (cached == TestSupport.CacheCheck.Pass) return;
-            if (cached == TestSupport.CacheCheck.Fail) return;
+            if (cached == TestSupport.CacheCheck.NoError) return;
+            if (cached == TestSupport.CacheCheck.FoundAgain) return;
+            if (cached == TestSupport.CacheCheck.PretendNotFound) return;
 
             string msg = "Web communications exception,";
             if (!canretry) 
@@ -352,7 +353,7 @@ namespace MelneFen
 
             ImageSupport.CreateImage = CreateImageInMainThread;
 
-			if (Debugger.IsAttached)
+			if (System.Diagnostics.Debugger.IsAttached)
 				betterlock.wait_milli = 5 * 60 * 1000;
 
 			WebManager.OnStart = TrackedJob.AddBusy;
@@ -425,7 +426,7 @@ namespace MelneFen
             IDocSpotExtender.DnaInputFromDocSpot = EditDnaBinding;
 
             var useBigFonts = Repository.InProcess.Get<bool>("UseBigFonts");
-            Standard.SetBig(useBigFonts);
+            BriveRex.Standard.SetBig(useBigFonts);
 
 			InitializeComponent();
 

@@ -3,14 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using CT;
 using CTData;
-using CTIL;
-using CTTables;
-using CTCommon;
 using System.IO.Compression;
 using CommonExtensions;
 using BriveRex;
-using BackendDispatch;
-using FocusCollectionGadgets;
 using AttachmentManager;
 
 namespace MelneFenView

@@ -1,13 +1,8 @@
 using AttachmentManager;
-using BackendDispatch;
 using CommonExtensions;
 using CT;
-using CTCommon;
 using CTData;
 using BriveRex;
-using CTIL;
-using CTTables;
-using FocusCollectionGadgets;
 using FormClass;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,12 @@
+namespace MelneFen
+{
+	// the part of the main window that needs the AgentView (016)
+	public partial class choosetarget
+	{
+		partial void HostAgentView(App app)
+		{
+			var view = new AgentView { Within = this };
+			Content = view;
+		}
+	}
+}

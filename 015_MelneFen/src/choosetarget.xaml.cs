@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using CT;
+using CommonExtensions;
+using BriveRex;
+using GradualClosing;
+
+namespace MelneFen
+{
+	/// <summary>
+	/// The program's main window (App.xaml's StartupUri): registered as the repository's
+	/// "MainWindow", sized and placed from the "Settings" (AppSettings), it hosts the AgentView,
+	/// closes the splash screen once it shows, and closes through EndTimes, which runs the
+	/// registered termination points first.
+	/// </summary>
+	public partial class choosetarget : Window, ITopLevel
+	{
+		public const double absminheight = 600.0;
+		public const double absminwidth = 800.0;
+
+		readonly EndTimes endtimes = new EndTimes();
+		readonly AppSettings settings = Repository.InProcess.Get<AppSettings>("Settings");
+		string iconpath;
+
+		public choosetarget()
+		{
+			InitializeComponent();
+			MinHeight = absminheight;
+			MinWidth = absminwidth;
+			Repository.InProcess.SetValue("MainWindow", this);
+			if (settings != null)
+			{
+				Height = settings.NormalWindowHeight;
+				Width = settings.NormalWindowWidth;
+				Left = settings.NormalWindowLeft;
+				Top = settings.NormalWindowTop;
+				WindowState = settings.WindowState;
+				StateChanged += (s, e) => settings.WindowState = WindowState;
+			}
+
+			var app = Application.Current as App;
+			if (app != null)
+			{
+				RestartParams = app.GetStartupParams();
+				// a start link naming a folder opens it only when the link was made for this login
+				if (app.FolderToLoad.HasValue && !app.FolderWasAssigned)
+					ErrorManagement.WriteToLog("The start link names folder " + app.FolderToLoad + ", which is not assigned to this login.\r\n");
+				ContentRendered += (s, e) => app.CloseSplashScreen();
+			}
+
+			endtimes.Entwine(this);
+			Closing += SaveBounds;
+			Closed += (s, e) => { if (RestartRequested) (Application.Current as ICTApp)?.Restart(); };
+			HostAgentView(app);
+		}
+
+		/// <summary>Creates the AgentView and shows it as this window's content (choosetarget.AgentView.cs).</summary>
+		partial void HostAgentView(App app);
+
+		void SaveBounds(object sender, CancelEventArgs e)
+		{
+			if (settings == null || WindowState != WindowState.Normal) return;
+			settings.NormalWindowHeight = ActualHeight;
+			settings.NormalWindowWidth = ActualWidth;
+			settings.NormalWindowLeft = Left;
+			settings.NormalWindowTop = Top;
+		}
+
+		public void Maximize() { WindowState = WindowState.Maximized; }
+		public void Normalize() { WindowState = WindowState.Normal; }
+		public bool IsMinimized { get { return WindowState == WindowState.Minimized; } }
+		public bool IsMaximized { get { return WindowState == WindowState.Maximized; } }
+		public bool RestartRequested { get; set; }
+		public bool RestartAfterUpdate { get; set; }
+		public NameValueCollection RestartParams { get; set; }
+		public void FinalClose() { endtimes.FinalClose(); }
+		public List<TerminationPoint> RegisteredTerminations { get { return endtimes.regterm; } }
+
+		/// <summary>Brings the window to the user's attention.</summary>
+		public void Alert()
+		{
+			if (IsMinimized) WindowState = WindowState.Normal;
+			Activate();
+		}
+
+		public string IconPath
+		{
+			get { return iconpath; }
+			set
+			{
+				iconpath = value;
+				if (!string.IsNullOrEmpty(value)) Icon = BitmapFrame.Create(new Uri(value, UriKind.RelativeOrAbsolute));
+			}
+		}
+	}
+}
