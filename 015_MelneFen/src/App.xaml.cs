@@ -431,6 +431,8 @@ namespace MelneFen
 			InitializeComponent();
 
 			Blend.AppInit();
+			// formula help (CTDev HookedUse.OnHelp) steps through the formula in the debugger window
+			CTDev.CTDevSupport.ToDebugMath = (cx, sym) => Debugger.DebugFormula(MainWindow, cx, sym);
 
 			bgupdater = new Updater 
 				{ AlwaysGet = true,
