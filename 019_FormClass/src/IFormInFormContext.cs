@@ -4,8 +4,6 @@ using System.Data.SqlClient;
 using System.ComponentModel;
 using CT;
 using BriveRex;
-using CT.XPSConv;
-using CT.DataService;
 
 namespace FormClass {
 	/// <summary>

@@ -1,5 +1,3 @@
-using CT.DataService;
-using CT.Util.XPSUtil;
 using MeldeTro;
 using System.Xml.Linq;
 

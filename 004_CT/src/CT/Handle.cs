@@ -167,6 +167,8 @@ namespace CT
 
     /// <summary>MarkDirty.GetAction in extension form (006 ListDef, 012, 019 call it so).</summary>
     public static Action GetAction(this IMarkDirty m) { return MarkDirty.GetAction(m); }
+    /// <summary>MarkDirty.GetResponsiveHandle in extension form (019, 024 call it so).</summary>
+    public static Handle GetResponsiveHandle(this IMarkDirty m) { return MarkDirty.GetResponsiveHandle(m); }
   }
 
   public static class ISymbolExtender
