@@ -13,11 +13,9 @@ using System.Security.Cryptography;
 using System.Xml.Linq;
 
 using CT;
-using CT.Data;
 using BriveRex;
 using CommonExtensions;
 
-using MeldeTro.GenericWebService;
 
 using BankBoxPortal;
 using System.Runtime.InteropServices;
