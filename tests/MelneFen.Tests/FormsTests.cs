@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using BriveRex;
+using CT;
+using Exchangers;
+using FormClass;
+using LoanProspector;
+using Xunit;
+
+namespace MelneFen.Tests
+{
+	/// <summary>Forms (019) and Loan Prospector (022): form definitions, rights, the LP exchange.</summary>
+	[Collection("ServicePath")] // sets ServicePath and the process-wide repository's functions
+	public class FormsTests : IClassFixture<LocalServerFixture>
+	{
+		readonly LocalServerFixture fx;
+		public FormsTests(LocalServerFixture f) { fx = f; }
+
+		/// <summary>A folder: values by path, a container with a storage key.</summary>
+		class Folder : CTDataProviderBase
+		{
+			public Dictionary<string, object> data = new Dictionary<string, object>();
+			public Container container = new Container();
+			public Folder() { container.Root = this; }
+			protected override object _GetStep(IHandle n, ISymbol s) { return null; }
+			public override object SetStep(ISymbol s, object val, SetFlags flgs) { return this; }
+			public override ISymbol LookupSymbol(IHandle h, string s) { return null; }
+			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : path.StartsWith("*") ? new CTDataProviderBase[0] : null; }
+			public override object SetValueOf(string path, object val, SetFlags flgs) { data[path] = val; return this; }
+			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
+			public override ITran LookupTran(string s) { return null; }
+			public override ITran MyType { get { return null; } }
+			public override IDataContainer MyContainer { get { return container; } }
+			public override object MyResolver { get { return null; } }
+			public override string Target { get { return "loan"; } }
+			public override IPathCreator PathCreator { get { return null; } }
+			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
+			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
+			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override void RemoveHandlers(params Action[] handlers) { }
+		}
+
+		class Container : IDataContainer
+		{
+			public long Key = 42;
+			public Repository Session { get; } = new Repository();
+			public CTDataProviderBase[] Deserialize(string label) { return new CTDataProviderBase[0]; }
+			public object GetAssoc(IHandle h, string nm) { return null; }
+			public object GetAssoc(IMarkDirty m, string nm) { return null; }
+			public object SetAssoc(string nm, object v) { return v; }
+			public CTDataProviderBase Root { get; set; }
+			public CTDataProviderBase MainFolder { get { return null; } }
+			public IDataContainer FindSandbox(string nm) { return null; }
+			public IDataContainer CreateSandbox(string nm) { return null; }
+			public string GetSandboxId(IDataContainer ofc) { return null; }
+			public IDataContainer master { get; set; }
+			public string SandboxId { get { return null; } }
+			public ICTNamespaceResolver NS { get; set; }
+			public Repository TargetRepository { get { return Session; } }
+			public object GetPlatform(IHandle h) { return null; }
+			public bool IsValidObject(object d) { return d is Folder; }
+			public CTDataProviderBase CreateOne(ITran type) { return null; }
+			public IDataContainer CloneContainer(CloneType type, string modifs) { return null; }
+			public IDataContainer VariationOf { get { return null; } }
+			public CloneType KindOfClone { get { return CloneType.SandBox; } }
+			public void PutToBackground(Action a) { }
+			public void TakeFromBackground(Action a) { }
+			public void AddError(Exception ex) { }
+			public object GetKey(Type keytype) { return Key; }
+			public bool SetKey(object key) { return false; }
+			public bool IsReadOnly { get { return false; } }
+			public bool Writeable { get { return true; } }
+			public bool Viable { get; set; } = true;
+			public bool TestOnly { get; set; } = true;
+			public bool Discarded { get; set; }
+			public void SetListActivation(Dictionary<string, bool> current) { }
+			public bool? GetListActivation(IHandle h, string key) { return null; }
+			public CTDataProviderBase[] AllocatePseudoObjects(int n) { return null; }
+			public void WhyCreated(CTDataProviderBase src, CTDataProviderBase target, IStep step) { }
+			public void LogAuditRecord(string entity, string ctxt, string symbol, string oldvalue, string newvalue) { }
+			public ModifyStatus Modifications { get; set; }
+			public event EventHandler OnAltered { add { } remove { } }
+		}
+
+		static FormsDictionaryT Dictionary(string target)
+		{
+			var r = new Repository();
+			r.SetValue("Target", target);
+			return new FormsDictionaryT(r);
+		}
+
+		static T Settle<T>(Func<IMarkDirty, T> pull) { return CoreTests.Settle(pull); }
+
+		static bool WaitFor(Func<bool> done)
+		{
+			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
+			return done();
+		}
+
+		const string FormXml = @"<Form Number='7' Name='Loan Estimate for {Borrower}'>
+			<Page/><Page><Skip>x</Skip></Page>
+			<focus setting='Role'><choice value='Loan Officer'/></focus>
+			<focus setting='VRole'><choice value='Processor'/></focus>
+			<focus setting='Type' OptOut='True'><notchoice value='FHA'/></focus>
+			<focus setting='Task'><choice value='Apply'/><choice value='Close'/></focus>
+			<workflow><prepare role='Loan Officer'/><prepare role='Processor' denyskip='True'/><guest path='Agent' canedit='True' cansign='True'/></workflow>
+			</Form>";
+
+		[Fact]
+		public void FormReadsItsXml()
+		{
+			var fd = Dictionary("loan");
+			var f = fd.FindOrAdd("loan", XElement.Parse(FormXml));
+			Assert.True(f.IsLoaded);
+			Assert.Equal(2, Settle(f.pull_pages.Get));
+			Assert.Equal(new string[] { null, "x" }, Settle(f.pull_pageskipscripts.Get));
+			Assert.Equal("WRPK", Settle(m => f.RightsTo(m, "Loan Officer")));
+			Assert.Equal("RP", Settle(m => f.RightsTo(m, "Processor")));
+			Assert.Equal("", Settle(m => f.RightsTo(m, "Clerk")));
+			Assert.True(Settle(m => f.IsInProfile(m, new List<string> { "Type=VA" })));
+			Assert.False(Settle(m => f.IsInProfile(m, new List<string> { "Type=FHA" })));
+			Assert.False(Settle(m => f.IsInProfile(m, new List<string> { "State=CA" })));
+			var second = new Form(f, 1); // the copy for the second Task step
+			Assert.True(WaitFor(() => second.Step == "Close"));
+			var b = new Folder();
+			b.data["Borrower"] = "Ann Lee";
+			Assert.Equal("Loan Estimate for Ann Lee", Settle(m => Form.EvaluateFormTitle(m, f.pull_name.Get(m), b)));
+		}
+
+		[Fact]
+		public void RequestFormBatchesAndLoadsFromTheServer()
+		{
+			File.WriteAllText(Path.Combine(fx.Root, "forms", "forms7.xml"), new XElement("forms", XElement.Parse(FormXml)).ToString());
+			Values.EditPoint.ServicePath = fx.Server.ServicePath + "/";
+			var fd = Dictionary("forms7");
+			var h = new Handle();
+			Form f = fd.RequestForm(h, 7);
+			Assert.True(h.Indeterminate);
+			Assert.Same(f, Settle(m => fd.RequestForm(MarkDirty.GetHandle(m), 7)));
+			Assert.Equal("Loan Estimate for {Borrower}", Settle(f.pull_name.Get));
+		}
+
+		[Fact]
+		public void RightsComeFromGuestsAndAccessIsAnsweredByFormSource()
+		{
+			var f = Dictionary("loan").FindOrAdd("loan", XElement.Parse(FormXml));
+			var b = new Folder();
+			b.data["Agent"] = "ann";
+			string login = "ann";
+			b.container.Session.SetGenerator<string>("LoginName", m => login);
+			var ifc = new FormSource.PseudoFormInContext(b, f);
+			Assert.Equal("RSW", new string(Settle(m => ifc.ComputeRights(m)).OrderBy(c => c).ToArray()));
+			Assert.True(Settle(m => ifc.SignPermission(m)));
+			new FormSource(new Repository());
+			var access = Repository.InProcess.Get<Func<IMarkDirty, IPullPropertySource, string, bool>>("HasAccessToForm");
+			Assert.True(Settle(m => access(m, ifc, "ann")));
+			Assert.False(Settle(m => access(m, ifc, "bob")));
+			login = "bob";
+			Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
+		}
+
+		const string Reply = "<LOAN_FEEDBACK><TRANSACTION LoanProspectorKeyIdentifier='K77' LoanProspectorTransactionIdentifier='T9' LoanProspectorLoanIdentifier='L5' LenderRegistrationIdentifier='R1'/></LOAN_FEEDBACK>";
+
+		[Fact]
+		public void LoanProspectorUploadAndFeedbackOverTheBrowser()
+		{
+			var notes = new List<string>();
+			var was = ErrorManagement.DoMessageNotification;
+			ErrorManagement.DoMessageNotification = s => { lock (notes) notes.Add(s); };
+			try
+			{
+				var lp = new LoanProspectorXChange();
+				string up = lp.PrepareUpload("<LOAN_APPLICATION><A/></LOAN_APPLICATION>");
+				Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<!DOCTYPE LOAN_APPLICATION SYSTEM \"file:///R:/MS%26P?LP.com%20XML%20Option/LOANPROSPECTOR_REQUEST.4.0.DTD\">", up);
+				Assert.Null(lp.PrepareUpload("<not xml"));
+				Assert.StartsWith("LoanProspectorXChange: Error parsing upload data", notes.Single());
+				notes.Clear();
+				Assert.Equal("a+b%2F%26c.d_e-f", LoanProspectorXChange.URLEncodeFreddieStyle("a b/&c.d_e-f"));
+
+				// the view page answers with the feedback form, which the browser stand-in reads
+				Directory.CreateDirectory(Path.Combine(fx.Root, "lp"));
+				File.WriteAllText(Path.Combine(fx.Root, "lp", "IndexServlet"), "<html><body><form name=\"dataForm\" method=\"post\">" +
+					"<textarea name=\"responseData\">" + System.Net.WebUtility.HtmlEncode(Reply) + "</textarea><input type=\"hidden\" name=\"LOSAppNum\" value=\"A-100\"></form></body></html>");
+				lp.BaseUrl = fx.Http("lp/IndexServlet");
+				lp.GoTransaction("T9");
+				Assert.True(WaitFor(() => { lock (notes) return notes.Any(); }));
+				Assert.Equal("A-100", lp.LoanAppNum);
+				Assert.Equal("K77", lp.lpiKey);
+				Assert.Equal("T9", lp.lpiTran);
+				Assert.Equal("L5", lp.lpiLoanIdentifier);
+				// no folder lookup is registered in this process: the feedback says so
+				Assert.Contains("contains the Key value K77, but there is no method", notes.Single());
+			}
+			finally { ErrorManagement.DoMessageNotification = was; }
+		}
+
+		[Fact]
+		public void PostProcessAppliesTheReplyToAFolder()
+		{
+			var pp = new PostProcess(null);
+			pp.Consume(XElement.Parse(Reply));
+			Assert.Equal("T9", pp.TransactionId);
+			var aliases = new List<string>();
+			Repository.InProcess.SetFunc<string, int, string>("AssignAlias", (a, k) => { aliases.Add(a + "@" + k); return "OK"; });
+			Repository.InProcess.SetFunc<XElement, string, Guid>("SaveXmlBlob", (x, n) => new Guid("00000000-0000-0000-0000-000000000009"));
+			var b = new Folder();
+			try { pp.ApplyTo(b); }
+			finally { Repository.InProcess.SetValue("AssignAlias", null); Repository.InProcess.SetValue("SaveXmlBlob", null); }
+			Assert.Equal(new[] { "lpkey:K77@42" }, aliases);
+			Assert.Equal("K77", b.data["FA3100/CT8441"]);
+			Assert.Equal("L5", b.data["FA3100/CT13916"]);
+			Assert.Equal("00000000000000000000000000000009", b.data["*CT13511[CT13512='T9']/CT13513"]);
+
+			// a folder holding another key takes nothing
+			var other = new Folder();
+			other.data["FA3100/CT8441"] = "K1";
+			pp.ApplyTo(other);
+			Assert.Single(other.data);
+		}
+	}
+}
