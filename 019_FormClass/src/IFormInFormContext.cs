@@ -98,6 +98,7 @@ namespace FormClass {
 		FinishingError,
 		Shredded,
 		Finishing,
-		Correcting
+		Correcting,
+		LiveCorrected
 	}
 } // end of namespace FormClass
