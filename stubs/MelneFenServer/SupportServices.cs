@@ -83,7 +83,7 @@ namespace MelneFenServer
 			var nums = (numbers ?? string.Empty).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			var ret = new XElement("forms", new XAttribute("target", target));
 			foreach (string n in nums)
-				ret.Add(forms.FirstOrDefault(f => (string)(f.Attribute("Number") ?? f.Attribute("number")) == n) ?? new XElement("notfound", new XAttribute("number", n)));
+				ret.Add(forms.FirstOrDefault(f => (string)(f.Attribute("Number") ?? f.Attribute("number")) == n) ?? new XElement("notfound", new XAttribute("Number", n)));
 			if (includeStartup)
 				ret.Add(forms.Where(f => (string)f.Attribute("startup") == "True" && !nums.Contains((string)f.Attribute("number"))));
 			return ret;

@@ -293,7 +293,7 @@ namespace MelneFen.Tests
 			Assert.True(told.Wait(TimeSpan.FromSeconds(10)));
 			var ccs = ZipCodes.ZipStore.FindZip(null, 89501);
 			Assert.Equal(new[] { "NV", "Reno", "Washoe" }, new[] { ccs.State, ccs.City, ccs.County });
-			Assert.Contains("Reno", Geo.GeoInfo.CitiesFor("NV"));
+			Assert.True(WaitFor(() => Geo.GeoInfo.CitiesFor("NV").Contains("Reno")), "the city comes with the looked-up zip");
 		}
 
 		[Fact]

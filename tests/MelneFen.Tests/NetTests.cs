@@ -80,7 +80,7 @@ namespace MelneFen.Tests
 			var ws = new FocusSupportClient.ClientWS("http://" + fx.Server.ServicePath + "/");
 			XElement set = ws.GetFormSetForTarget("loan", true, "11,99");
 			Assert.Equal(new[] { "11", "10" }, set.Elements("Form").Select(f => (string)f.Attribute("number")));
-			Assert.Equal("99", (string)set.Element("notfound").Attribute("number"));
+			Assert.Equal("99", (string)set.Element("notfound").Attribute("Number"));
 
 			var q = new XElement("query", new XAttribute("target", "loan"), new XElement("focus", new XAttribute("setting", "Type"), new XElement("choice", new XAttribute("value", "VA"))));
 			Assert.Equal(new[] { "11" }, ws.FindFocusForms(q).Elements("Form").Select(f => (string)f.Attribute("number")));
