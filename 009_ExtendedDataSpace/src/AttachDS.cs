@@ -88,7 +88,7 @@ using ExtendedDataSpace;
 					DateTime dt;
 					long l = 0;
 					if (long.TryParse (att.ToString (), out l))
-						att = l.FromLong ();
+						att = LongTime.FromLong (l);
 					else if (DateTime.TryParse (att.ToString (), out dt))
 						att = dt;
 					else

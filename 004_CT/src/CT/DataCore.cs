@@ -157,6 +157,7 @@ namespace CT
 		AnyCase = 1UL << 60,
 		AutoPopulate = 1UL << 61,
 		AutoAddChild = 1UL << 62,
+		RawLiteral = 1UL << 63, // SetValueOf "e": the value is set as given
 		// Names that callers use for the same bits
 		None = Dispatch,
 		Default = Dispatch,

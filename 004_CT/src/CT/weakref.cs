@@ -112,7 +112,7 @@ namespace CT
   /// </summary>
   public interface IWimpyTarget
   {
-    bool weak { get; set; }
+    bool weak { get; }
   }
 
 }

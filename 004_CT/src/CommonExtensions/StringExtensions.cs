@@ -16,6 +16,7 @@ namespace CommonExtensions
 		/// </summary>
 		/// <summary>TestSupport.TestAlternate in extension form (006 ListDef calls it so).</summary>
 		public static string TestAlternate(this string path) { return CT.TestSupport.TestAlternate(path); }
+		public static string TestAlternateUrl(this string path) { return CT.TestSupport.TestAlternateUrl(path); }
 
 		public static string RemoveUTF8(this string inpu)
 		{

@@ -14,8 +14,16 @@ namespace BriveRex
 	/// "ns:rest" hands rest to the namespace's provider, and "./" stays on the same object.
 	/// Values and failures are returned, not thrown.
 	/// </summary>
-	public abstract class CTDataProviderBase : ILookupTran, ILookupSymbol, IKeyed
+	public abstract class CTDataProviderBase : ILookupTran, ILookupSymbol, IKeyed, System.ComponentModel.INotifyPropertyChanged
 	{
+		/// <summary>Change notice for bound properties (data spaces shown on screen), kept by the shared event manager.</summary>
+		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
+		{
+			add { PropertyChanges.EventManager.AddListener(this, value); }
+			remove { PropertyChanges.EventManager.RemoveListener(this, value); }
+		}
+		protected void _Raise(string s) { PropertyChanges.EventManager.Fire(this, new System.ComponentModel.PropertyChangedEventArgs(s)); }
+
 		protected abstract object _GetStep(IHandle n, ISymbol s);
 		public abstract object SetStep(ISymbol s, object val, SetFlags flgs);
 		public abstract IListExpr ExtendedStep(string instr, out string outstr);

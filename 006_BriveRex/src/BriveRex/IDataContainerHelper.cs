@@ -53,5 +53,17 @@ namespace BriveRex
 		{
 			return dc != null && dc.TestOnly;
 		}
+
+		/// <summary>The container's data as xml: "norbelor" (minimal) or "full_norbelor".</summary>
+		public static System.Xml.Linq.XElement AsXml(this IDataContainer dc, bool minimal)
+		{
+			return dc?.GetAssoc((IMarkDirty)null, minimal ? "norbelor" : "full_norbelor") as System.Xml.Linq.XElement;
+		}
+
+		/// <summary>The container's journal of changes.</summary>
+		public static System.Xml.Linq.XElement Journal(this IDataContainer dc, IMarkDirty m)
+		{
+			return dc?.GetAssoc(m, "journal") as System.Xml.Linq.XElement;
+		}
 	}
 }

@@ -179,6 +179,7 @@ namespace BriveRex
 			Computed(pull_docbased, compute_docbased);
 			Computed(pull_symbol, m => pull_datacontext.Get(m)?.SymbolFor(MarkDirty.GetHandle(m), pull_about.Get(m)));
 			Computed(pull_datacontext, compute_datacontext);
+			Pulls009();
 		}
 
 		XPullField Field(XPullField f, XmlBinder b)
@@ -226,7 +227,7 @@ namespace BriveRex
 			}
 		}
 		void Changed(object sender, XObjectChangeEventArgs e) { DirtyAll(); }
-		void DirtyAll() { foreach (var p in pulls) p.SetDirty(); }
+		void DirtyAll() { foreach (var p in pulls) p.SetDirty(); PropertyChanges.EventManager.Fire(this, new System.ComponentModel.PropertyChangedEventArgs(null)); }
 
 		/// <summary>An issue shared from outside the folder (a scope or a preset): a copy of it, marked shared.</summary>
 		public XElement Shared
@@ -421,5 +422,30 @@ namespace BriveRex
 		}
 
 		public override string ToString() { return "issue " + UUID.ToString("N") + " about " + About; }
+
+		// Members 009 reads (DataContainer, IssuesDS, StickyDS, IssueContact)
+		public static readonly XmlBinder _attachment = new XmlBinder("attachment");
+		public PullProperty<int?> pull_daysgrace = new PullProperty<int?>();
+		public PullProperty<Issue> pull_groupparent = new PullProperty<Issue>();
+		public PullProperty<Guid> pull_attachmentold = new PullProperty<Guid>();
+		void Pulls009()
+		{
+			Computed(pull_daysgrace, m => { int g; return int.TryParse(_daysgrace.Get(m, this), out g) ? g : (int?)null; });
+			Computed(pull_groupparent, m => ParentHolder(m) as Issue);
+			Computed(pull_attachmentold, m => { Guid g; return Guid.TryParse(_attachment.Get(m, this), out g) ? g : Guid.Empty; });
+		}
+		/// <summary>The attachment an issue of the old style names in its own attribute.</summary>
+		public Guid OldStyleAttachment
+		{
+			get { return pull_attachmentold.Get(); }
+			set { _attachment.Set(this, value == Guid.Empty ? null : value.ToString("N")); }
+		}
+		public string FullComment { get { return pull_fullcomment.Get(); } }
+		public string Description { get { return pull_description.Get(); } }
+		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
+		{
+			add { PropertyChanges.EventManager.AddListener(this, value); }
+			remove { PropertyChanges.EventManager.RemoveListener(this, value); }
+		}
 	}
 }

@@ -69,7 +69,7 @@ namespace BelroRel
         return false;
       if (!(dc.GetKey<long>() > 0))
         return false;
-      if (dc.TestOnly(null))
+      if (IDataContainerHelper.TestOnly(dc, null))
         return false;
       Guid g = dc.GetKey<Guid>();
       if (g == Guid.Empty)

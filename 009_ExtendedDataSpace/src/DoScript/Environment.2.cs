@@ -28,7 +28,7 @@ namespace DoScript {
             object got;
 
             if (o == null) return string.Empty;
-            string sd = this.GetString(o);
+            string sd = GetString(o);
 
             sd = this.Resolver.actualPath(sd);
             if (String.IsNullOrEmpty(sd)) return string.Empty;
@@ -229,7 +229,7 @@ namespace DoScript {
         [BuiltIn]
         public object Strip(object[] actuals) {
             if (actuals.Length < 1) return String.Empty;
-            return this.GetString(actuals[0]).Trim();
+            return GetString(actuals[0]).Trim();
         }
 
         SgmlBlock FindSgml(string name) {

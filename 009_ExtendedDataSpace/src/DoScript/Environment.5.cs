@@ -514,7 +514,7 @@ namespace DoScript
 
 				// Before deferring to the main thread, the session state for the current context
 				// is settled.
-				this.CompensateSession(Context);
+				CompensateSession(Context);
                 TrackedJob.SchedAfter(()=>useenv.EvaluateScript(sg.contents,'i'));
             }
             else
@@ -982,7 +982,7 @@ namespace DoScript
             {
                 Url = u.ToString(),
                 CacheLevel = rl,
-                MaxAge = err_maxage,
+                MaxAge = (int)err_maxage,
                 OnError = (System.Exception ex) =>
                 {
                     RecordError(u, ex);

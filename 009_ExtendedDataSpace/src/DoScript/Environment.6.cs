@@ -395,19 +395,19 @@ namespace DoScript
         /// </summary>
         void passthru(Exception ex)
         {
-            if (OnException != null) vent.CallProto(OnException.name, ex);
+            if (OnException != null) vent.CallProto(OnException.name, new object[] { ex });
         }
         void onstrpassthru(string s)
         {
-            if (OnSuccess != null) vent.CallProto(OnSuccess.name, s);
+            if (OnSuccess != null) vent.CallProto(OnSuccess.name, new object[] { s });
         }
         void onxmlpassthru(XElement s)
         {
-            if (OnSuccess != null) vent.CallProto(OnSuccess.name, s);
+            if (OnSuccess != null) vent.CallProto(OnSuccess.name, new object[] { s });
         }
         void onbytepassthru(byte[] s)
         {
-            if (OnSuccess != null) vent.CallProto(OnSuccess.name, s);
+            if (OnSuccess != null) vent.CallProto(OnSuccess.name, new object[] { s });
         }
 
         public WebHandler(Environment ivent)

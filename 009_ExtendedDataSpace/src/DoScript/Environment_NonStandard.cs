@@ -37,7 +37,7 @@ namespace DoScript
             string src; 
             // The assignment inside the condition sets src only when actuals[0] is non-null. The
             // method returns before src is used otherwise.
-            if (actuals.Length < 1 || actuals[0] == null || string.IsNullOrEmpty(src = this.GetString(actuals[0])))
+            if (actuals.Length < 1 || actuals[0] == null || string.IsNullOrEmpty(src = GetString(actuals[0])))
             {
                 return "ERROR: no source";
             }
@@ -60,12 +60,12 @@ namespace DoScript
 
                 if (optional)
                 {
-                    string s = this.GetString(actuals[2]);
+                    string s = GetString(actuals[2]);
                     // Only "#", "D" and "T" are accepted, and case matters. Without a third
                     // argument the formula compiles as a String.
                     if (s == "#") type = OperandType.Number;
                     else if (s == "D") type = OperandType.Date;
-                    else if (s == "T") type = OperandType.True;
+                    else if (s == "T") type = OperandType.list;
                     else return "ERROR: invalid type flag: " + s;
                 }
             }
@@ -141,13 +141,13 @@ namespace DoScript
         public object FilterExcluding(object[] actuals)
         {
             if (actuals.Length < 1) return string.Empty;
-            string src = this.GetString(actuals[0]);
+            string src = GetString(actuals[0]);
             if (string.IsNullOrEmpty(src)) return src;
 
             string excl = string.Empty;
             if (actuals.Length >= 2)
             {
-                excl = this.GetString(actuals[1]);
+                excl = GetString(actuals[1]);
                 if (excl == null) excl = string.Empty;
             }
 
@@ -191,13 +191,13 @@ namespace DoScript
         public object FilterIncluding(object[] actuals)
         {
             if (actuals.Length < 1) return string.Empty;
-            string src = this.GetString(actuals[0]);
+            string src = GetString(actuals[0]);
             if (string.IsNullOrEmpty(src)) return src;
 
             string incl = string.Empty;
             if (actuals.Length >= 2)
             {
-                incl = this.GetString(actuals[1]);
+                incl = GetString(actuals[1]);
                 if (incl == null) incl = string.Empty;
             }
 
@@ -266,7 +266,7 @@ namespace DoScript
             var now = DateTime.Now;
             if (actuals.Length > 1)
             {
-                now = this.GetDate(actuals[1]);
+                now = GetDate(actuals[1]);
                 // Any date earlier than DateOp.minimumYear is treated as an empty date and gives a
                 // null date result.
                 if (now.Year < DateOp.minimumYear) return nullDt;
@@ -317,13 +317,13 @@ namespace DoScript
         public object GetByteCode(object[] actuals)
         {
             if (actuals.Length < 1) return "ERROR: args";
-            string src = this.GetString(actuals[0]);
+            string src = GetString(actuals[0]);
             if (string.IsNullOrEmpty(src)) return "ERROR: arg1 is blank";
             char outType = ' ';
             string typeIn=null;
             if (actuals.Length > 1)
             {
-                typeIn = this.GetString(actuals[1]);
+                typeIn = GetString(actuals[1]);
                 // If there is a second argument, only its first character sets the output type. A
                 // blank second argument leaves the type as a space.
                 if (typeIn.Length > 0) outType = typeIn[0];
@@ -361,8 +361,8 @@ namespace DoScript
                 return null;
             }
 
-            string nameString = this.GetString(actuals[0]);
-            string outerString = this.GetString(actuals[1]);
+            string nameString = GetString(actuals[0]);
+            string outerString = GetString(actuals[1]);
             string err = null;
             string rets = Dictum.Dictum.Allocate(this.Resolver.OnDebugString, this.Resolver, nameString, outerString, ref err);
             if (err != null)
@@ -386,7 +386,7 @@ namespace DoScript
         public object GetEnv(object[] actuals)
         {
             if (actuals.Length < 1) return null;
-            string src = this.GetString(actuals[0]);
+            string src = GetString(actuals[0]);
             return this[src];
         }
     
@@ -409,7 +409,7 @@ namespace DoScript
                 return this.formclass;
             }
 
-            decimal src = this.GetDecimal(actuals[0]);
+            decimal src = GetDecimal(actuals[0]);
             if (src <= 0M) return null;
             // The argument must be in the range 1 to 2000000000 so Convert.ToInt32 cannot
             // overflow. Fractions are rounded by Convert.ToInt32.
@@ -417,7 +417,7 @@ namespace DoScript
             int n = Convert.ToInt32(src);
             if (actuals.Length > 1)
             {
-                string cont = this.GetString(actuals[1]);
+                string cont = GetString(actuals[1]);
                 if (string.IsNullOrEmpty(cont)) return null;
                 return Extenders.Extension.GetFormClassGeneral(this.fullhandle, n, cont);
             }
@@ -443,7 +443,7 @@ namespace DoScript
             if (actuals.Length < 1) return string.Empty;
             var context = this.Context as CTDataProviderBase;
             if (context == null) return string.Empty;
-            string path = this.GetString(actuals[0]);
+            string path = GetString(actuals[0]);
             var got = CT.ILookupHelper.LookupSymbol(context, path) as SymbolInfo;
             if (got == null) return string.Empty;
             if (got.formula == null) return string.Empty;
@@ -465,12 +465,12 @@ namespace DoScript
             if (actuals.Length < 1) return string.Empty;
             CTDataProviderBase context = this.Context as CTDataProviderBase;
             if (context == null) return string.Empty;
-            string path = this.GetString(actuals[0]);
+            string path = GetString(actuals[0]);
             if (path == null) return null;
             string propname = string.Empty;
             if (actuals.Length > 1)
             {
-                propname = this.GetString(actuals[1]);
+                propname = GetString(actuals[1]);
                 if (propname == null) propname = string.Empty;
             }
 
@@ -545,7 +545,7 @@ namespace DoScript
                 case "idxx":
                     return rr.ToString();
                 case "editable":
-                    return this.YesNo(rr.CanEdit);
+                    return YesNo(rr.CanEdit);
                 case "precision":
                     return rr.FractionLimit.ToString();
                 case "length":
@@ -643,24 +643,24 @@ namespace DoScript
                 this.TypeExtraction(actuals[2], out var isNum, out var isDate);
                 if (isNum)
                 {
-                    decimal actual1 = this.GetDecimal(actuals[0]);
-                    decimal actual2 = this.GetDecimal(actuals[1]);
-                    return this.YesNo(actual1 > actual2);
+                    decimal actual1 = GetDecimal(actuals[0]);
+                    decimal actual2 = GetDecimal(actuals[1]);
+                    return YesNo(actual1 > actual2);
                 }
                 else if (isDate)
                 {
-                    DateTime actual1 = this.GetDate(actuals[0]);
-                    DateTime actual2 = this.GetDate(actuals[1]);
-                    return this.YesNo(actual1 > actual2);
+                    DateTime actual1 = GetDate(actuals[0]);
+                    DateTime actual2 = GetDate(actuals[1]);
+                    return YesNo(actual1 > actual2);
                 }
             }
 
-            string src = this.GetString(actuals[0]);
-            string exp = this.GetString(actuals[1]);
+            string src = GetString(actuals[0]);
+            string exp = GetString(actuals[1]);
             // Without a type flag, or with a flag that is neither numeric nor date, string.Compare
             // is used, which orders by culture and not by number, for example "10" sorts before
             // "9".
-            return this.YesNo(string.Compare(src, exp) > 0);
+            return YesNo(string.Compare(src, exp) > 0);
         }
 
         /// <summary>
@@ -696,7 +696,7 @@ namespace DoScript
             int cut = int.MaxValue;
             if (actuals.Length > 2)
             {
-                string flags = this.GetString(actuals[2]);
+                string flags = GetString(actuals[2]);
                 // The 'i' flag groups all items by key regardless of position, and the 'm' limit
                 // is ignored.
                 if (flags.Contains('i'))
@@ -936,7 +936,7 @@ namespace DoScript
         public object IsBusinessDay(object[] actuals)
         {
             if (actuals.Length < 1) return "arg";
-            DateTime test = this.GetDate(actuals[0]);
+            DateTime test = GetDate(actuals[0]);
             object ctry = this.GetCompany();
 
             // A null or exception value for the company is returned as-is.
@@ -961,7 +961,7 @@ namespace DoScript
         public object FIsFunction(object[] actuals)
         {
             if (actuals.Length < 1) return "arg";
-            string src = this.GetString(actuals[0]);
+            string src = GetString(actuals[0]);
             return this.CallProto(src, null);
         }
 
@@ -1003,19 +1003,19 @@ namespace DoScript
         public object IsType(object[] actuals)
         {
             if (actuals.Length < 2) return "args";
-            string typename = this.GetString(actuals[0]);
+            string typename = GetString(actuals[0]);
             object testme = actuals[1];
             if (testme == null)
             {
                 // A null value counts as a match only for an empty type name.
-                return this.YesNo(string.IsNullOrEmpty(typename));
+                return YesNo(string.IsNullOrEmpty(typename));
             }
 
             // The type lookup ignores case and returns null instead of throwing. Names that cannot
             // be resolved give a message, not "no".
             var tt = System.Type.GetType(typename, false, true);
             if (tt == null) return "unknown type: " + typename;
-            return this.YesNo(tt.IsInstanceOfType(testme));
+            return YesNo(tt.IsInstanceOfType(testme));
         }
 
         /// <summary>
@@ -1053,8 +1053,8 @@ namespace DoScript
             if (actuals[1] == null) return string.Empty;
             try
             {
-                string src = this.GetString(actuals[0]);
-                decimal dd = this.GetDecimal(actuals[1]);
+                string src = GetString(actuals[0]);
+                decimal dd = GetDecimal(actuals[1]);
                 // The count is floored, for example 2.9 takes 2 characters. Non-positive counts
                 // give an empty result and large counts give the whole string.
                 dd = Decimal.Floor(dd);
@@ -1095,23 +1095,23 @@ namespace DoScript
                 this.TypeExtraction(actuals[2], out var isNum, out var isDate);
                 if (isNum)
                 {
-                    decimal actual1 = this.GetDecimal(actuals[0]);
-                    decimal actual2 = this.GetDecimal(actuals[1]);
-                    return this.YesNo(actual1 < actual2);
+                    decimal actual1 = GetDecimal(actuals[0]);
+                    decimal actual2 = GetDecimal(actuals[1]);
+                    return YesNo(actual1 < actual2);
                 }
                 else if (isDate)
                 {
-                    DateTime actual1 = this.GetDate(actuals[0]);
-                    DateTime actual2 = this.GetDate(actuals[1]);
-                    return this.YesNo(actual1 < actual2);
+                    DateTime actual1 = GetDate(actuals[0]);
+                    DateTime actual2 = GetDate(actuals[1]);
+                    return YesNo(actual1 < actual2);
                 }
             }
 
-            string src = this.GetString(actuals[0]);
-            string exp = this.GetString(actuals[1]);
+            string src = GetString(actuals[0]);
+            string exp = GetString(actuals[1]);
             // The same culture-sensitive string fallback as GreaterThan, so numeric strings of
             // different lengths do not compare as numbers.
-            return this.YesNo(string.Compare(src, exp) < 0);
+            return YesNo(string.Compare(src, exp) < 0);
         }
 
         /// <summary>
@@ -1159,7 +1159,7 @@ namespace DoScript
         public object MakeSpec(object[] actuals)
         {
             if (actuals.Length < 2) return string.Empty;
-            string nonval = this.GetString(actuals[0]);
+            string nonval = GetString(actuals[0]);
             if (string.IsNullOrEmpty(nonval)) return string.Empty;
             SymbolInfo sym = null;
             bool testv = false;
@@ -1172,7 +1172,7 @@ namespace DoScript
             {
                 // With three arguments the second is added to the name and the third becomes the
                 // value, which must be non-empty in the same sense as the notempty verb.
-                nonval += this.GetString(val);
+                nonval += GetString(val);
                 val = actuals[2];
                 testv = true;
                 sym = this.Resolver.OnLookupQuestion(null, nonval);
@@ -1235,7 +1235,7 @@ namespace DoScript
         public object MakeLower(object[] actuals)
         {
             if (actuals.Length < 1) return string.Empty;
-            return this.GetString(actuals[0]).ToLower();
+            return GetString(actuals[0]).ToLower();
         }
 
         /// <summary>
@@ -1251,7 +1251,7 @@ namespace DoScript
         public object MakeUpper(object[] actuals)
         {
             if (actuals.Length < 1) return string.Empty;
-            return this.GetString(actuals[0]).ToUpper();
+            return GetString(actuals[0]).ToUpper();
         }
 
         /// <summary>
@@ -1269,7 +1269,7 @@ namespace DoScript
             if (actuals.Length < 1) return null;
             // Every argument is read as a decimal, so non-numeric values count through whatever
             // GetDecimal returns.
-            return actuals.Select(k => this.GetDecimal(k)).Max();
+            return actuals.Select(k => GetDecimal(k)).Max();
         }
 
         /// <summary>
@@ -1285,7 +1285,7 @@ namespace DoScript
         public object MERSCheckDigit(object[] actuals)
         {
             if (actuals.Length < 1) return "args";
-            return GenerateMers(this.GetString(actuals[0]));
+            return GenerateMers(GetString(actuals[0]));
         }
 
         /// <summary>
@@ -1323,7 +1323,7 @@ namespace DoScript
             // as values.
             if (actuals.Length < 1) return new Exception("Please provide a Legal Entity Identifier as arg1");
             // Get the 20 character Lei
-            var lei = this.GetString(actuals[0]);
+            var lei = GetString(actuals[0]);
             if (string.IsNullOrWhiteSpace(lei)) return new Exception("The provided LEI is empty");
             if (!lei.All(char.IsLetterOrDigit)) return new Exception("The provided LEI contains invalid characters. It must be alphanumeric only.");
             // An LEI must be exactly 20 characters. With a loan number of up to 23, the identifier
@@ -1334,7 +1334,7 @@ namespace DoScript
             // Get the optional loan number, if not supplied use the context UUID
             if (actuals.Length > 1)
             {
-                var inputLoanNumber = this.GetString(actuals[1]);
+                var inputLoanNumber = GetString(actuals[1]);
                 if (string.IsNullOrWhiteSpace(inputLoanNumber)) return new Exception("The provided Loan Number is empty.");
                 if (!inputLoanNumber.All(char.IsLetterOrDigit)) return new Exception("The provided Loan Number contains invalid characters. It must be alphanumeric only.");
                 // The 23-character limit matches the length of the UUID-derived loan number built

@@ -619,7 +619,7 @@ namespace Escrow
             // Unchanged values raise no change notification.
             if (d == lowbal) return;
             lowbal = d;
-            RaiseChanged("LowestBalance");
+            _Raise("LowestBalance");
             dinger.Fire();
         }
         List<EscrowProvider> events = new List<EscrowProvider>();
@@ -627,7 +627,7 @@ namespace Escrow
         {
             events = (from x in i
                       select new EscrowProvider(wrapped, x)).ToList();
-            RaiseChanged("Events");
+            _Raise("Events");
             dinger.Fire();
         }
         public List<EscrowProvider> Events { get { return events; } }

@@ -207,7 +207,7 @@ namespace ExtendedDataSpace
                     // Indeterminacy is copied to the caller before the null check so that it is
                     // kept even when no value is found.
                     if ((h != null) && (h.Indeterminate)) cb.Indeterminate = true; if (j == null) return null;
-                    XmlOp yy = Resolver.ToOperand(j, OperandType.Evaluated, wrapped) as XmlOp;
+                    XmlOp yy = Resolver.ToOperand(j, OperandType.xmltype, wrapped) as XmlOp;
                     if ((yy == null) || yy.islowerlimit) return string.Empty;
                     XElement uu = yy.GetContainer();
                     // Page numbers and field ordinals are compared as strings, so "01" does not
@@ -247,11 +247,11 @@ namespace ExtendedDataSpace
 
                 QuickFIC sft = null; List<QuickFIC> ads = new List<QuickFIC>();
                 if (all.Any()) { sft = all.First(); ads = all.Skip(1).ToList(); }
-                var yy = SetValueOf("1/1/startupform", sft?.ToString(), flgsin);
-                var uu = SetValueOf("1/1/AddedForms", string.Join(" ", ads), flgsin);
+                var yy1 = SetValueOf("1/1/startupform", sft?.ToString(), flgsin);
+                var uu1 = SetValueOf("1/1/AddedForms", string.Join(" ", ads), flgsin);
                 // When probing, a change is reported if either of the two underlying writes would
                 // change data.
-                if (probe) return new ProbeResult(wrapped,(yy is ProbeResult pr) && (pr?.willChangeData ?? false) || (uu is ProbeResult uh) && (uh?.willChangeData ?? false));
+                if (probe) return new ProbeResult(wrapped,(yy1 is ProbeResult pr) && (pr?.willChangeData ?? false) || (uu1 is ProbeResult uh) && (uh?.willChangeData ?? false));
                 return wrapped;
             }
             else if ((path != null) && (path.StartsWith("using/")))
@@ -287,7 +287,7 @@ namespace ExtendedDataSpace
             if ((xx == null) && (wh == null)) { return wrapped.SetValueOf(cpath, xx, flgsin); }
             if ((flgsin & SetFlags.RestructOnly) != 0) return wrapped.SetValueOf(cpath, xx, flgsin);
             XElement uu = null;
-            XmlOp yy = Resolver.ToOperand(xx, OperandType.Evaluated, wrapped) as XmlOp;
+            XmlOp yy = Resolver.ToOperand(xx, OperandType.xmltype, wrapped) as XmlOp;
             if ((yy != null) && (!yy.islowerlimit))
             {
                 uu = yy.GetContainer(); if (uu != null) uu = uu.Element("datacapture");

@@ -485,7 +485,7 @@ namespace ExtendedDataSpace {
           }
 
           IListExpr kd = null;
-          var nle = ab.NonLinearExpr(this.MyResolver, ref kd);
+          var nle = ab.NonLinearExpr(this.MyResolver, out kd);
           if (nle != null) {
             // Only one non-linear step is allowed, and only when a linear remainder follows it.
             if (ile != null) break; // non-linear does not support more than one period at a time

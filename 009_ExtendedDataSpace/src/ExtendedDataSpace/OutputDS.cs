@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using CT;
+using CommonExtensions;
 using CTData;
 using Deadlock;
 using Dictum;
@@ -398,7 +399,7 @@ namespace ExtendedDataSpace
 			if(wrapped == null)
 			{
 				// this primarily happens when moving to the toplevel scope in preview mode
-				return new ContainerDS.Sym(null){nm = fpo.ToString()};
+				return new ContainerDS.Sym((ILookupTran)null){nm = fpo.ToString()};
 			}
 			var target = wrapped.Target;
 			if(string.IsNullOrEmpty(target) || fpo.Empty)return new ContainerDS.Sym(wrapped){nm = fpo.ToString()};
@@ -500,7 +501,7 @@ namespace ExtendedDataSpace
 					try
 					{
 						int line = 0;
-						XElement xa = sa.FindExpanded(cc.fpo.ord,cc.fpo.f,cc.fpo.p,ref line);
+						XElement xa = sa.FindExpanded(cc.fpo.ord,cc.fpo.f,cc.fpo.p,out line);
 						// When the local file has no match, no reply is set. That key keeps its
 						// OneShotEvent, and its callers stay indeterminate until ClearXDict fires
 						// and removes it.

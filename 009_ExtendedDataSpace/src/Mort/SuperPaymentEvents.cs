@@ -233,7 +233,7 @@ namespace Mort {
             var fullrate = m.arminfo.Index + m.arminfo.Margin;
             why = RateWhy.AtMarket;
 
-            fullrate = m.arminfo.GetRoundedRate(fullrate);
+            fullrate = m.arminfo.GetRoundedRate(fullrate, null);
             // Ceiling and floor are applied to the rounded market rate before the periodic cap, so
             // the cap limits the step from the current yearlyRate.
             if (fullrate > m.toprate) {

@@ -518,7 +518,7 @@ namespace Norbelor
                 refs = firstpassdata;
             }
             
-            ListOp result = new ListOp();
+            ListOp result = new ListOp(TriState.Constant);
             if (string.IsNullOrEmpty(refs)) ChangeVal(result, SetFlags.Init);
             else
             {
@@ -582,8 +582,8 @@ namespace Norbelor
                     yield return "-" + ctob.SafeSerial;
                 }
             }
-            public Op added = new ListOp();
-            public Op removed = new ListOp();
+            public Op added = new ListOp(TriState.Constant);
+            public Op removed = new ListOp(TriState.Constant);
         }
 
         internal XName ExternalName(bool forelem)
@@ -705,6 +705,34 @@ namespace Norbelor
                 return false;
             }
             return true;
+        }
+            /// <summary>
+        /// Checks a back-reference node ("*sym") against the tag graph ObjNode.CollectBackTaggers
+        /// builds: [0] nodes checked, [1] back references confirmed, [2] missing (the tagger is not
+        /// referred back), [3] extra (referred back without a tag). Each mismatch is told to
+        /// SetResults; fire goes off when there is any.
+        /// </summary>
+        public async Task<int[]> QualityReport(OneShotEvent fire, Dictionary<string, HashSet<string>> backtaggers, Func<string, Task> SetResults)
+        {
+            var ret = new int[4] { 1, 0, 0, 0 };
+            if (Key == null || !Key.StartsWith("*") || vtype != ValueType.Field || owner == null) return ret;
+            HashSet<string> expected;
+            if (backtaggers == null || !backtaggers.TryGetValue(owner.SafeSerial + "/" + Key, out expected)) expected = new HashSet<string>();
+            var lo = valop as ListOp;
+            var actual = new HashSet<string>((lo == null ? new CTDataProviderBase[0] : lo.DataList).Where(b => b != null).Select(b => b.SafeSerial));
+            ret[1] = actual.Count(expected.Contains);
+            foreach (var s in expected.Where(s => !actual.Contains(s)))
+            {
+                ret[2]++;
+                if (SetResults != null) await SetResults(s + " tags " + owner.SafeSerial + " by " + Key.Substring(1) + " without a back reference");
+            }
+            foreach (var s in actual.Where(s => !expected.Contains(s)))
+            {
+                ret[3]++;
+                if (SetResults != null) await SetResults(owner.SafeSerial + "/" + Key + " refers back to " + s + ", which does not tag it");
+            }
+            if (ret[2] + ret[3] > 0 && fire != null) fire.Fire();
+            return ret;
         }
     }
 }

@@ -1159,7 +1159,7 @@ namespace Norbelor
             var loopend = DateTime.Now.AddSeconds(3);
             do
             {
-                using (var sew = new SafeEventWait(false))
+                using (var sew = new SafeEventWait())
                 {
                     var h = new Handle(sew.TrySet, sew.TrySet) { FastChanged = sew.TrySet };
                     foreach (var v in viable)
@@ -1373,7 +1373,7 @@ namespace Norbelor
             switch (qtype)
             {
                 case '+':
-                    if (si.typeofcompare == OperandType.datatype || si.typeofcompare == OperandType.dateonly)
+                    if (si.typeofcompare == OperandType.xmltype || si.typeofcompare == OperandType.dateonly)
                     {
                         // Date and data sums do not add anything up; they return the value on the
                         // first non-null object, or the default when there is none.
@@ -1631,7 +1631,7 @@ namespace Norbelor
                         var mehos = ctxt as CTDataProviderBase;
                         if (mehos == null || expr.expr == null)
                             return new ListOp(TriState.initialstate);
-                        var ans = new ListOp(TriState.lastexpr);
+                        var ans = new ListOp(TriState.Constant);
                         var relitivesrelitives = expr.expr.Eval(notif, mehos);
                         ans.SetList(relitivesrelitives);
                         return ans;

@@ -123,7 +123,7 @@ namespace Norbelor{
 		/// Returns true only when an existing non-null node was found; a node made by tocreate
 		/// still returns false, though retval is set.
 		/// </summary>
-		public bool GetDatNode(string key,out DatNode retval,Func<DatNode> tocreate){
+		public bool GetDatNode(string key,out DatNode retval,Func<DatNode> tocreate=null){
 			retval=null;
 			using(new betterlock(datnodes)){
 				if(datnodes.TryGetValue(key,out retval)&&(retval!=null))
@@ -759,7 +759,7 @@ namespace Norbelor{
 			}
 			// Reading a node still unknown or in its first list pass is an error rather than a
 			// default.
-			if((dn.vtype==DatNode.ValueType.Unknown)||(dn.vtype==DatNode.ValueType.FirstPassList))
+			if((dn.vtype==DatNode.ValueType.Uninit)||(dn.vtype==DatNode.ValueType.FirstPassList))
 				throw new Exception("Accessing a data node before it is fully initialized.");
 			Op o=dn.vtype==DatNode.ValueType.Field?dn.pullf_value.Get(n)
 				:dn.pull_value.Get(n);

@@ -18,7 +18,10 @@ namespace CT
         date,
         list,
         comobject,
-        xmltype
+        xmltype,
+        // Other spellings the callers use
+        Numeric = numeric, Number = numeric, Decimal = numeric, num = numeric, String = stringtype, Char = stringtype,
+        Date = date, dateonly = date, List = list, Xml = xmltype
     }
     /// <summary>
     /// Represents ResolvingLevels type.
@@ -105,7 +108,9 @@ namespace CT
         /// <summary>
         /// Represents an instance of cSense.
         /// </summary>
-        CSense = 3
+        CSense = 3,
+        // The empty (null) state under the names the callers use
+        NULL = Constant, tsNull = Constant, Unknown = Constant, Undetermined = Constant, initialstate = Constant
     }
 
 }

@@ -360,6 +360,8 @@ namespace CT
 			/*binary*/ Permute,
 			/*not used for typing*/ Sort,
 			/*not used for typing*/ Projection, //returns just the data in the indicated question/symbol.
+			// a list of pre-supplied objects, under the names the callers use
+			empty = LoadStatic, xlist = LoadStatic, ObjectList = LoadStatic,
 		};
 
 		public NodeType type = NodeType.Undefined;
