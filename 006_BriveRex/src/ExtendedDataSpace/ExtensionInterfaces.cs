@@ -89,7 +89,7 @@ namespace ExtendedDataSpace
 				foreach (var assy in assies)
 				{
 					if (!assy.GetCustomAttributes(typeof(InitAttribute), false).Any()) continue;
-					foreach (var typo in assy.GetTypes().Where(typo => typo.IsClass))
+					foreach (var typo in assy.LoadableTypes().Where(typo => typo.IsClass))
 					{
 						ProviderAttribute pa = typo.GetCustomAttributes(typeof(ProviderAttribute), false).OfType<ProviderAttribute>().FirstOrDefault();
 						if (pa == null) continue;

@@ -90,3 +90,27 @@ namespace CTData
 		}
 	}
 }
+
+namespace CT
+{
+	public static class AssemblyTypes
+	{
+		/// <summary>
+		/// The assembly's types that load: where some can't (Mono without WPF), the rest, so the
+		/// registration scans (built-ins, data spaces) still find theirs.
+		/// </summary>
+		public static Type[] LoadableTypes(this System.Reflection.Assembly a)
+		{
+			try { return a.GetTypes(); }
+			catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+		}
+
+		/// <summary>A member's attributes of type T; none where the member's own types can't load (Mono without WPF).</summary>
+		public static List<T> LoadableAttributes<T>(this System.Reflection.MemberInfo m)
+		{
+			try { return m.GetCustomAttributes(typeof(T), false).OfType<T>().ToList(); }
+			catch (TypeLoadException) { return new List<T>(); }
+			catch (System.IO.FileNotFoundException) { return new List<T>(); }
+		}
+	}
+}

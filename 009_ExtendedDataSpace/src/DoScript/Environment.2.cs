@@ -282,7 +282,7 @@ namespace DoScript {
                 var asses = AppDomain.CurrentDomain.GetAssemblies().Where(ass => !ass.GlobalAssemblyCache).ToList();
                 foreach (var ass in asses) {
                     if (!ass.GetCustomAttributes(typeof(DoScriptInitAttribute), false).Any()) continue;
-                    foreach (var type in ass.GetTypes().Where(typo => typo.IsClass)) {
+                    foreach (var type in ass.LoadableTypes().Where(typo => typo.IsClass)) {
                         var cm = type.GetCustomAttributes(typeof(CreateManagedAttribute), false).OfType<CreateManagedAttribute>().FirstOrDefault();
                         if (cm != null) {
                             if (cm.ByName != null) {
@@ -301,7 +301,7 @@ namespace DoScript {
                         if (ext == null) continue;
                         var ms = type.GetMethods().ToList();
                         foreach (var m in ms) {
-                            var ba = m.GetCustomAttributes(typeof(BuiltInAttribute),false).OfType<BuiltInAttribute>().ToList();
+                            var ba = m.LoadableAttributes<BuiltInAttribute>();
                             if (!ba.Any()) continue;
                             var mcopy = m;
                             var names = ba.Select(bii => bii.UseName ?? m.Name).Distinct().ToList();
