@@ -13,7 +13,6 @@ namespace MelneFen.Tests
 	[Collection("ServicePath")] // the dictionary lookups stand in the process repository
 	public class DataSpaceTests
 	{
-#if FORMCLASS // 009's folder database and script runtime build once 019 FormClass is in (then drop this guard and run retry.py)
 		// A folder dictionary: the main folder type is the one type derived from 51.$$.
 		const string FolderDict =
 			"<?xml version='1.0'?><datadictionary>" +
@@ -60,8 +59,6 @@ namespace MelneFen.Tests
 			Assert.Equal(new DateTime(2024, 5, 1), Convert.ToDateTime(db2.GetValueOf("AB3")).Date);
 		}
 
-#endif
-
 		// MathLib "Root": C0 + v^(U+1) * (c0 + c1 v + ...) = 0 for the discount factor v; a level
 		// payment loan is -amount + payment * (v + v^2 + ... + v^n).
 		[Fact]
@@ -82,7 +79,6 @@ namespace MelneFen.Tests
 			Assert.Equal(0M, roots.Method.FindRootZeroOne(poly.F));
 		}
 
-#if FORMCLASS
 		// Job 2: a script over a folder: variables, a loop, a condition, a folder value and built-ins.
 		[Fact]
 		public void ScriptRunsOverAFolder()
@@ -111,8 +107,6 @@ namespace MelneFen.Tests
 			System.IO.File.Delete(path);
 			Assert.Null(DoScript.LocalHost.PeekLocalUri(g, true));
 		}
-
-#endif
 
 		// Without a company the calendar falls back to weekdays only.
 		[Fact]
