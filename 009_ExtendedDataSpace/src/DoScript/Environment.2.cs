@@ -28,7 +28,7 @@ namespace DoScript {
             object got;
 
             if (o == null) return string.Empty;
-            string sd = this.GetString(o);
+            string sd = GetString(o);
 
             sd = this.Resolver.actualPath(sd);
             if (String.IsNullOrEmpty(sd)) return string.Empty;
@@ -229,7 +229,7 @@ namespace DoScript {
         [BuiltIn]
         public object Strip(object[] actuals) {
             if (actuals.Length < 1) return String.Empty;
-            return this.GetString(actuals[0]).Trim();
+            return GetString(actuals[0]).Trim();
         }
 
         SgmlBlock FindSgml(string name) {
@@ -282,7 +282,7 @@ namespace DoScript {
                 var asses = AppDomain.CurrentDomain.GetAssemblies().Where(ass => !ass.GlobalAssemblyCache).ToList();
                 foreach (var ass in asses) {
                     if (!ass.GetCustomAttributes(typeof(DoScriptInitAttribute), false).Any()) continue;
-                    foreach (var type in ass.GetTypes().Where(typo => typo.IsClass)) {
+                    foreach (var type in ass.LoadableTypes().Where(typo => typo.IsClass)) {
                         var cm = type.GetCustomAttributes(typeof(CreateManagedAttribute), false).OfType<CreateManagedAttribute>().FirstOrDefault();
                         if (cm != null) {
                             if (cm.ByName != null) {
@@ -301,7 +301,7 @@ namespace DoScript {
                         if (ext == null) continue;
                         var ms = type.GetMethods().ToList();
                         foreach (var m in ms) {
-                            var ba = m.GetCustomAttributes(typeof(BuiltInAttribute),false).OfType<BuiltInAttribute>().ToList();
+                            var ba = m.LoadableAttributes<BuiltInAttribute>();
                             if (!ba.Any()) continue;
                             var mcopy = m;
                             var names = ba.Select(bii => bii.UseName ?? m.Name).Distinct().ToList();
