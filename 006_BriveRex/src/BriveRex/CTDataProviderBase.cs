@@ -296,21 +296,6 @@ namespace BriveRex
 			return new Exception("Empty path");
 		}
 
-		/// <summary>
-		/// Whether the objects along path could be created from here (through PathCreator), ending
-		/// in an object of type tran when one is given: null when they could, else the Exception that
-		/// tells why not. Nothing is created.
-		/// </summary>
-		public Exception TestPath(IHandle h, string path, ITran tran = null)
-		{
-			var pc = PathCreator;
-			if (pc == null) return new Exception("No path creator for " + path);
-			string rest;
-			var lex = ExtendedStep(path, out rest);
-			if (lex == null || !string.IsNullOrEmpty(rest)) return new Exception("Not a path that can be created: " + path);
-			return pc.SimulateExpand(this, lex, tran);
-		}
-
 		public object GetMainValueOf(IHandle h, string path) { return (MyContainer?.MainFolder ?? this).GetValueOf(h, path); }
 		public object SetMainValueOf(string path, object val, SetFlags flgs) { return (MyContainer?.MainFolder ?? this).SetValueOf(path, val, flgs); }
 
