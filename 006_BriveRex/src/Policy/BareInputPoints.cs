@@ -12,7 +12,7 @@ namespace Policy
 	public class BareInputPoints : CT.PropertyNotifier
 	{
 		public BasePolicyDict indict;
-		public const string ipns = "http://schemas.example/2011/inputpoints";
+		public const string ipns = "http://schemas.jaldavel.com/2011/inputpoints";
 		public XDocument ip = null;
 		public Dictionary<string, XElement> blocks = new Dictionary<string, XElement>();
 		public Dictionary<string, XElement> paths = new Dictionary<string, XElement>();
