@@ -63,5 +63,20 @@ namespace MelneFen.Tests
 			Assert.Contains("Version 2", err.Message);
 			Assert.Equal("Old", fx.Server.InputMaps.Map("im2").Element("treemap").Value);
 		}
+
+		/// <summary>
+		/// A UCD submission's print details (DralaLio.r, as UCDPrinter.AllDetails gives them) go into
+		/// the audit record as JSON whose Item3/Item4 the record's view (Printing.UCDMore) shows.
+		/// </summary>
+		[Fact]
+		public void UcdPrintDetailsReadBackFromTheAuditRecord()
+		{
+			var id = Guid.NewGuid().ToString();
+			var text = CTJSON.JSONSerialization.Serialize(new DralaLio.r<string, string, string, bool>("FannieMae UCD Service", "submitted", id, true));
+			var back = (System.Collections.Generic.Dictionary<string, object>)CTJSON.JSONParsing.Parse(text);
+			Assert.Equal("FannieMae UCD Service", back["Item1"]);
+			Assert.Equal(id, back["Item3"]);
+			Assert.Equal(true, back["Item4"]);
+		}
 	}
 }
