@@ -139,7 +139,14 @@ namespace BriveRex
 			return default(T);
 		}
 
-
+		/// <summary>
+		/// Scrolls the list's own ScrollViewer (found once, then kept in cache) to a vertical offset.
+		/// </summary>
+		public static void ScrollVertical(this FrameworkElement list, double offset, ref ScrollViewer cache)
+		{
+			if (cache == null) cache = VisualExtension.VisualDescendantsOrSelf(list).OfType<ScrollViewer>().FirstOrDefault();
+			cache?.ScrollToVerticalOffset(offset);
+		}
 
 	}
 	public static class WindowExtensions

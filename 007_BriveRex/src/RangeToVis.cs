@@ -9,6 +9,7 @@ using CT;
 
 namespace BriveRex
 {
+    using Conversion = System.Convert;
     /// <summary>
     /// Shows an int only when it lies inside an inclusive range given in the parameter as
     /// "min:max". Either bound may be left out.

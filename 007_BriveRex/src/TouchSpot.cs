@@ -88,12 +88,12 @@ namespace BriveRex
             // comments, plus notes for data requirements or delayed review.
             if (tied.All(a => a.pull_satisfied.Get(m) ?? true))
             {
-                if (tied.Any(a => a.pull_hasdatarequirement.Get(m))) clist.Add("Subject to data requirements.");
+                if (tied.Any(a => a.pull_testsabout.Get(m))) clist.Add("Subject to data requirements.");
                 if (tied.Any(a => a.pull_delayed.Get(m) ?? false)) clist.Add("Subject to future review.");
                 return string.Join("\r\n", clist.ToArray());
             }
             // The status line is inserted at index 0, so it comes before the comments.
-            if (tied.Any(a => a.pull_hasdatarequirement.Get(m))) clist.Insert(0, "Data requirements not met.");
+            if (tied.Any(a => a.pull_testsabout.Get(m))) clist.Insert(0, "Data requirements not met.");
             else clist.Insert(0, "Overdue for review.");
             return string.Join("\r\n", clist.ToArray());
         }

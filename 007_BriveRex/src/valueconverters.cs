@@ -12,6 +12,7 @@ using System.Windows.Controls;
 
 namespace BriveRex
 {
+    using Conversion = System.Convert;
     [ValueConversion(typeof(DateTime?), typeof(string))]
     public class DateRelative : IValueConverter
     {

@@ -8,6 +8,12 @@ namespace BriveRex
 	/// </summary>
 	public static class IDataContainerHelper
 	{
+		/// <summary>The container's audit journal (its "journal" value), or null.</summary>
+		public static System.Xml.Linq.XElement Journal(this IDataContainer dc, IHandle h)
+		{
+			return dc?.GetAssoc(h, "journal") as System.Xml.Linq.XElement;
+		}
+
 		public static T GetKey<T>(this IDataContainer dc)
 		{
 			var k = dc?.GetKey(typeof(T));

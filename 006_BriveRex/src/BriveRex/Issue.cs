@@ -91,6 +91,8 @@ namespace BriveRex
 		public PullProperty<bool> pull_issub = new PullProperty<bool>();
 		public PullProperty<bool> pull_groupdef = new PullProperty<bool>();
 		public PullProperty<bool> pull_testsabout = new PullProperty<bool>();
+		/// <summary>Set while the issue has a due date still ahead (null without one).</summary>
+		public PullProperty<bool?> pull_delayed = new PullProperty<bool?>();
 		public PullProperty<bool> pull_needsmyattention = new PullProperty<bool>();
 		public PullProperty<bool> pull_propertieseditable = new PullProperty<bool>();
 		public PullProperty<bool?> pull_satisfied = new PullProperty<bool?>();
@@ -176,6 +178,7 @@ namespace BriveRex
 				if (n == null || !int.TryParse(_daysgrace.Get(m, this), out g)) return null;
 				return n.Value.AddDays(g);
 			});
+			Computed(pull_delayed, m => { var d = pull_due.Get(m); return d == null ? (bool?)null : d.Value > DateTime.Now; });
 			Computed(pull_docbased, compute_docbased);
 			Computed(pull_symbol, m => pull_datacontext.Get(m)?.SymbolFor(MarkDirty.GetHandle(m), pull_about.Get(m)));
 			Computed(pull_datacontext, compute_datacontext);
@@ -270,6 +273,13 @@ namespace BriveRex
 		public string About { get { return pull_about.Get(); } set { pull_about.Set(this, value); } }
 		public string AboutSync { get { return About ?? string.Empty; } }
 		public FormPageOrd AboutAsFPOSync { get { return pull_aboutasfpo.Get(); } }
+		public FormPageOrd AboutAsFPO { get { return AboutAsFPOSync; } }
+		public CTDataProviderBase Context { get { return pull_datacontext.Get(); } }
+		/// <summary>The issue this one is nested in (null for a top issue).</summary>
+		public Issue GroupParent { get { return ParentHolder(null) as Issue; } }
+		public bool GroupDef { get { return pull_groupdef.Get(); } }
+		/// <summary>An issue with no verdict counts as satisfied.</summary>
+		public bool Satisfied { get { return pull_satisfied.Get() ?? true; } }
 		public List<FormPageOrd> FPOsSync { get { return pull_fpos.Get().ToList(); } }
 		public FormPageOrd MainFPO { get { return FPOsSync.FirstOrDefault(); } }
 		public string BaseComment { get { return pull_xbasecomment.Get(); } set { pull_xbasecomment.Set(this, value); } }

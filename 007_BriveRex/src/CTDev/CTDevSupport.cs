@@ -159,5 +159,32 @@ namespace CTDev
 			};
 			w.Show();
 		}
+
+		/// <summary>
+		/// The element of the page's XAML that made the control: the one with its name, else the
+		/// one of its type standing at the same place among the page's controls of that type.
+		/// fpage is the page around the control; le a failure to read the page's XAML.
+		/// </summary>
+		public static System.Xml.Linq.XElement CorrespondingXml(object o, out FormPage fpage, out Exception le)
+		{
+			fpage = null; le = null;
+			var fe = o as DependencyObject;
+			for (var p = fe; p != null && fpage == null; p = LogicalTreeHelper.GetParent(p) ?? (p is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(p) : null))
+				fpage = p as FormPage;
+			if (fpage == null) return null;
+			var top = fpage.ContentAsXml;
+			if (top == null) { le = fpage.LoadError; return null; }
+			var name = (o as FrameworkElement)?.Name;
+			if (!string.IsNullOrEmpty(name))
+				return top.DescendantsAndSelf().FirstOrDefault(x => x.Attributes().Any(a => a.Name.LocalName == "Name" && a.Value == name));
+			var tn = o.GetType().Name;
+			var same = new System.Collections.Generic.List<object>();
+			Action<object> walk = null;
+			walk = d => { if (d.GetType().Name == tn) same.Add(d); if (d is DependencyObject) foreach (var c in LogicalTreeHelper.GetChildren((DependencyObject)d)) walk(c); };
+			walk(fpage.Content ?? fpage);
+			int at = same.IndexOf(o);
+			if (at < 0) return null;
+			return top.DescendantsAndSelf().Where(x => x.Name.LocalName == tn).ElementAtOrDefault(at);
+		}
 	}
 }
