@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using Barcoding;
+using BriveRex;
+using CT;
 using GenCode128;
 using Xunit;
 
@@ -54,6 +58,76 @@ namespace MelneFen.Tests
 			var r = new BarCodeResult();
 			r.SetWidths(new[] { 2, 1, 0, 3, 4, 0 });
 			Assert.Equal(new[] { 2, 4, 4 }, r.barwidths);
+		}
+		class Loan : CTDataProviderBase
+		{
+			public Dictionary<string, object> data = new Dictionary<string, object>();
+			protected override object _GetStep(IHandle n, ISymbol s) { object v; return data.TryGetValue(s.SName, out v) ? v : null; }
+			public override object SetStep(ISymbol s, object val, SetFlags flgs) { data[s.SName] = val; return this; }
+			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : null; }
+			public override object SetValueOf(string path, object val, SetFlags flgs) { data[path] = val; return this; }
+			public override ISymbol LookupSymbol(IHandle h, string s) { return null; }
+			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
+			public override ITran LookupTran(string s) { return null; }
+			public override ITran MyType { get { return null; } }
+			public override IDataContainer MyContainer { get { return null; } }
+			public override object MyResolver { get { return null; } }
+			public override string Target { get { return "loan"; } }
+			public override IPathCreator PathCreator { get { return null; } }
+			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
+			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
+			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override void RemoveHandlers(params Action[] handlers) { }
+		}
+
+		[Fact]
+		public void TailorPatternWritesAndReadsBackAShape()
+		{
+			// quarterly payments from March: March, June, September, December are scheduled
+			var loan = new Loan();
+			loan.data["CT702"] = new DateTime(2020, 3, 1);
+			loan.data["CT92"] = 4;
+			loan.data["CT13615"] = "";
+			var p = new TailorPattern { Context = loan };
+			Assert.Equal("", p.PaymentShape);
+			Assert.True(p.Months.All(m => m.IsAmortized));
+			Assert.Equal(new[] { 3, 6, 9, 12 }, p.Months.Where(m => m.Scheduled).Select(m => m.MonthNum));
+			p.Months[5].IsSkip = true; // June, the second payment of the year
+			var shape = XElement.Parse((string)loan.data["CT13615"]);
+			Assert.Equal(new[] { "normal", "skip", "normal", "normal" }, shape.Element("repeat").Elements("pmt").Select(x => (string)x.Attribute("type")));
+			// five payments: one whole year repeated, then the first payment again, then normal
+			p.RepeatUntil = 5;
+			shape = XElement.Parse((string)loan.data["CT13615"]);
+			Assert.Equal("1", (string)shape.Element("repeat").Attribute("times"));
+			var again = new TailorPattern { Context = loan };
+			Assert.NotNull(again.PaymentShape);
+			Assert.Equal(5, again.RepeatUntil);
+			Assert.True(again.Months[5].IsSkip && again.Months[2].IsAmortized);
+			// a shape it cannot show gives all normal months
+			loan.data["CT13615"] = "<shape><pmt type='set' increase='5'/></shape>";
+			Assert.True(new TailorPattern { Context = loan }.Months.All(m => m.IsAmortized));
+		}
+
+		class Field { public int X { get; set; } }
+
+		[Fact]
+		public void ValueGrouperShowsTheCommonValueAndWritesAll()
+		{
+			var a = new Field { X = 3 }; var b = new Field { X = 3 };
+			var g = new ValueGrouper("X");
+			g.Add(a); g.Add(b);
+			// Out reads the cached value (worked out in the background), so each check settles it first
+			Func<object> settled = () => CoreTests.Settle(g.pull_out.Get);
+			Assert.Equal(3, settled());
+			b.X = 4;
+			g.pull_out.SetDirty();
+			Assert.Null(settled());
+			g.Out = 7;
+			Assert.Equal(new[] { 7, 7 }, new[] { a.X, b.X });
+			Assert.Equal(7, settled());
+			g.Out = null; // a value type takes its default
+			Assert.Equal(0, a.X);
 		}
 	}
 }
