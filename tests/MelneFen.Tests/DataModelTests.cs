@@ -10,6 +10,7 @@ using CT;
 using CTData;
 using ExtendedDataSpace;
 using Policy;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -19,7 +20,7 @@ namespace MelneFen.Tests
 	public class DataModelTests : IClassFixture<LocalServerFixture>
 	{
 		readonly LocalServerFixture fx;
-		public DataModelTests(LocalServerFixture f) { fx = f; }
+		public DataModelTests(LocalServerFixture f) { fx = f; Values.EditPoint.ServicePath = f.Server.ServicePath; }
 
 		/// <summary>A folder object of a test container: fields by symbol name, every symbol editable.</summary>
 		class Folder : CTDataProviderBase
@@ -103,10 +104,35 @@ namespace MelneFen.Tests
 			try { return f(); } finally { WebRequest.DefaultWebProxy = was; }
 		}
 
+		/// <summary>Puts a file under the local server's root (the static host).</summary>
+		void Serve(string path, XElement x)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(fx.Root, path)));
+			x.Save(Path.Combine(fx.Root, path));
+		}
+		static Repository TargetInfo()
+		{
+			var t = new Repository();
+			t.SetValue("Target", "loan");
+			return t;
+		}
+
 		static bool WaitFor(Func<bool> done)
 		{
 			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
 			return done();
+		}
+		/// <summary>Reads through a fresh handle until the answer is no longer indeterminate.</summary>
+		static T Settled<T>(Func<Handle, T> f)
+		{
+			for (int i = 0; i < 200; i++)
+			{
+				var h = new Handle(MarkDirty.DoNothing) { Ready = MarkDirty.DoNothing };
+				var v = f(h);
+				if (!h.Indeterminate) return v;
+				Thread.Sleep(50);
+			}
+			throw new TimeoutException();
 		}
 		static XElement Preset(string u, string v, params XElement[] whens)
 		{
@@ -223,6 +249,84 @@ namespace MelneFen.Tests
 			Assert.Equal("Name", (string)dna.Lookup(6).Attribute("prompt"));
 			Assert.Null(dna.Lookup(8));
 			Assert.False(TorraVio.DnaDocument.Usable(dna.Lookup(7)));
+		}
+
+		[Fact]
+		public void IssuesTroubleTheirFormsAndMakeTheFoldersTodo()
+		{
+			var folder = NewFolder();
+			folder.data["CT5"] = "";
+			folder.container.SetAssoc("issues", new XElement("issues", new XElement("issue", new XAttribute("uuid", Guid.NewGuid().ToString("N")),
+				new XAttribute("about", "CT5"), new XAttribute("required", "True"), new XAttribute("forms", "12/1/x"), new XAttribute("description", "Name"))));
+			Serve("loan/smartdata.xml", new XElement("smartdata"));
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+			var im = new IssuesManager { MyContainer = folder.container };
+
+			Assert.Equal(TroubleCode.Error, ThroughLocalServer(() => Settled(h => im.Interrogate(h, folder, 12))));
+			Assert.Equal(TroubleCode.None, Settled(h => im.Interrogate(h, folder, 13)));
+
+			var made = im.CreateNewIssue("forms:14/1/y", "Sign the form", null).Result;
+			// an issue's sync accessors answer the last computed value, so a fresh issue shows on a later call
+			Assert.True(WaitFor(() => im.ConnectedToForm(14, 0, null).Result.SequenceEqual(new[] { made })));
+
+			var todo = Settled(h => im.TodoJSON(h, Guid.NewGuid(), "loan"));
+			Assert.Equal("ann", todo.company);
+			Assert.Equal(new[] { "Name", null }, todo.issues.Select(i => i.description));
+			Assert.Equal(new[] { "", "Sign the form" }, todo.issues.Select(i => i.comment));
+		}
+
+		[Fact]
+		public void GeoKnowsStatesAndCountiesAndAZipLookupAddsItsCity()
+		{
+			Serve("resource/counties.xml", new XElement("states",
+				new XElement("state", new XAttribute("abbrev", "NV"), new XAttribute("full", "Nevada"), new XElement("c", "Washoe"), new XElement("c", "Clark")),
+				new XElement("state", new XAttribute("abbrev", "GU"), new XAttribute("full", "Guam"))));
+			Serve("zips.xml", new XElement("zips", new XElement("zip", new XAttribute("code", "89501"), new XAttribute("State", "NV"), new XAttribute("City", "RENO"), new XAttribute("County", "WASHOE"))));
+
+			Assert.True(ThroughLocalServer(() => WaitFor(() => Geo.GeoInfo.GetStates(null).Any())));
+			Assert.Equal(new[] { "NV" }, Geo.GeoInfo.GetStates(null)); // a state without counties is named but not offered
+			Assert.Equal("Guam", Geo.GeoInfo.GetFullStateName(null, "GU"));
+			Assert.Equal(new[] { "Washoe", "Clark" }, Geo.GeoInfo.CountiesFor(null, "NV"));
+
+			var told = new ManualResetEventSlim();
+			Assert.Null(ZipCodes.ZipStore.FindZip(told.Set, 89501)); // asked of the zip service after 300 ms
+			Assert.True(told.Wait(TimeSpan.FromSeconds(10)));
+			var ccs = ZipCodes.ZipStore.FindZip(null, 89501);
+			Assert.Equal(new[] { "NV", "Reno", "Washoe" }, new[] { ccs.State, ccs.City, ccs.County });
+			Assert.Contains("Reno", Geo.GeoInfo.CitiesFor("NV"));
+		}
+
+		[Fact]
+		public void DataInitIsLoadedOnceForTheTarget()
+		{
+			Serve("loan/datainit.xml", new XElement("datainit", new XElement("init", new XAttribute("path", "MF1/*CT20"), new XAttribute("title", "Agents")),
+				new XElement("init", new XAttribute("path", "MF1/CT30"))));
+			var folder = NewFolder();
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+
+			var di = ThroughLocalServer(() =>
+			{
+				var d = DataInit.FindOrCreateDataInit(null, folder);
+				WaitFor(() => d.Loaded);
+				return d;
+			});
+			Assert.Same(di, DataInit.FindOrCreateDataInit(null, folder));
+			Assert.Equal("MF1/*CT20", di.bytitle["Agents"].Path);
+			Assert.Equal("MF1/CT30", di.bytitle["MF1/CT30"].Title); // a case without a title goes by its path
+		}
+
+		[Fact]
+		public void SmartDataOfASchemeIsLookedUpForTheCompany()
+		{
+			Guid scheme = Guid.NewGuid(), item = Guid.NewGuid(), old = Guid.NewGuid(), other = Guid.NewGuid();
+			Func<Guid, string, DateTime, JObject> entry = (id, owner, end) => new JObject { ["uuid"] = id.ToString(), ["scheme"] = scheme.ToString(), ["owner"] = owner,
+				["descr"] = "entry " + id, ["begin"] = "2001-01-02T00:00:00", ["end"] = end.ToString("s"), ["blob"] = "<cvagent/>" };
+			File.WriteAllText(Path.Combine(fx.Root, "smartdata.json"), new JArray(entry(item, "ann", DateTime.Now.AddYears(1)), entry(old, "ann", DateTime.Now.AddDays(-2)),
+				entry(other, "bob", DateTime.Now.AddYears(1))).ToString());
+
+			var found = ThroughLocalServer(() => Settled(h => SmartItems.LookupShallow(h, new List<Guid> { scheme }, "ann")));
+			Assert.Equal(new[] { item }, found.Select(i => i.uuid)); // in effect and the company's own
+			Assert.Equal(2, SmartItems.LookupShallow(null, new List<Guid> { scheme }, "ann", false).Count);
 		}
 	}
 }
