@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Xps.Packaging;
+using System.Xml.Linq;
 using CT;
 using Deadlock;
 
@@ -81,6 +83,28 @@ namespace BriveRex
 			try { d.xps.Close(); } catch { }
 		}
 
+		/// <summary>
+		/// Page count and first page size read from the package's XML parts (no WPF objects, so it
+		/// runs on any thread).
+		/// </summary>
+		static void Measure(DocInstance d)
+		{
+			var parts = d.package.GetParts().ToList();
+			Func<string, XElement> first = ct =>
+			{
+				var part = parts.FirstOrDefault(p => p.ContentType == ct);
+				if (part == null) return null;
+				using (var st = part.GetStream()) return XElement.Load(st);
+			};
+			var fd = first("application/vnd.ms-package.xps-fixeddocument+xml");
+			if (fd != null) d.PageCount = fd.Elements().Count(e => e.Name.LocalName == "PageContent");
+			var fp = first("application/vnd.ms-package.xps-fixedpage+xml");
+			double w, h;
+			if (fp != null && double.TryParse((string)fp.Attribute("Width"), NumberStyles.Float, CultureInfo.InvariantCulture, out w)
+				&& double.TryParse((string)fp.Attribute("Height"), NumberStyles.Float, CultureInfo.InvariantCulture, out h))
+			{ d.PageWidth = w; d.PageHeight = h; }
+		}
+
 		static XpsDoc Load(Uri u)
 		{
 			DocInstance d;
@@ -102,13 +126,7 @@ namespace BriveRex
 				}
 				PackageStore.AddPackage(u, pack);
 				d.xps = new XpsDocument(pack, CompressionOption.NotCompressed, u.AbsoluteUri);
-				var fd = d.xps.GetFixedDocumentSequence()?.References.FirstOrDefault()?.GetDocument(false);
-				if (fd != null)
-				{
-					d.PageCount = fd.Pages.Count;
-					var first = fd.Pages.FirstOrDefault()?.GetPageRoot(false);
-					if (first != null) { d.PageWidth = first.Width; d.PageHeight = first.Height; }
-				}
+				Measure(d);
 				docs[u] = d;
 			}
 			return new XpsDoc(d.xps);
