@@ -129,5 +129,19 @@ namespace MelneFen.Tests
 			g.Out = null; // a value type takes its default
 			Assert.Equal(0, a.X);
 		}
+
+		[Fact]
+		public void HighlighterHoldsOneKey()
+		{
+			var h = new Highlighter();
+			Assert.True(h[null]); // nothing highlighted
+			h["a"] = true;
+			h["b"] = false; // not the current key: no change
+			Assert.True(h["a"]);
+			h["b"] = true; // moves the highlight
+			Assert.False(h["a"]);
+			h["b"] = false;
+			Assert.True(h[null]);
+		}
 	}
 }
