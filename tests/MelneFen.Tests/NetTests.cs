@@ -12,6 +12,25 @@ using Xunit;
 // The program keeps process-wide state (ServicePath, the web proxy, the repository, MTWaits): test classes run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Method)] sealed class ModuleInitializerAttribute : Attribute { } }
+
+namespace MelneFen.Tests
+{
+	static class TestProcess
+	{
+		/// <summary>Setting EditPoint.ServicePath saves the user settings, which Mono keeps under $XDG_DATA_HOME
+		/// (else ~/.local/share, shared by every checkout on the machine): each run starts on an empty
+		/// folder beside the test assembly instead.</summary>
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void OwnUserSettings()
+		{
+			string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "usersettings");
+			try { Directory.Delete(dir, true); } catch { }
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+		}
+	}
+}
+
 namespace MelneFen.Tests
 {
 	/// <summary>The local replacement server on a temporary folder, trusted by its certificate.</summary>
@@ -287,8 +306,11 @@ namespace MelneFen.Tests
 			bb.JustSeeds = true;
 			Assert.Equal("1:Seedling", Until(() => Names(bb), n => n == "1:Seedling"));
 
+			// FinishCheckout sets Data before Loaded and CheckedOutBy, then raises DataReady: wait for that.
+			var ready = new ManualResetEventSlim();
+			adams.DataReady += x => ready.Set();
 			bb.CheckOut(adams, false);
-			Until(() => adams.Data, d => d != null);
+			Assert.True(ready.Wait(20000));
 			Assert.Equal(srv.Accounts.Single(a => a.login == "dan@example.com").id, stored.checkedOutBy);
 			adams.Data.Element("fields").SetAttributeValue("CT9813", "720");
 			await adams.CheckInTaskAsync(true);

@@ -573,7 +573,9 @@ namespace BankBoxPortal
 		
 		private int ByActionDateThenName (Folder a, Folder b) {
 			if (a == b) return 0;
-			var h = pull_filteredfolders;
+			// The comparers run inside compute_filteredfolders: the list being computed is the
+			// dependent (only a computing property may be marked indeterminate).
+			var h = pull_filteredfolders.pull_datalist;
 			// A loaded folder always sorts ahead of one that is not loaded. Among folders without
 			// a next action, the missing date counts as MaxValue, so they sort last before the tie
 			// on name.
@@ -588,7 +590,7 @@ namespace BankBoxPortal
 		
 		private int ByName (Folder a, Folder b) {
 			if (a == b) return 0;
-			var h = pull_filteredfolders;
+			var h = pull_filteredfolders.pull_datalist;
 			if (a.pull_loaded.Get(h)) return -1;
 			if (b.pull_loaded.Get(h)) return 1;
 			return string.Compare(a.pullf_name.Get(h), b.pullf_name.Get(h));
