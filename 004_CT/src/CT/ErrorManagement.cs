@@ -68,7 +68,6 @@ namespace CT
 		public static void LogToDebugger(int level, string category, string msg)
 		{
 			if (Debugger.IsLogging()) Debugger.Log(level, category, msg + "\r\n");
-			WriteToLog(category + ": " + msg);
 		}
 
 		/// <summary>

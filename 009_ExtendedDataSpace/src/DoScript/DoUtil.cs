@@ -101,8 +101,18 @@ namespace CT
 		/// </summary>
 		public static Type[] LoadableTypes(this System.Reflection.Assembly a)
 		{
-			try { return a.GetTypes(); }
-			catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+			Type[] all;
+			try { all = a.GetTypes(); }
+			catch (System.Reflection.ReflectionTypeLoadException e) { all = e.Types.Where(t => t != null).ToArray(); }
+			return all.Where(AttributesLoad).ToArray();
+		}
+
+		/// <summary>Whether the type's own attributes load (a WPF attribute doesn't under Mono).</summary>
+		static bool AttributesLoad(Type t)
+		{
+			try { t.GetCustomAttributes(false); return true; }
+			catch (TypeLoadException) { return false; }
+			catch (System.IO.FileNotFoundException) { return false; }
 		}
 
 		/// <summary>A member's attributes of type T; none where the member's own types can't load (Mono without WPF).</summary>
