@@ -20,7 +20,7 @@ namespace CommonExtensions
 			return Convert.ToInt64(total);
 		}
 
-		public static DateTime FromLong(long l)
+		public static DateTime FromLong(this long l)
 		{
 			// A negative value, which includes the -1 from ToLongTime, maps to DateTime.MinValue.
 			if (l < 0) return DateTime.MinValue;     // easier to deal with than -1 returned for convenience

@@ -39,6 +39,11 @@ namespace AttachmentManager
 			}
 			return null;
 		}
+		/// <summary>A login on the portal yields a web client: the client is computed again.</summary>
+		void c_LoginSucceeded(object sender, EventArgs e)
+		{
+			pull_webclient.SetDirty();
+		}
 		PullCollection<Attachment> pull_urchins = new PullCollection<Attachment>();
 		PullProperty<Guid> pull_currentid = new PullProperty<Guid>();
 		PullProperty<CTDataProviderBase> pull_db = new PullProperty<CTDataProviderBase>();

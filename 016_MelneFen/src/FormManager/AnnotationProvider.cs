@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using CT;
-using CTData.Collateral;
 using CTData;
 using System.Xml.Linq;
-using CTData.Potential;
 using System.Windows;
 using System.Windows.Controls;
-using CTData.US;
-using FormClass.US;
-using Printing;
 using System.Windows.Markup;
 using System.IO.Packaging;
 

@@ -918,6 +918,15 @@ namespace FormManager
           }
           return bv;
         }
+        /// <summary>
+        /// Corrects the form when it can be corrected, else prepares it; false (with
+        /// LastPrepareCorrectError) when refused. The new image arrives through FinishedPrepareCorrect.
+        /// </summary>
+        public bool PrepareCorrect()
+        {
+          if (pull_cancorrect.Get(null)) return CorrectForm(null, CompleteCorrectFlags.Execute);
+          return CompleteForm(null, CompleteCorrectFlags.Execute);
+        }
         public void CorrectForm(CompleteCorrectFlags flg)
         {
           // As with completion, work started from the UI thread is moved to a background job and

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using BriveRex;
 using Policy;
-using FocusObjects;
 using CT;
 using FormClass;
 
