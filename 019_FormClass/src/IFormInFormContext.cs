@@ -99,6 +99,22 @@ namespace FormClass {
 		Shredded,
 		Finishing,
 		Correcting,
-		LiveCorrected
+		LiveCorrected,
+		// the states of the form manager's workflow (016 FormManager)
+		Unknown,
+		Worksheet,
+		Bug,
+		Skip,
+		NotIssued,
+		Retired,
+		Printed,
+		Completed,
+		Requires,
+		InWork,
+		Context,
+		Prepared,
+		Confirmed,
+		NotStarted,
+		Signed
 	}
 } // end of namespace FormClass

@@ -108,6 +108,11 @@ namespace BriveRex
 		public PullProperty<todoinfo> pull_docbased = new PullProperty<todoinfo>();
 		public PullProperty<ISymbol> pull_symbol = new PullProperty<ISymbol>();
 		public PullProperty<CTDataProviderBase> pull_datacontext = new PullProperty<CTDataProviderBase>();
+		/// <summary>Dismissed: satisfied, released or waived, so it no longer holds a form back.</summary>
+		public PullProperty<bool> pull_dismissed = new PullProperty<bool>();
+		/// <summary>About a difference between the data and a form's image (about "diff:...").</summary>
+		public PullProperty<bool> pull_isdifference = new PullProperty<bool>();
+		public PullProperty<bool> pull_allowprep = new PullProperty<bool>();
 
 		public Issue(IssuesManager m)
 		{
@@ -156,6 +161,9 @@ namespace BriveRex
 			Computed(pull_testsabout, m => pull_required.Get(m) || pull_match.Get(m) != null || _minval.Get(m, this) != null || _maxval.Get(m, this) != null);
 			Computed(pull_satisfied, compute_satisfied);
 			Computed(pull_trouble, compute_trouble);
+			Computed(pull_dismissed, m => { var t = pull_trouble.Get(m); return t == TroubleCode.None || t == TroubleCode.Waived; });
+			Computed(pull_isdifference, m => (pull_about.Get(m) ?? string.Empty).StartsWith("diff:"));
+			Computed(pull_allowprep, m => !_noprep.Get(m, this));
 			Computed(pull_needsmyattention, m => pull_satisfied.Get(m) != true && !pull_archived.Get(m) && !pull_markedtorelease.Get(m));
 			Computed(pull_aboutasfpo, m => AboutFPO(pull_about.Get(m)));
 			Computed(pull_fpos, compute_fpos);

@@ -31,6 +31,7 @@ namespace AttachmentManager
 			pullf_snapshot.MainThreadNotify = () => { _Raise("Snapshot"); };
 			pull_modifydate.generate = m => TimeStamp > 0 ? TimeStamp.FromLong() : (DateTime?)null;
 			pull_signshot.generate = compute_signshot;
+			pull_trouble.generate = m => Status == "NeedSig" ? TroubleCode.Warning : TroubleCode.None;
 		}
 
 		public Attachment(Form f, string title, AttachmentManager am) : this(f == null ? 0 : f.Number, title, am)
@@ -140,7 +141,9 @@ namespace AttachmentManager
 			var p = LiveParent;
 			return p == null ? -1 : p.IndexInHistory(g);
 		}
-		public TroubleCode Trouble { get { return TroubleCode.None; } }
+		/// <summary>Signatures still to collect on the image call for attention (Warning).</summary>
+		public PullProperty<TroubleCode> pull_trouble = new PullProperty<TroubleCode>();
+		public TroubleCode Trouble { get { return pull_trouble.Get(); } }
 		public string Watermark { get { return GetWatermark(null); } }
 		public string ExplainWatermark { get { return Revoked ? "A later image of this form replaces this one." : null; } }
 		public string GetWatermark(IMarkDirty m) { return Revoked ? "Superseded" : null; }

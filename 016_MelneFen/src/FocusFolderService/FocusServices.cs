@@ -64,6 +64,7 @@ namespace FormManager
   /// </summary>
   public enum CompleteCorrectFlags
   {
+    None = 0,
     Execute = 0,
     OmitConfirmation = 1,
     TestOnly=2,

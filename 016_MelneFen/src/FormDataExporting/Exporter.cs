@@ -230,7 +230,7 @@ namespace FormDataExporting
                 // each comparison. A missing or invalid value counts as 0.
                 x.AddAnnotation(pgo = new SearchAssist.PgOrder(po));
             }
-            return pgo.po;
+            return pgo.Position;
         }
         /// <summary>
         /// Subtraction is safe for ordinal-sized values but would overflow near int limits.
@@ -418,7 +418,7 @@ namespace FormDataExporting
 	                var one = new ByPage() { pg = j };
 	                foreach (var s_c in si.namegroups.Keys)
 	                {
-	                    var js = si.Find(s_c, Form, j, ref po);
+	                    var js = si.Find(s_c, Form, j, out po);
 	                    js.SetAttributeValue("key", s_c);
 	                    one.controls.Add(js);
 	                }

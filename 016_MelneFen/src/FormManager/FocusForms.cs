@@ -840,7 +840,7 @@ namespace FormManager
 			var r = NewReuse(h, form, b);
 			// While the form is still loading, or no instance could be built, the result is marked
 			// indeterminate so callers can retry.
-			if (form.compute_mystate(h) != FormClass.Form.LoadState.Completed || r == null) return CT.IMarkDirtyExtensions.Indet(h, r);
+			if (form.compute_mystate(h) != FormClass.Form.LoadState.Loaded || r == null) return CT.IMarkDirtyExtensions.Indet(h, r);
 			return r;
 		}
 

@@ -93,7 +93,7 @@ namespace FormManager
           if (f == null) return null;
           // A paper size is only produced for a fully loaded form with a ticket. Otherwise the
           // result is null.
-          if (!(f.compute_mystate(m) == Form.LoadState.Good)) return null;
+          if (!(f.compute_mystate(m) == Form.LoadState.Loaded)) return null;
           var ticket = f.pull_myticket.Get(m);
           if (ticket == null) return null;
           return Form.sizetouse(ticket);
@@ -321,7 +321,7 @@ namespace FormManager
           if (nug == null) return null;
           var mystate = nug.compute_mystate(m);
           // The plain "Form N" title is used until the form has loaded and has a title template.
-          if (mystate != Form.LoadState.Good) return "Form " + nug.Number;
+          if (mystate != Form.LoadState.Loaded) return "Form " + nug.Number;
           string ts = nug.pull_name.Get(m);
           if (string.IsNullOrEmpty(ts)) return "Form " + nug.Number;
           return Form.EvaluateFormTitle(m, ts, Context);
@@ -858,7 +858,7 @@ namespace FormManager
           var l = pull_prepare.Get(m).ToList();
           if (!l.Any()) return lios;
           var pi = l.First();
-          pi.AssertIssues(m, CompleteCorrectFlags.SilentTest, lios);
+          pi.AssertIssues(m, CompleteCorrectFlags.TestOnly, lios);
           return lios;
         }
         /// <summary>
@@ -896,7 +896,7 @@ namespace FormManager
             if (diff == "0")
             {
               if ((flg & CompleteCorrectFlags.TestOnly) != 0) return PrepareItem.Failing("There are no changes to this form that require correction.", flg, this);
-              if (Repository.InProcess.Call("Message.Show3", "This form does not appear to contain any changes. Are you sure you want to continue correcting it?", "CONFIRM", "Yn") != "Yes") return false;
+              if (Repository.InProcess.Call<string, string, string, string>("Message.Show3", "This form does not appear to contain any changes. Are you sure you want to continue correcting it?", "CONFIRM", "Yn") != "Yes") return false;
             }
           }
           // Without an attachment the edit and change checks are skipped entirely. Only the

@@ -68,7 +68,7 @@ namespace FormManager
 
       var acts = under.ConvertToList(under.GetValueOf(CT.MarkDirty.GetHandle(m), filterizer));
       if (acts == null || acts.Length < 2) return acts;
-      var glist = new CT.ListExpr { type = CT.ListExpr.NodeType.EnumItems, args = new CT.ListExpr.ObjectList(acts) };
+      var glist = new CT.ListExpr { type = CT.ListExpr.NodeType.LoadStatic, args = new CT.ListExpr.ObjectList(acts) };
       var sorter = CT.ILookupHelper.LookupSymbol(under, "$$148") as CT.SymbolInfo;
       var tsort = new CT.ListExpr { type = CT.ListExpr.NodeType.Sort, args = new CT.ListExpr.SortArgs(sorter, true)
                                         { },
