@@ -481,6 +481,8 @@ namespace MelneFen
             // this function this point only knows how to recreate an in-memory form from the XML.
 
             IDocSpotExtender.DeserializeDNA = DeserializeDNA;
+            // the DNA document these hooks read (the process repository's "dna"); it loads once the Target is known
+            new dna { TargetRepository = Repository.InProcess };
 
             // Must be done after repository established for this thread.
 

@@ -57,3 +57,31 @@ namespace MelneFen.Tests
 		}
 	}
 }
+
+namespace MelneFen.Tests
+{
+	/// <summary>The issue rules the form manager's prepare step (PrepareItem.AssertIssues) rests on.</summary>
+	public class FormWorkflowIssueTests
+	{
+		[Fact]
+		public void OnlyUnresolvedIssuesHoldAFormBackAndDifferencesAreToldApart()
+		{
+			var done = new BriveRex.Issue(null, System.Xml.Linq.XElement.Parse("<issue about='diff:12' satisfied='true'/>"));
+			var open = new BriveRex.Issue(null, System.Xml.Linq.XElement.Parse("<issue about='forms:12/1/x' required='true' noprep='true'/>"));
+			Assert.Equal(new[] { true, true, true }, Settled(h => new[] { done.pull_dismissed.Get(h), done.pull_isdifference.Get(h), done.pull_allowprep.Get(h) }));
+			Assert.Equal(new[] { false, false, false }, Settled(h => new[] { open.pull_dismissed.Get(h), open.pull_isdifference.Get(h), open.pull_allowprep.Get(h) }));
+		}
+
+		static T Settled<T>(Func<CT.Handle, T> f)
+		{
+			for (int i = 0; i < 200; i++)
+			{
+				var h = new CT.Handle(CT.MarkDirty.DoNothing) { Ready = CT.MarkDirty.DoNothing };
+				var v = f(h);
+				if (!h.Indeterminate) return v;
+				System.Threading.Thread.Sleep(50);
+			}
+			throw new TimeoutException();
+		}
+	}
+}
