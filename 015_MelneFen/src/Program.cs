@@ -20,7 +20,7 @@ namespace MelneFen
 
 		public static void Exit(int code)
 		{
-			Environment.Exit(code);
+			System.Environment.Exit(code);
 		}
 
 		internal static string GetAppNameSpace()

@@ -45,7 +45,7 @@ public partial class Debugger
 	/// <summary>
 	/// When the checkbox is ticked, list operands on the stack are replaced by fresh ListOp copies
 	/// holding their evaluated items. The original ops on the evaluator's stack are never modified.
-	/// Decoll lists are left as they are.
+	/// Lists that already hold their items (LoadStatic) are left as they are.
 	/// </summary>
 	IEnumerable<Op> EvalLists(IEnumerable<Op> start, CTDataProviderBase b)
 	{
@@ -54,7 +54,7 @@ public partial class Debugger
 		foreach(Op o in start) {
 			ListOp lo = o as ListOp;
 			if(lo==null) { res.Add(o); continue; }
-			if(lo.expr!=null && lo.expr.type!=ListExpr.NodeType.Decoll) {
+			if(lo.expr!=null && lo.expr.type!=ListExpr.NodeType.LoadStatic) {
 				IEnumerable<CTDataProviderBase> items = lo.expr.EvalList(b,null,null);
 				lo = new ListOp(TriState.Unknown);
 				lo.SetList(items);
