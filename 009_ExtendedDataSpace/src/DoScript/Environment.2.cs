@@ -283,7 +283,7 @@ namespace DoScript {
                 foreach (var ass in asses) {
                     if (!ass.GetCustomAttributes(typeof(DoScriptInitAttribute), false).Any()) continue;
                     foreach (var type in ass.LoadableTypes().Where(typo => typo.IsClass)) {
-                        var cm = type.LoadableAttributes<CreateManagedAttribute>().FirstOrDefault();
+                        var cm = type.GetCustomAttributes(typeof(CreateManagedAttribute), false).OfType<CreateManagedAttribute>().FirstOrDefault();
                         if (cm != null) {
                             if (cm.ByName != null) {
                                 var cinfo = type.GetConstructor(Type.EmptyTypes);
@@ -297,7 +297,7 @@ namespace DoScript {
                                 }
                             }
                         }
-                        var ext = type.LoadableAttributes<ExtensionAttribute>().FirstOrDefault();
+                        var ext = type.GetCustomAttributes(typeof(ExtensionAttribute), false).OfType<ExtensionAttribute>().FirstOrDefault();
                         if (ext == null) continue;
                         var ms = type.GetMethods().ToList();
                         foreach (var m in ms) {
