@@ -157,7 +157,7 @@ namespace MelneFen
 
 					List<string> newsyms = new List<string>();
 
-					string newsym = InputDeps.SimpleSymbol(idep, currsym, ref newsyms, avoid);
+					string newsym = InputDeps.SimpleSymbol(idep, currsym, out newsyms, avoid);
 					if (run == null)
 						run = string.Empty;
 					else
