@@ -252,7 +252,7 @@ namespace DralaLio
                     else 
                         s = string.Empty;
                     List<IInterrogateReady> all = (from v in fp.Descendants().OfType<IInterrogateReady>().Distinct() select v).ToList();
-                    List<IInterrogateReady> unready = (from v in all where v.IsReady == false select v).ToList();
+                    List<IInterrogateReady> unready = (from v in all where v.IsReady() == false select v).ToList();
                     if (unready.Any()) 
                     {
                         // This runs only when some controls are unready, so all.Count is at least

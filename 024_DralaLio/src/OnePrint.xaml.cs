@@ -224,7 +224,7 @@ namespace DralaLio
             // Versions may arrive later; setup waits until the collection first becomes non-empty.
             if (!top.AvailableVersions.Any())
             {
-                top.AvailableVersions.AddHandler(AvailableVersions_CollectionChanged);
+                top.AvailableVersions.CollectionChanged += AvailableVersions_CollectionChanged;
             }
             else
             {
