@@ -28,6 +28,7 @@ namespace DralaLio
 		protected PullProperty<bool> pull_devdisplay = new PullProperty<bool>();
 		protected PullProperty<TroubleCode> pull_trouble = new PullProperty<TroubleCode>();
 		protected PullProperty<Brush> pull_normalbrush = new PullProperty<Brush>();
+		public PullProperty<bool> pull_canedit = new PullProperty<bool>();
 
 		public Spot()
 		{
@@ -55,9 +56,22 @@ namespace DralaLio
 			pull_trouble.MainThreadNotify = MarkDirty.DoNothing;
 			pull_normalbrush.generate = compute_normalbrush;
 			pull_normalbrush.MainThreadNotify = () => _Raise("NormalBrush");
+			pull_canedit.generate = compute_canedit;
+			pull_canedit.MainThreadNotify = MarkDirty.DoNothing;
 		}
 
 		protected virtual void ProcessDataContext() { }
+
+		/// <summary>Editable only on screen, on a form whose workflow step is open (live, corrected or always editable).</summary>
+		bool compute_canedit(IMarkDirty m)
+		{
+			var ie = pull_within.Get(m);
+			if (ie == null || ie.pullf_topaper.Get(m)) return false;
+			var f = ie.pull_ifm.Get(m);
+			if (f == null) return false;
+			var st = f._State;
+			return st == FormClass.WorkFlowState.Live || st == FormClass.WorkFlowState.LiveCorrected || st == FormClass.WorkFlowState.EditForever;
+		}
 
 		/// <summary>Run by a subclass once its data context is placed: the spot's pulls read it again.</summary>
 		protected void _Common()

@@ -78,5 +78,24 @@ namespace MelneFen.Tests
 			Assert.Equal(id, back["Item3"]);
 			Assert.Equal(true, back["Item4"]);
 		}
+
+		/// <summary>
+		/// Job: a step group of the batch print list (as PackageDetails builds it) shows its items'
+		/// selection as true, false or mixed (null), and the group toggle (GroupPrint) sets every item.
+		/// </summary>
+		[Fact]
+		public void PrintGroupShowsMixedSelectionAndTogglesEveryItem()
+		{
+			var items = new[] { new PullField<bool>(true), new PullField<bool>(false) };
+			var g = new DralaLio.ChoosingGrouper<PullField<bool>> { Name = "Step 1", ItemGet = (i, m) => i.Get(m), ItemSet = (i, v) => i.Set(v) };
+			foreach (var i in items) { i.MainThreadNotify = MarkDirty.DoNothing; g.Add(i); }
+			Assert.Null(g.PrintSelected);
+			g.PrintSelected = g.PrintSelected != true;
+			Assert.True(items.All(i => i.Look));
+			Assert.True(WaitFor(() => g.PrintSelected == true));
+			g.PrintSelected = null;
+			Assert.True(items.All(i => !i.Look));
+			Assert.True(WaitFor(() => g.PrintSelected == false));
+		}
 	}
 }
