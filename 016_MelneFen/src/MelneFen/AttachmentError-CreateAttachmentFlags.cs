@@ -39,7 +39,11 @@ namespace MelneFen
     None=0,
     TestOnly=1,
     Asynchronous=2,
-    MakeEventObject=4
+    MakeEventObject=4,
+    // names the script object (DoScript.Attachment) uses for the same flags
+    PrepareOnly=TestOnly,
+    DoNotStore=TestOnly,
+    AsyncMakeEventObject=Asynchronous|MakeEventObject
   }
 
 }

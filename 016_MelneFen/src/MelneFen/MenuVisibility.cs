@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using CT;
+using BriveRex;
 
 namespace MelneFen
 {
@@ -367,7 +368,7 @@ namespace MelneFen
       if(id > 0L)
         return true;
 
-      long? longid = dp.MyContainer.Get<long?>(m, "longid");
+      long? longid = dp.MyContainer.Get<long?>(MarkDirty.GetHandle(m), "longid");
       return longid.GetValueOrDefault() > 0L;
     }
     void CheckFolderCommitted ()
