@@ -11,14 +11,12 @@ using CT.Net;
 using BriveRex;
 using CT;
 using System.Collections;
-using CT.Windows;
 using System.Windows.Markup;
 using System.ComponentModel;
 
 
 using System.Xml.Linq;
 using BelroRel;
-using FocusCore;
 using TorraVio;
 using DoScript;
 

@@ -23,7 +23,7 @@ namespace MelneFen
 	/// </summary>
 	public partial class AgentView 
 	{
-		public string Target { get { var db = myDB; return null == db ? null : db.Target; } }
+		// Target (the repository's "Target") stands in AgentView.cs
 
 		/// <summary>
 		/// Instead of repair, display the raw xml of the folder after checking it out, and perhaps send it back to the 

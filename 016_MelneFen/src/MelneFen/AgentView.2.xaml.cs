@@ -22,38 +22,26 @@ using System.Windows.Automation;
 using Microsoft.Win32;
 
 using CT;
-using CT.DataStack;
 using CTData;
 
-using DNA;
 using BriveRex;
 
-using BankBox2;
 using BankBoxPortal;
 using DictManager;                      // For the dictionary manager window
-using FocusCollect;                     // For the IO preview window
 using Newtonsoft.Json;
 using Printing;
 using UpdateManager;
-using DO;
-using DO.bin;
 using FormClass;
 using BelroRel;
-using FocusClientElements;
 using MelneFenView;
-using FocusNotes;
 using Reporting;
-using BindingList = CT.BindingList;
 
 using IO = System.IO;
 
-using FocusData = CTData.Data;
 using DralaLio;
 using FormManager;
-using DesignerStore;
 using AttachmentManager;
 
-using GlobalDevWindow;
 using TorraVio;
 using CreditReport;
 using PolicyManager;

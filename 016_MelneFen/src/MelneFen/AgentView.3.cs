@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
-using FocusUpdate;
 using Microsoft.Win32;
 using System.ComponentModel;
 using Printing;

@@ -12,7 +12,7 @@ namespace MelneFen
 
     using CT;
     using Policy;
-    using Policy.InputPoints;
+    using static Policy.InputPoints;
     using BankBoxPortal;
     using BriveRex;
     using MeldeTro;

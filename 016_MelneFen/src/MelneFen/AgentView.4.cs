@@ -29,7 +29,6 @@ using CommonExtensions;
 using BankBoxPortal;
 
 using BelroRel;
-using XDict;
 using Printing;
 
 namespace MelneFen

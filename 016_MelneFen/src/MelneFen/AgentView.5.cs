@@ -15,29 +15,19 @@ using WinForms = System.Windows.Forms;
 using CT;
 using CTData;
 using Data = CreditReport;
-using Forms = GlobalDev.ContainerElements;
-using StdInput;
 using PolicyManager;
 using BriveRex;
 using DoScript;
-using FocusCollect;
-using X = FocusCollect.Standard;
 using DralaLio;
 using TorraVio;
-using FocusXML;
 using NCT = CT.Net;
-using MailDispatch;
 using BankBoxPortal;
 using FormClass;
 using FormSetup;
 using GlobalDev;
 using UpdateManager;
 using Printing;
-using BillingClasses;
 using DictManager;
-using WebForm;
-using Calendar;
-using CCmaster;
 namespace MelneFen
 {
     public partial class AgentView 

@@ -9,7 +9,6 @@ namespace MelneFen {
 	using MeldeTro;
 	using BelroRel;
 	using DoScript;
-	using FocusCollect;
 	using FormManager;
 	using Microsoft.Win32;
 	using Newtonsoft.Json.Linq;
@@ -29,7 +28,6 @@ namespace MelneFen {
 	using System.Windows.Documents;
 	using System.Xml.Linq;
 	using System.Xml.Serialization;
-	using UUIDLookup;
 	using xdict;
 	using MessageBox = BriveRex.Message;
 

@@ -19,27 +19,16 @@ using System.Xml.Linq;
 using BankBoxPortal;
 using CT;
 using BriveRex;
-using BriveRex.OtherExpressions;
 using MeldeTro;
 using BelroRel;
-using Focus.Collect;
 using FormClass;
-using BuiltEntities = Focus.Collect.BuiltEntities;
 using CTPlatform;
 using GlobalDev;
 using FPODirtinessList = System.Collections.Generic.List<CT.FormPageOrd>;
-using CTDev.CTDevSupport;
-using CommonDlgs;
-using DictResources = DictManager.DictResources;
-using BindToInput = BriveRex.BindToInput;
+using static CTDev.CTDevSupport;
 using ExtendedDataSpace;
-using FocusTables;
 using FPOList = System.Collections.Generic.List<CT.FormPageOrd>;
-using GeneratedExpressions;
-using CreditExpression = CreditReport.Expressions.CreditExpression;
-using EXPContext = FormManager.ArchiveJob.EXPContext;
 using DoScript;
-using BankBoxPortal.EV1;
 using AttachmentManager;
 
 namespace MelneFen
@@ -570,7 +559,7 @@ public partial class AgentView
 	/// desired number, then the form of the first issue that references the attachment. It returns
 	/// 0 when none of these apply.
 	/// </summary>
-	int DecideBest(Attachment atta)
+	int DecideBest(AttachmentManager.Attachment atta)
 		{
 		if(atta == null) return 0;
 

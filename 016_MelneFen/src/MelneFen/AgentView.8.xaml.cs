@@ -5,13 +5,11 @@ using CT;
 using CTData;
 using BriveRex;
 using BelroRel;
-using XDict;
 using DictManager;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using CT.Net;
 using Printing;
-using FocusCollect;
 using BankBoxPortal;
 using DoScript;
 

@@ -14,11 +14,9 @@ using System.Threading.Tasks;
 using CT;
 using BriveRex;
 using DoScript;
-using Drivers;
 using BankBoxPortal;
 using MeldeTro;
 using Newtonsoft.Json;
-using MeldeTro.Multipart;
 
 namespace MelneFen
 {

@@ -15,6 +15,13 @@ namespace MelneFen
 		public choosetarget Within { get; set; }
 		public Window ParentWin { get { return (Window)Within ?? Window.GetWindow(this); } }
 
+		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+		void _Raise(string name)
+		{
+			var h = PropertyChanged;
+			if (h != null) h(this, new System.ComponentModel.PropertyChangedEventArgs(name));
+		}
+
 		bool wasloaded;
 		/// <summary>
 		/// The first time the view shows: floating controls open over it (ErrorManager.ShowFloater),

@@ -26,13 +26,11 @@ using CT;
 using BankBoxPortal;
 using CTData;
 using FormClass;
-using FocusCollect;
 using BriveRex;
 using DoScript;
 
 namespace MelneFen
 {
-	[DoScript.Extension]
 	public partial class AgentView : UserControl, INotifyPropertyChanged
 	{
 		#region fields
@@ -43,7 +41,6 @@ namespace MelneFen
 
 		BelroRel.PullStaleCheck pullstalechecker;
 
-		PullField<AttachmentManager.PrintAction> pullf_currentprintaction;
 
 		bool loadedalready;
 		System.IO.PiedPiper external_commandsource;
