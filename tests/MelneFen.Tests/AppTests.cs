@@ -85,3 +85,36 @@ namespace MelneFen.Tests
 		}
 	}
 }
+
+namespace MelneFen.Tests
+{
+	/// <summary>016 FormDataExporting.Exporter: a form's data capture turned into XML, before its definitions are loaded.</summary>
+	public class FormDataExporterTests
+	{
+		[Fact]
+		public void DataCaptureBecomesOneElementAFieldNamedByFormPageAndName()
+		{
+			var ex = new FormDataExporting.Exporter { Form = 12, Target = "US" };
+			var x = ex.GenerateBestXml(System.Xml.Linq.XElement.Parse(
+				"<form uuid='abc' created='2024-03-05T10:00:00'><page number='2' _amt='250,000' empty='' bad.name='1'/><page number='3' who='Smith'/></form>"));
+			Assert.Equal("<folder><f12_target>US</f12_target><f12_uuid>abc</f12_uuid><f12_created>2024-03-05T10:00:00</f12_created>"
+				+ "<f12_2_amt>250,000</f12_2_amt><f12_2_bad.name>1</f12_2_bad.name><f12_3_who>Smith</f12_3_who></folder>", x.ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
+			Assert.Null(ex.GenerateBestXml(null));
+		}
+
+		[Fact]
+		public void WithoutDefinitionsTheFlatTextJoinsThePgValues()
+		{
+			var ex = new FormDataExporting.Exporter { Form = 1 };
+			Assert.Equal("ab", ex.GenerateFlat(System.Xml.Linq.XElement.Parse("<form><pg number='1' x='a'/><pg number='2' y='b'/><page number='3' z='c'/></form>")));
+		}
+
+		[Fact]
+		public void TheScriptObjectsPrepareOnlyPassIsTheManagersTestOnlyPass()
+		{
+			var f = CreateAttachmentFlags.PrepareOnly | CreateAttachmentFlags.DoNotStore;
+			Assert.NotEqual(CreateAttachmentFlags.None, f & CreateAttachmentFlags.TestOnly);
+			Assert.Equal(CreateAttachmentFlags.Asynchronous, CreateAttachmentFlags.AsyncMakeEventObject & CreateAttachmentFlags.Asynchronous);
+		}
+	}
+}
