@@ -298,7 +298,25 @@ namespace BriveRex
             InFolderSummary = 256,
             LocationMask = InImage | InStartup | InFolderSummary,
             More = 512,
-            IssuesOnly = 1024
+            IssuesOnly = 1024,
+            // the host's (016 AgentView) own activation kinds
+            TabFired = 2048,
+            InactivePosition = 4096,
+            PlainVisit = 8192,
+            Jump = 16384,
+            FromTearpaper = 32768,
+            Forward = 65536,
+            EmphasisGroup = 131072,
+            EmphasisSingle = 262144,
+            ClosedCircle = 524288,
+            Wrapped = 1048576,
+            UnModified = 2097152,
+            Toggle = 4194304,
+            ForceToggle = 8388608,
+            Popup = 16777216,
+            ClickPopup = 33554432,
+            ImmediateTab = 67108864,
+            Continued = 134217728
         }
 
         /// <summary>
