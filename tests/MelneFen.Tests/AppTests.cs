@@ -118,3 +118,51 @@ namespace MelneFen.Tests
 		}
 	}
 }
+
+namespace MelneFen.Tests
+{
+	using System.Collections.Generic;
+	using BriveRex;
+	using CT;
+
+	/// <summary>016 FormManager's workflow records (WFAction, Revocation) over a form step's data object.</summary>
+	public class WorkflowRecordTests
+	{
+		class Step : CTDataProviderBase
+		{
+			public Dictionary<string, object> data = new Dictionary<string, object>();
+			protected override object _GetStep(IHandle n, ISymbol s) { object v; return data.TryGetValue(s.SName, out v) ? v : null; }
+			public override object SetStep(ISymbol s, object val, SetFlags flgs) { data[s.SName] = val; return this; }
+			public override ISymbol LookupSymbol(IHandle h, string s) { return new ExtendedDataSpace.ContainerDS.Sym(this) { nm = s }; }
+			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : null; }
+			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
+			public override ITran LookupTran(string s) { return null; }
+			public override ITran MyType { get { return null; } }
+			public override IDataContainer MyContainer { get { return null; } }
+			public override object MyResolver { get { return null; } }
+			public override string Target { get { return "loan"; } }
+			public override IPathCreator PathCreator { get { return null; } }
+			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
+			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
+			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override void RemoveHandlers(params Action[] handlers) { }
+		}
+
+		[Fact]
+		public void AnActionReadsItsAssignmentAndActorAndIsTheSameAsAnotherOverTheSameStep()
+		{
+			var g = Guid.NewGuid();
+			var step = new Step();
+			step.data["$$137"] = g.ToString();
+			step.data["$$146"] = "ann";
+			var a = new FormManager.WFAction(step);
+			Assert.Equal(g, a.AssignedUUID);
+			Assert.Equal("ann", a.Actor);
+			step.data["$$137"] = "not a guid";
+			Assert.Equal(Guid.Empty, a.AssignedUUID);
+			Assert.Equal(a, new FormManager.WFAction(step));
+			Assert.NotEqual(a, new FormManager.WFAction(new Step()));
+		}
+	}
+}
