@@ -31,6 +31,12 @@ namespace BriveRex
 			return o is T ? (T)o : default(T);
 		}
 
+		public static T Get<T>(this IDataContainer dc, IMarkDirty m, string nm)
+		{
+			var o = dc?.GetAssoc(m, nm);
+			return o is T ? (T)o : default(T);
+		}
+
 		public static void SetAssoc<T>(this IDataContainer dc, string nm, T v)
 		{
 			dc.SetAssoc(nm, (object)v);

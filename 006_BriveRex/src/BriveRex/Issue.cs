@@ -110,6 +110,11 @@ namespace BriveRex
 		public PullProperty<todoinfo> pull_docbased = new PullProperty<todoinfo>();
 		public PullProperty<ISymbol> pull_symbol = new PullProperty<ISymbol>();
 		public PullProperty<CTDataProviderBase> pull_datacontext = new PullProperty<CTDataProviderBase>();
+		/// <summary>Dismissed: satisfied, released or waived, so it no longer holds a form back.</summary>
+		public PullProperty<bool> pull_dismissed = new PullProperty<bool>();
+		/// <summary>About a difference between the data and a form's image (about "diff:...").</summary>
+		public PullProperty<bool> pull_isdifference = new PullProperty<bool>();
+		public PullProperty<bool> pull_allowprep = new PullProperty<bool>();
 
 		public Issue(IssuesManager m)
 		{
@@ -158,6 +163,9 @@ namespace BriveRex
 			Computed(pull_testsabout, m => pull_required.Get(m) || pull_match.Get(m) != null || _minval.Get(m, this) != null || _maxval.Get(m, this) != null);
 			Computed(pull_satisfied, compute_satisfied);
 			Computed(pull_trouble, compute_trouble);
+			Computed(pull_dismissed, m => { var t = pull_trouble.Get(m); return t == TroubleCode.None || t == TroubleCode.Waived; });
+			Computed(pull_isdifference, m => (pull_about.Get(m) ?? string.Empty).StartsWith("diff:"));
+			Computed(pull_allowprep, m => !_noprep.Get(m, this));
 			Computed(pull_needsmyattention, m => pull_satisfied.Get(m) != true && !pull_archived.Get(m) && !pull_markedtorelease.Get(m));
 			Computed(pull_aboutasfpo, m => AboutFPO(pull_about.Get(m)));
 			Computed(pull_fpos, compute_fpos);
@@ -222,6 +230,7 @@ namespace BriveRex
 			{
 				if (wrapped != null) wrapped.Changed -= Changed;
 				wrapped = value;
+				pullf_wrapped.Set(value);
 				if (value == null) return;
 				if (value.Annotation<Issue>() == null) value.AddAnnotation(this);
 				value.Changed += Changed;
@@ -293,7 +302,7 @@ namespace BriveRex
 		public bool AllForms { get { return pull_allforms.Get(); } set { pull_allforms.Set(this, value); } }
 		public bool AllowPrint { get { return !pull_noprint.Get(); } set { pull_noprint.Set(this, !value); } }
 		public bool AllowPrep { get { return !_noprep.Get(null, this); } set { _noprep.Set(this, !value); } }
-		public bool NeedsAttach { get { return pull_needsattach.Get(); } }
+		public bool NeedsAttach { get { return pull_needsattach.Get(); } set { pull_needsattach.Set(this, value); } }
 		public bool IsSticky { get { return pull_issticky.Get(); } }
 		public bool ArchivedSync { get { return pull_archived.Get(); } }
 		public bool MarkedToReleaseSync { get { return pull_markedtorelease.Get(); } }
@@ -453,6 +462,42 @@ namespace BriveRex
 		{
 			add { PropertyChanges.EventManager.AddListener(this, value); }
 			remove { PropertyChanges.EventManager.RemoveListener(this, value); }
+		}
+
+		// Members 016's issue screens read (issuepanel, issuesofcontrol, IssueEd, IssuePlane)
+		public static readonly XmlBinderBool _needimage = new XmlBinderBool("needimage");
+		/// <summary>The issue's element, for pulls that follow it.</summary>
+		public PullField<XElement> pullf_wrapped = new PullField<XElement>();
+		/// <summary>The issue's form positions among the forms now open; AgentView sets it.</summary>
+		public PullField<List<FormPageOrd>> pullf_effectivefpos = new PullField<List<FormPageOrd>>();
+		public bool IsSub { get { return pull_issub.Get(); } }
+		/// <summary>The element of the issue this one is nested in (null for a top issue).</summary>
+		public XElement GroupParentSync { get { var p = wrapped?.Parent; return p != null && p.Name == "issue" ? p : null; } }
+		public string MaxVal { get { return _maxval.Get(null, this); } set { _maxval.Set(this, value); } }
+		public string Condition { get { return pull_condition.Get(); } set { pull_condition.Set(this, value); } }
+		/// <summary>The forms the issue troubles (its forms attribute, "f/p/ord,...").</summary>
+		public string FPOReference { get { return _forms.Get(null, this); } set { _forms.Set(this, value); } }
+		public bool NeedImage { get { return _needimage.Get(null, this); } set { _needimage.Set(this, value); } }
+		public bool Forced { get { return _forced.Get(null, this) == "True"; } set { _forced.Set(this, value ? "True" : null); } }
+		/// <summary>The attachment that meets the issue (its attachment attribute).</summary>
+		public Guid Attachment { get { return OldStyleAttachment; } set { OldStyleAttachment = value; } }
+		/// <summary>Needs an attachment and has none; setting it sets whether one is needed.</summary>
+		public bool MissingAttachment
+		{
+			get { return NeedsAttach && Attachment == Guid.Empty; }
+			set { NeedsAttach = value; }
+		}
+		/// <summary>Who dismissed the issue and when ("login;time"), kept as its waiver: a waived issue counts as dismissed.</summary>
+		public string DismissedData { get { return _waiver.Get(null, this); } set { _waiver.Set(this, value); } }
+		/// <summary>An attribute changed through its binder: the pulls read it again.</summary>
+		public void Invalidate(XmlBinderBase b) { DirtyAll(); }
+		/// <summary>Takes the issue, with its sub issues, out of the folder's issues.</summary>
+		public void Die()
+		{
+			var x = wrapped;
+			var top = x?.Ancestors().LastOrDefault();
+			if (top == null) return;
+			lock (top) x.Remove();
 		}
 	}
 }

@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Windows;
 
 using CT;
-using DataSpace;
 using FocusCollection;
 using BriveRex;
 

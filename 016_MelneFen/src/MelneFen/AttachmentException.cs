@@ -1,7 +1,6 @@
 using System;
 using CT;
 using CT.Net;
-using CT.Windows;
 using DoScript;
 
 

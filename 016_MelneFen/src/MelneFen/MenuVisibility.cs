@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using CT;
+using BriveRex;
 
 namespace MelneFen
 {

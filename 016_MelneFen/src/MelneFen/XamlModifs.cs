@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using BelroRel;
-using BelroRel.Components;
 
 namespace MelneFen
 {

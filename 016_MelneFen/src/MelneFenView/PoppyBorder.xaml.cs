@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using MelneFen;
-using DNA;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Windows.Interop;

@@ -57,7 +57,7 @@ namespace MelneFenView
             Children.Add(tex);
             var menu = new Menu() { IsTabStop = false, Focusable = false };
 
-            var hamburger = new MenuItem { Header = Standard.HamburgerMenu };
+            var hamburger = new MenuItem { Header = BriveRex.Standard.HamburgerMenu };
 
             var configureschematic = new MenuItem { Header = "View/Edit Details" };
             configureschematic.Click += Configure_Schematic;

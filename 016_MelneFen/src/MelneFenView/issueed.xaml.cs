@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 using CT;
 using CT.Net;
-using CT.PropertyChanges;
+using static CT.PropertyChanges;
 using BriveRex;
 using Policy;
 

@@ -1,8 +1,6 @@
 using CT;
 using CT.Net;
-using CT.PropertyChanges;
-using CT.UI;
-using CT.Xml;
+using static CT.PropertyChanges;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;

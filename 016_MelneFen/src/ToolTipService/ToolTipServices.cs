@@ -5,7 +5,6 @@ using System.Text;
 
 using CT;
 using CT.Net;
-using CT.Data;
 
 using System.Xml;
 using System.Xml.Linq;
