@@ -49,6 +49,7 @@ namespace MelneFenServer
 		public readonly AgentDataService AgentData = new AgentDataService();
 		public readonly CifService Cif = new CifService();
 		public readonly InputMapService InputMaps = new InputMapService();
+		public readonly ToolTipStore ToolTips = new ToolTipStore();
 		public readonly Dictionary<string, MeldeTroHost> Pages = new Dictionary<string, MeldeTroHost>(StringComparer.OrdinalIgnoreCase);
 		/// <summary>Todos posted to /MelneFen/issue, by folder: the login that posted and the foldertodo.</summary>
 		readonly Dictionary<Guid, Tuple<string, JObject>> todos = new Dictionary<Guid, Tuple<string, JObject>>();
@@ -166,6 +167,7 @@ namespace MelneFenServer
 			if (CreditBureau.Serves(r)) return CreditBureau.Answer(Root, r);
 			if (DataModelServices.Serves(r)) return DataModelServices.Answer(Root, r);
 			if (InputMapService.Serves(r)) return InputMaps.Handle(r);
+			if (ToolTipStore.Serves(r)) return ToolTips.Handle(r);
 			if (r.Method != "GET" && r.Method != "HEAD") return Reply.Text("not found", code: 404);
 			string file = Path.GetFullPath(Path.Combine(Root ?? ".", r.Path.TrimStart('/')));
 			if (Root == null || !file.StartsWith(Path.GetFullPath(Root)) || !File.Exists(file)) return Reply.Text("not found", code: 404);

@@ -85,3 +85,111 @@ namespace MelneFen.Tests
 		}
 	}
 }
+
+namespace MelneFen.Tests
+{
+	using System.Collections.Generic;
+	using System.Linq;
+	using System.Net;
+	using System.Xml.Linq;
+	using BriveRex;
+	using CT;
+
+	/// <summary>016's tooltip client, issue editor rows and focus data space.</summary>
+	[Collection("ServicePath")] // sets the process-wide DefaultWebProxy and repository
+	public class AppScreensTests : IClassFixture<LocalServerFixture>
+	{
+		readonly LocalServerFixture fx;
+		public AppScreensTests(LocalServerFixture f) { fx = f; }
+
+		[Fact]
+		public void TooltipsSavedByTheServiceClientComeBackAndAForgedSaveIsRefused()
+		{
+			var was = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("http://" + fx.Server.ServicePath, true);
+			try
+			{
+				var tt = new ToolTipService.TTService { Target = "tipstest" };
+				var tips = XElement.Parse("<tooltips><tooltip id='t1'>Loan amount</tooltip><tooltip id='t2'>Rate, in percent</tooltip></tooltips>");
+				Assert.Equal("OK", tt.Update(tips));
+				Assert.Equal(new[] { "t1", "t2" }, tt.GetToolTips().Elements("tooltip").Select(t => (string)t.Attribute("id")));
+				Assert.Equal("Rate, in percent", tt.Get("t2").Value);
+
+				var forger = new ToolTipService.TTService { Target = "tipstest", authenticationCode = "guess" };
+				Assert.NotEqual("OK", forger.Update(new XElement("tooltips")));
+				Assert.Equal(2, tt.GetToolTips().Elements("tooltip").Count());
+			}
+			finally { WebRequest.DefaultWebProxy = was; }
+		}
+
+		[Fact]
+		public void AFlagClearedInTheIssueEditorLeavesTheIssueAndDismissingWaivesIt()
+		{
+			var x = XElement.Parse("<issue about='CT1' required='True' needsattach='True'/>");
+			var i = new Issue(null, x);
+			Assert.True(Settled(h => i.pull_required.Get(h)));
+			new MelneFenView.IssueProperty(Issue._required, x, false).propertybool = false;
+			Assert.Null(x.Attribute("required"));
+			Assert.False(Settled(h => i.pull_required.Get(h)));
+
+			Assert.True(Settled(h => { i.pull_needsattach.Get(h); return i.MissingAttachment; }));
+			i.Attachment = Guid.NewGuid();
+			Assert.False(Settled(h => { i.pull_attachmentold.Get(h); return i.MissingAttachment; }));
+
+			i.DismissedData = "ann;2024-01-02T03:04:05";
+			Assert.True(Settled(h => i.pull_dismissed.Get(h)));
+			i.DismissedData = null;
+			Assert.False(Settled(h => i.pull_dismissed.Get(h)));
+		}
+
+		class Folder : CTDataProviderBase
+		{
+			public Dictionary<string, object> data = new Dictionary<string, object>();
+			protected override object _GetStep(IHandle n, ISymbol s) { return null; }
+			public override object SetStep(ISymbol s, object val, SetFlags flgs) { return this; }
+			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : null; }
+			public override object SetValueOf(string path, object val, SetFlags flgs) { data[path] = val; return this; }
+			public override ISymbol LookupSymbol(IHandle h, string s) { return null; }
+			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
+			public override ITran LookupTran(string s) { return null; }
+			public override ITran MyType { get { return null; } }
+			public override IDataContainer MyContainer { get { return null; } }
+			public override object MyResolver { get { return null; } }
+			public override string Target { get { return "loan"; } }
+			public override IPathCreator PathCreator { get { return null; } }
+			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
+			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
+			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
+			public override void RemoveHandlers(params Action[] handlers) { }
+		}
+
+		[Fact]
+		public void TheFocusDataSpaceReadsSettingsThroughTheirPaths()
+		{
+			Repository.InProcess.SetGenerator<XElement>("FocusSettingsXml", m => XElement.Parse(
+				"<settings><focus setting='Task'><choice value='Gather'/><choice value='Review'/></focus>" +
+				"<focus setting='Program' path='CT100'><choice value='FHA'/></focus></settings>"));
+			var folder = new Folder();
+			folder.data["CT100"] = "FHA";
+			var ds = ExtendedDataSpace.FocusDS.mkfocusds(folder, null);
+			Assert.Equal(new[] { "Gather", "Review" }, (string[])Settled(h => ds.GetValueOf(h, "Steps")));
+			Assert.Equal("Gather", Settled(h => ds.GetValueOf(h, "Step"))); // no presenter: step 0
+			Assert.Equal("FHA", Settled(h => ds.GetValueOf(h, "Program")));
+			Assert.IsType<Exception>(Settled(h => ds.GetValueOf(h, "Nonesuch")));
+			Assert.Throws<Exception>(() => ds.GetValueOf(null, "Task"));
+		}
+
+		static T Settled<T>(Func<Handle, T> f)
+		{
+			for (int n = 0; n < 200; n++)
+			{
+				var h = new Handle(MarkDirty.DoNothing) { Ready = MarkDirty.DoNothing };
+				var v = f(h);
+				if (!h.Indeterminate) return v;
+				System.Threading.Thread.Sleep(50);
+			}
+			throw new TimeoutException();
+		}
+	}
+}
