@@ -66,6 +66,8 @@ namespace FormManager
   {
     None = 0,
     Execute = 0,
+    // prepare as a new copy (AgentView's Prepare): no bit of its own, as Execute
+    Clone = 0,
     OmitConfirmation = 1,
     TestOnly=2,
     BracketMessages=4,

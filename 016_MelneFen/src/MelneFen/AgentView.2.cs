@@ -82,7 +82,7 @@ namespace MelneFen
 					// The timed notification is also ended in the catch block, so a failed
 					// check-in does not leave it showing.
 					ErrorManagement.DoTimedNotification("Saving changes...");
-					await f.CheckInTaskAsync(silent:true);					
+					await f.CheckInTaskAsync(false);					
 					ErrorManagement.EndTimedNotification();
 					return;
 				}
@@ -242,7 +242,7 @@ namespace MelneFen
 					db = dc.MainFolder;
 				}
 				issueexportmgr.db = db;
-				issueexportmgr.Init(MyTarget, uuids, MyAgentDataAdapter, dlg.FileName);
+				issueexportmgr.Init(Target, uuids, MyAgentDataAdapter, dlg.FileName);
 			}
 			else
 				MyAgentDataAdapter.BeginGatherTotals(new AsyncScope<XElement>(x =>

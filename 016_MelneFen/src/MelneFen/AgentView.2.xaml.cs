@@ -82,9 +82,9 @@ namespace MelneFen {
             OnGotSystemMessageMainThread += PostDisplayedMessage;
 
             bool ubg = CT.Repository.InProcess.Get<bool>("UseBigFonts");
-            Standard.SetBig(ubg);
+            BriveRex.Standard.SetBig(ubg);
             if (ubg) {
-                FontSize = Standard.FontSize;
+                FontSize = BriveRex.Standard.FontSize;
             }
 
             CT.Repository.InProcess.SetValue("AgentView", this);

@@ -102,7 +102,7 @@ namespace MelneFen
                 pullf_title.MainThreadNotify = CheckTitle;
                 Title = "SAVE FOLDER?";
                 Margin = new Thickness(10);
-                this.SetValue(Control.FontSizeProperty, Standard.FontSize);
+                this.SetValue(Control.FontSizeProperty, BriveRex.Standard.FontSize);
                 actionline = new StackPanel() { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 20, 0, 0) };
                 askerline = new StackPanel() { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
                 TextBlock tbk = new TextBlock() { HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
@@ -647,7 +647,7 @@ namespace MelneFen
 
         bool HasAdminRole()
         {
-            return RoleCh.GetOffered().Any(t => t.IsAdmin);
+            return RoleCh.GetOffered(null).Any(t => t.IsAdmin);
         }
 
         bool EditInputOutline(XElement xx, BriveRex.CTDataProviderBase cx)

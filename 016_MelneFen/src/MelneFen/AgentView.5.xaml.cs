@@ -120,7 +120,7 @@ namespace MelneFen {
 			
 			var uars = new SearchAssist(blox);
 			var di = 0;
-			var there = uars.Find(ord, fpo.f, fpo.p, ref di);
+			var there = uars.Find(ord, fpo.f, fpo.p, out di);
 
 			if (there == null) return there;
 			var ky = Repository.InProcess.Get<string>("Target");
@@ -540,14 +540,14 @@ namespace MelneFen {
 					if (showsucers is AttachmentException aex && aex.code == AttachmentError.UnpersistedContainer) {					
 						using (new MTWaits()) {
 							var dbf = DBForAll?.MyContainer;
-							if (!(dbf != null && !dbf.IsUnsaveable()) || dbf.TestOnly()) {
+							if (!(dbf != null && !dbf.IsUnsaveable()) || dbf.TestOnly) {
 								MessageBox.Show("This folder cannot be saved to permanent storage, so you will not be able to make attachments to it.");
 								return false;
 							}
 						}
 						// Once the folder is saved, the same issue is retried through this
 						// callback.
-						PrePost("You must assign the folder to permanent storage before you can make any attachments to it", () => Issue_Attach(i));
+						PrePost("You must assign the folder to permanent storage before you can make any attachments to it", () => Issue_Attach(i), null);
 					}
 					return false;
 				}

@@ -67,7 +67,7 @@ namespace MelneFen
                 Task<XElement> totals = new SyncEval<XElement>(this.TotalsGenerator.pull_reportdata.Get) { AllowDefault = false }.Get(TimeSpan.FromSeconds(10));
                 Task<string> allref = new SyncEval<string>(GetAllAccountsRef) { AllowDefault = false }.Get(TimeSpan.FromSeconds(10)); 
                 // Only this lookup allows a default, but a null result is still refused below.
-                Task<foldertodo> foldetodo = new SyncEval<Guid,string,foldertodo>(im.TodoJSON, folder.UUIDAbs, this.MyTarget) { AllowDefault = true }.Get(TimeSpan.FromSeconds(10));
+                Task<foldertodo> foldetodo = new SyncEval<Guid,string,foldertodo>(im.TodoJSON, folder.UUIDAbs, this.Target) { AllowDefault = true }.Get(TimeSpan.FromSeconds(10));
                 Task<long> sponsorlong = new SyncEval<long>(this.pull_sponsorlong.Get) { AllowDefault = false }.Get(TimeSpan.FromSeconds(10));
                 await Task.WhenAll(totals, allref, foldetodo,sponsorlong);
                 var reporttotals = await totals;
@@ -82,7 +82,7 @@ namespace MelneFen
                 if(refers == null) {throw new Exception("Timout preparing list of identities connected to folder");}
 
                 folder.ProposedCompany = spon; //explicitly say what to push up
-                folder.target = this.MyTarget;
+                folder.target = this.Target;
                 await folder.PostTaskAsync(seed,keepcheckedout);
                 // A folder kept checked out gets its key set on the container; otherwise the view
                 // is cleared and the folder shown as unloaded.

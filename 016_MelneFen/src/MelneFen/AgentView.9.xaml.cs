@@ -201,7 +201,7 @@ System.Threading.Thread.Sleep(3000);
             {
                 PrepareMatchingType(ordd?.MainFolder, foldertype);
                 var sprid = await new SyncEvalPull<String>(Web2Connector.pull_sponsorid.Get) { AllowDefault = false }.Get(TimeSpan.FromSeconds(3));
-                List<string> dbss = await GatherDataInit(ordd?.MainFolder, MyTarget, sprid);
+                List<string> dbss = await GatherDataInit(ordd?.MainFolder, Target, sprid);
                 await PerformInit(dbss, ordd?.MainFolder);
                 installeddefaults = true;
             }
@@ -212,7 +212,7 @@ System.Threading.Thread.Sleep(3000);
             Folder reby = Web2Connector.NewFolder();
             reby.UUID = ordd.GetKey<Guid>();
             reby.ProposedCompany = cust;
-            reby.target = this.MyTarget;
+            reby.target = this.Target;
             currentlyLoaded = reby;
             await MakeFolderAppearLoaded();
         }

@@ -15,6 +15,16 @@ namespace MelneFen
 		public choosetarget Within { get; set; }
 		public Window ParentWin { get { return (Window)Within ?? Window.GetWindow(this); } }
 
+		/// <summary>The session's roles (the repository's "RoleCh", as the form manager reads it).</summary>
+		CT.RolesPresentation RoleCh { get { return CT.Repository.InProcess.Get<CT.RolesPresentation>("RoleCh"); } }
+
+		/// <summary>The program's saved settings (CT.CTRegistry, under the current user).</summary>
+		public static object ReadRegistry(string path) { return CT.CTRegistry.Read(path); }
+		public static bool WriteRegistry(string path, object value) { return CT.CTRegistry.Write(path, value); }
+
+		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
+		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
+
 		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 		void _Raise(string name)
 		{

@@ -835,7 +835,7 @@ namespace MelneFen
 
 		void EditToolTip_Executed()
 		{
-			BriveRex.Tip.EditToolTipExecuted(this);
+			BriveRex.Tip.EditToolTipExecuted(this, null);
 		}
 
 		private static bool IsTabBlocking(Action a)
