@@ -102,7 +102,7 @@ namespace MelneFen {
             CT.Repository.InProcess.SetFunc<XElement, bool, Task<FrameworkElement>>("RenderDNA", TorraVio.Render.RenderDNA);
 
             // The standard 'force red attention' method over issues.  Bind up to IDocSpotExtender system
-            issuepanel.DoPopupIssueProperties = iss => issuesofcontrol.DoPopupIssueProperties(iss);
+            issuepanel.DoPopupIssueProperties = iss => issuesofcontrol.DoPopupIssueProperties(iss, null);
             IDocSpotExtender.AllIssuesForControl = ids => {
                 issuesofcontrol controller = new issuesofcontrol();
                 controller.DataContext = ids;
@@ -564,7 +564,7 @@ namespace MelneFen {
                 return "Communications are down.";
             else {
                 try {
-                    return MyAgentDataAdapter.AssignAlias(alias, key);
+                    return MyAgentDataAdapter.AssignAlias(alias, key, null);
                 } catch (Exception x) {
                     return x.Message;
                 }
@@ -595,7 +595,7 @@ namespace MelneFen {
             };
             // The local attachment is added only after the web post succeeds, so a failed post
             // leaves no local entry.
-            if (!MyAgentDataAdapter.PostAttachment(xid, xmlbits, title, "xml", now, fid))
+            if (!MyAgentDataAdapter.PostAttachment(xid, xmlbits, title, "xml", now, fid, Guid.Empty, null))
                 throw new Exception("PostAttachment web call returned 'False'.");
             AttachmentSource.InsertAttachment(att);
             return xid;

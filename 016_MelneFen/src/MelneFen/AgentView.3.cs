@@ -452,7 +452,7 @@ namespace MelneFen
         {
             XElement oline;
             Policy.InputPoints master;
-            public Policy.InputApproach decided = Policy.InputApproach.Nothing;
+            public Policy.InputApproach decided = Policy.InputApproach.Unknown;
             object idscontext;
             public InputBranch(Policy.InputPoints imaster, XElement ioline, object context)
             {
@@ -637,7 +637,7 @@ namespace MelneFen
             if (currentlyLoaded == null)
                 return;
             var ac = GetAllAccountsReferenced();
-            currentlyLoaded.SaveTotals(null, ac);
+            currentlyLoaded.SaveTotals(null, ac, null);
         }
 
         bool IsMainFormInTransition(IHandle ih)

@@ -378,13 +378,13 @@ namespace MelneFen
             String mytarg = Repository.InProcess.Get<String>("Target");
             if (String.IsNullOrEmpty(mytarg))
                 return;
-            PiedPiper p = new PiedPiper("AdminDesk_" + mytarg);
+            System.IO.PiedPiper p = new System.IO.PiedPiper("AdminDesk_" + mytarg);
             // When the target dashboard does not answer, the shared input channel is tried so a
             // login can be sent; if neither answers, the user is offered an install.
             if (!p.IsUp)
             {
                 // see if we can't get admindesk_input to wake up
-                PiedPiper p2 = new PiedPiper("AdminDesk_input");
+                System.IO.PiedPiper p2 = new System.IO.PiedPiper("AdminDesk_input");
                 if (!p2.IsUp)
                 {
                     if (Message.Show("The Administration dashboard, AdminDesk, does not appear to be running. Would you like to install/launch it?", "Note", MessageBoxButton.YesNo) != MessageBoxResult.Yes)

@@ -221,7 +221,7 @@ namespace MelneFen
                 var inputs_raw_text_maker =
                     new SyncEval<string>((l) =>
                     {
-                        var inputs_raw = Repo.Data.Select("KeysByForm", "Key", new[] { "KeyForm", "KeyPart", "KeyOrdinal" }, new[] { FPO.f, FPO.p, FPO.ord }).FirstOrDefault()?.FirstOrDefault() as string;
+                        var inputs_raw = Repo.Data.Select("KeysByForm", "Key", new[] { "KeyForm", "KeyPart", "KeyOrdinal" }, new object[] { FPO.f, FPO.p, FPO.ord }).FirstOrDefault()?.FirstOrDefault() as string;
                         return inputs_raw;
                     }).Get(TimeSpan.FromSeconds(5));
                 var inputs_raw_text = await inputs_raw_text_maker;
@@ -320,10 +320,10 @@ namespace MelneFen
                             ;
                         if (bIsWizardLevel)
                         {
-                            var atop = sender.FindCommonVisualAncestor(MelneFen);
+                            var atop = sender.FindCommonVisualAncestor(this);
                             if (atop != null)
                             {
-                                var xform = sender.TransformToVisual(MelneFen);
+                                var xform = sender.TransformToVisual(this);
                                 // Width of a unit rect seen from MelneFen, i.e. the horizontal
                                 // scale of the sender; e.g. 0.5 means the page is shown at half
                                 // size.

@@ -315,9 +315,9 @@ namespace MelneFen {
 			if (i.Context == null) return;
 			List<object> more = new List<object>();
 			more.Add(i);
-			if (i.FPOs.Any()) {
+			if (i.FPOsSync.Any()) {
 				CTDataProviderBase p = null;
-				var esubs = i.Subs.ToList();
+				var esubs = i.pull_subs.Get().ToList();
 				if (esubs.Any()) {
 					// The alternate context comes from the first failed sub-issue, or else the
 					// first undecided one.
@@ -326,7 +326,7 @@ namespace MelneFen {
 					if (rch != null) p = rch.Context;
 				}
 
-				if (GotoOneOf(i.FPOs, i.Context, p, more)) return;
+				if (GotoOneOf(i.FPOsSync, i.Context, p, more)) return;
 			}
 
 			if (!menuv.isemployee) {
@@ -343,7 +343,7 @@ namespace MelneFen {
 			}
 		
 
-			if (i.Symbol != null && i.Symbol.CanEdit) {
+			if (i.pull_symbol.Get() != null && i.pull_symbol.Get().CanEdit) {
 				PolicyInfo ip = PolicyDictionary.Elevated.FromAbout(i.About);
 			 	if (ip != null) {
 					TrackedJob.InMainThread(() => {

@@ -25,6 +25,15 @@ namespace MelneFen
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
 
+		/// <summary>The folder on its way in, and the one on its way out, while that goes on.</summary>
+		BankBoxPortal.Folder beingLoaded, beingUnloaded;
+
+		/// <summary>A message shown in place of content that could not be made.</summary>
+		static System.Windows.Controls.TextBlock ErrorText(string msg)
+		{
+			return new System.Windows.Controls.TextBlock { Text = msg, Foreground = System.Windows.Media.Brushes.Red, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
+		}
+
 		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 		void _Raise(string name)
 		{
