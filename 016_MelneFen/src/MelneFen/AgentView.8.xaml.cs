@@ -29,7 +29,7 @@ namespace MelneFen
                 // A positive IdSync marks a folder that may already be in Web storage, so a second
                 // post is refused.
                 if (folder.IdSync > 0) throw new Exception("This folder may have already been posted to Web storage");
-                DataDictionary db = AgentView.DBForAll; if (db == null) throw new Exception("Unable to obtain the current database context.");
+                CTDataProviderBase db = AgentView.DBForAll; if (db == null) throw new Exception("Unable to obtain the current database context.");
 
                 if(string.IsNullOrWhiteSpace(withtitle))
                 {

@@ -173,9 +173,9 @@ namespace MelneFen
 		double defaultFormSliderValue;
 		internal Window reporting;
 		IssueExportManager issueexportmgr;
-		PullProperty<BriveRex.CTDataProviderBase> pull_dbprop;
-		PullProperty<bool> pull_canstartinnew;
-		PullProperty<Nullable<Boolean>> pull_cancreatefolders;
+		PullProperty<BriveRex.CTDataProviderBase> pull_dbprop = new PullProperty<BriveRex.CTDataProviderBase>();
+		PullProperty<bool> pull_canstartinnew = new PullProperty<bool>();
+		PullProperty<Nullable<Boolean>> pull_cancreatefolders = new PullProperty<Nullable<Boolean>>();
 		bool _opnw;
 		internal NewMenu newstuff;
 		#endregion
@@ -186,14 +186,14 @@ namespace MelneFen
 
 		#region Check folder related
 		/// <summary>
-		/// A placeholder folder, marked Faker, with an empty forms list. It is used in place of a
-		/// real folder, so code that walks formslist gets no entries instead of a null.
+		/// A placeholder folder, isolated from any session. It is used in place of a real folder,
+		/// so code that walks a folder gets nothing instead of a null.
 		/// </summary>
-		internal BankBoxPortal.Folder NoneLoaded = new Folder() { Faker=true, formslist=new List<FormRole.LocatedForm>() };
+		internal BankBoxPortal.Folder NoneLoaded = Folder.CreateIsolated();
 		BankBoxPortal.Folder _bl;
-		PullField<Folder> pullf_beingUnloaded;
+		PullField<Folder> pullf_beingUnloaded = new PullField<Folder>();
 
-		PullProperty<bool> pull_nofolder;
+		PullProperty<bool> pull_nofolder = new PullProperty<bool>();
 		#endregion
 
 		#region PoppyPanel methods
@@ -215,33 +215,33 @@ namespace MelneFen
 		#endregion
 
         #region field declarations
-		PullField<string[]> pullf_auditfilter;
+		PullField<string[]> pullf_auditfilter = new PullField<string[]>();
 
-        PullCollection<TNBO> pull_auditrecords;
-		PullProperty<string> pull_skipstate;
-		PullField<IFormInContext> pullf_currentformshowing;
-		PullProperty<string> pull_target;
-		PullProperty<int> pull_currentpage;
-		PullProperty<string> pull_sponsorname;
-		PullProperty<long> pull_sponsorlong;
-		PullProperty<string> pull_sponsorid;
-		PullProperty<bool> pull_smartmode;
+        PullCollection<TNBO> pull_auditrecords = new PullCollection<TNBO>();
+		PullProperty<string> pull_skipstate = new PullProperty<string>();
+		PullField<IFormInContext> pullf_currentformshowing = new PullField<IFormInContext>();
+		PullProperty<string> pull_target = new PullProperty<string>();
+		PullProperty<int> pull_currentpage = new PullProperty<int>();
+		PullProperty<string> pull_sponsorname = new PullProperty<string>();
+		PullProperty<long> pull_sponsorlong = new PullProperty<long>();
+		PullProperty<string> pull_sponsorid = new PullProperty<string>();
+		PullProperty<bool> pull_smartmode = new PullProperty<bool>();
         string lastsmartsponsor;
-        PullField<DateTime> pullf_smartactivation;
+        PullField<DateTime> pullf_smartactivation = new PullField<DateTime>();
 		BankBoxPortal.Logo sponsorlogo;
-		PullProperty<ImageSource> pull_sponsorlogosource;
-		PullProperty<string> pull_roleset;
+		PullProperty<ImageSource> pull_sponsorlogosource = new PullProperty<ImageSource>();
+		PullProperty<string> pull_roleset = new PullProperty<string>();
         string stateswithprofiles;
 
-        PullField<Folder> pullf_currentlyloaded;
+        PullField<Folder> pullf_currentlyloaded = new PullField<Folder>();
 
-		PullProperty<User> pull_ownerobject;
+		PullProperty<User> pull_ownerobject = new PullProperty<User>();
 
-        PullField<string> pullf_verstring;
+        PullField<string> pullf_verstring = new PullField<string>();
         #endregion
 
         #region folder pull
-        public PullProperty<bool> pull_folderchanged;
+        public PullProperty<bool> pull_folderchanged = new PullProperty<bool>();
         #endregion
 
         #region presence checking
@@ -264,12 +264,12 @@ namespace MelneFen
 		#endregion
 
 		#region Master data managers (main debug)
-		PullProperty<CTData.DataHMonitor> pull_dmon;
+		PullProperty<CTData.DataHMonitor> pull_dmon = new PullProperty<CTData.DataHMonitor>();
 		#endregion
 
 		#region prepared folders
 
-		PullProperty<bool> pull_presetspreparing;
+		PullProperty<bool> pull_presetspreparing = new PullProperty<bool>();
 		/// <summary>
 		/// SigningInterface and NonSigningInterface are public delegates that are assigned from
 		/// outside this class, and either one may be null until that happens.
@@ -285,24 +285,24 @@ namespace MelneFen
 
         #region input tree
         System.Collections.Generic.Dictionary<string, decimal> typesimilarities;
-        PullField<bool> pullf_fullinputpresent;
-        PullProperty<BriveRex.CTDataProviderBase> pull_inputtreecontext;
+        PullField<bool> pullf_fullinputpresent = new PullField<bool>();
+        PullProperty<BriveRex.CTDataProviderBase> pull_inputtreecontext = new PullProperty<BriveRex.CTDataProviderBase>();
         TextBlock noinputpoints;
         #endregion
 
         #region framework pull
-		PullField<double> pullf_formcolumnadjust;
-		PullProperty<GridLength> pull_formcolumnwidth;
-		PullProperty<GridLength> pull_configuredfcw;
+		PullField<double> pullf_formcolumnadjust = new PullField<double>();
+		PullProperty<GridLength> pull_formcolumnwidth = new PullProperty<GridLength>();
+		PullProperty<GridLength> pull_configuredfcw = new PullProperty<GridLength>();
 		System.Windows.Window mysetup;
 		#endregion
 
 		#region tab code
 
-		PullListProperty<BriveRex.Issue> pull_baddies;
-		PullField<bool> pullf_crittab_loaded;
-        PullProperty<bool> pull_showcritical;
-        PullProperty<bool> pull_iscritical;
+		PullListProperty<BriveRex.Issue> pull_baddies = new PullListProperty<BriveRex.Issue>();
+		PullField<bool> pullf_crittab_loaded = new PullField<bool>();
+        PullProperty<bool> pull_showcritical = new PullProperty<bool>();
+        PullProperty<bool> pull_iscritical = new PullProperty<bool>();
 
 		#endregion
 	}
