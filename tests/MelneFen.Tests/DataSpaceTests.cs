@@ -2,6 +2,7 @@
 // solver behind MathLib "Root" and the business-day calendars.
 using System;
 using System.Linq;
+using System.Xml.Linq;
 using BelroRel;
 using BizDays;
 using BriveRex;
@@ -11,8 +12,11 @@ using Xunit;
 namespace MelneFen.Tests
 {
 	[Collection("ServicePath")] // the dictionary lookups stand in the process repository
-	public class DataSpaceTests
+	public class DataSpaceTests : IClassFixture<LocalServerFixture>
 	{
+		readonly LocalServerFixture fx;
+		public DataSpaceTests(LocalServerFixture f) { fx = f; Values.EditPoint.ServicePath = f.Server.ServicePath; }
+
 		// A folder dictionary: the main folder type is the one type derived from 51.$$.
 		const string FolderDict =
 			"<?xml version='1.0'?><datadictionary>" +
@@ -22,7 +26,17 @@ namespace MelneFen.Tests
 			"<t id='1' description='Loan'><inherit id='51' ext='$$'/>" +
 			"<q id='1' description='Amount' type='$' length='12' precision='2'/>" +
 			"<q id='2' description='Name' type='C' length='40'/>" +
-			"<q id='3' description='Closing' type='D'/></t></section></datadictionary>";
+			"<q id='3' description='Closing' type='D'/><q id='4' description='Borrowers' type='T'><tags id='2' ext='AB'/></q></t>" +
+			"<t id='2' description='Borrower'><q id='5' description='First' type='C' length='40'/></t></section>" +
+			"<section ext='CT' description='Credit'><t id='1' description='Liability'><q id='1' description='Ref' type='C' length='20'/>" +
+			"<q id='4101' description='Debt type' type='C' length='40'/><q id='491' description='Balance' type='$' length='12' precision='2'/></t></section></datadictionary>";
+
+		static T Until<T>(Func<T> f, Func<T, bool> done)
+		{
+			var v = f();
+			for (int i = 0; i < 100 && !done(v); i++) { System.Threading.Thread.Sleep(50); v = f(); }
+			return v;
+		}
 
 		static NORBELORFactory Factory()
 		{
@@ -120,6 +134,160 @@ namespace MelneFen.Tests
 			Assert.Equal(mon, cal.AddBizDays(null, fri, 1));
 			Assert.Equal(fri, cal.AddBizDays(null, mon, -1));
 			Assert.True(cal.IsBizDay(null, fri.AddDays(1)));
+		}
+
+		// Job 2, the other built-in groups, and the script handler the folder registers.
+		[Fact]
+		public void BuiltInsAndTheScriptHandlerRunOverAFolder()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB2", "Ann Lee");
+			Assert.Equal("Public 1000012345678901236 5493001KJTIIGC8Y1R12LOAN12337 yes LOAN123 ab", DoScript.Environment.RunScript(null, db,
+				"<OnXMLBeginTag env=\"n\">acc = acc + arg1</OnXMLBeginTag> acc = \"\" ParseXML(\"<a><b x='1'/></a>\")\n" +
+				"n = NameParse(\"John Q Public\") u = ULI(\"5493001KJTIIGC8Y1R12\" \"LOAN123\") d = DecodeULI(u)\n" +
+				"Return(Concat(n.Last \" \" MERSCheckDigit(\"100001234567890123\") \" \" u \" \" d.Valid \" \" d.LoanNumber \" \" acc))"));
+			Assert.Equal("xAnn Lee", db.Scripter.Execute("t", db, "Return(Concat(arg1 GetV(\"AB2\")))", "x"));
+			Assert.IsType<Norbelor.ScriptManager>(Repository.InProcess.Get<IScriptHandler>("ScriptHandler"));
+			new DoScript.BusinessRule(new Policy.BizRule { script = "SetValueOf(\"AB2\" Concat(\"Bo \" newvalue))", src = "t" }, db, db.MyResolver as Resolver, new Op[] { new StringOp("Lee") }).DoIt();
+			Assert.Equal("Bo Lee", db.GetValueOf("AB2"));
+		}
+
+		// Job 3: with the registration in place a script reads the data spaces of its folder.
+		[Fact]
+		public void ScriptsReadTheDataSpaces()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB2", "Ann Lee");
+			db.SetValueOf("AB3", new DateTime(2024, 3, 5));
+			f.Session.SetFunc<IMarkDirty, string>("LoginName", m => "ann@gmail.com");
+			new ExtendedDataSpace.PresentationDS { SessionInfo = f.Session };
+			// the user name is pulled in the background: read again until it has come
+			Assert.Equal("Tue Mar 5, 2024|eds|1|v1|Ann Lee|ann@gmail.com", Until(() => DoScript.Environment.RunScript(null, db,
+				"SetValueOf(\"shared:k\" \"v1\")\nReturn(Concat(GetV(\"datestring:AB3\") \"|\" GetV(\"session:Target\") \"|\" GetV(\"settable:AB2\") \"|\" " +
+				"GetV(\"shared:k\") \"|\" GetV(\"folderDS:AB2\") \"|\" GetV(\"presentationDS:UserName\")))"), r => !r.EndsWith("|")));
+			Assert.Equal("Unknown namespace: 'nosuch'", DoScript.Environment.RunScript(null, db, "Return(GetV(\"nosuch:AB2\"))"));
+		}
+
+		// Job 4: the level payment of 100,000 over 360 periods at 0.5% a period; the average balance of a short loan.
+		[Fact]
+		public void PaymentAndAverageBalance()
+		{
+			Assert.Equal(599.55, System.Math.Round(SuperPayment.Generate.Payment(100000, 0, "360@0.5", "", null, 0, false, 0m), 2));
+			// 200, then 200 + 2.00 - 101 = 101, then 101 + 1.01 - 101 = 1.01: (200 + 101 + 1.01) / 3
+			Assert.Equal(100.67M, SuperPayment.Related.AvgBalance(200M, 101M, 0.01M, 2, false));
+		}
+
+		// SpecialProjection scans the assembly for its engines: under Mono (no WPF) the scan takes the loadable types.
+		[Fact]
+		public void CallProjectionScansTheEnginesUnderMono()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			Assert.Equal("", DoScript.Environment.RunScript(null, f.Container.MainFolder, "Return(CallProjection(\"EscrowEngine\"))"));
+		}
+
+		// Job 6: a <logical> document creates a loan with a linked borrower; a label nobody carries is refused.
+		[Fact]
+		public void ImporterCreatesLinkedRecords()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var imp = new DataImport.Importer(f.Container.MainFolder);
+			var r = imp.Import(XElement.Parse("<logical><clan><obj type='1.AB' label='l'><q id='AB2' v='Cy'/><q id='AB4' xref='b'/></obj>" +
+				"<obj type='2.AB' label='b'><q id='AB5' v='Di'/></obj></clan></logical>"));
+			var loan = Assert.IsAssignableFrom<System.Collections.Generic.List<CTDataProviderBase>>(r).Single();
+			Assert.Equal("Cy", loan.GetValueOf("AB2"));
+			Assert.Equal("Di", loan.ConvertToList(loan.GetValueOf("AB4")).Single().GetValueOf("AB5"));
+			var bad = imp.Import(XElement.Parse("<logical><clan><obj type='1.AB' label='l'><q id='AB4' xref='nobody'/></obj></clan></logical>"));
+			Assert.Equal("Unable to resolve a cross-reference to a label of 'nobody'", Assert.IsType<Exception>(bad).Message);
+		}
+
+		// Job 7: a template filled from a folder, and credit report liabilities read as data objects.
+		[Fact]
+		public void XodFillsATemplateAndMismoLiabilitiesReadAsData()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB2", "Ann Lee");
+			var x = Xod.XodProcessor.Process(null, "<loan xmlns:d='doscript' name='@GetV(\"AB2\")'><d:if test='Return(\"yes\")'><ok/></d:if><d:if test='Return(\"no\")'><no/></d:if></loan>", db, true);
+			Assert.Equal("<loan name=\"Ann Lee\"><ok /></loan>", x.ToString(SaveOptions.DisableFormatting));
+			var rep = XElement.Parse("<RESPONSE><CREDIT_LIABILITY _AccountType='Revolving' _UnpaidBalanceAmount='1200.50'/><CREDIT_LIABILITY _UnpaidBalanceAmount='0'/></RESPONSE>");
+			Mismo.Mapper.ReconstructReferences(db, "CT14406", new XmlOp(rep), s => null);
+			var liab = rep.Elements().First().Annotation<Mismo.MismoWrapper>();
+			Assert.Equal("Revolving Debt", liab.GetValueOf(null, "CT4101"));
+			Assert.Equal(1200.50M, Convert.ToDecimal(liab.GetValueOf(null, "CT491")));
+			Assert.Null(rep.Elements().Last().Annotation<Mismo.MismoWrapper>()); // no balance, no liability
+		}
+
+		// Job 9: the folder's known contacts and the mail to the selected one.
+		[Fact]
+		public void EmailMonitorListsContactsAndBuildsTheBody()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			f.Session.SetFunc<IMarkDirty, string>("LoginName", m => "ann@gmail.com");
+			new ExtendedDataSpace.PresentationDS { SessionInfo = f.Session };
+			var mon = new CTData.EmailMonitor();
+			mon.SetSession(f.Session);
+			// the contacts are the user (presentationDS:UserName), the folder's creator and its email objects
+			var ann = Until(() => mon.pull_precurrent.Get(null).FirstOrDefault(k => k.Address == "ann@gmail.com"), k => k != null);
+			ann.Selected = true;
+			Assert.Equal("ann@gmail.com", Until(() => mon.SendList, l => l == "ann@gmail.com"));
+			Assert.StartsWith("----To----\r\nann@gmail.com\r\n----Subject----\r\nYour assistance is requested.", Until(() => mon.Body, b => b != null));
+		}
+
+		// Job 5: the company calendar from the server (datahws2.aspx GetScopedData <company>.bizdays):
+		// March 2024 with its weekends and Monday the 4th closed.
+		[Fact]
+		public void BusinessDaysFollowTheCompanyCalendar()
+		{
+			var start = new DateTime(2024, 3, 1);
+			var bits = new System.Collections.BitArray(Enumerable.Range(0, 31).Select(i => start.AddDays(i)).Select(d => d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday || d.Day == 4).ToArray());
+			var bytes = new byte[4];
+			bits.CopyTo(bytes, 0);
+			var set = new CT.Net.WebManager { Url = fx.Https("datahws2.aspx") };
+			set.SetParam("method", "SetScopedData");
+			set.AppendData("changeto=" + new XElement("bizdays", new XAttribute("target", "loan"), new XAttribute("company", "acme.bizdays"),
+				new XAttribute("start", "2024-03-01"), new XAttribute("end", "2024-03-31"), Convert.ToBase64String(bytes)));
+			set.FetchOrThrow();
+			Assert.Equal(false, Until(() => Manager.IsBusinessDay(null, "acme", new DateTime(2024, 3, 4)), r => r is bool));
+			Assert.Equal(true, Manager.IsBusinessDay(null, "acme", new DateTime(2024, 3, 5)));
+			Assert.Equal(2, Manager.BusinessDaysBetween(null, "acme", new DateTime(2024, 3, 1), new DateTime(2024, 3, 6)));
+			Assert.Equal(new DateTime(2024, 3, 6), ((DateTime)Manager.BusinessDayAfter(null, "acme", new DateTime(2024, 3, 1), 2)).Date);
+			Assert.IsType<Exception>(Manager.IsBusinessDay(null, "acme", new DateTime(2024, 4, 1))); // out of range
+		}
+
+		// Job 7: the totals of a folder as the target's reporting.xsd maps them.
+		[Fact]
+		public void TotalsGeneratorMapsFolderValues()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			f.Container.MainFolder.SetValueOf("AB1", 250000.5M);
+			f.Container.MainFolder.SetValueOf("AB2", "Ann Lee");
+			f.Session.SetValue("Target", "loan");
+			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(fx.Root, "loan"));
+			XNamespace xs = "http://www.w3.org/2001/XMLSchema", m = "http://www.melnefen.net/corereporting.xsd";
+			new XElement(xs + "schema", new XAttribute(XNamespace.Xmlns + "m", m),
+				new XElement(xs + "attribute", new XAttribute("name", "Amount"), new XAttribute("type", "xs:decimal"), new XAttribute(m + "data", "AB1")),
+				new XElement(xs + "attribute", new XAttribute("name", "Borrower"), new XAttribute(m + "data", "AB2")),
+				new XElement(xs + "attribute", new XAttribute("name", "Closing"), new XAttribute("type", "xs:dateTime"), new XAttribute(m + "data", "AB3")))
+				.Save(System.IO.Path.Combine(fx.Root, "loan", "reporting.xsd"));
+			var was = System.Net.WebRequest.DefaultWebProxy;
+			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://" + fx.Server.ServicePath, true); // static.example
+			XElement t;
+			var gen = new Reporting.TotalsGenerator(f.Session);
+			try { t = Until(() => gen.ReportData, x => x.Attribute("UUID") != null); }
+			finally { System.Net.WebRequest.DefaultWebProxy = was; }
+			Assert.Equal(f.UUID.ToString("N"), (string)t.Attribute("UUID"));
+			Assert.Equal("250000.5", (string)t.Attribute("Amount"));
+			Assert.Equal("Ann Lee", (string)t.Attribute("Borrower"));
+			Assert.Null(t.Attribute("Closing")); // no date: left out
 		}
 
 		[Fact]

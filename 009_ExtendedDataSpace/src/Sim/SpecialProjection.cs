@@ -87,7 +87,7 @@ namespace Sim
 				allm = new Dictionary<string, SpecialProjection>();
 				test = typeof(Projection);
 				maifest = test.Assembly;
-				types = maifest.GetTypes();
+				types = maifest.LoadableTypes();
 				foreach (Type tp in types)
 				{
 					SpecialProjection ans;
