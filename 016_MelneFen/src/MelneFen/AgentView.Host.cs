@@ -51,9 +51,35 @@ namespace MelneFen
 			if (wasloaded) return;
 			wasloaded = true;
 			ErrorManager.ShowFloatingControl = ShowFloating;
+			// The program's timed notices ("Saving changes...") show in the view's pop-up border.
+			CT.ErrorManagement.TimedNotification = (msg, seconds, details) => CT.TrackedJob.InMainThread(() => ErrorManagement_OnError(new CT.CTErrorEventArgs { Timed = true, Message = msg, Seconds = seconds }));
+			CT.ErrorManagement.EndTimedNotification = () => CT.TrackedJob.InMainThread(() => ErrorManagement_OnError(new CT.CTErrorEventArgs { Timed = true }));
 			var app = Application.Current as App;
 			if (app != null && app.FolderWasAssigned && app.FolderToLoad.HasValue)
 				await LoadFolder(app.FolderToLoad.Value);
+		}
+
+		/// <summary>
+		/// Shows a notice in the view's pop-up border; after the given seconds (0: until
+		/// StopPoppyMessage) it is taken down unless another notice has replaced it.
+		/// </summary>
+		void ShowPoppyMessage(string msg, int seconds, object details)
+		{
+			var shown = new System.Windows.Controls.TextBlock { Text = msg, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8) };
+			PrimaryPoppyBorder.PoppyBorderHolder.Child = shown;
+			PrimaryPoppyBorder.Visibility = Visibility.Visible;
+			ZOrderManager.TopOfZOrder(PrimaryPoppyBorder);
+			if (seconds <= 0) return;
+			var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+			t.Tick += (s, a) => { t.Stop(); if (PrimaryPoppyBorder.PoppyBorderHolder.Child == shown) StopPoppyMessage(); };
+			t.Start();
+		}
+
+		void StopPoppyMessage()
+		{
+			PrimaryPoppyBorder.PoppyBorderHolder.Child = null;
+			ZOrderManager.BottomOfZOrder(PrimaryPoppyBorder);
+			PrimaryPoppyBorder.Visibility = Visibility.Collapsed;
 		}
 
 		void ShowFloating(FrameworkElement content, FrameworkElement relativeto, object position, Action<object> donefloating)
