@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using CT;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using BriveRex;
@@ -21,6 +23,61 @@ namespace MelneFen
 		/// <summary>The program's saved settings (CT.CTRegistry, under the current user).</summary>
 		public static object ReadRegistry(string path) { return CT.CTRegistry.Read(path); }
 		public static bool WriteRegistry(string path, object value) { return CT.CTRegistry.Write(path, value); }
+
+		/// <summary>
+		/// Credit vendors' machine-level settings (ProfileManager.FromMachine/ToMachine), kept with
+		/// the program's other settings: a null value removes the key and all below it, an empty
+		/// one removes the value.
+		/// </summary>
+		static string ProfileManager_GetMachinePreference(string path)
+		{
+			var v = ReadRegistry(path);
+			return v == null ? null : v.ToString();
+		}
+
+		static bool ProfileManager_SetMachinePreference(string path, string value)
+		{
+			if (!string.IsNullOrEmpty(value)) return WriteRegistry(path, value);
+			try
+			{
+				var app = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Northwind Studio\\" + CT.CTRegistry.ApplicationName, true);
+				if (app == null) return true;
+				int cut = path.LastIndexOf('/');
+				var parent = cut < 0 ? app : app.OpenSubKey(path.Substring(0, cut).Replace('/', '\\'), true);
+				if (parent == null) return true;
+				string leaf = path.Substring(cut + 1);
+				if (value == null) parent.DeleteSubKeyTree(leaf, false);
+				parent.DeleteValue(leaf, false);
+				return true;
+			}
+			catch { return false; }
+		}
+
+		/// <summary>The tooltips of the current target, read again from the tooltip service.</summary>
+		void RefreshToolTips() { Tip.RefreshToolTips(Target); }
+
+		/// <summary>
+		/// A tip edited in ToolTipView: set in the target's tooltip list, the list saved through the
+		/// tooltip service, and the tips read again.
+		/// </summary>
+		void ToolTipViewInstance_OnToolTipChange(string topic, string data)
+		{
+			TrackedJob.SchedBackground(() =>
+			{
+				try
+				{
+					if (ttupdater == null) ttupdater = new ToolTipService.TTService();
+					if (!string.IsNullOrEmpty(Target)) ttupdater.Target = Target;
+					var list = ttupdater.GetToolTips();
+					var tip = list.Elements("tooltip").FirstOrDefault(t => (string)t.Attribute("id") == topic);
+					if (tip == null) list.Add(tip = new System.Xml.Linq.XElement("tooltip", new System.Xml.Linq.XAttribute("id", topic)));
+					tip.SetElementValue("text", data);
+					ttupdater.Update(list);
+					RefreshToolTips();
+				}
+				catch (Exception ex) { Message.Show("The tooltip could not be saved: " + ex.Message); }
+			});
+		}
 
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
