@@ -285,7 +285,7 @@ namespace MelneFen {
             var me = CT.Repository.InProcess.Get<bankbox>("BankBoxPortal");
             string myself = me?.EmailAddress;
 
-            aboutFolder reply = new aboutFolder() { folder = aboutf, from = myself, replyto = myidentity };
+            aboutFolder reply = new aboutFolder() { folder = aboutf, from = myself, replyto = f.replyto };
 
 
             // While another folder is loading, or this one is unloading, every request gets the

@@ -43,7 +43,7 @@ namespace MelneFen
 
             Action<foldercheckoutstatus, String, long> onfolderstatuschange = (fcs, topic, len) =>
              {
-                 if (fcs.folder != f.UUIDAbs) return;
+                 if (fcs.uuid != f.UUIDAbs) return;
                  // reply.
                  if (false == f.CheckedOutToOtherAbs) // this does not check certain cases in other processes, in particular if you checkout a folder to self and a tab, you will not get allow the resultion of the task/call
                      tcs.TrySetResult("GO!"); // so let them finish or cancel, the call will not issue
@@ -106,9 +106,9 @@ namespace MelneFen
             Action<aboutFolder, String, long> onresult = (ab, toic, len) =>
             {
                 if (ab.folder != f.UUIDAbs) return;
-                if (ab.private_reason != "remote_requested_remote_unload") return;
+                // the holder's answer to this session's request: it is unloading the folder
                 if (ab.replyto != txs) return;
-                if (ab.result != "unloaded") return;
+                if (!ab.unloading) return;
                 // good news
                 tcs.TrySetResult("GO!");
             };

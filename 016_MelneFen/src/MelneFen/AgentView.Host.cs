@@ -79,6 +79,39 @@ namespace MelneFen
 			});
 		}
 
+		void CheckAuditFiltered() { _Raise("AuditFiltered"); }
+		void CheckFormColumnWidth() { _Raise("FormColumnWidth"); }
+		void CheckIsCritical() { _Raise("IsCritical"); }
+		void CheckPresetsPreparing() { _Raise("PresetsPreparing"); }
+		void CheckShowCritical() { _Raise("ShowCritical"); }
+
+		/// <summary>No folder shows while none is loaded or the placeholder stands in ("NoFolderShowing").</summary>
+		bool compute_nofolder(IMarkDirty m)
+		{
+			var f = pullf_currentlyloaded.Get(m);
+			return f == null || f == NoneLoaded;
+		}
+
+		/// <summary>The forms column's width from the setting FormColumnWidth (Startup sets 300).</summary>
+		GridLength compute_configuredfcw(IMarkDirty m)
+		{
+			return new GridLength(Repository.InProcess.Get<double>(MarkDirty.GetHandle(m), "FormColumnWidth"));
+		}
+
+		/// <summary>The configured width moved by the user's adjustment, never below zero.</summary>
+		GridLength compute_formcolumnwidth(IMarkDirty m)
+		{
+			return new GridLength(System.Math.Max(0.0, pull_configuredfcw.Get(m).Value + pullf_formcolumnadjust.Get(m)));
+		}
+
+		/// <summary>The data-change monitor of the loaded folder's container (smart style as the folder's mode).</summary>
+		CTData.DataHMonitor compute_dmon(IMarkDirty m)
+		{
+			var db = Repository.InProcess.Get<BriveRex.CTDataProviderBase>(MarkDirty.GetHandle(m), "DB");
+			if (db == null || db.MyContainer == null) return null;
+			return new CTData.DataHMonitor(db.MyContainer, pull_smartmode.Get(m));
+		}
+
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
 
