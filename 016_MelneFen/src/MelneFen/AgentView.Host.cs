@@ -112,6 +112,56 @@ namespace MelneFen
 			return new CTData.DataHMonitor(db.MyContainer, pull_smartmode.Get(m));
 		}
 
+		/// <summary>A folder not yet in Web storage: it has no server id yet.</summary>
+		static bool IsNew(BankBoxPortal.Folder f) { return f != null && f.IdSync <= 0; }
+
+		/// <summary>Brings one of the folder's tabs to the front.</summary>
+		void PresentTab(System.Windows.Controls.TabItem t) { if (t != null) FolderTabs.SelectedItem = t; }
+
+		/// <summary>A line of text shown where input would be; takefocus gives it the keyboard focus once shown.</summary>
+		FrameworkElement MessageFocus(string msg, bool takefocus = false)
+		{
+			var tb = new System.Windows.Controls.TextBlock { Text = msg, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8), Focusable = takefocus };
+			if (takefocus) tb.Loaded += (s, a) => tb.Focus();
+			return tb;
+		}
+
+		/// <summary>A note another session sent to this one (published on this session's id).</summary>
+		void GotANote(DisplayedMessage dm, string topic, long len)
+		{
+			if (dm != null) TrackedJob.SchedAfter(() => DisplayedMessages.Add(dm));
+		}
+
+		/// <summary>Messages for the user raised on the main thread; the view lists them.</summary>
+		public event Action<DisplayedMessage> OnGotSystemMessageMainThread;
+		void PostDisplayedMessage(DisplayedMessage dm) { if (dm != null) DisplayedMessages.Add(dm); }
+
+		/// <summary>
+		/// Proposes tab index n for a spot while tab order is set by clicking: shown on the spot
+		/// at once, saved with the page's other proposals by SaveTabsNow.
+		/// </summary>
+		void TempBindTabIndex(FrameworkElement fe, FormPageOrd mfpo, int n)
+		{
+			fe.SetValue(Output.ProposedTIndexProperty, n);
+			var shs = MyShowMode;
+			shs.DirtyTabs = true;
+			shs.TabContainer = fe.Ancestors().OfType<IDocPage>().FirstOrDefault() ?? shs.TabContainer;
+		}
+
+		/// <summary>Saves the spots' tab indexes through the tab-index service for the current target.</summary>
+		bool BindTabIndex(System.Collections.Generic.List<IDocSpot> spots)
+		{
+			var items = spots.Select(s => TabIndexClient.PrepareBinditem(s.MainFPO, s.TIndex)).ToList();
+			return new TabIndexClient().Bind(0, Target, items, ErrorManagement.ReportException);
+		}
+
+		/// <summary>Takes the attention marks off every spot of the page.</summary>
+		void ClearAffected(IDocPage page)
+		{
+			foreach (var s in ((DependencyObject)page).Descendants().OfType<IDocSpot>().ToList())
+				s.Affected = false;
+		}
+
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
 
