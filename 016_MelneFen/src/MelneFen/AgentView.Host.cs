@@ -162,6 +162,45 @@ namespace MelneFen
 				s.Affected = false;
 		}
 
+		/// <summary>Print: the form on screen to the printer.</summary>
+		void OnPrintCommand(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+		{
+			var fic = pullf_currentformshowing.Look;
+			if (fic == null) { Message.Show("There is no form to print."); return; }
+			DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, false);
+		}
+
+		/// <summary>Print preview: the form on screen written to an XPS file the user picks.</summary>
+		void OnPrintXpsToFile(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+		{
+			var fic = pullf_currentformshowing.Look;
+			if (fic == null) { Message.Show("There is no form to print."); return; }
+			var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "XPS document|*.xps", DefaultExt = ".xps" };
+			if (dlg.ShowDialog() != true) return;
+			DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true, job =>
+			{
+				if (job.Error != null) Message.Show("The form could not be written: " + job.Error.Message);
+				else System.IO.File.WriteAllBytes(dlg.FileName, job.XpsData);
+			});
+		}
+
+		/// <summary>Properties: the form on screen, each of its properties with its value.</summary>
+		void OnShowFormProperties(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+		{
+			var fic = pullf_currentformshowing.Look;
+			if (fic == null) return;
+			var list = new System.Windows.Controls.StackPanel { Margin = new Thickness(8) };
+			foreach (System.ComponentModel.PropertyDescriptor pd in System.ComponentModel.TypeDescriptor.GetProperties(fic))
+			{
+				object v;
+				try { v = pd.GetValue(fic); } catch (Exception ex) { v = ex.Message; }
+				list.Children.Add(new System.Windows.Controls.TextBlock { Text = pd.Name + ": " + v });
+			}
+			var w = new MelneFenView.PropertyWindow { Title = "Form properties", Width = 500, Height = 600, DataContext = fic };
+			w.ContentHolder.Content = new System.Windows.Controls.ScrollViewer { Content = list };
+			((IWindow)w).Show();
+		}
+
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
 
