@@ -201,6 +201,40 @@ namespace MelneFen
 			((IWindow)w).Show();
 		}
 
+		/// <summary>The folder's journal (AuditRecords, narrowed by the audit filter) in a floater.</summary>
+		void ShowAuditView()
+		{
+			var gv = new System.Windows.Controls.GridView();
+			foreach (var c in new[] { "What:W:200", "By:B:120", "When:T:160", "Was:O:120", "Now:N:120" })
+			{
+				var p = c.Split(':');
+				gv.Columns.Add(new System.Windows.Controls.GridViewColumn { Header = p[0], DisplayMemberBinding = new System.Windows.Data.Binding(p[1]), Width = double.Parse(p[2]) });
+			}
+			var lv = new System.Windows.Controls.ListView { Width = 760, Height = 400, View = gv };
+			lv.SetBinding(System.Windows.Controls.ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding("AuditRecords") { Source = this });
+			ErrorManager.ShowFloater(lv, null, false, null);
+		}
+
+		/// <summary>Input shows in a floating pop-up (wizard-level content) rather than in the data tab.</summary>
+		void StartPopupInputMode() { inpopupinputmode = true; }
+
+		/// <summary>
+		/// The element named getit under obj, looked for at most depth levels down the logical
+		/// tree; an error text when there is none.
+		/// </summary>
+		object _FindControl(object obj, string getit, int depth)
+		{
+			var level = new System.Collections.Generic.List<DependencyObject> { obj as DependencyObject };
+			for (int d = 0; d <= depth && level.Any(); d++)
+			{
+				object found = level.OfType<FrameworkElement>().FirstOrDefault(f => f.Name == getit);
+				if (found == null) found = level.OfType<FrameworkContentElement>().FirstOrDefault(f => f.Name == getit);
+				if (found != null) return found;
+				level = level.Where(p => p != null).SelectMany(p => LogicalTreeHelper.GetChildren(p).OfType<DependencyObject>()).ToList();
+			}
+			return "ERROR: no control named " + getit;
+		}
+
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
 
