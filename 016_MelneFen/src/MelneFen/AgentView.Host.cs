@@ -201,6 +201,22 @@ namespace MelneFen
 			((IWindow)w).Show();
 		}
 
+		/// <summary>
+		/// The loaded folder's journal entries (those naming a symbol); with an audit filter, only
+		/// the entries of the symbols it names.
+		/// </summary>
+		System.Collections.Generic.IEnumerable<TNBO> compute_auditrecords(IMarkDirty m)
+		{
+			var h = MarkDirty.GetHandle(m);
+			var db = Repository.InProcess.Get<CTDataProviderBase>(h, "DB");
+			var journal = db == null ? null : db.MyContainer.Journal(h);
+			if (journal == null) return new TNBO[0];
+			var filt = pullf_auditfilter.Get(m);
+			var rows = journal.Descendants().Where(x => x.Attribute("q") != null);
+			if (filt != null && filt.Length > 0) rows = rows.Where(x => filt.Contains(x.Attribute("q").Value));
+			return rows.Select(x => new TNBO(x)).ToList();
+		}
+
 		/// <summary>The folder's journal (AuditRecords, narrowed by the audit filter) in a floater.</summary>
 		void ShowAuditView()
 		{
