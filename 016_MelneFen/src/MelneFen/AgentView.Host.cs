@@ -217,6 +217,13 @@ namespace MelneFen
 			return rows.Select(x => new TNBO(x)).ToList();
 		}
 
+		/// <summary>No form on screen any more (Close form, or nothing found to show).</summary>
+		System.Threading.Tasks.Task ShowNoForms(IMarkDirty m = null)
+		{
+			TrackedJob.InMainThread(() => pullf_currentformshowing.Set(null));
+			return System.Threading.Tasks.Task.FromResult(0);
+		}
+
 		/// <summary>The folder's journal (AuditRecords, narrowed by the audit filter) in a floater.</summary>
 		void ShowAuditView()
 		{
