@@ -217,6 +217,15 @@ namespace MelneFen
 			return rows.Select(x => new TNBO(x)).ToList();
 		}
 
+		/// <summary>
+		/// A pause while the page's (and spot's) values that activation asked for are still being
+		/// computed; activation then asks again.
+		/// </summary>
+		System.Threading.Tasks.Task WaitForInputInfo(IDocPage d, IDocSpot ids = null)
+		{
+			return System.Threading.Tasks.Task.Delay(100);
+		}
+
 		/// <summary>No form on screen any more (Close form, or nothing found to show).</summary>
 		System.Threading.Tasks.Task ShowNoForms(IMarkDirty m = null)
 		{
