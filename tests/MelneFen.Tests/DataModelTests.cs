@@ -163,6 +163,22 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void DataHMonitorWritesTheFetchedPresetsIntoTheFolder()
+		{
+			Serve("loan/datah.xml", new XElement("datah", Preset("CT7", "standard")));
+			new DataHClient().SetScopedData(new XElement("datah", new XAttribute("target", "loan"), new XAttribute("company", "ann"), Preset("CT7", "company"), Preset("CT8", "company")));
+			var folder = NewFolder();
+			folder.container.serials["OB21"] = folder; // the general presets' context
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+
+			DataHMonitor.RetardExecution = false; // each pass reads one more of its sources: 300 ms apart rather than 1500
+
+			Assert.True(ThroughLocalServer(() => { new DataHMonitor(folder.container, false); return WaitFor(() => folder.data.ContainsKey("CT8")); }));
+			Assert.Equal("standard", folder.data["CT7"]); // the standard layer stands above the company's
+			Assert.Equal("company", folder.data["CT8"]);
+		}
+
+		[Fact]
 		public void EffectivePresetsReportACircleThatNeverSettles()
 		{
 			var raw = new XElement("datah", Preset("Tier", "big", When("Tier", "small")), Preset("Tier", "small", When("Tier", "big")));

@@ -406,14 +406,15 @@ namespace CTData {
 			var icluster = pull_issuepresets.Get(this);
 			if (icluster == null) return "null issue cluster";
 			if (Indeterminate) return "indeterminate target,company, preset cluster, or issue cluster";
-			// A new cluster object means new definitions, so the cached answers are reset and the
-			// stable-scope shortcut below cannot falsely match.
+			// A new cluster object means new definitions, so the cached answers are dropped and the
+			// stable-scope shortcut below cannot falsely match (an empty sheet would match a scope
+			// without conditions).
 			if (pcluster != basedondefs) {
-				basedonscope = new AnswerSheet();
+				basedonscope = null;
 				basedondefs = pcluster;
 			}
 			if (icluster != ibasedondefs) {
-				ibasedonscope = new AnswerSheet();
+				ibasedonscope = null;
 				ibasedondefs = icluster;
 			}
 			AnswerSheet scopenow;
