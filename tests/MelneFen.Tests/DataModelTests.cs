@@ -11,6 +11,7 @@ using CTData;
 using ExtendedDataSpace;
 using Policy;
 using Newtonsoft.Json.Linq;
+using TorraVio;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -265,6 +266,19 @@ namespace MelneFen.Tests
 			Assert.Equal("Name", (string)dna.Lookup(6).Attribute("prompt"));
 			Assert.Null(dna.Lookup(8));
 			Assert.False(TorraVio.DnaDocument.Usable(dna.Lookup(7)));
+		}
+
+		[Fact]
+		public void DnaOpinionsOfTheCompanyAnswerGetOpinion()
+		{
+			new DataHClient().SetScopedData(new XElement("datah", new XAttribute("target", "loan"), new XAttribute("company", "ann.dna.opinions"),
+				new XElement("op", new XAttribute("id", 6), new XAttribute("prefer", "12"))));
+			var folder = NewFolder();
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+
+			var ops = Settled(h => OpinionSupport.GetDnaOpinions(h, new System.Collections.Hashtable { ["DB"] = folder }));
+			Assert.Equal("12", (string)Settled(h => ops.GetOpinion(h, folder, 6)).Attribute("prefer"));
+			Assert.Null(Settled(h => ops.GetOpinion(h, folder, 7)));
 		}
 
 		[Fact]
