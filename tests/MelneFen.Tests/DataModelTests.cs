@@ -118,6 +118,21 @@ namespace MelneFen.Tests
 			return t;
 		}
 
+		/// <summary>A target repository with its platform: one loan type (1.AB) derived from the folder type 51.$$.</summary>
+		static Repository PlatformTarget()
+		{
+			var p = new Platform("data");
+			p.LoadXml("<?xml version='1.0'?><datadictionary><section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/>" +
+				"<q id='40' description='Type' type='C' length='20'/></t><t id='2' description='Root'/><t id='51' description='Folder'/></section><section ext='AB' description='Loans'>" +
+				"<t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Amount' type='$' length='12' precision='2'/><q id='2' description='Name' type='C' length='40'/></t></section></datadictionary>");
+			Repository.InProcess.SetFunc<Action, string, SymbolInfo>("OnLookupQuestion", (a, id) => p.LookupSymbol(null, id) as SymbolInfo);
+			Repository.InProcess.SetFunc<string, Tran>("OnLookupTran", id => p.LookupTran(id) as Tran);
+			var t = TargetInfo();
+			t.SetValue("TargetInfo", t);
+			t.SetValue("Platform", p);
+			return t;
+		}
+
 		static bool WaitFor(Func<bool> done)
 		{
 			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
@@ -343,6 +358,25 @@ namespace MelneFen.Tests
 			Assert.Same(di, DataInit.FindOrCreateDataInit(null, folder));
 			Assert.Equal("MF1/*CT20", di.bytitle["Agents"].Path);
 			Assert.Equal("MF1/CT30", di.bytitle["MF1/CT30"].Title); // a case without a title goes by its path
+		}
+
+		[Fact]
+		public void ANewSmartItemIsFoundDeepForTheCompany()
+		{
+			// as the host registers them (015 App.xaml.cs)
+			Repository.InProcess.SetFunc<IDataContainer, string>("SerializeSmartContainer", SmartDataDS.SerializeSmartContainer);
+			Repository.InProcess.SetFunc<Repository, object, IDataContainer>("BuildSmartContainer", SmartDataDS.BuildSmartContainer);
+			Repository.InProcess.SetFunc<CTDataProviderBase, CTDataProviderBase, string, bool>("OverlaySmartData", SmartDataDS.OverlaySmartData);
+			var scheme = Guid.NewGuid();
+			Serve("loan/smartdata.xml", new XElement("smartdata", new XElement("Scope", new XElement("scheme", new XAttribute("id", scheme), new XAttribute("itemtype", "1.AB")))));
+			var f = new BelroRel.NORBELORFactory { Session = PlatformTarget() };
+			Assert.True(f.New());
+			var master = f.Container.MainFolder;
+
+			var made = ThroughLocalServer(() => { Settled(h => smartdata.FindSmart(h, master)); return SmartItems.New(scheme, "ann", master); });
+			Assert.Equal("1.AB", made.MyContainer.Deserialize("OB21").Single().MyType.ToString());
+			var found = ThroughLocalServer(() => Settled(h => SmartItems.LookupDeep(h, scheme, "ann", master)));
+			Assert.Equal(SmartItems.GetItemKey(made), SmartItems.GetItemKey(found.Single()));
 		}
 
 		[Fact]
