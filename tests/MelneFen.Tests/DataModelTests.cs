@@ -297,6 +297,18 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void OutputScriptsTurnIntoTheInputsTheyRead()
+		{
+			Serve("loan/dna.xml", new XElement("dna", new XElement("main", new XElement("i", new XAttribute("id", 6), new XAttribute("dpoint", "AB2"), new XAttribute("prompt", "Name")),
+				new XElement("i", new XAttribute("id", 7), new XAttribute("dpoint", "AB1"), new XAttribute("prompt", "Amount")))));
+			var dna = new DnaDocument { TargetRepository = PlatformTarget() };
+			Assert.True(ThroughLocalServer(() => dna.Restart() && WaitFor(() => dna.Lookup(6) != null)));
+
+			var inputs = DnaDocument.GetInputs("n = GetV(\"AB2\")", null, dna, null, true, true);
+			Assert.Equal(new int?[] { 6 }, inputs.Select(w => w.Id));
+		}
+
+		[Fact]
 		public void IssuesTroubleTheirFormsAndMakeTheFoldersTodo()
 		{
 			var folder = NewFolder();
