@@ -226,6 +226,19 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void ListDefsReadTheTargetsListsOnEditableFields()
+		{
+			Serve("loan/lists.xml", new XElement("lists",
+				new XElement("list", new XAttribute("path", "AB2"), new XElement("item", new XAttribute("key", "A")), new XElement("item", new XAttribute("key", "B"))),
+				new XElement("list", new XAttribute("path", "AB9"), new XElement("item", new XAttribute("key", "A")))));
+
+			var defs = ThroughLocalServer(() => { var d = new ListDefs("loan", PlatformTarget()); WaitFor(() => d.pullf_alldefs.Get(null) != null); return d; });
+			var all = defs.pullf_alldefs.Get(null);
+			Assert.Equal(new[] { "AB2" }, all.Keys); // AB9 is no field of the dictionary
+			Assert.Equal(new[] { "A", "B" }, all["AB2"].fixed_instances.Select(x => (string)x.Attribute("key")));
+		}
+
+		[Fact]
 		public void PolicyDictionaryLoadsTheTargetsInputPoints()
 		{
 			XNamespace ns = BareInputPoints.ipns;
