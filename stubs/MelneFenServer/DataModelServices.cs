@@ -5,6 +5,9 @@
 // array of {uuid, scheme, owner, descr, begin, end, blob}: GET answers those of the schemes and
 // owner asked (schemes, owner) or of the ids (uuid, uuidlist); POST adds the entry sent and
 // answers its uuid; PUT merges the fields sent into the entry of that guid and answers the count.
+// bindings.aspx?method=GetDNA (DnaDocument.CollectDNA) answers <bindings> with the <dna key form page>
+// elements of root/<target>/bindings.xml whose form (and page, when asked) the spec names
+// ('target:f/p' items, in the spec parameter or a spec=[...] body).
 using System;
 using System.IO;
 using System.Linq;
@@ -22,13 +25,14 @@ namespace MelneFenServer
 		public static bool Serves(Request r)
 		{
 			string page = r.Path.TrimEnd('/').Split('/').Last();
-			return page.Equals("zip.aspx", StringComparison.OrdinalIgnoreCase) || page.Equals("smartdata", StringComparison.OrdinalIgnoreCase);
+			return page.Equals("zip.aspx", StringComparison.OrdinalIgnoreCase) || page.Equals("smartdata", StringComparison.OrdinalIgnoreCase) || page.Equals("bindings.aspx", StringComparison.OrdinalIgnoreCase);
 		}
 
 		public static Reply Answer(string root, Request r)
 		{
 			var q = HttpUtility.ParseQueryString(r.Query);
 			if (r.Path.EndsWith("zip.aspx", StringComparison.OrdinalIgnoreCase)) return Zips(root, q["codes"] ?? string.Empty);
+			if (r.Path.EndsWith("bindings.aspx", StringComparison.OrdinalIgnoreCase)) return Bindings(root, q["spec"] ?? HttpUtility.UrlDecode(Encoding.UTF8.GetString(r.Body)));
 			string file = Path.Combine(root, "smartdata.json");
 			lock (gate)
 			{
@@ -57,6 +61,19 @@ namespace MelneFenServer
 		}
 
 		static Guid Id(JToken e, string name) { Guid g; return Guid.TryParse((string)e[name], out g) ? g : Guid.Empty; }
+
+		static Reply Bindings(string root, string spec)
+		{
+			var ret = new XElement("bindings");
+			foreach (var item in spec.Replace("spec=", "").Trim('[', ']').Split(',').Select(i => i.Trim('\'', ' ').Split(':')).Where(i => i.Length == 2))
+			{
+				string file = Path.Combine(root, item[0], "bindings.xml");
+				var fp = item[1].Split('/');
+				if (File.Exists(file))
+					ret.Add(XElement.Load(file).Elements("dna").Where(d => (string)d.Attribute("form") == fp[0] && (fp.Length < 2 || (string)d.Attribute("page") == fp[1])));
+			}
+			return Reply.Text(ret.ToString(), "text/xml; charset=utf-8");
+		}
 
 		static Reply Zips(string root, string codes)
 		{

@@ -309,16 +309,34 @@ namespace MelneFen.Tests
 			Assert.Null(Settled(h => ops.GetOpinion(h, folder, 7)));
 		}
 
-		[Fact]
-		public void OutputScriptsTurnIntoTheInputsTheyRead()
+		/// <summary>A dna of two inputs on the loan's name and amount, loaded for the target.</summary>
+		DnaDocument LoadedDna(Repository target)
 		{
 			Serve("loan/dna.xml", new XElement("dna", new XElement("main", new XElement("i", new XAttribute("id", 6), new XAttribute("dpoint", "AB2"), new XAttribute("prompt", "Name")),
 				new XElement("i", new XAttribute("id", 7), new XAttribute("dpoint", "AB1"), new XAttribute("prompt", "Amount")))));
-			var dna = new DnaDocument { TargetRepository = PlatformTarget() };
+			var dna = new DnaDocument { TargetRepository = target };
 			Assert.True(ThroughLocalServer(() => dna.Restart() && WaitFor(() => dna.Lookup(6) != null)));
+			return dna;
+		}
 
-			var inputs = DnaDocument.GetInputs("n = GetV(\"AB2\")", null, dna, null, true, true);
+		[Fact]
+		public void OutputScriptsTurnIntoTheInputsTheyRead()
+		{
+			var inputs = DnaDocument.GetInputs("n = GetV(\"AB2\")", null, LoadedDna(PlatformTarget()), null, true, true);
 			Assert.Equal(new int?[] { 6 }, inputs.Select(w => w.Id));
+		}
+
+		[Fact]
+		public void AFormsInputsAreGroupedFromItsBindings()
+		{
+			Serve("loan/bindings.xml", new XElement("bindings", new XElement("dna", new XAttribute("key", "1"), new XAttribute("form", 12), new XAttribute("page", 1), new XElement("N7"))));
+			Serve("loan/smartdata.xml", new XElement("smartdata"));
+			var session = NewFolder().container.Session;
+			session.SetValue("TargetInfo", PlatformTarget());
+			LoadedDna(session.Get<Repository>("TargetInfo"));
+
+			var groups = ThroughLocalServer(() => FormBased.GetInputGroups(session, 12, 1, null).Result);
+			Assert.Equal(new[] { "Amount" }, groups.SelectMany(g => g).Select(i => i.prompt));
 		}
 
 		[Fact]
