@@ -11,6 +11,7 @@ using CTData;
 using ExtendedDataSpace;
 using Policy;
 using Newtonsoft.Json.Linq;
+using TorraVio;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -117,6 +118,21 @@ namespace MelneFen.Tests
 			return t;
 		}
 
+		/// <summary>A target repository with its platform: one loan type (1.AB) derived from the folder type 51.$$.</summary>
+		static Repository PlatformTarget()
+		{
+			var p = new Platform("data");
+			p.LoadXml("<?xml version='1.0'?><datadictionary><section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/>" +
+				"<q id='40' description='Type' type='C' length='20'/></t><t id='2' description='Root'/><t id='51' description='Folder'/></section><section ext='AB' description='Loans'>" +
+				"<t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Amount' type='$' length='12' precision='2'/><q id='2' description='Name' type='C' length='40'/></t></section></datadictionary>");
+			Repository.InProcess.SetFunc<Action, string, SymbolInfo>("OnLookupQuestion", (a, id) => p.LookupSymbol(null, id) as SymbolInfo);
+			Repository.InProcess.SetFunc<string, Tran>("OnLookupTran", id => p.LookupTran(id) as Tran);
+			var t = TargetInfo();
+			t.SetValue("TargetInfo", t);
+			t.SetValue("Platform", p);
+			return t;
+		}
+
 		static bool WaitFor(Func<bool> done)
 		{
 			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
@@ -163,6 +179,22 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void DataHMonitorWritesTheFetchedPresetsIntoTheFolder()
+		{
+			Serve("loan/datah.xml", new XElement("datah", Preset("CT7", "standard")));
+			new DataHClient().SetScopedData(new XElement("datah", new XAttribute("target", "loan"), new XAttribute("company", "ann"), Preset("CT7", "company"), Preset("CT8", "company")));
+			var folder = NewFolder();
+			folder.container.serials["OB21"] = folder; // the general presets' context
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+
+			DataHMonitor.RetardExecution = false; // each pass reads one more of its sources: 300 ms apart rather than 1500
+
+			Assert.True(ThroughLocalServer(() => { new DataHMonitor(folder.container, false); return WaitFor(() => folder.data.ContainsKey("CT8")); }));
+			Assert.Equal("standard", folder.data["CT7"]); // the standard layer stands above the company's
+			Assert.Equal("company", folder.data["CT8"]);
+		}
+
+		[Fact]
 		public void EffectivePresetsReportACircleThatNeverSettles()
 		{
 			var raw = new XElement("datah", Preset("Tier", "big", When("Tier", "small")), Preset("Tier", "small", When("Tier", "big")));
@@ -191,6 +223,19 @@ namespace MelneFen.Tests
 			Assert.Equal("Jo", folder.data["CT1932"]);
 			Assert.Equal("Doe", folder.data["CT1934"]);
 			Assert.Null(folder.data["CT1933"]); // a field the record lacks is cleared
+		}
+
+		[Fact]
+		public void ListDefsReadTheTargetsListsOnEditableFields()
+		{
+			Serve("loan/lists.xml", new XElement("lists",
+				new XElement("list", new XAttribute("path", "AB2"), new XElement("item", new XAttribute("key", "A")), new XElement("item", new XAttribute("key", "B"))),
+				new XElement("list", new XAttribute("path", "AB9"), new XElement("item", new XAttribute("key", "A")))));
+
+			var defs = ThroughLocalServer(() => { var d = new ListDefs("loan", PlatformTarget()); WaitFor(() => d.pullf_alldefs.Get(null) != null); return d; });
+			var all = defs.pullf_alldefs.Get(null);
+			Assert.Equal(new[] { "AB2" }, all.Keys); // AB9 is no field of the dictionary
+			Assert.Equal(new[] { "A", "B" }, all["AB2"].fixed_instances.Select(x => (string)x.Attribute("key")));
 		}
 
 		[Fact]
@@ -249,6 +294,49 @@ namespace MelneFen.Tests
 			Assert.Equal("Name", (string)dna.Lookup(6).Attribute("prompt"));
 			Assert.Null(dna.Lookup(8));
 			Assert.False(TorraVio.DnaDocument.Usable(dna.Lookup(7)));
+		}
+
+		[Fact]
+		public void DnaOpinionsOfTheCompanyAnswerGetOpinion()
+		{
+			new DataHClient().SetScopedData(new XElement("datah", new XAttribute("target", "loan"), new XAttribute("company", "ann.dna.opinions"),
+				new XElement("op", new XAttribute("id", 6), new XAttribute("prefer", "12"))));
+			var folder = NewFolder();
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+
+			var ops = Settled(h => OpinionSupport.GetDnaOpinions(h, new System.Collections.Hashtable { ["DB"] = folder }));
+			Assert.Equal("12", (string)Settled(h => ops.GetOpinion(h, folder, 6)).Attribute("prefer"));
+			Assert.Null(Settled(h => ops.GetOpinion(h, folder, 7)));
+		}
+
+		/// <summary>A dna of two inputs on the loan's name and amount, loaded for the target.</summary>
+		DnaDocument LoadedDna(Repository target)
+		{
+			Serve("loan/dna.xml", new XElement("dna", new XElement("main", new XElement("i", new XAttribute("id", 6), new XAttribute("dpoint", "AB2"), new XAttribute("prompt", "Name")),
+				new XElement("i", new XAttribute("id", 7), new XAttribute("dpoint", "AB1"), new XAttribute("prompt", "Amount")))));
+			var dna = new DnaDocument { TargetRepository = target };
+			Assert.True(ThroughLocalServer(() => dna.Restart() && WaitFor(() => dna.Lookup(6) != null)));
+			return dna;
+		}
+
+		[Fact]
+		public void OutputScriptsTurnIntoTheInputsTheyRead()
+		{
+			var inputs = DnaDocument.GetInputs("n = GetV(\"AB2\")", null, LoadedDna(PlatformTarget()), null, true, true);
+			Assert.Equal(new int?[] { 6 }, inputs.Select(w => w.Id));
+		}
+
+		[Fact]
+		public void AFormsInputsAreGroupedFromItsBindings()
+		{
+			Serve("loan/bindings.xml", new XElement("bindings", new XElement("dna", new XAttribute("key", "1"), new XAttribute("form", 12), new XAttribute("page", 1), new XElement("N7"))));
+			Serve("loan/smartdata.xml", new XElement("smartdata"));
+			var session = NewFolder().container.Session;
+			session.SetValue("TargetInfo", PlatformTarget());
+			LoadedDna(session.Get<Repository>("TargetInfo"));
+
+			var groups = ThroughLocalServer(() => FormBased.GetInputGroups(session, 12, 1, null).Result);
+			Assert.Equal(new[] { "Amount" }, groups.SelectMany(g => g).Select(i => i.prompt));
 		}
 
 		[Fact]
@@ -313,6 +401,25 @@ namespace MelneFen.Tests
 			Assert.Same(di, DataInit.FindOrCreateDataInit(null, folder));
 			Assert.Equal("MF1/*CT20", di.bytitle["Agents"].Path);
 			Assert.Equal("MF1/CT30", di.bytitle["MF1/CT30"].Title); // a case without a title goes by its path
+		}
+
+		[Fact]
+		public void ANewSmartItemIsFoundDeepForTheCompany()
+		{
+			// as the host registers them (015 App.xaml.cs)
+			Repository.InProcess.SetFunc<IDataContainer, string>("SerializeSmartContainer", SmartDataDS.SerializeSmartContainer);
+			Repository.InProcess.SetFunc<Repository, object, IDataContainer>("BuildSmartContainer", SmartDataDS.BuildSmartContainer);
+			Repository.InProcess.SetFunc<CTDataProviderBase, CTDataProviderBase, string, bool>("OverlaySmartData", SmartDataDS.OverlaySmartData);
+			var scheme = Guid.NewGuid();
+			Serve("loan/smartdata.xml", new XElement("smartdata", new XElement("Scope", new XElement("scheme", new XAttribute("id", scheme), new XAttribute("itemtype", "1.AB")))));
+			var f = new BelroRel.NORBELORFactory { Session = PlatformTarget() };
+			Assert.True(f.New());
+			var master = f.Container.MainFolder;
+
+			var made = ThroughLocalServer(() => { Settled(h => smartdata.FindSmart(h, master)); return SmartItems.New(scheme, "ann", master); });
+			Assert.Equal("1.AB", made.MyContainer.Deserialize("OB21").Single().MyType.ToString());
+			var found = ThroughLocalServer(() => Settled(h => SmartItems.LookupDeep(h, scheme, "ann", master)));
+			Assert.Equal(SmartItems.GetItemKey(made), SmartItems.GetItemKey(found.Single()));
 		}
 
 		[Fact]
