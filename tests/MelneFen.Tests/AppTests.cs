@@ -77,7 +77,8 @@ namespace MelneFen.Tests
 			for (int i = 0; i < 200; i++)
 			{
 				var h = new CT.Handle(CT.MarkDirty.DoNothing) { Ready = CT.MarkDirty.DoNothing };
-				var v = f(h);
+				T v;
+				using (new CT.MTWaits()) v = f(h); // the reads compute at once, not behind other tests' pool work
 				if (!h.Indeterminate) return v;
 				System.Threading.Thread.Sleep(50);
 			}
