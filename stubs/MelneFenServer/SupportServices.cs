@@ -1,5 +1,5 @@
 // Part of the local replacement server: xdict.aspx (IXDict), focussupport.aspx
-// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, and clock sync;
+// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, the profiles by state it holds, and clock sync;
 // its other methods are not offered here), answering from the data files under the server's Root:
 // xdict/*.xml hold entries with a key attribute "target:form/page/ord";
 // forms/<target>.xml hold <Form number=...> elements with their <focus setting OptOut> choices.
@@ -110,6 +110,12 @@ namespace MelneFenServer
 			changeto.SetAttributeValue("version", version);
 			lock (scoped) scoped[target + "|" + company] = changeto;
 			return "New version:" + version;
+		}
+
+		/// <summary>The "pr" elements (text: profile, states: comma list) of the stored document of the target and company; "**" for every state.</summary>
+		public XElement GetProfilesByState(string target, string company, string state)
+		{
+			return new XElement("profiles", GetScopedData(target, company).Elements("pr").Where(p => state == "**" || ((string)p.Attribute("states") ?? "").Split(',').Contains(state)));
 		}
 
 		public int SyncUTC(DateTime utcsent) { return (int)System.Math.Round((DateTime.UtcNow - utcsent.ToUniversalTime()).TotalSeconds); }

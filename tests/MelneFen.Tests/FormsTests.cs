@@ -164,6 +164,20 @@ namespace MelneFen.Tests
 			Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
 		}
 
+		[Fact]
+		public void StaticProfStatesLoadsTheProfilesByStateFromTheServer()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath + "/";
+			new DataHClient().SetScopedData(new XElement("datah", new XAttribute("target", "profs"), new XAttribute("company", "ann"),
+				new XElement("pr", new XAttribute("states", "CA,TX"), "va.buy"), new XElement("pr", new XAttribute("states", "TX"), "fha.buy")));
+			var ps = new FormSetup.StaticProfStates { target = "profs", company = "ann" };
+			ps.Load();
+			Assert.True(WaitFor(() => ps.AllStates.Count > 0));
+			Assert.Equal(new[] { "CA", "TX" }, ps.AllStates);
+			Assert.Equal(new List<string> { "fha.buy", "va.buy" }, ps.ProfilesForState("TX"));
+			Assert.Equal(new List<string> { "va.buy" }, ps.ProfilesForState("CA"));
+		}
+
 		const string Reply = "<LOAN_FEEDBACK><TRANSACTION LoanProspectorKeyIdentifier='K77' LoanProspectorTransactionIdentifier='T9' LoanProspectorLoanIdentifier='L5' LenderRegistrationIdentifier='R1'/></LOAN_FEEDBACK>";
 
 		[Fact]
