@@ -424,6 +424,7 @@ namespace MelneFen
 
             IDocSpotExtender.DnaInputFromDocSpots = ShowDnaInput;
             IDocSpotExtender.DnaInputFromDocSpot = EditDnaBinding;
+            IDocSpotExtender.ExternalTIndex = XamlModifs.FindTabIndex;
 
             var useBigFonts = Repository.InProcess.Get<bool>("UseBigFonts");
             BriveRex.Standard.SetBig(useBigFonts);
@@ -446,6 +447,8 @@ namespace MelneFen
 			MyDevModeSource = new DevModeSource();
 			MyBankBox = new BankBoxPortal.bankbox { SessionInfo = Repository.InProcess };
 			Presenter = new ExtendedDataSpace.PresentationDS { SessionInfo = Repository.InProcess };
+			Tip.IsDeveloper = () => Presenter.IsDeveloper;
+			CTBind.CanAdmin = () => Presenter.CanAdmin;
 			MyFocusSettings = FocusSettingSource.FromRepository(Repository.InProcess);
 			MyDictManager = new CTPlatform.DictManager(Repository.InProcess);
 			MyRoleChManager = new RoleChManager(Repository.InProcess);
