@@ -172,6 +172,35 @@ namespace MelneFen.Tests
 			Assert.Equal("Unknown namespace: 'nosuch'", DoScript.Environment.RunScript(null, db, "Return(GetV(\"nosuch:AB2\"))"));
 		}
 
+		// Job 3, the spaces behind the server: list: (the target's lists.xml through the session's
+		// ScopedListResolver, the company its owner) and profile: (the focus settings of a
+		// CompanyFocusSource on the session, as Setup makes one).
+		[Fact]
+		public void ScriptsReadTheListAndProfileDataSpaces()
+		{
+			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(fx.Root, "eds"));
+			new XElement("lists", new XElement("list", new XAttribute("path", "AB2"), new XElement("item", new XAttribute("key", "A")), new XElement("item", new XAttribute("key", "B"))))
+				.Save(System.IO.Path.Combine(fx.Root, "eds", "lists.xml"));
+			new XElement("focussettings", new XElement("focus", new XAttribute("setting", "Verb"), new XAttribute("profileposition", "1"), new XAttribute("path", "AB2")))
+				.Save(System.IO.Path.Combine(fx.Root, "eds", "focussettings.xml"));
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB2", "B");
+			var owner = new User(12, XElement.Parse("<user username='acme'/>"), null);
+			f.Session.SetGenerator<User>("OwnerObject", m => owner);
+			f.Session.SetValue("Target", "eds"); // as Setup gives its session the target
+			var was = System.Net.WebRequest.DefaultWebProxy;
+			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://" + fx.Server.ServicePath, true); // static.example
+			try
+			{
+				new CompanyFocusSource { Session = f.Session };
+				Assert.Equal("AB2|yes|B|AB2", Until(() => DoScript.Environment.RunScript(null, db,
+					"Return(Concat(GetV(\"list:AB2.Path\") \"|\" GetV(\"list:AB2.AssumeOffered\") \"|\" GetV(\"profile:Verb\") \"|\" GetV(\"profile:Verb-path\")))"), r => !r.Contains("||")));
+			}
+			finally { System.Net.WebRequest.DefaultWebProxy = was; }
+		}
+
 		// Job 4: the level payment of 100,000 over 360 periods at 0.5% a period; the average balance of a short loan.
 		[Fact]
 		public void PaymentAndAverageBalance()
