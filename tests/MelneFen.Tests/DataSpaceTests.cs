@@ -195,8 +195,8 @@ namespace MelneFen.Tests
 			try
 			{
 				new CompanyFocusSource { Session = f.Session };
-				Assert.Equal("AB2|yes|B|AB2", Until(() => DoScript.Environment.RunScript(null, db,
-					"Return(Concat(GetV(\"list:AB2.Path\") \"|\" GetV(\"list:AB2.AssumeOffered\") \"|\" GetV(\"profile:Verb\") \"|\" GetV(\"profile:Verb-path\")))"), r => !r.Contains("||")));
+				Assert.Equal("AB2|no|B|AB2", Until(() => DoScript.Environment.RunScript(null, db,
+					"Return(Concat(GetV(\"list:AB2.Path\") \"|\" GetV(\"list:AB2.Deprecated\") \"|\" GetV(\"profile:Verb\") \"|\" GetV(\"profile:Verb-path\")))"), r => r.Contains("|no|") && !r.Contains("||")));
 			}
 			finally { System.Net.WebRequest.DefaultWebProxy = was; }
 		}

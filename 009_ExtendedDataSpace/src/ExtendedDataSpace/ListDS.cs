@@ -129,6 +129,7 @@ namespace ExtendedDataSpace
                         if (exz != null) return string.Empty;
                         var cvs = cval.ToString();
                         if (string.IsNullOrEmpty(cvs)) return string.Empty;
+                        if (actiz == null) return null; // the active entries are still being pulled
                         // "yes" means the stored value is no longer among the active entries; an
                         // empty, null or exception value reports empty instead.
                         if (!actiz.Any(c => string.Equals(c.Key, cvs))) return "yes";
