@@ -21,7 +21,10 @@ namespace MelneFen.Tests
 		const string FolderDict =
 			"<?xml version='1.0'?><datadictionary>" +
 			"<section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/><q id='40' description='Type' type='C' length='20'/></t>" +
-			"<t id='2' description='Root'/><t id='51' description='Folder'/></section>" +
+			"<t id='2' description='Root'/><t id='51' description='Folder'/>" +
+			"<t id='152' description='Issue Data'><q id='147' description='Issue' type='C' length='32'/><q id='150' description='Kind' type='C' length='20'/>" +
+			"<q id='151' description='Attached to' type='T'><tags id='51' ext='$$'/></q></t></section>" +
+			"<section ext='RT' description='Issues'><t id='1' description='Note'><inherit id='152' ext='$$'/><q id='153' description='Comment' type='C' length='80'/></t></section>" +
 			"<section ext='AB' description='Loans'>" +
 			"<t id='1' description='Loan'><inherit id='51' ext='$$'/>" +
 			"<q id='1' description='Amount' type='$' length='12' precision='2'/>" +
@@ -172,11 +175,11 @@ namespace MelneFen.Tests
 			Assert.Equal("Unknown namespace: 'nosuch'", DoScript.Environment.RunScript(null, db, "Return(GetV(\"nosuch:AB2\"))"));
 		}
 
-		// Job 3, the spaces behind the server: list: (the target's lists.xml through the session's
-		// ScopedListResolver, the company its owner) and profile: (the focus settings of a
-		// CompanyFocusSource on the session, as Setup makes one).
+		// Job 3, the other spaces: list: (the target's lists.xml through the session's ScopedListResolver,
+		// the company its owner; B is stored and offered, so not deprecated), profile: (the focus settings
+		// of a CompanyFocusSource on the session, as Setup makes one) and stick: (a folder's Issue Data record).
 		[Fact]
-		public void ScriptsReadTheListAndProfileDataSpaces()
+		public void ScriptsReadTheListProfileAndStickDataSpaces()
 		{
 			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(fx.Root, "eds"));
 			new XElement("lists", new XElement("list", new XAttribute("path", "AB2"), new XElement("item", new XAttribute("key", "A")), new XElement("item", new XAttribute("key", "B"))))
@@ -199,6 +202,13 @@ namespace MelneFen.Tests
 					"Return(Concat(GetV(\"list:AB2.Path\") \"|\" GetV(\"list:AB2.Deprecated\") \"|\" GetV(\"profile:Verb\") \"|\" GetV(\"profile:Verb-path\")))"), r => r.Contains("|no|") && !r.Contains("||")));
 			}
 			finally { System.Net.WebRequest.DefaultWebProxy = was; }
+			var g = Guid.NewGuid();
+			var note = f.Container.CreateOne(db.LookupTran("1.RT")); // an Issue Data record attached to the folder
+			note.SetValueOf("$$150", "Issue Data");
+			note.SetValueOf("$$147", g.ToString("N"));
+			note.SetValueOf("RT153", "hi");
+			note.SetValueOf("$$151", db);
+			Assert.Equal("hi", DoScript.Environment.RunScript(null, db, "Return(GetV(\"stick:" + g + ".comment\"))"));
 		}
 
 		// Job 4: the level payment of 100,000 over 360 periods at 0.5% a period; the average balance of a short loan.
