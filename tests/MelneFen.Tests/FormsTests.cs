@@ -155,19 +155,17 @@ namespace MelneFen.Tests
 			var login = new PullField<string>("ann");
 			b.container.Session.SetGenerator<string>("LoginName", login.Get);
 			var ifc = new FormSource.PseudoFormInContext(b, f);
-			// ComputeRights reads IsWorksheet without a marker; off the main thread that read waits for its
-			// value, and under the tests (every thread the main one) MTWaits makes it do so, as RoleCh does
-			using (new MTWaits())
-			{
-				Assert.Equal("RSW", new string(Settle(m => ifc.ComputeRights(m)).OrderBy(c => c).ToArray()));
-				Assert.True(Settle(m => ifc.SignPermission(m)));
-				new FormSource(new Repository());
-				var access = Repository.InProcess.Get<Func<IMarkDirty, IPullPropertySource, string, bool>>("HasAccessToForm");
-				Assert.True(Settle(m => access(m, ifc, "ann")));
-				Assert.False(Settle(m => access(m, ifc, "bob")));
-				login.Set("bob");
-				Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
-			}
+			// ComputeRights reads f.IsWorksheet without a marker, so Settle can't wait for it: that read answers
+			// the cache, true while the form's content is still <uninit/>. Wait for the settled flag first.
+			Settle(f.pull_isworksheet.Get);
+			Assert.Equal("RSW", new string(Settle(m => ifc.ComputeRights(m)).OrderBy(c => c).ToArray()));
+			Assert.True(Settle(m => ifc.SignPermission(m)));
+			new FormSource(new Repository());
+			var access = Repository.InProcess.Get<Func<IMarkDirty, IPullPropertySource, string, bool>>("HasAccessToForm");
+			Assert.True(Settle(m => access(m, ifc, "ann")));
+			Assert.False(Settle(m => access(m, ifc, "bob")));
+			login.Set("bob");
+			Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
 		}
 
 		const string Reply = "<LOAN_FEEDBACK><TRANSACTION LoanProspectorKeyIdentifier='K77' LoanProspectorTransactionIdentifier='T9' LoanProspectorLoanIdentifier='L5' LenderRegistrationIdentifier='R1'/></LOAN_FEEDBACK>";
