@@ -151,16 +151,20 @@ namespace MelneFen.Tests
 			var f = Dictionary("loan").FindOrAdd("loan", XElement.Parse(FormXml));
 			var b = new Folder();
 			b.data["Agent"] = "ann";
-			string login = "ann";
-			b.container.Session.SetGenerator<string>("LoginName", m => login);
+			// the session's LoginName is a pull over the signed-in account (001 session.cs): a change marks readers dirty
+			var login = new PullField<string>("ann");
+			b.container.Session.SetGenerator<string>("LoginName", login.Get);
 			var ifc = new FormSource.PseudoFormInContext(b, f);
+			// ComputeRights reads f.IsWorksheet without a marker, so Settle can't wait for it: that read answers
+			// the cache, true while the form's content is still <uninit/>. Wait for the settled flag first.
+			Settle(f.pull_isworksheet.Get);
 			Assert.Equal("RSW", new string(Settle(m => ifc.ComputeRights(m)).OrderBy(c => c).ToArray()));
 			Assert.True(Settle(m => ifc.SignPermission(m)));
 			new FormSource(new Repository());
 			var access = Repository.InProcess.Get<Func<IMarkDirty, IPullPropertySource, string, bool>>("HasAccessToForm");
 			Assert.True(Settle(m => access(m, ifc, "ann")));
 			Assert.False(Settle(m => access(m, ifc, "bob")));
-			login = "bob";
+			login.Set("bob");
 			Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
 		}
 
