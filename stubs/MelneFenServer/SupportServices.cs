@@ -1,5 +1,5 @@
 // Part of the local replacement server: xdict.aspx (IXDict), focussupport.aspx
-// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, the profiles by state it holds, and clock sync;
+// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, the profiles by state it holds, the forms (f n=) under each, and clock sync;
 // its other methods are not offered here), answering from the data files under the server's Root:
 // xdict/*.xml hold entries with a key attribute "target:form/page/ord";
 // forms/<target>.xml hold <Form number=...> elements with their <focus setting OptOut> choices.
@@ -116,6 +116,12 @@ namespace MelneFenServer
 		public XElement GetProfilesByState(string target, string company, string state)
 		{
 			return new XElement("profiles", GetScopedData(target, company).Elements("pr").Where(p => state == "**" || ((string)p.Attribute("states") ?? "").Split(',').Contains(state)));
+		}
+
+		/// <summary>The "f" elements (n: form number) under the stored "pr" of the profile that serves the state.</summary>
+		public XElement GetFormUsage(string target, string company, string state, string profile)
+		{
+			return new XElement("usage", GetProfilesByState(target, company, state).Elements("pr").Where(p => (string)p == profile).Elements("f"));
 		}
 
 		public int SyncUTC(DateTime utcsent) { return (int)System.Math.Round((DateTime.UtcNow - utcsent.ToUniversalTime()).TotalSeconds); }
