@@ -143,26 +143,12 @@ namespace MelneFen.Tests
 			Assert.False(Settled(h => i.pull_dismissed.Get(h)));
 		}
 
-		class Folder : CTDataProviderBase
+		class Folder : TestProvider
 		{
-			public Dictionary<string, object> data = new Dictionary<string, object>();
 			protected override object _GetStep(IHandle n, ISymbol s) { return null; }
 			public override object SetStep(ISymbol s, object val, SetFlags flgs) { return this; }
 			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : null; }
 			public override object SetValueOf(string path, object val, SetFlags flgs) { data[path] = val; return this; }
-			public override ISymbol LookupSymbol(IHandle h, string s) { return null; }
-			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
-			public override ITran LookupTran(string s) { return null; }
-			public override ITran MyType { get { return null; } }
-			public override IDataContainer MyContainer { get { return null; } }
-			public override object MyResolver { get { return null; } }
-			public override string Target { get { return "loan"; } }
-			public override IPathCreator PathCreator { get { return null; } }
-			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
-			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
-			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override void RemoveHandlers(params Action[] handlers) { }
 		}
 
 		[Fact]
@@ -237,25 +223,10 @@ namespace MelneFen.Tests
 	/// <summary>016 FormManager's workflow records (WFAction, Revocation) over a form step's data object.</summary>
 	public class WorkflowRecordTests
 	{
-		class Step : CTDataProviderBase
+		class Step : TestProvider
 		{
-			public Dictionary<string, object> data = new Dictionary<string, object>();
-			protected override object _GetStep(IHandle n, ISymbol s) { object v; return data.TryGetValue(s.SName, out v) ? v : null; }
-			public override object SetStep(ISymbol s, object val, SetFlags flgs) { data[s.SName] = val; return this; }
 			public override ISymbol LookupSymbol(IHandle h, string s) { return new ExtendedDataSpace.ContainerDS.Sym(this) { nm = s }; }
 			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : null; }
-			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
-			public override ITran LookupTran(string s) { return null; }
-			public override ITran MyType { get { return null; } }
-			public override IDataContainer MyContainer { get { return null; } }
-			public override object MyResolver { get { return null; } }
-			public override string Target { get { return "loan"; } }
-			public override IPathCreator PathCreator { get { return null; } }
-			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
-			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
-			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override void RemoveHandlers(params Action[] handlers) { }
 		}
 
 		[Fact]

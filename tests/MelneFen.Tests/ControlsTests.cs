@@ -59,26 +59,10 @@ namespace MelneFen.Tests
 			r.SetWidths(new[] { 2, 1, 0, 3, 4, 0 });
 			Assert.Equal(new[] { 2, 4, 4 }, r.barwidths);
 		}
-		class Loan : CTDataProviderBase
+		class Loan : TestProvider
 		{
-			public Dictionary<string, object> data = new Dictionary<string, object>();
-			protected override object _GetStep(IHandle n, ISymbol s) { object v; return data.TryGetValue(s.SName, out v) ? v : null; }
-			public override object SetStep(ISymbol s, object val, SetFlags flgs) { data[s.SName] = val; return this; }
 			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : null; }
 			public override object SetValueOf(string path, object val, SetFlags flgs) { data[path] = val; return this; }
-			public override ISymbol LookupSymbol(IHandle h, string s) { return null; }
-			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
-			public override ITran LookupTran(string s) { return null; }
-			public override ITran MyType { get { return null; } }
-			public override IDataContainer MyContainer { get { return null; } }
-			public override object MyResolver { get { return null; } }
-			public override string Target { get { return "loan"; } }
-			public override IPathCreator PathCreator { get { return null; } }
-			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
-			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
-			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override void RemoveHandlers(params Action[] handlers) { }
 		}
 
 		[Fact]

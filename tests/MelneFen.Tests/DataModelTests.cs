@@ -24,26 +24,12 @@ namespace MelneFen.Tests
 		public DataModelTests(LocalServerFixture f) { fx = f; Values.EditPoint.ServicePath = f.Server.ServicePath; }
 
 		/// <summary>A folder object of a test container: fields by symbol name, every symbol editable.</summary>
-		class Folder : CTDataProviderBase
+		class Folder : TestProvider
 		{
-			public Dictionary<string, object> data = new Dictionary<string, object>();
 			public FolderContainer container;
-			protected override object _GetStep(IHandle n, ISymbol s) { object v; return data.TryGetValue(s.SName, out v) ? v : null; }
-			public override object SetStep(ISymbol s, object val, SetFlags flgs) { data[s.SName] = val; return this; }
 			public override ISymbol LookupSymbol(IHandle h, string s) { return new ContainerDS.Sym(this) { nm = s }; }
 			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : base.GetValueOf(h, path); }
-			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
-			public override ITran LookupTran(string s) { return null; }
-			public override ITran MyType { get { return null; } }
 			public override IDataContainer MyContainer { get { return container; } }
-			public override object MyResolver { get { return null; } }
-			public override string Target { get { return "loan"; } }
-			public override IPathCreator PathCreator { get { return null; } }
-			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
-			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
-			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override void RemoveHandlers(params Action[] handlers) { }
 		}
 
 		/// <summary>The container: a session repository (owner ann) and objects by serial.</summary>

@@ -21,28 +21,15 @@ namespace MelneFen.Tests
 		public FormsTests(LocalServerFixture f) { fx = f; }
 
 		/// <summary>A folder: values by path, a container with a storage key.</summary>
-		class Folder : CTDataProviderBase
+		class Folder : TestProvider
 		{
-			public Dictionary<string, object> data = new Dictionary<string, object>();
 			public Container container = new Container();
 			public Folder() { container.Root = this; }
 			protected override object _GetStep(IHandle n, ISymbol s) { return null; }
 			public override object SetStep(ISymbol s, object val, SetFlags flgs) { return this; }
-			public override ISymbol LookupSymbol(IHandle h, string s) { return null; }
 			public override object GetValueOf(IHandle h, string path) { object v; return data.TryGetValue(path, out v) ? v : path.StartsWith("*") ? new CTDataProviderBase[0] : null; }
 			public override object SetValueOf(string path, object val, SetFlags flgs) { data[path] = val; return this; }
-			public override IListExpr ExtendedStep(string instr, out string outstr) { outstr = instr; return null; }
-			public override ITran LookupTran(string s) { return null; }
-			public override ITran MyType { get { return null; } }
 			public override IDataContainer MyContainer { get { return container; } }
-			public override object MyResolver { get { return null; } }
-			public override string Target { get { return "loan"; } }
-			public override IPathCreator PathCreator { get { return null; } }
-			public override IEnumerable<CTDataProviderBase> LoadAllOfType(IHandle notif, ITran typ, char subtyp) { return new CTDataProviderBase[0]; }
-			public override IEnumerable<CTDataProviderBase> LoadBackRef(IHandle notif, ISymbol symb) { return new CTDataProviderBase[0]; }
-			public override bool AddReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override bool DropReferredToBy(CTDataProviderBase by, ISymbol via, OneShotEvent sig) { return false; }
-			public override void RemoveHandlers(params Action[] handlers) { }
 		}
 
 		class Container : IDataContainer
