@@ -60,6 +60,8 @@ namespace MelneFenServer
 			return me != null;
 		}
 		public bool ChangeAuthentication(string newpassword) { if (me == null) return false; me.password = newpassword; return true; }
+		/// <summary>ChangePassword: the signed-in account's own password, as ChangeAuthentication sets it.</summary>
+		public bool ChangePassword(string newpassword) { lock (sync) return ChangeAuthentication(newpassword); }
 		public string LastAuthenticationError { get { return me == null ? "permission denied" : null; } }
 		public object AuthenticationIdentity { get { return me; } }
 		public void SetSession(string sessionid) { mysession = sessionid; }

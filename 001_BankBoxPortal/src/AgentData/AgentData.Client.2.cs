@@ -12,6 +12,7 @@ namespace AgentData {
     public string JLogin(string username, string password) { return CallMethod("JLogin", username, password) as string; }
     public string RefreshToken() { return CallMethod("RefreshToken") as string; }
     public string ModifyPassword(string authoritysecret, string username, string newpassword) { return CallMethod("ModifyPassword", authoritysecret, username, newpassword) as string; }
+    public bool ChangePassword(string newpassword) { return (bool)CallMethod("ChangePassword", newpassword); }
     public string ProposedLogin(string username) { return CallMethod("ProposedLogin", username) as string; }
     public string LinkAccounts(string othertoken) { return CallMethod("LinkAccounts", othertoken) as string; }
     public string UnlinkAccount() { return CallMethod("UnlinkAccount") as string; }

@@ -48,6 +48,13 @@ namespace AgentData
         [MeldeTro.WebMethod(Documentation = "Privileged entry point for changing a password on an existing account", Group = "Identity", SecureTransport = true)]
         string ModifyPassword([FavorHeader("X-Authority-Secret")] string authoritysecret, [FavorHeader("X-Login")] string username, [FavorHeader("X-Password")] string newpassword);
 
+        /// <summary>
+        /// The signed-in account changes its own password (the server's
+        /// IAuthenticator.ChangeAuthentication); the session token stays valid.
+        /// </summary>
+        [MeldeTro.WebMethod(Documentation = "Change the password of the current login", Group = "Identity", Authenticated = true)]
+        bool ChangePassword([KeepPrivate] string newpassword);
+
         [MeldeTro.WebMethod(Documentation = "Retrieve basic facts about a login account", Group = "Identity")]
         XFolder GetUserInfo(int userid);
 

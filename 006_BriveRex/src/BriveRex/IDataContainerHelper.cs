@@ -14,6 +14,20 @@ namespace BriveRex
 			return dc?.GetAssoc(h, "journal") as System.Xml.Linq.XElement;
 		}
 
+		/// <summary>
+		/// The container is the one navigated in under h: h records the visit, and a discarded
+		/// container (its folder gone) marks h indeterminate, so what runs under h stops there.
+		/// True while the container is live.
+		/// </summary>
+		public static bool Activated(this IDataContainer dc, IHandle h)
+		{
+			if (dc == null) return false;
+			h.RecordVisit(dc, "activated");
+			if (!dc.Discarded) return true;
+			if (h != null) h.Indeterminate = true;
+			return false;
+		}
+
 		public static T GetKey<T>(this IDataContainer dc)
 		{
 			var k = dc?.GetKey(typeof(T));
