@@ -7,7 +7,8 @@
 // answers its uuid; PUT merges the fields sent into the entry of that guid and answers the count.
 // bindings.aspx?method=GetDNA (DnaDocument.CollectDNA) answers <bindings> with the <dna key form page>
 // elements of root/<target>/bindings.xml whose form (and page, when asked) the spec names
-// ('target:f/p' items, in the spec parameter or a spec=[...] body).
+// ('target:f/p' items, in the spec parameter or a spec=[...] body), leaving out the level 1 and 2
+// ones (BindingStore keeps those too).
 using System;
 using System.IO;
 using System.Linq;
@@ -70,7 +71,7 @@ namespace MelneFenServer
 				string file = Path.Combine(root, item[0], "bindings.xml");
 				var fp = item[1].Split('/');
 				if (File.Exists(file))
-					ret.Add(XElement.Load(file).Elements("dna").Where(d => (string)d.Attribute("form") == fp[0] && (fp.Length < 2 || (string)d.Attribute("page") == fp[1])));
+					ret.Add(XElement.Load(file).Elements("dna").Where(d => d.Attribute("level") == null && (string)d.Attribute("form") == fp[0] && (fp.Length < 2 || (string)d.Attribute("page") == fp[1])));
 			}
 			return Reply.Text(ret.ToString(), "text/xml; charset=utf-8");
 		}

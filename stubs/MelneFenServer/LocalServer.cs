@@ -1,6 +1,6 @@
 // Local replacement of the program's server (the real one can't be had): one small HTTP host on
 // 127.0.0.1 only, plain HTTP and TLS (test certificate) on the same port, that tests start and
-// stop. The MeldeTro pages (agentdata.aspx, xdict.aspx, focussupport.aspx, datahws2.aspx) go
+// stop. The MeldeTro pages (agentdata.aspx, xdict.aspx, focussupport.aspx, datahws2.aspx, REST.aspx) go
 // through MeldeTro's own server half (MeldeTroHost); /MelneFen/issue is the todo REST address;
 // any other GET answers a file under Root. It also acts as an HTTP proxy (absolute request
 // targets and CONNECT), so fixed outside addresses (vaultapi.example, static.example) can be
@@ -50,6 +50,8 @@ namespace MelneFenServer
 		public readonly CifService Cif = new CifService();
 		public readonly InputMapService InputMaps = new InputMapService();
 		public readonly ToolTipStore ToolTips = new ToolTipStore();
+		public readonly FolderService Folders = new FolderService();
+		public readonly BindingStore Bindings = new BindingStore();
 		public readonly Dictionary<string, MeldeTroHost> Pages = new Dictionary<string, MeldeTroHost>(StringComparer.OrdinalIgnoreCase);
 		/// <summary>Todos posted to /MelneFen/issue, by folder: the login that posted and the foldertodo.</summary>
 		readonly Dictionary<Guid, Tuple<string, JObject>> todos = new Dictionary<Guid, Tuple<string, JObject>>();
@@ -69,6 +71,7 @@ namespace MelneFenServer
 			s.Pages["xdict.aspx"] = new MeldeTroHost(typeof(xdict.IXDict), new XDictService(s));
 			s.Pages["focussupport.aspx"] = new MeldeTroHost(Type.GetType("FocusSupportWS.IFocusSupportWS, MelneFen", true), new FocusSupportService(s));
 			s.Pages["datahws2.aspx"] = new MeldeTroHost(typeof(BriveRex.IDataH), new DataHService());
+			s.Pages["REST.aspx"] = new MeldeTroHost(Type.GetType("FocusFolderService.IFocusFolder, MelneFen", true), s.Folders);
 			s.listener = new TcpListener(IPAddress.Loopback, port);
 			s.listener.Start();
 			s.Port = ((IPEndPoint)s.listener.LocalEndpoint).Port;
@@ -165,6 +168,7 @@ namespace MelneFenServer
 			if (r.Path.Contains("/cif/")) return Cif.Handle(r);
 			if (r.Path.TrimEnd('/').EndsWith("/MelneFen/issue", StringComparison.OrdinalIgnoreCase)) return Todos(r);
 			if (CreditBureau.Serves(r)) return CreditBureau.Answer(Root, r);
+			if (BindingStore.Serves(r)) return Bindings.Handle(Root, r);
 			if (DataModelServices.Serves(r)) return DataModelServices.Answer(Root, r);
 			if (InputMapService.Serves(r)) return InputMaps.Handle(r);
 			if (ToolTipStore.Serves(r)) return ToolTips.Handle(r);

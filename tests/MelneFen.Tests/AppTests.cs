@@ -246,3 +246,89 @@ namespace MelneFen.Tests
 		}
 	}
 }
+
+namespace MelneFen.Tests
+{
+	using System.Collections.Generic;
+	using System.Linq;
+	using System.Net;
+	using System.Xml.Linq;
+	using CT;
+	using CT.Net;
+	using MelneFenView;
+
+	/// <summary>016's folder, binding and diagnostics clients against the local server (outside hosts through its proxy side).</summary>
+	[Collection("ServicePath")] // sets the process-wide ServicePath and DefaultWebProxy
+	public class AppClientsTests : IClassFixture<LocalServerFixture>, IDisposable
+	{
+		readonly LocalServerFixture fx;
+		readonly IWebProxy was = WebRequest.DefaultWebProxy;
+		public AppClientsTests(LocalServerFixture f)
+		{
+			fx = f;
+			Values.EditPoint.ServicePath = f.Server.ServicePath;
+			WebRequest.DefaultWebProxy = new WebProxy("http://" + f.Server.ServicePath, true);
+		}
+		public void Dispose() { WebRequest.DefaultWebProxy = was; }
+
+		[Fact]
+		public void TheFolderClientsReloadIsTakenOnceSignedAndItsNoteReachesTheSession()
+		{
+			new MeldeTro.FocusFolderClient().AskReload("US:dna:binding=3/1/a");
+			for (int n = 0; n < 100 && !fx.Server.Folders.Reloads.Contains("US:dna:binding=3/1/a"); n++) System.Threading.Thread.Sleep(50);
+			Assert.Equal(new[] { "US:dna:binding=3/1/a" }, fx.Server.Folders.Reloads);
+			var forged = Assert.Throws<WebException>(() => new MeldeTro.FocusFolderClient().Reload("US:dna", Guid.NewGuid(), DateTime.UtcNow.AddSeconds(30), "guess"));
+			Assert.Contains("bad authentication", forged.Message);
+
+			var session = Guid.NewGuid();
+			Assert.Equal("OK", new MeldeTro.FocusFolderClient().SendNote(session, "Folder posted"));
+			Assert.Equal(new[] { "Folder posted" }, fx.Server.Folders.Notes[session]);
+		}
+
+		[Fact]
+		public void ABindingPostedAsTheDnaEditorPostsItIsWhatGetDnaAnswersAndAWrongSignatureStoresNothing()
+		{
+			var dna = new XElement("dna", new XAttribute("version", "v1"), new XElement("m", new XAttribute("p", "AB2")));
+			var items = new List<XElement> { new XElement("binding", new XAttribute("form", 3), new XAttribute("page", 1), new XAttribute("key", "a"), dna) };
+			Exception err = null;
+			Assert.True(new TabIndexClient().Bind(0, "bindtest", items, e => err = e));
+			Assert.Null(err);
+			Func<XElement> getDna = () =>
+			{
+				var wm = new WebManager { Url = Values.PublicWebCall("bindings.aspx") };
+				wm.SetParam("method", "GetDNA");
+				wm.SetParam("spec", "bindtest:3/1");
+				return wm.FetchXmlOrThrow().Elements("dna").Single();
+			};
+			Assert.Equal("<dna version=\"v1\" form=\"3\" page=\"1\" key=\"a\"><m p=\"AB2\" /></dna>", getDna().ToString(SaveOptions.DisableFormatting));
+
+			fx.Server.Bindings.AuthCode = "another";
+			try
+			{
+				dna.SetAttributeValue("version", "v2");
+				Assert.False(new TabIndexClient().Bind(0, "bindtest", items, e => err = e));
+				Assert.IsType<WebException>(err);
+				Assert.Equal("v1", (string)getDna().Attribute("version"));
+			}
+			finally { fx.Server.Bindings.AuthCode = "YOUR_AUTHENTICATION_CODE"; }
+		}
+
+		[Fact]
+		public void TheDiagnosticPlanTestsEachEntryAndSummarizesTheFailures()
+		{
+			File.WriteAllText(Path.Combine(fx.Root, "crossdomain.xml"), "<cross-domain-policy/>");
+			Directory.CreateDirectory(Path.Combine(fx.Root, "loan"));
+			File.WriteAllText(Path.Combine(fx.Root, "loan", "creditvendors.xml"), "<vendors><vendor Name='Acme' URL='http://acme.example/bureau/order'/></vendors>");
+			var vendors = WebDiagnostics.GetCreditReportEntries();
+			Assert.Equal("Acme credit reporting", vendors.Single().Description);
+
+			var entries = new[] { WebDiagnostics.testlist[0], WebDiagnostics.testlist.Single(e => e.Url.EndsWith("REST.aspx")), vendors[0] };
+			var plan = new WebDiagnostics.TestPlan { AllItems = entries.Select(e => new WebDiagnostics.TestItem { From = e, post = e.post }).ToArray() };
+			plan.CarryOut();
+			Assert.True(plan.TestFinished);
+			Assert.Equal(new bool?[] { true, true, false }, plan.AllItems.Select(i => i.passed));
+			Assert.EndsWith("3 item(s) tested\r\n1 item(s) FAILED.\r\n".Replace("\r\n", System.Environment.NewLine), plan.Summary());
+			Assert.StartsWith("FAILED  http://acme.example,  POST  (Acme credit reporting)", plan.Summary().Split('\n')[2]);
+		}
+	}
+}
