@@ -34,6 +34,12 @@ namespace MeldeTro
 
 		public string GetSession() { return GetUniformSessionId?.Invoke(); }
 
+		/// <summary>
+		/// While set, calls go without sessioninfo: they act for the account, not for this session
+		/// (undoing a check-out another session of the user holds).
+		/// </summary>
+		public bool SuppressSessionId { get; set; }
+
 		protected void _OnLogin(string token, Exception ex)
 		{
 			AuthenticationToken = ex == null ? token : null;
@@ -73,7 +79,7 @@ namespace MeldeTro
 			{
 				if (un != null) wm.SetHeader("CT-PARAM-" + Labels.UserParam, un);
 				if ((AuthenticationToken ?? pw) != null) wm.SetHeader("CT-PARAM-" + Labels.PasswordParam, AuthenticationToken ?? pw);
-				if (GetSession() != null) wm.SetParam(Labels.SessionParam, GetSession());
+				if (!SuppressSessionId && GetSession() != null) wm.SetParam(Labels.SessionParam, GetSession());
 			}
 			var inbody = new List<string>();
 			ParameterInfo[] pi = m.GetParameters();

@@ -296,6 +296,18 @@ namespace BriveRex
 			return new Exception("Empty path");
 		}
 
+		/// <summary>
+		/// The name the folder's own data gives it (its main object's CT13391, as the folder-name
+		/// script reads it), trimmed and cut to 45 characters; null when it has none yet.
+		/// </summary>
+		public string baselineFolderName()
+		{
+			var v = GetMainValueOf(null, CTDatRef.ct13391);
+			if (v == null || v is Exception || v is IndeterminateValue) return null;
+			var n = v.ToString().Trim();
+			return n.Length > 45 ? n.Substring(0, 45) : n;
+		}
+
 		public object GetMainValueOf(IHandle h, string path) { return (MyContainer?.MainFolder ?? this).GetValueOf(h, path); }
 		public object SetMainValueOf(string path, object val, SetFlags flgs) { return (MyContainer?.MainFolder ?? this).SetValueOf(path, val, flgs); }
 
