@@ -82,6 +82,9 @@ namespace MelneFen
 					if (!peek && mine) await f.CheckInTaskAsync(false);
 				}
 				catch (Exception ex2) { ErrorManagement.ReportException(ex2); }
+				// Whatever got published for it goes too: the folder before it was unloaded already.
+				currentlyLoaded = null;
+				await MakeFolderAppearUnloaded();
 				ShowException(ex);
 				return false;
 			}
@@ -121,7 +124,7 @@ namespace MelneFen
 				}
 				else
 				{
-					if (dc != null && dc.Writeable && dc.Modifications != ModifyStatus.NoChange)
+					if (f.IdSync > 0 && dc != null && dc.Writeable && dc.Modifications != ModifyStatus.NoChange)
 						ErrorManagement.WriteToLog("Folder " + f.UUIDAbs + " (" + f.Name + ") unloaded without its changes: it is not checked out to this session.\r\n");
 					f.UnloadFast();
 					if (mine) await f.CheckInTaskAsync(false);
