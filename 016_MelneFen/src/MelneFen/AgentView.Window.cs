@@ -248,12 +248,7 @@ namespace MelneFen
 		Task Output_OutputClicked(FrameworkElement fe, IDocSpotExtender.ActivationFlags flags)
 		{
 			pullf_clicked.Set(fe);
-			foreach (var a in circlesshown)
-			{
-				var old = AdornerLayer.GetAdornerLayer(a.AdornedElement);
-				if (old != null) old.Remove(a);
-			}
-			circlesshown.Clear();
+			ClearAdorners();
 			if ((flags & IDocSpotExtender.ActivationFlags.PlainVisit) == 0)
 			{
 				var around = (flags & IDocSpotExtender.ActivationFlags.EmphasisGroup) != 0 ? (VisualTreeHelper.GetParent(fe) as FrameworkElement ?? fe) : fe;
@@ -290,16 +285,17 @@ namespace MelneFen
 		{
 			foundplaceform = null;
 			foundplacepage = 0;
+			var cur = pullf_currentformshowing.Get(m);
 			var forms = formmanager == null ? null : formmanager.pull_forminstances.Get(m);
-			var form = forms == null ? null : forms.FirstOrDefault(f => f.NumberAsForm == fandp);
+			// The form on screen wins over the same form in another context.
+			var form = forms == null ? null : forms.Where(f => f.NumberAsForm == fandp).OrderBy(f => (object)f == cur ? 0 : 1).FirstOrDefault();
 			if (form != null)
 			{
 				foundplaceform = form;
 				return true;
 			}
-			var cur = pullf_currentformshowing.Get(m);
-			var pages = PageSource.Pages;
-			if (cur != null && pages != null && pages.Any(p => p.PageNumber == fandp))
+			var pages = TrackedJob.GetInMainThread(() => PageSource.Pages == null ? new List<int>() : PageSource.Pages.Select(p => p.PageNumber).ToList());
+			if (cur != null && pages.Contains(fandp))
 			{
 				foundplaceform = cur;
 				foundplacepage = fandp;
