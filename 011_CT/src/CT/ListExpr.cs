@@ -1202,7 +1202,7 @@ namespace CT
 			outstr = rem;
 			var bld = new Builder { startobj = b };
 			bld.Init(toks.ToArray());
-			return bld.Get();
+			return bld.Get().SetAbstractThis(); // starts from the object it is evaluated on (a path's step, a wrapper), as the path creator's Fill needs
 		}
 		// The first c outside brackets and quotes, or -1.
 		static int PathBreak(string s, char c)

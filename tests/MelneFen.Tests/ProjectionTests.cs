@@ -1,0 +1,55 @@
+// 009_ExtendedDataSpace job 4: SpecialProjection.CallProjection runs a projection engine over a folder's loan data.
+using System;
+using System.Linq;
+using BelroRel;
+using BriveRex;
+using CT;
+using Xunit;
+
+namespace MelneFen.Tests
+{
+	[Collection("ServicePath")] // the dictionary lookups stand in the process repository
+	public class ProjectionTests
+	{
+		// A loan folder with the fields MortState reads; the rows (554.CT) tag the projection's header (555.CT) through CT8162.
+		const string LoanDict =
+			"<?xml version='1.0'?><datadictionary>" +
+			"<section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/><q id='40' description='Type' type='C' length='20'/></t>" +
+			"<t id='2' description='Root'/><t id='51' description='Folder'/></section>" +
+			"<section ext='CT' description='Loan'>" +
+			"<t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Ref' type='C' length='20'/><q id='90' description='Amount' type='$' length='12' precision='2'/>" +
+			"<q id='91' description='Rate' type='%' length='8' precision='4'/><q id='92' description='Per year' type='#' length='3'/>" +
+			"<q id='94' description='Term' type='#' length='4'/><q id='95' description='Payment' type='$' length='12' precision='2'/><q id='702' description='First payment' type='D'/></t>" +
+			"<t id='555' description='Projection'/>" +
+			"<t id='554' description='Row'><q id='8162' description='Projection' type='T'><tags id='555' ext='CT'/></q><q id='8155' description='Interest' type='$' length='12' precision='2'/><q id='8160' description='Balance' type='$' length='12' precision='2'/></t></section></datadictionary>";
+
+		[Fact]
+		public void MortEngineProjectsTheLoanSchedule()
+		{
+			var p = new Platform("loan");
+			p.LoadXml(LoanDict);
+			Repository.InProcess.SetFunc<Action, string, SymbolInfo>("OnLookupQuestion", (a, id) => p.LookupSymbol(null, id) as SymbolInfo);
+			Repository.InProcess.SetFunc<string, Tran>("OnLookupTran", id => p.LookupTran(id) as Tran);
+			var r = new Repository();
+			r.SetValue("TargetInfo", r);
+			r.SetValue("Platform", p);
+			var f = new NORBELORFactory { Session = r };
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("CT90", 100000M);
+			db.SetValueOf("CT91", 6M);
+			db.SetValueOf("CT92", 12M);
+			db.SetValueOf("CT94", 360M);
+			db.SetValueOf("CT95", 599.55M);
+			db.SetValueOf("CT702", new DateTime(2025, 2, 1));
+			// the engine computes in the background; a script's handle waits for the settled value
+			var top = new SyncEval<object>(h => new DoScript.Environment { Context = db, Allhandles = h }.EvaluateScript("Return(CallProjection(\"MortEngine\"))", 'o'))
+				.Provide(TimeSpan.FromSeconds(10)) as CTDataProviderBase;
+			Assert.NotNull(top);
+			var first = top.ConvertToList(top.GetValueOf("*CT8162")).First();
+			// 100,000 at 6%/12 = 0.5% a month: 500.00 interest, 99.55 principal, 99,900.45 left
+			Assert.Equal(500M, Convert.ToDecimal(first.GetValueOf("CT8155")));
+			Assert.Equal(99900.45M, Convert.ToDecimal(first.GetValueOf("CT8160")));
+		}
+	}
+}
