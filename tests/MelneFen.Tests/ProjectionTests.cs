@@ -1,4 +1,5 @@
-// 009_ExtendedDataSpace job 4: SpecialProjection.CallProjection runs a projection engine over a folder's loan data.
+// 009_ExtendedDataSpace: SpecialProjection.CallProjection runs a projection engine over a folder's loan data (job 4),
+// and a write through the stick: data space makes the folder's Issue Data record it names (job 3).
 using System;
 using System.Linq;
 using BelroRel;
@@ -11,11 +12,16 @@ namespace MelneFen.Tests
 	[Collection("ServicePath")] // the dictionary lookups stand in the process repository
 	public class ProjectionTests
 	{
-		// A loan folder with the fields MortState reads; the rows (554.CT) tag the projection's header (555.CT) through CT8162.
-		const string LoanDict =
+		const string Sys =
 			"<?xml version='1.0'?><datadictionary>" +
 			"<section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/><q id='40' description='Type' type='C' length='20'/></t>" +
-			"<t id='2' description='Root'/><t id='51' description='Folder'/></section>" +
+			"<t id='2' description='Root'/><t id='51' description='Folder'/>" +
+			"<t id='152' description='Issue Data'><q id='147' description='Issue' type='C' length='32'/><q id='150' description='Kind' type='C' length='20'/>" +
+			"<q id='151' description='Attached to' type='T'><tags id='51' ext='$$'/></q></t></section>" +
+			"<section ext='RT' description='Run time'><t id='1' description='Note'><q id='1' description='Ref' type='C' length='20'/><q id='153' description='Comment' type='C' length='80'/></t></section>";
+
+		// A loan folder with the fields MortState reads; the rows (554.CT) tag the projection's header (555.CT) through CT8162.
+		const string LoanDict = Sys +
 			"<section ext='CT' description='Loan'>" +
 			"<t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Ref' type='C' length='20'/><q id='90' description='Amount' type='$' length='12' precision='2'/>" +
 			"<q id='91' description='Rate' type='%' length='8' precision='4'/><q id='92' description='Per year' type='#' length='3'/>" +
@@ -23,8 +29,7 @@ namespace MelneFen.Tests
 			"<t id='555' description='Projection'/>" +
 			"<t id='554' description='Row'><q id='8162' description='Projection' type='T'><tags id='555' ext='CT'/></q><q id='8155' description='Interest' type='$' length='12' precision='2'/><q id='8160' description='Balance' type='$' length='12' precision='2'/></t></section></datadictionary>";
 
-		[Fact]
-		public void MortEngineProjectsTheLoanSchedule()
+		static CTDataProviderBase NewLoan()
 		{
 			var p = new Platform("loan");
 			p.LoadXml(LoanDict);
@@ -35,7 +40,13 @@ namespace MelneFen.Tests
 			r.SetValue("Platform", p);
 			var f = new NORBELORFactory { Session = r };
 			Assert.True(f.New());
-			var db = f.Container.MainFolder;
+			return f.Container.MainFolder;
+		}
+
+		[Fact]
+		public void MortEngineProjectsTheLoanSchedule()
+		{
+			var db = NewLoan();
 			db.SetValueOf("CT90", 100000M);
 			db.SetValueOf("CT91", 6M);
 			db.SetValueOf("CT92", 12M);
@@ -50,6 +61,17 @@ namespace MelneFen.Tests
 			// 100,000 at 6%/12 = 0.5% a month: 500.00 interest, 99.55 principal, 99,900.45 left
 			Assert.Equal(500M, Convert.ToDecimal(first.GetValueOf("CT8155")));
 			Assert.Equal(99900.45M, Convert.ToDecimal(first.GetValueOf("CT8160")));
+		}
+
+		// stick:<uuid>.comment writes *$$151[$$150='Issue Data'][$$147=uuid][position()='0']/RT153: the record is made on the way.
+		[Fact]
+		public void StickWriteMakesTheIssueDataRecord()
+		{
+			var db = NewLoan();
+			var g = Guid.NewGuid();
+			Assert.IsNotType<Exception>(db.SetValueOf("stick:" + g + ".comment", "hi"));
+			Assert.Equal("hi", db.GetValueOf("stick:" + g + ".comment"));
+			Assert.IsType<Exception>(db.SetValueOf("*$$151[$$147='x']/RT153", "no", SetFlags.NoAutoCreate));
 		}
 	}
 }

@@ -290,7 +290,10 @@ namespace BriveRex
 				catch (Exception ex) { return ex; }
 				if (r is Exception) return r;
 				var next = cxt.ConvertToList(r)?.FirstOrDefault();
-				if (next == null) return new Exception("Nothing at " + st.pathafter + " to set");
+				string xerr = null; // a list step that finds nothing makes its record, of the one type the step implies
+				var it = next == null && st.lex != null && (flgs & SetFlags.NoAutoCreate) == 0 ? st.lex.ImpliedTypes : null;
+				if (it != null && it.Length == 1 && cxt.PathCreator != null) next = cxt.PathCreator.Expand(cxt, st.lex, it[0], ref xerr);
+				if (next == null) return new Exception("Nothing at " + st.pathafter + " to set" + (string.IsNullOrEmpty(xerr) ? "" : ": " + xerr));
 				cxt = next;
 			}
 			return new Exception("Empty path");
