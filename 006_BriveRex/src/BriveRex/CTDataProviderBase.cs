@@ -179,7 +179,20 @@ namespace BriveRex
 				var lf = ExtendedDataSpace.InitAttribute.MapLookup(ns);
 				return lf == null ? null : lf(h, path.Substring(colon + 1), this);
 			}
-			return LookupSymbol(h, path.Split('/').Last().TrimStart('*'));
+			var last = path.Split('/').Last().TrimStart('*');
+			return LookupSymbol(h, (DnaPoint(last) ?? last).Split('/').Last().TrimStart('*'));
+		}
+
+		/// <summary>
+		/// A step named for a dna node ("N12", smart data schemes and issues use them) stands for
+		/// the node's data point or path in the target's dna (as DnaDocument.InspectItem gives it to
+		/// the formula scan); null when step is no such node.
+		/// </summary>
+		string DnaPoint(string step)
+		{
+			if (step == null || step.Length < 2 || step[0] != 'N' || !step.Skip(1).All(char.IsDigit)) return null;
+			var p = Session?.Get<Repository>("TargetInfo")?.InspectItem("dna:" + step);
+			return p == null || p.StartsWith("ERROR") ? null : p;
 		}
 
 		public ISymbol SymbolFor(string path) { return SymbolFor(null, path); }
@@ -346,6 +359,14 @@ namespace BriveRex
 					if (rem.StartsWith("./")) { rem = rem.Substring(2); continue; }
 					int slash = SlashOutsideBrackets(rem);
 					var seg = slash < 0 ? rem : rem.Substring(0, slash);
+					int nb = seg.IndexOf('[');
+					var dp = on.DnaPoint(nb < 0 ? seg : seg.Substring(0, nb));
+					if (dp != null)
+					{
+						rem = dp + rem.Substring(nb < 0 ? seg.Length : nb);
+						slash = SlashOutsideBrackets(rem);
+						seg = slash < 0 ? rem : rem.Substring(0, slash);
+					}
 					int colon = seg.IndexOf(':'), bracket = seg.IndexOf('[');
 					if (colon > 0 && (bracket < 0 || colon < bracket))
 					{

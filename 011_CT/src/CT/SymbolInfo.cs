@@ -88,26 +88,14 @@ namespace CT
       return o;
     }
 
-    Op dflt = null;
-    OperandType dflttype;
     /// <summary>
     /// The value of the symbol where no data is stored, as Resolver.ToOperand gives it for no
-    /// value. The one instance is shared: callers that change it clone it first.
+    /// value. A new instance each time: a folder's data node loads its value into it (Norbelor
+    /// DatNode), so one shared instance would carry that value into every other folder.
     /// </summary>
     public Op DfltDat
     {
-      get
-      {
-        lock (this)
-        {
-          if (dflt == null || dflttype != typeofcompare)
-          {
-            dflttype = typeofcompare;
-            dflt = Resolver.ToOperand(null, dflttype, null);
-          }
-          return dflt;
-        }
-      }
+      get { return Resolver.ToOperand(null, typeofcompare, null); }
     }
 
     /// <summary>
