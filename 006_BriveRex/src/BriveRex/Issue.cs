@@ -499,5 +499,20 @@ namespace BriveRex
 			if (top == null) return;
 			lock (top) x.Remove();
 		}
+
+		// Members 016's AgentView reads (the critical-issues tab, a clicked issue's sub issues)
+		/// <summary>The issue's verdict: true met, false failed, null while it can't yet be told.</summary>
+		public bool? Okay { get { return pull_satisfied.Get(); } }
+		/// <summary>
+		/// Met by input: it tests the value at a data path (not a form position, an output, a
+		/// difference or a group), so an input for that path can meet it.
+		/// </summary>
+		public bool fixable()
+		{
+			var a = About;
+			if (string.IsNullOrWhiteSpace(a) || !pull_testsabout.Get()) return false;
+			int colon = a.IndexOf(':');
+			return colon < 0 || !IsFPOPrefix(a.Substring(0, colon));
+		}
 	}
 }

@@ -189,6 +189,15 @@ namespace MelneFen {
             this.CommandBindings.Add(new CommandBinding(MediaCommands.Select, OnMediaSelect));
             this.CommandBindings.Add(new CommandBinding(NavigationCommands.GoToPage, OnGotoPage));
             CT.Repository.InProcess.SetFunc<Task>("F2", DoF2);
+            // The control library's hooks this view answers
+            BriveRex.AdminDesk.LaunchAdmin = LaunchAdminOf;
+            BriveRex._ItemStreamEditor.StartItemStreamEdit = ShowItemStreamEdit;
+            BriveRex.GlobalEditor.StartGlobalSearch = ShowGlobalPicker;
+            BriveRex.Tip.IgnoreBorders = IsThisView;
+            BriveRex.Tip.OnEdit = OnEditToolTip;
+            BriveRex.CTBind.ShowAuditFiltered = ShowFilteredAudit;
+            BriveRex.InputCloser.CloseInputCard = ClosePoppy;
+            IDocSpotExtender.GotoBestFPO = AdvanceTab;
         }
 
         private int? ComputStopPrintStep(IMarkDirty m) {
