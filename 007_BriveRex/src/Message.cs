@@ -18,6 +18,14 @@ namespace BriveRex
         {
             Show(simple, caption, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.OK);
         }
+        /// <summary>
+        /// A question to confirm: onok runs only when the user answers OK (an OK/Cancel box).
+        /// </summary>
+        public static void Show(string simple, string caption, System.Action onok)
+        {
+            if (Show(simple, caption, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK && onok != null)
+                onok();
+        }
         public static MessageBoxResult Show(string simple, string caption, MessageBoxButton button)
         {
             return Show(simple, caption, button, MessageBoxImage.None);

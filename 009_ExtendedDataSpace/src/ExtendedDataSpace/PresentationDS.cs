@@ -711,6 +711,27 @@ case "UserName":
 
         #endregion
 
+        #region KandQ
+
+        /// <summary>
+        /// The keyboard and the questions put to the user: Current is the question (the pop-up input
+        /// card) that has the keyboard.
+        /// </summary>
+        public KeyboardQuestions KandQ { get; } = new KeyboardQuestions();
+
+        public class KeyboardQuestions
+        {
+            public InputCardQuestion Current { get; } = new InputCardQuestion();
+        }
+
+        public class InputCardQuestion
+        {
+            /// <summary>The pop-up was put away: its input card closes and the keyboard moves on.</summary>
+            public void PopupDismiss() { BriveRex.InputCloser.CloseInputCard(false); }
+        }
+
+        #endregion
+
         #region IDataProvider implementation
 
         public override object MyResolver

@@ -175,6 +175,7 @@ namespace MelneFen
         void FormPage_PageReady(object sender, EventArgs e)
         {
             this.FormSV.ScrollToTop();
+            AchievedPage.Fire();
         }
 
         async void SeeSignatures(object sender, RoutedEventArgs e)

@@ -46,7 +46,7 @@ namespace MelneFen
 		System.IO.PiedPiper external_commandsource;
 		DataStack MainDataStack;
 		QuickMarkDirty crosser;
-		internal OneShotEvent AchievedPage;
+		internal OneShotEvent AchievedPage = new OneShotEvent();
 		System.Windows.Window _parentwin;
         #endregion
 
