@@ -54,7 +54,7 @@ namespace BriveRex
 			var target = Target; int f = FormNumber, p = PageNumber;
 			var mine = ++loads;
 			if (string.IsNullOrEmpty(target) || f <= 0 || p <= 0) { Content = null; ContentAsXml = null; return; }
-			var path = Values.XamlPath(target, f, p).TestAlternate();
+			var path = Values.XamlPath(target, f, p).TestAlternate() ?? Values.XamlPath(target, f, p);
 			TrackedJob.SchedBackground(() =>
 			{
 				string text = null; Exception err = null;

@@ -51,7 +51,7 @@ namespace MelneFen
 
 		/// <summary>
 		/// Brings the form up in the Pages tab as the current form. Those waiting on AchievedPage are told
-		/// once its page shows, at once when the form is already up.
+		/// when its page has shown (FormPage_PageReady), or at once when no page is to load.
 		/// </summary>
 		void OnGotoFormInContext(FormManager.FormInContext fic)
 		{
@@ -59,21 +59,17 @@ namespace MelneFen
 			TrackedJob.InMainThread(() =>
 			{
 				PresentTab(DataTab);
-				if (pullf_currentformshowing.Look == fic)
-				{
-					AchievedPage.Fire();
-					return;
-				}
 				CurrentForm = fic;
 				PageSource.FormBase = fic;
-				if (fic.AsAttachment != null)
+				bool reloads = false;
+				if (fic.AsAttachment == null)
 				{
-					AchievedPage.Fire();
-					return;
+					reloads = !string.IsNullOrEmpty(Target) && fic.NumberAsForm > 0 && (MyFormPage.Target != Target || MyFormPage.FormNumber != fic.NumberAsForm);
+					MyFormPage.FIC = fic;
+					MyFormPage.Target = Target;
+					MyFormPage.FormNumber = fic.NumberAsForm;
 				}
-				MyFormPage.FIC = fic;
-				MyFormPage.Target = Target;
-				MyFormPage.FormNumber = fic.NumberAsForm;
+				if (!reloads) AchievedPage.Fire();
 			});
 		}
 
@@ -124,7 +120,6 @@ namespace MelneFen
 
 			public static bool Shift
 			{
-				get { return false; }
 				set
 				{
 					var take = Proposed;

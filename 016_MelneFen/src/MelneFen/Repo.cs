@@ -35,10 +35,11 @@ namespace MelneFen
 				string key = target + "/" + table;
 				XElement got;
 				lock (read) if (read.TryGetValue(key, out got)) return got;
+				string url = Values.StaticResource(target, table + ".xml");
 				try
 				{
 					using (var wc = new WebClient())
-						got = XElement.Parse(wc.DownloadString(Values.StaticResource(target, table + ".xml").TestAlternate()).RemoveUTF8());
+						got = XElement.Parse(wc.DownloadString(url.TestAlternate() ?? url).RemoveUTF8());
 				}
 				catch (WebException) { return new XElement(table); }
 				lock (read) read[key] = got;
