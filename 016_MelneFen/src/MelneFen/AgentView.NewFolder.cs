@@ -59,15 +59,15 @@ namespace MelneFen
 		}
 
 		/// <summary>
-		/// Starts what runs with a folder's data: its issues manager and its temporary saves; when no
-		/// starting data came from the folder type, the forms' preset values are applied instead.
+		/// Starts what runs with a new folder's data: its issues manager (temporary saves start once it is
+		/// stored, MakeFolderAppearLoaded); when no starting data came from the folder type, the forms'
+		/// preset values are applied instead.
 		/// </summary>
 		void InstallDrivers(IDataContainer dc, bool installeddefaults)
 		{
 			if (dc == null) return;
 			if (!(dc.GetAssoc((IHandle)null, "IssuesManager") is IssuesManager))
 				new IssuesManager().MyContainer = dc;
-			BelroRel.TempSaver.For(dc);
 			if (!installeddefaults) RunBluePresets();
 		}
 	}
