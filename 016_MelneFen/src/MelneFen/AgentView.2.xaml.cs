@@ -185,6 +185,7 @@ namespace MelneFen {
             // after InitializeComponent.
             defaultFormSliderValue = FolderSlider.Value;
             IDocSpotExtender.Activate = ActivateMe;
+            IDocSpotExtender.GotoBestFPO = AdvanceTab;
             ToolTipView.OnToolTipChange = ToolTipViewInstance_OnToolTipChange;
             this.CommandBindings.Add(new CommandBinding(MediaCommands.Select, OnMediaSelect));
             this.CommandBindings.Add(new CommandBinding(NavigationCommands.GoToPage, OnGotoPage));
