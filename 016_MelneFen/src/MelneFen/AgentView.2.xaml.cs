@@ -198,7 +198,6 @@ namespace MelneFen {
             BriveRex.Tip.OnEdit = OnEditToolTip;
             BriveRex.CTBind.ShowAuditFiltered = ShowFilteredAudit;
             BriveRex.InputCloser.CloseInputCard = ClosePoppy;
-            IDocSpotExtender.GotoBestFPO = AdvanceTab;
         }
 
         private int? ComputStopPrintStep(IMarkDirty m) {
