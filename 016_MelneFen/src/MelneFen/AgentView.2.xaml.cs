@@ -185,10 +185,19 @@ namespace MelneFen {
             // after InitializeComponent.
             defaultFormSliderValue = FolderSlider.Value;
             IDocSpotExtender.Activate = ActivateMe;
+            IDocSpotExtender.GotoBestFPO = AdvanceTab;
             ToolTipView.OnToolTipChange = ToolTipViewInstance_OnToolTipChange;
             this.CommandBindings.Add(new CommandBinding(MediaCommands.Select, OnMediaSelect));
             this.CommandBindings.Add(new CommandBinding(NavigationCommands.GoToPage, OnGotoPage));
             CT.Repository.InProcess.SetFunc<Task>("F2", DoF2);
+            // The control library's hooks this view answers
+            BriveRex.AdminDesk.LaunchAdmin = LaunchAdminOf;
+            BriveRex._ItemStreamEditor.StartItemStreamEdit = ShowItemStreamEdit;
+            BriveRex.GlobalEditor.StartGlobalSearch = ShowGlobalPicker;
+            BriveRex.Tip.IgnoreBorders = IsThisView;
+            BriveRex.Tip.OnEdit = OnEditToolTip;
+            BriveRex.CTBind.ShowAuditFiltered = ShowFilteredAudit;
+            BriveRex.InputCloser.CloseInputCard = ClosePoppy;
         }
 
         private int? ComputStopPrintStep(IMarkDirty m) {
