@@ -389,17 +389,19 @@ namespace FormClass {
             TrackedJob.RunDelayed(PushNagle, NagleMilli);
         }
         internal void StopNagle() {
+            // A timer already pending is left to run: killing it here and starting a new one in
+            // StartNagle put the batch off by NagleMilli on every transaction, so a list recomputed
+            // more often than that never sent its requests.
             lock (requested) {
                 nagleOff = true;
             }
-            TrackedJob.StopTimer(PushNagle);
         }
         internal void StartNagle() {
             lock (requested) {
                 // The flag is only cleared when it was set, so repeated calls do not start extra
                 // timers.
                 if (nagleOff) nagleOff = false; else return;
-                if (requested.Any()) TrackedJob.RunDelayed(PushNagle, NagleMilli);
+                if (requested.Any() && !TrackedJob.IsPending(PushNagle)) TrackedJob.RunDelayed(PushNagle, NagleMilli);
             }
         }
         private void PushNagle() {

@@ -155,6 +155,51 @@ namespace MelneFen.Tests
 			Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
 		}
 
+		// Job 1: the session's forms list as the program joins it (016 AgentView: new FormSource(session), the
+		// session its own TargetInfo as 015 App sets it): the startup form 3 and the forms of the profile
+		// serving the state (4, 5; 9 is unknown, so deprecated) make the master list, the profile keeps 3 and 4,
+		// and priority sorts them.
+		[Fact]
+		public void FormSourceBuildsTheSessionsFormsList()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath + "/";
+			Directory.CreateDirectory(Path.Combine(fx.Root, "fsrc"));
+			new XElement("focussettings", new XElement("focus", new XAttribute("setting", "Type"), new XAttribute("profileposition", "1"), new XAttribute("path", "TY")),
+				new XElement("focus", new XAttribute("setting", "State"), new XAttribute("path", "ST"))).Save(Path.Combine(fx.Root, "fsrc", "focussettings.xml"));
+			Func<int, string, string, XElement> form = (n, prio, type) => XElement.Parse("<Form Number='" + n + "' priority='" + prio + "'" + (n == 3 ? " startup='True'>" : ">") +
+				"<focus setting='State' OptOut='True'/><focus setting='Type'" + (type == null ? " OptOut='True'/>" : "><choice value='" + type + "'/></focus>") +
+				"<workflow><guest path='Agent' canedit='True'/></workflow></Form>");
+			new XElement("forms", form(3, "2", null), form(4, "1", "VA"), form(5, "0", "FHA")).Save(Path.Combine(fx.Root, "forms", "fsrc.xml"));
+			new DataHClient().SetScopedData(XElement.Parse("<datah target='fsrc' company='acme'><pr states='CA'>VA<f n='4'/><f n='5'/><f n='9'/></pr></datah>"));
+			var b = new Folder();
+			b.data["TY"] = "VA";
+			b.data["ST"] = "CA";
+			b.data["Agent"] = "ann";
+			var s = b.container.Session;
+			var owner = new User(12, XElement.Parse("<user username='acme'/>"), null);
+			s.SetGenerator<User>("OwnerObject", m => owner);
+			s.SetValue("Target", "fsrc");
+			s.SetValue("TargetInfo", s);
+			s.SetValue("DB", b);
+			var was = System.Net.WebRequest.DefaultWebProxy;
+			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://" + fx.Server.ServicePath, true); // static.example
+			try
+			{
+				new FormSource(s);
+				Assert.True(WaitFor(() => s.Get<FormSource>("FormSource") != null));
+				Func<string, int[]> numbers = k => Settle(m => s.Pull<IEnumerable<Form>>(m, k)).Select(f => f.Number).ToArray();
+				Assert.Equal(new[] { 3, 4, 5 }, numbers("MasterFormsList"));
+				Assert.Equal(new[] { 3, 4 }, numbers("FilteredFormsList"));
+				Assert.Equal(new[] { 4, 3 }, numbers("SortedForms"));
+			}
+			finally { System.Net.WebRequest.DefaultWebProxy = was; }
+			// as 009 KnownEmail asks it: the guest of form 4 is the folder's Agent
+			var ifc = new FormSource.PseudoFormInContext(b, Settle(m => s.Pull<IEnumerable<Form>>(m, "SortedForms")).First());
+			Func<string, bool> access = who => Settle(m => Repository.InProcess.Call<IMarkDirty, IPullPropertySource, string, bool>("HasAccessToForm", m, ifc, who));
+			Assert.True(access("ann"));
+			Assert.False(access("bob"));
+		}
+
 		[Fact]
 		public void StaticProfStatesLoadsTheProfilesByStateFromTheServer()
 		{
