@@ -17,7 +17,7 @@ namespace MelneFen
 	/// closes the splash screen once it shows, and closes through EndTimes, which runs the
 	/// registered termination points first.
 	/// </summary>
-	public partial class choosetarget : Window, ITopLevel
+	public partial class choosetarget : Window, ITopLevel, ITestScript
 	{
 		public const double absminheight = 600.0;
 		public const double absminwidth = 800.0;
@@ -56,7 +56,27 @@ namespace MelneFen
 			Closing += SaveBounds;
 			Closed += (s, e) => { if (RestartRequested) (Application.Current as ICTApp)?.Restart(); };
 			HostAgentView(app);
+			PreviewKeyDown += CallKeyFunction;
 		}
+
+		/// <summary>The keys whose functions the AgentView registers: F2 (the focused field's input) and Ctrl-Q (the calc quality check).</summary>
+		void CallKeyFunction(object sender, System.Windows.Input.KeyEventArgs e)
+		{
+			if (e.Key == System.Windows.Input.Key.F2)
+				Repository.InProcess.Call<System.Threading.Tasks.Task>("F2", null);
+			else if (e.Key == System.Windows.Input.Key.Q && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control)
+				Repository.InProcess.Call<System.Threading.Tasks.Task>("Ctrl-Q", null);
+		}
+
+		Tester tester;
+		/// <summary>Opens the script tester over the context given; Ctrl-X in the AgentView runs its script again.</summary>
+		public void ToTryScripting(Func<CTDataProviderBase> establishcontext)
+		{
+			if (tester == null) tester = new Tester { Owner = this };
+			tester.GetContext = establishcontext;
+			tester.ShowMe();
+		}
+		public void RunScriptAgain() { tester?.RunAgain(); }
 
 		/// <summary>Creates the AgentView and shows it as this window's content (choosetarget.AgentView.cs).</summary>
 		partial void HostAgentView(App app);
