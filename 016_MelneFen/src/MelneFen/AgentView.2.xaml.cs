@@ -80,6 +80,7 @@ namespace MelneFen {
             }
 
             OnGotSystemMessageMainThread += PostDisplayedMessage;
+            DisplayedMessages.CollectionChanged += ImportantMessagesChanged;
 
             bool ubg = CT.Repository.InProcess.Get<bool>("UseBigFonts");
             BriveRex.Standard.SetBig(ubg);
@@ -103,6 +104,7 @@ namespace MelneFen {
 
             // The standard 'force red attention' method over issues.  Bind up to IDocSpotExtender system
             issuepanel.DoPopupIssueProperties = iss => issuesofcontrol.DoPopupIssueProperties(iss, null);
+            BriveRex.Issue.OnIssueGoto = iss => Issue_Clicked(iss);
             IDocSpotExtender.AllIssuesForControl = ids => {
                 issuesofcontrol controller = new issuesofcontrol();
                 controller.DataContext = ids;
@@ -142,6 +144,8 @@ namespace MelneFen {
             // The ArchiveJob, command bindings and Loaded handler are set up after
             // InitializeComponent.
             InitializeComponent();
+            MainDataStack = new DataStack(DataView, DataViewBack);
+            FormsListSV.SetBinding(ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding("FinalForms") { Source = formmanager });
 
             ArchiveJob.CreateImage =
                 (fic, act) => act == null ? DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true)

@@ -242,7 +242,21 @@ namespace MelneFen
 				var p = c.Split(':');
 				gv.Columns.Add(new System.Windows.Controls.GridViewColumn { Header = p[0], DisplayMemberBinding = new System.Windows.Data.Binding(p[1]), Width = double.Parse(p[2]) });
 			}
-			var lv = new System.Windows.Controls.ListView { Width = 760, Height = 400, View = gv };
+			// A record's menu: its symbol becomes the filter (the What cell's menu, OnFilter); with a
+			// filter set, the row's menu puts its value back (OnReversion, enabled by TestRevert).
+			var filter = new System.Windows.Controls.MenuItem { Header = "Only this item's records" };
+			filter.Click += OnFilter;
+			var revert = new System.Windows.Controls.MenuItem { Header = "Revert to this value" };
+			revert.Click += OnReversion;
+			var what = new FrameworkElementFactory(typeof(System.Windows.Controls.TextBlock));
+			what.SetBinding(System.Windows.Controls.TextBlock.TextProperty, new System.Windows.Data.Binding("W"));
+			what.SetValue(ContextMenuProperty, new System.Windows.Controls.ContextMenu { ItemsSource = new[] { filter } });
+			gv.Columns[0].DisplayMemberBinding = null;
+			gv.Columns[0].CellTemplate = new DataTemplate { VisualTree = what };
+			var row = new Style(typeof(System.Windows.Controls.ListViewItem));
+			row.Setters.Add(new Setter(ContextMenuProperty, new System.Windows.Controls.ContextMenu { ItemsSource = new[] { revert } }));
+			row.Setters.Add(new EventSetter(ContextMenuOpeningEvent, new System.Windows.Controls.ContextMenuEventHandler(TestRevert)));
+			var lv = new System.Windows.Controls.ListView { Width = 760, Height = 400, View = gv, ItemContainerStyle = row };
 			lv.SetBinding(System.Windows.Controls.ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding("AuditRecords") { Source = this });
 			ErrorManager.ShowFloater(lv, null, false, null);
 		}
@@ -286,15 +300,14 @@ namespace MelneFen
 			if (h != null) h(this, new System.ComponentModel.PropertyChangedEventArgs(name));
 		}
 
-		bool wasloaded;
 		/// <summary>
 		/// The first time the view shows: floating controls open over it (ErrorManager.ShowFloater),
 		/// and a start link's folder is opened, only when the link was made for this login.
 		/// </summary>
 		async void AgentView_Loaded(object sender, RoutedEventArgs e)
 		{
-			if (wasloaded) return;
-			wasloaded = true;
+			if (loadedalready) return;
+			loadedalready = true;
 			ErrorManager.ShowFloatingControl = ShowFloating;
 			// The program's timed notices ("Saving changes...") show in the view's pop-up border.
 			CT.ErrorManagement.TimedNotification = (msg, seconds, details) => CT.TrackedJob.InMainThread(() => ErrorManagement_OnError(new CT.CTErrorEventArgs { Timed = true, Message = msg, Seconds = seconds }));
