@@ -29,6 +29,7 @@ namespace MelneFen.Tests
 			var view = View();
 			Assert.Subset(ItemMenu(view, "FolderList").ToHashSet(), new[] { "OnUndoCheckout", "OnFolderRename", "RefreshOneFolder", "LoadReadOnly", "OnSendSessionMessage", "MenuItem_Before_CommandBinding_KickInactiveCheckout" }.ToHashSet());
 			Assert.Subset(ItemMenu(view, "FormsListSV").ToHashSet(), new[] { "SkipFormClicked", "RequireAgain", "explainnoprep", "ShowAudit" }.ToHashSet());
+			Assert.Contains(view.Descendants().Where(e => e.Name.LocalName == "Grid"), g => (string)g.Attribute("MouseLeftButtonDown") == "RibbonItem_MouseLeftButtonDown" && g.Ancestors().Any(l => l.Name.LocalName == "ListBox.ItemTemplate"));
 			Assert.DoesNotContain(view.Descendants().Where(e => e.Name.LocalName == "Button"), b => (string)b.Attribute("Click") == "SkipFormClicked" || (string)b.Attribute("Click") == "OnFolderRename");
 		}
 	}
