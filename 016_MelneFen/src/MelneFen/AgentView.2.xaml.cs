@@ -105,6 +105,7 @@ namespace MelneFen {
             // The standard 'force red attention' method over issues.  Bind up to IDocSpotExtender system
             issuepanel.DoPopupIssueProperties = iss => issuesofcontrol.DoPopupIssueProperties(iss, null);
             BriveRex.Issue.OnIssueGoto = iss => Issue_Clicked(iss);
+            TouchSpot.OnTouchSpotPressed2 = GeneralIssuePopup;
             IDocSpotExtender.AllIssuesForControl = ids => {
                 issuesofcontrol controller = new issuesofcontrol();
                 controller.DataContext = ids;

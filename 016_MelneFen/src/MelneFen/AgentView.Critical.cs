@@ -52,5 +52,12 @@ namespace MelneFen
 		{
 			return pullf_crittab_loaded.Get(m) || (pull_iscritical.Get(m) && !pull_presetspreparing.Get(m));
 		}
+		public bool ShowCritical { get { return pull_showcritical.Get(); } }
+
+		/// <summary>The critical tab brought forward loads its issues' input (ReloadCriticalItems).</summary>
+		void CriticalTabSelected(object sender, System.Windows.RoutedEventArgs e)
+		{
+			if (e.OriginalSource == sender) ReloadCriticalItems();
+		}
 	}
 }

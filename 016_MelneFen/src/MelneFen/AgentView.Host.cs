@@ -261,6 +261,21 @@ namespace MelneFen
 			ErrorManager.ShowFloater(lv, null, false, null);
 		}
 
+		/// <summary>Setup of the target's folder types and the company's starting data (one window, kept in mysetup).</summary>
+		void OpenSetup(object sender, RoutedEventArgs e)
+		{
+			if (mysetup == null)
+			{
+				mysetup = new Window { Owner = ParentWin, Title = "Setup", Content = new MelneFenView.Setup(FolderComponent.platform) };
+				mysetup.Closed += (s, a) => mysetup = null;
+			}
+			mysetup.Show();
+			mysetup.Activate();
+		}
+
+		/// <summary>The web services' reachability check (MelneFenView.WebDiagnostics) in its own window.</summary>
+		void RunWebDiagnostics(object sender, RoutedEventArgs e) { MelneFenView.WebDiagnostics.RunTest(ParentWin); }
+
 		/// <summary>Input shows in a floating pop-up (wizard-level content) rather than in the data tab.</summary>
 		void StartPopupInputMode() { inpopupinputmode = true; }
 
