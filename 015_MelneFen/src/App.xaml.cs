@@ -484,8 +484,6 @@ namespace MelneFen
             // this function this point only knows how to recreate an in-memory form from the XML.
 
             IDocSpotExtender.DeserializeDNA = DeserializeDNA;
-            // the DNA document these hooks read (the process repository's "dna"); it loads once the Target is known
-            new dna { TargetRepository = Repository.InProcess };
 
             // Must be done after repository established for this thread.
 
@@ -544,6 +542,7 @@ namespace MelneFen
             }
         }
 
+        // the DNA document these hooks read (the process repository's "dna"); it loads once the target is chosen (choosetarget)
         public static dna loadeddna = new dna { TargetRepository = Repository.InProcess, };
 
         public Guid? FolderToLoad

@@ -46,6 +46,16 @@ namespace MelneFen
 			if (app != null)
 			{
 				RestartParams = app.GetStartupParams();
+				// the target: the start link's, else the one chosen last; its dictionaries, policies and folders follow "Target", its dna loads now
+				var target = RestartParams["target"];
+				if (string.IsNullOrEmpty(target)) target = Repository.InProcess.Get<string>("LastTarget");
+				if (!string.IsNullOrEmpty(target))
+				{
+					Repository.InProcess.SetValue("Target", target);
+					Repository.InProcess.SetValue("LastTarget", target);
+					App.loadeddna.Restart();
+				}
+				else ErrorManagement.WriteToLog("No target: the start link names none and none was chosen before.\r\n");
 				// a start link naming a folder opens it only when the link was made for this login
 				if (app.FolderToLoad.HasValue && !app.FolderWasAssigned)
 					ErrorManagement.WriteToLog("The start link names folder " + app.FolderToLoad + ", which is not assigned to this login.\r\n");

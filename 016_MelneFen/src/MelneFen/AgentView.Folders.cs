@@ -63,6 +63,8 @@ namespace MelneFen
 				var dc = FolderComponent.Container;
 				if (IDataContainerHelper.GetKey<Guid>(dc) != f.UUIDAbs) throw new Exception("The data of folder " + f.Name + " carries another folder's UUID.");
 				if (!dc.IsReadOnly) dc.SetKey(f);
+				// its issues manager, as a new folder's (its presets were laid when it was new)
+				InstallDrivers(dc, true);
 				// Taken-over data holds the other session's temporary saves: changes, already temp-saved.
 				if (takeover && dc.Writeable) { (dc as Norbelor.DataContainer)?.core.Changed(); dc.Modifications = ModifyStatus.Saved; }
 				currentlyLoaded = f;
@@ -200,7 +202,8 @@ namespace MelneFen
 
 		/// <summary>
 		/// Releases the folder data published as "DB" (temp-saving stopped, the container
-		/// discarded) and takes its form off the screen.
+		/// discarded) and takes its form off the screen; the critical tab shows again only for the
+		/// next folder's critical issues.
 		/// </summary>
 		async Task MakeFolderAppearUnloaded()
 		{
@@ -211,6 +214,7 @@ namespace MelneFen
 				dc.Discarded = true;
 			}
 			Repository.InProcess.SetValue("DB", null);
+			pullf_crittab_loaded.Set(false);
 			await ShowNoForms();
 		}
 

@@ -59,9 +59,9 @@ namespace MelneFen
 		}
 
 		/// <summary>
-		/// Starts what runs with a new folder's data: its issues manager (temporary saves start once it is
-		/// stored, MakeFolderAppearLoaded); when no starting data came from the folder type, the forms'
-		/// preset values are applied instead.
+		/// Starts what runs with a folder's data, new or loaded (GetLoadedTaskAsync): its issues manager
+		/// (temporary saves start once it is stored, MakeFolderAppearLoaded); when no starting data came
+		/// from the folder type, the forms' preset values are applied instead.
 		/// </summary>
 		void InstallDrivers(IDataContainer dc, bool installeddefaults)
 		{
