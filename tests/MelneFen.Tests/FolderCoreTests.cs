@@ -1,7 +1,12 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml.Linq;
 using BankBoxPortal;
+using CT;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -36,6 +41,32 @@ namespace MelneFen.Tests
 			Assert.Null(postCheckedOut("Quiet"));
 			bb.CTWebClient.SuppressSessionId = false;
 			Assert.Equal(MeldeTro.CTWebClient.GetUniformSessionId(), postCheckedOut("Plain"));
+		}
+
+		/// <summary>
+		/// The main window chooses the target after App made the dictionaries' manager: once the
+		/// repository's "Target" appears the manager registers "&lt;target&gt;.TargetInfo" (read by the
+		/// hub's "notify" to restart a resource such as the dna) and loads the target's dictionaries.
+		/// </summary>
+		[Fact]
+		public void ATargetChosenAfterStartLoadsItsDictionaries()
+		{
+			Directory.CreateDirectory(Path.Combine(fx.Root, "fjobs"));
+			using (var gz = new GZipStream(File.Create(Path.Combine(fx.Root, "fjobs", "dictinfo.xml.gz")), CompressionMode.Compress))
+			using (var w = new StreamWriter(gz))
+				w.Write("<?xml version='1.0'?><datadictionary><section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/></t></section></datadictionary>");
+			var scope = new Repository();
+			new CTPlatform.DictManager(scope);
+			var was = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("http://" + fx.Server.ServicePath, true);	// static.example to the local server
+			try
+			{
+				scope.SetValue("Target", "fjobs");
+				for (int i = 0; i < 200 && scope.Get<Platform>("Platform") == null; i++) Thread.Sleep(50);
+			}
+			finally { WebRequest.DefaultWebProxy = was; }
+			Assert.Same(scope, Repository.InProcess.Get<Repository>("fjobs.TargetInfo"));
+			Assert.NotNull(scope.Get<Platform>("Platform").LookupSymbol(null, "$$1"));
 		}
 	}
 }
