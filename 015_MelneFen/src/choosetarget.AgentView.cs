@@ -6,7 +6,7 @@ namespace MelneFen
 		partial void HostAgentView(App app)
 		{
 			var view = new AgentView { Within = this };
-			Content = view;
+			ViewHost.Content = view;
 		}
 	}
 }

@@ -2,18 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using CT;
 using CommonExtensions;
 using BriveRex;
 using GradualClosing;
+using BankBoxPortal;
 
 namespace MelneFen
 {
 	/// <summary>
 	/// The program's main window (App.xaml's StartupUri): registered as the repository's
-	/// "MainWindow", sized and placed from the "Settings" (AppSettings), it hosts the AgentView,
+	/// "MainWindow", sized and placed from the "Settings" (AppSettings), it chooses the target
+	/// and signs in (the AgentView waits for the portal's LoginSucceeded), hosts the AgentView,
 	/// closes the splash screen once it shows, and closes through EndTimes, which runs the
 	/// registered termination points first.
 	/// </summary>
@@ -46,16 +49,11 @@ namespace MelneFen
 			if (app != null)
 			{
 				RestartParams = app.GetStartupParams();
-				// the target: the start link's, else the one chosen last; its dictionaries, policies and folders follow "Target", its dna loads now
+				// the target: the start link's, else the one chosen last
 				var target = RestartParams["target"];
 				if (string.IsNullOrEmpty(target)) target = Repository.InProcess.Get<string>("LastTarget");
-				if (!string.IsNullOrEmpty(target))
-				{
-					Repository.InProcess.SetValue("Target", target);
-					Repository.InProcess.SetValue("LastTarget", target);
-					App.loadeddna.Restart();
-				}
-				else ErrorManagement.WriteToLog("No target: the start link names none and none was chosen before.\r\n");
+				ChooseTarget(target);
+				ShowLogin(target, RestartParams["login"]);
 				// a start link naming a folder opens it only when the link was made for this login
 				if (app.FolderToLoad.HasValue && !app.FolderWasAssigned)
 					ErrorManagement.WriteToLog("The start link names folder " + app.FolderToLoad + ", which is not assigned to this login.\r\n");
@@ -67,6 +65,49 @@ namespace MelneFen
 			Closed += (s, e) => { if (RestartRequested) (Application.Current as ICTApp)?.Restart(); };
 			HostAgentView(app);
 			PreviewKeyDown += CallKeyFunction;
+		}
+
+		/// <summary>Its dictionaries, policies and folders follow "Target"; its dna loads now.</summary>
+		void ChooseTarget(string target)
+		{
+			if (string.IsNullOrEmpty(target))
+			{
+				ErrorManagement.WriteToLog("No target: the start link names none and none was chosen before.\r\n");
+				return;
+			}
+			if (target == Repository.InProcess.Get<string>("Target")) return;
+			Repository.InProcess.SetValue("Target", target);
+			Repository.InProcess.SetValue("LastTarget", target);
+			App.loadeddna.Restart();
+		}
+
+		/// <summary>The sign-in strip: the logins used before for the target (LoginHist), the start link's login first.</summary>
+		LoginHist logins;
+		void ShowLogin(string target, string login)
+		{
+			logins = new LoginHist { Target = target };
+			TargetBox.Text = target ?? "";
+			LoginBox.ItemsSource = logins.Collection;
+			LoginBox.Text = login ?? logins.Collection.FirstOrDefault() ?? "";
+		}
+
+		/// <summary>Logs in through the portal session (App.MyBankBox), whose LoginSucceeded the AgentView follows.</summary>
+		async void LogIn_Click(object sender, RoutedEventArgs e)
+		{
+			var bb = (Application.Current as App)?.MyBankBox;
+			if (bb == null) return;
+			string target = TargetBox.Text.Trim(), user = LoginBox.Text.Trim(), password = Password.Password;
+			ChooseTarget(target);
+			LoginError.Text = "";
+			var reply = await System.Threading.Tasks.Task.Run(() => bb.Login(user, password));
+			if (string.IsNullOrEmpty(bb.CTWebClient.AuthenticationToken))
+			{
+				LoginError.Text = reply?.Name == "error" ? reply.Value : "The login was refused.";
+				return;
+			}
+			logins.Target = target;
+			logins.Note(user);
+			LoginPanel.Visibility = Visibility.Collapsed;
 		}
 
 		/// <summary>The keys whose functions the AgentView registers: F2 (the focused field's input) and Ctrl-Q (the calc quality check).</summary>
