@@ -70,5 +70,28 @@ namespace MelneFen
 				new IssuesManager().MyContainer = dc;
 			if (!installeddefaults) RunBluePresets();
 		}
+
+		/// <summary>
+		/// Folder > New folder: the folder on screen is put away first (as on loading another), then the
+		/// NewMenu's choice makes the new one (CreateNew): empty, a SEED folder, or a program's seed data.
+		/// </summary>
+		async void OnNewFolder(object sender, System.Windows.RoutedEventArgs e)
+		{
+			if (openingnew || !await GetLoadedTaskAsync(NoneLoaded)) return;
+			newstuff = newstuff ?? new NewMenu(Target);
+			var pop = new System.Windows.Controls.Primitives.Popup { Child = newstuff, PlacementTarget = sender as System.Windows.UIElement ?? this, StaysOpen = false };
+			pop.Closed += (s, a) => newstuff.Cancel(null);
+			openingnew = true;
+			pop.IsOpen = true;
+			try
+			{
+				if (!await newstuff.Interact()) return;
+				pop.IsOpen = false;
+				var seed = newstuff.UseProgram ? MyAgentDataAdapter.FetchSeed(newstuff.ProgramSelected) : newstuff.SeedData;
+				await CreateNew(newstuff.StartSeed ? "StartSeed" : newstuff.sourceid, seed);
+			}
+			catch (Exception ex) { ShowException(ex); }
+			finally { pop.IsOpen = false; pop.Child = null; openingnew = false; }
+		}
 	}
 }
