@@ -121,6 +121,7 @@ namespace MelneFen {
             };
 
             SigningBorder.SigningDisabled = DisableSigning;
+            ErrorManager.DoAbortRetryIgnore = (msg, allowignore, retry, ignore) => ErrorManagement_OnAbortRetryIgnore(this, new AbortRetryIgnoreArgs { Message = msg, AllowIgnore = allowignore, OnRetry = retry, OnIgnore = ignore });
             Order.OnException += VerboseException;
             Order.OnFinalDisposition += msg => Message.Show(msg, "Credit Report Order - Final Result", System.Windows.MessageBoxButton.OK);
             ProfileManager.RetrieveProfile = ProfileManager_RetrieveProfile;

@@ -355,9 +355,12 @@ namespace MelneFen
 			PrimaryPoppyBorder.Visibility = Visibility.Collapsed;
 		}
 
+		/// <summary>The floater on screen; ShowFloater(null) takes it down.</summary>
+		Popup floating;
 		void ShowFloating(FrameworkElement content, FrameworkElement relativeto, object position, Action<object> donefloating)
 		{
-			var pop = new Popup
+			if (content == null) { if (floating != null) floating.IsOpen = false; return; }
+			var pop = floating = new Popup
 			{
 				Child = content,
 				PlacementTarget = relativeto ?? this,
