@@ -322,7 +322,7 @@ namespace MelneFen
 
 		/// <summary>
 		/// Shows the place PrimaryPass found (with advance, the page after the one on screen):
-		/// its form becomes the current form, and its page is selected in the page list and shown.
+		/// its form becomes the current form (loaded into the form page), and its page is selected in the page list and shown.
 		/// </summary>
 		void NextPage(IHandle m, bool advance)
 		{
@@ -331,7 +331,8 @@ namespace MelneFen
 			int page = advance ? pull_currentpage.Get(m) + 1 : foundplacepage;
 			TrackedJob.InMainThread(() =>
 			{
-				CurrentForm = fic;
+				if (fic is FormManager.FormInContext loads) OnGotoFormInContext(loads);
+				else CurrentForm = fic;
 				if (page < 1) return;
 				var pi = PageSource.Pages == null ? null : PageSource.Pages.FirstOrDefault(p => p.PageNumber == page);
 				if (pi != null) pi.IsSelected = true;
