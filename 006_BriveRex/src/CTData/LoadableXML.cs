@@ -77,6 +77,7 @@ namespace CTData
                 this._doc = value;
 
                 this.ProcessDoc();
+                this.processed = value;
                 if (firstly)
                     OnLoaded.Fire();
                 this._Raise(nameof(Doc));
@@ -88,9 +89,11 @@ namespace CTData
             this.Pulls();
         }
 
+        // Loaded turns true only once ProcessDoc has built what readers of a loaded resource use.
+        XDocument processed = null;
         public bool Loaded
         {
-            get { return this.Doc != null && this.Doc.Root != null; }
+            get { return this.processed != null && this.processed.Root != null; }
         }
 
         public void Refresh()
