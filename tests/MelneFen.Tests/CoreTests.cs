@@ -288,7 +288,10 @@ namespace MelneFen.Tests
 			Assert.Equal(7, u.PrimaryEmployer);
 			Assert.Equal("Processor", u.PrimaryRole);
 			Assert.Null(u.LastLogin);
-			Assert.Equal(new[] { "Loan Officer", "Processor" }, Settle(u.GetHats));
+			// Read with the main thread waiting (MTWaits, as AppTests' Settled reads): the hats compute at once
+			// on this thread, not behind pool work that earlier tests left (which timed Settle out under load).
+			using (new MTWaits())
+				Assert.Equal(new[] { "Loan Officer", "Processor" }, Settle(u.GetHats));
 		}
 
 		[Fact]
