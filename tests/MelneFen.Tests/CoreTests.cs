@@ -24,12 +24,10 @@ namespace MelneFen.Tests
 		}
 
 		// Under NoTrackedJobImpl every thread counts as the main thread: Get(null) answers the cache and
-		// computes in the background, so settled values are read through SyncEvalPull.Provide, with the
-		// main thread waiting (MTWaits): the reads compute at once, not behind other tests' pool work.
+		// computes in the background, so settled values are read through SyncEvalPull.Provide.
 		internal static T Settle<T>(Func<IMarkDirty, T> pull)
 		{
-			using (new MTWaits())
-				return new SyncEvalPull<T>(pull).Provide(TimeSpan.FromSeconds(10));
+			return new SyncEvalPull<T>(pull).Provide(TimeSpan.FromSeconds(10));
 		}
 
 		static void InCulture(string name, Action test)
