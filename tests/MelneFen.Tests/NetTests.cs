@@ -27,6 +27,9 @@ namespace MelneFen.Tests
 			string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "usersettings");
 			try { Directory.Delete(dir, true); } catch { }
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+			// the local server answers on pool threads while the tests' blocking calls hold others:
+			// on a machine of one or two cores the pool's slow growth would starve the server
+			System.Threading.ThreadPool.SetMinThreads(64, 64);
 		}
 	}
 }
