@@ -413,6 +413,15 @@ namespace MelneFen
 				+ "\r\n");
 
             Repository.InProcess.SetFunc<string, string, ILookupTran, string>("GetDict", Dictum.Dictum.GetDict);
+            // the message boxes 016's form workflow asks for: Show1 (text), Show3 (text, caption, buttons by letter, the capital the default), answered by the button's name
+            Repository.InProcess.SetFunc<string, string>("Message.Show1", text => { Message.Show(text); return MessageBoxResult.OK.ToString(); });
+            Repository.InProcess.SetFunc<string, string, string, string>("Message.Show3", (text, caption, letters) =>
+            {
+                var button = letters.ToUpper().Contains("C") ? (letters.ToUpper().Contains("Y") ? MessageBoxButton.YesNoCancel : MessageBoxButton.OKCancel) : letters.ToUpper().Contains("Y") ? MessageBoxButton.YesNo : MessageBoxButton.OK;
+                char dflt = letters.FirstOrDefault(char.IsUpper);
+                var result = dflt == 'Y' ? MessageBoxResult.Yes : dflt == 'N' ? MessageBoxResult.No : dflt == 'C' ? MessageBoxResult.Cancel : MessageBoxResult.OK;
+                return Message.Show(text, caption, button, MessageBoxImage.Question, result).ToString();
+            });
             Repository.InProcess.SetFunc<string, char, ILookupTran, List<string>>("ScanFormula", TorraVio.InputDeps.ScanFormula);
             Repository.InProcess.SetFunc<IDataContainer, string>("SerializeSmartContainer", ExtendedDataSpace.SmartDataDS.SerializeSmartContainer);
             Repository.InProcess.SetFunc<CT.Repository, object, IDataContainer>("BuildSmartContainer", ExtendedDataSpace.SmartDataDS.BuildSmartContainer);
