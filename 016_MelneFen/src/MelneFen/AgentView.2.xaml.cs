@@ -196,6 +196,13 @@ namespace MelneFen {
             this.CommandBindings.Add(new CommandBinding(MediaCommands.Select, OnMediaSelect));
             this.CommandBindings.Add(new CommandBinding(NavigationCommands.GoToPage, OnGotoPage));
             CT.Repository.InProcess.SetFunc<Task>("F2", DoF2);
+            // what 022's Loan Prospector feedback and 024's package details ask the view for by name
+            CT.Repository.InProcess.SetFunc<string, int, string>("AssignAlias", AssignAlias);
+            CT.Repository.InProcess.SetFunc<XElement, string, Guid>("SaveXmlBlob", SaveXmlBlob);
+            CT.Repository.InProcess.SetFunc<string[], Guid>("LookForAlias", AliasSearch);
+            CT.Repository.InProcess.SetFunc<Guid, Task<CTDataProviderBase>>("LoadFolder", LoadFolder);
+            CT.Repository.InProcess.SetFunc<Task<CTDataProviderBase>>("CreateFolder", async () => { await CreateNew(null); return DBForAll; });
+            CT.Repository.InProcess.SetFunc<Task<bool>>("CommitFolderBeforeProceeding", CommitFolderBeforeProceeding);
             // The control library's hooks this view answers
             BriveRex.AdminDesk.LaunchAdmin = LaunchAdminOf;
             BriveRex._ItemStreamEditor.StartItemStreamEdit = ShowItemStreamEdit;
