@@ -32,46 +32,10 @@ namespace MelneFen.Tests
 			public override IDataContainer MyContainer { get { return container; } }
 		}
 
-		class Container : IDataContainer
+		class Container : TestContainer<Folder>
 		{
 			public long Key = 42;
-			public Repository Session { get; } = new Repository();
-			public CTDataProviderBase[] Deserialize(string label) { return new CTDataProviderBase[0]; }
-			public object GetAssoc(IHandle h, string nm) { return null; }
-			public object GetAssoc(IMarkDirty m, string nm) { return null; }
-			public object SetAssoc(string nm, object v) { return v; }
-			public CTDataProviderBase Root { get; set; }
-			public CTDataProviderBase MainFolder { get { return null; } }
-			public IDataContainer FindSandbox(string nm) { return null; }
-			public IDataContainer CreateSandbox(string nm) { return null; }
-			public string GetSandboxId(IDataContainer ofc) { return null; }
-			public IDataContainer master { get; set; }
-			public string SandboxId { get { return null; } }
-			public ICTNamespaceResolver NS { get; set; }
-			public Repository TargetRepository { get { return Session; } }
-			public object GetPlatform(IHandle h) { return null; }
-			public bool IsValidObject(object d) { return d is Folder; }
-			public CTDataProviderBase CreateOne(ITran type) { return null; }
-			public IDataContainer CloneContainer(CloneType type, string modifs) { return null; }
-			public IDataContainer VariationOf { get { return null; } }
-			public CloneType KindOfClone { get { return CloneType.SandBox; } }
-			public void PutToBackground(Action a) { }
-			public void TakeFromBackground(Action a) { }
-			public void AddError(Exception ex) { }
-			public object GetKey(Type keytype) { return Key; }
-			public bool SetKey(object key) { return false; }
-			public bool IsReadOnly { get { return false; } }
-			public bool Writeable { get { return true; } }
-			public bool Viable { get; set; } = true;
-			public bool TestOnly { get; set; } = true;
-			public bool Discarded { get; set; }
-			public void SetListActivation(Dictionary<string, bool> current) { }
-			public bool? GetListActivation(IHandle h, string key) { return null; }
-			public CTDataProviderBase[] AllocatePseudoObjects(int n) { return null; }
-			public void WhyCreated(CTDataProviderBase src, CTDataProviderBase target, IStep step) { }
-			public void LogAuditRecord(string entity, string ctxt, string symbol, string oldvalue, string newvalue) { }
-			public ModifyStatus Modifications { get; set; }
-			public event EventHandler OnAltered { add { } remove { } }
+			public override object GetKey(Type keytype) { return Key; }
 		}
 
 		static FormsDictionaryT Dictionary(string target)
