@@ -417,7 +417,8 @@ namespace MelneFen
             Repository.InProcess.SetFunc<string, string>("Message.Show1", text => { Message.Show(text); return MessageBoxResult.OK.ToString(); });
             Repository.InProcess.SetFunc<string, string, string, string>("Message.Show3", (text, caption, letters) =>
             {
-                var button = letters.ToUpper().Contains("C") ? (letters.ToUpper().Contains("Y") ? MessageBoxButton.YesNoCancel : MessageBoxButton.OKCancel) : letters.ToUpper().Contains("Y") ? MessageBoxButton.YesNo : MessageBoxButton.OK;
+                string up = letters.ToUpper();
+                var button = up.Contains("C") ? (up.Contains("Y") ? MessageBoxButton.YesNoCancel : MessageBoxButton.OKCancel) : up.Contains("Y") ? MessageBoxButton.YesNo : MessageBoxButton.OK;
                 char dflt = letters.FirstOrDefault(char.IsUpper);
                 var result = dflt == 'Y' ? MessageBoxResult.Yes : dflt == 'N' ? MessageBoxResult.No : dflt == 'C' ? MessageBoxResult.Cancel : MessageBoxResult.OK;
                 return Message.Show(text, caption, button, MessageBoxImage.Question, result).ToString();

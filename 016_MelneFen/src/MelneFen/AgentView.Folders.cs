@@ -77,9 +77,7 @@ namespace MelneFen
 				ErrorManagement.ReportException(ex);
 				try
 				{
-					string sess = f.CheckedOutBySessionAbs;
-					bool mine = f.iface != null && f.CheckedOutByAbs != 0 && f.CheckedOutByAbs == f.iface.AccountIdSync
-						&& (string.IsNullOrEmpty(sess) || sess == MeldeTro.CTWebClient.GetUniformSessionId());
+					bool mine = HeldHere(f);
 					f.UnloadFast();
 					if (!peek && mine) await f.CheckInTaskAsync(false);
 				}
@@ -111,10 +109,7 @@ namespace MelneFen
 			beingUnloaded = f;
 			try
 			{
-				// Held by this account and session (a check-out just made has no session recorded yet).
-				string sess = f.CheckedOutBySessionAbs;
-				bool mine = dc != null && dc.Writeable && f.IdSync > 0 && f.iface != null && f.CheckedOutByAbs != 0 && f.CheckedOutByAbs == f.iface.AccountIdSync
-					&& (string.IsNullOrEmpty(sess) || sess == MeldeTro.CTWebClient.GetUniformSessionId());
+				bool mine = dc != null && dc.Writeable && f.IdSync > 0 && HeldHere(f);
 				if (dc != null) TempSaver.StopTempSave(dc);
 				if (mine && dc.Modifications != ModifyStatus.NoChange)
 				{
@@ -148,6 +143,17 @@ namespace MelneFen
 				beingUnloaded = null;
 				ErrorManagement.EndTimedNotification();
 			}
+		}
+
+		/// <summary>
+		/// f is held by this account and session (a check-out just made has no session recorded
+		/// yet), read from its raw check-out fields, not the computed ones that lag a check-out.
+		/// </summary>
+		static bool HeldHere(BankBoxPortal.Folder f)
+		{
+			string sess = f.CheckedOutBySessionAbs;
+			return f.iface != null && f.CheckedOutByAbs != 0 && f.CheckedOutByAbs == f.iface.AccountIdSync
+				&& (string.IsNullOrEmpty(sess) || sess == MeldeTro.CTWebClient.GetUniformSessionId());
 		}
 
 		/// <summary>
