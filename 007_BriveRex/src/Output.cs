@@ -99,7 +99,7 @@ namespace BriveRex
 		/// <summary>
 		/// The choices offered for the field (see ComboBuiltIns).
 		/// </summary>
-		[CTDev.DevProperty(MultiLine = true)]
+		[CTDev.DevProperty(MultiLine = true, EditorType = typeof(_ItemStreamEditor))]
 		public string ItemStream { get { return itemstream; } set { if (itemstream == value) return; itemstream = value; _Raise("ItemStream"); } }
 
 		bool whiteout;

@@ -275,24 +275,24 @@ namespace BriveRex
 			var dataprov = pull_mydataprov.Get(m);
 			return Signing.AllowESignBy(m,src,dataprov);
 		}
-		public void SetESigner(string who)
+		public bool SetESigner(string who)
 		{
 			using(new MTWaits())
 			{
-				if(issigned) { MessageBox.Show("A signature already seems to be present"); return; }
-				if(string.IsNullOrEmpty(who)) { MessageBox.Show("The identity of the e-signer was not given"); return; }
-				if(who!=AllowESignBy) { MessageBox.Show("'"+who+"' is not permitted to e-sign here"); return; }
+				if(issigned) { MessageBox.Show("A signature already seems to be present"); return false; }
+				if(string.IsNullOrEmpty(who)) { MessageBox.Show("The identity of the e-signer was not given"); return false; }
+				if(who!=AllowESignBy) { MessageBox.Show("'"+who+"' is not permitted to e-sign here"); return false; }
 				string authtoken = Repository.InProcess.Pull<string>(null,"AuthenticationToken");
 				if(string.IsNullOrEmpty(authtoken))
 				{ Repository remote = pull_repos.Get(null); if(remote!=null) authtoken = remote.Pull<string>(null,"AuthenticationToken"); }
-				if(string.IsNullOrEmpty(authtoken)) { MessageBox.Show("Credentials for esign authorization cannot be located."); return; }
+				if(string.IsNullOrEmpty(authtoken)) { MessageBox.Show("Credentials for esign authorization cannot be located."); return false; }
 				Guid? id = null;
 				var match = pull_toplevel.Get(null);
 				if(match!=null) id = match.Annotation(typeof(Guid?)) as Guid?;
-				if(!id.HasValue || id.Value==Guid.Empty) { MessageBox.Show("The identity of the document being signed could not be found"); return; }
+				if(!id.HasValue || id.Value==Guid.Empty) { MessageBox.Show("The identity of the document being signed could not be found"); return false; }
 				string ordinal = this.ordinal;
 				int page = pagenumber;
-				if(string.IsNullOrEmpty(ordinal) || page<1) { MessageBox.Show("The location being signed cannot be identified"); return; }
+				if(string.IsNullOrEmpty(ordinal) || page<1) { MessageBox.Show("The location being signed cannot be identified"); return false; }
 				try
 				{
 					CT.Net.WebManager wm = new CT.Net.WebManager("setting an e-signature");
@@ -304,15 +304,17 @@ namespace BriveRex
 					wm.SetParam("token",authtoken);
 					wm.Url = Values.AgentTLSServiceAspx;
 					string result = wm.FetchOrThrow();
-					if(result!=null && result.StartsWith("{")) return;
+					if(result!=null && result.StartsWith("{")) return true;
 					MessageBox.Show("Unexpected result from request to esign: "+(result??"null"));
 				}
 				catch(Exception x) { MessageBox.Show("Error: "+x.Message); ErrorManagement.ReportException(x); }
+				return false;
 			}
 		}
-		public void SetCertifier(string who)
+		public bool SetCertifier(string who)
 		{
 			MessageBox.Show("Third-party certification is not supported");
+			return false;
 		}
 		public void SetSignature(string sigdata,ImageSource i)
 		{

@@ -452,6 +452,13 @@ namespace MelneFen
 				};
 
 			Repository.InProcess.SetValue("bgupdater", bgupdater);
+			// an update found downloads at once (AlwaysGet) with a notice; once it is installed the user is offered the restart into it
+			bgupdater.DownloadReady += (s, a) => ErrorManagement.DoTimedNotification("An update of MelneFen is being downloaded.", 10);
+			bgupdater.RestartReady += (s, a) => TrackedJob.InMainThread(() =>
+			{
+				if (Message.Show("An update of MelneFen has been installed. Restart now to use it?", "Update", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+					bgupdater.Reboot();
+			});
 			
             
 			MyDevModeSource = new DevModeSource();

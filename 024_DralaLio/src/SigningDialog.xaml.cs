@@ -92,10 +92,8 @@ namespace DralaLio
             if ((n != null) && !string.IsNullOrEmpty(currentlogin))
             {
                 // The choice made last, e-sign or certify, decides which role the login is
-                // recorded in.
-                if (intendesign) n.SetESigner(currentlogin);
-                else n.SetCertifier(currentlogin);
-                DialogResult = true;
+                // recorded in; the dialog reports true only when that signature was made.
+                DialogResult = intendesign ? n.SetESigner(currentlogin) : n.SetCertifier(currentlogin);
             }
             else DialogResult = false;
             Close();

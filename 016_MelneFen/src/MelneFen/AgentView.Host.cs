@@ -162,12 +162,12 @@ namespace MelneFen
 				s.Affected = false;
 		}
 
-		/// <summary>Print: the form on screen to the printer.</summary>
+		/// <summary>Print (Ctrl+P): the form on screen, through the one-form print dialog.</summary>
 		void OnPrintCommand(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
 		{
 			var fic = pullf_currentformshowing.Look;
 			if (fic == null) { Message.Show("There is no form to print."); return; }
-			DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, false);
+			DralaLio.OnePrint.DoOneDocPrint(fic);
 		}
 
 		/// <summary>Print preview: the form on screen written to an XPS file the user picks.</summary>
@@ -271,6 +271,22 @@ namespace MelneFen
 			}
 			mysetup.Show();
 			mysetup.Activate();
+		}
+
+		/// <summary>
+		/// Form setup (020's FormSetupView: the forms each state's profiles use) for the owning
+		/// company, in one window kept in FormSetupWindow; only for those with an admin role.
+		/// </summary>
+		void OpenFormSetup(object sender, RoutedEventArgs e)
+		{
+			if (!HasAdminRole()) { Message.Show("Form setup is open to administrators only."); return; }
+			if (FormSetupWindow == null)
+			{
+				FormSetupWindow = new Window { Owner = ParentWin, Title = "Form setup", Content = new FormSetup.FormSetupView { MyCompany = presenter.Company } };
+				FormSetupWindow.Closed += (s, a) => FormSetupWindow = null;
+			}
+			FormSetupWindow.Show();
+			FormSetupWindow.Activate();
 		}
 
 		/// <summary>The web services' reachability check (MelneFenView.WebDiagnostics) in its own window.</summary>

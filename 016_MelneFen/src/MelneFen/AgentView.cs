@@ -889,6 +889,13 @@ namespace MelneFen
 			{
 				TrackedJob.SchedBackground(EditToolTip_Executed);
 			}
+			else if (e.Key == System.Windows.Input.Key.I && IsDeveloper())
+			{
+				// Ctrl+I (developers): the input outline of the spot under the mouse in 023's designer.
+				var spot = (Mouse.DirectlyOver as DependencyObject)?.VisualAncestorsOrSelf().OfType<IBindToInput>().FirstOrDefault();
+				if (spot == null || spot.BoundOutline == null) Message.Show("The mouse is not over a spot with an input outline.");
+				else EditInputOutline(spot.BoundOutline, spot.Context);
+			}
 		}
 
 
