@@ -5,7 +5,7 @@ namespace MelneFen
 	{
 		partial void HostAgentView(App app)
 		{
-			var view = new AgentView { Within = this };
+			var view = new AgentView { Within = this, SigningInterface = (login, title, form, sigdata, findpage) => signatures.EditSignatures(login, title, form, sigdata, this, findpage) };
 			ViewHost.Content = view;
 		}
 	}

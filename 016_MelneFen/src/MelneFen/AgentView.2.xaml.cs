@@ -139,6 +139,9 @@ namespace MelneFen {
             devsource.LookForMore = formmanager.pull_injectedform.Get;
 
             CT.Repository.InProcess.SetValue("formmanager", formmanager);
+            menuv = new MenuVisibility { Session = CT.Repository.InProcess };
+            issueexportmgr = new IssueExportManager();
+            TotalsGenerator = new Reporting.TotalsGenerator(CT.Repository.InProcess);
 
             Attachment.IsFeaturedAttachment = (m, inst) => (object)pullf_currentformshowing.Get(m) == inst;
             PrintAction.IsFeaturedAction = TestFeaturedAction;
@@ -152,6 +155,8 @@ namespace MelneFen {
             ArchiveJob.CreateImage =
                 (fic, act) => act == null ? DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true)
                     : DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true, a => act(a));
+            ArchiveJob.StoreXPSToWeb = MyStoreXPSToWeb;
+            FormInContext.ArchiveCompletion = ArchiveJob.AddJob;
 
             BriveRex.SignRec.ImageForUser = GetUserSignatureImage;
 

@@ -60,7 +60,8 @@ namespace MelneFen
 
 		/// <summary>
 		/// Starts what runs with a folder's data, new or loaded (GetLoadedTaskAsync): its issues manager
-		/// (temporary saves start once it is stored, MakeFolderAppearLoaded); when no starting data came
+		/// (temporary saves start once it is stored, MakeFolderAppearLoaded) and its presets' monitor
+		/// (pull_dmon's DataHMonitor over the published container); when no starting data came
 		/// from the folder type, the forms' preset values are applied instead.
 		/// </summary>
 		void InstallDrivers(IDataContainer dc, bool installeddefaults)
@@ -68,6 +69,7 @@ namespace MelneFen
 			if (dc == null) return;
 			if (!(dc.GetAssoc((IHandle)null, "IssuesManager") is IssuesManager))
 				new IssuesManager().MyContainer = dc;
+			pull_dmon.Get();
 			if (!installeddefaults) RunBluePresets();
 		}
 

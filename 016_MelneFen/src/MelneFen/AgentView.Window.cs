@@ -243,7 +243,8 @@ namespace MelneFen
 		/// <summary>
 		/// An output was activated (ActivateMe): it becomes the one clicked, the earlier circles
 		/// come down and one goes round it (round its group for EmphasisGroup; none for a
-		/// PlainVisit), and a tab or mouse activation gives it the keyboard focus.
+		/// PlainVisit), a tab or mouse activation gives it the keyboard focus, and its input is
+		/// built (BoundInputActivate).
 		/// </summary>
 		Task Output_OutputClicked(FrameworkElement fe, IDocSpotExtender.ActivationFlags flags)
 		{
@@ -262,7 +263,7 @@ namespace MelneFen
 			}
 			if ((flags & (IDocSpotExtender.ActivationFlags.TabPressed | IDocSpotExtender.ActivationFlags.MousePressed | IDocSpotExtender.ActivationFlags.Controlled)) != 0 && fe.Focusable)
 				fe.Focus();
-			return Task.FromResult(0);
+			return BoundInputActivate(fe, flags);
 		}
 
 		#endregion
