@@ -73,6 +73,8 @@ namespace MeldeTro
 			args = args ?? new object[0];
 			MethodInfo m = Contract(name, args.Length);
 			WebMethodAttribute wma = m.GetCustomAttribute<WebMethodAttribute>();
+			// a scope used again (IssueExportManager's one fetch a folder) carries this call's values only
+			wm.ClearRequest();
 			wm.Url = URL;
 			wm.SetParam("method", name);
 			if (wma == null || wma.Authenticated)

@@ -35,5 +35,27 @@ namespace MelneFen.Tests
 			}
 			finally { WebRequest.DefaultWebProxy = was; Repository.InProcess.SetValue("Target", wastarget); }
 		}
+
+		// Folder > Export issues: the view's IssueExportManager fetches the filtered folders one after the other
+		// through its one scope. It stops at the second here: its file's end (DoFinal) shows a WPF message box.
+		[Fact]
+		public void IssueExportFetchesEachFolderInTurn()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "kim@example.com"))
+				fx.Server.AgentData.AddUser("kim@example.com", "pw", 7, "processor");
+			var uuids = new System.Collections.Generic.List<System.Guid> { System.Guid.NewGuid(), System.Guid.NewGuid() };
+			foreach (var u in uuids)
+				fx.Server.AgentData.Folders.Add(new MelneFenServer.AgentDataService.StoredFolder { id = fx.Server.AgentData.Folders.Count + 1, uuid = u, target = "loan",
+					data = new XElement("norbelor", new XAttribute("uuid", u.ToString("N"))) });
+			var cli = new AgentData.AgentDataClient();
+			cli.Login2("kim@example.com", "pw");
+			var mgr = (IssueExportManager)System.Activator.CreateInstance(typeof(IssueExportManager), true);
+			int done = 0;
+			mgr.oncompleted = n => { done = n; return n < 2; };
+			mgr.Init("loan", uuids, cli, Path.Combine(fx.Root, "issues.xml"));
+			for (int i = 0; i < 100 && done < 2; i++) System.Threading.Thread.Sleep(50);
+			Assert.Equal(2, done);
+		}
 	}
 }

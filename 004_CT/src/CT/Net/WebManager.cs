@@ -96,6 +96,9 @@ namespace CT.Net
 			headers.Add(new KeyValuePair<string, string>(name, value));
 		}
 
+		/// <summary>Drops the parameters and body of the request sent before, so the manager carries a new one.</summary>
+		internal void ClearRequest() { parms.Clear(); body = null; mime = null; }
+
 		public void AppendData(string data) { AppendData(data, mime ?? "application/x-www-form-urlencoded"); }
 		public void AppendData(string data, string mimetype)
 		{
