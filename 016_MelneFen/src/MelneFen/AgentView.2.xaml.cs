@@ -156,6 +156,7 @@ namespace MelneFen {
                 (fic, act) => act == null ? DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true)
                     : DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true, a => act(a));
             ArchiveJob.StoreXPSToWeb = MyStoreXPSToWeb;
+            ArchiveJob.EstablishFolderWebStorage = PrePost;
             FormInContext.ArchiveCompletion = ArchiveJob.AddJob;
 
             BriveRex.SignRec.ImageForUser = GetUserSignatureImage;
