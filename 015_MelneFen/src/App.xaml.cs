@@ -359,6 +359,9 @@ namespace MelneFen
 			WebManager.OnStart = TrackedJob.AddBusy;
 			WebManager.OnEnd = TrackedJob.DropBusy;
 			WebManager.OnEveryError = DetailAllCommExceptions;
+			// the abort/retry questions go to the view's messages (ErrorManager.DoAbortRetryIgnore)
+			ErrorManagement.OnAbortOrRetry = (action, err, retry, ignore) => ErrorManager.AbortOrRetry(action, err, retry);
+			ErrorManagement.OnAbortRetryIgnore = ErrorManager.AbortRetryIgnore;
 
 			BriveRex._ProfileSource.NotifyProblem = (str) => Message.Show(str);
 

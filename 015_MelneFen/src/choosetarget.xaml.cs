@@ -67,7 +67,10 @@ namespace MelneFen
 			PreviewKeyDown += CallKeyFunction;
 		}
 
-		/// <summary>Its dictionaries, policies and folders follow "Target"; its dna loads now.</summary>
+		/// <summary>
+		/// Its dictionaries, policies and folders follow "Target"; its dna loads now. The dictionaries
+		/// load once (DictManager.Start): another target after one was chosen starts the program again on it (LastTarget).
+		/// </summary>
 		void ChooseTarget(string target)
 		{
 			if (string.IsNullOrEmpty(target))
@@ -76,8 +79,9 @@ namespace MelneFen
 				return;
 			}
 			if (target == Repository.InProcess.Get<string>("Target")) return;
-			Repository.InProcess.SetValue("Target", target);
 			Repository.InProcess.SetValue("LastTarget", target);
+			if (!string.IsNullOrEmpty(Repository.InProcess.Get<string>("Target"))) { RestartRequested = true; Close(); return; }
+			Repository.InProcess.SetValue("Target", target);
 			App.loadeddna.Restart();
 		}
 
@@ -98,6 +102,7 @@ namespace MelneFen
 			if (bb == null) return;
 			string target = TargetBox.Text.Trim(), user = LoginBox.Text.Trim(), password = Password.Password;
 			ChooseTarget(target);
+			if (RestartRequested) return;
 			LoginError.Text = "";
 			var reply = await System.Threading.Tasks.Task.Run(() => bb.Login(user, password));
 			if (string.IsNullOrEmpty(bb.CTWebClient.AuthenticationToken))

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MelneFen.Tests
 {
-	/// <summary>The main window's plain pieces: Go-to's number reading, and a password changed through the agent service.</summary>
+	/// <summary>The main window's plain pieces: Go-to's number reading, a password changed through the portal session, the abort/retry questions handed to the window layer.</summary>
 	[Collection("ServicePath")]
 	public class AgentWindowTests : IClassFixture<LocalServerFixture>
 	{
@@ -26,17 +26,42 @@ namespace MelneFen.Tests
 			Assert.Equal(0, ((object)null).ToInt());
 		}
 
+		// Job: a form's or script's presentationDS:Password reaches the view's ChangePassword (PresentationDS.PasswordSetter),
+		// which changes it through the portal session: the kept credentials (AdminDesk's login) carry the new one.
 		[Fact]
 		public void ChangedPasswordIsTheOneTheNextLoginNeeds()
 		{
 			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "pat@example.com"))
 				fx.Server.AgentData.AddUser("pat@example.com", "old", 7, "processor");
-			var c = new AgentData.AgentDataClient();
-			c.Login2("pat@example.com", "old");
-			Assert.True(c.ChangePassword("n3w pw"));
-			Assert.Equal("pat@example.com", (string)c.GetMyUserInfo().Attribute("username"));
+			CT.MarkDirty.CreateCollection = t => System.Activator.CreateInstance(typeof(CT.SimpleListOf<>).MakeGenericType(t));
+			var bb = new BankBoxPortal.bankbox();
+			bb.Login("pat@example.com", "old");
+			Assert.True(bb.ChangePassword("n3w pw"));
+			Assert.Equal("n3w pw", bb.CredentialProvider.Password);
+			Assert.Equal("pat@example.com", (string)bb.CTWebClient.GetMyUserInfo().Attribute("username"));
 			Assert.Equal("error", new AgentData.AgentDataClient().Login2("pat@example.com", "old").Name.LocalName);
 			Assert.Equal("login", new AgentData.AgentDataClient().Login2("pat@example.com", "n3w pw").Name.LocalName);
+		}
+
+		// Job: a target's focus settings that can't be fetched (CursoredDate.cs's FocusSettingSource, AbortOrRetry) ask
+		// the window layer's question, which App hands to 007's ErrorManager, not a message box of CT's own.
+		[Fact]
+		public void AnAbortOrRetryQuestionIsHandedToTheWindowLayer()
+		{
+			string asked = null;
+			var done = new System.Threading.ManualResetEventSlim();
+			var was = System.Net.WebRequest.DefaultWebProxy;
+			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://" + fx.Server.ServicePath, true); // static.example
+			CT.ErrorManagement.OnAbortOrRetry = (action, err, retry, ignore) => { asked = action; done.Set(); };
+			try
+			{
+				var r = new CT.Repository();
+				r.SetValue("Target", "nosettings");
+				CT.FocusSettingSource.FromRepository(r);
+				Assert.True(done.Wait(System.TimeSpan.FromSeconds(20)));
+				Assert.Equal("Looking up focus settings", asked);
+			}
+			finally { CT.ErrorManagement.OnAbortOrRetry = null; System.Net.WebRequest.DefaultWebProxy = was; }
 		}
 	}
 }

@@ -48,6 +48,13 @@ namespace BankBoxPortal
 			return r;
 		}
 
+		/// <summary>Changes the signed-in account's password; on success the kept credentials carry the new one.</summary>
+		public bool ChangePassword (string newpassword) {
+			if (!client.ChangePassword(newpassword)) return false;
+			CredentialProvider = new NetworkCredential(CredentialProvider.UserName, newpassword);
+			return true;
+		}
+
 		public override event PropertyChangedEventHandler PropertyChanged;
 		public override void _Raise (string s) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(s)); }
 	}

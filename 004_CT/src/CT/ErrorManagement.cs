@@ -146,11 +146,18 @@ namespace CT
 		}
 
 		/// <summary>
+		/// The window layer's abort/retry questions (App hands them to 007's ErrorManager, whose
+		/// DoAbortRetryIgnore the view answers); while unset, the message boxes below ask.
+		/// </summary>
+		public static Action<string, Exception, Action, Action<Exception>> OnAbortOrRetry, OnAbortRetryIgnore;
+
+		/// <summary>
 		/// Asked when an operation that the program can't go on without failed: retry it, or shut down.
 		/// </summary>
 		public static void AbortOrRetry(string action, Exception err, Action retry, Action<Exception> ignore)
 		{
 			WriteToLog("Error while " + action + ": " + err);
+			if (OnAbortOrRetry != null) { OnAbortOrRetry(action, err, retry, ignore); return; }
 			if (Show("Error while " + action + ": " + err.Message + "\r\n\r\nCompleting this activity is important to proper application function, and without it, the application will need to shut down.\r\n\r\nDo you want to retry this operation?", "Unexpected Error", "YN") == 'y')
 				retry();
 			else
@@ -164,6 +171,7 @@ namespace CT
 		public static void AbortRetryIgnore(string action, Exception err, Action retry, Action<Exception> ignore)
 		{
 			WriteToLog("Error while " + action + ": " + err);
+			if (OnAbortRetryIgnore != null) { OnAbortRetryIgnore(action, err, retry, ignore); return; }
 			if (Show("Error while " + action + ": " + err.Message + "\r\n\r\nCompleting this activity is required for certain application functionality, but you may choose to continue running with this functionality disabled.\r\n\r\nDo you want to retry the operation so as to retain full functionality?", "Critical Error", "YN") == 'y')
 				retry();
 			else if (Show("Would you prefer to shut down the application now?", "Additional Options", "YN") != 'y')

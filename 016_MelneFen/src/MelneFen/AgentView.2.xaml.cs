@@ -148,6 +148,8 @@ namespace MelneFen {
             InitializeComponent();
             MainDataStack = new DataStack(DataView, DataViewBack);
             FormsListSV.SetBinding(ItemsControl.ItemsSourceProperty, new System.Windows.Data.Binding("FinalForms") { Source = formmanager });
+            FormSearchBox.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding("SearchString") { Source = formmanager, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
+            WhoIsWho.Session = CT.Repository.InProcess;
 
             ArchiveJob.CreateImage =
                 (fic, act) => act == null ? DralaLio.CTPrintManager.PrintManager.PrintFormXps(fic, true)
@@ -211,6 +213,8 @@ namespace MelneFen {
             BriveRex.Tip.OnEdit = OnEditToolTip;
             BriveRex.CTBind.ShowAuditFiltered = ShowFilteredAudit;
             BriveRex.InputCloser.CloseInputCard = ClosePoppy;
+            // a form's or script's "presentationDS:Password" (PresentationDS.SetValueOf) changes the password here
+            if (presenter != null) presenter.PasswordSetter = ChangePassword;
         }
 
         private int? ComputStopPrintStep(IMarkDirty m) {

@@ -577,7 +577,7 @@ namespace MelneFen
             {
                 try
                 {
-                    bool success = Web2Connector.CTWebClient.ChangePassword(s);
+                    bool success = Web2Connector.ChangePassword(s);
                     if (success)
                         return "yes";
                     else

@@ -622,14 +622,15 @@ namespace MelneFen
         void DiscardFirstMessage(object sender, RoutedEventArgs e)
         {
             DisplayedMessage dm = DisplayedMessages.FirstOrDefault();
-            DisplayedMessages.RemoveAt(0);
             if (dm == null) return;
+            DisplayedMessages.RemoveAt(0);
             if (dm.ondismissed!=null) dm.ondismissed();
         }
 
         void DoRetry(object sender, RoutedEventArgs e)
         {
             DisplayedMessage f = this.DisplayedMessages.FirstOrDefault();
+            if (f == null) return;
             this.DisplayedMessages.RemoveAt(0);
             if (f.retryfunc != null)
             {

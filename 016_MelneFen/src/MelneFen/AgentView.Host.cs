@@ -81,6 +81,8 @@ namespace MelneFen
 
 		void CheckAuditFiltered() { _Raise("AuditFiltered"); }
 		void CheckFormColumnWidth() { _Raise("FormColumnWidth"); }
+		/// <summary>The forms column's width (the setting FormColumnWidth moved by the user's adjustment).</summary>
+		public GridLength FormColumnWidth { get { return pull_formcolumnwidth.Get(); } }
 		void CheckIsCritical() { _Raise("IsCritical"); }
 		void CheckPresetsPreparing() { _Raise("PresetsPreparing"); }
 		void CheckShowCritical() { _Raise("ShowCritical"); }
@@ -276,6 +278,9 @@ namespace MelneFen
 		/// <summary>The web services' reachability check (MelneFenView.WebDiagnostics) in its own window.</summary>
 		void RunWebDiagnostics(object sender, RoutedEventArgs e) { MelneFenView.WebDiagnostics.RunTest(ParentWin); }
 
+		/// <summary>Tools > Script tester: the main window's tester over the loaded folder's data (Ctrl-X runs its script again).</summary>
+		void OpenScriptTester(object sender, RoutedEventArgs e) { Within?.ToTryScripting(() => DBForAll); }
+
 		/// <summary>Input shows in a floating pop-up (wizard-level content) rather than in the data tab.</summary>
 		void StartPopupInputMode() { inpopupinputmode = true; }
 
@@ -298,6 +303,8 @@ namespace MelneFen
 
 		/// <summary>Session and system messages waiting for the user, first shown first (the view lists them).</summary>
 		public System.Collections.ObjectModel.ObservableCollection<DisplayedMessage> DisplayedMessages { get; } = new System.Collections.ObjectModel.ObservableCollection<DisplayedMessage>();
+		/// <summary>The message the panel shows (its Reply, Retry and Discard act on it); null while there is none.</summary>
+		public DisplayedMessage FirstMessage { get { return DisplayedMessages.FirstOrDefault(); } }
 
 		/// <summary>The folder on its way in, and the one on its way out, while that goes on.</summary>
 		BankBoxPortal.Folder beingLoaded, beingUnloaded;
