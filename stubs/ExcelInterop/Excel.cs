@@ -3,8 +3,8 @@
 // calls. An Application holds its workbooks in memory; a sheet is a map from a cell key (an "A1"
 // address or a defined name, as given) to its text. SaveAs writes a workbook as plain XML
 // (<workbook><sheet name><c r>text</c></sheet></workbook>), not as an .xlsx, and Workbooks.Open reads
-// that form back. XmlImportXml lays a record list out as a table: the element names of the records'
-// children in row 1, one record a row below.
+// that form back. XmlImportXml lays a record list out as a table: the names of the records' attributes
+// and child elements in row 1, one record a row below.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -122,14 +122,14 @@ namespace Microsoft.Office.Interop.Excel
 			ImportMap = new XmlMap();
 			var dest = (Range)Destination;
 			var rows = XElement.Parse(Data).Elements().ToList();
-			var cols = rows.SelectMany(r => r.Elements().Select(e => e.Name.LocalName)).Distinct().ToList();
+			var cols = rows.SelectMany(r => r.Attributes().Where(a => !a.IsNamespaceDeclaration).Select(a => a.Name.LocalName).Concat(r.Elements().Select(e => e.Name.LocalName))).Distinct().ToList();
 			for (int c = 0; c < cols.Count; c++)
 			{
 				dest.sheet.cells[Range.Address(c, 1)] = cols[c];
 				for (int r = 0; r < rows.Count; r++)
 				{
-					var v = rows[r].Element(cols[c]);
-					if (v != null) dest.sheet.cells[Range.Address(c, r + 2)] = v.Value;
+					var v = (string)rows[r].Attribute(cols[c]) ?? (string)rows[r].Element(cols[c]);
+					if (v != null) dest.sheet.cells[Range.Address(c, r + 2)] = v;
 				}
 			}
 			return XlXmlImportResult.xlXmlImportSuccess;

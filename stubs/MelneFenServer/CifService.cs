@@ -1,6 +1,6 @@
 // Part of the local replacement server: the Central Information (CIF) REST service that 006
 // CIFClient calls at .../cif/lookup/<company>/<key> and .../cif/update/<company> (reached through
-// the server's proxy side). Requests carry the HMAC-SHA256 header CT-PARAM-auth keyed by the
+// the server's proxy side). Requests carry the HMAC-SHA256 header CT-PARAM-auth (lowercase hex) keyed by the
 // client's code; replies are encrypted with the one-time key the client sends (priv), as
 // RESTHelper.Privatize does. Records are kept in memory, one <cif key=...> element per company
 // and key, and an update merges its attributes into the record.
@@ -59,7 +59,7 @@ namespace MelneFenServer
 		bool Signed(Request r, string text)
 		{
 			using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(AuthCode)))
-				return r.Headers["CT-PARAM-auth"] == Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)));
+				return r.Headers["CT-PARAM-auth"] == string.Concat(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
 		}
 
 		static byte[] Crypt(string keycode, byte[] raw, bool encrypt)

@@ -3,7 +3,7 @@
 // server's proxy side) and the per-target tree map that InputMappings downloads
 // (.../<target>/treemap.xml). A posted <treemap global=...|fpo=... ver=...> replaces the entry of
 // that key when its ver is one above the stored one (0 when there is none); any other version is
-// refused with the reason in the reply. Bodies are signed with HMAC-SHA256 (header CT-PARAM-auth)
+// refused with the reason in the reply. Bodies are signed with HMAC-SHA256 (header CT-PARAM-auth, lowercase hex)
 // keyed by the client's code. Kept in memory.
 using System;
 using System.Collections.Generic;
@@ -61,7 +61,7 @@ namespace MelneFenServer
 		bool Signed(Request r, string text)
 		{
 			using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(AuthCode)))
-				return r.Headers["CT-PARAM-auth"] == Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)));
+				return r.Headers["CT-PARAM-auth"] == string.Concat(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
 		}
 	}
 }

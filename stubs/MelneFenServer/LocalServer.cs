@@ -70,7 +70,7 @@ namespace MelneFenServer
 			s.Pages["agentdata.aspx"] = new MeldeTroHost(typeof(AgentData.IAgentData), s.AgentData);
 			s.Pages["xdict.aspx"] = new MeldeTroHost(typeof(xdict.IXDict), new XDictService(s));
 			s.Pages["focussupport.aspx"] = new MeldeTroHost(Type.GetType("FocusSupportWS.IFocusSupportWS, MelneFen", true), new FocusSupportService(s));
-			s.Pages["datahws2.aspx"] = new MeldeTroHost(typeof(BriveRex.IDataH), new DataHService());
+			s.Pages["datahws2.aspx"] = new MeldeTroHost(typeof(BriveRex.IDataH), new DataHService(s), typeof(IDataHEdits));
 			s.Pages["REST.aspx"] = new MeldeTroHost(Type.GetType("FocusFolderService.IFocusFolder, MelneFen", true), s.Folders);
 			s.listener = new TcpListener(IPAddress.Loopback, port);
 			s.listener.Start();

@@ -18,9 +18,10 @@ namespace MelneFenServer
 	{
 		readonly Dictionary<string, Handler> handlers;
 
-		public MeldeTroHost(Type contract, object service)
+		/// <summary>more: further contracts the same service answers on this page.</summary>
+		public MeldeTroHost(Type contract, object service, params Type[] more)
 		{
-			handlers = ReflectionData.Examine(contract, service).ToDictionary(h => h.name);
+			handlers = new[] { contract }.Concat(more).SelectMany(c => ReflectionData.Examine(c, service)).ToDictionary(h => h.name);
 			foreach (Handler h in handlers.Values)
 			{
 				var m = service.GetType().GetMethod(h.name);

@@ -1,6 +1,6 @@
 // Part of the local replacement server: xdict.aspx (IXDict), focussupport.aspx
 // (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, the profiles by state it holds, the forms (f n=) under each, and clock sync;
-// its other methods are not offered here), answering from the data files under the server's Root:
+// its other methods are not offered here; IDataHEdits: the presets editor's Update and the form setup's GenSetFormUsage, on that scoped data), answering from the data files under the server's Root:
 // xdict/*.xml hold entries with a key attribute "target:form/page/ord";
 // forms/<target>.xml hold <Form number=...> elements with their <focus setting OptOut> choices.
 using System;
@@ -25,10 +25,10 @@ namespace MelneFenServer
 			return Directory.GetFiles(dir, "*.xml").SelectMany(f => XElement.Load(f).Elements()).Where(e => e.Attribute("key") != null).ToArray();
 		}
 
-		/// <summary>list: comma-separated keys or key prefixes; the matching entries, in an &lt;xdict&gt;.</summary>
+		/// <summary>list: keys or key prefixes, separated by commas (009 OutputDS) or spaces (016 Exporter); the matching entries, in an &lt;xdict&gt;.</summary>
 		public XElement Lookup(string list)
 		{
-			var want = list.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+			var want = list.Split(new[] { ',', ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 			return new XElement("xdict", Entries().Where(e => want.Any(w => ((string)e.Attribute("key")).StartsWith(w))));
 		}
 
@@ -90,8 +90,22 @@ namespace MelneFenServer
 		}
 	}
 
+	/// <summary>The datahws2.aspx methods the program posts by hand, beside IDataH: the presets editor's
+	/// Save (DHDataSource, method=Update with the changes as data) and the form setup screen's Save
+	/// (FormSetupView, GenSetFormUsage with the signed-in token and the request of forms to add or remove).</summary>
+	public interface IDataHEdits
+	{
+		[WebMethod(Documentation = "Apply the changed, new and deleted (delete=True) u values of each Scope sent (matched by its when conditions) to the scoped data of its target and company; answers the new version", Group = "Scoped")]
+		string Update([GetsBig] XElement data);
+
+		[WebMethod(Documentation = "Add the f and remove the r:f (xmlns:r=remove) forms of each st abbrev / pr v of the request to the profile's forms in that state; answers the forms each now has and those removed", Group = "Forms")]
+		XElement GenSetFormUsage(string target, string company, string token, [GetsBig] XElement request);
+	}
+
 	public class DataHService
 	{
+		readonly LocalServer server;
+		public DataHService(LocalServer s) { server = s; }
 		readonly Dictionary<string, XElement> scoped = new Dictionary<string, XElement>();
 
 		/// <summary>The stored document of the target and company, or an empty one (version 0) when none was set.</summary>
@@ -122,6 +136,54 @@ namespace MelneFenServer
 		public XElement GetFormUsage(string target, string company, string state, string profile)
 		{
 			return new XElement("usage", GetProfilesByState(target, company, state).Elements("pr").Where(p => (string)p == profile).Elements("f"));
+		}
+
+		public string Update(XElement data)
+		{
+			lock (scoped)
+			{
+				var doc = new XElement(GetScopedData((string)data.Attribute("target"), (string)data.Attribute("company")));
+				foreach (var sc in data.Elements("Scope"))
+				{
+					var mine = doc.Elements("Scope").FirstOrDefault(s => CTData.DHDataSource.whenset(s) == CTData.DHDataSource.whenset(sc));
+					if (mine == null) doc.Add(mine = new XElement("Scope", sc.Elements("when")));
+					foreach (var u in sc.Elements("u"))
+					{
+						mine.Elements("u").Where(o => (string)o.Attribute("q") == (string)u.Attribute("q")).Remove();
+						if ((string)u.Attribute("delete") != "True") mine.Add(u);
+					}
+					if (!mine.Elements("u").Any()) mine.Remove();
+				}
+				// DHDataSource reads the version after a "New version:" that is not at the start
+				return "Updated. " + SetScopedData(doc);
+			}
+		}
+
+		/// <summary>Each state's profile is a "pr" of its own (split off from a pr serving other states too).</summary>
+		public XElement GenSetFormUsage(string target, string company, string token, XElement request)
+		{
+			if (server.AgentData.LoginOfToken(token) == null) throw new ServiceException("ERROR: not signed in");
+			XNamespace remove = "remove";
+			var reply = new XElement("request", new XAttribute(XNamespace.Xmlns + "r", remove));
+			lock (scoped)
+			{
+				var doc = new XElement(GetScopedData(target, company));
+				foreach (var pr in request.Elements("st").Elements("pr"))
+				{
+					string state = (string)pr.Parent.Attribute("abbrev"), profile = (string)pr.Attribute("v");
+					Func<XElement, string[]> states = p => ((string)p.Attribute("states") ?? "").Split(',');
+					var mine = doc.Elements("pr").FirstOrDefault(p => (string)p == profile && states(p).Contains(state));
+					var forms = (mine?.Elements("f") ?? Enumerable.Empty<XElement>()).Concat(pr.Elements("f")).Select(f => (string)f.Attribute("n"))
+						.Except(pr.Elements(remove + "f").Select(f => (string)f.Attribute("n"))).ToList();
+					if (mine != null && states(mine).Length > 1) { mine.SetAttributeValue("states", string.Join(",", states(mine).Where(s => s != state))); mine = null; }
+					if (mine == null) doc.Add(mine = new XElement("pr", new XAttribute("states", state), profile));
+					mine.Elements("f").Remove();
+					mine.Add(forms.Select(n => new XElement("f", new XAttribute("n", n))));
+					reply.Add(new XElement("st", new XAttribute("abbrev", state), new XElement("pr", new XAttribute("v", profile), mine.Elements("f"), pr.Elements(remove + "f"))));
+				}
+				SetScopedData(doc);
+			}
+			return reply;
 		}
 
 		public int SyncUTC(DateTime utcsent) { return (int)System.Math.Round((DateTime.UtcNow - utcsent.ToUniversalTime()).TotalSeconds); }

@@ -3,7 +3,7 @@
 // reached through the server's proxy side). GET gives the target's <tooltips> list (an empty one
 // when nothing was stored), or with ?id= that one <tooltip> (404 when absent). POST to <target>
 // replaces the list; POST to <target>/setglobal?timestamp=... keeps the posted global data. Bodies
-// are signed with HMAC-SHA256 (header CT-PARAM-auth) keyed by the client's code, the global one
+// are signed with HMAC-SHA256 (header CT-PARAM-auth, lowercase hex) keyed by the client's code, the global one
 // over the timestamp followed by the body. Kept in memory.
 using System;
 using System.Collections.Generic;
@@ -54,7 +54,7 @@ namespace MelneFenServer
 		bool Signed(Request r, string text)
 		{
 			using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(AuthCode)))
-				return r.Headers["CT-PARAM-auth"] == Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)));
+				return r.Headers["CT-PARAM-auth"] == string.Concat(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
 		}
 	}
 }

@@ -252,7 +252,7 @@ namespace BankBoxPortal
       WebManager wm = new WebManager("Looking up folder info");
       wm.Url = CT.Values.AgentTLSServiceAspx;
       wm.SetParam("method", "GetFolderInfo");
-      wm.AppendData("ids=" + togo);
+      wm.AppendData("folderids=" + string.Join(" ", togo.Select(o => o is Guid ? ((Guid)o).ToString("N") : o.ToString())));
       wm.OnError = ap.OnError;
       wm.FetchXml(ap.OnData);
     }

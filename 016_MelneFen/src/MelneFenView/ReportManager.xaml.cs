@@ -1311,7 +1311,7 @@ public partial class ReportManager : UserControl, INotifyPropertyChanged
               Repository repo = new Repository(new object[] { "IsSession", true });
               // clean up old collection in case both 
               if(livecontext!=null) livecontext.Discarded=true;
-              livecontext=new Norbelor.DataContainer(repo,folderdata,true,platform,true); // the last true was proper for instantiating a datacontainer in this fashion 
+              livecontext=new Norbelor.DataContainer(repo,folderdata,false,platform,true); // the last true was proper for instantiating a datacontainer in this fashion 
               livecontext.SetKey(f); // eval'ing without this results in every resource having the same container 
               repo.SetGenerator<User>("OwnerObject",vbc=>owner);
               if(wantpresentation) new PresentationDS().SessionInfo=repo;

@@ -7,8 +7,8 @@ namespace CT.Net
 {
 	/// <summary>
 	/// Base of the REST clients over .svc addresses: Prepare builds the address from path parts,
-	/// SignRequest adds the HMAC-SHA256 of the signed text (keyed by authenticationCode) as header
-	/// CT-PARAM-&lt;signaturelabel&gt;, Privatize encrypts or decrypts with a one-time key from getkeycode.
+	/// SignRequest adds the HMAC-SHA256 of the signed text (keyed by authenticationCode), in lowercase
+	/// hex as TabIndexClient.SignRequestHex sends it, as header CT-PARAM-&lt;signaturelabel&gt;, Privatize encrypts or decrypts with a one-time key from getkeycode.
 	/// </summary>
 	public class RESTHelper
 	{
@@ -26,7 +26,7 @@ namespace CT.Net
 		{
 			if (signed == null || authenticationCode == null) return;
 			using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(authenticationCode)))
-				into.SetHeader("CT-PARAM-" + signaturelabel, Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(signed))));
+				into.SetHeader("CT-PARAM-" + signaturelabel, string.Concat(hmac.ComputeHash(Encoding.UTF8.GetBytes(signed)).Select(b => b.ToString("x2"))));
 		}
 
 		/// <summary>A fresh AES key and IV, base64 of the 32 key bytes followed by the 16 IV bytes.</summary>
