@@ -248,14 +248,16 @@ public class Constant : ValueExpr
     public override string DoLingo()
     {
         // Picks a delimiter absent from the value. No '"' gives "x"; '"' without '\'' gives 'x';
-        // both give |x| with '|' escaped. A null value renders as "".
-        if (value!=null)
-        if (value.Contains('"')) 
+        // both give |x| with '|' escaped. A null value renders as "". A backslash is doubled, as
+        // the parser reads one as an escape.
+        var v = value?.Replace("\\", "\\\\");
+        if (v!=null)
+        if (v.Contains('"')) 
         {
-            if (value.Contains('\'')) return "|" + value.Replace("|", "\\|") + "|";
-            return "'" + value + "'";
+            if (v.Contains('\'')) return "|" + v.Replace("|", "\\|") + "|";
+            return "'" + v + "'";
         }
-        return "\"" + value + "\"";
+        return "\"" + v + "\"";
     }
     public override string ToString()
     {

@@ -60,6 +60,18 @@ namespace MelneFen.Tests
 			Assert.Equal(10, Settle(twice.Get));
 		}
 
+		// A generator that throws leaves the property idle: a change of its input computes it again.
+		[Fact]
+		public void PullPropertyComputesAgainAfterItsGeneratorThrew()
+		{
+			var input = new PullField<int>(0);
+			var tenfold = new PullProperty<int> { generate = m => { var v = input.Get(m); if (v == 0) throw new InvalidOperationException("no input"); return v * 10; } };
+			using (new MTWaits())
+				Assert.Throws<InvalidOperationException>(() => tenfold.Get(new ForceWait()));
+			input.Set(4);
+			Assert.Equal(40, Settle(tenfold.Get));
+		}
+
 		[Fact]
 		public void ListAndCollectionFollowTheirSource()
 		{

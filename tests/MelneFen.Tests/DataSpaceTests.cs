@@ -29,19 +29,20 @@ namespace MelneFen.Tests
 			"<t id='1' description='Loan'><inherit id='51' ext='$$'/>" +
 			"<q id='1' description='Amount' type='$' length='12' precision='2'/>" +
 			"<q id='2' description='Name' type='C' length='40'/>" +
-			"<q id='3' description='Closing' type='D'/><q id='4' description='Borrowers' type='T'><tags id='2' ext='AB'/></q></t>" +
+			"<q id='3' description='Closing' type='D'/><q id='4' description='Borrowers' type='T'><tags id='2' ext='AB'/></q><q id='6' description='Debts' type='T'><tags id='1' ext='CT'/></q></t>" +
 			"<t id='2' description='Borrower'><q id='5' description='First' type='C' length='40'/></t></section>" +
 			"<section ext='CT' description='Credit'><t id='1' description='Liability'><q id='1' description='Ref' type='C' length='20'/>" +
-			"<q id='4101' description='Debt type' type='C' length='40'/><q id='491' description='Balance' type='$' length='12' precision='2'/></t></section></datadictionary>";
+			"<q id='4101' description='Debt type' type='C' length='40'/><q id='491' description='Balance' type='$' length='12' precision='2'/></t>" +
+			"<t id='2' description='Credit record'><q id='14406' description='Report' type='x'/><q id='7396' description='Lines' type='T'><tags id='2' ext='AB'/></q></t></section></datadictionary>";
 
-		static T Until<T>(Func<T> f, Func<T, bool> done)
+		internal static T Until<T>(Func<T> f, Func<T, bool> done)
 		{
 			var v = f();
 			for (int i = 0; i < 100 && !done(v); i++) { System.Threading.Thread.Sleep(50); v = f(); }
 			return v;
 		}
 
-		static NORBELORFactory Factory()
+		internal static NORBELORFactory Factory()
 		{
 			var p = new Platform("eds");
 			p.LoadXml(FolderDict);
@@ -334,6 +335,61 @@ namespace MelneFen.Tests
 		{
 			var r = Manager.BusinessDaysBetween(null, "", DateTime.Today, DateTime.Today.AddDays(3));
 			Assert.IsType<Exception>(r);
+		}
+
+		// A loan, first in the file, referring to its credit record's liability ("OB..mismo.L0") loads, and writable.
+		[Fact]
+		public void FolderLoadsALoanReferringToItsCreditRecordsLiability()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			var cr = f.Container.CreateOne(db.LookupTran("2.CT"));
+			cr.SetValueOf("CT7396", f.Container.CreateOne(db.LookupTran("2.AB")));
+			cr.SetValueOf("CT14406", new XmlOp(XElement.Parse("<RESPONSE><CREDIT_LIABILITY _AccountType='Revolving' _UnpaidBalanceAmount='1200.50'/></RESPONSE>")));
+			db.SetValueOf("AB6", Mismo.Mapper.MapOne(cr, 0));
+			var g = Factory();
+			g.LoadXml(f.Container.AsXml(false), NORBELORFactory.LoadFlags.LoadNormal);
+			Assert.False(g.Container.IsReadOnly);
+			var liab = g.Container.MainFolder.ConvertToList(g.Container.MainFolder.GetValueOf("AB6")).Single();
+			Assert.Equal(1200.50M, Convert.ToDecimal(liab.GetValueOf("CT491")));
+		}
+
+		// The new-folder label asker (AgentView) asks for the name the folder proposes: none without CT13391.
+		[Fact]
+		public void FolderNameIsEmptyWithoutTheNameField()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			Assert.Equal("", f.UseFolderName(null, f.Container.MainFolder, true));
+		}
+
+		// A folder whose creator is unknown lists the user alone, not the "Creator unknown" placeholder.
+		[Fact]
+		public void EmailMonitorListsNoUnknownCreator()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			f.Session.SetFunc<IMarkDirty, string>("LoginName", m => "ann@gmail.com");
+			new ExtendedDataSpace.PresentationDS { SessionInfo = f.Session };
+			var mon = new CTData.EmailMonitor();
+			mon.SetSession(f.Session);
+			var all = Until(() => mon.pull_precurrent.Get(null), l => l.Any(k => k.Address == "ann@gmail.com"));
+			Assert.Equal(new[] { "ann@gmail.com" }, all.Select(k => k.Address));
+		}
+
+		// A record matched by its search value ('s') takes the value flagged 'm'; nothing new is made.
+		[Fact]
+		public void ImporterChangesTheMatchedRecord()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB2", "Ann Lee");
+			db.SetValueOf("AB1", 250000M);
+			var r = new DataImport.Importer(db).Import(XElement.Parse("<logical><clan><obj type='1.AB' label='l'><q id='AB2' v='Ann Lee' flag='s'/><q id='AB1' v='300000' flag='m'/></obj></clan></logical>"));
+			Assert.Same(db, Assert.IsAssignableFrom<System.Collections.Generic.List<CTDataProviderBase>>(r).Single());
+			Assert.Equal(300000M, Convert.ToDecimal(db.GetValueOf("AB1")));
 		}
 	}
 }

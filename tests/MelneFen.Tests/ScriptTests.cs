@@ -112,5 +112,58 @@ namespace MelneFen.Tests
 			Assert.Contains("unknown component: c", g.LoadGrammar("<grammar><a>b c</a><b>'x'</b></grammar>"));
 			Assert.Equal("no", g.Parse("x").IsValid);
 		}
+
+		// A string with backslashes keeps them through Walker's re-rendering.
+		[Fact]
+		public void ContextualizeKeepsBackslashes()
+		{
+			var done = DoScript.Walker.Contextualize("d = FormDate()\r\np = \"C:\\\\loans\\\\a.txt\"", 7, 2, "a");
+			var again = new DoScript.Compiler { Src = done };
+			Assert.True(again.Parse());
+			Assert.Equal("C:\\loans\\a.txt", ((DoScript.Constant)((DoScript.AssignStatement)again.Parsed.Last()).rhs).value);
+		}
+	}
+
+	// Scripts run by a folder (its ExecuteScript) over the folder database and the local server.
+	[Collection("ServicePath")]
+	public class FolderScriptTests : IClassFixture<LocalServerFixture>
+	{
+		readonly LocalServerFixture fx;
+		public FolderScriptTests(LocalServerFixture f) { fx = f; CT.Values.EditPoint.ServicePath = f.Server.ServicePath; }
+
+		// CreateObject takes the spec MakeSpec writes (entries after their lengths, joined).
+		[Fact]
+		public void CreateObjectTakesMakeSpecsSpec()
+		{
+			var f = DataSpaceTests.Factory();
+			Assert.True(f.New());
+			var made = f.Container.MainFolder.ExecuteScript("t", "s = MakeSpec(\"CT1\" \"Cy\") + MakeSpec(\"CT4101\" \"Revolving Debt\")\nReturn(CreateObject(\"1\" \"CT\" s \"w\"))");
+			var liab = Assert.IsAssignableFrom<BriveRex.CTDataProviderBase>(made);
+			Assert.Equal("Cy", liab.GetValueOf("CT1"));
+			Assert.Equal("Revolving Debt", liab.GetValueOf("CT4101"));
+		}
+
+		// The company calendar (March 2024, Monday the 4th closed) answers a script's if.
+		[Fact]
+		public void IfIsBusinessDayTakesTheTrueBranch()
+		{
+			var start = new DateTime(2024, 3, 1);
+			var bytes = new byte[4];
+			new System.Collections.BitArray(Enumerable.Range(0, 31).Select(i => start.AddDays(i)).Select(d => d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday || d.Day == 4).ToArray()).CopyTo(bytes, 0);
+			var set = new CT.Net.WebManager { Url = fx.Https("datahws2.aspx") };
+			set.SetParam("method", "SetScopedData");
+			set.AppendData("changeto=" + new System.Xml.Linq.XElement("bizdays", new System.Xml.Linq.XAttribute("target", "loan"), new System.Xml.Linq.XAttribute("company", "bizco.bizdays"),
+				new System.Xml.Linq.XAttribute("start", "2024-03-01"), new System.Xml.Linq.XAttribute("end", "2024-03-31"), Convert.ToBase64String(bytes)));
+			set.FetchOrThrow();
+			var f = DataSpaceTests.Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			var owner = new CT.User(12, System.Xml.Linq.XElement.Parse("<user username='bizco'/>"), null);
+			f.Session.SetGenerator<CT.User>("OwnerObject", m => owner);
+			new ExtendedDataSpace.PresentationDS { SessionInfo = f.Session };
+			DataSpaceTests.Until(() => "" + db.ExecuteScript("t", "Return(IsBusinessDay(\"2024-03-05\"))"), r => r == "yes" || r == "True");
+			Assert.Equal("open shut", db.ExecuteScript("t", "if IsBusinessDay(\"2024-03-05\") a = \"open\" else a = \"shut\"\n" +
+				"if IsBusinessDay(\"2024-03-04\") b = \"open\" else b = \"shut\"\nReturn(Concat(a \" \" b))"));
+		}
 	}
 }

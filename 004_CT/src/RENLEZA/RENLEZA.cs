@@ -532,6 +532,12 @@ namespace CT
 				ex.AddCall(ToString());
 				throw;
 				}
+			catch (Exception)
+				{
+				// A generator that threw leaves the property idle, so a change of its inputs computes it again.
+				using (new betterlock(this)) beingComputed=PullState.NoCompute;
+				throw;
+				}
 			// Notifications, if any, are issued out here, after all the dependent activity lists are manipulated:
 			WeakAction[]	wap=new WeakAction[0];
 			WeakAction[]	wapwhenchanged=new WeakAction[0];

@@ -242,7 +242,7 @@ namespace BelroRel
 			}
 			else
 				o = db.ExecuteScriptAsync("Folder name script", MarkDirty.GetHandle(m), script);
-			if (o == null) return string.Empty;
+			if (o == null || o is Exception) return string.Empty;
 			var n = o.ToString().Trim();
 			// Names are trimmed, then cut to 45 characters; a 50-character name keeps the first
 			// 45.

@@ -231,11 +231,11 @@ namespace CTData
 
         IEnumerable<KnownEmail> compute_precurrent(IMarkDirty m)
         {
-            // Paths resolving to the same address in any case collapse into one group; empty or
-            // null addresses are removed, so "Bob@x" and "bob@x" give one KnownEmail keyed by the
-            // first spelling seen.
+            // Paths resolving to the same address in any case collapse into one group; what is no
+            // usable address (empty, or a placeholder such as "Creator unknown") is removed, so
+            // "Bob@x" and "bob@x" give one KnownEmail keyed by the first spelling seen.
             var v = pull_allemails.Get(m).GroupBy(ai => ai.pull_address.Get(m), StringComparer.InvariantCultureIgnoreCase).ToList();
-            v.RemoveAll(i=>string.IsNullOrEmpty(i.Key));
+            v.RemoveAll(i=>!i.Key.TryParseAddress());
             
             return v.Select(g => Make(g.Key)).ToList();
         }

@@ -298,7 +298,8 @@ namespace DataImport {
 		
 		/// <summary>
 		/// Existing records of the obj's type that pass every scalar test on its &lt;q&gt;
-		/// elements; with no scalar tests every record of the type is a candidate.
+		/// elements; with no scalar tests every record of the type is a candidate. A value only
+		/// to be changed on the matched record (flag 'm') is no test.
 		/// </summary>
 		List<CTDataProviderBase> FindScalarMatches (XElement firstob)
 		{
@@ -306,7 +307,7 @@ namespace DataImport {
 			if (!specs.Any())
 				return new List<CTDataProviderBase>();
 			
-			List<ScalarData> oqs = firstob.Elements ("q").Select (q => q.Annotation<ScalarData>()).Where (qd => qd != null).ToList();
+			List<ScalarData> oqs = firstob.Elements ("q").Select (q => q.Annotation<ScalarData>()).Where (qd => qd != null && (qd.CanCreate || !qd.CanModify)).ToList();
 			if (!oqs.Any())
 				return specs;
 			

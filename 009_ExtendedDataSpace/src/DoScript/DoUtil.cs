@@ -12,14 +12,21 @@ namespace DoScript
 	public static class DoUtil
 	{
 		/// <summary>
-		/// CreateObject's field spec "sym=value;sym2=value2": symbol names to values, in order. A pair
-		/// without '=' gives an empty value; a repeated symbol keeps its last value.
+		/// CreateObject's field spec, MakeSpec's entries joined: each entry "sym=value" after its length
+		/// ("6CT5=Cy6CT6=Ng"). Symbol names to values, in order. An entry without '=' gives an empty
+		/// value; a repeated symbol keeps its last value.
 		/// </summary>
 		public static Dictionary<string, string> ParseSpec(string spec)
 		{
 			var ans = new Dictionary<string, string>();
-			foreach (var pair in (spec ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+			var rest = spec ?? string.Empty;
+			while (rest.Length > 0)
 			{
+				int digits = rest.TakeWhile(char.IsDigit).Count(), len;
+				if (digits == 0 || !int.TryParse(rest.Substring(0, digits), out len) || len > rest.Length - digits)
+					throw new FormatException("Bad spec entry: " + rest);
+				var pair = rest.Substring(digits, len);
+				rest = rest.Substring(digits + len);
 				var kv = pair.Split(new[] { '=' }, 2);
 				var key = kv[0].Trim();
 				if (key.Length == 0) throw new FormatException("Empty symbol name in spec: " + pair);

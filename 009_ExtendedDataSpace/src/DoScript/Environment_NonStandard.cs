@@ -945,6 +945,7 @@ namespace DoScript
             // A null result means business-day data is incomplete, so the handles are marked
             // indeterminate.
             if (ret == null) ((IMarkDirty)this.Allhandles).Indeterminate = true;
+            if (ret is bool) return (bool)ret ? "yes" : "no";
             return ret;
         }
 

@@ -1000,8 +1000,9 @@ namespace Norbelor
 
                 // The steps run in order: all ObjNodes and the id map first, then Pass2 on every
                 // DatNode to resolve references, then Pass3 on each object. References can point
-                // forward, so all objects must exist before any reference is resolved.
-                var datlist = inorder.SelectMany(i => i.datnodes.Values).ToList();
+                // forward, so all objects must exist before any reference is resolved. The credit
+                // records' CT7396 lines go first: a "serial.mismo..." liability reference reads them.
+                var datlist = inorder.SelectMany(i => i.datnodes.Values).OrderBy(dn => dn.Key != "CT7396").ToList();
                 foreach (var dn in datlist)
                     dn.Pass2(escsob);
 
