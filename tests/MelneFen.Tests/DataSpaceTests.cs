@@ -41,10 +41,10 @@ namespace MelneFen.Tests
 			return v;
 		}
 
-		static NORBELORFactory Factory()
+		internal static NORBELORFactory Factory(string dict = FolderDict)
 		{
 			var p = new Platform("eds");
-			p.LoadXml(FolderDict);
+			p.LoadXml(dict);
 			// the lookups as CTPlatform.DictManager installs them; the data core's resolver asks the process
 			Repository.InProcess.SetFunc<Action, string, SymbolInfo>("OnLookupQuestion", (a, id) => p.LookupSymbol(null, id) as SymbolInfo);
 			Repository.InProcess.SetFunc<string, Tran>("OnLookupTran", id => p.LookupTran(id) as Tran);

@@ -243,6 +243,7 @@ namespace BriveRex
 				{
 					if (st.lex != null) result = st.lex.Eval(h, cxt)?.ToArray();
 					else if (st.back) result = cxt.LoadBackRef(h, st.s)?.ToArray();
+					else if (st.s.Identifier == 1 && st.s.Extension == "MF") result = cxt.MyContainer?.MainFolder ?? cxt; // MF1: the record's main folder
 					else result = cxt.GetStep(h, st.s);
 				}
 				catch (Exception ex) { return ex; }
