@@ -384,8 +384,7 @@ public class TailorPattern : PropertyNotifier, IEqualityComparer<XElement>
 			try
 			{
 				decimal d = Convert.ToDecimal(o);
-				// With the "####" format, zero prints as no digits.
-				return "Negative Amortization " + d.ToString("####") + "%";
+				return "Negative Amortization " + d.ToString("###0") + "%";
 			}
 			catch
 			{

@@ -511,12 +511,7 @@ namespace FormClass
 			// Added numbers that are not already in the list are appended after the default and
 			// remote numbers, so none appears twice.
 			if (addedbyform.Any())
-			{
-				foreach (var fn in formnumbers)
-					addedbyform.Remove(fn);
-
-				formnumbers.AddRange(addedbyform);
-			}
+				formnumbers.AddRange(addedbyform.Except(formnumbers).ToList());
 
 			var fdict = pullf_formsdict.Get(m);
 			string target = pull_target.Get(m);
@@ -1110,6 +1105,7 @@ namespace FormClass
 				ax.OnException = (ex) =>
 				{
 					ErrorManagement.DoMessageNotification("Unable to retrieve form numbers for:  " + parts + ": " + ex.Message);
+					SetFormNumbersString(null);
 				};
 				var dh = new DataHClient();
 				dh.BeginGetFormUsage(ax, parts.Target, parts.Company, parts.State2, parts.Profile);

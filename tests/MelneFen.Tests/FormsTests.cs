@@ -123,18 +123,21 @@ namespace MelneFen.Tests
 		// session its own TargetInfo as 015 App sets it): the startup form 3 and the forms of the profile
 		// serving the state (4, 5; 9 is unknown, so deprecated) make the master list, the profile keeps 3 and 4,
 		// and priority sorts them.
-		[Fact]
-		public void FormSourceBuildsTheSessionsFormsList()
+		/// <summary>
+		/// A folder (TY VA, ST CA, Agent ann) in a session of target, whose forms are the startup form 3
+		/// and 4 (VA), 5 (FHA); the profile serving CA lists 4, 5 and the unknown 9.
+		/// </summary>
+		Folder FormsFolder(string target)
 		{
 			Values.EditPoint.ServicePath = fx.Server.ServicePath + "/";
-			Directory.CreateDirectory(Path.Combine(fx.Root, "fsrc"));
+			Directory.CreateDirectory(Path.Combine(fx.Root, target));
 			new XElement("focussettings", new XElement("focus", new XAttribute("setting", "Type"), new XAttribute("profileposition", "1"), new XAttribute("path", "TY")),
-				new XElement("focus", new XAttribute("setting", "State"), new XAttribute("path", "ST"))).Save(Path.Combine(fx.Root, "fsrc", "focussettings.xml"));
+				new XElement("focus", new XAttribute("setting", "State"), new XAttribute("path", "ST"))).Save(Path.Combine(fx.Root, target, "focussettings.xml"));
 			Func<int, string, string, XElement> form = (n, prio, type) => XElement.Parse("<Form Number='" + n + "' priority='" + prio + "'" + (n == 3 ? " startup='True'>" : ">") +
 				"<focus setting='State' OptOut='True'/><focus setting='Type'" + (type == null ? " OptOut='True'/>" : "><choice value='" + type + "'/></focus>") +
 				"<workflow><guest path='Agent' canedit='True'/></workflow></Form>");
-			new XElement("forms", form(3, "2", null), form(4, "1", "VA"), form(5, "0", "FHA")).Save(Path.Combine(fx.Root, "forms", "fsrc.xml"));
-			new DataHClient().SetScopedData(XElement.Parse("<datah target='fsrc' company='acme'><pr states='CA'>VA<f n='4'/><f n='5'/><f n='9'/></pr></datah>"));
+			new XElement("forms", form(3, "2", null), form(4, "1", "VA"), form(5, "0", "FHA")).Save(Path.Combine(fx.Root, "forms", target + ".xml"));
+			new DataHClient().SetScopedData(XElement.Parse("<datah target='" + target + "' company='acme'><pr states='CA'>VA<f n='4'/><f n='5'/><f n='9'/></pr></datah>"));
 			var b = new Folder();
 			b.data["TY"] = "VA";
 			b.data["ST"] = "CA";
@@ -142,9 +145,17 @@ namespace MelneFen.Tests
 			var s = b.container.Session;
 			var owner = new User(12, XElement.Parse("<user username='acme'/>"), null);
 			s.SetGenerator<User>("OwnerObject", m => owner);
-			s.SetValue("Target", "fsrc");
+			s.SetValue("Target", target);
 			s.SetValue("TargetInfo", s);
 			s.SetValue("DB", b);
+			return b;
+		}
+
+		[Fact]
+		public void FormSourceBuildsTheSessionsFormsList()
+		{
+			var b = FormsFolder("fsrc");
+			var s = b.container.Session;
 			var was = System.Net.WebRequest.DefaultWebProxy;
 			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://" + fx.Server.ServicePath, true); // static.example
 			try
@@ -176,6 +187,57 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "CA", "TX" }, ps.AllStates);
 			Assert.Equal(new List<string> { "fha.buy", "va.buy" }, ps.ProfilesForState("TX"));
 			Assert.Equal(new List<string> { "va.buy" }, ps.ProfilesForState("CA"));
+		}
+
+		// Issue 18 item 2: form 5 (FHA), which the profile lists, switched on by hand stays in the filtered list.
+		[Fact]
+		public void AHandAddedFormStaysInTheFilteredList()
+		{
+			var s = FormsFolder("fsrc2").container.Session;
+			var was = System.Net.WebRequest.DefaultWebProxy;
+			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://" + fx.Server.ServicePath, true); // static.example
+			try
+			{
+				var fs = new FormSource(s);
+				Func<int[]> filtered = () => Settle(m => s.Pull<IEnumerable<Form>>(m, "FilteredFormsList")).Select(f => f.Number).ToArray();
+				Assert.Equal(new[] { 3, 4 }, filtered());
+				fs.DirectlyActivate(5, true);
+				Assert.True(WaitFor(() => filtered().Contains(5)));
+			}
+			finally { System.Net.WebRequest.DefaultWebProxy = was; }
+		}
+
+		// Issue 18 item 3: the form usage of a state settles (empty) when GetFormUsage fails, and a restart asks again.
+		[Fact]
+		public void FormUsageSettlesAfterAFailedLookup()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath + "/";
+			new DataHClient().SetScopedData(XElement.Parse("<datah target='fsrc3' company='acme'><pr states='CA'>VA<f n='4'/></pr></datah>"));
+			var notes = new List<string>();
+			var wasnote = ErrorManagement.DoMessageNotification;
+			ErrorManagement.DoMessageNotification = n => { lock (notes) notes.Add(n); };
+			try
+			{
+				Values.EditPoint.ServicePath = "127.0.0.1:1/"; // nothing answers
+				var usage = new FormSource.MasterFN("fsrc3", "acme", "VA", "CA");
+				Assert.Equal("", Settle(usage.Fullfill));
+				Assert.StartsWith("Unable to retrieve form numbers", notes.Single());
+				Values.EditPoint.ServicePath = fx.Server.ServicePath + "/";
+				usage.Restart();
+				Assert.True(WaitFor(() => usage.Result == "4"));
+			}
+			finally { ErrorManagement.DoMessageNotification = wasnote; Values.EditPoint.ServicePath = fx.Server.ServicePath + "/"; }
+		}
+
+		class Borrower : Folder { public override object serialize() { return "OB7"; } }
+
+		// Issue 18 item 4: a form stored with its context (2005@AB4) names the object it is about.
+		[Fact]
+		public void AFormsContextResolvesToItsObject()
+		{
+			var b = new Folder();
+			b.data["AB4"] = new CTDataProviderBase[] { new Borrower() };
+			Assert.Equal("OB7", ExtendedDataSpace.QuickFICExtender.Property(QuickFIC.FromObject("2005@AB4"), null, b, "SafeContext", null));
 		}
 
 		const string Reply = "<LOAN_FEEDBACK><TRANSACTION LoanProspectorKeyIdentifier='K77' LoanProspectorTransactionIdentifier='T9' LoanProspectorLoanIdentifier='L5' LenderRegistrationIdentifier='R1'/></LOAN_FEEDBACK>";

@@ -18,7 +18,7 @@ namespace BriveRex
 		public object resolve(CTDataProviderBase b)
 		{
 			if (b == null || string.IsNullOrEmpty(cx)) return b;
-			return b.GetValueOf(cx);
+			return b.ConvertToList(b.GetValueOf(cx))?.FirstOrDefault();
 		}
 		public override string ToString()
 		{

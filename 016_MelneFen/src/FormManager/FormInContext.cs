@@ -415,7 +415,7 @@ namespace FormManager
           if (Form == null) return false;
           if (ArchiveCompletion == null)
           {
-            Repository.InProcess.Call("Message.Show1", "The handler for completing a archive of a form has not been defined.");
+            Repository.InProcess.Call<string, string>("Message.Show1", "The handler for completing a archive of a form has not been defined.");
             return false;
           }
           if (obin == null) return false;
