@@ -108,7 +108,7 @@ namespace CT
 		Probe = 4097, // just 1 and the max probes depth bit
 		Remove = 8192,
 		SuppressBusinessRules = 16384,
-		// Bits that the data spaces read
+		// Bits that the data spaces read; a name passed only with a bit ObjNode tests carries that bit too (JustProbeMatches, EvalOnFailure)
 		SuppressNotify = 1UL << 15,
 		Create = 1UL << 16,
 		NoAutoCreate = 1UL << 17,
@@ -149,10 +149,10 @@ namespace CT
 		OldMethod = 1UL << 52,
 		NoWarningDialog = 1UL << 53,
 		NoFocusChange = 1UL << 54,
-		JustProbeMatches = 1UL << 55,
+		JustProbeMatches = __ProbeOnly | 1UL << 55, // a probe: ObjNode tests __ProbeOnly
 		FromScript = 1UL << 56,
-		EvalOnFailure = 1UL << 57,
-		DoesInvalidate = 1UL << 58,
+		EvalOnFailure = ByDH | 1UL << 57, // passed only with DataH's presets: ObjNode tests ByDH (never over a user's value)
+		DoesInvalidate = Invalidate, // ObjNode's invalidate-only flag (the value is not written)
 		DoParse = 1UL << 59,
 		AnyCase = 1UL << 60,
 		AutoPopulate = 1UL << 61,
@@ -161,7 +161,7 @@ namespace CT
 		// Names that callers use for the same bits
 		None = Dispatch,
 		Default = Dispatch,
-		DefaultNoSignals = SuppressNotify,
+		DefaultNoSignals = ByUser, // an input's set (BriveRex binding): the user's, as ObjNode and init:'s allowed flags (0x217) test
 		Quiet = SuppressNotify,
 		Silent = SuppressNotify,
 		DontTell = SuppressNotify,

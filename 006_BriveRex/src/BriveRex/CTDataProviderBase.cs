@@ -138,10 +138,11 @@ namespace BriveRex
 
 		/// <summary>
 		/// As StaticConvertToList, and serial text ("OB20 OB21") is looked up in this object's
-		/// container.
+		/// container; no value (null) is no objects, as the callers that chain on it take it.
 		/// </summary>
 		public virtual CTDataProviderBase[] ConvertToList(object result)
 		{
+			if (result == null) return new CTDataProviderBase[0];
 			var l = StaticConvertToList(result);
 			if (l != null || !(result is string)) return l;
 			var s = (string)result;
@@ -303,9 +304,11 @@ namespace BriveRex
 				catch (Exception ex) { return ex; }
 				if (r is Exception) return r;
 				var next = cxt.ConvertToList(r)?.FirstOrDefault();
-				string xerr = null; // a list step that finds nothing makes its record, of the one type the step implies
-				var it = next == null && st.lex != null && (flgs & SetFlags.NoAutoCreate) == 0 ? st.lex.ImpliedTypes : null;
-				if (it != null && it.Length == 1 && cxt.PathCreator != null) next = cxt.PathCreator.Expand(cxt, st.lex, it[0], ref xerr);
+				string xerr = null; // a list step (a plain forward one too) that finds nothing makes its record, of the one type the step implies
+				var lx = st.lex ?? (st.s != null && st.s.islist && !st.back ? new ListExpr { type = ListExpr.NodeType.Follow, args = st.s, left = new ListExpr { type = ListExpr.NodeType.LoadThis } } : null);
+				var it = next == null && lx != null && (flgs & SetFlags.NoAutoCreate) == 0 ? lx.ImpliedTypes : null;
+				if (it != null && it.Length == 1 && (flgs & SetFlags.__ProbeOnly) != 0) return new ProbeResult(cxt); // a probe only tells that the path would expand
+				if (it != null && it.Length == 1 && cxt.PathCreator != null) next = cxt.PathCreator.Expand(cxt, lx, it[0], ref xerr);
 				if (next == null) return new Exception("Nothing at " + st.pathafter + " to set" + (string.IsNullOrEmpty(xerr) ? "" : ": " + xerr));
 				cxt = next;
 			}

@@ -306,7 +306,7 @@ namespace Norbelor{
 		private const SetFlags sfRemove=(SetFlags)8192;
 		/// <summary>
 		/// 5904 is 16+256+512+4096+1024, so remove may not be combined with explicit,
-		/// by-datahelper, by-user or probe, nor with whatever flag 1024 is.
+		/// by-datahelper, by-user, probe or anticipate.
 		/// </summary>
 		private const SetFlags sfNotWithRemove=(SetFlags)5904;
 		/// <summary>
@@ -485,8 +485,11 @@ namespace Norbelor{
 							within.LogAuditRecord(who,SafeSerial,f.ToString(),null,change);
 					}else{
 						within.LogAuditRecord(who,SafeSerial,f.ToString(),oldval,v.AsString());
-						if(byuser)
+						if(byuser){
 							CIFManager.CIFUpdateRule(this,f.ToString(),v.AsString());
+							// a customer key (a keytype's datum) the user changes fills its record from the CIF
+							CIFManager.ExecuteLookup(v.AsString(),this,string.Empty,CIFUpdating.GetDownloadBindings(f.ToString()));
+						}
 					}
 				}
 			}
