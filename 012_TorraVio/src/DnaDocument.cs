@@ -459,6 +459,8 @@ namespace TorraVio
                 };
                 foreach (var w in wrappers)
                 {
+                    // The main node (the folder, GetInputs' start) has no id: its inputs stand at the top.
+                    if (w.IsMain && w.Id == null) { ret.AddRange(w.FilteredChildren.Select(solve).Where(NotNullMarker)); continue; }
                     var m = solve(w);
                     if (m != null) ret.Add(m);
                 }

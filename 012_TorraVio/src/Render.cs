@@ -44,10 +44,15 @@ namespace TorraVio
 			return Task.FromResult(RenderTree(DnaDocument.ArrangeAsTree(flat), withheaders));
 		}
 
-		/// <summary>The usable nodes of an outline, each with its usable nodes below it.</summary>
+		/// <summary>
+		/// The usable nodes of an outline, each with its usable nodes below it: an outline of markers
+		/// (N&lt;id&gt;, as DnaDocument.Serialize writes them) stands for the loaded dna's nodes.
+		/// </summary>
 		static List<DnaDocument.Wrap> Wraps(XElement dna)
 		{
 			if (dna == null) return new List<DnaDocument.Wrap>();
+			var dd = Repository.InProcess.Get<DnaDocument>("dna");
+			if (dd != null && dna.Elements().Any(DnaDocument.Marker.IsMarker)) return dd.Deserialize(dd.DeserializeList(dna)) ?? new List<DnaDocument.Wrap>();
 			return new DnaDocument.Wrap(dna).Children.Select(Grown).ToList();
 		}
 		static DnaDocument.Wrap Grown(DnaDocument.Wrap w)

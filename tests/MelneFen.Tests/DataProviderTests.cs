@@ -128,15 +128,15 @@ namespace MelneFen.Tests
 	}
 
 	/// <summary>
-	/// Writes into a folder of the folder database (NORBELORFactory) as the program makes them: a typed
+	/// Jobs on a folder of the folder database (NORBELORFactory) as the program runs them: a typed
 	/// input's set (the BriveRex binding's flags), the DataH presets, data-init's path, a liability's
-	/// override and the CIF look-up and update they start.
+	/// override, the CIF look-up and update they start, and the input outline of a form's key text.
 	/// </summary>
 	[Collection("ServicePath")] // the dictionary lookups stand in the process repository; the web proxy
-	public class FolderWriteTests : IClassFixture<LocalServerFixture>
+	public class FolderJobTests : IClassFixture<LocalServerFixture>
 	{
 		readonly LocalServerFixture fx;
-		public FolderWriteTests(LocalServerFixture f) { fx = f; Values.EditPoint.ServicePath = f.Server.ServicePath; }
+		public FolderJobTests(LocalServerFixture f) { fx = f; Values.EditPoint.ServicePath = f.Server.ServicePath; }
 
 		// A loan (1.CT) with its borrowers (CT12, 2.CT) and the declarations' records (3.CT) the CIF map's paths cross.
 		const string Dict = "<?xml version='1.0'?><datadictionary><section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/>" +
@@ -277,6 +277,21 @@ namespace MelneFen.Tests
 			var b = (CTDataProviderBase)f.Container.MainFolder.SetValueOf("CT12/CT1935", "987654321");
 
 			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1932", "Joan", SetFlags.DefaultNoSignals); return WaitFor(() => (string)fx.Server.Cif.Get("ann", "987654321").Attribute("First") == "Joan"); }));
+		}
+
+		// Job (issue 16.5): AgentView's outline of a form's key text (GetInputs unflattened, from the dna's main
+		// node, which has no id) is written as markers, and the markers stand for the dna's inputs again (Render).
+		[Fact]
+		public void AKeyTextsInputsMakeAMarkerOutlineOfTheDnasInputs()
+		{
+			var f = Factory();
+			var dd = new DnaDocument { TargetRepository = f.Session, Doc = new XDocument(new XElement("dna", new XAttribute("version", "3"), new XElement("main",
+				new XElement("i", new XAttribute("id", 6), new XAttribute("dpoint", "CT7"), new XAttribute("prompt", "Program")), new XElement("i", new XAttribute("id", 7), new XAttribute("dpoint", "CT8"))))) };
+			var inputs = DnaDocument.GetInputs("n = GetV(\"CT7\")", f.Session.Get<Platform>("Platform").LookupTran("1.CT"), dd, null, true, false, false, 15);
+
+			var outline = dd.Serialize(inputs).Serialize();
+			Assert.Equal("<dna version=\"3\"><N6 /></dna>", outline.ToString(SaveOptions.DisableFormatting));
+			Assert.Equal("Program", (string)dd.Deserialize(dd.DeserializeList(outline)).Single().X.Attribute("prompt"));
 		}
 	}
 }
