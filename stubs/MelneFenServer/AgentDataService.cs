@@ -307,7 +307,7 @@ namespace MelneFenServer
 				return new XElement("totals", Folders.Where(f => f.totals != null && (keys.Contains(f.id.ToString()) || keys.Contains(f.uuid.ToString("N")))).Select(f => new XElement("folder", new XAttribute("uuid", f.uuid.ToString("N")), f.totals)));
 		}
 		public bool AssignIds(Guid folderid, string accountids) { var f = Find(folderid); lock (sync) f.ids = accountids ?? string.Empty; return true; }
-		public string AssignAlias(string otherkey, int appid, string authen) { lock (sync) aliases[otherkey] = appid; return otherkey; }
+		public string AssignAlias(string otherkey, int appid, string authen) { lock (sync) aliases[otherkey] = appid; return "OK"; }
 		public int LookupAlias(string otherkey) { lock (sync) return aliases.TryGetValue(otherkey, out var id) ? id : 0; }
 		public string LookupUUIDAlias(string otherkey) { int id = LookupAlias(otherkey); lock (sync) return Folders.Where(f => f.id == id).Select(f => f.uuid.ToString("N")).FirstOrDefault(); }
 		public bool SendMessage(string tosession, string message)

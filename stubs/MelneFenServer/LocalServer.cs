@@ -168,6 +168,7 @@ namespace MelneFenServer
 			if (r.Path.Contains("/cif/")) return Cif.Handle(r);
 			if (r.Path.TrimEnd('/').EndsWith("/MelneFen/issue", StringComparison.OrdinalIgnoreCase)) return Todos(r);
 			if (CreditBureau.Serves(r)) return CreditBureau.Answer(Root, r);
+			if (LoanProspector.Serves(r)) return LoanProspector.Answer(r);
 			if (BindingStore.Serves(r)) return Bindings.Handle(Root, r);
 			if (DataModelServices.Serves(r)) return DataModelServices.Answer(Root, r);
 			if (InputMapService.Serves(r)) return InputMaps.Handle(r);

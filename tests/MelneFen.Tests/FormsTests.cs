@@ -275,6 +275,40 @@ namespace MelneFen.Tests
 			finally { ErrorManagement.DoMessageNotification = was; }
 		}
 
+		// Issue 18 item 6: a send from the UI thread goes out on a job; Loan Prospector's feedback page comes back and,
+		// past the question "apply feedback to it?" (a WPF message box), its key is assigned to the folder, the agent
+		// service taking the alias (AgentView's AssignAlias).
+		[Fact]
+		public void LoanProspectorSendComesBackWithAKeyTheFolderTakes()
+		{
+			var notes = new List<string>();
+			var was = ErrorManagement.DoMessageNotification;
+			var wasmain = TrackedJob.IsInMainThread;
+			var ui = Thread.CurrentThread;
+			ErrorManagement.DoMessageNotification = s => { lock (notes) notes.Add(s); };
+			TrackedJob.IsInMainThread = () => Thread.CurrentThread == ui; // as the WPF dispatcher answers it
+			CT.Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "ann@example.com"))
+				fx.Server.AgentData.AddUser("ann@example.com", "secret", 7, "processor");
+			var agent = new AgentData.AgentDataClient();
+			agent.Login2("ann@example.com", "secret");
+			Repository.InProcess.SetFunc<string, int, string>("AssignAlias", (a, k) => agent.AssignAlias(a, k, null));
+			try
+			{
+				var lp = new LoanProspectorXChange { BaseUrl = fx.Http("lp-credit/IndexServlet") };
+				lp.SendExternal(lp.PrepareUpload("<LOAN_APPLICATION><MORTGAGE_TERMS LenderCaseIdentifier='WBB12'/></LOAN_APPLICATION>"));
+				Assert.True(WaitFor(() => { lock (notes) return notes.Any(); }));
+				Assert.Equal("WBB12", lp.LoanAppNum);
+				var msg = new LoanProspectorXChange.FeedBackMessage { LOSAppNum = lp.LoanAppNum };
+				msg.Consume(lp.XmlReply);
+				var b = new Folder();
+				typeof(LoanProspectorXChange).GetMethod("ApplyFeedback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { msg, b });
+				Assert.Equal(lp.lpiKey, b.data["FA3100/CT8441"]);
+				Assert.Equal(42, fx.Server.AgentData.LookupAlias("lpkey:" + lp.lpiKey));
+			}
+			finally { ErrorManagement.DoMessageNotification = was; TrackedJob.IsInMainThread = wasmain; Repository.InProcess.SetValue("AssignAlias", null); }
+		}
+
 		[Fact]
 		public void PostProcessAppliesTheReplyToAFolder()
 		{
