@@ -149,23 +149,37 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "download", "restart" }, got.OrderBy(s => s));
 		}
 
+		const string LoanOrders = "<?xml version='1.0'?><datadictionary>" +
+			"<section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/><q id='40' description='Type' type='C' length='20'/></t>" +
+			"<t id='2' description='Root'/><t id='51' description='Folder'/></section>" +
+			"<section ext='FA' description='Loans'><t id='1' description='Loan'><inherit id='51' ext='$$'/>" +
+			"<q id='5502' description='Lender' type='T' length='1'><tags id='2' ext='FA'/></q><q id='1' description='Orders' type='T' length='4'><tags id='1' ext='CT'/></q></t>" +
+			"<t id='2' description='Lender'><q id='4' description='Name' type='C' length='40'/></t></section>" +
+			"<section ext='CT' description='Credit'><t id='1' description='Order'><q id='1' description='Ref' type='C' length='20'/></t></section></datadictionary>";
+
 		// An order record reads its lender from its folder (order.cs's MF1/FA5502), as ReadyToSubmit asks for it.
 		[Fact]
 		public void OrderFindsItsFoldersLender()
 		{
-			var f = DataSpaceTests.Factory("<?xml version='1.0'?><datadictionary>" +
-				"<section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/><q id='40' description='Type' type='C' length='20'/></t>" +
-				"<t id='2' description='Root'/><t id='51' description='Folder'/></section>" +
-				"<section ext='FA' description='Loans'><t id='1' description='Loan'><inherit id='51' ext='$$'/>" +
-				"<q id='5502' description='Lender' type='T' length='1'><tags id='2' ext='FA'/></q><q id='1' description='Orders' type='T' length='4'><tags id='1' ext='CT'/></q></t>" +
-				"<t id='2' description='Lender'><q id='4' description='Name' type='C' length='40'/></t></section>" +
-				"<section ext='CT' description='Credit'><t id='1' description='Order'><q id='1' description='Ref' type='C' length='20'/></t></section></datadictionary>");
+			var f = DataSpaceTests.Factory(LoanOrders);
 			Assert.True(f.New());
 			var db = f.Container.MainFolder;
 			var lender = db.SetValueOf("FA5502[FA4='Acme']/FA4", "Acme");
 			var order = db.SetValueOf("FA1[CT1='o1']/CT1", "o1") as CTDataProviderBase;
 			Assert.NotNull(order);
 			Assert.Same(lender, new OrderObject(order, null).Lender);
+		}
+
+		// A record writes its folder's data through MF1 (as 024's UCDViews writes MF1/dna:...), the way it reads it.
+		[Fact]
+		public void ARecordWritesItsFoldersDataThroughMF1()
+		{
+			var f = DataSpaceTests.Factory(LoanOrders);
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			var order = (CTDataProviderBase)db.SetValueOf("FA1[CT1='o1']/CT1", "o1");
+			Assert.Same(db, order.SetValueOf("MF1/$$40", "Refi"));
+			Assert.Equal("Refi", db.GetValueOf("$$40"));
 		}
 
 		class HookedUpdater : UpdateManager.SimpleUpdater

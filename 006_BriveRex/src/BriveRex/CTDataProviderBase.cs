@@ -299,6 +299,7 @@ namespace BriveRex
 				{
 					if (st.lex != null) r = st.lex.Eval(null, cxt)?.ToArray();
 					else if (st.back) r = cxt.LoadBackRef(null, st.s)?.ToArray();
+					else if (st.s.Identifier == 1 && st.s.Extension == "MF") r = cxt.MyContainer?.MainFolder ?? cxt; // MF1: the record's main folder
 					else r = cxt.GetStep(null, st.s);
 				}
 				catch (Exception ex) { return ex; }
