@@ -199,6 +199,7 @@ namespace MelneFen.Tests
 			try
 			{
 				var fs = new FormSource(s);
+				Assert.True(WaitFor(() => s.Get<FormSource>("FormSource") != null));
 				Func<int[]> filtered = () => Settle(m => s.Pull<IEnumerable<Form>>(m, "FilteredFormsList")).Select(f => f.Number).ToArray();
 				Assert.Equal(new[] { 3, 4 }, filtered());
 				fs.DirectlyActivate(5, true);
