@@ -121,7 +121,8 @@ namespace MeldeTro
                     if (skiphash_att == null)
                         ha.hashed = true;
 
-                    if (optional_att != null)
+                    // An argument the contract leaves optional (a C# default or [Optional]) need not be sent.
+                    if (optional_att != null || p.IsOptional)
                         ha.required = false;
 
                     if (favor_header_att != null)

@@ -169,12 +169,13 @@ namespace MelneFenServer
 			lock (sync) { f.checkedOutBy = me.id; f.checkedOutBySession = mysession; f.status = "checkedout"; }
 			return f.recovery ?? f.data;
 		}
+		/// <summary>Without a session id (the drawer's undo sends none) the account's own check-out is undone, whichever session holds it.</summary>
 		public bool UndoCheckout(Guid uuid)
 		{
 			var f = Find(uuid);
 			lock (sync)
 			{
-				if (!Mine(f)) return false;
+				if (!Mine(f) && !(mysession == null && f.checkedOutBy == me.id)) return false;
 				f.checkedOutBy = 0; f.checkedOutBySession = null; f.recovery = null; f.status = "normal";
 			}
 			return true;
@@ -216,6 +217,8 @@ namespace MelneFenServer
 			return true;
 		}
 
+		/// <summary>The program stores its default target, "loan", as none (Folder.target): a folder without one is in "loan".</summary>
+		static bool InTarget(StoredFolder f, string target) { return target == null || (string.IsNullOrEmpty(f.target) ? "loan" : f.target) == target; }
 		bool Visible(StoredFolder f, bool admin) { return f.provider == me.company && (admin || f.customer == me.id || f.ids.Split(' ', ',').Contains(me.id.ToString())); }
 
 		/// <summary>JSON {admin, target, seed, createdAfter}: the ids of the matching folders, space separated.</summary>
@@ -226,7 +229,7 @@ namespace MelneFenServer
 			string target = (string)q["target"];
 			DateTime after = (DateTime?)q["createdAfter"] ?? DateTime.MinValue;
 			lock (sync)
-				return string.Join(" ", Folders.Where(f => f.status != "purged" && f.status != "deleted" && Visible(f, admin) && f.seed == seed && (target == null || f.target == target) && f.createdon >= after).Select(f => f.id));
+				return string.Join(" ", Folders.Where(f => f.status != "purged" && f.status != "deleted" && Visible(f, admin) && f.seed == seed && InTarget(f, target) && f.createdon >= after).Select(f => f.id));
 		}
 		public string QueryFolders(string companyid, bool admin, DateTime createdafter, DateTime actionafter, bool normal, bool deleted, bool purged)
 		{
@@ -235,7 +238,7 @@ namespace MelneFenServer
 		public string QueryFoldersInTarget(string target, string companyid, bool admin, DateTime createdafter, DateTime actionafter, bool normal, bool deleted, bool purged)
 		{
 			lock (sync)
-				return string.Join(" ", Folders.Where(f => Visible(f, admin) && (target == null || f.target == target) && (string.IsNullOrEmpty(companyid) || f.provider.ToString() == companyid)
+				return string.Join(" ", Folders.Where(f => Visible(f, admin) && InTarget(f, target) && (string.IsNullOrEmpty(companyid) || f.provider.ToString() == companyid)
 					&& f.createdon >= createdafter && f.lastmodified >= actionafter
 					&& (f.status == "purged" ? purged : f.status == "deleted" ? deleted : normal)).Select(f => f.id));
 		}

@@ -259,10 +259,11 @@ namespace MelneFen.Tests
 			CT.MarkDirty.CreateCollection = t => Activator.CreateInstance(typeof(CT.SimpleListOf<>).MakeGenericType(t));
 		}
 
-		bankbox LoggedIn(string login)
+		/// <summary>A new session signed in as the first window does it: on its session repository (info), then Login.</summary>
+		bankbox LoggedIn(string login, CT.Repository info = null)
 		{
 			if (!fx.Server.AgentData.Accounts.Any(a => a.login == login)) fx.Server.AgentData.AddUser(login, "pw", 9);
-			var bb = new bankbox();
+			var bb = new bankbox { SessionInfo = info };
 			Assert.Equal("login", bb.Login(login, "pw").Name.LocalName);
 			return bb;
 		}
@@ -386,6 +387,59 @@ namespace MelneFen.Tests
 			Assert.True(done.Wait(20000));
 			Assert.Equal("2024-12-25", (string)got.Element("closed"));
 			Assert.Equal("New version:" + (string)got.Attribute("version"), version);
+		}
+
+		static CT.Repository Loan() { var r = new CT.Repository(); r.SetValue("Target", "loan"); return r; }
+
+		// issue 17.1: the program stores its default target as none (Folder.target, PostNewTaskAsync); the drawer's query names "loan"
+		[Fact]
+		public async System.Threading.Tasks.Task FoldersOfTheDefaultTargetAreListed()
+		{
+			bankbox bb = LoggedIn("ida@example.com");
+			Folder ives = bb.NewFolder(0, Guid.NewGuid());
+			ives.pullf_name.Set("Ives");
+			ives.Data = Cv(ives.UUIDAbs);
+			await ives.PostTaskAsync(false, false);
+			var query = new session.jsonquerynoseed { target = "loan", createdAfter = DateTime.Now.AddDays(-90) };
+			Assert.Equal(ives.IdSync.ToString(), bb.CTWebClient.Query(Newtonsoft.Json.JsonConvert.SerializeObject(query)));
+		}
+
+		// issue 17.2: AgentView.OnUndoCheckout sends no session id (Folder.Unload of a folder not loaded: UndoCheckoutTaskAsync);
+		// the account's own check-out is undone
+		[Fact]
+		public async System.Threading.Tasks.Task UndoCheckoutWithoutTheSessionIdIsDone()
+		{
+			bankbox bb = LoggedIn("jon@example.com");
+			Guid g = Guid.NewGuid();
+			Folder f = bb.NewFolder(bb.CTWebClient.PostNew(Cv(g), "Jones", false, true), g);
+			bb.CTWebClient.SuppressSessionId = true;
+			try { await bb.UndoCheckoutTaskAsync(f); }
+			finally { bb.CTWebClient.SuppressSessionId = false; }
+			Assert.Equal(0, fx.Server.AgentData.Folders.Single(x => x.uuid == g).checkedOutBy);
+		}
+
+		// issue 17.3: a new session starts with the stored history (else its first fetch saves an empty one over it)
+		[Fact]
+		public void NewSessionStartsWithTheStoredHistory()
+		{
+			bankbox first = LoggedIn("kim@example.com", Loan());
+			for (int i = 1; i <= 4; i++) first.SetHistory(100 + i, new DateTime(2024, 2, i));
+			first.SaveHistory(true);
+			bankbox next = LoggedIn("kim@example.com", Loan());
+			Assert.Equal(new DateTime(2024, 2, 4), Until(() => next.GetHistory(null, 104), d => d != DateTime.MinValue));
+		}
+
+		// issue 17.4: UserManagement asks GetHats with the account id alone; the contract's other arguments are optional
+		[Fact]
+		public void HatsAreAnsweredForTheAccountIdAlone()
+		{
+			bankbox bb = LoggedIn("lee@example.com");
+			fx.Server.AgentData.Accounts.Single(a => a.login == "lee@example.com").roles.Add("Processor");
+			var done = new ManualResetEventSlim();
+			string hats = null;
+			bb.CTWebClient.BeginGetHats(new MeldeTro.AsyncScope<string>(s => { hats = s; done.Set(); }) { OnException = ex => { hats = ex.Message; done.Set(); } }, bb.AccountIdSync);
+			Assert.True(done.Wait(20000));
+			Assert.Equal("9,Processor", hats);
 		}
 	}
 }

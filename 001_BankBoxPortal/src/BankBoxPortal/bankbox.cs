@@ -34,7 +34,8 @@ namespace BankBoxPortal
 		/// <summary>
 		/// Logs in through the agent service (Login2). On success the account id and e-mail come
 		/// from the reply, the credentials are kept, the todo list is fetched (and its changes
-		/// followed) and LoginSucceeded is raised; a refusal comes
+		/// followed), the session starts (its folders and the stored history) and LoginSucceeded
+		/// is raised; a refusal comes
 		/// back as the client reports it (an "error" element) and changes nothing.
 		/// </summary>
 		public XElement Login (string username, string password) {
@@ -44,6 +45,7 @@ namespace BankBoxPortal
 			EmailAddress = (string)r.Attribute("email") ?? username;
 			AccountId = (int)r.Attribute("id");
 			GetTodos();
+			StartSession();
 			LoginSucceeded?.Invoke(this, EventArgs.Empty);
 			return r;
 		}
