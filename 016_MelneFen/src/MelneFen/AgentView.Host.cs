@@ -284,8 +284,11 @@ namespace MelneFen
 			if (!HasAdminRole()) { Message.Show("Form setup is open to administrators only."); return; }
 			if (FormSetupWindow == null)
 			{
-				FormSetupWindow = new Window { Owner = ParentWin, Title = "Form setup", Content = new FormSetup.FormSetupView { MyCompany = presenter.Company } };
-				FormSetupWindow.Closed += (s, a) => FormSetupWindow = null;
+				var setup = new FormSetup.FormSetupView { MyCompany = presenter.Company };
+				var exitcheck = new FormSetup.Terminate(setup); // closing the program asks about its unsaved changes
+				FormSetupWindow = new Window { Owner = ParentWin, Title = "Form setup", Content = setup };
+				Within?.RegisteredTerminations.Add(exitcheck);
+				FormSetupWindow.Closed += (s, a) => { FormSetupWindow = null; Within?.RegisteredTerminations.Remove(exitcheck); };
 			}
 			FormSetupWindow.Show();
 			FormSetupWindow.Activate();
