@@ -507,10 +507,12 @@ namespace FormClass
             if (allow == null)
             {
                 // Before loading, the answer is false and nothing is cached, so a later call can
-                // still build the sets.
+                // still build the sets. So too while the content is still the <uninit/> stand-in
+                // (its first computation running on another thread): the read marked m, which
+                // computes again once the content is in.
                 if (compute_mystate(m) != LoadState.Loaded) return false;
                 XElement c = pull_content.Get(m);
-                if (c == null) return false;
+                if (c == null || c.Name == "uninit") return false;
                 lock (this)
                 {
                     var laccept = new HashSet<string>();

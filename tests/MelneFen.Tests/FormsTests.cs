@@ -83,6 +83,19 @@ namespace MelneFen.Tests
 			Assert.Equal("Loan Estimate for Ann Lee", Settle(m => Form.EvaluateFormTitle(m, f.pull_name.Get(m), b)));
 		}
 
+		// A profile check that reads a new form's content while its first computation is still under way (FormSource's
+		// lists computing on several threads) gets the <uninit/> stand-in: it waits, and keeps no empty focus sets.
+		[Fact]
+		public void AProfileCheckWaitsForTheFormsContent()
+		{
+			var f = Dictionary("loan").FindOrAdd("loan", XElement.Parse(FormXml));
+			var keys = new List<string> { "Type=VA" };
+			var h = MarkDirty.GetResponsiveHandle(null); // answered later: the content computes on a job
+			Assert.False(f.IsInProfile(h, keys));
+			Assert.True(h.Indeterminate);
+			Assert.True(Settle(m => f.IsInProfile(m, keys)));
+		}
+
 		[Fact]
 		public void RequestFormBatchesAndLoadsFromTheServer()
 		{
