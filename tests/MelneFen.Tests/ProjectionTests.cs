@@ -1,7 +1,8 @@
-// 009_ExtendedDataSpace: SpecialProjection.CallProjection runs a projection engine over a folder's loan data (job 4),
-// and a write through the stick: data space makes the folder's Issue Data record it names (job 3).
+// 009_ExtendedDataSpace: SpecialProjection.CallProjection runs a projection engine over a folder's loan data or escrow
+// items (job 4), and a write through the stick: data space makes the folder's Issue Data record it names (job 3).
 using System;
 using System.Linq;
+using System.Threading;
 using BelroRel;
 using BriveRex;
 using CT;
@@ -25,9 +26,12 @@ namespace MelneFen.Tests
 			"<section ext='CT' description='Loan'>" +
 			"<t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Ref' type='C' length='20'/><q id='90' description='Amount' type='$' length='12' precision='2'/>" +
 			"<q id='91' description='Rate' type='%' length='8' precision='4'/><q id='92' description='Per year' type='#' length='3'/>" +
-			"<q id='94' description='Term' type='#' length='4'/><q id='95' description='Payment' type='$' length='12' precision='2'/><q id='702' description='First payment' type='D'/></t>" +
+			"<q id='94' description='Term' type='#' length='4'/><q id='95' description='Payment' type='$' length='12' precision='2'/><q id='702' description='First payment' type='D'/>" +
+			"<q id='8343' description='Escrow from' type='D'/></t>" +
 			"<t id='555' description='Projection'/>" +
-			"<t id='554' description='Row'><q id='8162' description='Projection' type='T'><tags id='555' ext='CT'/></q><q id='8155' description='Interest' type='$' length='12' precision='2'/><q id='8160' description='Balance' type='$' length='12' precision='2'/></t></section></datadictionary>";
+			"<t id='554' description='Row'><q id='8162' description='Projection' type='T'><tags id='555' ext='CT'/></q><q id='8155' description='Interest' type='$' length='12' precision='2'/><q id='8160' description='Balance' type='$' length='12' precision='2'/></t>" +
+			"<t id='312' description='Escrow'><q id='3090' description='Loan' type='T'><tags id='1' ext='CT'/></q><q id='3501' description='Impound' type='$' length='12' precision='2'/>" +
+			"<q id='3980' description='Disbursement' type='$' length='12' precision='2'/><q id='14666' description='Disbursed in' type='D'/></t></section></datadictionary>";
 
 		static CTDataProviderBase NewLoan()
 		{
@@ -61,6 +65,36 @@ namespace MelneFen.Tests
 			// 100,000 at 6%/12 = 0.5% a month: 500.00 interest, 99.55 principal, 99,900.45 left
 			Assert.Equal(500M, Convert.ToDecimal(first.GetValueOf("CT8155")));
 			Assert.Equal(99900.45M, Convert.ToDecimal(first.GetValueOf("CT8160")));
+		}
+
+		// The escrow engine lists the folder's escrow items (312.CT on CT3090) through a formula computed in the
+		// background, so a folder's first projection reads that list unsettled: the settled read must wait for it.
+		[Fact]
+		public void EscrowEngineWaitsForTheEscrowItems()
+		{
+			var wasmain = TrackedJob.IsInMainThread;
+			var ui = Thread.CurrentThread;
+			TrackedJob.IsInMainThread = () => Thread.CurrentThread == ui; // as the WPF dispatcher answers it: else a folder's SetAccessedDate
+			// (left by earlier classes) requeues itself for good on the pool and starves the projection's job
+			try
+			{
+				for (int k = 0; k < 8; k++) // a new folder each pass: the empty read lost or won a race with the list's computation
+				{
+					var db = NewLoan();
+					db.SetValueOf("CT92", 12M);
+					db.SetValueOf("CT8343", new DateTime(2025, 2, 1));
+					var tax = db.MyContainer.CreateOne(db.LookupTran("312.CT"));
+					tax.SetValueOf("CT3501", 200M);
+					tax.SetValueOf("CT3980", 2400M);
+					tax.SetValueOf("CT14666", new DateTime(2025, 11, 1));
+					tax.SetValueOf("CT3090", db);
+					var top = new SyncEval<object>(h => new DoScript.Environment { Context = db, Allhandles = h }.EvaluateScript("Return(CallProjection(\"EscrowEngine\" this))", 'o'))
+						.Provide(TimeSpan.FromSeconds(20)) as Escrow.EscrowTop;
+					Assert.Equal(12, top.Events.Count); // 200 impounded each month from February
+					Assert.Equal(-400M, top.LowestBalance); // ten impounds less the 2,400 paid in November
+				}
+			}
+			finally { TrackedJob.IsInMainThread = wasmain; }
 		}
 
 		// stick:<uuid>.comment writes *$$151[$$150='Issue Data'][$$147=uuid][position()='0']/RT153: the record is made on the way.

@@ -188,8 +188,10 @@ namespace Sim
       var argg = MarkDirty.GetResponsiveHandle(m);
       sp.Init(argg, o);
       sp.Run();
-      // Returns null when the target was collected or no projection exists for this id.
-      return sp.Harvest(o as CTDataProviderBase);
+      // Returns null when the target was collected or no projection exists for this id. An engine
+      // that read an unsettled input leaves its handle indeterminate: m is told so.
+      var ans = sp.Harvest(o as CTDataProviderBase);
+      return argg.Indeterminate ? m.Indet(ans) : ans;
       }
     }
 
