@@ -274,8 +274,11 @@ namespace MelneFen.Tests
 			new ExtendedDataSpace.PresentationDS { SessionInfo = f.Session };
 			var mon = new CTData.EmailMonitor();
 			mon.SetSession(f.Session);
-			// the contacts are the user (presentationDS:UserName), the folder's creator and its email objects
-			var ann = Until(() => mon.pull_precurrent.Get(null).FirstOrDefault(k => k.Address == "ann@gmail.com"), k => k != null);
+			// the contacts are the user (presentationDS:UserName), the folder's creator and its email objects;
+			// an unknown creator ("Creator unknown") is no address
+			var all = Until(() => CoreTests.Settle(m => mon.pull_precurrent.Get(m)).ToList(), l => l.Any(k => k.Address == "ann@gmail.com"));
+			Assert.Equal(new[] { "ann@gmail.com" }, all.Select(k => k.Address));
+			var ann = all.Single();
 			ann.Selected = true;
 			Assert.Equal("ann@gmail.com", Until(() => mon.SendList, l => l == "ann@gmail.com"));
 			Assert.StartsWith("----To----\r\nann@gmail.com\r\n----Subject----\r\nYour assistance is requested.", Until(() => mon.Body, b => b != null));
@@ -362,20 +365,6 @@ namespace MelneFen.Tests
 			var f = Factory();
 			Assert.True(f.New());
 			Assert.Equal("", f.UseFolderName(null, f.Container.MainFolder, true));
-		}
-
-		// A folder whose creator is unknown lists the user alone, not the "Creator unknown" placeholder.
-		[Fact]
-		public void EmailMonitorListsNoUnknownCreator()
-		{
-			var f = Factory();
-			Assert.True(f.New());
-			f.Session.SetFunc<IMarkDirty, string>("LoginName", m => "ann@gmail.com");
-			new ExtendedDataSpace.PresentationDS { SessionInfo = f.Session };
-			var mon = new CTData.EmailMonitor();
-			mon.SetSession(f.Session);
-			var all = Until(() => mon.pull_precurrent.Get(null), l => l.Any(k => k.Address == "ann@gmail.com"));
-			Assert.Equal(new[] { "ann@gmail.com" }, all.Select(k => k.Address));
 		}
 
 		// A record matched by its search value ('s') takes the value flagged 'm'; nothing new is made.
