@@ -189,12 +189,6 @@ namespace MelneFen.Tests
 			WebRequest.DefaultWebProxy = new WebProxy("http://" + fx.Server.ServicePath, true);
 			try { return f(); } finally { WebRequest.DefaultWebProxy = was; }
 		}
-		static bool WaitFor(Func<bool> done)
-		{
-			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
-			return done();
-		}
-
 		// Job (issue 16.1): DataH's presets probe first, then set as presets: what the user typed stays, a
 		// preset through an empty list makes its record, and the journal tells presets from the user.
 		[Fact]
@@ -209,7 +203,7 @@ namespace MelneFen.Tests
 			db.SetMainValueOf("CT7", "mine", SetFlags.DefaultNoSignals); // as the input's binding sets it
 			DataHMonitor.RetardExecution = false;
 
-			Assert.True(ThroughLocalServer(() => { new DataHMonitor(f.Container, false); return WaitFor(() => Convert.ToString(db.GetValueOf("CT12/CT1933")) == "Q"); }));
+			Assert.True(ThroughLocalServer(() => { new DataHMonitor(f.Container, false); return FormsTests.WaitFor(() => Convert.ToString(db.GetValueOf("CT12/CT1933")) == "Q"); }));
 			Assert.Equal("mine", db.GetValueOf("CT7"));
 			Assert.Equal("10", db.GetValueOf("CT8"));
 			Assert.Null(db.GetAuditRecords(null, "CT7").Single().Who); // the user's
@@ -261,7 +255,7 @@ namespace MelneFen.Tests
 			Assert.True(f.New());
 			var b = (CTDataProviderBase)f.Container.MainFolder.SetValueOf("CT12/CT1933", "Q");
 
-			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1935", "123456789", SetFlags.DefaultNoSignals); return WaitFor(() => Convert.ToString(b.GetValueOf("CT1934")) == "Doe"); }));
+			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1935", "123456789", SetFlags.DefaultNoSignals); return FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1934")) == "Doe"); }));
 			Assert.Equal("Jo", b.GetValueOf("CT1932"));
 			Assert.Equal(string.Empty, Convert.ToString(b.GetValueOf("CT1933"))); // a field the record lacks is cleared
 		}
@@ -276,8 +270,8 @@ namespace MelneFen.Tests
 			Assert.True(f.New());
 			var b = (CTDataProviderBase)f.Container.MainFolder.SetValueOf("CT12/CT1933", "Q");
 
-			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1935", "555443333", SetFlags.DefaultNoSignals); return WaitFor(() => Convert.ToString(b.GetValueOf("CT1934")) == "Roe"); }));
-			Assert.True(WaitFor(() => Convert.ToString(b.GetValueOf("CT1933")) == string.Empty));
+			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1935", "555443333", SetFlags.DefaultNoSignals); return FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1934")) == "Roe"); }));
+			Assert.True(FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1933")) == string.Empty));
 			Assert.Empty(b.ConvertToList(b.GetValueOf("*CT2282")));
 		}
 
@@ -291,7 +285,7 @@ namespace MelneFen.Tests
 			Assert.True(f.New());
 			var b = (CTDataProviderBase)f.Container.MainFolder.SetValueOf("CT12/CT1935", "987654321");
 
-			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1932", "Joan", SetFlags.DefaultNoSignals); return WaitFor(() => (string)fx.Server.Cif.Get("ann", "987654321").Attribute("First") == "Joan"); }));
+			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1932", "Joan", SetFlags.DefaultNoSignals); return FormsTests.WaitFor(() => (string)fx.Server.Cif.Get("ann", "987654321").Attribute("First") == "Joan"); }));
 		}
 
 		// Job (issue 16.5): AgentView's outline of a form's key text (GetInputs unflattened, from the dna's main

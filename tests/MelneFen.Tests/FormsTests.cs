@@ -47,7 +47,7 @@ namespace MelneFen.Tests
 
 		static T Settle<T>(Func<IMarkDirty, T> pull) { return CoreTests.Settle(pull); }
 
-		static bool WaitFor(Func<bool> done)
+		internal static bool WaitFor(Func<bool> done)
 		{
 			for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
 			return done();
