@@ -246,7 +246,8 @@ namespace MelneFen.Tests
 			Assert.Single(db.ConvertToList(db.GetValueOf("CT12")));
 		}
 
-		// Job (issue 16.4): the SSN the user types into a borrower fills its record from the company's CIF record.
+		// Job (issue 16.4): the SSN the user types into a borrower fills its record from the company's CIF record;
+		// the fields the record lacks are cleared, which makes no records.
 		[Fact]
 		public void ATypedCustomerKeyFillsItsRecordFromTheCif()
 		{
@@ -257,22 +258,8 @@ namespace MelneFen.Tests
 
 			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1935", "123456789", SetFlags.DefaultNoSignals); return FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1934")) == "Doe"); }));
 			Assert.Equal("Jo", b.GetValueOf("CT1932"));
-			Assert.Equal(string.Empty, Convert.ToString(b.GetValueOf("CT1933"))); // a field the record lacks is cleared
-		}
-
-		// Job (issue 16.2, 16.4): the CIF fields a record lacks are cleared, and clearing makes no records: a
-		// borrower with no declaration gets no declaration or spouse (*CT2282/CT8184/CT1932 set to nothing).
-		[Fact]
-		public void ACifRecordsMissingFieldsMakeNoRecords()
-		{
-			fx.Server.Cif.Put("ann", new XElement("cif", new XAttribute("key", "555443333"), new XAttribute("Last", "Roe")));
-			var f = Factory(EmployeeSession());
-			Assert.True(f.New());
-			var b = (CTDataProviderBase)f.Container.MainFolder.SetValueOf("CT12/CT1933", "Q");
-
-			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1935", "555443333", SetFlags.DefaultNoSignals); return FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1934")) == "Roe"); }));
-			Assert.True(FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1933")) == string.Empty));
-			Assert.Empty(b.ConvertToList(b.GetValueOf("*CT2282")));
+			Assert.True(FormsTests.WaitFor(() => Convert.ToString(b.GetValueOf("CT1933")) == string.Empty)); // a field the record lacks is cleared
+			Assert.Empty(b.ConvertToList(b.GetValueOf("*CT2282"))); // and clearing makes no record (no declaration, no spouse)
 		}
 
 		// Job (issue 16.1, 16.3): a name the user changes goes to the CIF record of the borrower's key (paths of
