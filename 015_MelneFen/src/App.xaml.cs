@@ -329,6 +329,7 @@ namespace MelneFen
 
             var r = Repository.InProcess;
             r.EstablishSetting("LastTarget", String.Empty);
+            r.EstablishSetting("TargetRestart", false);
             r.EstablishSetting("LastTestScript", "GetValueOf(\"\")");
             r.EstablishSetting("SortAction", false);
             r.EstablishSetting("SortHistory", false);

@@ -49,8 +49,9 @@ namespace MelneFen
 			if (app != null)
 			{
 				RestartParams = app.GetStartupParams();
-				// the target: the start link's, else the one chosen last
-				var target = RestartParams["target"];
+				// the target: the start link's, else the one chosen last; a restart for another target comes back on that one
+				var target = Repository.InProcess.Get<bool>("TargetRestart") ? null : RestartParams["target"];
+				Repository.InProcess.SetValue("TargetRestart", false);
 				if (string.IsNullOrEmpty(target)) target = Repository.InProcess.Get<string>("LastTarget");
 				ChooseTarget(target);
 				ShowLogin(target, RestartParams["login"]);
@@ -80,7 +81,7 @@ namespace MelneFen
 			}
 			if (target == Repository.InProcess.Get<string>("Target")) return;
 			Repository.InProcess.SetValue("LastTarget", target);
-			if (!string.IsNullOrEmpty(Repository.InProcess.Get<string>("Target"))) { RestartRequested = true; Close(); return; }
+			if (!string.IsNullOrEmpty(Repository.InProcess.Get<string>("Target"))) { Repository.InProcess.SetValue("TargetRestart", true); RestartRequested = true; Close(); return; }
 			Repository.InProcess.SetValue("Target", target);
 			App.loadeddna.Restart();
 		}
