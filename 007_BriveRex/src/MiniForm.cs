@@ -114,7 +114,7 @@ namespace BriveRex
     /// <summary>
     /// Only the left button activates. Ctrl and Shift add their flags.
     /// </summary>
-    async void On_MouseDown(object sender, MouseButtonEventArgs e)
+    internal static async void On_MouseDown(object sender, MouseButtonEventArgs e)
     {
       if (e.ChangedButton != System.Windows.Input.MouseButton.Left)
         return;
@@ -123,7 +123,7 @@ namespace BriveRex
         v |= IDocSpotExtender.ActivationFlags.Controlled;
       if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
         v |= IDocSpotExtender.ActivationFlags.Shifted;
-      await IDocSpotExtender.Activate(this, v);
+      await IDocSpotExtender.Activate((IDocSpot)sender, v);
     }
 
     public void EndAffected(object ign)

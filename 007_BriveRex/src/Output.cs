@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Linq;
 
@@ -83,22 +82,7 @@ namespace BriveRex
 		{
 			implement.BaseDeveloperBrush = BaseDeveloperBrush;
 			this.PrepareMenu();
-			PreviewMouseUp += On_MouseDown;
-		}
-
-		/// <summary>
-		/// Only the left button activates. Ctrl and Shift add their flags.
-		/// </summary>
-		async void On_MouseDown(object sender, MouseButtonEventArgs e)
-		{
-			if (e.ChangedButton != MouseButton.Left)
-				return;
-			var v = IDocSpotExtender.ActivationFlags.MousePressed;
-			if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-				v |= IDocSpotExtender.ActivationFlags.Controlled;
-			if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
-				v |= IDocSpotExtender.ActivationFlags.Shifted;
-			await IDocSpotExtender.Activate(this, v);
+			PreviewMouseUp += MiniForm.On_MouseDown;
 		}
 
 		public virtual bool IsBlue { get { return false; } }
