@@ -82,6 +82,7 @@ namespace BriveRex
 		{
 			implement.BaseDeveloperBrush = BaseDeveloperBrush;
 			this.PrepareMenu();
+			PreviewMouseUp += MiniForm.On_MouseDown;
 		}
 
 		public virtual bool IsBlue { get { return false; } }
