@@ -221,13 +221,14 @@ namespace MelneFenServer
 		static bool InTarget(StoredFolder f, string target) { return target == null || (string.IsNullOrEmpty(f.target) ? "loan" : f.target) == target; }
 		bool Visible(StoredFolder f, bool admin) { return f.provider == me.company && (admin || f.customer == me.id || f.ids.Split(' ', ',').Contains(me.id.ToString())); }
 
-		/// <summary>JSON {admin, target, seed, createdAfter}: the ids of the matching folders, space separated.</summary>
+		/// <summary>JSON {admin, target, seed, createdAfter} (the drawer) or {date, meta, who} (a report: who the target,
+		/// date the creation minimum): the ids of the matching folders, space separated.</summary>
 		public string Query(string folderquery)
 		{
 			var q = JObject.Parse(folderquery);
 			bool admin = (bool?)q["admin"] ?? false, seed = (bool?)q["seed"] ?? false;
-			string target = (string)q["target"];
-			DateTime after = (DateTime?)q["createdAfter"] ?? DateTime.MinValue;
+			string target = (string)q["target"] ?? (string)q["who"];
+			DateTime after = (DateTime?)q["createdAfter"] ?? (DateTime?)q["date"] ?? DateTime.MinValue;
 			lock (sync)
 				return string.Join(" ", Folders.Where(f => f.status != "purged" && f.status != "deleted" && Visible(f, admin) && f.seed == seed && InTarget(f, target) && f.createdon >= after).Select(f => f.id));
 		}

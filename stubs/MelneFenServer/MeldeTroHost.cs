@@ -36,8 +36,11 @@ namespace MelneFenServer
 			var body = new Dictionary<string, object>();
 			if ((r.Headers["Content-Type"] ?? string.Empty).StartsWith("application/x-www-form-urlencoded"))
 			{
-				var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(r.Body));
-				foreach (string k in form.AllKeys.Where(k => k != null)) body[k] = form[k];
+				string text = Encoding.UTF8.GetString(r.Body);
+				int eq = text.IndexOf('=');
+				// the hand posts (data=, changeto=, request=) send "name=" and the XML as it is, unescaped: the field is the rest of the body
+				if (eq > 0 && text.Substring(eq + 1).StartsWith("<")) body[text.Substring(0, eq)] = text.Substring(eq + 1);
+				else { var form = HttpUtility.ParseQueryString(text); foreach (string k in form.AllKeys.Where(k => k != null)) body[k] = form[k]; }
 			}
 			if (r.Secure) body["request_protocol"] = "secure";
 			string method = query["method"] ?? body.Where(kv => kv.Key == "method").Select(kv => kv.Value as string).FirstOrDefault();

@@ -1,5 +1,5 @@
 // Part of the local replacement server: xdict.aspx (IXDict), focussupport.aspx
-// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, the profiles by state it holds, the forms (f n=) under each, and clock sync;
+// (IFocusSupportWS) and datahws2.aspx (IDataH: scoped data, kept in memory, the profiles by state it holds, the forms (f n=) under each, the profiles using one form, and clock sync;
 // its other methods are not offered here; IDataHEdits: the presets editor's Update and the form setup's GenSetFormUsage, on that scoped data), answering from the data files under the server's Root:
 // xdict/*.xml hold entries with a key attribute "target:form/page/ord";
 // forms/<target>.xml hold <Form number=...> elements with their <focus setting OptOut> choices.
@@ -136,6 +136,12 @@ namespace MelneFenServer
 		public XElement GetFormUsage(string target, string company, string state, string profile)
 		{
 			return new XElement("usage", GetProfilesByState(target, company, state).Elements("pr").Where(p => (string)p == profile).Elements("f"));
+		}
+
+		/// <summary>The stored "pr" elements (text: profile, states: comma list) whose forms hold the form, under its formnumber.</summary>
+		public XElement GetOneFormUsage(string target, string company, int formnumber)
+		{
+			return new XElement("usage", new XAttribute("formnumber", formnumber), GetProfilesByState(target, company, "**").Elements("pr").Where(p => p.Elements("f").Any(f => (string)f.Attribute("n") == formnumber.ToString())));
 		}
 
 		public string Update(XElement data)

@@ -404,6 +404,19 @@ namespace MelneFen.Tests
 			Assert.Equal(ives.IdSync.ToString(), bb.CTWebClient.Query(Newtonsoft.Json.JsonConvert.SerializeObject(query)));
 		}
 
+		// issue 22.6: the report (ReportManager's __RunBack) queries {date, meta, who}: who its target, date the creation minimum
+		[Fact]
+		public void AReportsQueryListsItsTargetsFoldersMadeAfterItsDate()
+		{
+			bankbox bb = LoggedIn("mae@example.com");
+			int mason = bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Mason", false, false);
+			bb.CTWebClient.PostNew(new XElement("cvagent", new XAttribute("uuid", Guid.NewGuid().ToString("N")), new XAttribute("target", "heloc")), "Hale", false, false);
+			bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Old", false, false);
+			fx.Server.AgentData.Folders.Last().createdon = DateTime.UtcNow.AddDays(-30);
+			string query = Newtonsoft.Json.JsonConvert.SerializeObject(new { date = DateTime.Today.AddDays(-7), meta = true, who = "loan" });
+			Assert.Equal(mason.ToString(), bb.CTWebClient.Query(query));
+		}
+
 		// issue 17.2: AgentView.OnUndoCheckout sends no session id (Folder.Unload of a folder not loaded: UndoCheckoutTaskAsync);
 		// the account's own check-out is undone
 		[Fact]

@@ -110,6 +110,27 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "4", "5" }, h.GetFormUsage("loan", "7", "TX", "VA").Elements("f").Select(f => (string)f.Attribute("n")));
 		}
 
+		// issue 22.7: FormSetupView's StartCaching asks each form's usage (BeginGetOneFormUsage; ProcessFormUsage reads formnumber, pr states)
+		[Fact]
+		public void OneFormsUsageNamesTheProfilesAndStatesUsingIt()
+		{
+			new BriveRex.DataHClient().SetScopedData(XElement.Parse("<datah target='loan' company='8'><pr states='CA,TX'>VA<f n='4'/><f n='5'/></pr><pr states='NY'>FHA<f n='5'/></pr><pr states='NV'>USDA<f n='6'/></pr></datah>"));
+			XElement got = new BriveRex.DataHClient().GetOneFormUsage("loan", "8", 5);
+			Assert.Equal("5", (string)got.Attribute("formnumber"));
+			Assert.Equal(new[] { "VA:CA,TX", "FHA:NY" }, got.Elements("pr").Select(p => p.Value + ":" + (string)p.Attribute("states")));
+		}
+
+		// issue 22.8: the presets editor's save (DHDataSource's Update) posts "data=" and the document as it is
+		[Fact]
+		public async System.Threading.Tasks.Task APresetHoldingAnAmpersandIsSavedWhole()
+		{
+			var dh = new BriveRex.DataHClient().GetScopedData("loan", "8.presets");
+			var presets = new CTData.DHDataSource(dh);
+			dh.Add(new XElement("Scope", new XElement("when", new XAttribute("q", "AB40"), new XAttribute("v", "VA")), new XElement("u", new XAttribute("q", "AB7"), "Smith & Sons")));
+			Assert.True(await presets.DoSave());
+			Assert.Equal("Smith & Sons", new BriveRex.DataHClient().GetScopedData("loan", "8.presets").Element("Scope").Element("u").Value);
+		}
+
 		[Fact]
 		public void TheReportsDatasetFillsTheSavedWorkbook()
 		{
