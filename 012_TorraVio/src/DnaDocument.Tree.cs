@@ -131,7 +131,7 @@ namespace TorraVio
 					string s;
 					if (said.TryDequeue(out s)) return s;
 					if (work.IsCompleted) return null;
-					await news.WaitAsync();
+					await Task.WhenAny(news.WaitAsync(), work); // the last release can come before the work counts as done
 				}
 			}
 		}

@@ -202,7 +202,7 @@ namespace TorraVio
 				show(v is Exception ? null : v);
 			}
 
-			public void Set(object v) { Db?.SetValueOf(path, v); }
+			public void Set(object v) { Db?.SetValueOf(path, v, SetFlags.DefaultNoSignals); }
 		}
 	}
 }

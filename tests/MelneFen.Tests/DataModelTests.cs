@@ -281,6 +281,19 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void TheDnasInputsEndWhenTheLastWakeComesBeforeTheWorksEnd()
+		{
+			var g = new DnaDocument.InputGetter("n = GetV(\"AB2\")", null, LoadedDna(PlatformTarget()));
+			// the work's thread, leaving the work's context after its last word, is held before the work counts as done
+			var hold = new AsyncLocal<object>(a => { if (a.ThreadContextChanged && a.CurrentValue == null) Thread.Sleep(300); }) { Value = "" };
+			Func<System.Threading.Tasks.Task> all = async () => { for (var s = await g.BeginTaskAsync(); s != null; s = await g.Continue()) { } };
+			var done = all().Wait(TimeSpan.FromSeconds(20));
+			hold.Value = null;
+			Assert.True(done);
+			Assert.Equal(new int?[] { 6 }, DnaDocument.PartialFlatten(g.Result).Select(w => w.Id));
+		}
+
+		[Fact]
 		public void AFormsInputsAreGroupedFromItsBindings()
 		{
 			Serve("loan/bindings.xml", new XElement("bindings", new XElement("dna", new XAttribute("key", "1"), new XAttribute("form", 12), new XAttribute("page", 1), new XElement("N7"))));

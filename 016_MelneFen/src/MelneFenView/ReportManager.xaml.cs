@@ -1309,6 +1309,7 @@ public partial class ReportManager : UserControl, INotifyPropertyChanged
                }
               User owner = f.OwnerObject;
               Repository repo = new Repository(new object[] { "IsSession", true });
+              repo.SetValue("TargetInfo",Repository.InProcess.Get<object>("TargetInfo"));
               // clean up old collection in case both 
               if(livecontext!=null) livecontext.Discarded=true;
               livecontext=new Norbelor.DataContainer(repo,folderdata,false,platform,true); // the last true was proper for instantiating a datacontainer in this fashion 
