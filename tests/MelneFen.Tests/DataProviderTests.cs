@@ -211,6 +211,27 @@ namespace MelneFen.Tests
 			Assert.Equal("preset", db.GetAuditRecords(null, "CT12").Single().Who); // the record is made by the preset's set, not by its probe
 		}
 
+		// Job (issue 22.2): a preset whose scope never matched is written blank; through a list that finds nothing
+		// (CT12 of a folder outside the scope) that makes no record and is no error.
+		[Fact]
+		public void APresetOutsideItsScopeMakesNoBlankRecord()
+		{
+			Directory.CreateDirectory(Path.Combine(fx.Root, "loan"));
+			new XElement("datah", new XElement("Scope", new XElement("when", new XAttribute("q", "CT7"), new XAttribute("v", "jumbo")), new XElement("u", new XAttribute("q", "CT12/CT1932"), "Ann")),
+				new XElement("Scope", new XElement("u", new XAttribute("q", "CT8"), "10"))).Save(Path.Combine(fx.Root, "loan", "datah.xml"));
+			var f = Factory(EmployeeSession());
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			DataHMonitor.RetardExecution = false;
+			DataHMonitor mon = null;
+
+			Assert.True(ThroughLocalServer(() => { mon = new DataHMonitor(f.Container, false); return FormsTests.WaitFor(() => Convert.ToString(db.GetValueOf("CT8")) == "10"); }));
+			Assert.Empty(db.ConvertToList(db.GetValueOf("CT12")));
+			var blank = mon.GetDump().Descendants("u").Single(u => (string)u.Attribute("q") == "CT12/CT1932");
+			Assert.Equal("", blank.Value);
+			Assert.Null(blank.Attribute("error"));
+		}
+
 		// Job (issue 16.1): overriding a liability's balance (MismoWrapper CT491) keeps the folder's stored credit report.
 		[Fact]
 		public void OverridingALiabilityBalanceKeepsTheStoredCreditReport()

@@ -23,7 +23,7 @@ namespace MelneFen.Tests
 			"<section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/><q id='40' description='Type' type='C' length='20'/></t>" +
 			"<t id='2' description='Root'/><t id='51' description='Folder'/>" +
 			"<t id='152' description='Issue Data'><q id='147' description='Issue' type='C' length='32'/><q id='150' description='Kind' type='C' length='20'/>" +
-			"<q id='151' description='Attached to' type='T'><tags id='51' ext='$$'/></q></t></section>" +
+			"<q id='151' description='Attached to' type='T'><tags id='51' ext='$$'/></q><q id='149' description='Form' type='C' length='10'/><q id='153' description='Data' type='x'/></t></section>" +
 			"<section ext='RT' description='Issues'><t id='1' description='Note'><inherit id='152' ext='$$'/><q id='153' description='Comment' type='C' length='80'/></t></section>" +
 			"<section ext='AB' description='Loans'>" +
 			"<t id='1' description='Loan'><inherit id='51' ext='$$'/>" +
@@ -210,6 +210,39 @@ namespace MelneFen.Tests
 			note.SetValueOf("RT153", "hi");
 			note.SetValueOf("$$151", db);
 			Assert.Equal("hi", DoScript.Environment.RunScript(null, db, "Return(GetV(\"stick:" + g + ".comment\"))"));
+		}
+
+		// Job 3 (issue 22.9): form data (forms:) and a sticky note (stick:) are written into an Issue Data record
+		// of the folder, with a dictionary whose note type (1.RT, not persistable) inherits Issue Data.
+		[Fact]
+		public void FormAndStickyNoteDataAreWritten()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			var g = Guid.NewGuid();
+			Assert.IsNotType<Exception>(db.SetValueOf("forms:12/1/3", "Yes"));
+			Assert.IsNotType<Exception>(db.SetValueOf("stick:" + g + ".comment", "hi"));
+			Assert.Equal("Yes", db.GetValueOf("forms:12/1/3"));
+			Assert.Equal("hi", db.GetValueOf("stick:" + g + ".comment"));
+		}
+
+		// Job 3 (issue 22.1): DataH's presets on a form (as DataHMonitor sets forms: keys) are judged per field: after
+		// the user typed a, a blank preset clears the preset b and the preset c applies; a preset over a is refused.
+		[Fact]
+		public void FormPresetsAreRefusedOnlyOnTheFieldTheUserTyped()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			const SetFlags preset = SetFlags.EvalShortCircuitFailures | SetFlags.EvalOnFailure;
+			db.SetMainValueOf("forms:14/1/b", "old", preset);
+			db.SetMainValueOf("forms:14/1/a", "typed", SetFlags.DefaultNoSignals); // as the input's binding sets it
+
+			db.SetMainValueOf("forms:14/1/b", "", preset);
+			db.SetMainValueOf("forms:14/1/c", "new", preset);
+			Assert.IsType<HumanScentException>(db.SetMainValueOf("forms:14/1/a", "preset", preset));
+			Assert.Equal(new[] { "typed", "", "new" }, new[] { "a", "b", "c" }.Select(k => db.GetValueOf("forms:14/1/" + k)));
 		}
 
 		// Job 4: the level payment of 100,000 over 360 periods at 0.5% a period; the average balance of a short loan.

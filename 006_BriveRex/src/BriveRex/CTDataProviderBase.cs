@@ -306,12 +306,13 @@ namespace BriveRex
 				catch (Exception ex) { return ex; }
 				if (r is Exception) return r;
 				var next = cxt.ConvertToList(r)?.FirstOrDefault();
-				string xerr = null; // a list step (a plain forward one too) that finds nothing makes its record, of the one type the step implies; setting nothing (null) makes none
+				string xerr = null; // a list step (a plain forward one too) that finds nothing makes its record, of the one type the step implies; setting nothing (null or '') makes none and is no error
+				bool none = val == null || "".Equals(val);
 				var lx = st.lex ?? (st.s != null && st.s.islist && !st.back ? new ListExpr { type = ListExpr.NodeType.Follow, args = st.s, left = new ListExpr { type = ListExpr.NodeType.LoadThis } } : null);
-				var it = next == null && lx != null && val != null && (flgs & SetFlags.NoAutoCreate) == 0 ? lx.ImpliedTypes : null;
+				var it = next == null && lx != null && !none && (flgs & SetFlags.NoAutoCreate) == 0 ? lx.ImpliedTypes : null;
 				if (it != null && it.Length == 1 && (flgs & SetFlags.__ProbeOnly) != 0) return new ProbeResult(cxt); // a probe only tells that the path would expand
 				if (it != null && it.Length == 1 && cxt.PathCreator != null) next = cxt.PathCreator.Expand(cxt, lx, it[0], ref xerr);
-				if (next == null) return new Exception("Nothing at " + st.pathafter + " to set" + (string.IsNullOrEmpty(xerr) ? "" : ": " + xerr));
+				if (next == null) return none ? (object)cxt : new Exception("Nothing at " + st.pathafter + " to set" + (string.IsNullOrEmpty(xerr) ? "" : ": " + xerr));
 				cxt = next;
 			}
 			return new Exception("Empty path");

@@ -216,7 +216,7 @@ namespace ExtendedDataSpace
                     if (anc == null) return string.Empty;
                     if (cb != null)
                     {
-                        // Values marked dh="True" were entered manually; such reads are unscented,
+                        // Values marked dh="True" were set by DataH's presets; such reads are unscented,
                         // all others scented.
                         if (anc.Attributes("dh").Any(v => v.Value == "True")) cb.Scented = false; else cb.Scented = true;
                     }
@@ -269,18 +269,18 @@ namespace ExtendedDataSpace
                 return null;
             }
             FormPageOrd fpo = new FormPageOrd(path, 0, 0, null); if (fpo.Empty) return probe ? new ProbeResult() : null;
-            bool forceHuman = (flgsin & SetFlags.CheckDataEntryRules) != 0;
+            bool forceHuman = (flgsin & (SetFlags.CheckDataEntryRules | SetFlags.ByDH)) != 0;
             bool priorSystem = (flgsin & SetFlags.CheckSystemRules) != 0;
-            // For a manual entry an empty value means delete; for a system write it stores an
+            // For a preset (DataH) an empty value means delete; for a system write it stores an
             // empty string.
             string wh = null; if (val != null) wh = val.ToString(); if (string.IsNullOrEmpty(wh)) { if (forceHuman) wh = null; else wh = string.Empty; }
             // With NoFilter set, the value is always deleted, whatever was passed in.
             if ((flgsin & SetFlags.NoFilter) != 0) { wh = null; flgsin &= ~(SetFlags.NoFilter); }
             IDataContainer dct = wrapped.MyContainer;
             string cpath = "*$$151[$$149='" + fpo.f + "'][$$150='Data']/$$153";
-            // The rule flags are consumed here and removed, so the wrapped provider never sees
-            // them.
-            flgsin &= ~(SetFlags.CheckDataEntryRules | SetFlags.CheckSystemRules);
+            // The rule flags and DataH's bit are judged here, per field (dh), and removed, so the
+            // wrapped provider (the form's whole record) never sees them.
+            flgsin &= ~(SetFlags.CheckDataEntryRules | SetFlags.CheckSystemRules | SetFlags.ByDH);
             object xx = wrapped.GetValueOf(cpath);
             // When there is nothing stored and this is a delete, the call passes straight through
             // unchanged.
@@ -309,11 +309,11 @@ namespace ExtendedDataSpace
             if (ij == null)
             {
                 if (wh == null) return wrapped.SetValueOf(cpath, xx, flgsin);
-                // A new manual entry is tagged dh="True" so later system writes cannot replace it.
+                // A new preset is tagged dh="True": a later preset may replace it, not a value the user wrote.
                 ij = new XElement("c", new XAttribute("n", fpo.ord), new XAttribute("v", wh)); if (forceHuman) ij.SetAttributeValue("dh", "True"); vv.Add(ij);
                 object oq = wrapped.SetValueOf(cpath, uu, flgsin);
                 if (probe) return oq;
-                // The audit source is null for system-rule writes, "preset" for manual entries,
+                // The audit source is null for system-rule writes, "preset" for presets,
                 // and otherwise decided by the business rule starting from "system". Failed writes
                 // are not logged.
                 if ((dct != null) && ((oq == null) || !(oq is Exception))) { string sp = "system"; if (priorSystem) sp = null; else if (forceHuman) sp = "preset"; else Norbelor.ObjNode.CheckBizRule(ref sp); dct.LogAuditRecord(sp, wrapped.SafeSerial, "forms:" + path, null, wh); }
@@ -322,7 +322,7 @@ namespace ExtendedDataSpace
             string rj = ij.AttributeVal("v"); bool cur = ij.Attributes("dh").Any(v => v.Value == "True");
             // When the value is unchanged, nothing is written or logged.
             if (string.Equals(rj,wh)) { if (probe) return new ProbeResult(wrapped, false); else return wrapped; }
-            // A manual entry may not replace an existing system value; the call returns an
+            // A preset may not replace a value the user (or the system) wrote; the call returns an
             // exception and nothing is written.
             if (forceHuman && !cur) return new HumanScentException(path + ": dataHelper cannot override data entered manually.");
             if (wh == null)
@@ -335,7 +335,7 @@ namespace ExtendedDataSpace
             }
             else
             {
-                // The dh marker follows the latest writer: it is added for a manual entry and
+                // The dh marker follows the latest writer: it is added for a preset and
                 // removed for a system one.
                 ij.SetAttributeValue("v", wh); if (forceHuman != cur) ij.SetAttributeValue("dh", forceHuman ? "True" : null);
             }

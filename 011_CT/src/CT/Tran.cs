@@ -40,11 +40,12 @@ namespace CT
     }
 
     /// <summary>
-    /// True when no transaction derives from this one: only such types are made into objects.
+    /// True when no persistable transaction derives from this one (as the inheritance matrix
+    /// holds them): only such types are made into objects.
     /// </summary>
     public bool FinalDerivation
     {
-      get { return deriveinto == null || deriveinto.Count == 0; }
+      get { return deriveinto == null || !deriveinto.Any(d => d.ext.Persistable); }
     }
 
     TranExtra extra = null;
