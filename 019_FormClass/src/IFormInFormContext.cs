@@ -112,7 +112,6 @@ namespace FormClass {
 		Requires,
 		InWork,
 		Context,
-		Prepared,
 		Confirmed,
 		NotStarted,
 		Signed

@@ -1,8 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Xml.Linq;
 using CT;
+using FormManager;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -57,5 +59,34 @@ namespace MelneFen.Tests
 			for (int i = 0; i < 100 && done < 2; i++) System.Threading.Thread.Sleep(50);
 			Assert.Equal(2, done);
 		}
+
+		// Issue 21 item 2: a form waiting for its first prepare (InWork) passes the state check that Prepare
+		// (PrepareItem.CompleteMe) and Skip share; here the forms list's Skip makes its record. Prepare itself stops
+		// under Mono at AssertIssues, which names 024's DeemedNecessary window.
+		[Fact]
+		public void AFormWaitingForItsFirstPrepareIsSkipped()
+		{
+			var f = DataSpaceTests.Factory("<?xml version='1.0'?><datadictionary><section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/></t>" +
+				"<t id='2' description='Root'/><t id='51' description='Folder'/><t id='48' description='Action'><q id='137' description='Signet' type='C' length='32'/><q id='146' description='By' type='C' length='40'/>" +
+				"<q id='148' description='When' type='D'/><q id='149' description='Form' type='C' length='10'/><q id='150' description='Verb' type='C' length='20'/><q id='151' description='Of' type='T'><tags id='51' ext='$$'/></q></t></section>" +
+				"<section ext='AB' description='Loans'><t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Agent' type='C' length='40'/></t></section></datadictionary>");
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB1", "ann");
+			f.Session.SetGenerator<string>("LoginName", m => "ann");
+			var r = new Repository();
+			r.SetValue("Target", "loan");
+			var form = new FormClass.FormsDictionaryT(r).FindOrAdd("loan", XElement.Parse("<Form Number='7'><workflow><prepare role='Loan Officer'/><guest path='AB1' canprepare='True'/></workflow></Form>"));
+			Repository.InProcess.SetGenerator<bool>("HasEditAuthority", m => true);
+			try
+			{
+				var fic = (FormInContext)Activator.CreateInstance(typeof(FormInContext), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { form, db, new FocusForms() }, null);
+				Assert.Equal("InWork", CoreTests.Settle(m => fic.Pull(m, "State")));
+				Assert.True(fic.Prepare.Single().Skip());
+				Assert.Equal("Skip", CoreTests.Settle(m => fic.Pull(m, "State")));
+			}
+			finally { Repository.InProcess.SetValue("HasEditAuthority", null); }
+		}
+
 	}
 }

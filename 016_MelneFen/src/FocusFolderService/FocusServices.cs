@@ -66,8 +66,8 @@ namespace FormManager
   {
     None = 0,
     Execute = 0,
-    // prepare as a new copy (AgentView's Prepare): no bit of its own, as Execute
-    Clone = 0,
+    // AgentView's trial before its Prepare and its "Why can't this form be prepared?": a test that tells its problems
+    Clone = TestOnly | DescribeProblems,
     OmitConfirmation = 1,
     TestOnly=2,
     BracketMessages=4,

@@ -230,7 +230,7 @@ namespace FormManager
 
       if (fic == null) return FailNoRecovery("Document information cannot be located.", flg, null, this);
 
-      if (fic.pull_state.Get(m) != FormClass.WorkFlowState.Prepared) return Failing("Document's state is not the one required for the requested operation.", flg, null, this);
+      if (fic.pull_state.Get(m) != FormClass.WorkFlowState.InWork) return Failing("Document's state is not the one required for the requested operation.", flg, null, this);
       var error = Error;
       bool grantless = true;
       if (error == null)
@@ -389,7 +389,7 @@ namespace FormManager
       using (new CT.MTWaits())
       {
         if (SkippedOrCompleted) return false;
-        if (fic._State != FormClass.WorkFlowState.Prepared) return false;      // test: not prepared
+        if (fic._State != FormClass.WorkFlowState.InWork) return false;      // test: not prepared
 
         var error = Error;
         if (error == null)
@@ -500,7 +500,7 @@ namespace FormManager
       var messages = new List<string>();
 
       string manote = "I have reviewed the form '" + fic.Description + "' ";
-      if (fic._State == WorkFlowState.Prepared)
+      if (fic._State == WorkFlowState.InWork)
         manote += "and approve it.";
       else
         manote += "and (with the indicated corrections) approve it.";
