@@ -88,5 +88,36 @@ namespace MelneFen.Tests
 			finally { Repository.InProcess.SetValue("HasEditAuthority", null); }
 		}
 
+		// Issue 21 item 3: Form > Signatures lists the rows of the image's signature shot (Attachment.pull_signshot),
+		// read from the data snapshot of the image the portal session fetches.
+		[Fact]
+		public void SignaturesListTheSpotsOfTheStoredImage()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "sig@example.com"))
+				fx.Server.AgentData.AddUser("sig@example.com", "pw", 7, "processor");
+			var bb = new BankBoxPortal.bankbox();
+			bb.Login("sig@example.com", "pw");
+			var ms = new MemoryStream();
+			using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+			{
+				using (var w = new StreamWriter(zip.CreateEntry("[Content_Types].xml").Open()))
+					w.Write("<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='xml' ContentType='text/xml'/></Types>");
+				using (var w = new StreamWriter(zip.CreateEntry("Documents/1/DataSnapshot.xml").Open()))
+					w.Write("<datasnapshot><page number='1'><sign ord='_1'/><sign ord='_2'/></page></datasnapshot>");
+			}
+			var g = Guid.NewGuid();
+			bb.CTWebClient.PostAttachment(g, ms.ToArray(), "Form 7", "xps", 1, 42, Guid.Empty, null);
+			Repository.InProcess.SetValue("BankBoxPortal", bb);
+			var ui = System.Threading.Thread.CurrentThread;
+			var wasmain = TrackedJob.IsInMainThread;
+			TrackedJob.IsInMainThread = () => System.Threading.Thread.CurrentThread == ui; // as the WPF dispatcher answers it
+			try
+			{
+				var atta = new AttachmentManager.Attachment(7, "Form 7", new AttachmentManager.AttachmentManager(new Repository())) { UUID = g, Status = "NeedSig" };
+				Assert.True(FormsTests.WaitFor(() => CoreTests.Settle(atta.pull_signshot.Get)?.Elements("sign").Count() == 2));
+			}
+			finally { Repository.InProcess.SetValue("BankBoxPortal", null); TrackedJob.IsInMainThread = wasmain; }
+		}
 	}
 }

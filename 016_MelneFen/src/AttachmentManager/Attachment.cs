@@ -90,7 +90,7 @@ namespace AttachmentManager
 		XElement compute_signshot(IMarkDirty m)
 		{
 			var s = pullf_snapshot.Get(m);
-			if (s == null) return null;
+			if (s == null) { GetXps(); return null; }
 			return new XElement("signatures", s.Descendants("sign"));
 		}
 
@@ -105,13 +105,15 @@ namespace AttachmentManager
 		public void GetXps()
 		{
 			if (xps != null || manager == null || UUID == Guid.Empty) return;
-			TrackedJob.SchedBackground(() =>
+			TrackedJob.RunAsync(() =>
 			{
 				var wc = manager.pull_webclient.Get((IMarkDirty)null);
 				if (wc == null) return;
 				try
 				{
 					xps = wc.RetrieveAttachment(UUID);
+					using (var p = System.IO.Packaging.Package.Open(new System.IO.MemoryStream((byte[])xps), System.IO.FileMode.Open, System.IO.FileAccess.Read))
+						using (var ss = p.GetPart(Values.SnapShotUri).GetStream()) pullf_snapshot.Set(XElement.Load(ss));
 					pullf_error.Set(null);
 				}
 				catch (Exception ex) { pullf_error.Set(ex.Message); }
