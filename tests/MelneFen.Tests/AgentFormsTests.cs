@@ -1,8 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Xml.Linq;
 using CT;
+using FormManager;
 using Xunit;
 
 namespace MelneFen.Tests
@@ -56,6 +58,66 @@ namespace MelneFen.Tests
 			mgr.Init("loan", uuids, cli, Path.Combine(fx.Root, "issues.xml"));
 			for (int i = 0; i < 100 && done < 2; i++) System.Threading.Thread.Sleep(50);
 			Assert.Equal(2, done);
+		}
+
+		// Issue 21 item 2: a form waiting for its first prepare (InWork) passes the state check that Prepare
+		// (PrepareItem.CompleteMe) and Skip share; here the forms list's Skip makes its record. Prepare itself stops
+		// under Mono at AssertIssues, which names 024's DeemedNecessary window.
+		[Fact]
+		public void AFormWaitingForItsFirstPrepareIsSkipped()
+		{
+			var f = DataSpaceTests.Factory("<?xml version='1.0'?><datadictionary><section ext='$$' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/></t>" +
+				"<t id='2' description='Root'/><t id='51' description='Folder'/><t id='48' description='Action'><q id='137' description='Signet' type='C' length='32'/><q id='146' description='By' type='C' length='40'/>" +
+				"<q id='148' description='When' type='D'/><q id='149' description='Form' type='C' length='10'/><q id='150' description='Verb' type='C' length='20'/><q id='151' description='Of' type='T'><tags id='51' ext='$$'/></q></t></section>" +
+				"<section ext='AB' description='Loans'><t id='1' description='Loan'><inherit id='51' ext='$$'/><q id='1' description='Agent' type='C' length='40'/></t></section></datadictionary>");
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("AB1", "ann");
+			f.Session.SetGenerator<string>("LoginName", m => "ann");
+			var r = new Repository();
+			r.SetValue("Target", "loan");
+			var form = new FormClass.FormsDictionaryT(r).FindOrAdd("loan", XElement.Parse("<Form Number='7'><workflow><prepare role='Loan Officer'/><guest path='AB1' canprepare='True'/></workflow></Form>"));
+			Repository.InProcess.SetGenerator<bool>("HasEditAuthority", m => true);
+			try
+			{
+				var fic = (FormInContext)Activator.CreateInstance(typeof(FormInContext), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { form, db, new FocusForms() }, null);
+				Assert.Equal("InWork", CoreTests.Settle(m => fic.Pull(m, "State")));
+				Assert.True(fic.Prepare.Single().Skip());
+				Assert.Equal("Skip", CoreTests.Settle(m => fic.Pull(m, "State")));
+			}
+			finally { Repository.InProcess.SetValue("HasEditAuthority", null); }
+		}
+
+		// Issue 21 item 3: Form > Signatures lists the rows of the image's signature shot (Attachment.pull_signshot),
+		// read from the data snapshot of the image the portal session fetches.
+		[Fact]
+		public void SignaturesListTheSpotsOfTheStoredImage()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "sig@example.com"))
+				fx.Server.AgentData.AddUser("sig@example.com", "pw", 7, "processor");
+			var bb = new BankBoxPortal.bankbox();
+			bb.Login("sig@example.com", "pw");
+			var ms = new MemoryStream();
+			using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+			{
+				using (var w = new StreamWriter(zip.CreateEntry("[Content_Types].xml").Open()))
+					w.Write("<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='xml' ContentType='text/xml'/></Types>");
+				using (var w = new StreamWriter(zip.CreateEntry("Documents/1/DataSnapshot.xml").Open()))
+					w.Write("<datasnapshot><page number='1'><sign ord='_1'/><sign ord='_2'/></page></datasnapshot>");
+			}
+			var g = Guid.NewGuid();
+			bb.CTWebClient.PostAttachment(g, ms.ToArray(), "Form 7", "xps", 1, 42, Guid.Empty, null);
+			Repository.InProcess.SetValue("BankBoxPortal", bb);
+			var ui = System.Threading.Thread.CurrentThread;
+			var wasmain = TrackedJob.IsInMainThread;
+			TrackedJob.IsInMainThread = () => System.Threading.Thread.CurrentThread == ui; // as the WPF dispatcher answers it
+			try
+			{
+				var atta = new AttachmentManager.Attachment(7, "Form 7", new AttachmentManager.AttachmentManager(new Repository())) { UUID = g, Status = "NeedSig" };
+				Assert.True(FormsTests.WaitFor(() => CoreTests.Settle(atta.pull_signshot.Get)?.Elements("sign").Count() == 2));
+			}
+			finally { Repository.InProcess.SetValue("BankBoxPortal", null); TrackedJob.IsInMainThread = wasmain; }
 		}
 	}
 }
