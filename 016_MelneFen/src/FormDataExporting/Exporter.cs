@@ -247,10 +247,11 @@ namespace FormDataExporting
             Attachment attach = DataSource as Attachment;
             if (attach != null)
             {
-                // Waits until the attachment has a snapshot. Each Get registers waitq, and waitq
-                // signals the event when the snapshot changes.
+                // Fetches the stored image and waits until the attachment has its snapshot. Each Get
+                // registers waitq, and waitq signals the event when the snapshot changes.
                 var waiton = new SafeEventWait(new AutoResetEvent(false));
                 var waitq = new QuickMarkDirty(waiton.TrySet);
+                attach.GetXps();
                 for (; ; )
                 {
                     var snap = attach.pullf_snapshot.Get(waitq);
