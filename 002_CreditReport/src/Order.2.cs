@@ -993,7 +993,7 @@ namespace CreditReport
             continue;
           }
           var mf = order.MyContainer.MainFolder;
-          creditinfo.SetValueOf("CT9556", co);
+          creditinfo.SetValueOf("CT9556", co.provider);
           if (mf != null) creditinfo.SetValueOf("CT9339", mf);
         }
 

@@ -44,6 +44,28 @@ namespace MelneFen.Tests
 		}
 
 		/// <summary>
+		/// Storing a new folder (issue 21.1): CreateNew makes the login's account the folder's creator; who's who
+		/// reads the creator's name (container:creator) among the accounts stored with the folder, through the portal
+		/// session as App registers it. Unsettled, PostFolderDetails timed out before posting.
+		/// </summary>
+		[Fact]
+		public void ANewFoldersCreatorIsTheLoggedInAccount()
+		{
+			fx.Server.AgentData.AddUser("kim@example.com", "pw", 9);
+			var bb = new bankbox { SessionInfo = Repository.InProcess };
+			try
+			{
+				bb.Login("kim@example.com", "pw");
+				var f = DataSpaceTests.Factory();
+				Assert.True(f.New());
+				f.Container.SetAssoc("creatorid", bb.AccountIdSync);
+				// "Creator unknown" until the account's look-up answers
+				Assert.Equal("kim@example.com", new SyncEvalPull<object>(m => f.Container.GetAssoc(m, "creator")) { Disallow = new object[] { "Creator unknown" } }.Provide(TimeSpan.FromSeconds(10)));
+			}
+			finally { foreach (var k in new[] { "BankBoxPortal", "AgentDataClient", "LoginName", "AuthenticationToken", "ProposedRoles", "TranslateCompanyToName", "LookupFolder" }) Repository.InProcess.SetValue(k, null); }
+		}
+
+		/// <summary>
 		/// The main window chooses the target after App made the dictionaries' manager: once the
 		/// repository's "Target" appears the manager registers "&lt;target&gt;.TargetInfo" (read by the
 		/// hub's "notify" to restart a resource such as the dna) and loads the target's dictionaries.

@@ -259,7 +259,7 @@ namespace Norbelor
             if ((id <= int.MinValue || id >= int.MaxValue))
                 return new User(0, new Exception("User id is out of range."));
             int idx = Convert.ToInt32(id);
-            var finder = Repository.InProcess.Get<IUserManager>(MarkDirty.GetHandle(m), "IUserManager");
+            var finder = Repository.InProcess.Get<IUserManager>(MarkDirty.GetHandle(m), "BankBoxPortal");
             if (finder == null)
                 return m.Indet(new User(Convert.ToInt32(id), new Exception("Unable to resolve IUserManager")));
             User[] usrs = finder.GetUsers(m, idx);
