@@ -58,6 +58,7 @@ namespace MelneFen.Tests
 				bb.Login("kim@example.com", "pw");
 				var f = DataSpaceTests.Factory();
 				Assert.True(f.New());
+				UserManagement.Instance = new UserManagement(); // the accounts' client and look-ups of an earlier class's server
 				f.Container.SetAssoc("creatorid", bb.AccountIdSync);
 				// "Creator unknown" until the account's look-up answers
 				Assert.Equal("kim@example.com", new SyncEvalPull<object>(m => f.Container.GetAssoc(m, "creator")) { Disallow = new object[] { "Creator unknown" } }.Provide(TimeSpan.FromSeconds(10)));
