@@ -74,9 +74,7 @@ namespace MelneFen.Tests
 			var db = f.Container.MainFolder;
 			db.SetValueOf("AB1", "ann");
 			f.Session.SetGenerator<string>("LoginName", m => "ann");
-			var r = new Repository();
-			r.SetValue("Target", "loan");
-			var form = new FormClass.FormsDictionaryT(r).FindOrAdd("loan", XElement.Parse("<Form Number='7'><workflow><prepare role='Loan Officer'/><guest path='AB1' canprepare='True'/></workflow></Form>"));
+			var form = FormsTests.Dictionary("loan").FindOrAdd("loan", XElement.Parse("<Form Number='7'><workflow><prepare role='Loan Officer'/><guest path='AB1' canprepare='True'/></workflow></Form>"));
 			Repository.InProcess.SetGenerator<bool>("HasEditAuthority", m => true);
 			try
 			{

@@ -38,7 +38,7 @@ namespace MelneFen.Tests
 			public override object GetKey(Type keytype) { return Key; }
 		}
 
-		static FormsDictionaryT Dictionary(string target)
+		internal static FormsDictionaryT Dictionary(string target)
 		{
 			var r = new Repository();
 			r.SetValue("Target", target);
