@@ -46,10 +46,11 @@ namespace MelneFen.Tests
 		/// <summary>
 		/// Storing a new folder (issue 21.1): CreateNew makes the login's account the folder's creator; who's who
 		/// reads the creator's name (container:creator) among the accounts stored with the folder, through the portal
-		/// session as App registers it. Unsettled, PostFolderDetails timed out before posting.
+		/// session as App registers it. Unsettled, PostFolderDetails timed out before posting. Posted and kept checked
+		/// out, the folder gives the container its keys and creator (the poster's account), which stays the account.
 		/// </summary>
 		[Fact]
-		public void ANewFoldersCreatorIsTheLoggedInAccount()
+		public async System.Threading.Tasks.Task ANewFoldersCreatorIsTheLoggedInAccount()
 		{
 			fx.Server.AgentData.AddUser("kim@example.com", "pw", 9);
 			var bb = new bankbox { SessionInfo = Repository.InProcess };
@@ -61,6 +62,13 @@ namespace MelneFen.Tests
 				UserManagement.Instance = new UserManagement(); // the accounts' client and look-ups of an earlier class's server
 				f.Container.SetAssoc("creatorid", bb.AccountIdSync);
 				// "Creator unknown" until the account's look-up answers
+				Assert.Equal("kim@example.com", new SyncEvalPull<object>(m => f.Container.GetAssoc(m, "creator")) { Disallow = new object[] { "Creator unknown" } }.Provide(TimeSpan.FromSeconds(10)));
+				// Folder > Save keeping it checked out (issue 27): the view sets the container's key from the posted folder
+				var folder = bb.NewFolder(0, Guid.NewGuid());
+				folder.pullf_name.Set("Kim's");
+				folder.Data = new XElement("cvagent", new XAttribute("uuid", folder.UUIDAbs.ToString("N")), new XElement("fields"));
+				await folder.PostTaskAsync(false, true);
+				f.Container.SetKey(folder);
 				Assert.Equal("kim@example.com", new SyncEvalPull<object>(m => f.Container.GetAssoc(m, "creator")) { Disallow = new object[] { "Creator unknown" } }.Provide(TimeSpan.FromSeconds(10)));
 			}
 			finally { foreach (var k in new[] { "BankBoxPortal", "AgentDataClient", "LoginName", "AuthenticationToken", "ProposedRoles", "TranslateCompanyToName", "LookupFolder" }) Repository.InProcess.SetValue(k, null); }

@@ -1442,6 +1442,7 @@ namespace BankBoxPortal
 			f.Loaded = f.DataAtLeast(Folder.ElementLevel.AboveFields);
 			f.Accessed = DateTime.Now;
 			if (f.CompanySync == 0 && f.ProposedCompanyAbs > 0) f.Company = f.ProposedCompanyAbs;
+			if (f.CreatorSync == 0) f.Creator = AccountIdSync;
 			if (chkout > 0) {
 				f.CheckedOutBy = chkout;
 				if (!string.IsNullOrEmpty(sess)) f.CheckedOutBySession = sess;
