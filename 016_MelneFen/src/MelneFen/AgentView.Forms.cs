@@ -50,19 +50,24 @@ namespace MelneFen
 		}
 
 		/// <summary>
-		/// Brings the form up in the Pages tab as the current form. Those waiting on AchievedPage are told
-		/// when its page has shown (FormPage_PageReady), or at once when no page is to load.
+		/// Brings the form up in the Pages tab as the current form: a live form in the form page, a
+		/// finished form's image in the image pager (its Url the address XPSReader2 loaded the image
+		/// under, once the image is fetched). Those waiting on AchievedPage are told when its page has
+		/// shown (FormPage_PageReady), or at once when no page is to load.
 		/// </summary>
 		void OnGotoFormInContext(FormManager.FormInContext fic)
 		{
 			if (fic == null) return;
-			TrackedJob.InMainThread(() =>
+			TrackedJob.InMainThread(async () =>
 			{
 				PresentTab(DataTab);
 				CurrentForm = fic;
 				PageSource.FormBase = fic;
 				bool reloads = false;
-				if (fic.AsAttachment == null)
+				var image = fic.AsAttachment;
+				MyFormPage.Visibility = image == null ? Visibility.Visible : Visibility.Collapsed;
+				ImagePager.Visibility = image == null ? Visibility.Collapsed : Visibility.Visible;
+				if (image == null)
 				{
 					reloads = !string.IsNullOrEmpty(Target) && fic.NumberAsForm > 0 && (MyFormPage.Target != Target || MyFormPage.FormNumber != fic.NumberAsForm);
 					MyFormPage.FIC = fic;
@@ -70,6 +75,10 @@ namespace MelneFen
 					MyFormPage.FormNumber = fic.NumberAsForm;
 				}
 				if (!reloads) AchievedPage.Fire();
+				if (image == null) return;
+				image.GetXps();
+				if (await new SyncEvalPull<bool?>(m => image.Pull(m, "XpsReady") as bool?) { AllowDefault = false }.Get(TimeSpan.FromSeconds(20)) == true && CurrentFormSync == fic)
+					ImagePager.Url = (image.Xps as XpsDoc)?.Uri?.AbsoluteUri;
 			});
 		}
 
