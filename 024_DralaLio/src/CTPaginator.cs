@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -52,7 +53,9 @@ namespace DralaLio
 		public bool IsLegalSizePage { get { return PageSize.Height > 1056; } }
 		public override IDocumentPaginatorSource Source { get { return null; } }
 		public override string Description { get { return FormToPrint == null ? null : FormToPrint.Description; } }
-		public override XElement datasnapshot { get { return FormToPrint == null ? null : FormToPrint.Snapshot; } }
+		/// <summary>The printed form's data capture: a page element for each page paginated.</summary>
+		XElement snapshot = new XElement("datasnapshot");
+		public override XElement datasnapshot { get { return snapshot; } }
 
 		/// <summary>
 		/// Gives a page the size of its visual when it was made without one, so the writer lays
@@ -122,6 +125,12 @@ namespace DralaLio
 				pending = -1;
 				ready = FixFixedPage(new DocumentPage(gr, PageSize, new Rect(PageSize), new Rect(PageSize)));
 				readynumber = pageNumber;
+				// The page's data capture, in the shape its readers take (imageds, Exporter.GenerateGenericXml):
+				// each capturing spot's text under its ord, and the sign elements of its signer spots.
+				var capture = new XElement("page", new XAttribute("number", pageNumber + 1), fp.Descendants().OfType<ISignerSpot>().Distinct().Select(i => i.Signdata()).Where(x => x != null));
+				foreach (var c in fp.Descendants().OfType<ICaptureText>().Distinct().Where(c => c.DataCapture && !string.IsNullOrEmpty(c.Name)))
+					capture.SetAttributeValue(c.Name, c.CaptureText);
+				snapshot.Add(capture);
 				OnGetPageCompleted(new GetPageCompletedEventArgs(ready, pageNumber, null, false, userState));
 			};
 			if (StagingArea != null) StagingArea.Content = gr;
