@@ -37,7 +37,7 @@ namespace BriveRex
 	}
 
 	/// <summary>
-	/// Reads XPS documents by address (web or file) into memory packages, keeps at most
+	/// Reads XPS documents by address (web or file) or from given bytes into memory packages, keeps at most
 	/// MaxTotalXps of them and hands out XpsDoc wrappers.
 	/// </summary>
 	public static class XPSReader2
@@ -64,6 +64,9 @@ namespace BriveRex
 			if (!t.Wait(wait)) throw new TimeoutException("XPS document " + u + " did not load in " + wait);
 			return t.Result;
 		}
+
+		/// <summary>The document of these bytes (a stored image), kept under the address u.</summary>
+		public static XpsDoc GetDoc(Uri u, byte[] data) { return Load(u, data); }
 
 		public static void FlushDocument(Uri u)
 		{
@@ -105,14 +108,13 @@ namespace BriveRex
 			{ d.PageWidth = w; d.PageHeight = h; }
 		}
 
-		static XpsDoc Load(Uri u)
+		static XpsDoc Load(Uri u, byte[] data = null)
 		{
 			DocInstance d;
 			lock (docs)
 				if (docs.TryGetValue(u, out d)) { d.Refer(); return new XpsDoc(d.xps); }
-			byte[] data;
-			if (u.IsFile) data = File.ReadAllBytes(u.LocalPath);
-			else using (var wc = new WebClient()) data = wc.DownloadData(u);
+			if (data == null && u.IsFile) data = File.ReadAllBytes(u.LocalPath);
+			else if (data == null) using (var wc = new WebClient()) data = wc.DownloadData(u);
 			var pack = Package.Open(new MemoryStream(data), FileMode.Open, FileAccess.Read);
 			d = new DocInstance { package = pack, content = data };
 			lock (docs)

@@ -146,8 +146,7 @@ namespace DralaLio
 			var v = Version(m);
 			if (v == null || v is FutureVersion) return false;
 			if (!v.IsAttachment) return true;
-			if (!v.XpsReady) v.GetXps();
-			return v.XpsReady;
+			return v.Pull(m, "XpsReady") as bool? == true;
 		}
 		public bool XpsReady { get { return pull_xpsready.Get(null); } }
 		#endregion

@@ -98,22 +98,24 @@ namespace AttachmentManager
 		public bool? HasCertInk { get { return null; } }
 
 		#region the stored document
-		object xps;
-		public object Xps { get { return xps; } }
-		public bool XpsReady { get { return xps != null; } }
+		/// <summary>The stored image as a BriveRex.XpsDoc, loaded through XPSReader2.</summary>
+		PullField<object> pullf_xps = new PullField<object>();
+		public object Xps { get { return pullf_xps.Look; } }
+		public bool XpsReady { get { return Xps != null; } }
 		/// <summary>Fetches the stored bytes through the session's web client, in the background.</summary>
 		public void GetXps()
 		{
-			if (xps != null || manager == null || UUID == Guid.Empty) return;
+			if (XpsReady || manager == null || UUID == Guid.Empty) return;
 			TrackedJob.RunAsync(() =>
 			{
 				var wc = manager.pull_webclient.Get((IMarkDirty)null);
 				if (wc == null) return;
 				try
 				{
-					xps = wc.RetrieveAttachment(UUID);
-					using (var p = System.IO.Packaging.Package.Open(new System.IO.MemoryStream((byte[])xps), System.IO.FileMode.Open, System.IO.FileAccess.Read))
+					var b = wc.RetrieveAttachment(UUID);
+					using (var p = System.IO.Packaging.Package.Open(new System.IO.MemoryStream(b), System.IO.FileMode.Open, System.IO.FileAccess.Read))
 						using (var ss = p.GetPart(Values.SnapShotUri).GetStream()) pullf_snapshot.Set(XElement.Load(ss));
+					pullf_xps.Set(XPSReader2.GetDoc(new Uri("memorystream://" + UUID.ToString("N") + ".xps"), b));
 					pullf_error.Set(null);
 				}
 				catch (Exception ex) { pullf_error.Set(ex.Message); }
@@ -163,6 +165,7 @@ namespace AttachmentManager
 			switch (name)
 			{
 				case "HasSig": return HasSig;
+				case "XpsReady": if (pullf_xps.Get(m) == null) GetXps(); return XpsReady;
 				case "Snapshot": return pullf_snapshot.Get(m);
 				case "SignShot": return pull_signshot.Get(m);
 				case "ModifyDate": return pull_modifydate.Get(m);
