@@ -96,16 +96,8 @@ namespace MelneFen.Tests
 				fx.Server.AgentData.AddUser("sig@example.com", "pw", 7, "processor");
 			var bb = new BankBoxPortal.bankbox();
 			bb.Login("sig@example.com", "pw");
-			var ms = new MemoryStream();
-			using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
-			{
-				using (var w = new StreamWriter(zip.CreateEntry("[Content_Types].xml").Open()))
-					w.Write("<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='xml' ContentType='text/xml'/></Types>");
-				using (var w = new StreamWriter(zip.CreateEntry("Documents/1/DataSnapshot.xml").Open()))
-					w.Write("<datasnapshot><page number='1'><sign ord='_1'/><sign ord='_2'/></page></datasnapshot>");
-			}
 			var g = Guid.NewGuid();
-			bb.CTWebClient.PostAttachment(g, ms.ToArray(), "Form 7", "xps", 1, 42, Guid.Empty, null);
+			bb.CTWebClient.PostAttachment(g, SignedImage(), "Form 7", "xps", 1, 42, Guid.Empty, null);
 			Repository.InProcess.SetValue("BankBoxPortal", bb);
 			var ui = System.Threading.Thread.CurrentThread;
 			var wasmain = TrackedJob.IsInMainThread;
@@ -116,6 +108,58 @@ namespace MelneFen.Tests
 				Assert.True(FormsTests.WaitFor(() => CoreTests.Settle(atta.pull_signshot.Get)?.Elements("sign").Count() == 2));
 			}
 			finally { Repository.InProcess.SetValue("BankBoxPortal", null); TrackedJob.IsInMainThread = wasmain; }
+		}
+
+		/// <summary>A stored image's package: its data snapshot with two signature spots.</summary>
+		static byte[] SignedImage()
+		{
+			var ms = new MemoryStream();
+			using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+			{
+				using (var w = new StreamWriter(zip.CreateEntry("[Content_Types].xml").Open()))
+					w.Write("<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='xml' ContentType='text/xml'/></Types>");
+				using (var w = new StreamWriter(zip.CreateEntry("Documents/1/DataSnapshot.xml").Open()))
+					w.Write("<datasnapshot><page number='1'><sign ord='_1'/><sign ord='_2'/></page></datasnapshot>");
+			}
+			return ms.ToArray();
+		}
+
+		// Issue 25 item 2: a stored image is read through the image cache's hooks (PackageReader): the image an
+		// archive job just stored there (PreStoreWebBankBoxData) is read without a fetch, and one fetched is stored
+		// there. The hooks hold a dictionary here, in place of AgentView's %TEMP%\images (a WPF view).
+		[Fact]
+		public void StoredImagesAreReadThroughTheImageCache()
+		{
+			Values.EditPoint.ServicePath = fx.Server.ServicePath;
+			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "sig@example.com"))
+				fx.Server.AgentData.AddUser("sig@example.com", "pw", 7, "processor");
+			var bb = new BankBoxPortal.bankbox();
+			bb.Login("sig@example.com", "pw");
+			var made = Guid.NewGuid(); var posted = Guid.NewGuid();
+			bb.CTWebClient.PostAttachment(posted, SignedImage(), "Form 7", "xps", 1, 42, Guid.Empty, null);
+			Repository.InProcess.SetValue("BankBoxPortal", bb);
+			var cache = new System.Collections.Concurrent.ConcurrentDictionary<Guid, byte[]>();
+			var ui = System.Threading.Thread.CurrentThread;
+			var wasmain = TrackedJob.IsInMainThread;
+			TrackedJob.IsInMainThread = () => System.Threading.Thread.CurrentThread == ui;
+			var waspeek = BriveRex.PackageReader.PeekWebBankBoxData; var wasstore = BriveRex.PackageReader.PreStoreWebBankBoxData;
+			BriveRex.PackageReader.PeekWebBankBoxData = (g, t) => cache.TryGetValue(g, out var b) ? b : null;
+			BriveRex.PackageReader.PreStoreWebBankBoxData = (g, t, b) => cache[g] = b;
+			try
+			{
+				BriveRex.PackageReader.PreStoreWebBankBoxData(made, 42, SignedImage()); // as ArchiveJob stores the image it made
+				var am = new AttachmentManager.AttachmentManager(new Repository());
+				var fresh = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = made, TimeStamp = 42 };
+				var fetched = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = posted, TimeStamp = 42 };
+				fresh.GetXps(); fetched.GetXps();
+				Assert.True(FormsTests.WaitFor(() => fresh.Snapshot != null && fetched.Snapshot != null));
+				Assert.True(cache.ContainsKey(posted));
+			}
+			finally
+			{
+				BriveRex.PackageReader.PeekWebBankBoxData = waspeek; BriveRex.PackageReader.PreStoreWebBankBoxData = wasstore;
+				Repository.InProcess.SetValue("BankBoxPortal", null); TrackedJob.IsInMainThread = wasmain;
+			}
 		}
 	}
 }

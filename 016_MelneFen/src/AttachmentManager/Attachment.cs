@@ -102,17 +102,21 @@ namespace AttachmentManager
 		PullField<object> pullf_xps = new PullField<object>();
 		public object Xps { get { return pullf_xps.Look; } }
 		public bool XpsReady { get { return Xps != null; } }
-		/// <summary>Fetches the stored bytes through the session's web client, in the background.</summary>
+		/// <summary>
+		/// Reads the stored bytes from the image cache (PackageReader), or fetches them through the session's web client
+		/// and stores them in the cache, in the background.
+		/// </summary>
 		public void GetXps()
 		{
 			if (XpsReady || manager == null || UUID == Guid.Empty) return;
 			TrackedJob.RunAsync(() =>
 			{
-				var wc = manager.pull_webclient.Get((IMarkDirty)null);
-				if (wc == null) return;
+				var b = PackageReader.PeekWebBankBoxData(UUID, TimeStamp);
+				var wc = b != null ? null : manager.pull_webclient.Get((IMarkDirty)null);
+				if (b == null && wc == null) return;
 				try
 				{
-					var b = wc.RetrieveAttachment(UUID);
+					if (b == null) PackageReader.PreStoreWebBankBoxData(UUID, TimeStamp, b = wc.RetrieveAttachment(UUID));
 					using (var p = System.IO.Packaging.Package.Open(new System.IO.MemoryStream(b), System.IO.FileMode.Open, System.IO.FileAccess.Read))
 						using (var ss = p.GetPart(Values.SnapShotUri).GetStream()) pullf_snapshot.Set(XElement.Load(ss));
 					pullf_xps.Set(XPSReader2.GetDoc(new Uri("memorystream://" + UUID.ToString("N") + ".xps"), b));
