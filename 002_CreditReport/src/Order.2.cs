@@ -964,9 +964,9 @@ namespace CreditReport
           continue;
         }
 
-        // This finds the CREDIT_FILE from the same repository as this score. It is used only to
+        // This finds the borrower's CREDIT_FILE from the same repository as this score. It is used only to
         // look for a FACTA alert message when the score itself has no inquiries indicator.
-        var corepair = reply.Descendants("CREDIT_FILE").FirstOrDefault(cf => cf.Attributes("CreditRepositorySourceType").Any(t => t.Value == crtype));
+        var corepair = reply.Descendants("CREDIT_FILE").FirstOrDefault(cf => cf.AttributeVal("BorrowerID") == bid && cf.Attributes("CreditRepositorySourceType").Any(t => t.Value == crtype));
         // Only a BORROWER element with a non-empty _SSN counts here, because the SSN is the only
         // link back to a borrower record on the order.
         var bor = reply.Descendants("BORROWER").Where(b => b.AttributeVal("BorrowerID") == bid && !String.IsNullOrEmpty(b.AttributeVal("_SSN"))).FirstOrDefault();
