@@ -141,8 +141,8 @@ namespace FormSetup
                         }
                     }
                 }
-                // Every ProfileHash that still holds this form with an unknown server state is
-                // settled as absent at the server.
+                // Every ProfileHash that holds this form with an unknown server state, or does not
+                // hold it yet, is settled as absent at the server.
                 usagecache.EndPending(fn);
             }
             tofire.Fire();
@@ -268,12 +268,16 @@ namespace FormSetup
             lock (cache)
             {
                 object found = null;
+                ProfileHash ph = null;
                 if (usagecache.TryGetValue(key, out found))
                 {
-                    ProfileHash ph = found as ProfileHash;
+                    ph = found as ProfileHash;
                     if (ph == null)
                         whynot = "GetProfileHash: dictionary entry for profile/state not a ProfileHash.";
-                    return ph;
+                    // An entry cached by another form's lookup that does not hold this form goes on
+                    // as a miss for this form.
+                    if (ph == null || ph.ContainsKey(fn))
+                        return ph;
                 }
                 bool statedone = false;
                 bool formdone = false;
@@ -300,12 +304,13 @@ namespace FormSetup
                     formdone = true;
                 }
                 // When a finished state or form lookup did not mention this profile, the form is
-                // recorded as absent at the server. This stops the same lookup from being
-                // repeated.
+                // recorded as absent at the server, in the profile's entry if it has one. This
+                // stops the same lookup from being repeated.
                 if (formdone || statedone)
                 {
                     whynot = "GetProfileHash: form or state lookup completed without my profile in it.";
-                    ProfileHash missing = new ProfileHash(fn);
+                    ProfileHash missing = ph ?? new ProfileHash(fn);
+                    missing.EndPending(fn);
                     usagecache[key] = missing;
                     return missing;
                 }
@@ -738,9 +743,8 @@ namespace FormSetup
             {
                 lock (this)
                 {
-                    ProfileMember ppol;
-                    if (TryGetValue(n, out ppol) && ppol != null)
-                        ppol.ServerCertain();
+                    ProfileMember ppol = _FindOrCreate(n);
+                    ppol.ServerCertain();
                 }
             }
 
