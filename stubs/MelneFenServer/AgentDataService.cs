@@ -228,7 +228,7 @@ namespace MelneFenServer
 			var q = JObject.Parse(folderquery);
 			bool admin = (bool?)q["admin"] ?? false, seed = (bool?)q["seed"] ?? false;
 			string target = (string)q["target"] ?? (string)q["who"];
-			DateTime after = (DateTime?)q["createdAfter"] ?? (DateTime?)q["date"] ?? DateTime.MinValue;
+			DateTime after = ((DateTime?)q["createdAfter"] ?? (DateTime?)q["date"] ?? DateTime.MinValue).ToUniversalTime();
 			lock (sync)
 				return string.Join(" ", Folders.Where(f => f.status != "purged" && f.status != "deleted" && Visible(f, admin) && f.seed == seed && InTarget(f, target) && f.createdon >= after).Select(f => f.id));
 		}

@@ -417,6 +417,26 @@ namespace MelneFen.Tests
 			Assert.Equal(mason.ToString(), bb.CTWebClient.Query(query));
 		}
 
+		// issue 26.3: the report's date is the program's local time without a zone (ReportManager.mindate parses its parameter);
+		// createdon is kept in UTC: a folder made before the cut is not listed where local time is not UTC
+		[Fact]
+		public void AReportsDateIsTheSameInstantInAnyTimeZone()
+		{
+			bankbox bb = LoggedIn("ned@example.com");
+			bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Early", false, false);
+			fx.Server.AgentData.Folders.Last().createdon = DateTime.UtcNow.AddMinutes(-1);
+			string tz = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "America/Chicago");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				DateTime cut = DateTime.Parse(DateTime.Now.ToString("s"));
+				int late = bb.CTWebClient.PostNew(Cv(Guid.NewGuid()), "Late", false, false);
+				Assert.Equal(late.ToString(), bb.CTWebClient.Query(Newtonsoft.Json.JsonConvert.SerializeObject(new { date = cut, meta = true, who = "loan" })));
+			}
+			finally { Environment.SetEnvironmentVariable("TZ", tz); TimeZoneInfo.ClearCachedData(); }
+		}
+
 		// issue 17.2: AgentView.OnUndoCheckout sends no session id (Folder.Unload of a folder not loaded: UndoCheckoutTaskAsync);
 		// the account's own check-out is undone
 		[Fact]
