@@ -112,11 +112,12 @@ namespace BriveRex
     }
 
     /// <summary>
-    /// Only the left button activates. Ctrl and Shift add their flags.
+    /// Only the left button activates, and only the innermost form or output under the mouse (the click
+    /// tunnels through the outer ones first). Ctrl and Shift add their flags.
     /// </summary>
     internal static async void On_MouseDown(object sender, MouseButtonEventArgs e)
     {
-      if (e.ChangedButton != System.Windows.Input.MouseButton.Left)
+      if (e.ChangedButton != System.Windows.Input.MouseButton.Left || (e.OriginalSource as DependencyObject).VisualAncestorsOrSelf().FirstOrDefault(o => o is MiniForm || o is Output) != sender)
         return;
       var v = IDocSpotExtender.ActivationFlags.MousePressed;
       if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
