@@ -91,22 +91,28 @@ namespace MelneFen.Tests
 		[Fact]
 		public void SignaturesListTheSpotsOfTheStoredImage()
 		{
+			var g = Guid.NewGuid();
+			WithStoredImage(g, () =>
+			{
+				var atta = new AttachmentManager.Attachment(7, "Form 7", new AttachmentManager.AttachmentManager(new Repository())) { UUID = g, Status = "NeedSig" };
+				Assert.True(FormsTests.WaitFor(() => CoreTests.Settle(atta.pull_signshot.Get)?.Elements("sign").Count() == 2));
+			});
+		}
+
+		/// <summary>Runs the body with the image posted under g by a signed-in portal session, registered as App does.</summary>
+		void WithStoredImage(Guid g, Action body)
+		{
 			Values.EditPoint.ServicePath = fx.Server.ServicePath;
 			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "sig@example.com"))
 				fx.Server.AgentData.AddUser("sig@example.com", "pw", 7, "processor");
 			var bb = new BankBoxPortal.bankbox();
 			bb.Login("sig@example.com", "pw");
-			var g = Guid.NewGuid();
 			bb.CTWebClient.PostAttachment(g, SignedImage(), "Form 7", "xps", 1, 42, Guid.Empty, null);
 			Repository.InProcess.SetValue("BankBoxPortal", bb);
 			var ui = System.Threading.Thread.CurrentThread;
 			var wasmain = TrackedJob.IsInMainThread;
 			TrackedJob.IsInMainThread = () => System.Threading.Thread.CurrentThread == ui; // as the WPF dispatcher answers it
-			try
-			{
-				var atta = new AttachmentManager.Attachment(7, "Form 7", new AttachmentManager.AttachmentManager(new Repository())) { UUID = g, Status = "NeedSig" };
-				Assert.True(FormsTests.WaitFor(() => CoreTests.Settle(atta.pull_signshot.Get)?.Elements("sign").Count() == 2));
-			}
+			try { body(); }
 			finally { Repository.InProcess.SetValue("BankBoxPortal", null); TrackedJob.IsInMainThread = wasmain; }
 		}
 
@@ -130,36 +136,25 @@ namespace MelneFen.Tests
 		[Fact]
 		public void StoredImagesAreReadThroughTheImageCache()
 		{
-			Values.EditPoint.ServicePath = fx.Server.ServicePath;
-			if (!fx.Server.AgentData.Accounts.Any(a => a.login == "sig@example.com"))
-				fx.Server.AgentData.AddUser("sig@example.com", "pw", 7, "processor");
-			var bb = new BankBoxPortal.bankbox();
-			bb.Login("sig@example.com", "pw");
 			var made = Guid.NewGuid(); var posted = Guid.NewGuid();
-			bb.CTWebClient.PostAttachment(posted, SignedImage(), "Form 7", "xps", 1, 42, Guid.Empty, null);
-			Repository.InProcess.SetValue("BankBoxPortal", bb);
 			var cache = new System.Collections.Concurrent.ConcurrentDictionary<Guid, byte[]>();
-			var ui = System.Threading.Thread.CurrentThread;
-			var wasmain = TrackedJob.IsInMainThread;
-			TrackedJob.IsInMainThread = () => System.Threading.Thread.CurrentThread == ui;
 			var waspeek = BriveRex.PackageReader.PeekWebBankBoxData; var wasstore = BriveRex.PackageReader.PreStoreWebBankBoxData;
 			BriveRex.PackageReader.PeekWebBankBoxData = (g, t) => cache.TryGetValue(g, out var b) ? b : null;
 			BriveRex.PackageReader.PreStoreWebBankBoxData = (g, t, b) => cache[g] = b;
 			try
 			{
-				BriveRex.PackageReader.PreStoreWebBankBoxData(made, 42, SignedImage()); // as ArchiveJob stores the image it made
-				var am = new AttachmentManager.AttachmentManager(new Repository());
-				var fresh = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = made, TimeStamp = 42 };
-				var fetched = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = posted, TimeStamp = 42 };
-				fresh.GetXps(); fetched.GetXps();
-				Assert.True(FormsTests.WaitFor(() => fresh.Snapshot != null && fetched.Snapshot != null));
-				Assert.True(cache.ContainsKey(posted));
+				WithStoredImage(posted, () =>
+				{
+					BriveRex.PackageReader.PreStoreWebBankBoxData(made, 42, SignedImage()); // as ArchiveJob stores the image it made
+					var am = new AttachmentManager.AttachmentManager(new Repository());
+					var fresh = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = made, TimeStamp = 42 };
+					var fetched = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = posted, TimeStamp = 42 };
+					fresh.GetXps(); fetched.GetXps();
+					Assert.True(FormsTests.WaitFor(() => fresh.Snapshot != null && fetched.Snapshot != null));
+					Assert.True(cache.ContainsKey(posted));
+				});
 			}
-			finally
-			{
-				BriveRex.PackageReader.PeekWebBankBoxData = waspeek; BriveRex.PackageReader.PreStoreWebBankBoxData = wasstore;
-				Repository.InProcess.SetValue("BankBoxPortal", null); TrackedJob.IsInMainThread = wasmain;
-			}
+			finally { BriveRex.PackageReader.PeekWebBankBoxData = waspeek; BriveRex.PackageReader.PreStoreWebBankBoxData = wasstore; }
 		}
 	}
 }
