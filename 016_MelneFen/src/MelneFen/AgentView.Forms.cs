@@ -53,7 +53,7 @@ namespace MelneFen
 		/// Brings the form up in the Pages tab as the current form: a live form in the form page, a
 		/// finished form's image in the image pager (its Url the address XPSReader2 loaded the image
 		/// under, once the image is fetched). Those waiting on AchievedPage are told when its page has
-		/// shown (FormPage_PageReady), or at once when no page is to load.
+		/// shown (FormPage_PageReady), or at once when no page is to load. Asking for XpsReady fetches the image.
 		/// </summary>
 		void OnGotoFormInContext(FormManager.FormInContext fic)
 		{
@@ -76,7 +76,6 @@ namespace MelneFen
 				}
 				if (!reloads) AchievedPage.Fire();
 				if (image == null) return;
-				image.GetXps();
 				if (await new SyncEvalPull<bool?>(m => image.Pull(m, "XpsReady") as bool?) { AllowDefault = false }.Get(TimeSpan.FromSeconds(20)) == true && CurrentFormSync == fic)
 					ImagePager.Url = (image.Xps as XpsDoc)?.Uri?.AbsoluteUri;
 			});
