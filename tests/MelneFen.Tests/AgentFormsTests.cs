@@ -132,15 +132,21 @@ namespace MelneFen.Tests
 
 		// Issue 25 item 2: a stored image is read through the image cache's hooks (PackageReader): the image an
 		// archive job just stored there (PreStoreWebBankBoxData) is read without a fetch, and one fetched is stored
-		// there. The hooks hold a dictionary here, in place of AgentView's %TEMP%\images (a WPF view).
+		// there, once. The hooks hold a dictionary here, in place of AgentView's %TEMP%\images (a WPF view).
 		[Fact]
 		public void StoredImagesAreReadThroughTheImageCache()
 		{
 			var made = Guid.NewGuid(); var posted = Guid.NewGuid();
 			var cache = new System.Collections.Concurrent.ConcurrentDictionary<Guid, byte[]>();
 			var waspeek = BriveRex.PackageReader.PeekWebBankBoxData; var wasstore = BriveRex.PackageReader.PreStoreWebBankBoxData;
-			BriveRex.PackageReader.PeekWebBankBoxData = (g, t) => cache.TryGetValue(g, out var b) ? b : null;
-			BriveRex.PackageReader.PreStoreWebBankBoxData = (g, t, b) => cache[g] = b;
+			var fetches = 0; var peeked = new System.Threading.ManualResetEventSlim();
+			BriveRex.PackageReader.PeekWebBankBoxData = (g, t) =>
+			{
+				var hit = cache.TryGetValue(g, out var b) ? b : null;
+				if (g == posted && !peeked.IsSet) { peeked.Set(); System.Threading.Thread.Sleep(300); } // the fetch is under way
+				return hit;
+			};
+			BriveRex.PackageReader.PreStoreWebBankBoxData = (g, t, b) => { if (g == posted) fetches++; cache[g] = b; };
 			try
 			{
 				WithStoredImage(posted, () =>
@@ -150,8 +156,11 @@ namespace MelneFen.Tests
 					var fresh = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = made, TimeStamp = 42 };
 					var fetched = new AttachmentManager.Attachment(7, "Form 7", am) { UUID = posted, TimeStamp = 42 };
 					fresh.GetXps(); fetched.GetXps();
+					Assert.True(peeked.Wait(5000));
+					fetched.GetXps(); // asked again while it is fetched, as the package print loop does
 					Assert.True(FormsTests.WaitFor(() => fresh.Snapshot != null && fetched.Snapshot != null));
-					Assert.True(cache.ContainsKey(posted));
+					System.Threading.Thread.Sleep(500);
+					Assert.Equal(1, fetches);
 				});
 			}
 			finally { BriveRex.PackageReader.PeekWebBankBoxData = waspeek; BriveRex.PackageReader.PreStoreWebBankBoxData = wasstore; }

@@ -102,20 +102,22 @@ namespace AttachmentManager
 		PullField<object> pullf_xps = new PullField<object>();
 		public object Xps { get { return pullf_xps.Look; } }
 		public bool XpsReady { get { return Xps != null; } }
+		volatile bool getting;
 		/// <summary>
 		/// Reads the stored bytes from the image cache (PackageReader), or fetches them through the session's web client
-		/// and stores them in the cache, in the background.
+		/// and stores them in the cache, in the background; a call while the image is being read starts no other read.
 		/// </summary>
 		public void GetXps()
 		{
-			if (XpsReady || manager == null || UUID == Guid.Empty) return;
+			if (XpsReady || getting || manager == null || UUID == Guid.Empty) return;
+			getting = true;
 			TrackedJob.RunAsync(() =>
 			{
-				var b = PackageReader.PeekWebBankBoxData(UUID, TimeStamp);
-				var wc = b != null ? null : manager.pull_webclient.Get((IMarkDirty)null);
-				if (b == null && wc == null) return;
 				try
 				{
+					var b = PackageReader.PeekWebBankBoxData(UUID, TimeStamp);
+					var wc = b != null ? null : manager.pull_webclient.Get((IMarkDirty)null);
+					if (b == null && wc == null) return;
 					if (b == null) PackageReader.PreStoreWebBankBoxData(UUID, TimeStamp, b = wc.RetrieveAttachment(UUID));
 					using (var p = System.IO.Packaging.Package.Open(new System.IO.MemoryStream(b), System.IO.FileMode.Open, System.IO.FileAccess.Read))
 						using (var ss = p.GetPart(Values.SnapShotUri).GetStream()) pullf_snapshot.Set(XElement.Load(ss));
@@ -123,6 +125,7 @@ namespace AttachmentManager
 					pullf_error.Set(null);
 				}
 				catch (Exception ex) { pullf_error.Set(ex.Message); }
+				finally { getting = false; }
 				_Raise("Xps"); _Raise("XpsReady");
 			});
 		}
