@@ -99,6 +99,16 @@ namespace MelneFen.Tests
 			});
 		}
 
+		// Issue 31 item 1: the package print lays signature ink over a stored image's pages only when the image has
+		// signature spots, and waits while HasCertInk is null: an image without signatures prints at once.
+		[Fact]
+		public void AStoredImagesSignatureInkIsKnownAtOnce()
+		{
+			var am = new AttachmentManager.AttachmentManager(new Repository());
+			Assert.Equal(false, new AttachmentManager.Attachment(7, "Form 7", am).HasCertInk);
+			Assert.Equal(true, new AttachmentManager.Attachment(7, "Form 7", am) { Status = "NeedSig" }.HasCertInk);
+		}
+
 		/// <summary>Runs the body with the image posted under g by a signed-in portal session, registered as App does.</summary>
 		void WithStoredImage(Guid g, Action body)
 		{

@@ -81,7 +81,7 @@ namespace AttachmentManager
 		internal PullProperty<DateTime?> pull_modifydate = new PullProperty<DateTime?>();
 		public DateTime? ModifyDate { get { return pull_modifydate.Get(); } }
 
-		/// <summary>The data snapshot of the stored document, set once the document is read.</summary>
+		/// <summary>The data snapshot of the stored document, set once the document is read, where its package holds one.</summary>
 		public PullField<XElement> pullf_snapshot = new PullField<XElement>();
 		public XElement Snapshot { get { return pullf_snapshot.Get(null); } }
 
@@ -95,7 +95,8 @@ namespace AttachmentManager
 		}
 
 		public bool? HasSig { get { return Status == null ? (bool?)null : (Status == "NeedSig" || Status == "Signed"); } }
-		public bool? HasCertInk { get { return null; } }
+		/// <summary>Whether the image's signature spots are to be laid over its pages (known at once, as HasSig).</summary>
+		public bool? HasCertInk { get { return HasSig == true; } }
 
 		#region the stored document
 		/// <summary>The stored image as a BriveRex.XpsDoc, loaded through XPSReader2.</summary>
@@ -120,7 +121,8 @@ namespace AttachmentManager
 					if (b == null && wc == null) return;
 					if (b == null) PackageReader.PreStoreWebBankBoxData(UUID, TimeStamp, b = wc.RetrieveAttachment(UUID));
 					using (var p = System.IO.Packaging.Package.Open(new System.IO.MemoryStream(b), System.IO.FileMode.Open, System.IO.FileAccess.Read))
-						using (var ss = p.GetPart(Values.SnapShotUri).GetStream()) pullf_snapshot.Set(XElement.Load(ss));
+						if (p.PartExists(Values.SnapShotUri)) // an older image or a posted file holds none
+							using (var ss = p.GetPart(Values.SnapShotUri).GetStream()) pullf_snapshot.Set(XElement.Load(ss));
 					pullf_xps.Set(XPSReader2.GetDoc(new Uri("memorystream://" + UUID.ToString("N") + ".xps"), b));
 					pullf_error.Set(null);
 				}
