@@ -76,7 +76,7 @@ namespace MelneFen
 				}
 				if (!reloads) AchievedPage.Fire();
 				if (image == null) return;
-				if (await new SyncEvalPull<bool?>(m => image.Pull(m, "XpsReady") as bool?) { AllowDefault = false }.Get(TimeSpan.FromSeconds(20)) == true && CurrentFormSync == fic)
+				if (await new SyncEvalPull<bool>(m => image.Pull(m, "XpsReady") as bool? == true) { AllowDefault = false }.Get(TimeSpan.FromSeconds(20)) && CurrentFormSync == fic)
 					ImagePager.Url = (image.Xps as XpsDoc)?.Uri?.AbsoluteUri;
 			});
 		}
