@@ -59,5 +59,21 @@ namespace MelneFen.Tests
 			Assert.Equal("Ann Lee", folder.GetValueOf("AB2"));
 			Assert.Equal(string.Empty, Convert.ToString(folder.GetValueOf("AB1"))); // not transferred
 		}
+
+		// Issue 31 item 4: a reader (a folder's store, through IssuesManager's ghosts) that comes while another thread
+		// makes the target's smart data is told it is not yet known, and is woken once the smart data is there.
+		[Fact]
+		public void SmartDataBeingMadeIsWaitedFor()
+		{
+			var target = new Repository();
+			target.SetValue(smartdata.atom, new Repository.Intend<smartdata>()); // as GetOrCreate leaves it while its creator runs
+			var woken = new ManualResetEventSlim();
+			var h = new SyncEvalHandle(woken.Set);
+			Assert.Null(smartdata.FindSmart(h, target));
+			Assert.True(h.Indeterminate);
+			var sd = new smartdata { TargetRepository = target, Doc = new XDocument(new XElement("smartdata")) };
+			Assert.True(woken.Wait(5000));
+			Assert.Same(sd, smartdata.FindSmart(new SyncEvalHandle(() => { }), target));
+		}
 	}
 }

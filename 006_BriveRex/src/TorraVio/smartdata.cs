@@ -243,6 +243,9 @@ public class smartdata : LoadableXML
         {
          return new smartdata() { TargetRepository = targrepos }.Start();
         });
+  // null while another thread's creator is still running: not yet known, as while it loads
+  if (rv == null)
+   return h.Indet(rv);
   if (!rv.Loaded)
   {
    rv.OnLoaded.Add(h);
