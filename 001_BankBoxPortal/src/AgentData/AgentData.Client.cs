@@ -119,7 +119,7 @@ namespace AgentData {
     }
     public ReplyHandler BeginPostAttachment(AsyncScope<bool> handler, Guid key, byte[] data, string title, string extension, long timestamp, int folderid, Guid alternateuuid, XElement distrib) {
 
-      return CallMethodAsync(handler, "PostAttachment", key, data, title, extension, timestamp, folderid, alternateuuid, distrib);
+      return CallMethodAsync(handler, "PostAttachment", key, data, title, extension, timestamp, folderid, alternateuuid, (distrib ?? new XElement("none")));
     }
     public XElement GetExternalAttachments(string folderid) { return CallMethod("GetExternalAttachments", folderid) as XElement; }
     public ReplyHandler BeginGetExternalAttachments(AsyncScope<XElement> handler, string folderid) { return CallMethodAsync(handler, "GetExternalAttachments", folderid); }
