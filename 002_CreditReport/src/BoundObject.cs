@@ -53,6 +53,7 @@ namespace CreditReport
 			var b = obj as BoundObject;
 			if (b==null) return false; // can't handle compares to strangers
 			if (object.ReferenceEquals(provider, b.provider)) return true;
+			if (provider==null || b.provider==null) return false;
 			// can just be pointing to the same keyed thing.
 			return object.Equals(provider.Context, b.provider.Context);
 		}
