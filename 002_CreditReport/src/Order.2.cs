@@ -69,6 +69,7 @@ namespace CreditReport
     internal OrderCore MyCore = null;
     CTDataProviderBase order = null;
     string[] bureaus = null;
+    bool bureausPending = false;
 
     public Order()
     {
@@ -373,6 +374,7 @@ namespace CreditReport
       // context is logged and treated as no context.
       if (b != null && (!(b.MyType != null && b.MyType.Identifier == 41) || b.MyType.Extension != "CT")) { LogError("Credit report order placed in context of wrong type: " + b.MyType); b = null; }
       order = b;
+      bureaus = null;
       // The handler is removed from the old core before the core is replaced, so that core does
       // not keep notifying this element.
       if (MyCore != null) MyCore.PropertyChanged -= passthru;
@@ -469,19 +471,20 @@ namespace CreditReport
     }
 
     /// <summary>
-    /// The three bureau slots are read once and cached. A slot whose value is still indeterminate
-    /// stays null until the cache is rebuilt.
+    /// The three bureau slots are read once per context and cached. A slot whose value is still
+    /// indeterminate stays null, and the next read asks again.
     /// </summary>
     void InitBureaus()
     {
-      if (bureaus != null) return;
+      if (bureaus != null && !bureausPending) return;
       bureaus = new string[3];
+      bureausPending = false;
       if (order == null) return;
       for (var bx = 0; bx < 3; bx++)
       {
         var s = new Handle(Ding);
         var obj = order.GetValueOf(s, "RT" + (7102 + bx));
-        if (s.Indeterminate) continue;
+        if (s.Indeterminate) { bureausPending = true; continue; }
         if (obj != null && obj is Exception) obj = null;
         bureaus[bx] = obj == null ? null : obj.ToString();
       }
