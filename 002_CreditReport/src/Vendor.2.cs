@@ -595,9 +595,7 @@ namespace CreditReport
 
         internal static byte[] SimplePostData(ProfileBound vi, string uploaddata)
         {
-            // ASCII encoding turns every non-ASCII character into '?', so the payload must be
-            // plain ASCII text.
-            return Encoding.ASCII.GetBytes(uploaddata); // not utf-8?!
+            return Encoding.UTF8.GetBytes(uploaddata);
         }
         internal Func<ProfileBound, string, byte[]> postdata = SimplePostData;
         public override byte[] PostData(string uploaddata)

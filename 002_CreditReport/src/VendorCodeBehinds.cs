@@ -49,7 +49,7 @@ namespace CreditReport
             d["UseExperian"] = pf.UseExperian;
             d["UseTransUnion"] = pf.UseTransUnion;
 
-            // Scripts can fall back to the default ASCII encoding through this delegate.
+            // Scripts can fall back to the default UTF-8 encoding through this delegate.
             Func<string, byte[]> postthunk = (upd) => ProfileBound.SimplePostData(pf, upd);
             d["SimplePostData"] = postthunk;
         }

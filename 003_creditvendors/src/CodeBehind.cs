@@ -69,7 +69,7 @@ namespace creditvendors
                 }
             }
             catch { }
-            d.Return(Encoding.ASCII.GetBytes(data));
+            d.Return(Encoding.UTF8.GetBytes(data));
         }
 
         public void Equifax_PostData(Dictionary<string, object> o)
@@ -81,11 +81,11 @@ namespace creditvendors
             doc = null;
             
             StringBuilder pco = new StringBuilder("?&acct_no=");
-            // Account and password are appended without URL encoding, unlike the values passed
-            // through additionalNameValue.
-            pco.Append(d.LoginAccountIdentifier);
+            // Account and password are URL encoded, like the values passed through
+            // additionalNameValue.
+            pco.Append(d.LoginAccountIdentifier.UrlEncode());
             pco.Append("&passwd=");
-            pco.Append(d.LoginAccountPassword);
+            pco.Append(d.LoginAccountPassword.UrlEncode());
             pco.Append("&req_type=99&resp_req=1&spr=&lop=SampleOriginator");
             pco.Append(Report.additionalNameValue("lopver", "5.0.0.2"));
             pco.Append("&ssn=query");
