@@ -22,7 +22,7 @@ namespace creditvendors
             byte b2;
             foreach (char c in inpu)
             {
-                if (char.IsLetterOrDigit(c))
+                if (c < 128 && char.IsLetterOrDigit(c))
                     res.Append(c);
                 else if (safepunc.Contains(c))
                     res.Append(c);
@@ -30,12 +30,14 @@ namespace creditvendors
                     res.Append('+');
                 else
                 {
-                    // Convert.ToByte throws OverflowException for any char above 255, so
-                    // non-Latin-1 input fails here instead of being encoded.
-                    b2 = Convert.ToByte(c);
-                    res.Append('%');
-                    // Yields exactly two uppercase hex digits, e.g. '&' becomes "%26".
-                    res.Append(b2.ToString("X2"));
+                    // Other characters are encoded as their UTF-8 bytes.
+                    foreach (byte b in Encoding.UTF8.GetBytes(c.ToString()))
+                    {
+                        b2 = b;
+                        res.Append('%');
+                        // Yields exactly two uppercase hex digits, e.g. '&' becomes "%26".
+                        res.Append(b2.ToString("X2"));
+                    }
                 }
             }
             return res.ToString();

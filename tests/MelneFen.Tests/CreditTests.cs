@@ -120,6 +120,14 @@ namespace MelneFen.Tests
 			Assert.Equal("HTTP_COOKIE=", hreq.Headers[HttpRequestHeader.Cookie]);
 		}
 
+		// A borrower's accented name and a typographic apostrophe reach the bureau as UTF-8 escapes.
+		[Fact]
+		public void VendorBodyEncodesNamesBeyondAscii()
+		{
+			string body = Encoding.ASCII.GetString(fx.Vendor(fx.DataQuick).PostData("<R n=\"Zoë O’Neil\"/>"));
+			Assert.EndsWith("&RequestData=%3CR+n%3D%22Zo%C3%AB+O%E2%80%99Neil%22%2F%3E", body);
+		}
+
 		[Fact]
 		public void VendorSettingsReadAndWriteTheProfile()
 		{
