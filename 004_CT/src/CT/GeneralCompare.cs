@@ -30,7 +30,7 @@ namespace CT
 				}
 				return s;
 			}
-			string str = t.ToString();
+			string str = t.ToString() ?? string.Empty;
 			// Long text is cut to 500 characters plus "...".
 			if (str.Length > 500)
 				return str.Substring(0, 500) + "...";
