@@ -226,7 +226,7 @@ namespace CT
                 acts = this.ToArray();
 
                 //clear!
-                Clear();
+                base.Clear();
             }
 
             foreach (var b in acts)
