@@ -28,7 +28,7 @@ namespace CT {
                     TimeSpan left = end - DateTime.Now;
                     // Checked after the call, so a generator call always runs, even with a zero
                     // timeout.
-                    if (left < TimeSpan.FromTicks(1)) {
+                    if (left < TimeSpan.FromTicks(1) && (h.Indeterminate || !allowed(v))) {
                         return Finish();
                     }
                     if (h.Indeterminate) {
@@ -102,7 +102,13 @@ namespace CT {
             hitter = new TaskCompletionSource<bool>();
             var h = new SyncEvalHandle(Hit);
             Det<Ret> d = new Det<Ret>();
-            d.value = generator(h, arg1, arg2);
+            try {
+                d.value = generator(h, arg1, arg2);
+            }
+            catch (Exception e) {
+                getter?.TrySetException(e);
+                return;
+            }
             d.deterministic = !h.Indeterminate;
             getter?.TrySetResult(d);
         }
