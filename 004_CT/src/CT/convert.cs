@@ -71,12 +71,12 @@ namespace CT
      * really be used, but here it is... */
     public static int ToInt32<T>(T d) where T : IComparable
     {
-      // The sign test compares d with the boxed int 0, so it relies on T's CompareTo accepting an
-      // int argument.
+      // The sign test converts d to double, so it works for any numeric T regardless of how T's
+      // CompareTo treats an int argument.
       try { return System.Convert.ToInt32(d); }
       catch (OverflowException)
       {
-        if (d.CompareTo(0) < 0) return int.MinValue;
+        if (System.Convert.ToDouble(d) < 0) return int.MinValue;
         return int.MaxValue;
       }
     }
