@@ -107,6 +107,22 @@ namespace MelneFen.Tests
 			GC.KeepAlive(reader);
 		}
 
+		static int staticHeard;
+		static void HeardStatically(object sender, System.ComponentModel.PropertyChangedEventArgs e) { Interlocked.Increment(ref staticHeard); }
+
+		// A static method subscribed through the weak event manager is called on every fire.
+		[Fact]
+		public void WeakPropertyEventsReachAStaticHandler()
+		{
+			var events = new PropertyChanges();
+			var source = new object();
+			events.AddListener(source, HeardStatically);
+			events.Fire(source, new System.ComponentModel.PropertyChangedEventArgs("Rate"));
+			events.Fire(source, new System.ComponentModel.PropertyChangedEventArgs("Rate"));
+			Assert.Equal(2, staticHeard);
+			GC.KeepAlive(source);
+		}
+
 		// Job 2: repository
 		[Fact]
 		public void RepositorySettingsGeneratorsAndFunctions()

@@ -127,7 +127,9 @@ namespace CT
       /// Only the MethodInfo is stored, never the delegate itself, so the handler does not keep its
       /// target alive. As a result Orig is always null here, and calls go through reflection.
       /// </summary>
-      public TargetData(Delegate d) : base(d.Target) { callhandle = d.Method; }
+      public TargetData(Delegate d) : base(d.Target ?? StaticTarget) { callhandle = d.Method; }
+
+      static readonly object StaticTarget = new object();
 
       public override bool Equals(object obj)
       {
@@ -153,9 +155,9 @@ namespace CT
         if (!IsAlive) return false;
         object targ = Target;
         // A static handler has no target to dispatch on, so it is invoked straight away.
-        if (targ == null)
+        if (targ == StaticTarget)
         {
-          method.Invoke(targ, new object[] { src, e });
+          method.Invoke(null, new object[] { src, e });
           return true;
         }
         Action<Action> dispatch = EventTargets.TestContextAffine(targ);
