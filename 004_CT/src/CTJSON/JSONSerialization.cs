@@ -41,7 +41,8 @@ namespace CTJSON
                 sb.Append('"');
                 return sb.ToString();
             }
-            if (a is decimal || a is int || a is uint || a is long || a is ulong || a is float || a is double)
+            if (a is decimal || a is int || a is uint || a is long || a is ulong || a is float || a is double
+                || a is byte || a is sbyte || a is short || a is ushort)
             {
                 // Every number goes through decimal, so a double outside decimal's range, or NaN,
                 // throws here.
