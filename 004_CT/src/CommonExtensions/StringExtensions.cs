@@ -74,9 +74,11 @@ namespace CommonExtensions
 					continue;
 				}
 				// Otherwise, escape it
-				byte b = Convert.ToByte(c);
-				sb.Append('%');
-				sb.Append(b.ToString("X2"));
+				foreach (byte b in Encoding.UTF8.GetBytes(c.ToString()))
+				{
+					sb.Append('%');
+					sb.Append(b.ToString("X2"));
+				}
 			}
 			return sb.ToString();
 		}
