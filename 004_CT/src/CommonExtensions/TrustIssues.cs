@@ -69,7 +69,7 @@ namespace CommonExtensions
             if (shovas == null) return null;
             // Data values are shown as "data : show" only when some pair differs.
             if (shovas.All((c) => c.DataValue == c.ShowValue)) return BuildStream(shovas);
-            var x = shovas.Select((t) => new Shova { ShowValue = t.DataValue + " : " + t.ShowValue, DataValue = t.DataValue }).ToList();
+            var x = shovas.Select((t) => new Shova { ShowValue = t.DataValue + " : " + t.ShowValue, DataValue = t.DataValue, NonConforming = t.NonConforming }).ToList();
             return BuildStream(x);
         }
 
