@@ -256,6 +256,13 @@ namespace MelneFen.Tests
 			Assert.Equal(2.35m, Rounding.RoundDecimal(2.345m, 2, MidpointRounding.AwayFromZero));
 		}
 
+		// Script text given to a nullable parameter arrives as its value.
+		[Fact]
+		public void CastTurnsTextIntoANullableNumber()
+		{
+			Assert.Equal(12, (int?)Cast.ToType("12", typeof(int?)));
+		}
+
 		// Job 6 (exclusion; the opposite-order deadlock is in LockTests)
 		[Fact]
 		public void BetterlockExcludesAndRwlockSharesOnlyReaders()

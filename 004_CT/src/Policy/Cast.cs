@@ -159,7 +159,7 @@ namespace Policy
             }
             try
             {
-                return Convert.ChangeType(v, t, null);
+                return Convert.ChangeType(v, Nullable.GetUnderlyingType(t) ?? t, null);
             }
             catch
             {

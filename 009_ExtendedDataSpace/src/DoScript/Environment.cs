@@ -592,7 +592,7 @@ namespace DoScript
           if (pri.PropertyType.IsEnum)
             v = Enum.Parse(pri.PropertyType,v.ToString());
           else
-            v = Convert.ChangeType(v,pri.PropertyType);
+            v = Convert.ChangeType(v,Nullable.GetUnderlyingType(pri.PropertyType) ?? pri.PropertyType);
         }
         catch(Exception ue) {return ue;}
       }
