@@ -185,6 +185,24 @@ namespace MelneFen.Tests
 			Assert.Equal(1, delayedRuns);
 		}
 
+		static async Task<int> ResumeAfterAWait() { await Task.Delay(10); return 1; }
+
+		// Code that awaits under an actor wrapper on a thread with no context of its own resumes.
+		[Fact]
+		public void AwaitUnderSyncWrapResumesWithoutAPreviousContext()
+		{
+			Task<int> resumed = null;
+			var t = new Thread(() =>
+			{
+				SynchronizationContext.SetSynchronizationContext(null);
+				using (new SyncWrap("seed creator"))
+					resumed = ResumeAfterAWait();
+			});
+			t.Start();
+			t.Join();
+			Assert.True(resumed.Wait(5000));
+		}
+
 		// Job 4: JSON
 		[Fact]
 		public void JsonRoundTripsNestedObjectsAndListsAndReportsBadText()

@@ -69,17 +69,23 @@ namespace Policy
         }
 
         /// <summary>
-        /// With no previous context, posted work is dropped rather than run.
+        /// With no previous context, posted work is queued to the thread pool.
         /// </summary>
         public override void Post(SendOrPostCallback d, object state)
         {
-            old?.Post(d, state);
+            if (old == null)
+                base.Post(d, state);
+            else
+                old.Post(d, state);
             return;
         }
 
         public override void Send(SendOrPostCallback d, object state)
         {
-            old?.Send(d, state);
+            if (old == null)
+                base.Send(d, state);
+            else
+                old.Send(d, state);
             return;
         }
 
