@@ -33,8 +33,8 @@ namespace BriveRex
                     e.SetAttributeValue("q", x.Value);
                     r.Add(e);
                 }
-                // Result keys are read from resultelem/resultkey here, while EffectivePresets
-                // later reads the "q" attribute of each result regardless of resultkey.
+                // Result keys are read from resultelem/resultkey here, and EffectivePresets
+                // later reads the resultkey attribute of each result.
                 foreach (var x in m.Descendants(resultelem).Attributes(resultkey).Distinct(AttributeComparer.C))
                 {
                     var e = new XElement(resultelem);
@@ -472,8 +472,8 @@ namespace BriveRex
                                       where HasKey(x, resultkey)
                                       select x)
                     {
-                        // The key is always read from "q", whatever resultkey names.
-                        var qstr = u.Attribute("q").Value;
+                        // The key is read from the attribute that resultkey names.
+                        var qstr = u.Attribute(resultkey).Value;
                         if (allframeset.Contains(qstr))
                         {
                             // we're looking at actual data, NOT an override. 
