@@ -331,6 +331,18 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void AFolderWithoutIssuesHasNoneConnectedToAForm()
+		{
+			var folder = NewFolder();
+			folder.container.SetAssoc("issues", new XElement("issues"));
+			Serve("loan/smartdata.xml", new XElement("smartdata"));
+			folder.container.Session.SetValue("TargetInfo", TargetInfo());
+			var im = new IssuesManager { MyContainer = folder.container };
+
+			Assert.Empty(ThroughLocalServer(() => im.ConnectedToForm(12, 0, null).Result));
+		}
+
+		[Fact]
 		public void GeoKnowsStatesAndCountiesAndAZipLookupAddsItsCity()
 		{
 			Serve("resource/counties.xml", new XElement("states",

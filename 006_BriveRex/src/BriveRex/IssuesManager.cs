@@ -685,9 +685,9 @@ namespace BriveRex
 		{
 			if(mycontainer == null) return new List<Issue>();
 			// Polls up to 30 times, 500 ms apart (about 15 seconds), until two determinate reads
-			// in a row return the same non-zero count. An indeterminate read resets the count, and
-			// a folder that really has no issues ends up throwing the timeout.
-			int lastcount = 0;
+			// in a row return the same count, which may be zero. An indeterminate read resets the
+			// count.
+			int lastcount = -1;
 			List<Issue> alliss = null;
 			int times = 30;
 			while(times > 0)
@@ -697,7 +697,7 @@ namespace BriveRex
 				if(! h.Indeterminate)
 				{
 					int nowcount = alliss.Count;
-					if(nowcount > 0 && nowcount == lastcount)
+					if(nowcount == lastcount)
 					{
 						break;
 					}
@@ -705,16 +705,15 @@ namespace BriveRex
 				}
 				else
 				{
-					lastcount = 0;
+					lastcount = -1;
 				}
 				await Task.Delay(500);
 				times--;
 			}
 			
-			if(lastcount == 0)
+			if(lastcount < 0)
 			{
-				// Any run that never saw a non-empty determinate list lands here, including a run
-				// whose last read was indeterminate.
+				// A run whose last read was indeterminate lands here.
 				throw new Exception("Timeout building an issues list for the folder.");
 			}
 			return alliss;
