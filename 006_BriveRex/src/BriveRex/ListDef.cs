@@ -104,7 +104,7 @@ namespace BriveRex
 			if (!lists.Any ())
 				return new Dictionary<string, ScopedListDef> ();
 
-			var nopath = lists.Where (a => string.IsNullOrEmpty (a.AttributeVal ("path"))).ToList();
+			var nopath = lists.Where (a => string.IsNullOrEmpty (a.AttributeVal ("path")) && string.IsNullOrEmpty (a.AttributeVal ("dynamicname"))).ToList();
 			var wrong = sourceoflists;
 
 			if (nopath.Any ())
