@@ -158,6 +158,16 @@ namespace MelneFen.Tests
 
 			Assert.Equal("Suspicion of scope circularity", res.Element("Scope").Element("error").Attribute("msg").Value);
 		}
+
+		[Fact]
+		public void TiedPresetsTakeTheCaseThatNeedsNoDegradedAnswer()
+		{
+			var presets = new DHCSet("u", "q", false);
+			presets.AddLayerLowToHigh(new XElement("datah", Preset("Fee", "10", When("Program", "FHA")), Preset("Fee", "20", When("State", "NV"))));
+			var answers = new FlatSheet { ["Program"] = new StateItem { v = "FHA", degraded = true }, ["State"] = new StateItem { v = "NV" } };
+
+			Assert.Equal("20", presets.Evaluate(DHCSet.GeneralFrameSet, answers)["Fee"].outcome);
+		}
 	
 		[Fact]
 		public void CifLookupAppliesTheRecordThroughItsDownloadBindings()

@@ -301,9 +301,8 @@ namespace CTData
                     List<ScopeCase> coarser = sims.Where(j => !j.andExpressions.Any(testdegraded.Contains)).ToList();
                     if (coarser.Count == 1)
                     {
-                        // The value stored is still fir, the first case in priority order, and may
-                        // not be the one coarser case.
-                        result[var] = new Outcome(fir);
+                        // The value stored is the one coarser case.
+                        result[var] = new Outcome(coarser[0]);
                         continue;
                     }
                     if (coarser.Count > 1)
@@ -315,7 +314,7 @@ namespace CTData
                 var obscures = sims.GroupBy(agri => agri.outcome).ToList();
                 if (obscures.Count == 1)
                 {
-                    result[var] = new Outcome(fir);
+                    result[var] = new Outcome(sims[0]);
                     continue;
                 }
                 string qid = (contextName == null) ? var : contextName + "/" + var;
