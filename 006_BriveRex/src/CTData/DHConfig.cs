@@ -117,7 +117,8 @@ namespace CTData
             {
                 w = new WeakAction(a);
                 // Due time milli with an infinite period, so the timer fires a single time.
-                t = new System.Threading.Timer(cb, this, milli, inf);  // should only inv once
+                t = new System.Threading.Timer(cb, this, inf, inf);  // should only inv once
+                t.Change(milli, inf);
             }
         }
         void cb(Object ign)
