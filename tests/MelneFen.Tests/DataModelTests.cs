@@ -160,6 +160,17 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void PresetsMatchAStringEqualityAgainstItsText()
+		{
+			var presets = new DHCSet("u", "q", false);
+			presets.AddLayerLowToHigh(new XElement("datah", Preset("Fee", "10", When("Program", "FHA", "EQS"))));
+
+			var res = presets.Evaluate(DHCSet.GeneralFrameSet, new FlatSheet { ["Program"] = new StateItem { v = "FHA" } });
+
+			Assert.Equal("10", res["Fee"].outcome);
+		}
+
+		[Fact]
 		public void TiedPresetsTakeTheCaseThatNeedsNoDegradedAnswer()
 		{
 			var presets = new DHCSet("u", "q", false);

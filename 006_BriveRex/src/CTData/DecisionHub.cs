@@ -71,7 +71,7 @@ namespace CTData
         private bool iEqstr(string qstr) { return string.Compare(Policy.Cast.ToString(qstr), Policy.Cast.ToString(v1), true) == 0; }
         private bool iGestr(string qstr) { return string.Compare(Policy.Cast.ToString(qstr), Policy.Cast.ToString(v1), true) >= 0; }
         private bool iGtstr(string qstr) { return string.Compare(Policy.Cast.ToString(qstr), Policy.Cast.ToString(v1), true) > 0; }
-        private bool iBtstr(string qstr) { var f = Policy.Cast.ToString(qstr); if (string.Compare(f, Policy.Cast.ToString(v1)) < 0) return false; if (v2 == null) return true; return (string.Compare(f, Policy.Cast.ToString(v2)) <= 0); }
+        private bool iBtstr(string qstr) { var f = Policy.Cast.ToString(qstr); if (string.Compare(f, Policy.Cast.ToString(v1), true) < 0) return false; if (v2 == null) return true; return (string.Compare(f, Policy.Cast.ToString(v2), true) <= 0); }
 
         private bool Ltnum(string qstr) { return Policy.Cast.ToDecimal(qstr).CompareTo(v1) < 0; }
         private bool Lenum(string qstr) { return Policy.Cast.ToDecimal(qstr).CompareTo(v1) <= 0; }
@@ -136,10 +136,10 @@ namespace CTData
                 case "LTS": MetBy = Ltstr; v1 = Policy.Cast.ToString(v1); return;
                 case "ANY": MetBy = Any; v1 = Policy.Cast.ToString(v1); return;
                 case "LES": MetBy = this.Lestr; v1 = Policy.Cast.ToString(v1); return;
-                case "NES": MetBy = this.Nestr; v1 = Policy.Cast.ToDecimal(v1); return;
-                case "EQS": MetBy = this.Eqstr; v1 = Policy.Cast.ToDecimal(v1); return;
-                case "GES": MetBy = this.Gestr; v1 = Policy.Cast.ToDecimal(v1); return;
-                case "GTS": MetBy = this.Gtstr; v1 = Policy.Cast.ToDecimal(v1); return;
+                case "NES": MetBy = this.Nestr; v1 = Policy.Cast.ToString(v1); return;
+                case "EQS": MetBy = this.Eqstr; v1 = Policy.Cast.ToString(v1); return;
+                case "GES": MetBy = this.Gestr; v1 = Policy.Cast.ToString(v1); return;
+                case "GTS": MetBy = this.Gtstr; v1 = Policy.Cast.ToString(v1); return;
                 case "BTS":
                     {
                         MetBy = this.Btstr;
@@ -393,7 +393,7 @@ namespace CTData
             if (fr == null) return;
             foreach (var kvp in fr)
             {
-                this.Add(kvp.Key, null);
+                this.Add(kvp.Key, kvp.Value);
             }
         }
 
