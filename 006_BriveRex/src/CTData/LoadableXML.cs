@@ -135,13 +135,19 @@ namespace CTData
 
         FileSystemWatcher watcher = null;
         string lastlocalfile = null;
+        string subscribedchannel = null;
         void Sensitize()
         {
             string tg = this.lasttarget;
             if (string.IsNullOrWhiteSpace(tg)) return;
+            string channel = "change#" + this.asrepositoryitem + "#" + tg;
+            if (channel == this.subscribedchannel) return;
             var pubsub = Repository.InProcess.Get<IPubSub>("IPubSub");
             if (pubsub != null)
-                pubsub.Subscribe<string>("change#" + this.asrepositoryitem + "#" + tg, OnPubSub);
+            {
+                pubsub.Subscribe<string>(channel, OnPubSub);
+                this.subscribedchannel = channel;
+            }
         }
         void SensitizeFile(string fi)
         {
