@@ -549,6 +549,7 @@ namespace CTData
 			// a separate fetch. The caller gets an indeterminate null until it arrives.
 			if (string.IsNullOrEmpty(fromquery.blob))
 			{
+				smartyentry.waitfor.Add(h);
 				fetchSmartItem(master, fromquery.uuid);
 				return h.Indet(null as CTDataProviderBase);
 			}
