@@ -201,6 +201,8 @@ namespace Policy
 
 		public string Inspect()
 		{
+			if (inputpoints == null)
+				return "no content";
 			var d = inputpoints.ip;
 			if (d == null)
 				return "no content";
