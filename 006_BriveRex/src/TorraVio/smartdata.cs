@@ -359,8 +359,8 @@ public class smartdata : LoadableXML
   List<XElement> pq = LogicalConditions(sx);
   if ((pq == null) || (!pq.Any()))
    return null;
-  // Two conditions with the same q make ToDictionary throw.
-  return pq.ToDictionary(w => w.Attribute("q").Value, w => (Object)w.Attribute("v")?.Value);
+  // Where two conditions share the same q, the first one is kept.
+  return pq.GroupBy(w => w.Attribute("q").Value).ToDictionary(gq => gq.Key, gq => (Object)gq.First().Attribute("v")?.Value);
  }
 }
 
