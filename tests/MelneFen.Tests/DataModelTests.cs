@@ -385,6 +385,20 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void AZipThatTheReplyLeavesOutIsAnsweredWithAnError()
+		{
+			var told = new ManualResetEventSlim();
+			var info = new ZipCodes.ZipInfo { zip = 89599, pending = new OneShotEvent() };
+			info.pending.Add(told.Set);
+			lock (ZipCodes.ZipStore.KnownZips) ZipCodes.ZipStore.KnownZips[info.zip] = info;
+
+			ZipCodes.ZipStore.OnGotReply("<zips/>", new List<ZipCodes.ZipInfo> { info });
+
+			Assert.True(told.IsSet);
+			Assert.NotNull(ZipCodes.ZipStore.FindZip(null, 89599)?.Error);
+		}
+
+		[Fact]
 		public void DataInitIsLoadedOnceForTheTarget()
 		{
 			Serve("loan/datainit.xml", new XElement("datainit", new XElement("init", new XAttribute("path", "MF1/*CT20"), new XAttribute("title", "Agents")),

@@ -156,8 +156,8 @@ namespace ZipCodes {
       List<CityCountyState> all = new List<CityCountyState>();
       OneShotEvent allnotified = new OneShotEvent();
       foreach (XElement zip in zips) {
-        int code = zip.Attributes("code").Select(z => Convert.ToInt32(z.Value)).FirstOrDefault();
-        // A missing code attribute yields 0 and is skipped, as is any code outside 1..99999.
+        int code = zip.Attributes("code").Select(z => { int n; return int.TryParse(z.Value, out n) ? n : 0; }).FirstOrDefault();
+        // A missing or malformed code attribute yields 0 and is skipped, as is any code outside 1..99999.
         if (code<1 || code>99999) continue;
         string state = zip.Attributes("State").Select(z => z.Value).FirstOrDefault();
         string city = "?", altcity="", county = "?", message = zip.Attributes("error").Select(z => z.Value).FirstOrDefault();
@@ -188,6 +188,14 @@ namespace ZipCodes {
           info.pending = null;
         } // lock KnownZips
         if (ccs != null) all.Add(ccs);
+      }
+      lock (KnownZips) {
+        foreach (ZipInfo info in tobunch) {
+          if (info.pending == null) continue;
+          info.Error = "No data returned for zip code " + info.zip;
+          allnotified.Add(info.pending);
+          info.pending = null;
+        }
       }
       allnotified.Fire();
       foreach (CityCountyState ccs in all) {
