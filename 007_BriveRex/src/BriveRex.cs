@@ -222,7 +222,7 @@ namespace BriveRex {
                 if (boundto != null && onme != null && !string.IsNullOrEmpty(bindingpath) && !bindingpath.StartsWith("@")) {
                     locked = value;
                     var v = lastgot;
-                    var wa = value ? SetFlags.ForceUnlock : SetFlags.ForceLock;
+                    var wa = value ? SetFlags.ForceLock : SetFlags.ForceUnlock;
                     var ro = boundto.SetMainValueOf(bindingpath, lastgot, wa);
                     onme.BindPropChanged("Locked");
                 }
