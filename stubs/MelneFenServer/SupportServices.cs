@@ -160,7 +160,7 @@ namespace MelneFenServer
 					}
 					if (!mine.Elements("u").Any()) mine.Remove();
 				}
-				// DHDataSource reads the version after a "New version:" that is not at the start
+				// DHDataSource reads the version after "New version:"
 				return "Updated. " + SetScopedData(doc);
 			}
 		}

@@ -157,7 +157,7 @@ namespace CTData
 		}
 		protected virtual bool Incremental { get { return true; } }
 		/// <summary>
-		/// Takes the text after "New version:" (12 characters) when the marker is past the start;
+		/// Takes the text after "New version:" (12 characters) when the marker is present;
 		/// otherwise the whole reply is tested. Only text that parses as Base64 counts as a
 		/// version.
 		/// </summary>
@@ -167,7 +167,7 @@ namespace CTData
 				return null;
 			var ind = s.IndexOf("New version:");
 			var test = s;
-			if (ind > 0)
+			if (ind >= 0)
 				test = s.Substring(ind + 12);
 			try
 			{
@@ -378,9 +378,31 @@ namespace CTData
 			Message.Show(woops.Message);
 			return false;
 		}
+		private bool closeConfirmed;
 		public async void OnClosing(object sender, CancelEventArgs e)
 		{
-			await ProcessClosing(sender, e);
+			if (closeConfirmed)
+			{
+				closeConfirmed = false;
+				return;
+			}
+			var win = sender as System.Windows.Window;
+			if (win == null || !AlteredSync || pullf_insave.Look)
+			{
+				await ProcessClosing(sender, e);
+				return;
+			}
+			// Hold the window open while the prompts and save run, then close it if allowed.
+			e.Cancel = true;
+			var args = new CancelEventArgs();
+			await ProcessClosing(sender, args);
+			if (!args.Cancel)
+			{
+				// Close can't be called while this Closing event is still running.
+				await Task.Yield();
+				closeConfirmed = true;
+				win.Close();
+			}
 		}
 		public async Task ProcessClosing(object sender, CancelEventArgs e)
 		{
