@@ -123,8 +123,9 @@ namespace CTDev
 					System.Xml.Linq.XName globpname = System.Xml.Linq.XName.Get(newresource.Name.LocalName + ".Resources",newresource.Name.NamespaceName);
 
 					// Creates the page's property-element Resources node as the first child when
-					// it is missing, then appends the entry to it.
+					// it is missing, then puts the entry there in place of any with the same key.
 					if (newresource.Element(globpname) == null) newresource.AddFirst(new System.Xml.Linq.XElement(globpname));
+					newresource.Element(globpname).Elements().Where(e => (string)e.Attribute(Constants.xKey) == globkey).ToList().ForEach(e => e.Remove());
 					newresource.Element(globpname).Add(hold);
 
 					emit(kipt);
