@@ -298,12 +298,11 @@ namespace BriveRex
 			if(sym!=null){
 				if(sym.isdate) return Policy.Cast.ToDate(value, true).ToString("MMM d, yyyy");
 				if(sym.EntryType=='Y') return Policy.Cast.GetBoolean(value)?"Yes":"No";
-				// Raw value text goes into the script. Non-numeric input is formatted however the
-				// script engine handles it.
-				if(sym.EntryType=='P') return cx.ExecuteScript(null,"<a>"+value+"</a> Return(NumericFormat(a,'(3) 3-4^'))");
-				if(sym.EntryType=='#') return cx.ExecuteScript(null,"<a>"+value+"</a> Return(NumericFormat(a, '3,3,3,3,3^'))");
-				if(sym.EntryType=='$') return cx.ExecuteScript(null,"<a>"+value+"</a> Return(NumericFormat(a, '$3,3,3,3,3^.2'))");
-				if(sym.EntryType=='%') return cx.ExecuteScript(null,"<a>"+value+"</a> Return(NumericFormat(a, '3^.5%'))");
+				// The value text goes into the script as arg1, never into the script source.
+				if(sym.EntryType=='P') return cx.ExecuteScript(null,"Return(NumericFormat(arg1,'(3) 3-4^'))",s);
+				if(sym.EntryType=='#') return cx.ExecuteScript(null,"Return(NumericFormat(arg1, '3,3,3,3,3^'))",s);
+				if(sym.EntryType=='$') return cx.ExecuteScript(null,"Return(NumericFormat(arg1, '$3,3,3,3,3^.2'))",s);
+				if(sym.EntryType=='%') return cx.ExecuteScript(null,"Return(NumericFormat(arg1, '3^.5%'))",s);
 			}
 			if(IsOutcome && IsInit(f)){
 				return Policy.Cast.GetBoolean(value)?"Yes":"No";
