@@ -94,8 +94,7 @@ namespace BriveRex
 			else
 			{
 				ErrorManagement.ReportStackTrace("Attempted initial value transfer from pool thread, for shadowed DependencyProperty " + dp);
-				var val = within.Dispatcher.ImmediateSend(TimeSpan.FromSeconds(60), new Func<DependencyProperty, object>(within.GetValue), dp);
-				pf.Set(val);
+				within.Dispatcher.ImmediateSend(TimeSpan.FromSeconds(60), new Func<DependencyProperty, object>(d => { var v = within.GetValue(d); pf.Set(v); return v; }), dp);
 			}
 
 			return pf;
