@@ -221,6 +221,7 @@ namespace BriveRex
             _expanded = iexpanded;
             this.LayoutTransform = new ScaleTransform(1, iexpanded ? 1.0 : scaleincrement);
             this.Visibility = iexpanded ? Visibility.Visible : Visibility.Collapsed;
+            this.Loaded += Detailer2_Loaded;
         }
         private async Task _Activate(int n)
         {
