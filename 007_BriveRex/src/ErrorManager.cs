@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 using CT;
 
 namespace BriveRex
@@ -11,7 +12,7 @@ namespace BriveRex
     {
         /// <summary>
         /// Defaults apply when tnd is null: black background, yellow text and no drop action. The
-        /// seconds value is not used here.
+        /// notice is removed after the given seconds.
         /// </summary>
         public static void DefaultTimedNotification(string msg, int seconds,TimedNotificationDetails tnd)
         {
@@ -39,7 +40,7 @@ namespace BriveRex
                 else
                 {
                     // Uses the first Panel found among the main window's descendants; the notice
-                    // is added there and is not removed here.
+                    // is added there and removed again after the given seconds.
                     var p = w.Descendants().OfType<Panel>().FirstOrDefault();
                     if (p == null)
                         Stupid(msg, actionstotake);
@@ -48,6 +49,14 @@ namespace BriveRex
                         var border = new Border() { BorderBrush = Brushes.Black, BorderThickness = new Thickness(4), Background = bgcolor, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                         border.Child = new TextBlock() { Text = msg, Foreground = fgcolor };
                         p.Children.Add(border);
+                        var timer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(seconds) };
+                        timer.Tick += (s, e) =>
+                        {
+                            timer.Stop();
+                            p.Children.Remove(border);
+                            if (actionstotake != null) actionstotake();
+                        };
+                        timer.Start();
                     }
                 }
             }
