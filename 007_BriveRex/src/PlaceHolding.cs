@@ -101,7 +101,7 @@ namespace BriveRex
                     if (servable[i] == null)
                         servable[i] = new PlaceHolding();
                 }
-                CTUtil.UpdateCollection(servable, withlist.Select((ctdpb) => ctdpb ?? new PlaceHolding()));
+                CTUtil.UpdateCollection(servable, withlist == null ? null : withlist.Select((ctdpb) => ctdpb ?? new PlaceHolding()));
                 // Reverses the earlier swap so callers see null again.
                 for (int i = 0; i < servable.Count; i++)
                 {
