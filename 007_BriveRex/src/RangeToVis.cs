@@ -257,11 +257,11 @@ namespace BriveRex
                         break;
                     case '+':
                         if (stak.Count > 1)
-                            stak.Push(stak.Pop() || stak.Pop());
+                            stak.Push(stak.Pop() | stak.Pop());
                         break;
                     case '*':
                         if (stak.Count > 1)
-                            stak.Push(stak.Pop() && stak.Pop());
+                            stak.Push(stak.Pop() & stak.Pop());
                         break;
                     case '!':
                         if (stak.Count > 0)
