@@ -190,12 +190,16 @@ namespace BriveRex
 
 		private void mtest_chardown( object sender , KeyEventArgs e )
 		{ int n = KeyInterop.VirtualKeyFromKey(e.Key);
-			if( n < 32 || n > 127 )
+			if( e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9 )
+				n = '0' + (e.Key - Key.NumPad0);
+			else if( n != 32 && (n < 48 || n > 57) && (n < 65 || n > 90) )
 				return;
 			// The key is marked handled so the TextBox inserts nothing, and the text only changes
 			// through option matching.
 			e.Handled = true;
 			char c = Convert.ToChar(n);
+			if( ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) == Keyboard.IsKeyToggled(Key.CapsLock) )
+				c = char.ToLowerInvariant(c);
 			if( !InsertChar(c , true) )
 				mytext.SelectionStart = 0;
 		}
