@@ -220,7 +220,7 @@ namespace BriveRex
 			// This takes the first option whose label starts with p, ignoring case; with no match
 			// nothing changes.
 			CTComboItem citem = list.Where( k=>k.ShowValue.StartsWith( p , StringComparison.InvariantCultureIgnoreCase ) ).FirstOrDefault();
-			if( citem!=null ) ShowText = citem.DataValue; // give it a datavalue
+			if( citem!=null ) DataValue = citem.DataValue; // give it a datavalue
 		}
 
 		/// <summary>
