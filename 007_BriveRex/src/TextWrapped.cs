@@ -202,6 +202,13 @@ namespace BriveRex
 				for (int k = 0; k <= s.Length; k++) splitpoints[k] = k;
 			}
 			int size = LinearSplit(s, splitpoints, factors);
+			if (size <= 0)
+			{
+				// the first piece alone is too wide, so it is cut at a character position
+				splitpoints = new int[splitpoints[1] + 1];
+				for (int k = 0; k < splitpoints.Length; k++) splitpoints[k] = k;
+				size = LinearSplit(s, splitpoints, factors);
+			}
 			// Whitespace at the cut is trimmed on both sides, so a space at the break does not
 			// start or end a line.
 			res.Add(s.Substring(0, size).TrimEnd());
@@ -703,7 +710,7 @@ namespace BriveRex
 							throw new MarkupException("Unrecognized markup: " + xr.Name);
 						continue;
 					}
-					if (xr.NodeType == System.Xml.XmlNodeType.SignificantWhitespace || xr.NodeType == System.Xml.XmlNodeType.Text ||
+					if (xr.NodeType == System.Xml.XmlNodeType.SignificantWhitespace || xr.NodeType == System.Xml.XmlNodeType.Whitespace || xr.NodeType == System.Xml.XmlNodeType.Text ||
 							xr.NodeType == System.Xml.XmlNodeType.CDATA)
 					{
 						if (curm == null)

@@ -115,6 +115,16 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void WrappedFillCutsAFirstWordWiderThanTheLine()
+		{
+			const string text = "Supercalifragilisticexpialidocious is a long word";
+			var r = (TextWrapped.WrappedFillResult)TextWrapped.WrappedFill(null, text, "{\"fontfamily\":\"DejaVu Sans\",\"fontsize\":12,\"lines\":[60,60,60,60,60,60,60,60,60,60,60,60]}");
+			// the word is cut across lines instead of leaving empty lines and all the text over
+			Assert.Null(r.Leftover);
+			Assert.Equal(text.Replace(" ", ""), r.Lines(0, 12).Replace("\r\n", "").Replace(" ", ""));
+		}
+
+		[Fact]
 		public void HighlighterHoldsOneKey()
 		{
 			var h = new Highlighter();
