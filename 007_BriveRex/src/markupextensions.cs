@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using CT;
 using System.Windows;
 using Policy;
@@ -42,9 +43,8 @@ namespace BriveRex
         public Dimension(string initkey)
         {
             double db;
-            // Parsing uses the current culture, so the decimal separator depends on the machine's
-            // settings.
-            if(double.TryParse(initkey,out db)) d *= db;
+            // Parsing uses the invariant culture, so the decimal separator is always a point.
+            if(double.TryParse(initkey,NumberStyles.Float | NumberStyles.AllowThousands,CultureInfo.InvariantCulture,out db)) d *= db;
         }
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
