@@ -276,7 +276,7 @@ namespace BriveRex
                     // overwrites both fields with the error image.
                     mybytesurl = u;
                     if (base64encoded) mybytes = Convert.FromBase64String(datapart);
-                    else mybytes = Encoding.ASCII.GetBytes(Uri.UnescapeDataString(datapart));
+                    else mybytes = PercentDecodeBytes(datapart);
                 }
                 catch (Exception e) { HandleException(u, e); }
                 // Also reached after a failure, to show the error image.
@@ -316,6 +316,27 @@ namespace BriveRex
             return m.Indet((ImageSource)null);
         } // ComputeImageSource
 
+
+        /// <summary>
+        /// Turns %XX escapes into raw bytes and other text into its UTF-8 bytes.
+        /// </summary>
+        private static byte[] PercentDecodeBytes(string s)
+        {
+            var outb = new List<byte>();
+            var run = new StringBuilder();
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '%' && i + 2 < s.Length && System.Uri.IsHexDigit(s[i + 1]) && System.Uri.IsHexDigit(s[i + 2]))
+                {
+                    if (run.Length > 0) { outb.AddRange(Encoding.UTF8.GetBytes(run.ToString())); run.Clear(); }
+                    outb.Add((byte)(System.Uri.FromHex(s[i + 1]) * 16 + System.Uri.FromHex(s[i + 2])));
+                    i += 2;
+                }
+                else run.Append(s[i]);
+            }
+            if (run.Length > 0) outb.AddRange(Encoding.UTF8.GetBytes(run.ToString()));
+            return outb.ToArray();
+        }
 
         /// <summary>
         /// Decodes mybytes into a bitmap. When decoding fails it falls back once to an error image,
