@@ -108,9 +108,9 @@ namespace BriveRex
                 new Comparison<object>(
                     delegate(object a, object b)
                     {
-                        // Each comparison reads the property again by reflection. A null value on
-                        // the left side of a comparison would throw here.
-                        return (tprop.GetValue(a, null) as IComparable).CompareTo(tprop.GetValue(b, null));
+                        // Each comparison reads the property again by reflection. A null value
+                        // sorts before any non-null value.
+                        return System.Collections.Comparer.Default.Compare(tprop.GetValue(a, null), tprop.GetValue(b, null));
                     }
                 ));
             return list;
