@@ -162,6 +162,7 @@ namespace MeldeTro
             }
             else
             {
+                t = Nullable.GetUnderlyingType(t) ?? t;
                 if (t == typeof(XElement)) return XElement.Parse(odata);
                 else if (t == typeof(XDocument)) return XDocument.Parse(odata);
                 else if (t == typeof(Guid)) return new Guid(odata);

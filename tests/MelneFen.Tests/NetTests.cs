@@ -109,6 +109,12 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void ADispatchedValueConvertsToANullableParameter()
+		{
+			Assert.Equal(12, HandlerArg.ConversionFromValue("12", typeof(int?)));
+		}
+
+		[Fact]
 		public void BeginCallDeliversAndCancelEndsWithCancelException()
 		{
 			var ws = new FocusSupportClient.ClientWS("http://" + fx.Server.ServicePath + "/");
