@@ -139,6 +139,8 @@ using ExtendedDataSpace;
 			public Exception Error { get; protected set; }
 			
 			XElement _all = new XElement((XName)"attachments");
+			// Replies for attachments of other folders, answered by Find but kept out of the list.
+			Dictionary<Guid, XElement> _foreign = new Dictionary<Guid, XElement>();
 			
 			public OneShotEvent onchange = new OneShotEvent ();
 			
@@ -224,7 +226,8 @@ using ExtendedDataSpace;
 				var a = ProcessReply (channel, msg);
 				// A notification is added only if no element with that uuid exists yet, so the
 				// first copy is kept.
-				_Find (msg.uuid, a);
+				if (a.Annotation<BelongsToFolder>() != null)
+					_Find (msg.uuid, a);
 			}
 			void myerrhandler(Exception ex)
 			{
@@ -279,6 +282,9 @@ using ExtendedDataSpace;
 				var a = _Find (g, null);
 				if (a != null)
 					return a;
+				lock (_all)
+					if (_foreign.TryGetValue (g, out a))
+						return a;
 				var wm = new WebManager () {
 					Url = Values.AgentTLSServiceAspx, 
 					RetryCount = 1
@@ -320,7 +326,13 @@ using ExtendedDataSpace;
 				public void Do(string str)
 				{
 					var atx = mycache.ProcessReply (g, str);
-					mycache._Find (g, atx);
+					if (atx.Annotation<BelongsToFolder>() != null)
+						mycache._Find (g, atx);
+					else
+						lock (mycache._all) {
+							mycache._foreign [g] = atx;
+							mycache.onchange.Fire ();
+						}
 				}
 				public void Fail(Exception ex)
 				{
