@@ -144,7 +144,9 @@ namespace CTData
 
             froms.Add(new EmailPath(cpb) { directpath = "presentationDS:UserName" });
             froms.Add(new EmailPath(cpb) { directpath = "container:creator" });
-            froms.AddRange(pull_emailobjects.Get(m).Select(t => new EmailPath(t)));
+            var emailobjects = pull_emailobjects.Get(m);
+            if (emailobjects != null)
+                froms.AddRange(emailobjects.Select(t => new EmailPath(t)));
             return froms;
         }
 
