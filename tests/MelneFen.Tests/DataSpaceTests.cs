@@ -279,6 +279,18 @@ namespace MelneFen.Tests
 			Assert.Equal("Unable to resolve a cross-reference to a label of 'nobody'", Assert.IsType<Exception>(bad).Message);
 		}
 
+		// A label list naming an obj of another clan links once every clan is made, not while its own clan is.
+		[Fact]
+		public void ImporterLinksALabelInAnotherClan()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var r = new DataImport.Importer(f.Container.MainFolder).Import(XElement.Parse("<logical><clan><obj type='1.AB' label='l'><q id='AB2' v='Cy'/><q id='AB4' xref='b'/></obj></clan>" +
+				"<clan><obj type='2.AB' label='b'><q id='AB5' v='Di'/></obj></clan></logical>"));
+			var loan = Assert.IsAssignableFrom<System.Collections.Generic.List<CTDataProviderBase>>(r).First();
+			Assert.Equal("Di", loan.ConvertToList(loan.GetValueOf("AB4")).Single().GetValueOf("AB5"));
+		}
+
 		// Job 7: a template filled from a folder, and credit report liabilities read as data objects.
 		[Fact]
 		public void XodFillsATemplateAndMismoLiabilitiesReadAsData()

@@ -629,6 +629,8 @@ namespace DataImport {
 					if (mis != null)
 						return E (q, "Unable to resolve a cross-reference to a label of '" + mis + "'");
 					lx.resolved = spl.Select (j => obrefs [j]).ToArray ();
+					XElement ownclan = q.Ancestors ("clan").FirstOrDefault ();
+					lx.inclan = lx.resolved.All (r => r.Ancestors ("clan").FirstOrDefault () == ownclan);
 					if (!TypeCheck (lx, si.ToString ()))
 						return LastError;
 					SetBackTags (lx.resolved, q);
