@@ -713,18 +713,22 @@ namespace DoScript
 			// Stop any prior Timer with same name:
 			StopTimer(idbase);
 			// Setup the jump to script:
+			SharedItem si=null;
 			Action jump=new Action(()=>
 			               {
 			               	// The callback runs only if StopTimer reports it still registered. A
 			               	// timer stopped or replaced under the same name therefore does nothing
 			               	// when it fires.
-			               	if(!StopTimer(idbase)) return;
+			               	lock(Sharedstuff){
+			               		if(Sharedstuff.ContainsKey(timerName) && !object.ReferenceEquals(Sharedstuff[timerName],si)) return;
+			               		if(!StopTimer(idbase)) return;
+			               	}
 			               	using(new MTWaits()){
 			               		ctxm.ExecuteScript(new ComplexCaller(){control=ctrl,Identity="StartTimer delegate"},exec,new object[0]);
 			               	}
 			               });
 			// Store and Dispatch:
-			SharedItem si=new SharedItem(){Val=jump};
+			si=new SharedItem(){Val=jump};
 			// Sharedstuff is locked because it is shared between threads.
 			lock(Sharedstuff){ Sharedstuff[timerName]=si; }
 			TrackedJob.DispatchDelayed(jump,(intplint*1000));
