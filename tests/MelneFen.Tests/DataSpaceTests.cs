@@ -112,6 +112,15 @@ namespace MelneFen.Tests
 			Assert.StartsWith("Undefined function: NoSuch", DoScript.Environment.RunScript(null, db, "n = NoSuch(1)"));
 		}
 
+		// RequestWeb takes only an absolute web address: a relative one is the script's error, not a throw.
+		[Fact]
+		public void RequestWebRefusesARelativeAddress()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			Assert.Equal("arg1 must be an absolute web-based address", DoScript.Environment.RunScript(null, f.Container.MainFolder, "Return(RequestWeb(\"no/such\"))"));
+		}
+
 		// Job 8: a temp file written for a guid is found again; the cleaner leaves a new one alone.
 		[Fact]
 		public void LocalHostWritesAndFindsTempFiles()

@@ -870,8 +870,8 @@ namespace DoScript
             if (actuals.Length < 1)
                 return new Exception("args");
             string path = GetString(actuals[0]);
-            Uri u = new Uri(path);
-            if (!UriHelper.IsHttpUri(u))
+            Uri u;
+            if (!Uri.TryCreate(path, UriKind.Absolute, out u) || !UriHelper.IsHttpUri(u))
                 return new Exception("arg1 must be an absolute web-based address");
             string postData = null;
 
