@@ -581,7 +581,8 @@ namespace DoScript
             }
             else
             {
-                var match = mappings.Keys.FirstOrDefault(a => a.StartsWith(prefix));
+                string match;
+                lock (mappings) match = mappings.Keys.FirstOrDefault(a => a.StartsWith(prefix));
                 if (match == null) return null;
                 return "http://localhost:9150/dynamicdata/" + match;
             }
@@ -617,7 +618,7 @@ namespace DoScript
 
             // Throws if the same guid and type are added twice; entries are never removed, so
             // served data stays in memory for the process lifetime.
-            mappings.Add(match, bdat);
+            lock (mappings) mappings.Add(match, bdat);
             // The listener is started lazily on first use and then rearmed after every request.
             if (mylistener == null)
             {
@@ -773,8 +774,8 @@ namespace DoScript
         static void Handler(IAsyncResult r)
         {
             ThreadGather.Detect();
-            // The listener callback runs on a pool thread; the dictionary is read here without a
-            // lock while CreateLocalUri may add to it.
+            // The listener callback runs on a pool thread; the dictionary is read here under a
+            // lock because CreateLocalUri may add to it.
             HttpListenerContext ctx = mylistener.EndGetContext(r);
 
             string match = ctx.Request.Url.Segments.Last();
@@ -782,7 +783,9 @@ namespace DoScript
 
             string ext = Path.GetExtension(match);
             byte[] o = null;
-            if (!mappings.TryGetValue(match, out o))
+            bool found;
+            lock (mappings) found = mappings.TryGetValue(match, out o);
+            if (!found)
             {
                 ctx.Response.StatusCode = 404;
             }
@@ -792,7 +795,8 @@ namespace DoScript
                 if (ext != null && ext.TrimStart('.') == "XML")
                     ctx.Response.Headers[HttpResponseHeader.ContentType] = "text/xml";
                 ctx.Response.ContentLength64 = o.LongLength;
-                ctx.Response.OutputStream.Write(o, 0, o.Length);
+                try { ctx.Response.OutputStream.Write(o, 0, o.Length); }
+                catch (Exception) { ctx.Response.Abort(); }
             }
             ctx.Response.Close();
             // Rearms the listener for the next request; an exception earlier in this method stops
