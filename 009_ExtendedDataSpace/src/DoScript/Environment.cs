@@ -744,6 +744,7 @@ namespace DoScript
         // can still fall back to these names.
         if (pri==null)
         {
+          if (cxe!=null)
           switch(nam)
           {
           case "IsBlank": at = YesNo(string.IsNullOrEmpty(GetString(at))); break;
@@ -851,6 +852,12 @@ namespace DoScript
           return Err(new Exception(mi.Name+": Unable to convert parameter "+(i+1)+" to type "+info.ParameterType.Name));
         }
         actuals[i] = v;
+      }
+      if (actuals.Length<pis.Length)
+      {
+        int given = actuals.Length;
+        Array.Resize(ref actuals,pis.Length);
+        for(int i=given;i<pis.Length;i++) actuals[i] = Type.Missing;
       }
       try {
         return mi.Invoke(on,actuals);
