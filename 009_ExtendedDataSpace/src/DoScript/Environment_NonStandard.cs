@@ -944,7 +944,7 @@ namespace DoScript
             var ret = Manager.IsBusinessDay(this.fullhandle, ctry.ToString(), test);
             // A null result means business-day data is incomplete, so the handles are marked
             // indeterminate.
-            if (ret == null) ((IMarkDirty)this.Allhandles).Indeterminate = true;
+            if (ret == null && this.Allhandles != null) ((IMarkDirty)this.Allhandles).Indeterminate = true;
             if (ret is bool) return (bool)ret ? "yes" : "no";
             return ret;
         }
