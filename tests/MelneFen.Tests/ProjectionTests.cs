@@ -97,6 +97,16 @@ namespace MelneFen.Tests
 			finally { TrackedJob.IsInMainThread = wasmain; }
 		}
 
+		// CT8032 counts the disbursements a year: twelve (monthly) steps one month, one (yearly) twelve.
+		[Fact]
+		public void EscrowRegularScheduleStepsTwelveOverTheCount()
+		{
+			var y = new Escrow.YCalendar(new DateTime(2025, 3, 10));
+			int day;
+			Assert.Equal(1, new Escrow.EscrowDef { irregular = 12 }.ToNextDisbursement(y, true, out day));
+			Assert.Equal(12, new Escrow.EscrowDef { irregular = 1 }.ToNextDisbursement(y, true, out day));
+		}
+
 		// stick:<uuid>.comment writes *$$151[$$150='Issue Data'][$$147=uuid][position()='0']/RT153: the record is made on the way.
 		[Fact]
 		public void StickWriteMakesTheIssueDataRecord()

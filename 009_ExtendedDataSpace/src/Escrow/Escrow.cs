@@ -263,7 +263,7 @@ namespace Escrow
         }
         /// <summary>
         /// Months from y to the next disbursement and, through day, its day of month. Regular
-        /// schedules step by the irregular value each time; with exclusive, a disbursement on y's
+        /// schedules step by twelve over the irregular value each time; with exclusive, a disbursement on y's
         /// own month is pushed a full year.
         /// </summary>
         public int ToNextDisbursement(YCalendar y, bool exclusive, out int day)
@@ -278,7 +278,7 @@ namespace Escrow
                 // Without exclusive, a disbursement day on or after y's day falls in the current
                 // month (0 months ahead).
                 if (exclusive || day < y.Day)
-                    return irregular;
+                    return irregular > 12 ? 1 : 12 / irregular;
                 else
                     return 0;
             }
