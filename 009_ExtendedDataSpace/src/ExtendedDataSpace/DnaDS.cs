@@ -89,7 +89,7 @@ namespace ExtendedDataSpace
 			}
             if (op.HasElements)
             {
-                if (!ret.HasElements) ret.Value = null;
+                if (!ret.HasElements) ret.Value = string.Empty;
                 foreach (var chi in op.Elements())
                 {
                     ret.Elements().Where(e => e.Name.LocalName == chi.Name.LocalName).Remove();
