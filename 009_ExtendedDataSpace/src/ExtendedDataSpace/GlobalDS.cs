@@ -257,7 +257,9 @@ namespace ExtendedDataSpace {
 				wm.SetParam("method", "GetGlobal");
 				wm.SetParam("target", target);
 				wm.SetParam("idlist", string.Join(",", this.Select(c => c.ToString()).ToArray()));
-				wm.Fetch(str => GotMany(str, target));
+				wm.Fetch(str => {
+					try { GotMany(str, target); } catch (Exception fx) { NotGot(target, this, fx); }
+				});
                 } catch (Exception ex) {
                 ErrorManagement.ReportException(ex);
                 NotGot(target, this, ex);
@@ -304,6 +306,7 @@ namespace ExtendedDataSpace {
 					// cluster keep their placeholders and waiters.
 					if (!d.ContainsKey(q)) return;
 					XElement er = d[q];
+					if (er.Attribute("id") != null) continue;
 					OneShotEvent os2 = er.Annotation<OneShotEvent>();
 					if (os2 != null) {
 						ose.Add(os2);
@@ -359,6 +362,7 @@ namespace ExtendedDataSpace {
     			if (s1.Length > 50) s1 = s1.Substring(0, 50);
     			ErrorManagement.WriteToLog("ERROR processing global lookup result: " + s1 + "\r\n");
     			ErrorManagement.ReportException(ex);
+    			throw;
 				}
 			}
 		}
