@@ -502,14 +502,14 @@ namespace ExtendedDataSpace
 					{
 						int line = 0;
 						XElement xa = sa.FindExpanded(cc.fpo.ord,cc.fpo.f,cc.fpo.p,out line);
-						// When the local file has no match, no reply is set. That key keeps its
-						// OneShotEvent, and its callers stay indeterminate until ClearXDict fires
-						// and removes it.
+						// When the local file has no match, the answer is NoSymbol, which wakes
+						// the callers waiting on that key's OneShotEvent.
 						if(xa != null)
 						{
 							xa.SetAttributeValue("key",cc.lookup);
 							HandleXmlReply(cc.lookup,xa,cc.dsp,cc.ilt,cc.fpo,alphabeta);
 						}
+						else StandardReply(cc.lookup);
 					}
 					catch(Exception e)
 					{
