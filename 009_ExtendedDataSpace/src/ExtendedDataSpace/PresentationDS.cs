@@ -163,6 +163,8 @@ case "Step":
 					return pull_step.Get(m);
 case "StepNumber":
 					return pull_stepnumber.Get(m);
+case "Steps":
+					return pull_steps.Get(m);
 case "UserName":
 					return pull_username.Get(m);
 				default: return null; 
@@ -180,11 +182,10 @@ case "UserName":
 
 		IEnumerable<RoleCh> compute_activeroles(IMarkDirty m) // IEnumerable<*>
 		{
-            // With no session the role list is null, not empty. Callers that chain LINQ calls onto
-            // pull_activeroles (IsDeveloper, RoleCh and the others) rely on the list property
-            // handling that null.
+            // With no session the role list is empty, so callers that chain LINQ calls onto
+            // pull_activeroles (IsDeveloper, RoleCh and the others) get an empty role or false.
             RolesPresentation rp = pull_rp.Get(m);
-            if (rp == null) return null;
+            if (rp == null) return Enumerable.Empty<RoleCh>();
             return rp.GetChosen(m);
 		}
 
@@ -193,7 +194,7 @@ case "UserName":
 		/// </summary>
         public List<RoleCh> ActiveRoles
         {
-			// ToList throws if the pulled list is null, which happens when no session is set.
+			// With no session set the pulled list is empty.
 			get { return pull_activeroles.Get().ToList(); }
 		}
 
