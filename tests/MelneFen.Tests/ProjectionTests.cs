@@ -67,6 +67,19 @@ namespace MelneFen.Tests
 			Assert.Equal(99900.45M, Convert.ToDecimal(first.GetValueOf("CT8160")));
 		}
 
+		// An ARM in history mode: the start rate 4 (index 3 + margin 2, less 1) moves with the first historical
+		// index, 3.5, to 4.5; the change, 0.5, is the discount.
+		[Fact]
+		public void HistoricalAdjustMovesTheStartRateWithTheIndex()
+		{
+			var arm = new Mort.ArmInfo { hppy = 12, Index = 3M, Margin = 2M };
+			arm.HistoryIndex.Add(new Mort.DecimalDate { d = 3.5M });
+			var begin = new Sim.XDate(0);
+			decimal rate = 4M;
+			Assert.Equal(0.5M, arm.HistoricalAdjust(ref begin, ref rate));
+			Assert.Equal(4.5M, rate);
+		}
+
 		// The escrow engine lists the folder's escrow items (312.CT on CT3090) through a formula computed in the
 		// background, so a folder's first projection reads that list unsettled: the settled read must wait for it.
 		[Fact]

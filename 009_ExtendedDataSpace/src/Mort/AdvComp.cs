@@ -544,7 +544,7 @@ namespace Mort
 			begdat.cursor.Reset();
 
 			var f = HistoryIndex[0];
-			decimal fend = Index + Margin + begrat;
+			decimal fend = Index + Margin - begrat;
 			decimal adj;
 
 			Index = f.d;
