@@ -80,6 +80,18 @@ namespace MelneFen.Tests
 			Assert.Equal(4.5M, rate);
 		}
 
+		// A rate change to the rate already in force (no US rule) leaves the annual rate as it was.
+		[Fact]
+		public void APeriodicRateSetAgainKeepsTheAnnualRate()
+		{
+			var state = new Mort.MortState { FPPY = 12 };
+			state.SetPeriodicRate(0.5M);
+			var annual = state.yearlyRate;
+			state.SetPeriodicRate(0.5M);
+			Assert.Equal(annual, state.yearlyRate);
+			Assert.Equal(0.005M, state.rate);
+		}
+
 		// The escrow engine lists the folder's escrow items (312.CT on CT3090) through a formula computed in the
 		// background, so a folder's first projection reads that list unsettled: the settled read must wait for it.
 		[Fact]

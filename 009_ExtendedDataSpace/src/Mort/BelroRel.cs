@@ -131,6 +131,7 @@ namespace Mort
             MipStack = new BalStack();
             advanceShape = new AdvanceDetail[]
                 { AdvanceDetail.Normal };
+            _yearlyRate = _rate = 0;
 
             // Reset zeroes every public instance field of type int, decimal, bool, DateTime,
             // Sim.XDate and string by reflection, so field initializers such as MipRoundRecip = 1
@@ -629,7 +630,7 @@ namespace Mort
                 if (dfact < 1) dfact = 360;
                 d *= dfact;
             }
-            else if (_rate != d)
+            else
             {
                 _rate = d;
                 d *= FPPY;
