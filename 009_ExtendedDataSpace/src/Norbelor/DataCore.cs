@@ -712,7 +712,7 @@ namespace Norbelor
             poolpump.GetOwner = () => effectiveContainer;
 
             OnNewObjects.WhenFired = RaisePutToBackground;
-            OnNewObjects.WhenFired = RaisePutToBackground;
+            OnNewDDObjects.WhenFired = RaisePutToBackground;
             OnUnderivedObjects.WhenFired = RaisePutToBackground;
 
             resolver = new Resolver();
