@@ -77,6 +77,17 @@ namespace MelneFen.Tests
 			Assert.Equal(new DateTime(2024, 5, 1), Convert.ToDateTime(db2.GetValueOf("AB3")).Date);
 		}
 
+		// A folder's xml node replaced by one whose name another child of its parent already has is refused,
+		// and the node it was to replace stays in place.
+		[Fact]
+		public void ReplacingANodeByATakenNameKeepsTheOldNode()
+		{
+			var parent = new XElement("folder", new XElement("a", "1"), new XElement("b", "2"));
+			var node = new Norbelor.ElemAttr(parent.Element("a"));
+			Assert.ThrowsAny<Exception>(() => node.ReplaceWith(new Norbelor.ElemAttr(new XElement("b", "3"))));
+			Assert.Equal("<folder><a>1</a><b>2</b></folder>", parent.ToString(SaveOptions.DisableFormatting));
+		}
+
 		// MathLib "Root": C0 + v^(U+1) * (c0 + c1 v + ...) = 0 for the discount factor v; a level
 		// payment loan is -amount + payment * (v + v^2 + ... + v^n).
 		[Fact]

@@ -58,6 +58,9 @@ namespace Norbelor
         {
             if (IsEmpty || x == null) return;
 
+            if (IsElement ? x.Elements(Name).Any() : x.Attribute(Name) != null)
+                throw new Exception("Duplicate names under parent");
+
             // XContainer.Add copies an XObject that already has a parent, so the node under x may
             // be a new copy rather than xo; it is found again by name below.
             x.Add(xo);
@@ -186,6 +189,9 @@ namespace Norbelor
             // strips the DatNode annotation.
             var parent = IsAttrib ? Attrib.Parent : Element.Parent;
             var dn = xo.Annotation<DatNode>();
+            var old = xo;
+            if (parent != null && (with.IsElement ? parent.Elements(with.Name).Any(e => e != old) : parent.Attributes(with.Name).Any(a => a != old)))
+                throw new Exception("Duplicate names under parent");
             Clear();
             if (parent == null)
                 return;
