@@ -361,7 +361,10 @@ namespace Norbelor{
 			}
 			// Invalidate only forces dependants to re-pull; the supplied value is ignored.
 			if(Has(sf,sfInvalidate)){
-				dn.pullf_value.FakeSet();
+				if(dn.vtype==DatNode.ValueType.Field)
+					dn.pullf_value.FakeSet();
+				else if(dn.vtype==DatNode.ValueType.Property)
+					((MarkDirty)dn.pull_value).SetDirty();
 				if(Has(sf,sfExplicit)&&(within!=null))
 					within.Changed();
 				return this;
@@ -500,7 +503,10 @@ namespace Norbelor{
 			if(!changes){
 				if(within!=null)
 					within.Changed();
-				dn.pullf_value.FakeSet();
+				if(dn.vtype==DatNode.ValueType.Field)
+					dn.pullf_value.FakeSet();
+				else if(dn.vtype==DatNode.ValueType.Property)
+					((MarkDirty)dn.pull_value).SetDirty();
 			}
 			if(Has(sf,sfRemove)){
 				// The remove log entry is written only if the node was actually found and deleted.
