@@ -30,7 +30,9 @@ namespace Norbelor
             {
                 // The error is added in a separately scheduled job rather than inside this catch
                 // block.
-                TrackedJob.SchedAfter(() => inc.AddError(ex));
+                var owner = inc;
+                if (owner == null) throw;
+                TrackedJob.SchedAfter(() => owner.AddError(ex));
             }
         }
 
