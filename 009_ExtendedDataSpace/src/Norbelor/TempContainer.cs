@@ -21,7 +21,7 @@ namespace Norbelor
         Dictionary<string,object> associations = new Dictionary<string,object>();
         PullProperty<bool> pull_testonly = new PullProperty<bool>();
         PullProperty<bool> pull_viable = new PullProperty<bool>();
-        static string[] AssocSense = new string[0];
+        static string[] AssocSense = new string[] { "TestOnly" };
 
         public TempContainer(CT.Resolver ires)
         {
@@ -71,7 +71,7 @@ namespace Norbelor
         /// <summary>
         /// "folderviable" and "longid" come from the core's pulls so the caller is registered for
         /// changes there. Other names register the caller only when listed in AssocSense, which
-        /// starts empty.
+        /// holds "TestOnly".
         /// </summary>
         public object GetAssoc(IMarkDirty m, string n)
         {
