@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using CT;
@@ -222,7 +223,7 @@ namespace Reporting
           xtype = sst.Value;
           if (string.IsNullOrEmpty(xtype)) xtype = "xs:string";
           }
-        string str = val.ToString();
+        string str = (xtype == "xs:decimal" || xtype == "xs:double") ? Convert.ToString(val, CultureInfo.InvariantCulture) : val.ToString();
         // Empty values are written only for string typed attributes; typed ones are skipped when
         // empty.
         if (xtype == "xs:string" || !string.IsNullOrEmpty(str))
