@@ -61,8 +61,8 @@ namespace SuperPayment
           if (int.TryParse(cs[0].Trim(),out cy) && double.TryParse(cs[1].Trim(),out pc))
             {
             if (cy<0) continue; // ignore
-            // A new entry also overwrites the rate of the segment before it. For "12@5;24@6" the
-            // first segment ends with rate 6.
+            // A new entry records the segment before it in changes, with the new rate; the list
+            // keeps each segment's own rate. For "12@5;24@6" the change after 12 periods is to 6.
             if (Count>0)
               {
               RateShape prev = this[Count-1];
@@ -131,6 +131,7 @@ namespace SuperPayment
           if (!int.TryParse(bs[2],out myear) || myear<1980 || myear>=3000) myear = 1980; else haveds = true;
           }
         }
+      if (mday>DateTime.DaysInMonth(myear,month)) mday=1;
       curDate = new DateTime(myear,month,mday,9,0,0,DateTimeKind.Local);
       isActual = true;
       if (seps.Length<2) return;
