@@ -160,11 +160,11 @@ namespace Xod
       lock (cached)
         {
         if (!cached.TryGetValue(schemapath, out is_cached)) is_cached = null;
-        // Only the first caller for a path stores the event and fetches; later callers find it and
-        // just wait on it.
+        // Only the first caller for a path stores the event and fetches; later callers with a handle
+        // find it and just wait on it, while synchronous ones fetch for themselves.
         if (is_cached == null) cached[schemapath] = toWaitOn;
         }
-      if (is_cached != null)
+      if (is_cached != null && !(h == null && is_cached is OneShotEvent))
         {
         OneShotEvent otherWait = is_cached as OneShotEvent;
         if (otherWait != null)
