@@ -75,7 +75,11 @@ namespace CT
 				// A null result means this thread already owns the lock. The callers treat that as
 				// success and keep mine null, so only the outer holder releases.
 				if (rwli._OwnedBy(thr))
-                    return null;
+				{
+					if (!forread && !rwli.rws.IsWriteLockHeld)
+						throw new LockRecursionException("Write lock requested while only the read lock is held");
+					return null;
+				}
                 LockInfo.CheckPrio(o, thr);
 				// The zero timeout keeps the global lock from ever blocking. On failure the real
 				// wait happens later in WaitRead/WaitWrite, outside the lock.
@@ -287,8 +291,8 @@ namespace CT
 		internal void ReleaseOwnership()
 		{
 			Thread thr = Thread.CurrentThread;
-			// Defaults to a no-op so the semaphore is released after the global lock is dropped,
-			// not while it is held.
+			// Defaults to a no-op. The semaphore is released while the global lock is held, so an
+			// abandoning waiter cannot close it first.
 			Func<int> completion = ret1;
 			lock (mutants)
 			{  // always has to be exclusive
@@ -296,7 +300,7 @@ namespace CT
 				owner = null;
 				if (Discard()) return;
 				// if we don't discard, is there anyone waiting? In which case we should ping them...
-				if (m != null) completion = m.Release;
+				if (m != null) m.Release();
 			}
 			completion();
 		}

@@ -324,6 +324,17 @@ namespace MelneFen.Tests
 			writer.UnLock();
 		}
 
+		// A thread holding only the read lock does not get the write lock on the same object.
+		[Fact]
+		public void RwlockRefusesAWriteLockOverThisThreadsReadLock()
+		{
+			object shared = new object();
+			var reader = new RWLock();
+			Assert.True(reader.LockRead(shared, 1000));
+			try { Assert.Throws<LockRecursionException>(() => new RWLock().LockWrite(shared, 200)); }
+			finally { reader.UnLock(); }
+		}
+
 		// Job 7: roles and users
 		class AnswerAtOnce : IHatResolver
 		{
