@@ -69,6 +69,12 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void DFormat_gives_the_weekday_number()
+		{
+			Assert.Matches("^[0-6]$", Run("'2020-06-15' .date '%w' DFormat", OperandType.stringtype).AsString());
+		}
+
+		[Fact]
 		public void Syntax_error_gives_the_error_text()
 		{
 			var c = Compile("2 3 frob", OperandType.numeric);

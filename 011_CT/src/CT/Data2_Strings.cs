@@ -54,7 +54,7 @@ namespace CT
             {
                 if (string.IsNullOrEmpty(from))
                 {
-                    if (optional) return "";
+                    if (optional && (command || ToLeft != null)) return "";
                 }
 
                 // "$" is the marker a field left behind when it took every remaining digit with no
@@ -312,7 +312,7 @@ namespace CT
                                     Push();
                                     fillafter = true;
                                 }
-                                else if (c == '~' && cur == null)
+                                else if (c == '~')
                                 {
                                     ps = parsestate.opt;
                                 }
@@ -466,7 +466,7 @@ namespace CT
             {
                 d = Math.Abs(d);
                 
-                string res = d.ToString();
+                string res = d.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (res.Contains("."))
                 {
                     res = res.TrimEnd('0').TrimEnd('.');
@@ -777,6 +777,7 @@ namespace CT
         {
             if (string.IsNullOrEmpty(fmt)) return "";
 
+            DateTime orig = d;
             d = MakeLocalTime(d, timeinfo);
 
             if (d.Year <= DateOp.minimumYear)
@@ -940,7 +941,8 @@ namespace CT
                     case 'G':
                         // Seconds since the Unix epoch in UTC.
                         DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                        tr = Convert.ToInt64(d.ToUniversalTime().Subtract(dt).TotalSeconds).ToString();
+                        DateTime ud = orig.Kind == DateTimeKind.Unspecified ? d.ToUniversalTime() : orig.ToUniversalTime();
+                        tr = Convert.ToInt64(ud.Subtract(dt).TotalSeconds).ToString();
                         tt = false;
                         modif = DateFieldModif.None;
                         break;
@@ -1021,7 +1023,7 @@ namespace CT
                             x = x - Convert.ToInt32(d.DayOfWeek);
                         }
                         int y = 0;
-                        if (x % 7 != 0) y++;
+                        if (x > 0 && x % 7 != 0) y++;
                         x = (x / 7 + y);
                         tr = x.ToString();
                         tr = tr.PadLeft(2, '0');
@@ -1029,6 +1031,7 @@ namespace CT
                         break;
                     case 'w':
                         tr = Convert.ToInt32(d.DayOfWeek).ToString();
+                        tt = false;
                         break;
                     case 'W':
                         // The same as %U, but with weeks starting on Monday.
@@ -1042,7 +1045,7 @@ namespace CT
                             x2 = x2 - y2;
                         }
                         int y3 = 0;
-                        if (x2 % 7 != 0) y3++;
+                        if (x2 > 0 && x2 % 7 != 0) y3++;
                         x2 = (x2 / 7 + y3);
 
                         tr = x2.ToString();
