@@ -37,6 +37,7 @@ namespace CT
 		public override Op Clone ()
 		{
 			DateOp d = new DateOp(dt);
+			d.dt = dt;
 			CloneBase( d );
 			d.cursored = new DateCursor( cursored );
 			return d;
