@@ -812,7 +812,8 @@ namespace CT
 				return new Exception("A null object cannot satisfy any filters");
 			if (type==NodeType.FilterType)
 			{
-				var tf = args as TypeFilter;
+				var tr = args as Tran;
+				var tf = tr != null ? new TypeFilter(tr) : null;
 				if (tf != null && !tf.Satisfied(b))
 					return new Exception("Cannot include list item of type "+b.MyType.Description+" in a list requiring "+tf.t.Description);
 			}
@@ -826,7 +827,7 @@ namespace CT
 			{
 				var err = left.FailsFilter(b);
 				if (err!=null)
-					return null; //current rule is that only one filtered list goes into each filter expression.
+					return err; //current rule is that only one filtered list goes into each filter expression.
 			}
 			if (right!=null)
 				return right.FailsFilter(b);
