@@ -183,7 +183,9 @@ namespace CT
 				State = TriState.Constant;
 				return;
 			}
-			s = s.TrimStart('{', ' ').TrimEnd(' ', '}');
+			s = s.Trim(' ');
+			if ( s.LastIndexOf('{') == 0 && s.IndexOf('}') == (s.Length - 1) )
+				s = s.TrimStart('{', ' ').TrimEnd(' ', '}');
 			if ( s == "" ) {
 				State = TriState.Constant;
 				return;
