@@ -9,7 +9,7 @@ namespace MelneFen.Tests
 {
 	public class DictionaryTests
 	{
-		// Every persistable section needs transaction 1 and question 1: AcceptChanges starts its walks there.
+		// AcceptChanges walks each persistable section's transactions and questions from id 1 on.
 		const string Dict =
 			"<?xml version='1.0'?><datadictionary>" +
 			"<section ext='$$' author='Sys' description='System'><t id='1' description='Any'><q id='1' description='Created' type='D'/></t>" +
@@ -57,6 +57,19 @@ namespace MelneFen.Tests
 			Assert.False(p.LookupTran("2.AB").MayContain(amt));
 			Assert.Null(p.LookupTran("9.AB"));
 			Assert.Null(p.LookupSymbol(null, "ZZ1"));
+		}
+
+		// A section whose ids start above 1 loads and gets its inheritance and presence.
+		[Fact]
+		public void LoadXmlTakesASectionWithoutTransactionOrQuestionOne()
+		{
+			var p = new Platform("test");
+			p.LoadXml(Dict.Replace("</datadictionary>", "<section ext='CD' description='Fees'><t id='2' description='Fee'><inherit id='1' ext='AB'/>" +
+				"<q id='2' description='Charge' type='$' length='12' precision='2'/></t></section></datadictionary>"));
+			var fee = p.LookupTran("2.CD") as Tran;
+			Assert.True(fee.DerivedFrom(p.LookupTran("1.AB")));
+			Assert.True(fee.MayContain(p.LookupSymbol(null, "CD2")));
+			Assert.False(p.LookupTran("1.AB").MayContain(p.LookupSymbol(null, "CD2")));
 		}
 
 		[Fact]

@@ -1183,10 +1183,10 @@ namespace CT
           int tranadex = thandle(tran);
 
           while (true) {
-            if (tran.derivedfrom != null) {
+            if (tran != null && tran.derivedfrom != null) {
               foreach (Tran basetran in tran.derivedfrom) {
                 int baseadex = thandle(basetran);
-                inheritancematrix.Set(tranadex, baseadex); } }
+                inheritancematrix.Set(thandle(tran), baseadex); } }
 
             // skip over gaps in the tran space
             do {
@@ -1206,11 +1206,11 @@ namespace CT
           int quadex = qhandle(question);
 
           while (true) {
-            if (question.owner != null) {
+            if (question != null && question.owner != null) {
               tranadex = thandle(question.owner);
               // A question may exist in its owning transaction; derived transactions gain it
               // through closure.
-              presencematrix.Set(tranadex, quadex); }
+              presencematrix.Set(tranadex, qhandle(question)); }
 
             // skip over gaps in the question space
             do {
