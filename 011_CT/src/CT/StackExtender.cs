@@ -37,6 +37,8 @@ namespace CT
 
 		public void Wait()
 		{
+				rethrow = null;
+				Reset();
 				TrackedJob.RunAsync( Go);
 				WaitOne();
 				
