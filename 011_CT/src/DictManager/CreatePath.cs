@@ -309,8 +309,8 @@ namespace DictManager
                         }
                     }
                 }
-                // This returns only the first n-1 of n candidates, e.g. 3 end types give 2.
-                return Enumerable.Range(0, n - 1).Select(ts.GetFinal).ToArray();
+                // This returns every candidate that remains after any pruning.
+                return Enumerable.Range(0, ts.EndCount).Select(ts.GetFinal).ToArray();
 
             }
             /// <summary>
@@ -790,7 +790,7 @@ namespace DictManager
                         }
                         List<CTDataProviderBase> lcl = new List<CTDataProviderBase>(cll);
                         // remove cl !
-                        if (lcl.RemoveAll(f => f.Context == from.Context) == 0) continue; // no removes
+                        if (lcl.RemoveAll(f => f != null && f.Context == from.Context) == 0) continue; // no removes
                         List<CTDataProviderBase> adj = RemoveTrailingPlaceHolders(lcl);
                         Exception ex = b.SetStep(si, adj.ToArray(), flags) as Exception;
                         if (ex != null) return HandleException(ex);
@@ -1269,8 +1269,16 @@ namespace DictManager
                 // Dry run of the expansion: checks every step can be found or created without
                 // creating anything.
                 if (!s.TestExpand(start)) { return new Exception(s.Error); }
-                // TestExpand never assigns Final, so this reads whatever Final held; on a freshly
-                // built Steps that is null and this branch returns the error.
+                // TestExpand never assigns Final, so the next-to-last record is found by walking
+                // the steps before the last one.
+                CTDataProviderBase nl = start;
+                for (int i = 0; i < s.Count - 1; i++)
+                {
+                    if (!s[i].Find(nl, out nl)) return new Exception(s.Error);
+                    // A missing record would be created, which TestExpand has already checked.
+                    if (nl == null) return null;
+                }
+                s.Final = nl;
                 start = s.Final;
                 if (start == null) return new Exception("Next to last step not determined in SetFinal()");
                 if (!s.Last.Change(start, val, false)) return new Exception(s.Error);
