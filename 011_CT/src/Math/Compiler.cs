@@ -904,6 +904,7 @@ public class Compiler {
 			tokens.Add(new Token { kind = tokentype.lastop });
 			tokens[0].next = tokens[1];
 			tokens[1].next = tokens[2];
+			foreach (var tk in tokens) tk.pos = -2;
 			var tr = new TokenVisitor();
 			tr.OnVisitToken = this.SetPosEnter;
 			tr.OnLeaveToken = this.SetPosLeave;
@@ -1053,8 +1054,8 @@ public class Compiler {
 	{
 		if (symbresolver == null) return null;
 		var c = new Compiler();
-		c.symbolresolver.SetDefaults();
-		ResultCollector res = new ResultCollector(c.symbolresolver);
+		c.symbolresolver = symbresolver.Copy();
+		ResultCollector res = new ResultCollector(symbresolver);
 		c.symbolresolver.OnSpecialDataFunction = 
 			res.enumerate;
 		if (!c.Compile(tagsource, CT.OperandType.list)) return null;
