@@ -66,6 +66,8 @@ namespace Math
                 n = n + num;
             else
                 n = num;
+            if (n >= divN)
+                n = 0;
             var p = new uint[4];
             // Formats the value as 16 integer digits, a point and 16 fraction digits, so the
             // substrings are positional: chars 0..7 and 8..15 are the integer halves, 17..24 and
