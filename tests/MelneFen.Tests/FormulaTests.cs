@@ -69,6 +69,12 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void Bound_is_true_for_a_value_between_its_limits()
+		{
+			Assert.Equal(1m, ((NumericOp)Run("5 1 10 bound", OperandType.numeric)).num);
+		}
+
+		[Fact]
 		public void DFormat_gives_the_weekday_number()
 		{
 			Assert.Matches("^[0-6]$", Run("'2020-06-15' .date '%w' DFormat", OperandType.stringtype).AsString());

@@ -2114,7 +2114,7 @@ namespace CT
 			Op a = Pop();
 			Op val = Pop();
 			_CompareGTE(b,val); //val goes in place of a
-			_CompareGTE(a, b);
+			_CompareGTE(val, a);
 			_And();
 		}
 		private void Bound()
@@ -2123,7 +2123,7 @@ namespace CT
 			Op a = Pop();
 			Op val = Pop();
 			CompareGTE(b,val); //val goes in place of a
-			CompareGTE(a, b);
+			CompareGTE(val, a);
 			And();
 		}
 		
@@ -2541,6 +2541,7 @@ namespace CT
 		///<summary>Sets flag allowing dependencies to be set</summary>
 		private void DepsOn()
 		{
+			_DepsOn();
 			//this does not effect caseval
 			xtok = xtok.next;
 		}
@@ -3894,6 +3895,7 @@ namespace CT
 							return false;
 					}
 				}
+				if (registers != null)
 				foreach (byte reg in registers.Keys)
 				{
 					if (!to.registers.ContainsKey(reg))
