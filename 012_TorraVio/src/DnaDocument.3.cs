@@ -300,7 +300,7 @@ namespace TorraVio
                 l.Set(new Exception("No target repository defined."));
                 return null;
             }
-            string targ = TargetRepository.Get<string>(m.GetHandle(), "Target");
+            string targ = m == null ? TargetRepository.Get<string>("Target") : TargetRepository.Get<string>(m.GetHandle(), "Target");
             if (String.IsNullOrEmpty(targ))
             {
                 l.Set(new Exception("Target is unknown."));
