@@ -378,7 +378,7 @@ namespace TorraVio
             {
                 // A struct with More set is a context change and ends the upward path; anything
                 // not a struct or template gives nothing.
-                if (string.IsNullOrEmpty(begin.More))
+                if (!string.IsNullOrEmpty(begin.More))
                     return new[] { begin };
             }
             else if (begin.ElemType != "template")
