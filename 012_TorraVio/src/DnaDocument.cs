@@ -14,6 +14,7 @@ namespace TorraVio
         private FileSystemWatcher watcher = null;
         private string lastlocalfile = null;
         private string lasttarget = null;
+        private string sensitizedtarget = null;
         public OneShotEvent OnLoaded = new OneShotEvent();
         private XDocument _doc = null;
         private Dictionary<DnaDocument.FormPageOrdLevel, PullField<object>> dnabindings = new Dictionary<DnaDocument.FormPageOrdLevel, PullField<object>>();
@@ -98,8 +99,10 @@ namespace TorraVio
         {
             var x = lasttarget;
             if (string.IsNullOrWhiteSpace(x)) return;
+            if (x == sensitizedtarget) return;
             var channel = CT.Repository.InProcess.Get<IPubSub>("IPubSub");
             channel?.Subscribe<string>("change#dna#" + x, OnPubSub);
+            if (channel != null) sensitizedtarget = x;
             return;
         }
         private void SensitizeFile(string fi)
