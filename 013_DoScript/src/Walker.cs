@@ -18,6 +18,7 @@ namespace DoScript
 		private string constlabel = null;
 		public Dictionary<string, string> Userfunctions = new Dictionary<string, string>();
 		private object retval = null;
+		private HashSet<string> activefuncs = new HashSet<string>();
 
 		public Walker()
 		{
@@ -168,7 +169,7 @@ namespace DoScript
 
 			public override int GetHashCode()
 			{
-				return refer.GetHashCode();
+				return 0;
 			}
 		}
 
@@ -288,6 +289,9 @@ namespace DoScript
 							string body;
 							if (Userfunctions.TryGetValue(funcname,out body))
 							{
+								// A call to a function already being walked gives an unknown value.
+								if (!activefuncs.Add(funcname))
+									return null;
 								// Arguments are passed as arg1, arg2, ... in the caller's state,
 								// so they stay visible after the call returns.
 								for (int iarg = 0; iarg < args.Count; iarg++)
@@ -297,6 +301,8 @@ namespace DoScript
 								}
 								var states = new HashSet<State>(new State[]{s});
 								var retval = WalkString(body,states);
+								s.terminal = false;
+								activefuncs.Remove(funcname);
 								return retval;
 							}
 

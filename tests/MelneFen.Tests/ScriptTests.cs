@@ -62,6 +62,14 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "app/amount", "fees[position()='0']", "loan/rate" }, syms.OrderBy(k => k).ToArray());
 		}
 
+		// A named block that returns ends only its own walk, not the caller's.
+		[Fact]
+		public void GetSymbolsReadsOnAfterACallToABlockThatReturns()
+		{
+			var src = "<rate>Return(\"r\")</rate>\r\nx = rate()\r\nv = GetV(\"app/amount\")";
+			Assert.Equal(new[] { "app/amount" }, DoScript.Walker.GetSymbols(src, null).ToArray());
+		}
+
 		[Fact]
 		public void ContextualizeBindsAScriptToItsForm()
 		{
