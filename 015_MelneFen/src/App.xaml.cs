@@ -1082,6 +1082,7 @@ namespace MelneFen
             get
             {
                 var startParams = GetStartupParams();
+                if (startParams == null) return null;
                 var sdate = startParams["foldercreated"];
                 if (String.IsNullOrEmpty(sdate)) return null;
                 DateTime dt = DateTime.MinValue;
