@@ -101,6 +101,7 @@ namespace MelneFen
 				Serialization="<!-- dna's target is blank -->";
 				return;
 			}
+			if(sps==null) return;
 			dna.Markers m=null;
 			var cli2=new WebManagerClosure();
 			dna.WebServerHandle wsh = new dna.WebServerHandle();
