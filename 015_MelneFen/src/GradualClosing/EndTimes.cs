@@ -73,7 +73,7 @@ namespace GradualClosing {
 
 			// A close requested while steps are still awaiting is ignored, and FinalClose skips
 			// calling Close.
-			if (inclosing) return;
+			if (inclosing) { e.Cancel = true; return; }
 			inclosing = true;
 
 			TextBlock head = new TextBlock() { Text = "Application closing down" };
