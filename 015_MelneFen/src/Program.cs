@@ -201,14 +201,19 @@ namespace MelneFen
             // The main thread is suspended to take its stack and must be resumed on every path; an
             // exception between Suspend and Resume would leave it frozen.
             main.Suspend();
+            try
+            {
             stack = new StackTrace(main, true);
 			if (mainid != -1)
 			{
 				ProcessThread thread=Process.GetCurrentProcess().Threads.OfType<ProcessThread>().FirstOrDefault(pt => pt.Id == mainid);
 				if (thread != null) rv = thread.TotalProcessorTime;
 			}
-
+            }
+            finally
+            {
 			main.Resume();
+            }
 			return rv;
 		}
 
