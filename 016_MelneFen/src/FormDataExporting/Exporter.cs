@@ -272,10 +272,10 @@ namespace FormDataExporting
             {
                 if (string.IsNullOrEmpty(s)) return;
                 // The cached document is flushed so a changed file is read fresh.
-                XPSReader2.FlushDocument(new Uri(s));
-                var u = new Uri(s);
                 try
                 {
+                    var u = new Uri(s);
+                    XPSReader2.FlushDocument(u);
                     var xp = XPSReader2.GetDoc(u, TimeSpan.FromSeconds(10));
                     if (xp != null)
                     {
@@ -340,9 +340,8 @@ namespace FormDataExporting
                     var j = waiton.value;
                     if (j == null || j.Cancelled || j.Error != null)
                     {
-                        // If j is null, reading j.Error throws, and the exception leaves
-                        // FinishLoad.
-                        DataCaptureError = j.Error;
+                        // If j is null, there is no job error and a generic one is recorded.
+                        DataCaptureError = j != null ? j.Error : null;
                         if (DataCaptureError == null) DataCaptureError = new Exception("Data capture print job failed");
                         return;
                     }
@@ -677,8 +676,8 @@ namespace FormDataExporting
                             case "Numeric":
                             case "Percent":
                                 {
-                                    // Filter down to only digits and . characters.
-                                    val = new string(val.ToCharArray().Where(c => c == '.' || Char.IsDigit(c)).ToArray());
+                                    // Filter down to only digits, - and . characters.
+                                    val = new string(val.ToCharArray().Where(c => c == '.' || c == '-' || Char.IsDigit(c)).ToArray());
                                 } break;
                             default: break;
                         }
@@ -1292,9 +1291,9 @@ namespace FormDataExporting
                         xsd.Compile();
                         if (badxsd) throw new Exception("Validation aborted due to errors in compiling the schema");
                         // Validation needs the root declared as a global element. This checks
-                        // GlobalTypes against the root's local name and namespace, so a root
+                        // GlobalElements against the root's local name and namespace, so a root
                         // without a namespace is not found under a targetNamespace schema.
-                        if (!xsd.GlobalTypes.Contains(docelement))
+                        if (!xsd.GlobalElements.Contains(docelement))
                         {
                             // Validate() will fail: top element is not globally declared
                             throw new Exception("The document's top element type is not declared anywhere in the xsd schema(s). This is often the result of a missing default namespace.");
