@@ -398,13 +398,13 @@ namespace FormManager
                 if (archivejobs.Contains(this)) { 
                     int wh=archivejobs.IndexOf(this);
                     archivejobs.Remove(this);
-                    // Removing the head leaves nothing driving the pump unless an in-flight
-                    // operation was stopped, so the next job is kicked directly.
-                    if (wh == 0) { todo.Add(() => { if (!EndMe()) KickNextArchiveJob(); }); }
+                    // Removing the head leaves nothing driving the pump, so its in-flight
+                    // operation is stopped and the next job is kicked directly.
+                    if (wh == 0) { todo.Add(() => { EndMe(); KickNextArchiveJob(); }); }
                 }
             }
-            MyStep = AtStep.Cancelled;
             foreach (Action x in todo) x();
+            MyStep = AtStep.Cancelled;
             // Rollback runs after the job has left the lists, and runs even when this job was not
             // queued.
             fic.Rollback();
@@ -412,7 +412,7 @@ namespace FormManager
 
         /// <summary>
         /// A failed job has its errors cleared and is queued again at the tail, resuming from the
-        /// step it had reached. Otherwise the pump is simply kicked, except when the head is stuck
+        /// step it had reached, or from the active step before it if it was waiting. Otherwise the pump is simply kicked, except when the head is stuck
         /// staging a print. In that case the stuck-job diagnostic is shown instead.
         /// </summary>
         public void ReStart()
@@ -422,6 +422,7 @@ namespace FormManager
                 lock (archivejobs) { archiveerrors.Remove(this); }
                 _error = null;
                 if (fic != null && fic.CompletionAction != null) fic.CompletionAction.Error = null;
+                if (InWait) _mystep = _mystep - 1;
                 AddArchiveJob(this);
                 return;
             }
