@@ -15,10 +15,10 @@ namespace FormManager
     public class WFAction : PropertyNotifier, IKeyed
     {
         internal CTDataProviderBase core;
-        public override int GetHashCode() { return base.GetHashCode(); }
+        public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(core); }
         /// <summary>
         /// Two actions are equal only when they wrap the same provider instance. GetHashCode is
-        /// still per object, so equal actions can hash differently.
+        /// taken from the provider instance, so equal actions hash alike.
         /// </summary>
         public override bool Equals(object obj)
         {
