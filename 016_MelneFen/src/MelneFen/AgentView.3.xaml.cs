@@ -288,7 +288,7 @@ namespace MelneFen
             FormManager.FocusForms m = formmanager;
             if (m == null || form <= 0 || b == null) return false;
             var farin = m.pull_forminstances.Get(update)
-                .FirstOrDefault(k => k.NumberAsForm == form && k.Context.Context == b.Context);
+                .FirstOrDefault(k => k.NumberAsForm == form && (object)k.Context != null && k.Context.Context == b.Context);
             if (farin == null) return false;
             FormManager.WFAction wup = farin.pull_completionaction.Get(update);
             return (wup != null && wup.IsSkip);
@@ -617,7 +617,7 @@ namespace MelneFen
             {
                 FormPageOrd fpoparam = (FormPageOrd)para;
                 // A non-zero numeric ord is used as the target; otherwise the form number is used.
-                fandp = (int)fpoparam.ord.TrimStart('_').ToDecimal();
+                fandp = fpoparam.ord == null ? 0 : (int)fpoparam.ord.TrimStart('_').ToDecimal();
                 if (fandp == 0)
                     fandp = (int)fpoparam.f;
             }
