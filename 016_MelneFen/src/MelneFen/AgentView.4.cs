@@ -561,7 +561,7 @@ namespace MelneFen
 				SeedData = null;
 				sourceid = null;
 
-				IsEnabled = true;
+				SetCurrentValue(IsEnabledProperty, true);
 			}
 
 			public async Task<bool> Interact()
