@@ -388,7 +388,7 @@ namespace MelneFen
             {
                 var message_text = ids.Prompt;
                 // With no prompt, the FPO ordinal is used as the label.
-                if (string.IsNullOrEmpty(message_text)) message_text = FPO.ord;
+                if (string.IsNullOrEmpty(message_text) && FPO != null) message_text = FPO.ord;
                 var mess = new TextBlock() { Text = message_text, Margin = new Thickness(5, 2, 2, 0) };
                 // The label turns red or black from the "issues:" data point for this FPO.
                 mess.SetBinding(Control.ForegroundProperty, new Binding("Value") { Source = new BriveRex.DataPoint("issues:" + FPO, mess), Mode = System.Windows.Data.BindingMode.OneWay, Converter = new ServerTFConverter(Brushes.Red, Brushes.Black) });
