@@ -48,7 +48,15 @@ namespace MelneFen
             }
 
             var cli = new TabIndexClient(); //corresponding http service carries bind info for bulk transfer
-            cli.GetBindings(targ, n, p, null, "TabIndex", null, (ex, uri) => HandleComError(ex,uri, $"Error retrieving tabindex bindings for form {n} page {p}: {ex.Message}"), Consume); //get all the modifications for every control
+            cli.GetBindings(targ, n, p, null, "TabIndex", null, (ex, uri) =>
+            {
+                // A failed fetch clears its in-flight marker so a later request can fetch again.
+                lock (bindings)
+                {
+                    if (formsbuffered.TryGetValue(k, out var mt) && mt == new DateTime(2100, 6, 6)) formsbuffered.Remove(k);
+                }
+                HandleComError(ex,uri, $"Error retrieving tabindex bindings for form {n} page {p}: {ex.Message}");
+            }, Consume); //get all the modifications for every control
         }
 
         private static void HandleComError(Exception ex, Uri u, string say)
