@@ -171,7 +171,7 @@ namespace MelneFen
 			
 			FormPageOrd mfpo = await (new SyncEval<FormPageOrd>((h) => mydocspot.Pull(h, "MainFPO") as FormPageOrd).Get(TimeSpan.FromSeconds(2)));
 			// An empty main page leaves the panel closed and the button enabled.
-			if (mfpo.Empty) return;
+			if (mfpo == null || mfpo.Empty) return;
 			
 			addbutton.IsEnabled = false;
 			
