@@ -379,7 +379,7 @@ public partial class ReportManager : UserControl, INotifyPropertyChanged
     /// string. Any other code passes through unchanged.
     /// </summary>
     public string SchemaType { get { switch(schematype) { case null : case "" :return "string"; case "#" : case "$" : case "%" : return "decimal"; case "D" : return "date"; } return schematype; } }
-    public string SchemaSpec { get { if(string.IsNullOrEmpty(SchemaType)) return Label; return Label+"+"+schematype.UrlEncode(); } }
+    public string SchemaSpec { get { if(string.IsNullOrEmpty(schematype)) return Label; return Label+"+"+schematype.UrlEncode(); } }
     /// <summary>
     /// Equality is by reference, so GroupBy and Distinct treat each parsed column as its own item.
     /// </summary>
@@ -1275,9 +1275,9 @@ public partial class ReportManager : UserControl, INotifyPropertyChanged
              }
 
             XElement folderdata = null;
+            platform2 = null;
             // The full folder is fetched only when non-image columns or issues need it (extra>0)
-            // and the key resolved to a folder UUID. Otherwise platform2 keeps the previous
-            // folder's context, or stays null.
+            // and the key resolved to a folder UUID. Otherwise platform2 is null for this folder.
             if(extra>0 && uuid.HasValue)
              {
               bool cont = false;
