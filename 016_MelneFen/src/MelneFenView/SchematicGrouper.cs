@@ -24,20 +24,20 @@ namespace MelneFenView
             if (gv == Guid.Empty) return "EMPTY GROUP";
             
             var smartie = smartdata.FindSmart(null, Repository.InProcess);
-            // Whenever a header cannot be resolved, the raw Guid is returned in place of a string.
-            if (smartie == null) return gv;
+            // Whenever a header cannot be resolved, the Guid's text is returned in its place.
+            if (smartie == null) return gv.ToString();
 
             var scheme = smartie.FindScheme(gv);
-            if (scheme == null) return gv;
+            if (scheme == null) return gv.ToString();
 
             var scriptleft = scheme.Element("header")?.Value;
-            if (string.IsNullOrEmpty(scriptleft)) return gv;
+            if (string.IsNullOrEmpty(scriptleft)) return gv.ToString();
 
             var envi = new DoScript.Environment();
             // The scheme's "header" element holds a script, and its text result becomes the group
             // title.
             var result = envi.EvaluateScript(scriptleft, 'i') as string;
-            if (string.IsNullOrWhiteSpace(result)) return gv;
+            if (string.IsNullOrWhiteSpace(result)) return gv.ToString();
             return result;
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
