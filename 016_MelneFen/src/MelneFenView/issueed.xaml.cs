@@ -477,6 +477,8 @@ namespace MelneFenView
                   return "No form context available for scoping the issue.";
             }
             ver = pull_version.Get();
+            if (ver == null)
+               return "Version of datahelpers to modify is unavailable.";
             autho = pull_autho.Get();
             if (string.IsNullOrWhiteSpace(autho))
                return "Authentication credentials could not be obtained.";
@@ -533,7 +535,8 @@ namespace MelneFenView
 
       async private void isupdate_Click(object sender, RoutedEventArgs e)
       {
-         await InsertUpdate(false);
+         this.TempError = null; //clear
+         this.TempError = await InsertUpdate(false);
       }
       private void remove_attribute(object sender, RoutedEventArgs e)
       {
