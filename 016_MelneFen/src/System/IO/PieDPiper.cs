@@ -118,8 +118,8 @@ namespace System.IO
                 {
                     // Disconnect before waiting again, because the single-instance stream must be
                     // free for the next client. This runs even when reading or replying fails.
-                    t.Disconnect();
-                    np.BeginWait(); 
+                    try { t.Disconnect(); } catch { }
+                    try { np.BeginWait(); } catch { }
                 }
             }
         }
