@@ -93,8 +93,8 @@ namespace FocusReporting
                 string ret = sh.Import(xe);
 
                 // saveindex
-                if (wkbk.Created)
-                    wkbk.SaveAs(ExcelFileName);
+                if (wkbk.Created && !wkbk.SaveAs(ExcelFileName))
+                    return "ERROR: Unable to save workbook: " + ExcelFileName;
 
                 // Import returns null on success, so a null result is turned into "OK". Any error
                 // text is passed through unchanged.

@@ -28,6 +28,14 @@ namespace MelneFen.Tests
 		}
 
 		[Fact]
+		public void ExportToExcelReportsANewWorkbookThatCannotBeSaved()
+		{
+			var file = Path.Combine(dir, "nofolder", "report.xlsx");
+			Assert.Equal("ERROR: Unable to save workbook: " + file, Exporting.GetExporter().ExportToExcel(file, "DataSet", Rows));
+			Assert.False(File.Exists(file));
+		}
+
+		[Fact]
 		public void GetParametersReadsOnlyTheNamedParameterCells()
 		{
 			var file = Path.Combine(dir, "template.xlsx");
