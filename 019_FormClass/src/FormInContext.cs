@@ -60,9 +60,9 @@ namespace FormClass {
             if (who == "anonymous") {
                 if (ifm.Form.pull_stepnumber.Get(m) > 0) referred = true;
             }
-            // For a referred anonymous user the guests' rights are skipped altogether; only rights
-            // already gathered from roles remain.
-            if (!referred) {
+            // An anonymous user gets the guests' rights only when referred; other users always
+            // get them.
+            if (who != "anonymous" || referred) {
                 // Otherwise anonymous users don't get any rights from the access of others...
                 List<string> otherRights = guests.
                     Select(g => g.ComputeRights(MarkDirty.GetHandle(m), who, cx) ?? String.Empty).
@@ -425,7 +425,7 @@ namespace FormClass {
             if (String.IsNullOrEmpty(targ)) return m.Indet<string>(null);
             // "?" marks a fetch in progress; the compare-exchange makes sure only the first caller
             // sends the web request, and the others see indeterminate until StoreDefaults sets the
-            // result.
+            // result or a failure clears the marker.
             string oldvalue = Interlocked.CompareExchange(ref mydefaults, "?", null);
             if (oldvalue != null) {
                 if (oldvalue == "?") return m.Indet<string>(null);
@@ -439,12 +439,14 @@ namespace FormClass {
                         StoreDefaults(x);
                     }
                     catch (Exception x2) {
+                        Interlocked.CompareExchange(ref mydefaults, null, "?");
                         ErrorManagement.DoMessageNotification("Unable to process results for lookup of default forms in target " + targ + ": " + x2.Message);
                     }
                 }) {
                     RetryCount = 1,
                     OnException = (Exception ex) =>
                     {
+                        Interlocked.CompareExchange(ref mydefaults, null, "?");
                         ErrorManagement.DoMessageNotification("Unable to retrieve default forms list for target " + targ + ": " + ex.Message);
                     }
                 };
@@ -505,7 +507,7 @@ namespace FormClass {
             // "defaults" is not a number, the call then returns false.
             if (subcomponent == "defaults") {
                 string oldvalue = mydefaults;
-                if (oldvalue == null || oldvalue == "?") return false;
+                if (oldvalue == "?") return false;
                 if (Interlocked.CompareExchange(ref mydefaults, null, oldvalue) == oldvalue)
                     pull_defaults.SetDirty();
             }

@@ -132,6 +132,18 @@ namespace MelneFen.Tests
 			Assert.Equal("", Settle(m => ifc.ComputeRights(m)));
 		}
 
+		// The anonymous login, not referred (a form with no later step), takes no guest's rights: only its role rights.
+		[Fact]
+		public void AnonymousUnreferredTakesNoGuestRights()
+		{
+			var f = Dictionary("loan").FindOrAdd("loan", XElement.Parse("<Form Number='8' Name='Disclosure'><Page/><workflow><guest path='Agent' canedit='True' cansign='True'/></workflow></Form>"));
+			var b = new Folder();
+			b.data["Agent"] = "anonymous";
+			b.container.Session.SetGenerator<string>("LoginName", new PullField<string>("anonymous").Get);
+			Settle(f.pull_isworksheet.Get);
+			Assert.Equal("", Settle(m => new FormSource.PseudoFormInContext(b, f).ComputeRights(m)));
+		}
+
 		// Job 1: the session's forms list as the program joins it (016 AgentView: new FormSource(session), the
 		// session its own TargetInfo as 015 App sets it): the startup form 3 and the forms of the profile
 		// serving the state (4, 5; 9 is unknown, so deprecated) make the master list, the profile keeps 3 and 4,
