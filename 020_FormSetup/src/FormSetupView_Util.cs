@@ -78,9 +78,28 @@ namespace FormSetup
                             .Where(n => !string.IsNullOrEmpty(n.Value))
                             .Select(n => Convert.ToInt32(n.Value))
                             .ToList();
-                        // Every profile in the state reply gets a fresh ProfileHash, with its
-                        // forms marked present both locally and at the server.
-                        usagecache[pv.Value + "." + onstate] = new ProfileHash(fns);
+                        // A profile missing from the cache gets a fresh ProfileHash, with its
+                        // forms marked present both locally and at the server. An existing
+                        // ProfileHash keeps its local edits and only learns the server state.
+                        string pkey = pv.Value + "." + onstate;
+                        object existing = null;
+                        if (!usagecache.TryGetValue(pkey, out existing))
+                            usagecache[pkey] = new ProfileHash(fns);
+                        else
+                        {
+                            ProfileHash eph = existing as ProfileHash;
+                            if (eph != null)
+                            {
+                                foreach (int n in fns)
+                                {
+                                    if (eph.ContainsKey(n))
+                                        eph.SetServer(new int[] { n }, true);
+                                    else
+                                        eph.Add(n);
+                                }
+                                eph.Keys.ToList().Except(fns).ToList().ForEach(eph.EndPending);
+                            }
+                        }
                     }
                 }
             }
@@ -281,6 +300,7 @@ namespace FormSetup
                 }
                 bool statedone = false;
                 bool formdone = false;
+                bool failed = false;
                 if (cache.TryGetValue(st, out found))
                 {
                     OneShotEvent waiting = found as OneShotEvent;
@@ -290,7 +310,10 @@ namespace FormSetup
                         whynot = "GetProfileHash: state lookup for " + st + " pending.";
                         return null;
                     }
-                    statedone = true;
+                    if (found is Exception)
+                        failed = true;
+                    else
+                        statedone = true;
                 }
                 if (cache.TryGetValue(fn, out found))
                 {
@@ -301,7 +324,10 @@ namespace FormSetup
                         whynot = "GetProfileHash: form lookup for " + fn + " pending.";
                         return null;
                     }
-                    formdone = true;
+                    if (found is Exception)
+                        failed = true;
+                    else
+                        formdone = true;
                 }
                 // When a finished state or form lookup did not mention this profile, the form is
                 // recorded as absent at the server, in the profile's entry if it has one. This
@@ -313,6 +339,11 @@ namespace FormSetup
                     missing.EndPending(fn);
                     usagecache[key] = missing;
                     return missing;
+                }
+                if (failed)
+                {
+                    whynot = "GetProfileHash: form or state lookup failed.";
+                    return null;
                 }
                 whynot = "GetProfileHash: cache miss.";
                 // Only a complete miss starts a fetch, and the fetch is keyed by form number. The
