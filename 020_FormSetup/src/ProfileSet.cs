@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using System.Threading;
 using FocusCollection;
 using CT;
 using BriveRex;
@@ -15,17 +16,20 @@ namespace FormSetup
     {
         internal PullField<List<string>> pullf_masterprofiles = new PullField<List<string>>(new List<string>()) { MainThreadNotify = MarkDirty.DoNothing };
 
+        private int profileRequestVersion;
+
         internal void GetMasterProfiles(string target, string company)
         {
             // Without both keys there is nothing to ask for, so the list is cleared instead of
             // keeping the previous result.
+            int version = Interlocked.Increment(ref profileRequestVersion);
             if (string.IsNullOrEmpty(target) || string.IsNullOrEmpty(company))
             {
                 pullf_masterprofiles.Set(new List<string>());
                 return;
             }
 
-            new DataHClient().BeginGetProfilesByState(new AsyncScope<XElement> (OnNewProfileInfo){OnException = 
+            new DataHClient().BeginGetProfilesByState(new AsyncScope<XElement> (n => { if (version == Volatile.Read(ref profileRequestVersion)) OnNewProfileInfo(n); }){OnException = 
                 Error => Message.Show("Failed to get profile list: " + Error.Message)}, target, company, "**");
         }
 
