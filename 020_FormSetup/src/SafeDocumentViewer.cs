@@ -77,6 +77,7 @@ namespace FormSetup
 
         private async System.Threading.Tasks.Task StartLoad()
         {
+            int version = ++loadVersion;
             // Without both a number and a target the view is emptied.
             if (num == 0 || string.IsNullOrEmpty(Target))
             {
@@ -86,22 +87,29 @@ namespace FormSetup
             }
 
             string url = Values.XpsPath(Target, num);
+            XpsDoc loaded = null;
 
             try
             {
                 // A failed or timed-out load keeps whatever document was shown before.
-                this.dolt = await new SyncEvalPull<XpsDoc>(j => XPSReader2.GetDoc(new Uri(url), j)).Get(TimeSpan.FromSeconds(10));
+                loaded = await new SyncEvalPull<XpsDoc>(j => XPSReader2.GetDoc(new Uri(url), j)).Get(TimeSpan.FromSeconds(10));
             }
             catch
             {
                 return;
             }
 
+            // Only the most recently started load may update the view.
+            if (version != loadVersion) return;
+            this.dolt = loaded;
+
             if (dolt != null)
             this.Document = dolt.GetFixedDocumentSequence();
         }
 
         XpsDoc dolt = null;
+
+        int loadVersion = 0;
 
         /// <summary>
         /// A null callback or one returning false blocks printing.
