@@ -67,7 +67,16 @@ namespace FormSetup
             this.MyProfile = pfi;
             // Any change in the shared context raises every property, since any of them may depend
             // on it.
-            this.cx.Changed += cx_Changed;
+            var weak = new WeakReference<WrappedForm>(this);
+            var ctx = this.cx;
+            EventHandler<XObjectChangeEventArgs> h = null;
+            h = (s, e) =>
+            {
+                WrappedForm w;
+                if (weak.TryGetTarget(out w)) w.cx_Changed(s, e);
+                else ctx.Changed -= h;
+            };
+            this.cx.Changed += h;
             Pulls();
         }
 
