@@ -182,7 +182,7 @@ namespace Grammar
 
       /* rules */
       var rules = x.Descendants()
-                   .Where( n => string.IsNullOrEmpty( n.Name.NamespaceName ) )
+                   .Where( n => string.IsNullOrEmpty( n.Name.NamespaceName ) && ( n.Parent == x || !string.IsNullOrEmpty( n.Value ) ) )
                    .ToList();
       if ( !rules.Any() )
         {
@@ -364,6 +364,9 @@ namespace Grammar
         return false;
 
       if ( tok.r != null )
+        return true;
+
+      if ( !tokensInProgress.Add( tok ) )
         return false;
 
       string unexp = tok.src;
@@ -380,10 +383,14 @@ namespace Grammar
             {
               LangToken instok = c as LangToken;
               if ( !TokenSubs( instok ) )
-                return false;
+                {
+                  tokensInProgress.Remove( tok );
+                  return false;
+                }
               tries[ i ] = instok.src;
             }
         }
+      tokensInProgress.Remove( tok );
       tok.src = string.Join( string.Empty, tries );
       tok.r = new Regex( tok.src, RegexOptions.Multiline );
       return true;
@@ -391,6 +398,8 @@ namespace Grammar
                 
 
     internal Dictionary<string,object> components = new Dictionary<string,object>();
+
+    private HashSet<LangToken> tokensInProgress = new HashSet<LangToken>();
 
 
     public static XElement errorel( string say )

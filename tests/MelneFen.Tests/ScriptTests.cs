@@ -112,6 +112,18 @@ namespace MelneFen.Tests
 			Assert.Equal("[sign] number", g.AsXml.Elements("term").Single().Value);
 		}
 
+		// A token built from another token loads whether or not that token was compiled first.
+		[Fact]
+		public void GrammarTokenUsesEarlierToken()
+		{
+			var g = new global::Grammar.Grammar();
+			Assert.Null(g.LoadGrammar("<grammar xmlns:c='charset' xmlns:t='token'><c:digit>[0-9]</c:digit><t:number>digit+</t:number>" +
+				"<t:amount>number[.]number</t:amount><total>amount { ',' amount }</total></grammar>"));
+			var tree = g.Parse("1.50, 22.05\n");
+			Assert.Equal("yes", tree.IsValid);
+			Assert.Equal("22.05", tree.GetValue("//amount", 1));
+		}
+
 		[Fact]
 		public void GrammarReportsBadDefinitions()
 		{
