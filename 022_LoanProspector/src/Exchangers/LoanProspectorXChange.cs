@@ -216,9 +216,8 @@ namespace Exchangers
             // EntryPoint and UseVersion must be set before the DTD assignment and any Uri read,
             // because the derived getters depend on them.
             UseVersion = Version.v42;
-            // Setting DTD here stores an explicit value, so later changes to UseVersion no longer
-            // change the DTD unless it is reassigned or cleared.
-            DTD = "LOANPROSPECTOR_REQUEST.4.0.DTD";
+            // DTD is left unset here, so it follows UseVersion until it is explicitly assigned.
+            DTD = null;
        }
 
         string _BaseUrl = null;
@@ -489,7 +488,8 @@ namespace Exchangers
             foreach (char c in orig)
             {
                 // Space becomes "+", and letters, digits, '.', '_' and '-' pass through.
-                // Everything else becomes a two-digit uppercase hex escape of the character code;
+                // Everything else becomes two-digit uppercase hex escapes of the character code
+                // (its UTF-8 bytes when the code is above 255);
                 // for example "/" becomes "%2F".
                 if (c == ' ')
                     sb.Append('+');
@@ -499,9 +499,12 @@ namespace Exchangers
                     sb.Append(c);
                 else
                 {
-                    byte b = Convert.ToByte(c);
-                    sb.Append('%');
-                    sb.Append(b.ToString("X2"));
+                    byte[] bs = c < 256 ? new[] { (byte)c } : Encoding.UTF8.GetBytes(c.ToString());
+                    foreach (byte b in bs)
+                    {
+                        sb.Append('%');
+                        sb.Append(b.ToString("X2"));
+                    }
                 }
             }
             return sb.ToString();
