@@ -43,7 +43,7 @@ namespace FocusInputDesign
             foreach (Node nn in branch)
             {
                 System.Windows.Controls.TreeViewItem tvi = scope.ContainerFromItem(nn) as System.Windows.Controls.TreeViewItem;
-                // Containers exist only for realized items; if an ancestor is collapsed or
+                // Containers exist only for realized items; if one is still not realized, for example
                 // virtualized, the walk stops without selecting anything.
                 if (tvi == null) return;
                 if (nn == branch.Last())
@@ -54,6 +54,7 @@ namespace FocusInputDesign
                 // Expanding the parent is what lets the next level's container generator produce
                 // the child's item.
                 tvi.IsExpanded = true;
+                tvi.UpdateLayout();
                 scope = tvi.ItemContainerGenerator;
             }
         }
