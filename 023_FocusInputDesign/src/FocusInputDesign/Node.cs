@@ -620,8 +620,9 @@ namespace FocusInputDesign
         {
             get
             {
-                // The handler is added again every time this is read, so repeated reads raise
-                // CanPaste more than once.
+                // Any earlier subscription is removed first, so repeated reads keep a single
+                // handler.
+                Clipboard.Board.PropertyChanged -= new PropertyChangedEventHandler(Clipboard_PropertyChanged);
                 Clipboard.Board.PropertyChanged += new PropertyChangedEventHandler(Clipboard_PropertyChanged);
                 if (Clipboard.Board.ClippedOutline == null) return false;
                 return true;
