@@ -91,6 +91,16 @@ namespace Policy
 					);
 				lock (this)
 				{
+					foreach (var kv in dict.ToList())
+					{
+						GMap old;
+						if (blockdirect.TryGetValue(kv.Key, out old) && old != null)
+						{
+							old.tree = kv.Value.pullf_tree.Look;
+							old.ver = kv.Value.ver;
+							dict[kv.Key] = old;
+						}
+					}
 					blockdirect = dict;
 				}
 			}
