@@ -701,7 +701,16 @@ namespace DralaLio
             // document is written right away, and the returned job is already complete.
             if (!TrackedJob.IsInMainThread()) // by calling from main thread we allow
                 // the use of FormPrinter etc. relatively complex objects
-                return PrintXps(mp, false, legalsize, Handler);
+                return PrintXps(mp, true, legalsize, string.IsNullOrEmpty(filename) ? Handler : (pj) =>
+                {
+                    if (pj.XpsData != null && pj.XpsData.Length > 0)
+                    {
+                        File.WriteAllBytes(filename, pj.XpsData);
+                        pj.filename = filename;
+                        pj.XpsData = null;
+                    }
+                    Handler(pj);
+                });
             byte[] bar = null;
             Exception ex = null;
             using (MemoryStream ms = new MemoryStream())
