@@ -288,7 +288,10 @@ namespace DralaLio
     private void TestReady()
     {
       if (IsPageReady)
+      {
+        this.LayoutUpdated -= DocMerger_LayoutUpdated;
         RaisePageReady();
+      }
     }
     /// <summary>
     /// Not ready until arrange is valid and the watermark reports itself ready.
