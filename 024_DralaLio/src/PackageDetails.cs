@@ -1151,7 +1151,8 @@ namespace DralaLio
 
         async void pq_WritingCompleted(object sender, WritingCompletedEventArgs e)
         {
-            await DonePrinting(true);
+            if (e.Error != null) AppendLog("ERROR: " + e.Error.Message);
+            await DonePrinting((e.Error == null) && !e.Cancelled);
         }
 
         void pq_WritingProgressChanged(object sender, WritingProgressChangedEventArgs e)
@@ -1734,6 +1735,7 @@ namespace DralaLio
 
 
             if (halted) throw new System.Printing.PrintingCanceledException();
+            int requestedpage = pageNumber;
             if (!GetFixed(ref pageNumber)) return null;
             if (currentchoice.IsFillerPage(pageNumber))
             {
@@ -1759,7 +1761,7 @@ namespace DralaLio
 
             // Decorated pages are only available after GetPageAsync has finished preparing that
             // exact page.
-            if (pageNumber != pagebeingprepared || !pageready)
+            if (requestedpage != pagebeingprepared || !pageready)
                 throw new Exception("Page not ready, use GetPageAsync to prepare page");
 
             System.Windows.Controls.Primitives.DocumentPageView dpage;
