@@ -51,6 +51,7 @@ namespace DralaLio
             // state.
             this.CancelAsync(lastob);
             this.lastob = userState;
+            inasync = true;
             foreach (var v in subs) v.DocumentPaginator.ComputePageCountAsync(userState);
         }
 
@@ -154,6 +155,7 @@ namespace DralaLio
                     // Stored so the completion reports the combined page number, not the sub's
                     // local one.
                     lastpage = pageNumber;
+                    inasync = true;
                     z.DocumentPaginator.GetPageAsync(Convert.ToInt32(nlp), userState);
                     return;
                 }
