@@ -41,7 +41,8 @@ namespace DralaLio
 			// Null when the final pre-print pass did not succeed in parsing the UCD_XML value.
 			if (this.ucd_xmlx == null)
 			{
-				pack.AppendLog("Error: no extracted xml found.");
+				if (pack != null)
+					pack.AppendLog("Error: no extracted xml found.");
 				return false;
 			}
 			try
