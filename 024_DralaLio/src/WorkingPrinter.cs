@@ -533,7 +533,9 @@ namespace DralaLio
  
             var mw = Repository.InProcess.Get<System.Windows.Window>("MainWindow");
             if (mw == null) return;
-            ConfigHelper.ShowPrintDialog(mw, prt, tick);
+            ticket = ConfigHelper.ShowPrintDialogTicket(mw, prt, tick);
+            pull_pagemediasize.SetDirty();
+            pull_usesides.SetDirty();
         }
         #endregion
  
@@ -690,6 +692,14 @@ namespace DralaLio
             public static void ShowPrintDialog(Window win, System.Printing.PrintQueue SelectedPrintQueue,
                 System.Printing.PrintTicket SelectedPrintQueuePrintTicket)
             {
+                ShowPrintDialogTicket(win, SelectedPrintQueue, SelectedPrintQueuePrintTicket);
+            }
+            /// <summary>
+            /// Shows the driver dialog and returns the ticket holding the user's changes.
+            /// </summary>
+            internal static System.Printing.PrintTicket ShowPrintDialogTicket(Window win, System.Printing.PrintQueue SelectedPrintQueue,
+                System.Printing.PrintTicket SelectedPrintQueuePrintTicket)
+            {
                 //Convert the WPF PrintTicket into the Win32 DEVMODE using the Printing.Interop namespace
                 System.Printing.Interop.PrintTicketConverter ticketConverter =
                     new System.Printing.Interop.PrintTicketConverter(SelectedPrintQueue.Name,
@@ -716,6 +726,7 @@ namespace DralaLio
                 {
                     h.Free();
                 }
+                return SelectedPrintQueuePrintTicket;
             }
             #endregion
  
