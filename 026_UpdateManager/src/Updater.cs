@@ -675,21 +675,28 @@ namespace UpdateManager
                 // Without scheduling support no timers could have been started, so there is
                 // nothing to stop.
                 if (!TrackedJob.SupportsScheduling) return;
-                // Stops timed work by the delegates given here; the scheduled one is
-                // CheckOnSchedule, so a running schedule may not be the one named.
-                TrackedJob.StopTimer(Check);
+                // Stops timed work by the delegates given here, including the scheduled
+                // CheckOnSchedule chain.
+                TrackedJob.StopTimer(CheckOnSchedule);
                 TrackedJob.StopTimer(TickDown);
                 // tick tock ends, let callers know
                 Raise("IntervalRemaining");
             }
             else
             {
-                // Each CheckOnSchedule call schedules its own next run as well, so a chain starts
-                // here and another in the direct call below.
+                // Earlier chains are stopped first; only the delayed CheckOnSchedule below starts
+                // a chain, since the immediate first check does not reschedule itself.
+                if (TrackedJob.SupportsScheduling)
+                {
+                    TrackedJob.StopTimer(CheckOnSchedule);
+                    TrackedJob.StopTimer(TickDown);
+                }
                 TrackedJob.DispatchDelayed(CheckOnSchedule, timerdelay);
                 TrackedJob.DispatchDelayed(TickDown, 1000); // countdown display, yuk
                 // Runs the first check immediately instead of waiting a full interval.
-                CheckOnSchedule();
+                remainsec = timerdelay / 1000;
+                Raise("IntervalRemaining");
+                Check();
             }
         }
         /// <summary>
@@ -968,9 +975,9 @@ namespace UpdateManager
             catch (Exception e)
             {
                 Status = "An error occurred while downloading an update";
-                // GettingUpdate stays true after a synchronous failure, so UpdatingAvailable stays
-                // false until a completion clears it.
+                // No completion follows a synchronous failure, so GettingUpdate is cleared here.
                 Error = e.Message;
+                GettingUpdate = false;
             }
         }
         /// <summary>
