@@ -624,13 +624,13 @@ namespace MelneFen {
 			}
 
 		   
-			// The extension decides the return type: parsed XML for "XML", text for "TXT", and raw
+			// The extension, a leading dot aside, decides the return type: parsed XML for "XML", text for "TXT", and raw
 			// bytes for anything else or for no extension.
 			if (string.IsNullOrEmpty(rch.Extension)) return File.ReadAllBytes(attempt);
-			if (rch.Extension.ToUpper() == "XML") {
+			if (rch.Extension.TrimStart('.').ToUpper() == "XML") {
 				return XElement.Load(attempt);
 			}
-			if (rch.Extension.ToUpper() == "TXT") {
+			if (rch.Extension.TrimStart('.').ToUpper() == "TXT") {
 				return File.ReadAllText(attempt);
 			}
 			return File.ReadAllBytes(attempt);
