@@ -193,7 +193,7 @@ namespace BriveRex
         {
             var tied = pull_aboutattach.Get(m);
             if (!tied.Any()) return null;
-            return tied.Where((t) => t.pull_needsattach.Get(m)).ToList();
+            return tied.Where((t) => t.pull_attachmentold.Get(m) == Guid.Empty).ToList();
         }
         private Visibility compute_showredclip(IMarkDirty m)
         {
