@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Office.Interop.Excel (the Excel automation interop; Excel is a host program
-// and no registry here serves the assembly). Only the members 017_FocusReporting/src/XLInterop.cs
+// and no registry here serves the assembly). Only the members src/FocusReporting/XLInterop.cs
 // calls. An Application holds its workbooks in memory; a sheet is a map from a cell key (an "A1"
 // address or a defined name, as given) to its text. SaveAs writes a workbook as plain XML
 // (<workbook><sheet name><c r>text</c></sheet></workbook>), not as an .xlsx, and Workbooks.Open reads

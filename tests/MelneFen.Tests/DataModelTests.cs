@@ -16,7 +16,7 @@ using Xunit;
 
 namespace MelneFen.Tests
 {
-	/// <summary>The data model of 006_BriveRex and 012_TorraVio: presets, issues, DNA.</summary>
+	/// <summary>The data model of 006 BriveRex and 012 TorraVio: presets, issues, DNA.</summary>
 	[Collection("ServicePath")] // sets the process-wide DefaultWebProxy
 	public class DataModelTests : IClassFixture<LocalServerFixture>
 	{

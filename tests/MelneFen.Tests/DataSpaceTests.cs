@@ -1,4 +1,4 @@
-// 009_ExtendedDataSpace jobs: the folder database, scripts over a folder, LocalHost temp files, the root
+// 009 ExtendedDataSpace jobs: the folder database, scripts over a folder, LocalHost temp files, the root
 // solver behind MathLib "Root" and the business-day calendars.
 using System;
 using System.Linq;

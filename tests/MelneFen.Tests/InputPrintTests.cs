@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MelneFen.Tests
 {
-	/// <summary>023_FocusInputDesign's input mappings and 024_DralaLio's plain printing logic.</summary>
+	/// <summary>023 FocusInputDesign's input mappings and 024 DralaLio's plain printing logic.</summary>
 	[Collection("ServicePath")] // sets the process-wide DefaultWebProxy
 	public class InputPrintTests : IClassFixture<LocalServerFixture>, IDisposable
 	{

@@ -1,4 +1,4 @@
-// 009_ExtendedDataSpace: SpecialProjection.CallProjection runs a projection engine over a folder's loan data or escrow
+// 009 ExtendedDataSpace: SpecialProjection.CallProjection runs a projection engine over a folder's loan data or escrow
 // items (job 4), and a write through the stick: data space makes the folder's Issue Data record it names (job 3).
 using System;
 using System.Linq;
