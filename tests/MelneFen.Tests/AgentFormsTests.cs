@@ -60,7 +60,7 @@ namespace MelneFen.Tests
 			Assert.Equal(2, done);
 		}
 
-		// Issue 21 item 2: a form waiting for its first prepare (InWork) passes the state check that Prepare
+		// A form waiting for its first prepare (InWork) passes the state check that Prepare
 		// (PrepareItem.CompleteMe) and Skip share; here the forms list's Skip makes its record. Prepare itself stops
 		// under Mono at AssertIssues, which names 024's DeemedNecessary window.
 		[Fact]
@@ -86,7 +86,7 @@ namespace MelneFen.Tests
 			finally { Repository.InProcess.SetValue("HasEditAuthority", null); }
 		}
 
-		// Issue 21 item 3: Form > Signatures lists the rows of the image's signature shot (Attachment.pull_signshot),
+		// Form > Signatures lists the rows of the image's signature shot (Attachment.pull_signshot),
 		// read from the data snapshot of the image the portal session fetches.
 		[Fact]
 		public void SignaturesListTheSpotsOfTheStoredImage()
@@ -99,7 +99,7 @@ namespace MelneFen.Tests
 			});
 		}
 
-		// Issue 31 item 1: the package print lays signature ink over a stored image's pages only when the image has
+		// The package print lays signature ink over a stored image's pages only when the image has
 		// signature spots, and waits while HasCertInk is null: an image without signatures prints at once.
 		[Fact]
 		public void AStoredImagesSignatureInkIsKnownAtOnce()
@@ -140,7 +140,7 @@ namespace MelneFen.Tests
 			return ms.ToArray();
 		}
 
-		// Issue 25 item 2: a stored image is read through the image cache's hooks (PackageReader): the image an
+		// A stored image is read through the image cache's hooks (PackageReader): the image an
 		// archive job just stored there (PreStoreWebBankBoxData) is read without a fetch, and one fetched is stored
 		// there, once. The hooks hold a dictionary here, in place of AgentView's %TEMP%\images (a WPF view).
 		[Fact]

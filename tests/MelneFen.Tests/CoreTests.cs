@@ -38,7 +38,7 @@ namespace MelneFen.Tests
 			finally { Thread.CurrentThread.CurrentCulture = was; }
 		}
 
-		// Job 1: dataflow
+		// Dataflow
 		[Fact]
 		public void PullPropertyRecomputesOnlyAfterItsSourceIsDirty()
 		{
@@ -123,7 +123,7 @@ namespace MelneFen.Tests
 			GC.KeepAlive(source);
 		}
 
-		// Job 2: repository
+		// Repository
 		[Fact]
 		public void RepositorySettingsGeneratorsAndFunctions()
 		{
@@ -153,7 +153,7 @@ namespace MelneFen.Tests
 			GC.KeepAlive(reader);
 		}
 
-		// Job 3: scheduling under NoTrackedJobImpl
+		// Scheduling under NoTrackedJobImpl
 		[Fact]
 		public async Task SchedulerRunsJobsAndSyncEvalWaitsForAValue()
 		{
@@ -203,7 +203,7 @@ namespace MelneFen.Tests
 			Assert.True(resumed.Wait(5000));
 		}
 
-		// Job 4: JSON
+		// JSON
 		[Fact]
 		public void JsonRoundTripsNestedObjectsAndListsAndReportsBadText()
 		{
@@ -238,7 +238,7 @@ namespace MelneFen.Tests
 			Assert.Equal("Expecting closing quote for string", Assert.ThrowsAny<Exception>(() => JSONParsing.Parse("[\"open")).Message);
 		}
 
-		// Job 5: casts, dates, rounding
+		// Casts, dates, rounding
 		[Fact]
 		public void CastsDatesAndRounding()
 		{
@@ -281,7 +281,7 @@ namespace MelneFen.Tests
 			Assert.Equal(12, (int?)Cast.ToType("12", typeof(int?)));
 		}
 
-		// Job 6 (exclusion; the opposite-order deadlock is in LockTests)
+		// Exclusion (the opposite-order deadlock is in LockTests)
 		[Fact]
 		public void BetterlockExcludesAndRwlockSharesOnlyReaders()
 		{
@@ -335,7 +335,7 @@ namespace MelneFen.Tests
 			finally { reader.UnLock(); }
 		}
 
-		// Job 7: roles and users
+		// Roles and users
 		class AnswerAtOnce : IHatResolver
 		{
 			public void GetHats(int id, Action<string> onresult) { onresult("Loan Officer\r\n\r\nProcessor"); }
@@ -408,7 +408,7 @@ namespace MelneFen.Tests
 		}
 	}
 
-	// Job 8: URL building. ServicePath and DevModeSource are one setting for the whole process, so the
+	// URL building. ServicePath and DevModeSource are one setting for the whole process, so the
 	// tests that set them share one collection and do not run side by side.
 	[Collection("ServicePath")]
 	public class UrlTests

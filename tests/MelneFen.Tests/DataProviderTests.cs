@@ -189,7 +189,7 @@ namespace MelneFen.Tests
 			WebRequest.DefaultWebProxy = new WebProxy("http://" + fx.Server.ServicePath, true);
 			try { return f(); } finally { WebRequest.DefaultWebProxy = was; }
 		}
-		// Job (issue 16.1): DataH's presets probe first, then set as presets: what the user typed stays, a
+		// DataH's presets probe first, then set as presets: what the user typed stays, a
 		// preset through an empty list makes its record, and the journal tells presets from the user.
 		[Fact]
 		public void DataHPresetsLeaveTheUsersValueAndJournalAsPresets()
@@ -211,7 +211,7 @@ namespace MelneFen.Tests
 			Assert.Equal("preset", db.GetAuditRecords(null, "CT12").Single().Who); // the record is made by the preset's set, not by its probe
 		}
 
-		// Job (issue 22.2): a preset whose scope never matched is written blank; through a list that finds nothing
+		// A preset whose scope never matched is written blank; through a list that finds nothing
 		// (CT12 of a folder outside the scope) that makes no record and is no error.
 		[Fact]
 		public void APresetOutsideItsScopeMakesNoBlankRecord()
@@ -232,7 +232,7 @@ namespace MelneFen.Tests
 			Assert.Null(blank.Attribute("error"));
 		}
 
-		// Job (issue 16.1): overriding a liability's balance (MismoWrapper CT491) keeps the folder's stored credit report.
+		// Overriding a liability's balance (MismoWrapper CT491) keeps the folder's stored credit report.
 		[Fact]
 		public void OverridingALiabilityBalanceKeepsTheStoredCreditReport()
 		{
@@ -250,7 +250,7 @@ namespace MelneFen.Tests
 			Assert.Equal("900", report.Container.Descendants("_Text").Single().Value);
 		}
 
-		// Job (issue 16.2): data-init writes a scheme's dna node under the init case's list (CT12/N31) of a new
+		// Data-init writes a scheme's dna node under the init case's list (CT12/N31) of a new
 		// folder: the plain list step that finds nothing makes its record; NoAutoCreate opts out.
 		[Fact]
 		public void AWriteThroughAnEmptyListStepMakesItsRecord()
@@ -267,7 +267,7 @@ namespace MelneFen.Tests
 			Assert.Single(db.ConvertToList(db.GetValueOf("CT12")));
 		}
 
-		// Job (issue 16.4): the SSN the user types into a borrower fills its record from the company's CIF record;
+		// The SSN the user types into a borrower fills its record from the company's CIF record;
 		// the fields the record lacks are cleared, which makes no records.
 		[Fact]
 		public void ATypedCustomerKeyFillsItsRecordFromTheCif()
@@ -283,7 +283,7 @@ namespace MelneFen.Tests
 			Assert.Empty(b.ConvertToList(b.GetValueOf("*CT2282"))); // and clearing makes no record (no declaration, no spouse)
 		}
 
-		// Job (issue 16.1, 16.3): a name the user changes goes to the CIF record of the borrower's key (paths of
+		// A name the user changes goes to the CIF record of the borrower's key (paths of
 		// the map that find nothing, as *CT8184/CT2282 on a borrower with no spouse, fire nothing).
 		[Fact]
 		public void AUsersChangeUpdatesTheCifRecord()
@@ -296,7 +296,7 @@ namespace MelneFen.Tests
 			Assert.True(ThroughLocalServer(() => { b.SetValueOf("CT1932", "Joan", SetFlags.DefaultNoSignals); return FormsTests.WaitFor(() => (string)fx.Server.Cif.Get("ann", "987654321").Attribute("First") == "Joan"); }));
 		}
 
-		// Job (issue 16.5): AgentView's outline of a form's key text (GetInputs unflattened, from the dna's main
+		// AgentView's outline of a form's key text (GetInputs unflattened, from the dna's main
 		// node, which has no id) is written as markers, and the markers stand for the dna's inputs again (Render).
 		[Fact]
 		public void AKeyTextsInputsMakeAMarkerOutlineOfTheDnasInputs()

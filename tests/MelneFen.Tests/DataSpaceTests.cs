@@ -55,7 +55,7 @@ namespace MelneFen.Tests
 			return new NORBELORFactory { Session = r };
 		}
 
-		// Job 1: a new folder takes values on its dictionary's paths, and its xml loads back into the same values.
+		// A new folder takes values on its dictionary's paths, and its xml loads back into the same values.
 		[Fact]
 		public void FolderDatabaseKeepsValuesThroughItsXml()
 		{
@@ -108,7 +108,7 @@ namespace MelneFen.Tests
 			Assert.Equal(0M, roots.Method.FindRootZeroOne(poly.F));
 		}
 
-		// Job 2: a script over a folder: variables, a loop, a condition, a folder value and built-ins.
+		// A script over a folder: variables, a loop, a condition, a folder value and built-ins.
 		[Fact]
 		public void ScriptRunsOverAFolder()
 		{
@@ -132,7 +132,7 @@ namespace MelneFen.Tests
 			Assert.Equal("arg1 must be an absolute web-based address", DoScript.Environment.RunScript(null, f.Container.MainFolder, "Return(RequestWeb(\"no/such\"))"));
 		}
 
-		// Job 8: a temp file written for a guid is found again; the cleaner leaves a new one alone.
+		// A temp file written for a guid is found again; the cleaner leaves a new one alone.
 		[Fact]
 		public void LocalHostWritesAndFindsTempFiles()
 		{
@@ -160,7 +160,7 @@ namespace MelneFen.Tests
 			Assert.True(cal.IsBizDay(null, fri.AddDays(1)));
 		}
 
-		// Job 2, the other built-in groups, and the script handler the folder registers.
+		// The other built-in groups, and the script handler the folder registers.
 		[Fact]
 		public void BuiltInsAndTheScriptHandlerRunOverAFolder()
 		{
@@ -178,7 +178,7 @@ namespace MelneFen.Tests
 			Assert.Equal("Bo Lee", db.GetValueOf("AB2"));
 		}
 
-		// Job 3: with the registration in place a script reads the data spaces of its folder.
+		// With the registration in place a script reads the data spaces of its folder.
 		[Fact]
 		public void ScriptsReadTheDataSpaces()
 		{
@@ -196,7 +196,7 @@ namespace MelneFen.Tests
 			Assert.Equal("Unknown namespace: 'nosuch'", DoScript.Environment.RunScript(null, db, "Return(GetV(\"nosuch:AB2\"))"));
 		}
 
-		// Job 3, the other spaces: list: (the target's lists.xml through the session's ScopedListResolver,
+		// The other data spaces: list: (the target's lists.xml through the session's ScopedListResolver,
 		// the company its owner; B is stored and offered, so not deprecated), profile: (the focus settings
 		// of a CompanyFocusSource on the session, as Setup makes one) and stick: (a folder's Issue Data record).
 		[Fact]
@@ -232,7 +232,7 @@ namespace MelneFen.Tests
 			Assert.Equal("hi", DoScript.Environment.RunScript(null, db, "Return(GetV(\"stick:" + g + ".comment\"))"));
 		}
 
-		// Job 3 (issue 22.9): form data (forms:) and a sticky note (stick:) are written into an Issue Data record
+		// Form data (forms:) and a sticky note (stick:) are written into an Issue Data record
 		// of the folder, with a dictionary whose note type (1.RT, not persistable) inherits Issue Data.
 		[Fact]
 		public void FormAndStickyNoteDataAreWritten()
@@ -247,7 +247,7 @@ namespace MelneFen.Tests
 			Assert.Equal("hi", db.GetValueOf("stick:" + g + ".comment"));
 		}
 
-		// Job 3 (issue 22.1): DataH's presets on a form (as DataHMonitor sets forms: keys) are judged per field: after
+		// DataH's presets on a form (as DataHMonitor sets forms: keys) are judged per field: after
 		// the user typed a, a blank preset clears the preset b and the preset c applies; a preset over a is refused.
 		[Fact]
 		public void FormPresetsAreRefusedOnlyOnTheFieldTheUserTyped()
@@ -265,7 +265,7 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "typed", "", "new" }, new[] { "a", "b", "c" }.Select(k => db.GetValueOf("forms:14/1/" + k)));
 		}
 
-		// Job 4: the level payment of 100,000 over 360 periods at 0.5% a period; the average balance of a short loan.
+		// The level payment of 100,000 over 360 periods at 0.5% a period; the average balance of a short loan.
 		[Fact]
 		public void PaymentAndAverageBalance()
 		{
@@ -283,7 +283,7 @@ namespace MelneFen.Tests
 			Assert.Equal("", DoScript.Environment.RunScript(null, f.Container.MainFolder, "Return(CallProjection(\"EscrowEngine\"))"));
 		}
 
-		// Job 6: a <logical> document creates a loan with a linked borrower; a label nobody carries is refused.
+		// A <logical> document creates a loan with a linked borrower; a label nobody carries is refused.
 		[Fact]
 		public void ImporterCreatesLinkedRecords()
 		{
@@ -311,7 +311,7 @@ namespace MelneFen.Tests
 			Assert.Equal("Di", loan.ConvertToList(loan.GetValueOf("AB4")).Single().GetValueOf("AB5"));
 		}
 
-		// Job 7: a template filled from a folder, and credit report liabilities read as data objects.
+		// A template filled from a folder, and credit report liabilities read as data objects.
 		[Fact]
 		public void XodFillsATemplateAndMismoLiabilitiesReadAsData()
 		{
@@ -329,7 +329,7 @@ namespace MelneFen.Tests
 			Assert.Null(rep.Elements().Last().Annotation<Mismo.MismoWrapper>()); // no balance, no liability
 		}
 
-		// Job 9: the folder's known contacts and the mail to the selected one.
+		// The folder's known contacts and the mail to the selected one.
 		[Fact]
 		public void EmailMonitorListsContactsAndBuildsTheBody()
 		{
@@ -349,7 +349,7 @@ namespace MelneFen.Tests
 			Assert.StartsWith("----To----\r\nann@gmail.com\r\n----Subject----\r\nYour assistance is requested.", Until(() => mon.Body, b => b != null));
 		}
 
-		// Job 5: the company calendar from the server (datahws2.aspx GetScopedData <company>.bizdays):
+		// The company calendar from the server (datahws2.aspx GetScopedData <company>.bizdays):
 		// March 2024 with its weekends and Monday the 4th closed.
 		[Fact]
 		public void BusinessDaysFollowTheCompanyCalendar()
@@ -370,7 +370,7 @@ namespace MelneFen.Tests
 			Assert.IsType<Exception>(Manager.IsBusinessDay(null, "acme", new DateTime(2024, 4, 1))); // out of range
 		}
 
-		// Job 7: the totals of a folder as the target's reporting.xsd maps them.
+		// The totals of a folder as the target's reporting.xsd maps them.
 		[Fact]
 		public void TotalsGeneratorMapsFolderValues()
 		{

@@ -44,7 +44,7 @@ namespace MelneFen.Tests
 		}
 
 		/// <summary>
-		/// Storing a new folder (issue 21.1): CreateNew makes the login's account the folder's creator; who's who
+		/// Storing a new folder: CreateNew makes the login's account the folder's creator; who's who
 		/// reads the creator's name (container:creator) among the accounts stored with the folder, through the portal
 		/// session as App registers it. Unsettled, PostFolderDetails timed out before posting. Posted and kept checked
 		/// out, the folder gives the container its keys and creator (the poster's account), which stays the account.
@@ -63,7 +63,7 @@ namespace MelneFen.Tests
 				f.Container.SetAssoc("creatorid", bb.AccountIdSync);
 				// "Creator unknown" until the account's look-up answers
 				Assert.Equal("kim@example.com", new SyncEvalPull<object>(m => f.Container.GetAssoc(m, "creator")) { Disallow = new object[] { "Creator unknown" } }.Provide(TimeSpan.FromSeconds(10)));
-				// Folder > Save keeping it checked out (issue 27): the view sets the container's key from the posted folder
+				// Folder > Save keeping it checked out: the view sets the container's key from the posted folder
 				var folder = bb.NewFolder(0, Guid.NewGuid());
 				folder.pullf_name.Set("Kim's");
 				folder.Data = new XElement("cvagent", new XAttribute("uuid", folder.UUIDAbs.ToString("N")), new XElement("fields"));

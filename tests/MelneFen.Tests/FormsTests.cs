@@ -144,7 +144,7 @@ namespace MelneFen.Tests
 			Assert.Equal("", Settle(m => new FormSource.PseudoFormInContext(b, f).ComputeRights(m)));
 		}
 
-		// Job 1: the session's forms list as the program joins it (016 AgentView: new FormSource(session), the
+		// The session's forms list as the program joins it (016 AgentView: new FormSource(session), the
 		// session its own TargetInfo as 015 App sets it): the startup form 3 and the forms of the profile
 		// serving the state (4, 5; 9 is unknown, so deprecated) make the master list, the profile keeps 3 and 4,
 		// and priority sorts them.
@@ -214,7 +214,7 @@ namespace MelneFen.Tests
 			Assert.Equal(new List<string> { "va.buy" }, ps.ProfilesForState("CA"));
 		}
 
-		// Issue 18 item 2: form 5 (FHA), which the profile lists, switched on by hand stays in the filtered list.
+		// Form 5 (FHA), which the profile lists, switched on by hand stays in the filtered list.
 		[Fact]
 		public void AHandAddedFormStaysInTheFilteredList()
 		{
@@ -233,7 +233,7 @@ namespace MelneFen.Tests
 			finally { System.Net.WebRequest.DefaultWebProxy = was; }
 		}
 
-		// Issue 18 item 3: the form usage of a state settles (empty) when GetFormUsage fails, and a restart asks again.
+		// The form usage of a state settles (empty) when GetFormUsage fails, and a restart asks again.
 		[Fact]
 		public void FormUsageSettlesAfterAFailedLookup()
 		{
@@ -257,7 +257,7 @@ namespace MelneFen.Tests
 
 		class Borrower : Folder { public override object serialize() { return "OB7"; } }
 
-		// Issue 18 item 4: a form stored with its context (2005@AB4) names the object it is about.
+		// A form stored with its context (2005@AB4) names the object it is about.
 		[Fact]
 		public void AFormsContextResolvesToItsObject()
 		{
@@ -301,7 +301,7 @@ namespace MelneFen.Tests
 			finally { ErrorManagement.DoMessageNotification = was; }
 		}
 
-		// Issue 18 item 6: a send from the UI thread goes out on a job; Loan Prospector's feedback page comes back and,
+		// A send from the UI thread goes out on a job; Loan Prospector's feedback page comes back and,
 		// past the question "apply feedback to it?" (a WPF message box), its key is assigned to the folder, the agent
 		// service taking the alias (AgentView's AssignAlias).
 		[Fact]

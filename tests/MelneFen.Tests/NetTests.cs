@@ -397,7 +397,7 @@ namespace MelneFen.Tests
 
 		static CT.Repository Loan() { var r = new CT.Repository(); r.SetValue("Target", "loan"); return r; }
 
-		// issue 17.1: the program stores its default target as none (Folder.target, PostNewTaskAsync); the drawer's query names "loan"
+		// The program stores its default target as none (Folder.target, PostNewTaskAsync); the drawer's query names "loan"
 		[Fact]
 		public async System.Threading.Tasks.Task FoldersOfTheDefaultTargetAreListed()
 		{
@@ -410,7 +410,7 @@ namespace MelneFen.Tests
 			Assert.Equal(ives.IdSync.ToString(), bb.CTWebClient.Query(Newtonsoft.Json.JsonConvert.SerializeObject(query)));
 		}
 
-		// issue 22.6: the report (ReportManager's __RunBack) queries {date, meta, who}: who its target, date the creation minimum
+		// The report (ReportManager's __RunBack) queries {date, meta, who}: who its target, date the creation minimum
 		[Fact]
 		public void AReportsQueryListsItsTargetsFoldersMadeAfterItsDate()
 		{
@@ -423,7 +423,7 @@ namespace MelneFen.Tests
 			Assert.Equal(mason.ToString(), bb.CTWebClient.Query(query));
 		}
 
-		// issue 26.3: the report's date is the program's local time without a zone (ReportManager.mindate parses its parameter);
+		// The report's date is the program's local time without a zone (ReportManager.mindate parses its parameter);
 		// createdon is kept in UTC: a folder made before the cut is not listed where local time is not UTC
 		[Fact]
 		public void AReportsDateIsTheSameInstantInAnyTimeZone()
@@ -443,7 +443,7 @@ namespace MelneFen.Tests
 			finally { Environment.SetEnvironmentVariable("TZ", tz); TimeZoneInfo.ClearCachedData(); }
 		}
 
-		// issue 17.2: AgentView.OnUndoCheckout sends no session id (Folder.Unload of a folder not loaded: UndoCheckoutTaskAsync);
+		// AgentView.OnUndoCheckout sends no session id (Folder.Unload of a folder not loaded: UndoCheckoutTaskAsync);
 		// the account's own check-out is undone
 		[Fact]
 		public async System.Threading.Tasks.Task UndoCheckoutWithoutTheSessionIdIsDone()
@@ -457,7 +457,7 @@ namespace MelneFen.Tests
 			Assert.Equal(0, fx.Server.AgentData.Folders.Single(x => x.uuid == g).checkedOutBy);
 		}
 
-		// issue 17.3: a new session starts with the stored history (else its first fetch saves an empty one over it)
+		// A new session starts with the stored history (else its first fetch saves an empty one over it)
 		[Fact]
 		public void NewSessionStartsWithTheStoredHistory()
 		{
@@ -468,7 +468,7 @@ namespace MelneFen.Tests
 			Assert.Equal(new DateTime(2024, 2, 4), Until(() => next.GetHistory(null, 104), d => d != DateTime.MinValue));
 		}
 
-		// issue 17.4: UserManagement asks GetHats with the account id alone; the contract's other arguments are optional
+		// UserManagement asks GetHats with the account id alone; the contract's other arguments are optional
 		[Fact]
 		public void HatsAreAnsweredForTheAccountIdAlone()
 		{

@@ -1,5 +1,5 @@
 // 009 ExtendedDataSpace: SpecialProjection.CallProjection runs a projection engine over a folder's loan data or escrow
-// items (job 4), and a write through the stick: data space makes the folder's Issue Data record it names (job 3).
+// items, and a write through the stick: data space makes the folder's Issue Data record it names.
 using System;
 using System.Linq;
 using System.Threading;

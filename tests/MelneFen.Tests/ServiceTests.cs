@@ -110,7 +110,7 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "4", "5" }, h.GetFormUsage("loan", "7", "TX", "VA").Elements("f").Select(f => (string)f.Attribute("n")));
 		}
 
-		// issue 22.7: FormSetupView's StartCaching asks each form's usage (BeginGetOneFormUsage; ProcessFormUsage reads formnumber, pr states)
+		// FormSetupView's StartCaching asks each form's usage (BeginGetOneFormUsage; ProcessFormUsage reads formnumber, pr states)
 		[Fact]
 		public void OneFormsUsageNamesTheProfilesAndStatesUsingIt()
 		{
@@ -120,7 +120,7 @@ namespace MelneFen.Tests
 			Assert.Equal(new[] { "VA:CA,TX", "FHA:NY" }, got.Elements("pr").Select(p => p.Value + ":" + (string)p.Attribute("states")));
 		}
 
-		// issue 22.8: the presets editor's save (DHDataSource's Update) posts "data=" and the document as it is
+		// The presets editor's save (DHDataSource's Update) posts "data=" and the document as it is
 		[Fact]
 		public async System.Threading.Tasks.Task APresetHoldingAnAmpersandIsSavedWhole()
 		{

@@ -60,7 +60,7 @@ namespace MelneFen.Tests
 			Assert.Equal(string.Empty, Convert.ToString(folder.GetValueOf("AB1"))); // not transferred
 		}
 
-		// Issue 31 item 4: a reader (a folder's store, through IssuesManager's ghosts) that comes while another thread
+		// A reader (a folder's store, through IssuesManager's ghosts) that comes while another thread
 		// makes the target's smart data is told it is not yet known, and is woken once the smart data is there.
 		[Fact]
 		public void SmartDataBeingMadeIsWaitedFor()
