@@ -83,8 +83,7 @@ namespace CT
                 mynew = lagratings.Select(k => new LagItem() { m = k.Key, rating = k.Value }).ToList();
             }
             mynew.Sort();
-            var ret = new XElement("LagRatings", mynew.Select(j => j.ToXml));
-            return ret;
+            return new XElement("LagRatings", mynew.Select(j => j.ToXml));
         }
     }  //AllPullProperties
 }

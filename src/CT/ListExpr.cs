@@ -1077,8 +1077,7 @@ namespace CT
 			var exp = tail as ListExpr;
 			if (exp==null)
 				return null;
-			var retval = Append(exp);
-			return retval;
+			return Append(exp);
 		}
 		public IListExpr AppendTransition(ISymbol s, bool back)
 		{

@@ -338,8 +338,7 @@ namespace CT
                 }
             }
             // 2. call restart on all of 'em
-            bool ret =  (from j in irr where j.Restart() select j).Count() > 0;
-            return ret;
+            return (from j in irr where j.Restart() select j).Count() > 0;
         }
 
         public string Inspect()

@@ -258,8 +258,7 @@ namespace CT
         {
             // Chosen roles are always a subset of offered roles, so a role that stops being
             // offered also stops being chosen.
-            List<RoleCh> ret = pull_offered.Get(m).Where(b => b.pull_roleactive.Get(m)).ToList();
-            return ret;
+            return pull_offered.Get(m).Where(b => b.pull_roleactive.Get(m)).ToList();
         }
         void CheckChosen() {
             chosenchanged.Fire();

@@ -106,8 +106,7 @@ namespace CT
           foreach (var act in busywith)
             rv.Add(new XElement("Job", new XAttribute("type", "Communication"), act));
         }
-        var rvs = rv.ToString();
-        return rvs;
+        return rv.ToString();
       }
     }
 
@@ -182,8 +181,7 @@ namespace CT
           new XAttribute("SyncCalcs", AllPullProperties.SyncCalcs), 
           AllPullProperties.LagInfo(), 
           newstuff);
-        var rsls = rslt.ToString();
-        return rsls;
+        return rslt.ToString();
       }
     }
     public static void AddBusy(String withaction)

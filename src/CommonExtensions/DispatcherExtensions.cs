@@ -148,8 +148,7 @@ namespace CommonExtensions
 			DispatcherObject dob = targ as DispatcherObject;
 			if (dob == null) return null;
 			if (dob.Dispatcher.CheckAccess()) return null;
-			Action<Action> sendaction = (act) => dob.Dispatcher.BeginInvoke(act);
-			return sendaction;
+			return (act) => dob.Dispatcher.BeginInvoke(act);
 		}
 
 		// these would be "Affine" with respect to <targ>

@@ -24,8 +24,7 @@ namespace CommonExtensions
 		{
 			// A negative value, which includes the -1 from ToLongTime, maps to DateTime.MinValue.
 			if (l < 0) return DateTime.MinValue;     // easier to deal with than -1 returned for convenience
-			DateTime d = Baseline.AddSeconds(l);
-			return d;
+			return Baseline.AddSeconds(l);
 		}
 	}
 }

@@ -352,8 +352,7 @@ namespace Policy
             // The first element of ne is the empty item created above, so the path is set on it
             // and not on the closer item.
             ne.Elements().First().SetAttributeValue("path", path);
-            var ip = new InputPoints(ne, this);
-            return ip;
+            return new InputPoints(ne, this);
         }
 
 
