@@ -399,7 +399,7 @@ namespace CT
 			// Copies the whole stack on every deep peek. This is bounded by stacklimit.
 			Op[] ret = stack.ToArray();
 			
-			return (Op) ret[depth];
+			return ret[depth];
 		}
 
 		///<summary>Adds a numerical constant to the stack</summary>
@@ -1062,7 +1062,7 @@ namespace CT
 					if (typ!=null)
 					{
 						if (typ.Extension == extmatch)
-							result = (decimal) typ.Identifier;
+							result = typ.Identifier;
 					}
 				}
 				

@@ -1092,7 +1092,7 @@ namespace CT
         // record, the magic number, then the offset count. A reader can find the table from the
         // end of the file.
         uint[] offset = p.ques.ToStream (fs);
-        fs.WriteByte ((byte)0xff);
+        fs.WriteByte (0xff);
         foreach (uint of in offset)
         {
           byte[] b = LittleEndian.Int ( (int)of );

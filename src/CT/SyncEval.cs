@@ -195,7 +195,7 @@ namespace CT {
 
         Func<IMarkDirty, Ret> simplegenerator;
         private Ret mapper(IHandle h, int ign1, int ign2) {
-            return simplegenerator((IMarkDirty)h);
+            return simplegenerator(h);
         }
     }
 
