@@ -201,7 +201,7 @@ namespace CT
 				}
 					
 			}
-			else if ( !DateTime.TryParse(s,null,System.Globalization.DateTimeStyles.NoCurrentDateDefault | System.Globalization.DateTimeStyles.AdjustToUniversal |  System.Globalization.DateTimeStyles.AssumeLocal,out dt) || dt.Year < 1800 ) {
+			else if ( !DateTime.TryParse(s,null,System.Globalization.DateTimeStyles.NoCurrentDateDefault | System.Globalization.DateTimeStyles.AdjustToUniversal |  System.Globalization.DateTimeStyles.AssumeLocal,out dt) || dt.Year < minimumYear ) {
 				dt = minimumdate;
 					
 			}

@@ -95,7 +95,7 @@ namespace Policy
                 }
             }
             // Parsed years before 1800 are treated as invalid.
-            if (!DateTime.TryParse(o.ToString(), null, System.Globalization.DateTimeStyles.NoCurrentDateDefault, out dt) || dt.Year < 1800) dt = DateTime.MinValue;
+            if (!DateTime.TryParse(o.ToString(), null, System.Globalization.DateTimeStyles.NoCurrentDateDefault, out dt) || dt.Year < DateOp.minimumYear) dt = DateTime.MinValue;
             return dt;
         }
 
