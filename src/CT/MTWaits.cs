@@ -66,19 +66,19 @@ namespace CT
 			// Off the main thread it does nothing, and Dispose does nothing either.
 			if (!TrackedJob.IsInMainThread.Invoke())
 			{
-				spose = true;
+				disposed = true;
 				return;
 			}
 			was = MTWaits.mainthreadwaits;
 			MTWaits.mainthreadwaits = 0;
 		}
 		int was = 0;
-		bool spose = false;
+		bool disposed = false;
 		public void Dispose()
 		{
-			if (spose)
+			if (disposed)
 				return;
-			spose = true;
+			disposed = true;
 			MTWaits.mainthreadwaits = was;
 		}
 	}

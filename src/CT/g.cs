@@ -12,22 +12,22 @@ internal sealed class g
     /// <returns>The result of the operation.</returns>
     internal static uint ComputeStringHash(string s)
     {
-        uint ___returnValue = default;
+        uint hash = default;
         // Null yields 0, while an empty string yields the starting value, so the two hash
         // differently.
         if (s != null)
         {
-            ___returnValue = 2166136261u;
+            hash = 2166136261u;
 
             int index = 0;
             while (index < s.Length)
             {
                 // 32-bit FNV-1a step; the multiply wraps on overflow unless the build enables
                 // checked arithmetic.
-                ___returnValue = (s[index] ^ ___returnValue) * 16777619U;
+                hash = (s[index] ^ hash) * 16777619U;
                 index++;
             }
         }
-        return ___returnValue;
+        return hash;
     }
 }

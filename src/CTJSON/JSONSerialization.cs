@@ -69,12 +69,12 @@ namespace CTJSON
             if (list != null)
             {
                 StringBuilder b = new StringBuilder();
-                bool isfirst = false;
+                bool afteritem = false;
                 b.Append("[");
                 foreach (object o in list)
                 {
-                    if (isfirst) b.Append(",");
-                    isfirst = true;
+                    if (afteritem) b.Append(",");
+                    afteritem = true;
                     b.Append(Serialize(o));
                 }
                 b.Append("]");
@@ -85,7 +85,7 @@ namespace CTJSON
             }
             StringBuilder x = new StringBuilder();
             x.Append("{");
-            bool first = false;
+            bool aftermember = false;
             Type t = a.GetType();
             var pp = t.GetProperties();
             foreach (var p in pp)
@@ -100,8 +100,8 @@ namespace CTJSON
                 {
                     continue;
                 }
-                if (first) x.Append(",");
-                first = true;
+                if (aftermember) x.Append(",");
+                aftermember = true;
                 x.Append(Serialize(p.Name));
                 x.Append(":");
                 x.Append(Serialize(p.GetValue(a)));
@@ -113,8 +113,8 @@ namespace CTJSON
                 if (f.IsNotSerialized) continue;
                 if (f.IsPrivate) continue;
                 if (!f.IsPublic) continue;
-                if (first) x.Append(",");
-                first = true;
+                if (aftermember) x.Append(",");
+                aftermember = true;
                 x.Append(Serialize(f.Name));
                 x.Append(":");
                 x.Append(Serialize(f.GetValue(a)));
