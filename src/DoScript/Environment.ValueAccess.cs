@@ -320,7 +320,6 @@ namespace DoScript {
         internal object _GetV(string pway, CTDataProviderBase b, getvargs adjustments) {
             if (b == null) return new Exception("Invalid context");
             if (adjustments != null) {
-                object rattle = null;
                 try {
                     // When options are supplied, the value is pulled synchronously with a timeout
                     // given in seconds. A timeout exception is caught and returned as a value
@@ -328,8 +327,7 @@ namespace DoScript {
                     var bf = new SyncEval<object>((h) => b.GetValueOf(h, pway));
                     bf.ThrowOnTimeout = adjustments.throwontimeout;
                     bf.AllowDefault = adjustments.allowdefault;
-                    rattle = bf.Provide(TimeSpan.FromSeconds(adjustments.timeout));
-                    return rattle;
+                    return bf.Provide(TimeSpan.FromSeconds(adjustments.timeout));
                 }
                 catch (Exception x) {
                     return x;

@@ -75,7 +75,7 @@ using ExtendedDataSpace;
 					XElement scope = att as XElement;
 					att = p.Split (new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
 							.Select (t => {
-								return scope.Attributes ((XName)t).Select (j => j.Value)
+								return scope.Attributes (t).Select (j => j.Value)
 										.FirstOrDefault ();
 							})
 							.Where(t => t != null)
@@ -138,7 +138,7 @@ using ExtendedDataSpace;
 			
 			public Exception Error { get; protected set; }
 			
-			XElement _all = new XElement((XName)"attachments");
+			XElement _all = new XElement("attachments");
 			// Replies for attachments of other folders, answered by Find but kept out of the list.
 			Dictionary<Guid, XElement> _foreign = new Dictionary<Guid, XElement>();
 			
@@ -238,7 +238,7 @@ using ExtendedDataSpace;
 			{
 				if (x == null) 
 					return;
-				var s = x.Attribute ((XName)"folder")?.Value;
+				var s = x.Attribute ("folder")?.Value;
 				Guid? fd;
 				fd = null;
 				if (!string.IsNullOrWhiteSpace (s)) {
@@ -261,7 +261,7 @@ using ExtendedDataSpace;
 			internal XElement _Find(Guid g, XElement ifmissing)
 			{
 				lock (_all) {
-					var found = _all.Elements ().Attributes ((XName)"uuid")
+					var found = _all.Elements ().Attributes ("uuid")
 						.Where (d => d.Value.ToGuidOrEmpty () == g)
 						.Select (c => c.Parent)
 							.FirstOrDefault ();
@@ -336,8 +336,8 @@ using ExtendedDataSpace;
 				}
 				public void Fail(Exception ex)
 				{
-					XElement xx = new XElement ((XName)"attachment", new XAttribute ((XName)"uuid", g.ToString ("N")));
-					xx.SetAttributeValue ((XName)"error", ex.Message);
+					XElement xx = new XElement ("attachment", new XAttribute ("uuid", g.ToString ("N")));
+					xx.SetAttributeValue ("error", ex.Message);
 					// A failure is cached as an element with an error attribute, so later lookups
 					// of this id get that element instead of fetching again.
 					mycache._Find (g, xx);
@@ -361,39 +361,39 @@ using ExtendedDataSpace;
 			}
 			XElement ProcessReply(string channel, attachmentjson js)
 			{
-				XElement xx = new XElement ((XName)"attachment");
+				XElement xx = new XElement ("attachment");
 				if (js == null)
 					return xx;
-				xx.SetAttributeValue ((XName)"uuid", js.uuid.ToString ("N"));
-				xx.SetAttributeValue ((XName)"title", js.title);
-				xx.SetAttributeValue ((XName)"extension", js.extension);
-				xx.SetAttributeValue ((XName)"ContentLength", js.ContentLength.ToString ());
-				xx.SetAttributeValue ((XName)"folderid", js.folderid.ToString());
+				xx.SetAttributeValue ("uuid", js.uuid.ToString ("N"));
+				xx.SetAttributeValue ("title", js.title);
+				xx.SetAttributeValue ("extension", js.extension);
+				xx.SetAttributeValue ("ContentLength", js.ContentLength.ToString ());
+				xx.SetAttributeValue ("folderid", js.folderid.ToString());
 				if (channel != null && channel.StartsWith ("attachment-added#")) {
 					Guid fid;
 					if (Guid.TryParse (channel.Split ('#') [1], out fid) && fid == forfolder)
-						xx.AddAnnotation ((object)new BelongsToFolder () );
+						xx.AddAnnotation (new BelongsToFolder () );
 				}
-				xx.SetAttributeValue ((XName)"status", js.status);
-				xx.SetAttributeValue ((XName)"formNumber", js.formNumber.ToString ());
+				xx.SetAttributeValue ("status", js.status);
+				xx.SetAttributeValue ("formNumber", js.formNumber.ToString ());
 				if (js.modifyTime > 0)
-					xx.SetAttributeValue ((XName)"timestamp", js.modifyTime.ToString ());
+					xx.SetAttributeValue ("timestamp", js.modifyTime.ToString ());
 				if (js.rowcreated > 0)
-					xx.SetAttributeValue ((XName)"rowcreated", js.rowcreated.ToString ());
+					xx.SetAttributeValue ("rowcreated", js.rowcreated.ToString ());
 				if (js.alternateuuid != Guid.Empty)
-					xx.SetAttributeValue ((XName)"alternateuuid", js.alternateuuid.ToString ("N"));
+					xx.SetAttributeValue ("alternateuuid", js.alternateuuid.ToString ("N"));
 				return xx;
 			}
 			XElement ProcessReply(Guid g, string str)
 			{
-				XElement xx = new XElement ((XName)"attachment", new XAttribute ((XName)"uuid", g.ToString ("N")));
+				XElement xx = new XElement ("attachment", new XAttribute ("uuid", g.ToString ("N")));
 				Dictionary<string, object> p = null;
 				try {
 					p = CTJSON.JSONParsing.ParseExact (str) as Dictionary<string, object>;
 				} catch {
 					// A reply that does not parse is stored as the error text, and the element
 					// keeps only its uuid.
-					xx.SetAttributeValue ((XName)"error", str);
+					xx.SetAttributeValue ("error", str);
 				}
 				if (p != null)
 				{
@@ -403,32 +403,32 @@ using ExtendedDataSpace;
 					if (p.TryGetValue ("id", out j) && j != null && j.ToString ().ToGuidOrEmpty () == g) 
 					{
 						if (p.TryGetValue ("title", out j) && j != null)
-							xx.SetAttributeValue ((XName)"title", j.ToString ());
+							xx.SetAttributeValue ("title", j.ToString ());
 						if (p.TryGetValue ("ext", out j) && j != null)
-							xx.SetAttributeValue ((XName)"extension", j.ToString ());
+							xx.SetAttributeValue ("extension", j.ToString ());
 						if (p.TryGetValue ("size", out j) && j != null)
-							xx.SetAttributeValue ((XName)"ContentLength", j.ToString ());
+							xx.SetAttributeValue ("ContentLength", j.ToString ());
 						if (p.TryGetValue ("folder", out j) && j != null && j is Dictionary<string,object>) {
 							object oi = null;
 							var fol = j as Dictionary<string,object>;
 							if (fol.TryGetValue ("rowid", out oi) && oi != null)
-								xx.SetAttributeValue ((XName)"folderid", oi.ToString ());
+								xx.SetAttributeValue ("folderid", oi.ToString ());
 							if (fol.TryGetValue ("uuid", out oi) && oi != null && oi.ToString().ToGuidOrEmpty() == forfolder) {
-								xx.AddAnnotation ((object)new BelongsToFolder ());
+								xx.AddAnnotation (new BelongsToFolder ());
 							}
 						}
 						if (p.TryGetValue ("status", out j) && j != null)
-							xx.SetAttributeValue ((XName)"status", j.ToString ());
+							xx.SetAttributeValue ("status", j.ToString ());
 						// A zero form number or time is treated as absent, as the > 0 checks do
 						// for notifications.
 						if (p.TryGetValue ("form", out j) && j != null && j.ToString()!="0")
-							xx.SetAttributeValue ((XName)"formNumber", j.ToString ());
+							xx.SetAttributeValue ("formNumber", j.ToString ());
 						if (p.TryGetValue ("lastmodified", out j) && j != null && j.ToString()!="0")
-							xx.SetAttributeValue ((XName)"timestamp", j.ToString ());
+							xx.SetAttributeValue ("timestamp", j.ToString ());
 						if (p.TryGetValue ("posted", out j) && j != null && j.ToString()!="0")
-							xx.SetAttributeValue ((XName)"rowcreated", j.ToString ());
+							xx.SetAttributeValue ("rowcreated", j.ToString ());
 						if (p.TryGetValue ("alternateuuid", out j) && j != null)
-							xx.SetAttributeValue ((XName)"alternateuuid", j.ToString ());
+							xx.SetAttributeValue ("alternateuuid", j.ToString ());
 							
 					}
 				}

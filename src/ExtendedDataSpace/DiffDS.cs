@@ -74,7 +74,7 @@ namespace ExtendedDataSpace
         var dsym = (sym != null && sym.isnumeric) ? true : false;
         var od = new OutputDS(this.wrapped);
         var ch = cb != null ? new Handle(cb) : null;
-        var authorityval = (object)od.GetValueOf(ch, path);
+        var authorityval = od.GetValueOf(ch, path);
         var imd = new ImageDS(this.wrapped);
         var dch = cb != null ? new Handle(cb) : null;
         var diskval = imd.GetValueOf(dch, path);
