@@ -347,8 +347,7 @@ namespace DoScript
 				var x = new Func<object>(() => {
 					using (var reader = new StringReader(xam))
 					{
-						var result = XamlReader.Load(XmlReader.Create(reader));
-						return result;
+						return XamlReader.Load(XmlReader.Create(reader));
 					}
 				});
 				return EventTargets.GetInContextAffine(window,x);

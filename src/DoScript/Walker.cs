@@ -330,8 +330,7 @@ namespace DoScript
 						{
 							return n.GetConstant();
 						}
-						object o = s[n.parts[0]];
-						return o;
+						return s[n.parts[0]];
 					}
 					return null;
 				}
@@ -418,8 +417,7 @@ namespace DoScript
 									// path stay apart.
 									if (valtest is Constant)
 									{
-										bool xweeee = ((Constant)valtest).value == "yes";
-										if (xweeee)
+										if (((Constant)valtest).value == "yes")
 											Walk(ifsay.truecase,sing);
 										else
 											Walk(ifsay.falsecase,sing);
@@ -557,8 +555,7 @@ namespace DoScript
 				{
 					if (args.Count<1)
 						return null;
-					var sel = args.SelectMany(t=>NWay(t)).ToList();
-					return sel;
+					return args.SelectMany(t=>NWay(t)).ToList();
 				}
 				else if (name == "WithList")
 				{
@@ -1049,8 +1046,7 @@ namespace DoScript
 				// check fires.
 				if (this[ord] == null)
 					throw new CommonExtensions.CircularityException("Cell(" + ord + ")");
-				string name = "cellcall_" + ord;
-				return name;
+				return "cellcall_" + ord;
 			}
 		}
 		

@@ -161,8 +161,7 @@ namespace ExtendedDataSpace
                     }
                 }
                 
-                string st = Cast.ToString(wrapped.ExecuteScript("dna trigger script", thnm, r, q));
-                return st;
+                return Cast.ToString(wrapped.ExecuteScript("dna trigger script", thnm, r, q));
             }
             if (path.StartsWith("choice"))
             {
@@ -475,13 +474,11 @@ namespace ExtendedDataSpace
 
 							if (yia.Any())
 							{
-								var bc = yia.Select(c => new CommonExtensions.Shova { DataValue = c, ShowValue = c }).ToArray();
-								return bc;
+								return yia.Select(c => new CommonExtensions.Shova { DataValue = c, ShowValue = c }).ToArray();
 							}
 							else
 							{
-								var bc = (x as IEnumerable).OfType<Dictionary<string, object>>().Where(dd => dd.ContainsKey("DataValue") && !string.IsNullOrEmpty(dd["DataValue"] as string)).Select(MakeShova).ToArray();
-								return bc;
+								return (x as IEnumerable).OfType<Dictionary<string, object>>().Where(dd => dd.ContainsKey("DataValue") && !string.IsNullOrEmpty(dd["DataValue"] as string)).Select(MakeShova).ToArray();
 							}
 						}
 					}

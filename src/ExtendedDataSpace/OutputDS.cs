@@ -328,8 +328,7 @@ namespace ExtendedDataSpace
 				}
 				xml.Add(bk);
 			}
-			string res2 = xml.ToString();
-			return res2;
+			return xml.ToString();
 		}
 		public static void ClearXDict(string parts)
 		{

@@ -213,8 +213,7 @@ case "UserName":
             // The first chosen role counts as the current one. An empty choice gives null, and
             // Role then reports an empty string.
             IEnumerable<RoleCh> ier = pull_activeroles.Get(m);
-            RoleCh rc = ier.FirstOrDefault();
-            return rc;
+            return ier.FirstOrDefault();
 		}
 
 		/// <summary>

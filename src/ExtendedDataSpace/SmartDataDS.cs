@@ -290,8 +290,7 @@ namespace ExtendedDataSpace
           return null;
         }
       }
-      var plod = new Norbelor.DataContainer(sess, x, false, plat, true);
-      return plod;
+      return new Norbelor.DataContainer(sess, x, false, plat, true);
     }
 
     public enum TransferLimit

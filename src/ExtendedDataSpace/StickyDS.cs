@@ -139,8 +139,7 @@ namespace ExtendedDataSpace
 		    {
 			if (val is IEnumerable<string>)
 			{
-			    var crap = (val as IEnumerable<string>).ToArray();
-			    val = string.Join(",", crap);
+			    val = string.Join(",", (val as IEnumerable<string>).ToArray());
 			}
 			else
 			    return new System.Exception("Data type must be string or IEnumerable<string>");
