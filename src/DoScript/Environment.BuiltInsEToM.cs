@@ -169,10 +169,10 @@ namespace DoScript
             // With more than one excluded character, a set lookup makes the filter one pass over
             // src. Repeated characters in the filter are harmless. Building the result by string
             // concatenation makes each append copy the string.
-            var exLKp = new HashSet<char>(excl.ToCharArray());
+            var excludedChars = new HashSet<char>(excl.ToCharArray());
             foreach (var ch in src)
             {
-                if (!exLKp.Contains(ch)) result += ch;
+                if (!excludedChars.Contains(ch)) result += ch;
             }
 
             return result;
@@ -222,10 +222,10 @@ namespace DoScript
                 return new string(ch, cc);
             }
 
-            var exLKp = new HashSet<char>(incl.ToCharArray());
+            var includedChars = new HashSet<char>(incl.ToCharArray());
             foreach (var ch in src)
             {
-                if (exLKp.Contains(ch)) result += ch;
+                if (includedChars.Contains(ch)) result += ch;
             }
 
             return result;
@@ -423,9 +423,9 @@ namespace DoScript
             }
 
             // Without an explicit second argument, the environment's Target is used.
-            string noway = this.Target;
-            if (string.IsNullOrEmpty(noway)) return null;
-            return Extenders.Extension.GetFormClassGeneral(this.fullhandle, n, noway);
+            string target = this.Target;
+            if (string.IsNullOrEmpty(target)) return null;
+            return Extenders.Extension.GetFormClassGeneral(this.fullhandle, n, target);
         }
 
         /// <summary>

@@ -26,36 +26,36 @@ namespace DoScript
 		{
 			// Failures are reported through Error on the returned object rather than thrown, so a
 			// script always gets a DecodedULI back.
-			DecodedULI doURImemb=new DecodedULI();
-			if(actuals.Length<1){ doURImemb.Error=new Exception("A ULI was not provided."); return doURImemb; }
+			DecodedULI decoded=new DecodedULI();
+			if(actuals.Length<1){ decoded.Error=new Exception("A ULI was not provided."); return decoded; }
 			string srctext=GetString(actuals[0]);
-			doURImemb.ULI=srctext;
-			if(string.IsNullOrWhiteSpace(srctext)){ doURImemb.Error=new Exception("The ULI cannot be blank."); return doURImemb; }
-			if(!srctext.All(char.IsLetterOrDigit)){ doURImemb.Error=new Exception("A valid ULI may only contain letters and digits."); return doURImemb; }
-			int getIdx=srctext.Length;
+			decoded.ULI=srctext;
+			if(string.IsNullOrWhiteSpace(srctext)){ decoded.Error=new Exception("The ULI cannot be blank."); return decoded; }
+			if(!srctext.All(char.IsLetterOrDigit)){ decoded.Error=new Exception("A valid ULI may only contain letters and digits."); return decoded; }
+			int uliLength=srctext.Length;
 			// 23 is the smallest valid length: a 20-character LEI, at least one loan character and
 			// two check digits.
-			if(getIdx<23){ doURImemb.Error=new Exception("The minimum length of a valid ULI is "+23+" characters."); return doURImemb; }
-			if(!srctext.Substring(getIdx-2).All(char.IsDigit)){ doURImemb.Error=new Exception("The last two characters of a valid ULI must be decimal digits, not letters."); return doURImemb; }
+			if(uliLength<23){ decoded.Error=new Exception("The minimum length of a valid ULI is "+23+" characters."); return decoded; }
+			if(!srctext.Substring(uliLength-2).All(char.IsDigit)){ decoded.Error=new Exception("The last two characters of a valid ULI must be decimal digits, not letters."); return decoded; }
 			
 			// The loan number is whatever lies between the LEI and the check digits. For a
 			// 45-character ULI that is 45-2-20 = 23 characters.
-			int toGet=getIdx-2-20;
-			doURImemb.LEI=srctext.Substring(0,20);
-			doURImemb.LoanNumber=srctext.Substring(20,toGet);
+			int loanLength=uliLength-2-20;
+			decoded.LEI=srctext.Substring(0,20);
+			decoded.LoanNumber=srctext.Substring(20,loanLength);
 			
 			// Each character is expanded to its digit string and the whole ULI, check digits
 			// included, is read as one integer. A correct ULI leaves remainder 1 mod 97.
 			string exprez=new string(srctext.SelectMany(ch=>EquivDigits(ch)).ToArray());
 			BigInteger biglong=BigInteger.Parse(exprez);
-			if(biglong%97!=1){ doURImemb.Error=new Exception("The check digits are incorrect."); return doURImemb; }
-			doURImemb.Valid="yes";
+			if(biglong%97!=1){ decoded.Error=new Exception("The check digits are incorrect."); return decoded; }
+			decoded.Valid="yes";
 			// Only a 23-character loan number is read as a base-62 encoded UUID. Other lengths
 			// leave UUID unset but the ULI stays valid.
-			if(doURImemb.LoanNumber.Length==23){
+			if(decoded.LoanNumber.Length==23){
 				// Decode UUID from the base 62 representation:
 				BigInteger b62 = new BigInteger(0);
-				foreach(char ch in doURImemb.LoanNumber) {
+				foreach(char ch in decoded.LoanNumber) {
 					// Most significant character first, so the first character is multiplied by 62
 					// twenty-two more times than the last.
 					b62 = b62 * 62 + Base62.IndexOf(ch);
@@ -68,9 +68,9 @@ namespace DoScript
 				// A value that does not parse, or parses to the empty Guid, leaves UUID unset
 				// without marking the ULI invalid.
 				if(Guid.TryParse(hex,out unid) && unid != Guid.Empty)
-					doURImemb.UUID=unid;
+					decoded.UUID=unid;
 			}
-			return doURImemb;
+			return decoded;
 		}
 
 		[BuiltIn]
@@ -528,9 +528,9 @@ namespace DoScript
 		public object SafeEmpty(object[] actuals)
 		{
 			if(actuals.Length<1) return new EmptyEnvironment();
-			object intuit=actuals[0];
-			if(intuit==null || string.IsNullOrEmpty(GetString(intuit))) return new EmptyEnvironment();
-			return intuit;
+			object given=actuals[0];
+			if(given==null || string.IsNullOrEmpty(GetString(given))) return new EmptyEnvironment();
+			return given;
 		}
 
 		[BuiltIn]
@@ -629,20 +629,20 @@ namespace DoScript
 			IEnumerable ienum=actuals[0] as IEnumerable;
 			if(ienum==null) return null;
 			if(actuals.Length<2) return ienum;
-			decimal decstuff=GetDecimal(actuals[1]);
-			int stuff=Convert.ToInt32(decstuff);
+			decimal number=GetDecimal(actuals[1]);
+			int skipCount=Convert.ToInt32(number);
 			int lim=-1;
 			if(actuals.Length>2){
-				decstuff=GetDecimal(actuals[2]);
-				lim=Convert.ToInt32(decstuff);
+				number=GetDecimal(actuals[2]);
+				lim=Convert.ToInt32(number);
 			}
 			// A negative skip count is treated as zero, and a negative limit means no limit.
 			// Skip(list,2,3) returns items 3 to 5.
-			if(stuff<=0 && lim<0) return ienum;
-			if(lim<0) return ienum.Cast<object>().Skip(stuff).ToList();
+			if(skipCount<=0 && lim<0) return ienum;
+			if(lim<0) return ienum.Cast<object>().Skip(skipCount).ToList();
 			if(lim==0) return new object[0];
-			if(stuff<=0) return ienum.Cast<object>().Take(lim).ToList();
-			return ienum.Cast<object>().Skip(stuff).Take(lim).ToList();
+			if(skipCount<=0) return ienum.Cast<object>().Take(lim).ToList();
+			return ienum.Cast<object>().Skip(skipCount).Take(lim).ToList();
 		}
 
 		[BuiltIn]

@@ -501,7 +501,7 @@ namespace DoScript
                 useenv["arg" + i] = actuals[i - 1];
             for (int i = actuals.Length + 1; i < 10; ++i)
                 useenv["arg" + i] = string.Empty;
-            object wtf = null;
+            object answer = null;
             if (run_as_thread)
             {
                 string sgbl = sg.contents;
@@ -519,12 +519,12 @@ namespace DoScript
             }
             else
             {
-                wtf = useenv.EvaluateScript(sg.contents,'i');
+                answer = useenv.EvaluateScript(sg.contents,'i');
                 // The flow state is reset after a synchronous run so a return or break inside the
                 // function does not stop the caller.
                 useenv.state = FlowControl.OK;
             }
-            return wtf;
+            return answer;
         }
 
         /// <summary>
@@ -771,9 +771,9 @@ namespace DoScript
             // to reflection, and a null result is returned as is.
             if (cpips != null)
             {
-                object meh = cpips.Pull(fullhandle, propname);
-                if (meh == null || !(meh is NoSuchPullPropertyException))
-                    return meh;
+                object pulled = cpips.Pull(fullhandle, propname);
+                if (pulled == null || !(pulled is NoSuchPullPropertyException))
+                    return pulled;
             }
 			PropertyInfo pi = ob.GetType().GetProperty(propname);
 			if (pi == null)
@@ -790,14 +790,14 @@ namespace DoScript
 					new Propertybinder(npc, propname, fullhandle);
 				}
 			}
-			object oundry = pi.GetValue(ob, null);
+			object value = pi.GetValue(ob, null);
 			// applycollectionsensitivity does nothing if non-collection or if handles are null
-			var ie = oundry as System.Collections.IEnumerable;
+			var ie = value as System.Collections.IEnumerable;
 			if (ie != null && !Synchronous && Anyhandles)
 			{
 				Extenders.Extension.ApplyCollectionSensitivity(ie, fullhandle);
 			}
-			return oundry;
+			return value;
 		}
 
 		[BuiltIn]

@@ -754,12 +754,12 @@ namespace DoScript
                 }
 
                 // make a claim on the secondary backup
-                using (Semaphore foo = new Semaphore(0, 1, "SecondaryDynamicDataCleaner", out made))
+                using (Semaphore secondarySlot = new Semaphore(0, 1, "SecondaryDynamicDataCleaner", out made))
                     if (!made)
                     {
                         try
                         {
-                            foo.Release();
+                            secondarySlot.Release();
                         }
                         catch
                         {

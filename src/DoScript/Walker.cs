@@ -599,9 +599,9 @@ namespace DoScript
 				{
 					if (args.Count != 2)
 						return null;
-					var lest = args.OfType<Constant>().ToList();
-					if (lest.Count == 2)
-						return new Constant(string.Equals(lest[0].value,lest[1].value) ? "yes" : "no");
+					var constants = args.OfType<Constant>().ToList();
+					if (constants.Count == 2)
+						return new Constant(string.Equals(constants[0].value,constants[1].value) ? "yes" : "no");
 					return null;
 				}
 				else if (name == "Not")
@@ -808,9 +808,9 @@ namespace DoScript
 										{
 											// update Cell args
 											revised = true;
-											var neor = new NameToken("Cell");
-											neor.funcargs = new ValueExpr[]{new Constant(so)}.ToList();
-											return neor;
+											var cellCall = new NameToken("Cell");
+											cellCall.funcargs = new ValueExpr[]{new Constant(so)}.ToList();
+											return cellCall;
 										}
 										return statement;
 									}
@@ -1058,9 +1058,9 @@ namespace DoScript
 			// does no work the second time.
 			if (script.Contains(ContextReviser.marker))
 				return script;
-			var doo = new Compiler();
-			doo.Src = script;
-			if (!doo.Parse())
+			var compiler = new Compiler();
+			compiler.Src = script;
+			if (!compiler.Parse())
 				return script;
 
 			var crevise = new ContextReviser(form,pg,ordinal);
@@ -1069,7 +1069,7 @@ namespace DoScript
 
             try
             {
-                var statements = doo.Parsed.Select(old => crevise.Process(old)).ToList();
+                var statements = compiler.Parsed.Select(old => crevise.Process(old)).ToList();
                 if (crevise.alreadymarked)
                     return script;
 

@@ -513,7 +513,7 @@ namespace ExtendedDataSpace
             {
                 // this returns the abolute path to it
                 var XO = wrapped as Norbelor.ObjNode;
-                var thx = new List<string>();
+                var segments = new List<string>();
                 var x = wrapped.MyContainer;
                 for (int w = 50; w > 0; --w)
                 { // self and all ancestors
@@ -521,21 +521,21 @@ namespace ExtendedDataSpace
                     if (t0 == null) break;
                     var wia = t0.createinfo;
                     if (wia == null || wia.Useless) break;
-                    var u777 = wia.tag;
+                    var segment = wia.tag;
                     if (wia.othercriteria != null)
-                        u777 = u777 + string.Join(string.Empty, wia.othercriteria.Select(tx => "[" + tx + "]").ToArray());
+                        segment = segment + string.Join(string.Empty, wia.othercriteria.Select(tx => "[" + tx + "]").ToArray());
                     if (wia.N >= 0)
-                        u777 = u777 + "[position()='" + wia.N + "']";
-                    thx.Insert(0, u777);
+                        segment = segment + "[position()='" + wia.N + "']";
+                    segments.Insert(0, segment);
                     var v = wia.source;
                     var yi = x.Deserialize(v).FirstOrDefault() as ObjNode;
                     XO = yi;
 
                 }
-                string pit = string.Join(string.Empty, thx);
+                string pit = string.Join(string.Empty, segments);
                 if (string.IsNullOrWhiteSpace(pit)) return string.Empty;
-                string uzz = "<path>" + pit + "</path> Return(GetV(path))";
-                var apps = dna.QuickDNA(uzz, dna.Main, false);
+                string pathScript = "<path>" + pit + "</path> Return(GetV(path))";
+                var apps = dna.QuickDNA(pathScript, dna.Main, false);
                 var nt5 = dna.Serialize(apps);
                 if (nt5 == null || !nt5.Any()) return string.Empty;
                 var yf2 = allpaths(nt5);
@@ -732,9 +732,9 @@ namespace ExtendedDataSpace
                 }
                 else
                 {
-                    var ggx = node.Attribute(about);
-                    if (ggx != null)
-                        atl.Add(ggx);
+                    var attr = node.Attribute(about);
+                    if (attr != null)
+                        atl.Add(attr);
                     atl.AddRange(node.Elements().Where(x => x.Name.LocalName == about));
                 }
             }

@@ -151,7 +151,7 @@ namespace ExtendedDataSpace {
          scr.Formatter = "Return(arg1)";
          // The script is wrapped as an "@O" formula whose formatter just returns its first
          // argument.
-         string dum = "@O " + scr.Joint;
+         string formulaText = "@O " + scr.Joint;
          Dictum.Dictum sy = new Dictum.Dictum(ilt, dsp);
          sy.desc = "global " + g;
          sy.len = 1;
@@ -159,7 +159,7 @@ namespace ExtendedDataSpace {
          if (x.Attribute("descr") != null) {
             sy.desc = x.Attribute("descr").Value;
             }
-         string error = sy.SetFormula(dum);
+         string error = sy.SetFormula(formulaText);
          if (!string.IsNullOrEmpty(error)) {
             ErrorManagement.DoMessageNotification("Unable to compile formula for global " + g + ":" + error);
             return new OutputDS.SymbolError { TheError = new Exception("Global script compile error:" + error) };

@@ -445,43 +445,43 @@ namespace ExtendedDataSpace
 		{
 			// Requests are grouped by the alternate definition source. An empty string means no
 			// local file, so the group uses the remote service.
-			string alphabeta = localspec.TestAlternate() ?? string.Empty;
+			string altSource = localspec.TestAlternate() ?? string.Empty;
 			lock(clustering)
 			{
 				List<Clustered> cs = null;
 				// Only the first request in a group schedules the flush. Later requests within the
 				// 300 ms window join the same list, so one load or remote call serves the whole
 				// group.
-				if(!clustering.TryGetValue(alphabeta,out cs))
+				if(!clustering.TryGetValue(altSource,out cs))
 				{
 					cs = new List<Clustered>();
-					clustering[alphabeta] = cs;
-					TrackedJob.RunDelayed(()=>ProcessClustered(alphabeta),300);
+					clustering[altSource] = cs;
+					TrackedJob.RunDelayed(()=>ProcessClustered(altSource),300);
 				}
 				cs.Add(c);
 			}
 		}
-		private static void ProcessClustered(string alphabeta)
+		private static void ProcessClustered(string altSource)
 		{
 			List<Clustered> cluck = null;
 			lock(clustering)
 			{
-				if(!clustering.TryGetValue(alphabeta,out cluck))
+				if(!clustering.TryGetValue(altSource,out cluck))
 					return;
 				// The group is removed under the lock before any work starts. A request that
 				// arrives during processing then starts a new group and its own delayed flush.
-				clustering.Remove(alphabeta);
+				clustering.Remove(altSource);
 			}
 			// Values longer than one character are treated as a local definition file path. The
 			// empty string and "S" go to the remote service. "S" asks for signatures instead of a
 			// lookup.
-			if(alphabeta != null && alphabeta.Length > 1)
+			if(altSource != null && altSource.Length > 1)
 			{
 				xdict.SearchAssist sa = null;
 				Exception lasterror = null;
 				try
 				{
-					XElement x = XElement.Load(alphabeta);
+					XElement x = XElement.Load(altSource);
 					sa = new xdict.SearchAssist(x);
 				}
 				catch(Exception e)
@@ -506,7 +506,7 @@ namespace ExtendedDataSpace
 						if(xa != null)
 						{
 							xa.SetAttributeValue("key",cc.lookup);
-							HandleXmlReply(cc.lookup,xa,cc.dsp,cc.ilt,cc.fpo,alphabeta);
+							HandleXmlReply(cc.lookup,xa,cc.dsp,cc.ilt,cc.fpo,altSource);
 						}
 						else StandardReply(cc.lookup);
 					}
@@ -534,7 +534,7 @@ namespace ExtendedDataSpace
 					}
 				};
 				
-				if(alphabeta != null && alphabeta == "S")
+				if(altSource != null && altSource == "S")
 					client.BeginGetSignatures(bgn,multikey);
 				else client.BeginLookup(bgn,multikey);
 			}
@@ -1285,13 +1285,13 @@ namespace ExtendedDataSpace
 			// iarg is now within range
 			int fn = Convert.ToInt32(iarg);
 			string localspec = Values.XamlPath(target,fn,1);
-			string alphabeta = localspec.TestAlternate();
+			string altSource = localspec.TestAlternate();
 			string pth = null;
 			try
 			{
-				if(alphabeta != null)
+				if(altSource != null)
 				{
-					XElement x = XElement.Load(alphabeta);
+					XElement x = XElement.Load(altSource);
 					xdict.SearchAssist sa = new xdict.SearchAssist(x);
 					pth = sa.BackgroundPath;
 				}
