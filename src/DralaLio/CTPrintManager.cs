@@ -230,14 +230,14 @@ namespace DralaLio
                 return new Exception("No jobs in progress");
             if (pj.docsource == null)
                 return new Exception("First job has no document source (IPaginator)");
-            object whyaskrikit = pj.docsource.StuckOn();
-            if (whyaskrikit == null)
+            object stuckon = pj.docsource.StuckOn();
+            if (stuckon == null)
                 return new Exception("First job's paginator is not stuck rendering a visual.");
-            if (whyaskrikit is Exception)
-                return whyaskrikit;
+            if (stuckon is Exception)
+                return stuckon;
 
             StuckInfo sin = new StuckInfo();
-            FormPage fp = whyaskrikit as FormPage;
+            FormPage fp = stuckon as FormPage;
             if( fp != null )
             {
                 sin.pg = fp.PageNumber;
@@ -298,10 +298,10 @@ namespace DralaLio
                 });
                 return sin;
             }
-            DocMerger dm = whyaskrikit as DocMerger;
+            DocMerger dm = stuckon as DocMerger;
             if (dm == null)
                 return new Exception("The visual being rendered is neither a FormPage nor a DocMerger, but a "
-                    + whyaskrikit.GetType().Name);
+                    + stuckon.GetType().Name);
             sin.of = dm.totalpages;
             sin.pg = dm.page;
             if (dm.IsPageReady)

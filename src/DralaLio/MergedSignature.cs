@@ -146,12 +146,12 @@ namespace DralaLio
       // With no image for the user, an e-signature falls through to the text form.
       if (s.esigned && SignRec.ImageForUser != null)
       {
-        ImageSource esnim = SignRec.ImageForUser(s.by);
-        if (esnim != null)
+        ImageSource sigimage = SignRec.ImageForUser(s.by);
+        if (sigimage != null)
         {
           Image ibm = new Image()
           {
-            Source = esnim,
+            Source = sigimage,
             VerticalAlignment = VerticalAlignment.Top,
             HorizontalAlignment = HorizontalAlignment.Left,
             Stretch = Stretch.Fill,

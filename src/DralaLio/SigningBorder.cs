@@ -660,10 +660,10 @@ namespace DralaLio
             {
                 var ie = pull_within.Get();
                 if (ie == null) return -1;
-                var ify = ie.pull_ifm.Get();
-                if (ify == null) return -1;
+                var ifm = ie.pull_ifm.Get();
+                if (ifm == null) return -1;
                 // -1 stands for no owner, no form, or a value that is not an int.
-                return (ify.Pull(null, "MyHistIndex") as int?).GetValueOrDefault(-1);
+                return (ifm.Pull(null, "MyHistIndex") as int?).GetValueOrDefault(-1);
             }
         }
     }
