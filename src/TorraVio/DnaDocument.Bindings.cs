@@ -99,22 +99,22 @@ namespace TorraVio
             // With no dependencies found, nothing is activated and an empty list is returned.
             if (!deps.Result.Any()) return new List<Wrap>() { };
             var active = loadeddna.ApplyFilter(deps.Result.Keys.ToList(), wstart, donotify, true);
-            List<Wrap> fffb = active.ToList();
-            loadeddna.AutoBuddies(fffb, null);
+            List<Wrap> wraps = active.ToList();
+            loadeddna.AutoBuddies(wraps, null);
             // Sort keys are assigned before headers, filtering and flattening so the final
             // SortKeySort reflects the activated order.
-            AssignSortKeys(null, fffb);
+            AssignSortKeys(null, wraps);
 
-            AssignHeaders(usemain, fffb, null, null, null);
+            AssignHeaders(usemain, wraps, null, null, null);
             if (!all)
-                fffb = KeepGuest(fffb, null);
+                wraps = KeepGuest(wraps, null);
             if (flatten)
             {
                 progressnotify("Organizing " + deps.Result.Count + " activated inputs...", false);
-                fffb = Flatten(fffb, usemain, null);
+                wraps = Flatten(wraps, usemain, null);
             }
-            SortKeySort(fffb);
-            return fffb;
+            SortKeySort(wraps);
+            return wraps;
 
         }
 

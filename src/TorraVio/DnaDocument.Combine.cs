@@ -431,10 +431,10 @@ namespace TorraVio
             // The set starts holding null so missing header or prompt elements are dropped by Add
             // before .Value is read.
             already = already ?? new HashSet<XElement>(new[] { (XElement)null });
-            var upup = SameContextPrePath(w1).ToList();
+            var prepath = SameContextPrePath(w1).ToList();
             List<string> headq = new List<string>();
-            if (upup.Any())
-                headq.AddRange(upup.Select(ConditionalScript).Where(k => already.Add(k)).Select(t => t.Value).Where(WorthWhile));
+            if (prepath.Any())
+                headq.AddRange(prepath.Select(ConditionalScript).Where(k => already.Add(k)).Select(t => t.Value).Where(WorthWhile));
             var down = SameContextPostPath(w1).ToList();
             if (down.Any())
                 headq.AddRange(down.SelectMany(j => j.FilteredChildren).Select(ConditionalPrompt).Where(k => already.Add(k)).Select(t => t.Value).Where(WorthWhile));

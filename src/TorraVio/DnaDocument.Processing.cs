@@ -75,8 +75,8 @@ namespace TorraVio {
     private void ProcessDoc() {
       // Compile the list of known ids, as well as the missing ids, duplicate ids, etc.
       // this only involves document checking.
-      var elranger = Doc?.Root;
-      if (elranger == null) {
+      var root = Doc?.Root;
+      if (root == null) {
         usedict = new Dictionary<int , XElement>();
         usedicterr = new Exception("No document or root available.");
         knownids = new HashSet<int>();
@@ -88,11 +88,11 @@ namespace TorraVio {
         try {
           // ToDictionary throws on a duplicate id or a non-integer id. The catch then leaves
           // usedict null and knownids empty, and iref resolution is skipped.
-          usedict = elranger.Descendants().Attributes( "id" ).Select( k => k.Parent ).ToDictionary( ki => Convert.ToInt32( ki.Attribute( "id" ).Value ) );
+          usedict = root.Descendants().Attributes( "id" ).Select( k => k.Parent ).ToDictionary( ki => Convert.ToInt32( ki.Attribute( "id" ).Value ) );
           usedicterr = null;
           knownids = new HashSet<int>(usedict.Keys);
-        } catch (Exception poo) {
-          usedicterr = poo;
+        } catch (Exception ex) {
+          usedicterr = ex;
           usedict = null;
           knownids = new HashSet<int>();
         }
@@ -101,7 +101,7 @@ namespace TorraVio {
           try {
             // Irefs are grouped by target id so each referenced element is looked up once for all
             // its irefs.
-            var irefs = elranger.nsDescendants( "iref" ).Attributes( "ref" ).Select( k => k.Parent ).GroupBy( ki => Convert.ToInt32( ki.Attribute( "ref" ).Value ) ).ToList();
+            var irefs = root.nsDescendants( "iref" ).Attributes( "ref" ).Select( k => k.Parent ).GroupBy( ki => Convert.ToInt32( ki.Attribute( "ref" ).Value ) ).ToList();
             foreach( var irg in irefs ) {
               XElement xp = null;
               // The first bad ref aborts the whole iref pass. Groups handled before it keep their
@@ -121,7 +121,7 @@ namespace TorraVio {
         disabledids.Clear();
         // DescendantsAndSelf marks the DNU element and everything beneath it, so Usable returns
         // false for each of them directly.
-        foreach (var x in elranger.nsDescendants( "DNU" ).DescendantsAndSelf()) {
+        foreach (var x in root.nsDescendants( "DNU" ).DescendantsAndSelf()) {
           x.AddAnnotation(dnu);
           var idv = x.Attribute("id")?.Value; // 'id' is never namespaced.
           int id = 0;
@@ -130,7 +130,7 @@ namespace TorraVio {
           if (idv != null && Int32.TryParse(idv, out id)) disabledids.Add(id);
         }
         // now get the symbol table and the replacements.
-        var symbolsnode = elranger.nsElement( "symbols" );
+        var symbolsnode = root.nsElement( "symbols" );
         List<XElement> symbols = symbolsnode?.nsElements( "symbol" )?.ToList() ?? new List<XElement>();
         symbolMap.Clear();
         foreach (var sym in symbols) {
@@ -140,7 +140,7 @@ namespace TorraVio {
         }
         // If there's already a replacement for a given match,
         // then the new one is appended to it.
-        var replsnode = elranger.nsElement( "replacements" );
+        var replsnode = root.nsElement( "replacements" );
         var replaces = replsnode?.nsElements( "replace" )?.ToList() ?? new List<XElement>();
         _repl.Clear();
         foreach (var repel in replaces) {
@@ -158,7 +158,7 @@ namespace TorraVio {
         List<XElement> solos = new List<XElement>();
         // The maximum is taken over the whole tree before any assignment, so new priorities never
         // collide with declared ones.
-        foreach (var ell in elranger.Descendants()) {
+        foreach (var ell in root.Descendants()) {
           var prio = ell.Attribute( "prio" );
           int pri = 0;
           if (prio == null) solos.Add(ell);
@@ -170,7 +170,7 @@ namespace TorraVio {
         foreach (var ell in solos) ell.SetAttributeValue(  "prio" , ++maxprio);
         // finally, we set the include attribute of every sibling of anything declared key="True"
         // to the ids of the keys, and mark the siblings without a key attribute as key="False".
-        var keyhits = elranger.nsDescendants( "i" ).Attributes( "key" ).Where( ( k => k.Value == "True" ) ).Select( t => t.Parent.Parent ).Distinct().ToList();
+        var keyhits = root.nsDescendants( "i" ).Attributes( "key" ).Where( ( k => k.Value == "True" ) ).Select( t => t.Parent.Parent ).Distinct().ToList();
         foreach( var kh in keyhits) {
           var keyids = String.Join(",", kh.nsElements("i").Attributes("key").Where( k => k.Value == "True").Select( kv => kv.Parent).Attributes("id").Select( id => id.Value ).ToArray() );
           // Every i sibling gets include, keys as well. For example, keys with ids 3 and 5 give

@@ -616,10 +616,10 @@ namespace TorraVio
                 int flc = s2.filters.Length;
                 if (s1.filters.Length > flc)
                 {
-                    var t33 = s1.filters[flc];
-                    if (t33.StartsWith("position()='"))
+                    var nextfilter = s1.filters[flc];
+                    if (nextfilter.StartsWith("position()='"))
                     {
-                        if ((g & DnaDocument.ActivationFlags.List) != 0 || t33 == "position()='0']")
+                        if ((g & DnaDocument.ActivationFlags.List) != 0 || nextfilter == "position()='0']")
                         {
                             modf = ("[" + string.Join("[", s1.filters.Skip(flc).ToArray()));
                             return true;
@@ -722,17 +722,17 @@ namespace TorraVio
                 }
                 var sym2 = pf.LookupSymbol(key);
                 if (sym2 == null) continue;
-                var sura = sym2.Owner;
-                if (sura == top)
+                var owner = sym2.Owner;
+                if (owner == top)
                 {
                     newf.Add(f);
                     continue;
                 }
                 // A filter whose owner derives from the current top narrows top, so later filters
                 // are checked against the more specific type.
-                if (sura.DerivedFrom(top))
+                if (owner.DerivedFrom(top))
                 {
-                    top = sura;
+                    top = owner;
                     newf.Add(f);
                     continue;
                 }
