@@ -13,7 +13,7 @@ namespace TorraVio
 {
     public partial class DnaDocument : PropertyNotifier, IRestartableResource
 	{
-        public static List<Wrap> GetInputs(String outputscripts, ITran startfromType, DnaDocument loadeddna, Action<String, bool> progressnotify = null, bool all = true, bool flatten = false, bool detailed = false, int maxtimeseconds = 15)
+        public static List<Wrap> GetInputs(String outputscripts, ITran startfromType, DnaDocument loadeddna, Action<String, bool> progressnotify = null, bool all = true, bool flatten = false, bool detailed = false, int maxtimeseconds = InputDeps.standardLimitSeconds)
         {
             progressnotify = progressnotify ?? NoNotify;
             if (String.IsNullOrEmpty(outputscripts))
@@ -39,9 +39,9 @@ namespace TorraVio
             }
             InputDeps deps = new InputDeps();
             deps.Init(outputscripts, platform, startfromType, loadeddna.Symbols, loadeddna.Replacements, loadeddna.InspectItem);
-            // 15 is the default and then the quitafter preset by Init is kept; any other positive
+            // At the standard limit (the default) the quitafter preset by Init is kept; any other positive
             // value replaces it, and zero or negative values are ignored.
-            if (maxtimeseconds!= 15 && maxtimeseconds > 0) deps.quitafter = DateTime.Now + TimeSpan.FromSeconds(maxtimeseconds);
+            if (maxtimeseconds!= InputDeps.standardLimitSeconds && maxtimeseconds > 0) deps.quitafter = DateTime.Now + TimeSpan.FromSeconds(maxtimeseconds);
 
             progressnotify("Computing inputs...", false);
             donotify(SingleString("Computing inputs..."));

@@ -87,7 +87,7 @@ namespace TorraVio
 			readonly string scripts;
 			readonly ITran startType;
 			readonly DnaDocument doc;
-			public int maxtimeseconds = 15;
+			public int maxtimeseconds = InputDeps.standardLimitSeconds;
 			public List<Wrap> Result;
 			public Exception Fatal;
 			readonly ConcurrentQueue<string> said = new ConcurrentQueue<string>();
