@@ -802,8 +802,7 @@ namespace DralaLio
                         if (pj.Number != fi.NumberAsForm)
                         {
                             AppendLog("WARNING: Expected completion of form " + pj.Number + ";  notified that form " + fi.NumberAsForm + " was completed instead.");
-                            bool b0 = await DonePrinting(false);
-                            return b0;
+                            return await DonePrinting(false);
                         }
                         fi.GetXps();
                         pj.DynamicVersionToPrint = fi;
@@ -887,8 +886,7 @@ namespace DralaLio
                             var tran = dp.LookupTran("50.$$");
                             if (tran != null)
                             {
-                                var hj = await new SyncEvalPull<WorkingPrinter>(pull_currentprinter.Get) { AllowDefault = false }.Get(TimeSpan.FromSeconds(3));
-                                var cp = hj;
+                                var cp = await new SyncEvalPull<WorkingPrinter>(pull_currentprinter.Get) { AllowDefault = false }.Get(TimeSpan.FromSeconds(3));
                                 var pn = cp ?.Name;
                                 var username = await new SyncEvalPull<string>(m => Repository.InProcess.Pull<string>(m, "LoginName")) { AllowDefault = false }.Get(TimeSpan.FromSeconds(3));
                                 foreach (var u in ua)
@@ -1123,15 +1121,13 @@ namespace DralaLio
             SetLayout(true);
             if (!printchoices.Any())
             {
-                bool b = await DonePrinting(false);
-                return b;
+                return await DonePrinting(false);
             }
             else
             {
                 try
                 {
-                    var ret = await PrintPaper(null);
-                    return ret;
+                    return await PrintPaper(null);
                 }
                 catch (Exception ex)
                 {
@@ -1300,8 +1296,7 @@ namespace DralaLio
         {
             get
             {
-                int z = OnePassCount * NumCopies;
-                return z;
+                return OnePassCount * NumCopies;
             }
         }
         public override bool IsPageCountValid { get { return layoutfigured; } }
@@ -1739,8 +1734,7 @@ namespace DralaLio
             if (!GetFixed(ref pageNumber)) return null;
             if (currentchoice.IsFillerPage(pageNumber))
             {
-                var dcm = new DocumentPage(new Grid());
-                return dcm;
+                return new DocumentPage(new Grid());
             }
 
             // Plain pages with no scaling, watermark or certificate ink are taken straight from
@@ -1754,9 +1748,7 @@ namespace DralaLio
 
                 int qq = currentchoice.PhysicalPage(pageNumber);
                 if (currentfdoc == null) return currentchoice.livepgin.GetPage(qq);
-                var paz = currentfdoc.DocumentPaginator;
-                var h = paz.GetPage(qq);
-                return h;
+                return currentfdoc.DocumentPaginator.GetPage(qq);
             }
 
             // Decorated pages are only available after GetPageAsync has finished preparing that
@@ -1768,8 +1760,7 @@ namespace DralaLio
             var grid = Embedded(out dpage);
             if (grid == null)
                 throw new Exception("Not able to extract a DocumentPage from the staging area");
-            var dm = new DocumentPage(grid);
-            return dm;
+            return new DocumentPage(grid);
 
         }
 

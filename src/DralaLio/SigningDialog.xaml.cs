@@ -37,8 +37,7 @@ namespace DralaLio
             {
                 if (role == null) return null;
                 // Only employee roles are listed, comma-separated.
-                var t =  string.Join(", ", role.Where(ri => ri.employee).Select(ri => ri.ShowName).ToArray());
-                return t;
+                return string.Join(", ", role.Where(ri => ri.employee).Select(ri => ri.ShowName).ToArray());
             }
         }
 

@@ -363,8 +363,7 @@ namespace TorraVio
             if (!ss.Any())
                 return new List<Wrap>();
             var leaf = ApplyFilter(ss, context, null, trimends);
-            var aa = leaf.ToList();
-            return aa;
+            return leaf.ToList();
         }
 
         /// <summary>
