@@ -451,7 +451,7 @@ namespace TorraVio
                         mods = k.Mods,
                     };
                     // A dynamic node lives only in dynamicnodes and not in the definition, so the
-                    // element itself travels with the marker; Solve2 prefers mi.direct over a
+                    // element itself travels with the marker; SolveMarker prefers mi.direct over a
                     // lookup by id.
                     if (id >= begindynamicid) m.direct = k.X;
                     if (k.FilteredChildren.Any())
@@ -505,10 +505,10 @@ namespace TorraVio
             // restore.
             if (m.Ver != Version) return null;
             if (usedict == null) return new List<Wrap>();
-            return m.Select(Solve2).Where(NotNull).ToList();
+            return m.Select(SolveMarker).Where(NotNull).ToList();
         }
         private static bool NotNull(Wrap w) { return w != null; }
-        private Wrap Solve2(DnaDocument.Marker mi)
+        private Wrap SolveMarker(DnaDocument.Marker mi)
         {
             // Markers for disabled ids are dropped quietly, along with their children, while an
             // unknown id throws.
@@ -529,7 +529,7 @@ namespace TorraVio
             };
             // Children are resolved recursively; a disabled child is left out and its siblings are
             // kept.
-            if (mi.children != null) w.FilteredChildren = mi.children.Select(Solve2).Where(NotNull).ToList();
+            if (mi.children != null) w.FilteredChildren = mi.children.Select(SolveMarker).Where(NotNull).ToList();
             return w;
         }
         public const string AlwaysActive = "ALWAYS";

@@ -40,7 +40,7 @@ namespace TorraVio
         return m.Indet<HashSet<int>>(null);
       // Only when conditions whose q starts with "dna:ancestor" count; the first run of digits in
       // q is the node number, so "dna:ancestor(42)" gives 42.
-      return new HashSet<int>(from k in from j in r.Descendants("when").Attributes("q") where j.Value.StartsWith("dna:ancestor") select j select MakeInt2(k));      
+      return new HashSet<int>(from k in from j in r.Descendants("when").Attributes("q") where j.Value.StartsWith("dna:ancestor") select j select MakeIntFromDigits(k));      
     }
 
     public void AddUnscopedOpinion(XElement x)
@@ -83,7 +83,7 @@ namespace TorraVio
     /// Keeps only the first run of digits, so "ab12cd34" gives 12; no digits or a run too large for
     /// int gives 0.
     /// </summary>
-    static int MakeInt2(XAttribute x)
+    static int MakeIntFromDigits(XAttribute x)
     { string s = x?.Value;
       if (string.IsNullOrWhiteSpace(s))
         return 0;
