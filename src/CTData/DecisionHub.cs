@@ -51,7 +51,7 @@ namespace CTData
         private bool Eqstr(string qstr) { return Policy.Cast.ToString(qstr).CompareTo(Policy.Cast.ToString(v1)) == 0; }
         private bool Gestr(string qstr) { return Policy.Cast.ToString(qstr).CompareTo(Policy.Cast.ToString(v1)) >= 0; }
         private bool Gtstr(string qstr) { return Policy.Cast.ToString(qstr).CompareTo(Policy.Cast.ToString(v1)) > 0; }
-        private bool Btstr(string qstr) { var f = (string)qstr; if (f.CompareTo(v1) < 0) return false; if (v2 == null) return true; return (f.CompareTo(v2) <= 0); }
+        private bool Btstr(string qstr) { if (qstr.CompareTo(v1) < 0) return false; if (v2 == null) return true; return (qstr.CompareTo(v2) <= 0); }
 
         private bool Any(string qstr)
         {

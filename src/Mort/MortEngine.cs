@@ -62,7 +62,7 @@ namespace Mort
         public void AddEventRepeatedly(Type t, int offset, int interval, int maxpos)
         {   // maxpos is an index into table, not a number of events, 
             // and does not imply number of events
-            int typeorder = (int)executionOrder.IndexOf(t);
+            int typeorder = executionOrder.IndexOf(t);
             if (typeorder < 0)
                 return;
             // Clamping offset and interval keeps indexing in range and the loop finite. An

@@ -128,7 +128,7 @@ namespace Norbelor
                         {
                             if (!aa.ContainsKey(ba.Name))
                                 return true;
-                            if ((string)aa[ba.Name] != ba.Value)
+                            if (aa[ba.Name] != ba.Value)
                                 return true;
                         }
                     }
