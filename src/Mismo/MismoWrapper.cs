@@ -603,8 +603,8 @@ namespace Mismo
                     string balval = null;
                     if (val != null)
                     {
-                        decimal bivo;
-                        if (decimal.TryParse(val.ToString(), out bivo))
+                        decimal balamt;
+                        if (decimal.TryParse(val.ToString(), out balamt))
                             balval = val.ToString();
                     }
                     changed = SetCommentByCode("CT491", balval);

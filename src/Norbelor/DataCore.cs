@@ -1666,16 +1666,16 @@ namespace Norbelor
                             var n = node as ObjNode;
                             if (n == null)
                                 continue;
-                            DatNode casre = null;
-                            if (n.GetDatNode(haystr, out casre, null))
+                            DatNode dn = null;
+                            if (n.GetDatNode(haystr, out dn, null))
                             {
-                                casre.enforced = true;
+                                dn.enforced = true;
                             }
                             else
                             {
                                 if (!n.MyType.MayContain(s))
                                     continue;
-                                (casre = n.SetVal(haystr, s, s.DfltDat)).enforced = true; // automatically adds itself. 
+                                (dn = n.SetVal(haystr, s, s.DfltDat)).enforced = true; // automatically adds itself. 
                             }
                         }
                         return ans;

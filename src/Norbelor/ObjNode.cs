@@ -59,7 +59,7 @@ namespace Norbelor{
 		internal ObjCreation _createinfo=null;
 		internal Dictionary<string,DatNode> datnodes=new Dictionary<string,DatNode>();
 		public DataCore within=null;
-		private Dictionary<string,Ticip> ketchup=null;//used for CIF anticipation
+		private Dictionary<string,Ticip> anticipations=null;//used for CIF anticipation
 		private DateTime? alterdate=null;
 		private DateTime? creationdate=null;
 		
@@ -691,12 +691,12 @@ namespace Norbelor{
 		//called from from within Script Handler (itself called from CIF.FireRule)
 		protected override bool GetAnticipatedData(IHandle cb, string key, out object result){
 			result=null;
-			if(ketchup==null)ketchup=new Dictionary<string, Ticip>();
+			if(anticipations==null)anticipations=new Dictionary<string, Ticip>();
 			Ticip tv=null;
 			// The first request only registers the caller and reports no value; later requests
 			// subscribe and get the stored string with its validity.
-			if(!ketchup.TryGetValue(key,out tv)){
-				ketchup[key]=new Ticip(cb);
+			if(!anticipations.TryGetValue(key,out tv)){
+				anticipations[key]=new Ticip(cb);
 				return false;//first time called
 			}
 			tv.changed.Add(cb);
@@ -706,19 +706,19 @@ namespace Norbelor{
 		
 		protected override void SetAnticipatedData(string key, object val) {
 		bool remove = Equals(val, Anticipation.Remove);
-			if(ketchup==null){
+			if(anticipations==null){
 				if(remove)
 					return;
-				ketchup=new Dictionary<string, Ticip>();
+				anticipations=new Dictionary<string, Ticip>();
 			}
 			Ticip tv=null;
 			bool b = false;
 			// Removing an unknown or already invalid anticipation does nothing; otherwise
 			// listeners are fired.
-			if(!ketchup.TryGetValue(key,out tv)){
+			if(!anticipations.TryGetValue(key,out tv)){
 				if(remove)
 					return;
-				ketchup[key]=tv=new Ticip();
+				anticipations[key]=tv=new Ticip();
 				b=true;
 			}
 			if(remove) {

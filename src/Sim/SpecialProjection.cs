@@ -81,13 +81,13 @@ namespace Sim
 				List<SpecialProjection> found;
 				Dictionary<string, SpecialProjection> allm;
 				Type test;
-				Assembly maifest;
+				Assembly assembly;
 				Type[] types;
 				found = new List<SpecialProjection>();
 				allm = new Dictionary<string, SpecialProjection>();
 				test = typeof(Projection);
-				maifest = test.Assembly;
-				types = maifest.LoadableTypes();
+				assembly = test.Assembly;
+				types = assembly.LoadableTypes();
 				foreach (Type tp in types)
 				{
 					SpecialProjection ans;
