@@ -54,8 +54,7 @@ namespace CTData {
 			var myrepos = pull_targetrepos.Get(m);
 			if (myrepos == null) return null;
 			var h = MarkDirty.GetHandle(m);
-			var target = myrepos.Get<string>(h, "Target");
-			return target;
+			return myrepos.Get<string>(h, "Target");
 		}
 		public PullProperty<XElement> pull_standardxml = new PullProperty<XElement>();
 		public PullProperty<StandardDataH> pull_standard = new PullProperty<StandardDataH>();
@@ -74,8 +73,7 @@ namespace CTData {
 			var h = MarkDirty.GetHandle(m);
 			var target = myrepos.Get<string>(h, "Target");
 			if (string.IsNullOrEmpty(target)) return m.Indet<StandardDataH>(null);
-			var standard = myrepos.GetOrCreate<StandardDataH>(h, "StandardDataH", () => new StandardDataH(target));
-			return standard;
+			return myrepos.GetOrCreate<StandardDataH>(h, "StandardDataH", () => new StandardDataH(target));
 		}
 		PullProperty<string> pull_company = new PullProperty<string>();
 		private string compute_company(IMarkDirty m) {
@@ -143,8 +141,7 @@ namespace CTData {
 			var target = pull_target.Get(m);
 			var myrepos = BriveRex._ProfileSource.company_target_repository(session,m,target,company);
 			if (myrepos == null) return m.Indet<DHCompanyDef>(null);
-			var result = myrepos.GetOrCreate<DHCompanyDef>(MarkDirty.GetHandle(m), "datah", () => new DHCompanyDef(target,company));
-			return result;
+			return myrepos.GetOrCreate<DHCompanyDef>(MarkDirty.GetHandle(m), "datah", () => new DHCompanyDef(target,company));
 		}
 		XElement compute_dhcompanyxml(IMarkDirty m){
 			var obj = pull_dhcompanydef.Get(m);

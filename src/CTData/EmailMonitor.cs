@@ -289,8 +289,7 @@ namespace CTData
                 // the ids.
                 db.MyContainer.SetAssoc("accountsreferenced", act);
             }
-            var list = ret.Select(ip => ip.pull_id.Get(m)).ToList();
-            return list;
+            return ret.Select(ip => ip.pull_id.Get(m)).ToList();
         }
 
         string compute_sendlist(IMarkDirty m)

@@ -296,8 +296,7 @@ namespace CTData
                         return fb.Name;
                 }
             }
-            var rola = pull_description.Get(m);
-            return rola;
+            return pull_description.Get(m);
         }
 
         internal PullProperty<string> pull_name = new PullProperty<string>();

@@ -905,8 +905,7 @@ namespace CTData
 			var all = LookupShallow(cb, schemes, company, validonly);
 			// Records that cannot be resolved yet are dropped from the list here, and the caller
 			// is already registered to be woken.
-			var result = all.Select(c => FillConnect(cb, master, c)).Where(NotNull).ToList();
-			return result;
+			return all.Select(c => FillConnect(cb, master, c)).Where(NotNull).ToList();
 		}
 
 

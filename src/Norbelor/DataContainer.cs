@@ -749,8 +749,7 @@ namespace Norbelor
 				var instr = namesp.Substring (8);
 				IDataContainer dc = FindSandbox (instr);
 				if (dc == null) return null;
-				var root = dc.Root;
-				return root;
+				return dc.Root;
 			}
 			if (thi == null) return null;
 			return InitAttribute.MapNamespace (namesp, thi, thi);
