@@ -295,25 +295,25 @@ namespace Norbelor{
 			if(sw!=null) who=sw.Source;
 		}
 		
-		private const SetFlags sfExplicit=(SetFlags)16;
-		private const SetFlags sfLock=(SetFlags)32;
-		private const SetFlags sfUnlock=(SetFlags)64;
-		private const SetFlags sfInvalidate=(SetFlags)128;
-		private const SetFlags sfDataHelper=(SetFlags)256;
-		private const SetFlags sfUser=(SetFlags)512;
-		private const SetFlags sfEnumCommit=(SetFlags)2048;
-		private const SetFlags sfProbe=(SetFlags)4096;
-		private const SetFlags sfRemove=(SetFlags)8192;
+		private const SetFlags sfExplicit=SetFlags.Explicit;
+		private const SetFlags sfLock=SetFlags.Lock;
+		private const SetFlags sfUnlock=SetFlags.UnLock;
+		private const SetFlags sfInvalidate=SetFlags.Invalidate;
+		private const SetFlags sfDataHelper=SetFlags.ByDH;
+		private const SetFlags sfUser=SetFlags.ByUser;
+		private const SetFlags sfEnumCommit=SetFlags.ProhibitEnum;
+		private const SetFlags sfProbe=SetFlags.__ProbeOnly;
+		private const SetFlags sfRemove=SetFlags.Remove;
 		/// <summary>
-		/// 5904 is 16+256+512+4096+1024, so remove may not be combined with explicit,
+		/// Remove may not be combined with explicit,
 		/// by-datahelper, by-user, probe or anticipate.
 		/// </summary>
-		private const SetFlags sfNotWithRemove=(SetFlags)5904;
+		private const SetFlags sfNotWithRemove=SetFlags.Explicit|SetFlags.ByDH|SetFlags.ByUser|SetFlags.__ProbeOnly|SetFlags.Anticipate;
 		/// <summary>
-		/// 240 is 16+32+64+128: explicit, lock, unlock or invalidate each need an existing data
+		/// Explicit, lock, unlock or invalidate each need an existing data
 		/// node even when the value is null.
 		/// </summary>
-		private const SetFlags sfNeedsValue=(SetFlags)240;
+		private const SetFlags sfNeedsValue=SetFlags.Explicit|SetFlags.Lock|SetFlags.UnLock|SetFlags.Invalidate;
 		
 		private static bool Has(SetFlags sf,SetFlags f){
 			return (sf&f)!=0;
@@ -965,7 +965,7 @@ namespace Norbelor{
 			}
 		}
 		
-		private const TriState tsPseudoTags=(TriState)3;
+		private const TriState tsPseudoTags=TriState.CSense;
 		
 		public override void SetPseudoTags(ISymbol ifo,System.Collections.IEnumerable iset,bool fwd){
 			if(!IsTemporary)return;//these cases can't fix a container value
