@@ -158,8 +158,7 @@ namespace AttachmentManager
                     s1 = "FannieMae";
                     s2 = "FNMA";
                 }
-                var x = new UCDPrinter(s1, s2, false);
-                return x;
+                return new UCDPrinter(s1, s2, false);
             }
             return null;
         }
@@ -170,8 +169,7 @@ namespace AttachmentManager
         {
             var x = pull_correspondingprinter.Get(m);
             if (x == null) return null;
-            var fe = x.GetPrintEventMore();
-            return fe;
+            return x.GetPrintEventMore();
         }
 
         public object More

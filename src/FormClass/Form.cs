@@ -444,8 +444,7 @@ namespace FormClass
 
         private bool compute_defaultform(IMarkDirty m)
         {
-            var q1 = pull_content.Get(m).Attributes("OptOut").Any(xa => xa.Value == "True");
-            return q1;
+            return pull_content.Get(m).Attributes("OptOut").Any(xa => xa.Value == "True");
         }
 
         public bool DefaultForm { get { return pull_defaultform.Get(); } }

@@ -469,8 +469,7 @@ namespace FormClass
 			if (ps == null)
 				return null;				// insufficient info
 
-			var fn = ps.GetOrCreate<MasterFN>(h, "MasterFormInfo", () => new MasterFN(target, company, profile, state));
-			return fn;
+			return ps.GetOrCreate<MasterFN>(h, "MasterFormInfo", () => new MasterFN(target, company, profile, state));
 		}
 
 		private static int ToInt(string s)

@@ -589,8 +589,7 @@ namespace FormDataExporting
                     tr.Append(x);
                 }
             }
-            string q = tr.ToString();
-            return q;
+            return tr.ToString();
         }
 
         public bool HasXmlMappings { get { return pdefs != null && pdefs.SelectMany(pdi => pdi.controls).Attributes("Upload.BeginElement").Any(); } }

@@ -74,8 +74,7 @@ namespace FormManager
                                         { },
                                     left = glist
                                   };
-      var rslt = tsort.Eval(CT.MarkDirty.GetHandle(m), under);
-      return rslt;
+      return tsort.Eval(CT.MarkDirty.GetHandle(m), under);
     }
 
     #region List properties

@@ -1136,7 +1136,7 @@ public partial class ReportManager : UserControl, INotifyPropertyChanged
       // The key list is whitespace-separated. Duplicates are dropped and the rest are ordered
       // numerically, so "10" sorts after "9".
       List<string> ordered = keylist.Split(new char[]{' ', '\r', '\n'}, StringSplitOptions.RemoveEmptyEntries).ToList();
-      ordered = ordered.Distinct().OrderBy(str=>(decimal)Policy.Cast.ToDecimal(str)).ToList();
+      ordered = ordered.Distinct().OrderBy(str=>Policy.Cast.ToDecimal(str)).ToList();
 
       if(!UpdateMessage("   Found: "+ordered.Count+" folders, "))
        {

@@ -175,8 +175,7 @@ namespace MelneFenView
          // payloads use the same form.
          wm.SetParam("q", $"issueref:{grid.Value.ToString("N")}");
          Exception noexpected = null;
-         var rt = wm.FetchXml(ref noexpected);
-         return rt;
+         return wm.FetchXml(ref noexpected);
       }
 
       private PullProperty<string> pull_version = new PullProperty<string>();
