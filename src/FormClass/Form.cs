@@ -759,10 +759,10 @@ namespace FormClass
         {
             // Widening to long keeps the multiply by 96 from overflowing int for large ticket
             // values before the divide.
-            var bbb = (long)big;
-            bbb *= 96;
-            bbb /= 25400;
-            return Convert.ToInt32(bbb);
+            var wide = (long)big;
+            wide *= 96;
+            wide /= 25400;
+            return Convert.ToInt32(wide);
         }
 
         #endregion

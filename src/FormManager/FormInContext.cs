@@ -370,7 +370,7 @@ namespace FormManager
             {
               Guid uuidofatta = Guid.Empty;
               List<Attachment> l = null;
-              Attachment sss = null;
+              Attachment assignedatt = null;
               // A completed or skipped item counts as Completed only if the attachment with its
               // assigned UUID is among this form's attachments. Without that attachment, an action
               // error means NotIssued, earlier history means Retired, and otherwise the state is
@@ -380,9 +380,9 @@ namespace FormManager
               {
                 uuidofatta = cw.GetAssignedUUID(MarkDirty.GetHandle(m));
                 l = pull_myattachments.Get(m).ToList();
-                sss = l.FirstOrDefault(ma => ma.UUID == uuidofatta);
+                assignedatt = l.FirstOrDefault(ma => ma.UUID == uuidofatta);
               }
-              if (sss == null)
+              if (assignedatt == null)
               {
                 if ((cw != null) && cw.pull_error.Get(m) != null) rc = WorkFlowState.NotIssued;
                 else if (pull_hashistory.Get(m)) rc = WorkFlowState.Retired;

@@ -106,8 +106,8 @@ namespace MelneFenView
 
         private IEnumerable<IssueProperty> compute_allproperties(IMarkDirty m)
         {
-            var xxx = pull_content.Get(m);
-            if (xxx == null) return null;
+            var issuexml = pull_content.Get(m);
+            if (issuexml == null) return null;
 
             // The block flag is read once and given to every property, so a change in login
             // rebuilds the whole list.
@@ -116,57 +116,57 @@ namespace MelneFenView
             var b = Issue.GetAllXmlBindings();
             // Bindings marked hide_edit are left out, and the rest are sorted by attribute name
             // for the editor grid.
-            return b.Where(t => !t.hide_edit).Select(c => new IssueProperty(c, xxx, bs)).OrderBy(c => c.propertyname).ToList();
+            return b.Where(t => !t.hide_edit).Select(c => new IssueProperty(c, issuexml, bs)).OrderBy(c => c.propertyname).ToList();
         }
         
         //-------------------------------------
 
         private String compute_errorsandwarnings(IMarkDirty m)
         {
-            var xxx = pull_content.Get(m);
-            if (xxx == null) return "No XML!";
+            var issuexml = pull_content.Get(m);
+            if (issuexml == null) return "No XML!";
 
             int errorcount = 0;
             bool hasothererrors = false;
             // match is counted when present even if empty, which is why the blank-match warning
             // further down tests for null separately from white space.
-            var match = Issue._match.Get(xxx);
+            var match = Issue._match.Get(issuexml);
             if (match != null) errorcount++;
 
-            var minval = Issue._minval.Get(xxx);
-            var maxval = Issue._maxval.Get(xxx);
+            var minval = Issue._minval.Get(issuexml);
+            var maxval = Issue._maxval.Get(issuexml);
             if (!String.IsNullOrEmpty(minval) || !String.IsNullOrEmpty(maxval))
             {
                 hasothererrors = true;
                 errorcount++;
             }
-            var req = Issue._required.Get(xxx) == "True";
+            var req = Issue._required.Get(issuexml) == "True";
             if (req) errorcount++;
             // At most one test family may be set on the 'about' value: match, min/max taken as one
             // family, or required. Setting both min and max still counts once, but match plus
             // required makes two and gives this message.
             if (errorcount > 1) return "The 'about' value is being tested in too many ways. Use either a 'required' setting, a 'match' setting, or min/max settings, but not more than one type of test at a time.";
             
-            var custom = Issue._custom.Get(xxx);
+            var custom = Issue._custom.Get(issuexml);
             // A custom test only conflicts when exactly one other family is set; two or more
             // families have already been reported above.
             if (errorcount==1 && !String.IsNullOrEmpty(custom)) return "A custom test replaces all other test parameters (match,required,min,max). Remove any properties that are not needed.";
 
-            var ap = Issue._aspercentage.Get(xxx);
+            var ap = Issue._aspercentage.Get(issuexml);
             if (ap=="True")
             {
-                var aa = Issue._about.Get(xxx);
+                var aa = Issue._about.Get(issuexml);
                 // aspercentage is checked before the obsolete and daysgrace rules, so at most one
                 // message is returned, and the earlier rules take priority.
                 if (!aa.Contains("diff:")) return "The 'aspercentage' setting is meant to be used with an 'about' that tests differences between live and image data. It does not apply here.";
                 if (!hasothererrors) return "The 'aspercentage' setting must be used with a min and/or max setting to be meaningful";
             }
 
-            var force = Issue._forced.Get(xxx);
+            var force = Issue._forced.Get(issuexml);
             if (!String.IsNullOrEmpty(force)) return "The 'forced' setting is obsolete and should be removed. You may need to redesign or delete this issue definition.";
 
-            var daysgrace = Issue._daysgrace.Get(xxx);
-            var calendar = Issue._calendar.Get(xxx);
+            var daysgrace = Issue._daysgrace.Get(issuexml);
+            var calendar = Issue._calendar.Get(issuexml);
             if (!String.IsNullOrEmpty(daysgrace))
             {
                 int i = 0;

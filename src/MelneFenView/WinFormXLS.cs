@@ -11,10 +11,10 @@ namespace MelneFenView
     {
         public static string GetDir(string initdir, string title)
         {
-            var xx = new System.Windows.Forms.OpenFileDialog { InitialDirectory = initdir, AddExtension = true, DefaultExt = ".xlsx", Filter = "Excel Spreadsheets (*.xlsx,*.xlsm,*.xls)|*.xls*", CheckPathExists = true, Multiselect = false, Title = title, AutoUpgradeEnabled = true, SupportMultiDottedExtensions = true };
+            var dialog = new System.Windows.Forms.OpenFileDialog { InitialDirectory = initdir, AddExtension = true, DefaultExt = ".xlsx", Filter = "Excel Spreadsheets (*.xlsx,*.xlsm,*.xls)|*.xls*", CheckPathExists = true, Multiselect = false, Title = title, AutoUpgradeEnabled = true, SupportMultiDottedExtensions = true };
             // A cancelled or failed dialog yields null rather than a path.
-            if (xx.SafeShowDialog() != System.Windows.Forms.DialogResult.OK) return null;
-            return Path.GetDirectoryName(xx.FileName);
+            if (dialog.SafeShowDialog() != System.Windows.Forms.DialogResult.OK) return null;
+            return Path.GetDirectoryName(dialog.FileName);
         }
     }
 }

@@ -376,10 +376,10 @@ namespace MelneFenView
 				var lastc = cols.OfType <MyGridViewColumn> ().FirstOrDefault (ca => ca.CName == "glast");
 				if (lastc == null) return;
 				var lasti = cols.IndexOf (lastc);
-                var nnn = cols.Count - lasti - 1;
-				while (nnn > 0) {
+                var extracols = cols.Count - lasti - 1;
+				while (extracols > 0) {
 					mygridview.Columns.RemoveAt (lasti + 1);
-                    --nnn;
+                    --extracols;
 				}
 			}
 		}
