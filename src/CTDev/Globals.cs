@@ -102,8 +102,8 @@ namespace CTDev
 						return;
 					}
 					// Only the first script element of the global is used.
-					String kipt = globel.Elements("script").Select(s => s.Value).FirstOrDefault();
-					if (string.IsNullOrEmpty(kipt))
+					String scripttext = globel.Elements("script").Select(s => s.Value).FirstOrDefault();
+					if (string.IsNullOrEmpty(scripttext))
 					{
 						emit("Return(|Global " + g + " has no script element|)");
 						return;
@@ -111,14 +111,14 @@ namespace CTDev
 					string globkey = "Glob" + g;
 					// The page's resources are changed on the page's dispatcher thread. With no
 					// dispatcher this step is skipped, but the XML below is still updated.
-					fpage.Dispatcher?.Invoke(() => Globals.UpdateResourceGlobal(fpage.Resources, globkey, kipt));
+					fpage.Dispatcher?.Invoke(() => Globals.UpdateResourceGlobal(fpage.Resources, globkey, scripttext));
 					// Mirrors the resource in the page XML under key "Glob" plus g, so g = 3 gives
 					// "Glob3". CDATA and xml:space="preserve" keep the script text exactly as it
 					// is.
 					System.Xml.Linq.XElement hold = new System.Xml.Linq.XElement(Constants.SysString,
 								new System.Xml.Linq.XAttribute(Constants.xKey, "Glob" + g),
 								new System.Xml.Linq.XAttribute(Values.xmlspace, "preserve"),
-								new System.Xml.Linq.XCData(kipt));
+								new System.Xml.Linq.XCData(scripttext));
 					System.Xml.Linq.XElement newresource = fpage.ContentAsXml;
 					System.Xml.Linq.XName globpname = System.Xml.Linq.XName.Get(newresource.Name.LocalName + ".Resources",newresource.Name.NamespaceName);
 
@@ -128,7 +128,7 @@ namespace CTDev
 					newresource.Element(globpname).Elements().Where(e => (string)e.Attribute(Constants.xKey) == globkey).ToList().ForEach(e => e.Remove());
 					newresource.Element(globpname).Add(hold);
 
-					emit(kipt);
+					emit(scripttext);
 				}
 				catch (Exception ex)
 				{

@@ -70,12 +70,12 @@ namespace FocusInputDesign
             subs.Add(Node.New(this));
         }
 
-        private Node bz(XElement xx) => Node.FromXElement(xx, this);
+        private Node nodefor(XElement xx) => Node.FromXElement(xx, this);
 
         internal void UpdateChildren()
         {
             List<Node> newones = x.Elements().Where((XElement e) => treeElems.Contains(e.Name.LocalName))
-                .Select(bz).ToList();
+                .Select(nodefor).ToList();
             if(IsGroup || IsOutline || IsList)
             newones.Add(Node.New(this));
             // Existing entries are kept where they still apply, so bound views keep their

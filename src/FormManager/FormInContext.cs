@@ -450,7 +450,7 @@ namespace FormManager
         /// <summary>
         /// Returns a fresh copy, so callers cannot alter the cached prepare list.
         /// </summary>
-        private List<PrepareItem> ue(IMarkDirty m) => pull_prepare.Get(m).ToList();
+        private List<PrepareItem> preparecopy(IMarkDirty m) => pull_prepare.Get(m).ToList();
         private IEnumerable<PrepareItem> compute_prepare(IMarkDirty m)
         {
           List<PrepareItem> rc = new List<PrepareItem>();
@@ -467,7 +467,7 @@ namespace FormManager
           }
           return rc;
         }
-        public List<PrepareItem> Prepare { get { return ue(null); } }
+        public List<PrepareItem> Prepare { get { return preparecopy(null); } }
 
         public class CompletionScripter : IMarkDirty
         {
