@@ -1126,8 +1126,7 @@ namespace FormClass
 					{
 						// Numbers are joined with spaces, which matches the separators that
 						// ComputeBeforeSession splits on.
-						string fns = fnl.Aggregate((a, b) => a + " " + b);
-						SetFormNumbersString(fns);
+						SetFormNumbersString(fnl.Aggregate((a, b) => a + " " + b));
 					}
 				}
 				catch (Exception ex)

@@ -540,8 +540,7 @@ namespace FormDataExporting
 
         public string LocalFormDef(int pg)
         {
-            string localpath = Values.XamlPath(Target, Form, pg);
-            return TestSupport.TestAlternate(localpath);
+            return TestSupport.TestAlternate(Values.XamlPath(Target, Form, pg));
         }
 
         public string RemoteLookupSpec(int pg)

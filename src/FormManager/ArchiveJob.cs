@@ -220,8 +220,7 @@ namespace FormManager
         {
             cancellablepost = null;
             cancellableprintjob = null;
-            var msg = "****Image Prepare/Correct: " + (ex == null ? "Unknown error" : ex.Message) + "\r\n";
-            CT.ErrorManagement.WriteToLog(msg);
+            CT.ErrorManagement.WriteToLog("****Image Prepare/Correct: " + (ex == null ? "Unknown error" : ex.Message) + "\r\n");
             WebException wex = ex as WebException;
             if (wex != null && wex.Response != null && wex.Response.ResponseUri != null) { CT.ErrorManagement.WriteToLog("**** on ResponseUri " + wex.Response.ResponseUri + "\r\n"); }
 

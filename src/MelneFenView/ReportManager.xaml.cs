@@ -589,8 +589,7 @@ public partial class ReportManager : UserControl, INotifyPropertyChanged
     get
      {
       if(parameters==null) return false;
-      string gi = parameters["GetIssues"];
-      return Policy.Cast.GetBoolean(gi);
+      return Policy.Cast.GetBoolean(parameters["GetIssues"]);
      }
    }
 

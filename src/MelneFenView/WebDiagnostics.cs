@@ -65,8 +65,7 @@ namespace MelneFenView
 			public string URL {get{return From.Url;}}
 			public static string HostPart (string url)
 			{
-				var u = new Uri(url, UriKind.Absolute);
-				return u.GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped);
+				return new Uri(url, UriKind.Absolute).GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped);
 			}
 			public string HOST {get{return HostPart(From.Url);}}
 			public string Description {get{return From.Description;}}
@@ -212,8 +211,7 @@ namespace MelneFenView
 			g.Children.Add(saver);
 			cmd.SetBinding(UIElement.IsEnabledProperty, new Binding("TestFinished"));
 			cmd.Click += (xx, yy) => {
-				var zz = plan.Summary();
-				saver.Text = zz;
+				saver.Text = plan.Summary();
 				saver.SelectAll();
 				saver.Copy();
 			};
