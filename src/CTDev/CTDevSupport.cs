@@ -37,10 +37,10 @@ namespace CTDev
 			public string InputBlockName { get { return blockname; } set { if (blockname == value) return; blockname = value; _Raise("InputBlockName"); } }
 		}
 
-		static readonly ConditionalWeakTable<FrameworkElement> keyed = new ConditionalWeakTable<FrameworkElement>();
-		static readonly ConditionalWeakTable<FrameworkElement> moused = new ConditionalWeakTable<FrameworkElement>();
+		static readonly WeakSet<FrameworkElement> keyed = new WeakSet<FrameworkElement>();
+		static readonly WeakSet<FrameworkElement> moused = new WeakSet<FrameworkElement>();
 
-		class ConditionalWeakTable<T> where T : class
+		class WeakSet<T> where T : class
 		{
 			readonly System.Runtime.CompilerServices.ConditionalWeakTable<T, object> t = new System.Runtime.CompilerServices.ConditionalWeakTable<T, object>();
 			public bool Add(T k) { object o; lock (t) { if (t.TryGetValue(k, out o)) return false; t.Add(k, k); return true; } }
