@@ -75,71 +75,71 @@ namespace BankBoxPortal
         /// </summary>
         void Pulls()
         {
-            ((DependableField)pullf_checkedoutby).MainThreadNotify = CheckCheckedOutBy;
-            ((DependableField)pullf_company).MainThreadNotify = CheckCompany;
-            ((DependableField)pullf_created).MainThreadNotify = CheckCreated;
-            ((DependableField)pullf_id).MainThreadNotify = CheckId;
-            ((DependableField)pullf_nextaction).MainThreadNotify = CheckNextAction;
-            ((DependableField)pullf_creator).MainThreadNotify = CheckCreator;
-            ((DependableField)pullf_proposedcompany).MainThreadNotify = CheckProposedCompany;
-            ((DependableField)pullf_seed).MainThreadNotify = CheckSeed;
-            ((DependableField)pullf_session).MainThreadNotify = CheckCheckedOutBySession;
-            ((DependableField)pullf_uuid).MainThreadNotify = CheckUUID;
-            ((DependableField)pullf_viable).MainThreadNotify = CheckFolderViable;
+            pullf_checkedoutby.MainThreadNotify = CheckCheckedOutBy;
+            pullf_company.MainThreadNotify = CheckCompany;
+            pullf_created.MainThreadNotify = CheckCreated;
+            pullf_id.MainThreadNotify = CheckId;
+            pullf_nextaction.MainThreadNotify = CheckNextAction;
+            pullf_creator.MainThreadNotify = CheckCreator;
+            pullf_proposedcompany.MainThreadNotify = CheckProposedCompany;
+            pullf_seed.MainThreadNotify = CheckSeed;
+            pullf_session.MainThreadNotify = CheckCheckedOutBySession;
+            pullf_uuid.MainThreadNotify = CheckUUID;
+            pullf_viable.MainThreadNotify = CheckFolderViable;
 
             pull_accessed.generate = compute_accessed;
-            ((DependableField)pull_accessed).MainThreadNotify = CheckAccessed;
+            pull_accessed.MainThreadNotify = CheckAccessed;
 
             pull_checkedout.generate = compute_checkedout;
-            ((DependableField)pull_checkedout).MainThreadNotify = CheckCheckedOut;
+            pull_checkedout.MainThreadNotify = CheckCheckedOut;
 
             pull_checkedouttome.generate = compute_checkedouttome;
-            ((DependableField)pull_checkedouttome).MainThreadNotify = CheckCheckedOutToMe;
+            pull_checkedouttome.MainThreadNotify = CheckCheckedOutToMe;
 
             pull_checkedouttoother.generate = compute_checkedouttoother;
-            ((DependableField)pull_checkedouttoother).MainThreadNotify = CheckCheckedOutToOther;
+            pull_checkedouttoother.MainThreadNotify = CheckCheckedOutToOther;
 
             pull_checkoutdetails.generate = compute_checkoutdetails;
-            ((DependableField)pull_checkoutdetails).MainThreadNotify = CheckCheckoutDetails;
+            pull_checkoutdetails.MainThreadNotify = CheckCheckoutDetails;
 
             pull_companylogourl.generate = compute_companylogourl;
-            ((DependableField)pull_companylogourl).MainThreadNotify = CheckCompanyLogoUrl;
+            pull_companylogourl.MainThreadNotify = CheckCompanyLogoUrl;
 
             pull_companyname.generate = compute_companyname;
-            ((DependableField)pull_companyname).MainThreadNotify = CheckCompanyName;
+            pull_companyname.MainThreadNotify = CheckCompanyName;
 
             pull_companytitle.generate = compute_companytitle;
-            ((DependableField)pull_companytitle).MainThreadNotify = CheckCompanyTitle;
+            pull_companytitle.MainThreadNotify = CheckCompanyTitle;
 
             pull_effectivecompany.generate = compute_effectivecompany;
-            ((DependableField)pull_effectivecompany).MainThreadNotify = CheckEffectiveCompany;
+            pull_effectivecompany.MainThreadNotify = CheckEffectiveCompany;
 
             pull_greenstar.generate = compute_greenstar;
-            ((DependableField)pull_greenstar).MainThreadNotify = CheckGreenStar;
+            pull_greenstar.MainThreadNotify = CheckGreenStar;
 
             pull_loaded.generate = compute_loaded;
-            ((DependableField)pull_loaded).MainThreadNotify = CheckLoaded;
+            pull_loaded.MainThreadNotify = CheckLoaded;
 
             pull_lockerob.generate = compute_lockerob;
-            ((DependableField)pull_lockerob).MainThreadNotify = MarkDirty.DoNothing;
+            pull_lockerob.MainThreadNotify = MarkDirty.DoNothing;
 
             pull_name.generate = compute_name;
-            ((DependableField)pull_name).MainThreadNotify = CheckName;
+            pull_name.MainThreadNotify = CheckName;
 
             pull_namevalid.generate = compute_namevalid;
-            ((DependableField)pull_namevalid).MainThreadNotify = MarkDirty.DoNothing; ;
+            pull_namevalid.MainThreadNotify = MarkDirty.DoNothing; ;
 
             pull_ownerobject.generate = compute_ownerobject;
-            ((DependableField)pull_ownerobject).MainThreadNotify = CheckOwnerObject;
+            pull_ownerobject.MainThreadNotify = CheckOwnerObject;
 
             pull_redstar.generate = compute_redstar;
-            ((DependableField)pull_redstar).MainThreadNotify = CheckRedStar;
+            pull_redstar.MainThreadNotify = CheckRedStar;
 
             pull_state.generate = compute_state;
-            ((DependableField)pull_state).MainThreadNotify = CheckState;
+            pull_state.MainThreadNotify = CheckState;
 
             pull_todos.generate = compute_todos;
-            ((DependableField)pull_todos).MainThreadNotify = CheckTodos;
+            pull_todos.MainThreadNotify = CheckTodos;
         }
 
         public void SetError(string e) { Error = e; }
@@ -360,7 +360,7 @@ namespace BankBoxPortal
         public void RefreshLogo()
         {
             mylogo.Update();
-            ((MarkDirty)pull_companylogourl).SetDirty();
+            pull_companylogourl.SetDirty();
         }
 
         int compute_effectivecompany(IMarkDirty m)

@@ -79,7 +79,7 @@ namespace BankBoxPortal
             TimeSpan ts = m - n;
             int days = (int)(Math.Truncate(ts.TotalDays));
             if (days < -1)
-                return ((int)(0-days)).ToString() + " days ago";
+                return (0-days).ToString() + " days ago";
             if (days == -1)
                 return "yesterday";
             if (days == 0)
