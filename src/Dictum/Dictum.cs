@@ -476,8 +476,7 @@ namespace Dictum
 
             // The returned symbol name is "FZ" followed by the interned id, for example "FZ7";
             // LookupFZ resolves that id back.
-            string ret = "FZ" + fzid;
-            return ret;
+            return "FZ" + fzid;
         }
 
         public static string GetDict(string props, string code, ILookupTran lookup)

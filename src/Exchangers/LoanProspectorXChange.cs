@@ -254,8 +254,7 @@ namespace Exchangers
         {
 
             var session = MeldeTro.CTWebClient.GetUniformSessionId();
-            var callback = "https://postback.example/postback.aspx?session=" + session;
-            return callback;
+            return "https://postback.example/postback.aspx?session=" + session;
         }
 
         public Uri Uri
