@@ -9,7 +9,7 @@ namespace BankBoxPortal
 	using CT;
 
 	/// <summary>
-	/// The program's portal session (015 App, 016 views): the session on one AgentDataClient,
+	/// The program's portal session (for the App and its views): the session on one AgentDataClient,
 	/// its target taken from the session repository's "Target", and the login that fills in
 	/// the account. Setting SessionInfo registers it there as "BankBoxPortal".
 	/// </summary>

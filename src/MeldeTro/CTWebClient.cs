@@ -28,7 +28,7 @@ namespace MeldeTro
 		public string AuthenticationToken { get; private set; }
 		public event Action OnAuthenticationChanged;
 
-		/// <summary>The per-process session id sent as sessioninfo (015 sets it).</summary>
+		/// <summary>The per-process session id sent as sessioninfo (the App sets it).</summary>
 		public static Func<string> GetUniformSessionId = () => processid;
 		static readonly string processid = Guid.NewGuid().ToString("N");
 
