@@ -202,7 +202,7 @@ public class Compiler {
 				if (deps.ContainsKey(sym2)) deps[sym2] |= termlevel.soft;
 				else deps.Add(sym2, termlevel.soft);
 				break;
-			case tokentype.pipetoken:
+			case tokentype.projecttoken:
 				ActsLikeProjection(t);
 				break;
 			case tokentype.ctranlink: {
@@ -368,10 +368,10 @@ public class Compiler {
 				var cs2 = t as NumConstToken;
 				bytepos += 1 + Encodings.ExpectedEncodeSize(cs2.constvalue);
 				break;
-			case tokentype.litercom:
-			case tokentype.literstrarray:
-			case tokentype.knowconst:
-			case tokentype.nameop:
+			case tokentype.methodcomop:
+			case tokentype.methodstrop:
+			case tokentype.recallreg:
+			case tokentype.storereg:
 				bytepos += 2;
 				break;
 			case tokentype.envreg:
@@ -379,13 +379,13 @@ public class Compiler {
 				break;
 			case tokentype.ctranlink:
 			case tokentype.appprofile:
-			case tokentype.pipetoken:
+			case tokentype.projecttoken:
 			case tokentype.coeftoken:
-			case tokentype.datepath:
-			case tokentype.enumpath:
+			case tokentype.emptylist:
+			case tokentype.thispath:
 			case tokentype.userpath:
-			case tokentype.valuepath:
-			case tokentype.regpath:
+			case tokentype.eventpath:
+			case tokentype.rootpath:
 			case tokentype.sortpath:
 			case tokentype.loadtoken:
 				bytepos += 5;
@@ -463,23 +463,23 @@ public class Compiler {
 				generatedCode[bytepos++] = Convert.ToByte('\'');
 				bytepos += Encodings.EncodeDecimal(s9.constvalue, generatedCode, bytepos);
 				break;
-			case tokentype.litercom:
+			case tokentype.methodcomop:
 				generatedCode[bytepos++] = 129;
 				generatedCode[bytepos++] = Convert.ToByte(CT.OperandType.comobject);
 				break;
-			case tokentype.literstrarray:
+			case tokentype.methodstrop:
 				generatedCode[bytepos++] = 129;
 				generatedCode[bytepos++] = Convert.ToByte(CT.OperandType.stringtype);
 				break;
-			case tokentype.datepath:
+			case tokentype.emptylist:
 				new byte[] { Convert.ToByte('('), Convert.ToByte('e'), 0, 0, 0 }.CopyTo(generatedCode, bytepos);
 				bytepos += 5;
 				break;
-			case tokentype.valuepath:
+			case tokentype.eventpath:
 				new byte[] { Convert.ToByte('('), Convert.ToByte('v'), 0, 0, 0 }.CopyTo(generatedCode, bytepos);
 				bytepos += 5;
 				break;
-			case tokentype.enumpath:
+			case tokentype.thispath:
 				new byte[] { Convert.ToByte('('), Convert.ToByte('t'), 0, 0, 0 }.CopyTo(generatedCode,bytepos);
 				bytepos += 5;
 				break;
@@ -487,7 +487,7 @@ public class Compiler {
 				new byte[] { Convert.ToByte('('), Convert.ToByte('u'), 0, 0, 0 }.CopyTo(generatedCode, bytepos);
 				bytepos += 5;
 				break;
-			case tokentype.regpath:
+			case tokentype.rootpath:
 				new byte[] { Convert.ToByte('('), Convert.ToByte('r'), 0, 0, 0 }.CopyTo(generatedCode, bytepos);
 				bytepos += 5;
 				break;
@@ -601,12 +601,12 @@ public class Compiler {
 				bytepos += Encodings.EncodeSymbol(szz, generatedCode, bytepos, true);
 				break;
 			}
-			case tokentype.pipetoken: {
+			case tokentype.projecttoken: {
 				generatedCode[bytepos++] = Convert.ToByte('(');
 				bytepos += Encodings.EncodeSymbol("pr0", generatedCode, bytepos, false);
 				break;
 			}
-			case tokentype.knowconst: {
+			case tokentype.recallreg: {
 				generatedCode[bytepos++] = Convert.ToByte('l');
 				byte b36 = Encodings.EncodeBase36(t.val);
 				// With ExtendedRegisters set, indexes above 9 are shifted down by one; SetPosEnter
@@ -615,50 +615,50 @@ public class Compiler {
 				generatedCode[bytepos++] = b36;
 				break;
 			}
-			case tokentype.nameop: {
+			case tokentype.storereg: {
 				generatedCode[bytepos++] = Convert.ToByte('s');
 				byte b36 = Encodings.EncodeBase36(t.val);
 				if (Flags.CodeGen.Flaws.ExtendedRegisters && b36 > 9) b36--; // emit as skipped base36
 				generatedCode[bytepos++] = b36;
 				break;
 			}
-			case tokentype.sliceop:
+			case tokentype.popop:
 				generatedCode[bytepos++] = Convert.ToByte('o');
 				break;
-			case tokentype.deleteop:
+			case tokentype.plusmonthsop:
 				generatedCode[bytepos++] = 171;
 				break;
-			case tokentype.insertop:
+			case tokentype.plussecondsop:
 				generatedCode[bytepos++] = 16;
 				break;
-			case tokentype.minusop:
+			case tokentype.intdivop:
 				generatedCode[bytepos++] = 228;
 				break;
-			case tokentype.parenleftop:
+			case tokentype.excludeop:
 				generatedCode[bytepos++] = Convert.ToByte('x');
 				break;
-			case tokentype.parenrightop:
+			case tokentype.convertdateop:
 				generatedCode[bytepos++] = 174;
 				break;
-			case tokentype.plusop:
+			case tokentype.logop:
 				generatedCode[bytepos++] = 236;
 				break;
-			case tokentype.replaceop:
+			case tokentype.lenop:
 				generatedCode[bytepos++] = Convert.ToByte('z');
 				break;
-			case tokentype.scriptop:
+			case tokentype.lastop:
 				generatedCode[bytepos++] = Convert.ToByte('t');
 				break;
-			case tokentype.splitop:
+			case tokentype.permuteop:
 				generatedCode[bytepos++] = 245;
 				break;
 			case tokentype.enumname:
 				generatedCode[bytepos++] = Convert.ToByte('T');
 				break;
-			case tokentype.timeop:
+			case tokentype.elementsop:
 				generatedCode[bytepos++] = 229;
 				break;
-			case tokentype.thisop:
+			case tokentype.eventsop:
 				generatedCode[bytepos++] = Convert.ToByte('V');
 				break;
 			// The endmarker must be the last byte; if the sizing pass reserved more bytes than
@@ -669,52 +669,52 @@ public class Compiler {
 					throw new Exception("Byte code space allocated beyond final encoding");
 				}
 				break;
-			case tokentype.lastop:
+			case tokentype.returnop:
 				generatedCode[bytepos++] = 32;
 				break;
-			case tokentype.rescanop:
+			case tokentype.paymentop:
 				generatedCode[bytepos++] = Convert.ToByte('y');
 				break;
-			case tokentype.inbetweenop:
+			case tokentype.dformatop:
 				generatedCode[bytepos++] = 6;
 				break;
-			case tokentype.lengthop:
+			case tokentype.ddayop:
 				generatedCode[bytepos++] = 4;
 				break;
-			case tokentype.dayup:
+			case tokentype.dhourop:
 				generatedCode[bytepos++] = 8;
 				break;
-			case tokentype.metaenv:
+			case tokentype.dminuteop:
 				generatedCode[bytepos++] = 9;
 				break;
-			case tokentype.itemop:
+			case tokentype.dmonthop:
 				generatedCode[bytepos++] = 13;
 				break;
-			case tokentype.orop:
+			case tokentype.dsecondsop:
 				generatedCode[bytepos++] = 19;
 				break;
-			case tokentype.numconvert:
+			case tokentype.dweekop:
 				generatedCode[bytepos++] = 23;
 				break;
-			case tokentype.andop:
+			case tokentype.dyearop:
 				generatedCode[bytepos++] = 25;
 				break;
-			case tokentype.listpick:
+			case tokentype.diffdaysop:
 				generatedCode[bytepos++] = 2;
 				break;
-			case tokentype.catop:
+			case tokentype.diffmonthsop:
 				generatedCode[bytepos++] = 3;
 				break;
-			case tokentype.commaop:
+			case tokentype.diffsecondsop:
 				generatedCode[bytepos++] = 5;
 				break;
-			case tokentype.starterstar:
+			case tokentype.depsoffop:
 				generatedCode[bytepos++] = Convert.ToByte('N');
 				break;
-			case tokentype.varpositional:
+			case tokentype.depsonop:
 				generatedCode[bytepos++] = 206;
 				break;
-			case tokentype.foreachop:
+			case tokentype.debugop:
 				generatedCode[bytepos++] = Convert.ToByte('g');
 				break;
 			case tokentype.envreg:
@@ -727,36 +727,36 @@ public class Compiler {
 				break;
 			case tokentype.multop:
 			case tokentype.divop:
-			case tokentype.modop:
+			case tokentype.tonumberop:
 			case tokentype.powop:
 			case tokentype.notop:
 			case tokentype.negop:
-			case tokentype.absop:
+			case tokentype.orop:
 			case tokentype.minop:
 			case tokentype.maxop:
 			case tokentype.roundop:
-			case tokentype.truncop:
-			case tokentype.floorop:
-			case tokentype.ceilop:
+			case tokentype.negativeop:
+			case tokentype.positiveop:
+			case tokentype.unionop:
 			case tokentype.sumop:
-			case tokentype.avgop:
-			case tokentype.countop:
-			case tokentype.firstop:
-			case tokentype.lastitemop:
+			case tokentype.intersectop:
+			case tokentype.andop:
+			case tokentype.elementop:
+			case tokentype.dropop:
 			case tokentype.upperop:
-			case tokentype.lowerop:
-			case tokentype.trimop:
+			case tokentype.xmlescapeop:
+			case tokentype.quoteop:
 			case tokentype.leftop:
 			case tokentype.rightop:
-			case tokentype.midop:
-			case tokentype.findop:
-			case tokentype.dateop:
-			case tokentype.yearop:
-			case tokentype.monthop:
-			case tokentype.dayop:
-			case tokentype.weekop:
-			case tokentype.nowop:
-			case tokentype.todayop:
+			case tokentype.indexop:
+			case tokentype.functionop:
+			case tokentype.formatop:
+			case tokentype.precisionop:
+			case tokentype.englishop:
+			case tokentype.hashop:
+			case tokentype.killop:
+			case tokentype.objectsop:
+			case tokentype.boundop:
 				generatedCode[bytepos++] = Convert.ToByte(t.val[0]);
 				break;
 			default:
@@ -901,7 +901,7 @@ public class Compiler {
 			tokens = new System.Collections.Generic.List<Token>();
 			tokens.Add(new StrConstToken(scr));
 			tokens.Add(new RunScriptToken());
-			tokens.Add(new Token { kind = tokentype.lastop });
+			tokens.Add(new Token { kind = tokentype.returnop });
 			tokens[0].next = tokens[1];
 			tokens[1].next = tokens[2];
 			foreach (var tk in tokens) tk.pos = -2;

@@ -49,33 +49,33 @@ namespace Math {
 		/// </summary>
 		static readonly Dictionary<string, KeyValuePair<int, string>> words = MakeWords(
 			"+", tokentype.sumop, "+", "-", tokentype.negop, "-", "*", tokentype.multop, "*",
-			"/", tokentype.divop, "/", "^", tokentype.powop, "^", ".", tokentype.modop, ".",
-			"|", tokentype.absop, "|", "&", tokentype.countop, "&", "!", tokentype.notop, "!",
-			"negative", tokentype.truncop, "n", "positive", tokentype.floorop, "p",
+			"/", tokentype.divop, "/", "^", tokentype.powop, "^", ".", tokentype.tonumberop, ".",
+			"|", tokentype.orop, "|", "&", tokentype.andop, "&", "!", tokentype.notop, "!",
+			"negative", tokentype.negativeop, "n", "positive", tokentype.positiveop, "p",
 			"Max", tokentype.maxop, "M", "min", tokentype.minop, "m",
-			"intersect", tokentype.avgop, "i", "union", tokentype.ceilop, "u",
-			"Uppercase", tokentype.upperop, "U", "XmlEscape", tokentype.lowerop, "X",
-			"function", tokentype.findop, "f", "bound", tokentype.todayop, "b",
-			"Left", tokentype.leftop, "L", "Index", tokentype.midop, "I", "Right", tokentype.rightop, "R",
-			"drop", tokentype.lastitemop, "d", "Precision", tokentype.yearop, "P",
-			"English", tokentype.monthop, "E", "Format", tokentype.dateop, "F", "quote", tokentype.trimop, "q",
-			"hash", tokentype.dayop, "h", "element", tokentype.firstop, "e", "kill", tokentype.weekop, "k",
-			"round", tokentype.roundop, "r", "Objects", tokentype.nowop, "O",
+			"intersect", tokentype.intersectop, "i", "union", tokentype.unionop, "u",
+			"Uppercase", tokentype.upperop, "U", "XmlEscape", tokentype.xmlescapeop, "X",
+			"function", tokentype.functionop, "f", "bound", tokentype.boundop, "b",
+			"Left", tokentype.leftop, "L", "Index", tokentype.indexop, "I", "Right", tokentype.rightop, "R",
+			"drop", tokentype.dropop, "d", "Precision", tokentype.precisionop, "P",
+			"English", tokentype.englishop, "E", "Format", tokentype.formatop, "F", "quote", tokentype.quoteop, "q",
+			"hash", tokentype.hashop, "h", "element", tokentype.elementop, "e", "kill", tokentype.killop, "k",
+			"round", tokentype.roundop, "r", "Objects", tokentype.objectsop, "O",
 			"<", tokentype.compareops, "<", "<=", tokentype.compareops, "<=", ">", tokentype.compareops, ">",
 			">=", tokentype.compareops, ">=", "=", tokentype.compareops, "=", "!=", tokentype.compareops, "!=",
 			"=0", tokentype.compzeroops, "=0", "<0", tokentype.compzeroops, "<0", "<=0", tokentype.compzeroops, "<=0",
 			">0", tokentype.compzeroops, ">0", ">=0", tokentype.compzeroops, ">=0",
-			"pop", tokentype.sliceop, null, "+months", tokentype.deleteop, null, "+seconds", tokentype.insertop, null,
-			"div", tokentype.minusop, null, "exclude", tokentype.parenleftop, null, ".date", tokentype.parenrightop, null,
-			"log", tokentype.plusop, null, "len", tokentype.replaceop, null, "last", tokentype.scriptop, null,
-			"permute", tokentype.splitop, null, "enumerate", tokentype.enumname, null, "elements", tokentype.timeop, null,
-			"events", tokentype.thisop, null, "payment", tokentype.rescanop, null, "DFormat", tokentype.inbetweenop, null,
-			"DDay", tokentype.lengthop, null, "DHour", tokentype.dayup, null, "DMinute", tokentype.metaenv, null,
-			"DMonth", tokentype.itemop, null, "DSeconds", tokentype.orop, null, "DWeek", tokentype.numconvert, null,
-			"DYear", tokentype.andop, null, "diffdays", tokentype.listpick, null, "diffmonths", tokentype.catop, null,
-			"diffseconds", tokentype.commaop, null, "depsoff", tokentype.starterstar, null, "depson", tokentype.varpositional, null,
-			"debug", tokentype.foreachop, null, "MethodCOM", tokentype.litercom, null, "MethodStr", tokentype.literstrarray, null,
-			"return", tokentype.lastop, null);
+			"pop", tokentype.popop, null, "+months", tokentype.plusmonthsop, null, "+seconds", tokentype.plussecondsop, null,
+			"div", tokentype.intdivop, null, "exclude", tokentype.excludeop, null, ".date", tokentype.convertdateop, null,
+			"log", tokentype.logop, null, "len", tokentype.lenop, null, "last", tokentype.lastop, null,
+			"permute", tokentype.permuteop, null, "enumerate", tokentype.enumname, null, "elements", tokentype.elementsop, null,
+			"events", tokentype.eventsop, null, "payment", tokentype.paymentop, null, "DFormat", tokentype.dformatop, null,
+			"DDay", tokentype.ddayop, null, "DHour", tokentype.dhourop, null, "DMinute", tokentype.dminuteop, null,
+			"DMonth", tokentype.dmonthop, null, "DSeconds", tokentype.dsecondsop, null, "DWeek", tokentype.dweekop, null,
+			"DYear", tokentype.dyearop, null, "diffdays", tokentype.diffdaysop, null, "diffmonths", tokentype.diffmonthsop, null,
+			"diffseconds", tokentype.diffsecondsop, null, "depsoff", tokentype.depsoffop, null, "depson", tokentype.depsonop, null,
+			"debug", tokentype.debugop, null, "MethodCOM", tokentype.methodcomop, null, "MethodStr", tokentype.methodstrop, null,
+			"return", tokentype.returnop, null);
 
 		static Dictionary<string, KeyValuePair<int, string>> MakeWords(params object[] w) {
 			var d = new Dictionary<string, KeyValuePair<int, string>>(StringComparer.OrdinalIgnoreCase);
@@ -157,7 +157,7 @@ namespace Math {
 					Get();
 				} else errors.SemErr(t.line, t.col, "Root needs a question id");
 			} else if (register.IsMatch(t.val)) {
-				var r = new Token(t, t.val[0] == 'l' ? tokentype.knowconst : tokentype.nameop);
+				var r = new Token(t, t.val[0] == 'l' ? tokentype.recallreg : tokentype.storereg);
 				r.val = t.val.Substring(1).ToUpperInvariant();
 				into.Add(r);
 			} else if (t.val.Length > 1 && t.val[0] == '#' && char.IsDigit(t.val[1])) {
@@ -242,12 +242,12 @@ namespace Math {
 			string s = t.val.Trim();
 			int kind = -1;
 			switch (s.ToLowerInvariant()) {
-				case "": kind = tokentype.datepath; break;
-				case "this": kind = tokentype.enumpath; break;
-				case "root": kind = tokentype.regpath; break;
-				case "event": kind = tokentype.valuepath; break;
+				case "": kind = tokentype.emptylist; break;
+				case "this": kind = tokentype.thispath; break;
+				case "root": kind = tokentype.rootpath; break;
+				case "event": kind = tokentype.eventpath; break;
 				case "user": kind = tokentype.userpath; break;
-				case "project": kind = tokentype.pipetoken; break;
+				case "project": kind = tokentype.projecttoken; break;
 			}
 			if (kind >= 0) {
 				into.Add(new Token(t, kind));

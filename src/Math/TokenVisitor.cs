@@ -43,7 +43,7 @@ namespace Math
                 break;
 
                 case Tokens.elsecase:
-                case Tokens.lenis:
+                case Tokens.truebranch:
                 case Tokens.valis:
                 case Tokens.strcmp:
                 {
