@@ -758,8 +758,8 @@ namespace BankBoxPortal
             if (!New) return;
             if (postingnew) return;
 			if(!NameValid) return;
-            // DataAtLeast(8) is true whenever Data is non-null. The length is not measured.
-            if (!DataAtLeast(8)) return;
+            // DataAtLeast(ElementLevel.AboveFields) is true whenever Data is non-null. The length is not measured.
+            if (!DataAtLeast(ElementLevel.AboveFields)) return;
             postingnew = true;
             try
             {

@@ -40,7 +40,7 @@ namespace DictManager
             /// <summary>
             /// Dry runs use different flags from commits; their bit meanings belong to SetFlags.
             /// </summary>
-            private const SetFlags DryRunFlags = (SetFlags)4097;
+            private const SetFlags DryRunFlags = SetFlags.Probe;
 
             public Steps Within = null;
             public ListExpr Incoming = null;
