@@ -194,8 +194,7 @@ namespace BankBoxPortal
 			tocheck.Add(sir);
 			// The primary employer is considered only when no sponsor row is selected.
 			if (sir <= 0) {
-				int empr = u.PrimaryEmployer;
-				tocheck.Add(empr);
+				tocheck.Add(u.PrimaryEmployer);
 			}
 			var sess = pullf_othersessioninfo.Get(m);
 			if (sess != null) {

@@ -26,8 +26,7 @@ namespace CreditReport {
     List<ProfileBound> DefinedVendors = new List<ProfileBound>();
 
     void ProcessError(Exception ex) {
-      var ev = new ErrorVendor("ERROR: " + ex.Message);
-      Add(ev);
+      Add(new ErrorVendor("ERROR: " + ex.Message));
     }
 
     /// <summary>

@@ -304,8 +304,7 @@ namespace DictManager
                         ts.Remove((Tran)dd[489]);
                         if (ts.EndCount == 1)
                         {
-                            Tran ret = ts.GetFinal(0);
-                            return new Tran[] { ret };
+                            return new Tran[] { ts.GetFinal(0) };
                         }
                     }
                 }

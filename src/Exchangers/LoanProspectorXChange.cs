@@ -338,8 +338,7 @@ namespace Exchangers
             // The home entry clears the key, the transaction and the loan identifier, so the next
             // send starts with no link to a previous loan.
             lpiLoanIdentifier = lpiKey = lpiTran = null;
-            var uri = Uri;
-            LaunchBrowser(uri.AbsoluteUri);
+            LaunchBrowser(Uri.AbsoluteUri);
         }
 
         /// <summary>
@@ -365,8 +364,7 @@ namespace Exchangers
                 GenError("An LP Key is required to execute a 'view transaction' entry point in Loan Prospector v3.1");
                 return;
             }
-            var uri = Uri;
-            LaunchBrowser(uri.AbsoluteUri);
+            LaunchBrowser(Uri.AbsoluteUri);
 
         }
 

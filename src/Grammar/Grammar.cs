@@ -58,8 +58,7 @@ namespace Grammar
             var cs = kv.Value as CharSet;
             if ( cs != null )
               {
-                var vel = new XElement( XName.Get( x, "charset" ), cs.src );
-                top.Add( vel );
+                top.Add( new XElement( XName.Get( x, "charset" ), cs.src ) );
                 continue;
               }
             var tok = kv.Value as LangToken;

@@ -395,8 +395,7 @@ namespace UpdateManager
                     try
                     {
                         // Version throws on malformed text; that case shows no version at all.
-                        Version v2 = new Version(vr);
-                        Vers = new StandAloneVersion(v2);
+                        Vers = new StandAloneVersion(new Version(vr));
                     }
                     catch
                     {
