@@ -1,5 +1,0 @@
-using CT ;
-
-namespace BriveRex 
-{
-}
