@@ -580,8 +580,8 @@ namespace BriveRex
 		public bool StopAllPrint( IMarkDirty m )
 		{
 			TroubleCode tc = GeneralInterrogate(m);
-			// Printing is stopped when the form-independent trouble is at code 50 or above.
-			return ( (int)tc >= 50 );
+			// Printing is stopped when the form-independent trouble is Fatal or above.
+			return ( tc >= TroubleCode.Fatal );
 		}
 		
 		public TroubleCode Interrogate( IMarkDirty m , CTDataProviderBase b , int formnumber )
