@@ -178,8 +178,7 @@ namespace BriveRex
 			if (equiv == null) return null;
 			var fullu = equiv.Uri;
 			if (fullu == null) return null;
-			var p = PackageStore.GetPackage(fullu);
-			return p;
+			return PackageStore.GetPackage(fullu);
 		}
 
         public XElement GetCertifications()
@@ -218,8 +217,7 @@ namespace BriveRex
 				{
 					using (var sr = new StreamReader(ms))
 					{
-						var document = XElement.Load(sr);
-						return document;
+						return XElement.Load(sr);
 					}
 				}
 			}

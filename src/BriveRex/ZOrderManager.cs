@@ -58,7 +58,7 @@ namespace BriveRex {
                 // event, so handlers do not fire for a no-op.
                 if(current_top == g) return;
                 topz += 1;
-                g.SetValue(Panel.ZIndexProperty, (object) topz);
+                g.SetValue(Panel.ZIndexProperty, topz);
                 atzorders[g] = topz;
 
                 // Events go out in this order: the new top hears MovedToTop, the old top hears
@@ -95,7 +95,7 @@ namespace BriveRex {
                 // New entries go one below the current minimum, so with a minimum of 199 the added
                 // element gets 198 and lands behind everything tracked.
                 int botz = atzorders.Values.Min() - 1;
-                minimum.SetValue(Panel.ZIndexProperty, (object) botz);
+                minimum.SetValue(Panel.ZIndexProperty, botz);
                 atzorders[minimum] = botz;
                 minimum.RaiseEvent(new RoutedEventArgs(ZOrderChangedEvent, minimum));
 
@@ -341,9 +341,9 @@ namespace BriveRex {
                     // Below the top the two Z values are swapped, so no other element's index
                     // changes, and MovedToTop and NotAtTop are not raised.
                     atzorders[promote] = demotez;
-                    promote.SetValue(Panel.ZIndexProperty, (object) demotez);
+                    promote.SetValue(Panel.ZIndexProperty, demotez);
                     atzorders[demote] = promotez;
-                    demote.SetValue(Panel.ZIndexProperty, (object) promotez);
+                    demote.SetValue(Panel.ZIndexProperty, promotez);
                     foreach(var fe in new FrameworkElement[] { promote, demote })
                         fe.RaiseEvent(new RoutedEventArgs(ZOrderChangedEvent, fe));
                 }

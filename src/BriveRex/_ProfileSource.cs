@@ -706,8 +706,7 @@ namespace BriveRex {
 								if (fe == null) return null;
 								var xqs = fset.primarysettings.FirstOrDefault(setn => setn.Value == key);
 								if (xqs == null) return null;
-								var ql = xqs.Parent.Elements("choice").Attributes("value").Select(a => a.Value).ToList();
-								return ql;
+								return xqs.Parent.Elements("choice").Attributes("value").Select(a => a.Value).ToList();
 						}
 
 						// With master profiles loaded but empty there is nothing to narrow
