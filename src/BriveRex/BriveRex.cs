@@ -65,30 +65,30 @@ namespace BriveRex {
         #region Construction
         public CTBind(Object toob) {
             onme = toob as ICTBindable;
-            var chol = new FrameworkWhatever(toob);
-            chol.DataContextChanged += MyDataContextChanged;
-            if (chol.IsLoaded) {
+            var element = new FrameworkWhatever(toob);
+            element.DataContextChanged += MyDataContextChanged;
+            if (element.IsLoaded) {
                 // right-clicking against an empty part of the surface won't always do
-                if (chol.ContextMenu == null) chol.ContextMenu = new ContextMenu();
+                if (element.ContextMenu == null) element.ContextMenu = new ContextMenu();
             } else {
-                chol.Loaded += EnsureContextMenu;
+                element.Loaded += EnsureContextMenu;
             }
-            chol.ContextMenuOpening += chold_ContextMenuOpening;
+            element.ContextMenuOpening += element_ContextMenuOpening;
             // we have a provided context, bind!
             if (onme != null)
                 onme.Rebind();
         }
 
         private void EnsureContextMenu(object obj, RoutedEventArgs args) {
-            var chol = new FrameworkWhatever(obj);
-            if (chol.Neither) return;
+            var element = new FrameworkWhatever(obj);
+            if (element.Neither) return;
             // The handler detaches itself so later Loaded events don't run it again. A menu
             // already set is left alone.
-            chol.Loaded -= EnsureContextMenu;
-            if (chol.ContextMenu == null) chol.ContextMenu = new ContextMenu();
+            element.Loaded -= EnsureContextMenu;
+            if (element.ContextMenu == null) element.ContextMenu = new ContextMenu();
         }
 
-        private void chold_ContextMenuOpening(object sender, ContextMenuEventArgs e) {
+        private void element_ContextMenuOpening(object sender, ContextMenuEventArgs e) {
             var responsesource = sender as FrameworkElement;
             if (responsesource == null) return;
             var cm = responsesource.ContextMenu;
@@ -161,7 +161,7 @@ namespace BriveRex {
                 diffdata = true;
             }
             var temppath = onme.DataPath;
-            var stubb = onme.Displacement;
+            var displacement = onme.Displacement;
             var path = temppath;
             if (path != null) {
                 if (path.StartsWith("forms:") && onme is FrameworkElement) {
@@ -175,10 +175,10 @@ namespace BriveRex {
                 }
                 // The displacement is prefixed. For example, stub "a/b/" with "./c" gives
                 // "./a/b/c", and with "c" gives "a/b/c".
-                if (!string.IsNullOrEmpty(stubb)) {
-                    var gotrell = path.StartsWith("./");
-                    if (gotrell) path = "./" + stubb.Trim('/') + path.Substring(1);
-                    else path = stubb.TrimEnd('/') + "/" + path;
+                if (!string.IsNullOrEmpty(displacement)) {
+                    var relative = path.StartsWith("./");
+                    if (relative) path = "./" + displacement.Trim('/') + path.Substring(1);
+                    else path = displacement.TrimEnd('/') + "/" + path;
                 }
             }
             if (path != bindingpath) {
@@ -517,17 +517,17 @@ namespace BriveRex {
 
         private string GetMyName() {
             if (onme == null) return null;
-            var disho = onme as IDependencyShadow;
+            var shadow = onme as IDependencyShadow;
             // The shadowed Name is tried first. Otherwise it is read on the element's dispatcher,
             // and the hash code is the last resort.
-            var chol = disho==null ? null : disho.general_dependencies?.GetValue<string>(null, FrameworkElement.NameProperty);
-            if (string.IsNullOrWhiteSpace(chol)) {
+            var name = shadow==null ? null : shadow.general_dependencies?.GetValue<string>(null, FrameworkElement.NameProperty);
+            if (string.IsNullOrWhiteSpace(name)) {
                 var dop = onme as FrameworkElement;
-                chol = dop?.Dispatcher?.Invoke(() => dop.Name);
-                if (string.IsNullOrWhiteSpace(chol)) chol = onme.GetHashCode().ToString();
+                name = dop?.Dispatcher?.Invoke(() => dop.Name);
+                if (string.IsNullOrWhiteSpace(name)) name = onme.GetHashCode().ToString();
             }
-            chol = chol + " - " + onme.GetType().Name + " - CTBind";
-            return chol;
+            name = name + " - " + onme.GetType().Name + " - CTBind";
+            return name;
         }
 
         private void FireId() {

@@ -595,16 +595,16 @@ namespace BriveRex
             if (includeissues)
             {
                 // ToDictionary throws when two issues share a uuid.
-                var uquu = raw.Elements("issue").Attributes("uuid").ToDictionary(uu=>uu.Value, uu=>uu.Parent);
-                if (uquu.Any())
+                var byuuid = raw.Elements("issue").Attributes("uuid").ToDictionary(uu=>uu.Value, uu=>uu.Parent);
+                if (byuuid.Any())
                 {
                     // Only results whose value is exactly "1" cite an issue; the 9 characters of
                     // "issueref:" are stripped to leave the uuid.
                     var xinc = scope.Elements("u").Where(u => u.Value == "1").Attributes("q").Where(q=>q.Value.StartsWith("issueref:")).Select(q=>q.Value.Substring(9)).Distinct().ToList();
                     foreach(var xix in xinc)
                     {
-                        if (uquu.ContainsKey(xix))
-                            xr.Add(uquu[xix]);
+                        if (byuuid.ContainsKey(xix))
+                            xr.Add(byuuid[xix]);
                     }
                 }
             }

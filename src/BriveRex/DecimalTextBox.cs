@@ -157,7 +157,7 @@ namespace BriveRex
         {
             // Keeps the caller's reentrancy state and sets the guard, so setting Text here does
             // not trigger validation again.
-            bool igent = entered;
+            bool wasentered = entered;
             entered = true;
             try
             {
@@ -173,7 +173,7 @@ namespace BriveRex
             }
             finally
             {
-                entered = igent;
+                entered = wasentered;
             }
         }
 

@@ -275,10 +275,10 @@ namespace BriveRex
 			if (hidecol != null && hidecol.Any())
 			{
 				// Suppression also covers the recommended columns added above.
-				var suppy = new System.Collections.Generic.HashSet<string>(hidecol);
+				var suppressed = new System.Collections.Generic.HashSet<string>(hidecol);
 				foreach (var k in useforallcols)
 				{
-					if (suppy.Contains(k.path))
+					if (suppressed.Contains(k.path))
 						k.suppress = true;
 				}
 			}
@@ -368,13 +368,13 @@ namespace BriveRex
         }
 		private void commonselect(object sender, SelectionChangedEventArgs e)
 		{
-			var sopy = sender as ListView;
-			if (sopy == null)
+			var chosen = sender as ListView;
+			if (chosen == null)
 				return;
 			// Selection is shared by index, which relies on all three lists showing the rows in
 			// the same order.
-			foreach (var k in new ListView[] { outcomeview, lview, selectview }.Except(new ListView[] { sopy }))
-				k.SelectedIndex = sopy.SelectedIndex;
+			foreach (var k in new ListView[] { outcomeview, lview, selectview }.Except(new ListView[] { chosen }))
+				k.SelectedIndex = chosen.SelectedIndex;
 		}
 	}
 }

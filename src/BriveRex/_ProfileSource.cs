@@ -1029,19 +1029,19 @@ namespace BriveRex {
 												// The message lists the allowed states four to a
 												// line, separated by tabs.
 												mysync.RunAsync(() => {
-														string spob = "The entry " + val + " is not a valid zip code from any of the following states:\r\n";
+														string message = "The entry " + val + " is not a valid zip code from any of the following states:\r\n";
 														var qstates = pull_twopartstate.Get(null).Select(c => c.Full).ToList();
 														int ix = 0;
 														foreach (var i in qstates) {
-																if (ix == 0) spob += i;
-																else spob += "\t" + i;
+																if (ix == 0) message += i;
+																else message += "\t" + i;
 																ix++;
 																if (4 == ix) {
-																		spob += "\r\n";
+																		message += "\r\n";
 																		ix = 0;
 																}
 														}
-														NotifyProblem(spob);
+														NotifyProblem(message);
 												});
 												mysync.SchedAfter(CheckZIP);
 												return;
