@@ -31,19 +31,19 @@ namespace BriveRex
             // Falls back to a plain message box whenever there is no application, main window or
             // panel to host the notice.
             if (Application.Current == null)
-                Stupid(msg,actionstotake);
+                ShowMessageBox(msg,actionstotake);
             else
             {
                 Window w = Application.Current.MainWindow;
                 if (w == null)
-                    Stupid(msg, actionstotake);
+                    ShowMessageBox(msg, actionstotake);
                 else
                 {
                     // Uses the first Panel found among the main window's descendants; the notice
                     // is added there and removed again after the given seconds.
                     var p = w.Descendants().OfType<Panel>().FirstOrDefault();
                     if (p == null)
-                        Stupid(msg, actionstotake);
+                        ShowMessageBox(msg, actionstotake);
                     else
                     {
                         var border = new Border() { BorderBrush = Brushes.Black, BorderThickness = new Thickness(4), Background = bgcolor, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
@@ -64,7 +64,7 @@ namespace BriveRex
         /// <summary>
         /// The drop action runs right after the message box is closed, because the box is modal.
         /// </summary>
-        internal static void Stupid(string msg, Action dropaction)
+        internal static void ShowMessageBox(string msg, Action dropaction)
         {
             Message.Show(msg);
             if (dropaction != null) dropaction();

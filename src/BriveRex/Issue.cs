@@ -189,7 +189,7 @@ namespace BriveRex
 			Computed(pull_docbased, compute_docbased);
 			Computed(pull_symbol, m => pull_datacontext.Get(m)?.SymbolFor(MarkDirty.GetHandle(m), pull_about.Get(m)));
 			Computed(pull_datacontext, compute_datacontext);
-			Pulls009();
+			ComputeSharedPulls();
 		}
 
 		XPullField Field(XPullField f, XmlBinder b)
@@ -444,7 +444,7 @@ namespace BriveRex
 		public PullProperty<int?> pull_daysgrace = new PullProperty<int?>();
 		public PullProperty<Issue> pull_groupparent = new PullProperty<Issue>();
 		public PullProperty<Guid> pull_attachmentold = new PullProperty<Guid>();
-		void Pulls009()
+		void ComputeSharedPulls()
 		{
 			Computed(pull_daysgrace, m => { int g; return int.TryParse(_daysgrace.Get(m, this), out g) ? g : (int?)null; });
 			Computed(pull_groupparent, m => ParentHolder(m) as Issue);

@@ -24,12 +24,12 @@ namespace BriveRex
             // The hook runs before the popup closes, so if it throws, the editor stays open with
             // the edited text.
             OnToolTipChange(Topic, Data);
-            this.DownBoy();
+            this.ClosePopup();
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            DownBoy();
+            ClosePopup();
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace BriveRex
             Message.Show("No updater for tooltips has been defined");
         };
 
-        private void DownBoy()
+        private void ClosePopup()
         {
             Popup p = LogicalTreeHelper.GetParent(this) as Popup;
             if (p != null)
