@@ -96,9 +96,9 @@ namespace DralaLio
 			// With a reply this returns four values (name, "submitted", reply UUID, error flag);
 			// otherwise only the first two.
 			if ( lastreply != null )
-				return new r<string, string, string, bool>( Name, "submitted", lastreply.Value.ToString(), lastreplybad );
+				return new Tuple<string, string, string, bool>( Name, "submitted", lastreply.Value.ToString(), lastreplybad );
 			else
-				return new y<string, string>( Name, "submitted" );
+				return new Tuple<string, string>( Name, "submitted" );
 		}
 
 		public override void RecordOtherData( CTDataProviderBase b, PackageDetails pack )

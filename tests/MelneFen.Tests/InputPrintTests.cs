@@ -72,7 +72,7 @@ namespace MelneFen.Tests
 		public void UcdPrintDetailsReadBackFromTheAuditRecord()
 		{
 			var id = Guid.NewGuid().ToString();
-			var text = CTJSON.JSONSerialization.Serialize(new DralaLio.r<string, string, string, bool>("FannieMae UCD Service", "submitted", id, true));
+			var text = CTJSON.JSONSerialization.Serialize(new Tuple<string, string, string, bool>("FannieMae UCD Service", "submitted", id, true));
 			var back = (System.Collections.Generic.Dictionary<string, object>)CTJSON.JSONParsing.Parse(text);
 			Assert.Equal("FannieMae UCD Service", back["Item1"]);
 			Assert.Equal(id, back["Item3"]);
