@@ -165,7 +165,7 @@ namespace MelneFen.Tests
 			"<t id='2' description='Lender'><q id='4' description='Name' type='C' length='40'/></t></section>" +
 			"<section ext='CT' description='Credit'><t id='1' description='Order'><q id='1' description='Ref' type='C' length='20'/></t></section></datadictionary>";
 
-		// An order record reads its lender from its folder (order.cs's MF1/FA5502), as ReadyToSubmit asks for it.
+		// An order record reads its lender from its folder (CreditDS.cs's MF1/FA5502), as ReadyToSubmit asks for it.
 		[Fact]
 		public void OrderFindsItsFoldersLender()
 		{
