@@ -204,7 +204,7 @@ namespace MelneFen {
             this.CommandBindings.Add(new CommandBinding(MediaCommands.Select, OnMediaSelect));
             this.CommandBindings.Add(new CommandBinding(NavigationCommands.GoToPage, OnGotoPage));
             CT.Repository.InProcess.SetFunc<Task>("F2", DoF2);
-            // what 022's Loan Prospector feedback and 024's package details ask the view for by name
+            // what the Loan Prospector feedback and DralaLio's package details ask the view for by name
             CT.Repository.InProcess.SetFunc<string, int, string>("AssignAlias", AssignAlias);
             CT.Repository.InProcess.SetFunc<XElement, string, Guid>("SaveXmlBlob", SaveXmlBlob);
             CT.Repository.InProcess.SetFunc<string[], Guid>("LookForAlias", AliasSearch);

@@ -891,7 +891,7 @@ namespace MelneFen
 			}
 			else if (e.Key == System.Windows.Input.Key.I && IsDeveloper())
 			{
-				// Ctrl+I (developers): the input outline of the nearest spot under the mouse that has one, in 023's designer.
+				// Ctrl+I (developers): the input outline of the nearest spot under the mouse that has one, in the FocusInputDesign designer.
 				var spot = (Mouse.DirectlyOver as DependencyObject)?.VisualAncestorsOrSelf().OfType<IBindToInput>().FirstOrDefault(b => b.BoundOutline != null);
 				if (spot == null || spot.BoundOutline == null) Message.Show("The mouse is not over a spot with an input outline.");
 				else EditInputOutline(spot.BoundOutline, spot.Context);

@@ -417,7 +417,7 @@ namespace MelneFen
 				+ "\r\n");
 
             Repository.InProcess.SetFunc<string, string, ILookupTran, string>("GetDict", Dictum.Dictum.GetDict);
-            // the message boxes 016's form workflow asks for: Show1 (text), Show3 (text, caption, buttons by letter, the capital the default), answered by the button's name
+            // the message boxes the form workflow asks for: Show1 (text), Show3 (text, caption, buttons by letter, the capital the default), answered by the button's name
             Repository.InProcess.SetFunc<string, string>("Message.Show1", text => { Message.Show(text); return MessageBoxResult.OK.ToString(); });
             Repository.InProcess.SetFunc<string, string, string, string>("Message.Show3", (text, caption, letters) =>
             {
