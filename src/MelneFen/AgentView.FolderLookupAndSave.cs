@@ -58,10 +58,9 @@ namespace MelneFen
             if (madd == null) return null;
             try
             {
-                // The cast assumes CallMethodTaskAsync yields a Task<object>; any other task type
-                // throws InvalidCastException here, which the catch below turns into a timed
-                // notification and a null result.
-                object result =  await (Task<object>)madd.CallMethodTaskAsync("GetFolderInfo", idoruuid);
+                // A failed call throws here, which the catch below turns into a timed notification
+                // and a null result.
+                object result =  await madd.CallMethodTaskAsync("GetFolderInfo", idoruuid);
                 if (result == null) throw new Exception("GetFolderInfo returned null");
                 XElement xresult = result as XElement;
                 if (xresult == null) throw new Exception("GetFolderInfo returned unexpected result: " + result);
@@ -552,9 +551,9 @@ namespace MelneFen
             if (f1 == f2) return 0;
             if (f1 == null) return -1;
             if (f2 == null) return 1;
-            int ret = (int)f1.f - (int)f2.f;
+            int ret = f1.f - f2.f;
             if (ret != 0) return ret;
-            ret = (int)f1.p - (int)f2.p;
+            ret = f1.p - f2.p;
             if (ret != 0) return ret;
             ret = String.Compare(f1.ord, f2.ord);
             if (ret == 0) return 0; // they are exactly the same
@@ -619,14 +618,14 @@ namespace MelneFen
                 // A non-zero numeric ord is used as the target; otherwise the form number is used.
                 fandp = fpoparam.ord == null ? 0 : (int)fpoparam.ord.TrimStart('_').ToDecimal();
                 if (fandp == 0)
-                    fandp = (int)fpoparam.f;
+                    fandp = fpoparam.f;
             }
             else if (para is String)
             {
                 FormPageOrd fpo = FormPageOrd.NewToSet((String)para);
                 if (fpo == null)
                     return;
-                fandp = (int)fpo.f;
+                fandp = fpo.f;
             }
             else
             {

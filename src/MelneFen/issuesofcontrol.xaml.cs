@@ -184,7 +184,7 @@ namespace MelneFen
 			
 			bool finished = false;
 			int formnum = mfpo.f;
-			CTDataProviderBase mds_cx = (await new SyncEval<CTDataProviderBase>((h) => mydocspot?.Pull(h, "Context") as CTDataProviderBase).Get(TimeSpan.FromSeconds(2))) as CTDataProviderBase;
+			CTDataProviderBase mds_cx = (await new SyncEval<CTDataProviderBase>((h) => mydocspot?.Pull(h, "Context") as CTDataProviderBase).Get(TimeSpan.FromSeconds(2)));
 			
 			if (formnum > 0 && mds_cx != null)
 			{
@@ -320,7 +320,7 @@ namespace MelneFen
 			{
 				mfpo = await (new SyncEval<FormPageOrd>((h) => mydocspot.Pull(h, "MainFPO") as FormPageOrd).Get(TimeSpan.FromSeconds(3)));
 				if (mfpo == null || mfpo.Empty) { forgetit(sender, e); return; }
-				mds_cx = await (new SyncEval<CTDataProviderBase>((h) => mydocspot.Pull(h, "Context") as CTDataProviderBase).Get(TimeSpan.FromSeconds(3))) as CTDataProviderBase;
+				mds_cx = await (new SyncEval<CTDataProviderBase>((h) => mydocspot.Pull(h, "Context") as CTDataProviderBase).Get(TimeSpan.FromSeconds(3)));
 				if (mds_cx != null && !mds_cx.IsMainFolder) reflect = mds_cx.SafeSerial;
 				loc = mfpo.ToString();
 				formnum = mfpo.f;
