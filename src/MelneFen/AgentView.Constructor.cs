@@ -90,11 +90,11 @@ namespace MelneFen {
 
             CT.Repository.InProcess.SetValue("AgentView", this);
             CT.Repository.InProcess.SetFunc<FrameworkElement, string>("PushDataView", DataStack.PushActiveView);
-            CT.Repository.InProcess.SetGenerator<int?>("StopPrintStep", ComputStopPrintStep);
+            CT.Repository.InProcess.SetGenerator<int?>("StopPrintStep", ComputeStopPrintStep);
 
             Pulls();
 
-            CT.Repository.InProcess.SetAction("DebugForms", DebugForms2 );
+            CT.Repository.InProcess.SetAction("DebugForms", ShowFormsInUse );
 
             CT.Repository.InProcess.SetFunc<Task>("Ctrl-Q", CheckCalcQuality);
 
@@ -223,7 +223,7 @@ namespace MelneFen {
             if (presenter != null) presenter.PasswordSetter = ChangePassword;
         }
 
-        private int? ComputStopPrintStep(IMarkDirty m) {
+        private int? ComputeStopPrintStep(IMarkDirty m) {
             var hand = CT.MarkDirty.GetHandle(m);
             var db = DBForAll;
 
@@ -292,7 +292,7 @@ namespace MelneFen {
                 Task f2 = ExecuteFastUnload();
             });
             CT.ErrorManagement.WriteToLog(txt);
-            MessageBox2("Folder forcibly unloaded.\r\nSee Diagnostic Log for details.");
+            QueueDisplayedMessage("Folder forcibly unloaded.\r\nSee Diagnostic Log for details.");
         }
 
         private void HandleAboutFolder(aboutFolder f, string channel, long timestmp) {
@@ -495,7 +495,7 @@ namespace MelneFen {
         }
 
         private void ErrorManagement_OnAbortRetryIgnore(object sender, AbortRetryIgnoreArgs e) {
-            MessageBox3(e.Message, e.AllowIgnore, e.OnRetry, e.OnIgnore);
+            QueueRetryMessage(e.Message, e.AllowIgnore, e.OnRetry, e.OnIgnore);
         }
 
         private void ErrorManagement_OnError(CTErrorEventArgs e) {
@@ -507,7 +507,7 @@ namespace MelneFen {
                 else
                     ShowPoppyMessage(e.Message, e.Seconds, e);
             } else if (e.Queue && e.RelativeTo == ErrorPosition.NonObtrusive) {
-                MessageBox2(e.Message);
+                QueueDisplayedMessage(e.Message);
             } else if (!string.IsNullOrEmpty(e.Modal)) {
                 MessageBoxButton mb = MessageBoxButton.OK;
                 MessageBoxResult mr = MessageBoxResult.OK;

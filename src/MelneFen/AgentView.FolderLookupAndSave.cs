@@ -644,7 +644,7 @@ namespace MelneFen
             if (debug)
             {
                 // NOW it is time to move the selection or something
-                Inqui(2);
+                PresentDataTab(2);
                 NextPage(m, false);
                 TrackedJob.InMainThread(SaveSuspendRestore);
                 if (pullf_clicked.Get(m) is IssuesManager)

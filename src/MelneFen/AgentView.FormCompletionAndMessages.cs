@@ -746,7 +746,7 @@ namespace MelneFen
             SendingButton.IsEnabled = (u.Length > 0);
         }
 
-        void MessageBox2(string msg)
+        void QueueDisplayedMessage(string msg)
         {
             if (string.IsNullOrEmpty(msg)) return;
             DisplayedMessage dm = new DisplayedMessage { Message = msg };

@@ -76,7 +76,7 @@ namespace MelneFen
 			Button repair;
 			Button runagain;
 			TextBox detail;
-			OneShotEvent hose = new OneShotEvent();
+			OneShotEvent corrections = new OneShotEvent();
 			ICleanCalc[] allpulls;
 			CancellationTokenSource cancan = new CancellationTokenSource();
 			int obi = 0;
@@ -95,7 +95,7 @@ namespace MelneFen
 				progress = new TextBlock();
 				pan.Children.Add(progress);
 				repair = new Button { Content = "Make Corrections", Width = 200, Visibility = System.Windows.Visibility.Collapsed };
-				repair.Click += HoseEm;
+				repair.Click += Repair_Click;
 				pan.Children.Add(repair);
 				runagain = new Button { Content = "Check Again", Width = 200, };
 				runagain.Click += Runagain_Click;
@@ -110,10 +110,10 @@ namespace MelneFen
 				await Run();
 			}
 
-			private void HoseEm(object sender, RoutedEventArgs e)
+			private void Repair_Click(object sender, RoutedEventArgs e)
 			{
 				// With no corrections registered, the button is disabled and nothing fires.
-				if (!hose.Any())
+				if (!corrections.Any())
 				{
 					progress.Text = "No Corrections were necessary.";
 					repair.IsEnabled = false;
@@ -121,7 +121,7 @@ namespace MelneFen
 				}
 				// The event is one-shot, so the button is disabled after firing to prevent a
 				// second click.
-				hose.Fire();
+				corrections.Fire();
 				progress.Text = "Corrections have been started.";
 				repair.IsEnabled = false;
 			}

@@ -33,7 +33,7 @@ namespace MelneFen {
 
 	#endregion
 	public partial class AgentView:UserControl, INotifyPropertyChanged {
-		private void MessageBox3(string msg, bool allowignore, Action retryaction, Action ignoreaction) {
+		private void QueueRetryMessage(string msg, bool allowignore, Action retryaction, Action ignoreaction) {
 			if (string.IsNullOrEmpty(msg)) {
 				// An empty message is ignored when it may be ignored; otherwise a generic critical
 				// message is shown in its place.

@@ -34,7 +34,7 @@ namespace MelneFen
 		/// "DebugForms": the forms in use listed in a floater, each with its number, the rights
 		/// the user's roles give on it and the login using it.
 		/// </summary>
-		void DebugForms2()
+		void ShowFormsInUse()
 		{
 			TrackedJob.InMainThread(() =>
 			{
@@ -311,7 +311,7 @@ namespace MelneFen
 		/// How far the view turns to the place found: 1 brings the Pages tab forward, 2 also gives
 		/// the page the keyboard focus; 0 leaves the view as it is.
 		/// </summary>
-		void Inqui(int level)
+		void PresentDataTab(int level)
 		{
 			if (level <= 0) return;
 			TrackedJob.InMainThread(() =>
@@ -394,7 +394,7 @@ namespace MelneFen
 				runagain.IsEnabled = false;
 				repair.Visibility = Visibility.Collapsed;
 				detail.Clear();
-				hose = new OneShotEvent();
+				corrections = new OneShotEvent();
 				var seen = new HashSet<ICleanCalc>();
 				objects = (IDataContainerHelper.Get<object[]>(core, "AllObjects") ?? new object[0]).OfType<ObjNode>().ToList();
 				allpulls = PullPropTracking.Snapshot();
@@ -415,7 +415,7 @@ namespace MelneFen
 						var pv = dn.pull_value;
 						if (pv == null || !seen.Add(pv) || !pv.NeedsCleaning) continue;
 						stale++;
-						hose.Add(pv.CleanCalc);
+						corrections.Add(pv.CleanCalc);
 						await SetResults("  " + dn.fullkey + ": stale");
 					}
 				}
@@ -427,7 +427,7 @@ namespace MelneFen
 					if (cancan.IsCancellationRequested) return;
 					if (!seen.Add(p) || !p.NeedsCleaning) continue;
 					stale++;
-					hose.Add(p.CleanCalc);
+					corrections.Add(p.CleanCalc);
 					await SetResults("  " + p + ": stale");
 				}
 				progress.Text = stale + " stale calculations in " + objects.Count + " objects and " + allpulls.Length + " tracked calculations.";
