@@ -221,8 +221,7 @@ namespace MelneFen
                 var inputs_raw_text_maker =
                     new SyncEval<string>((l) =>
                     {
-                        var inputs_raw = Repo.Data.Select("KeysByForm", "Key", new[] { "KeyForm", "KeyPart", "KeyOrdinal" }, new object[] { FPO.f, FPO.p, FPO.ord }).FirstOrDefault()?.FirstOrDefault() as string;
-                        return inputs_raw;
+                        return Repo.Data.Select("KeysByForm", "Key", new[] { "KeyForm", "KeyPart", "KeyOrdinal" }, new object[] { FPO.f, FPO.p, FPO.ord }).FirstOrDefault()?.FirstOrDefault() as string;
                     }).Get(TimeSpan.FromSeconds(5));
                 var inputs_raw_text = await inputs_raw_text_maker;
                 var inputs_text = inputs_raw_text;

@@ -57,15 +57,13 @@ namespace MelneFen
             }
             public BitmapImage Make()
             {
-                BitmapImage result = new BitmapImage(u, new RequestCachePolicy(RequestCacheLevel.Revalidate));
-                return result;
+                return new BitmapImage(u, new RequestCachePolicy(RequestCacheLevel.Revalidate));
             }
         }
 
         private static dna.Wrap[] Messagewrap(string s)
         {
-            dna.Wrap[] result = new dna.Wrap[] { new dna.Wrap(new XElement("struct", new XAttribute("header", s))) };
-            return result;
+            return new dna.Wrap[] { new dna.Wrap(new XElement("struct", new XAttribute("header", s))) };
         }
 
         private static void EditDnaBinding(IDocSpot sps)
@@ -553,8 +551,7 @@ namespace MelneFen
                 var lst = current.DeserializeList(src);
                 if (lst == null)
                     return null;
-                var result = lst.Serialize();
-                return result;
+                return lst.Serialize();
             }
             catch (Exception ex)
             {
@@ -573,8 +570,7 @@ namespace MelneFen
                 var startParams = GetStartupParams();
                 if (startParams == null) return null;
                 var sfolder = startParams["folder"];
-                var fid = GuidParsing.ToGuid(sfolder);
-                return fid;
+                return GuidParsing.ToGuid(sfolder);
             }
         }
         public bool FolderWasAssigned

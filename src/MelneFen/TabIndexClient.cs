@@ -85,8 +85,7 @@ namespace MelneFen
 
         public static XElement PrepareBinditem(FormPageOrd fpo, int val)
         {
-            var x = new XElement("binding", new XAttribute("form", fpo.f), new XAttribute("page", fpo.p), new XAttribute("key", fpo.ord), new XAttribute("TabIndex", val));
-            return x;
+            return new XElement("binding", new XAttribute("form", fpo.f), new XAttribute("page", fpo.p), new XAttribute("key", fpo.ord), new XAttribute("TabIndex", val));
         }
 
         public static XElement PrepareBindItem(string generalkey, NameValueCollection? nvc)
