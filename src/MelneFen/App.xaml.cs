@@ -298,7 +298,7 @@ namespace MelneFen
 
         static String process_wide_sessionid;
 
-        public class NWTNJSON : BriveRex.IJSON
+        public class NewtonsoftJson : BriveRex.IJSON
         {
             public T Deserialize<T>(string s)
             {
@@ -313,7 +313,7 @@ namespace MelneFen
                 return Newtonsoft.Json.JsonConvert.SerializeObject(o, fmt);
             }
 
-            public static NWTNJSON Instance = new NWTNJSON();
+            public static NewtonsoftJson Instance = new NewtonsoftJson();
         }
         
 
@@ -430,7 +430,7 @@ namespace MelneFen
             Repository.InProcess.SetFunc<CT.Repository, object, IDataContainer>("BuildSmartContainer", ExtendedDataSpace.SmartDataDS.BuildSmartContainer);
             Repository.InProcess.SetFunc<CTDataProviderBase, CTDataProviderBase, string, bool>("OverlaySmartData", ExtendedDataSpace.SmartDataDS.OverlaySmartData);
 
-            Repository.InProcess.SetValue("IJSON", App.NWTNJSON.Instance);
+            Repository.InProcess.SetValue("IJSON", App.NewtonsoftJson.Instance);
 
             CIFUpdating.Prepare();
 
