@@ -30,7 +30,7 @@ namespace MelneFen.Tests
 			Repository.InProcess.SetValue("Target", "keys");
 			try
 			{
-				// as AgentView.5.cs asks for the key text of a spot (form, page, ord)
+				// as AgentView.BoundInput.cs asks for the key text of a spot (form, page, ord)
 				var cols = new[] { "KeyForm", "KeyPart", "KeyOrdinal" };
 				Assert.Equal("Return(MF1.AB2)", Repo.Data.Select("KeysByForm", "Key", cols, new object[] { 3, 2, "_12" }).FirstOrDefault()?.FirstOrDefault() as string);
 				Assert.Null(Repo.Data.Select("KeysByForm", "Key", cols, new object[] { 3, 1, "_13" }).FirstOrDefault()?.FirstOrDefault());
