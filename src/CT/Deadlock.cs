@@ -286,14 +286,11 @@ namespace CT
 				Discard();
 			}
 		}
-		static int ret1() { return 1; }
-
 		internal void ReleaseOwnership()
 		{
 			Thread thr = Thread.CurrentThread;
-			// Defaults to a no-op. The semaphore is released while the global lock is held, so an
-			// abandoning waiter cannot close it first.
-			Func<int> completion = ret1;
+			// The semaphore is released while the global lock is held, so an abandoning waiter
+			// cannot close it first.
 			lock (mutants)
 			{  // always has to be exclusive
 				if (owner != thr) return;
@@ -302,7 +299,6 @@ namespace CT
 				// if we don't discard, is there anyone waiting? In which case we should ping them...
 				if (m != null) m.Release();
 			}
-			completion();
 		}
 
 		/// <summary>
