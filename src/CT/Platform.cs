@@ -1180,7 +1180,6 @@ namespace CT
 
           ushort id = 1;
           Tran tran = profile.trans[id];
-          int tranadex = thandle(tran);
 
           while (true) {
             if (tran != null && tran.derivedfrom != null) {
@@ -1191,7 +1190,6 @@ namespace CT
             // skip over gaps in the tran space
             do {
               ++id;
-              ++tranadex;
               tran = profile.trans[id];
             } while (tran == null && id < profile.trans.idsize);
 
@@ -1203,11 +1201,10 @@ namespace CT
 
           id = 1;
           SymbolInfo question = profile.ques[id];
-          int quadex = qhandle(question);
 
           while (true) {
             if (question != null && question.owner != null) {
-              tranadex = thandle(question.owner);
+              int tranadex = thandle(question.owner);
               // A question may exist in its owning transaction; derived transactions gain it
               // through closure.
               presencematrix.Set(tranadex, qhandle(question)); }
@@ -1215,7 +1212,6 @@ namespace CT
             // skip over gaps in the question space
             do {
               ++id;
-              ++quadex;
               question = profile.ques[id];
             } while (question == null && id < profile.ques.idsize);
 
