@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Threading;
 using CT;
 
 namespace BriveRex
@@ -49,14 +48,11 @@ namespace BriveRex
                         var border = new Border() { BorderBrush = Brushes.Black, BorderThickness = new Thickness(4), Background = bgcolor, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                         border.Child = new TextBlock() { Text = msg, Foreground = fgcolor };
                         p.Children.Add(border);
-                        var timer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(seconds) };
-                        timer.Tick += (s, e) =>
+                        TrackedJob.DispatchDelayed(() =>
                         {
-                            timer.Stop();
                             p.Children.Remove(border);
                             if (actionstotake != null) actionstotake();
-                        };
-                        timer.Start();
+                        }, seconds * 1000);
                     }
                 }
             }
