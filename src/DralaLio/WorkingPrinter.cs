@@ -533,7 +533,7 @@ namespace DralaLio
  
             var mw = Repository.InProcess.Get<System.Windows.Window>("MainWindow");
             if (mw == null) return;
-            ticket = ConfigHelper.ShowPrintDialogTicket(mw, prt, tick);
+            ticket = ConfigHelper.ShowPrintDialog(mw, prt, tick);
             pull_pagemediasize.SetDirty();
             pull_usesides.SetDirty();
         }
@@ -689,15 +689,8 @@ namespace DralaLio
             /// currently selected printer.</param>
             /// <param name="SelectedPrintQueuePrintTicket">PrintTicket object of the
             /// currently selected printer.</param>
-            public static void ShowPrintDialog(Window win, System.Printing.PrintQueue SelectedPrintQueue,
-                System.Printing.PrintTicket SelectedPrintQueuePrintTicket)
-            {
-                ShowPrintDialogTicket(win, SelectedPrintQueue, SelectedPrintQueuePrintTicket);
-            }
-            /// <summary>
-            /// Shows the driver dialog and returns the ticket holding the user's changes.
-            /// </summary>
-            internal static System.Printing.PrintTicket ShowPrintDialogTicket(Window win, System.Printing.PrintQueue SelectedPrintQueue,
+            /// <returns>The ticket holding the user's changes.</returns>
+            public static System.Printing.PrintTicket ShowPrintDialog(Window win, System.Printing.PrintQueue SelectedPrintQueue,
                 System.Printing.PrintTicket SelectedPrintQueuePrintTicket)
             {
                 //Convert the WPF PrintTicket into the Win32 DEVMODE using the Printing.Interop namespace
