@@ -82,18 +82,18 @@ namespace CT
 		/// <summary>
 		/// Polls every 5 seconds. An idle dispatcher is never stuck. A busy one that completed no
 		/// operation since the last poll is flagged, so a stall is reported 5 to 10 seconds after
-		/// the last completion. lockpoint is held for as long as this loop runs.
+		/// the last completion. lockpoint is held while each poll updates IsStuck.
 		/// </summary>
 		static void watch()
 		{
 			ThreadGather.Detect();
 			int marker = 0;
-			lock (lockpoint)
+			// never exit
+			for (; ; )
 			{
-				// never exit
-				for (; ; )
+				Thread.Sleep(5000);
+				lock (lockpoint)
 				{
-					Thread.Sleep(5000);
 					int current=ops;
 					if (idle)
 					{
