@@ -60,12 +60,12 @@ namespace ExtendedDataSpace
                 string[] cmd = path.Split(new char[] { '(', ')', '.' }, StringSplitOptions.RemoveEmptyEntries);
                 if ((cmd.Length>0)&&(cmd[0] == "Direct"))
                 {
-                    // Non-main folders defer to their container's main folder, so the form list
-                    // always comes from one place.
+                    // Non-main folders pass the whole command to their container's main folder,
+                    // so the form list always comes from one place.
                     if (wrapped == null) return null; else if (!wrapped.IsMainFolder)
                     {
                         CTDataProviderBase left = wrapped.MyContainer?.MainFolder;
-                        return new FormsDS(left, Fs).GetValueOf(cb, "Direct");
+                        return new FormsDS(left, Fs).GetValueOf(cb, path);
                     }
                     else
                     {

@@ -247,6 +247,19 @@ namespace MelneFen.Tests
 			Assert.Equal("hi", db.GetValueOf("stick:" + g + ".comment"));
 		}
 
+		// A record of the folder asks the form list (forms:Direct) of the main folder, with the whole command.
+		[Fact]
+		public void ARecordAsksTheMainFoldersFormListWithTheWholeCommand()
+		{
+			var f = Factory();
+			Assert.True(f.New());
+			var db = f.Container.MainFolder;
+			db.SetValueOf("forms:1/1/startupform", "12");
+			db.SetValueOf("forms:1/1/AddedForms", "14 15");
+			var note = f.Container.CreateOne(db.LookupTran("1.RT"));
+			Assert.Equal(14, note.GetValueOf("forms:Direct.nextafter(12).Number"));
+		}
+
 		// DataH's presets on a form (as DataHMonitor sets forms: keys) are judged per field: after
 		// the user typed a, a blank preset clears the preset b and the preset c applies; a preset over a is refused.
 		[Fact]
