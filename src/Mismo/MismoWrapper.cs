@@ -668,7 +668,7 @@ namespace Mismo
         /// </summary>
         public override object serialize() { // replace so that key is RawFile+ my position in wrap[]
             if (wrap == null || wrap.Parent == null || realworld == null) // how exprs delete entries
-                return ToString();
+                return base.serialize();
             var preven = realworld.serialize();
             if (preven == null)
                 return null;
@@ -729,7 +729,7 @@ namespace Mismo
 
             public Exception SimulateSetFinal(ref CTDataProviderBase start, IListExpr expr, CTDataProviderBase[] tolist)
             {
-                throw new NotSupportedException("Mismo objects are read-only");
+                return new NotSupportedException("Mismo objects are read-only");
             }
         }
 

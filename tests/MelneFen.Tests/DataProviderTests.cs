@@ -248,6 +248,12 @@ namespace MelneFen.Tests
 			var report = db.GetValueOf("CT14406") as XFrag;
 			Assert.NotNull(report);
 			Assert.Equal("900", report.Container.Descendants("_Text").Single().Value);
+
+			// taken off its report, as expressions delete entries, it has no key and its path refuses a simulated set
+			liab.UnWrap<XElement>().Remove();
+			Assert.Null(liab.serialize());
+			CTDataProviderBase start = liab;
+			Assert.IsType<NotSupportedException>(liab.PathCreator.SimulateSetFinal(ref start, null, null));
 		}
 
 		// Data-init writes a scheme's dna node under the init case's list (CT12/N31) of a new
