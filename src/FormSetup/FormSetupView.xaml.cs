@@ -874,10 +874,6 @@ namespace FormSetup
 
         IEnumerable<WrappedForm> compute_otherforms(IMarkDirty m)
         {
-            // Any reply still outstanding is cancelled first, so an older query cannot overwrite
-            // the results of a newer one.
-            CancelPendingForms();
-
             string feast = pull_featuredstate.Get(m);
             if (string.IsNullOrWhiteSpace(feast))
                 return null;
@@ -913,6 +909,9 @@ namespace FormSetup
             // compute_primarydocs.
             if (nquery == lastquery)
                 return pullf_otherforms.Get(m);
+            // A reply still outstanding for another query is cancelled, so an older query cannot
+            // overwrite the results of a newer one.
+            CancelPendingForms();
             pullf_stat.Set("Fetching...");
 
             FocusSupportClient.ClientWS me = new FocusSupportClient.ClientWS(Values.PublicWebCall("f").TrimEnd('f'));
