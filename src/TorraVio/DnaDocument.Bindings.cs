@@ -554,12 +554,15 @@ namespace TorraVio
             WebManager wm = new WebManager("fetching bindings for activated inputs") { Url = url };
             wm.SetParam("method", "GetDNA");
             wm.AppendData("spec=[");
+            string separator = string.Empty;
             foreach(FormPageOrd fpo in allfpos)
             {
                 if (fpo.f <= 0) continue;
                 // Entries with a page and key are sent as "target:fpo", with only a page as
-                // "target:f/p", and with no page as "target:f"; all are quoted in one bracketed
-                // list.
+                // "target:f/p", and with no page as "target:f"; all are quoted in one bracketed,
+                // comma-separated list.
+                wm.AppendData(separator);
+                separator = ",";
                 if(fpo.p > 0)
                 {
                     if(!String.IsNullOrEmpty(fpo.ord))

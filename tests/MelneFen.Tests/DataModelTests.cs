@@ -317,14 +317,17 @@ namespace MelneFen.Tests
 		[Fact]
 		public void AFormsInputsAreGroupedFromItsBindings()
 		{
-			Serve("loan/bindings.xml", new XElement("bindings", new XElement("dna", new XAttribute("key", "1"), new XAttribute("form", 12), new XAttribute("page", 1), new XElement("N7"))));
+			Serve("loan/bindings.xml", new XElement("bindings", new[] { 12, 13 }.Select(n => new XElement("dna", new XAttribute("key", "1"), new XAttribute("form", n), new XAttribute("page", 1), new XElement("N7")))));
 			Serve("loan/smartdata.xml", new XElement("smartdata"));
 			var session = NewFolder().container.Session;
 			session.SetValue("TargetInfo", PlatformTarget());
-			LoadedDna(session.Get<Repository>("TargetInfo"));
+			var dna = LoadedDna(session.Get<Repository>("TargetInfo"));
 
 			var groups = ThroughLocalServer(() => FormBased.GetInputGroups(session, 12, 1, null).Result);
 			Assert.Equal(new[] { "Amount" }, groups.SelectMany(g => g).Select(i => i.prompt));
+			// as the issues of several forms ask theirs at once
+			var both = ThroughLocalServer(() => dna.CollectDNA("loan", new List<FormPageOrd> { new FormPageOrd(null, 12, 1, null), new FormPageOrd(null, 13, 1, null) }).Result);
+			Assert.Equal(2, both.Count);
 		}
 
 		[Fact]
