@@ -15,7 +15,7 @@ namespace BriveRex
 	{
 		public CIFClient()
 		{
-			BaseAddress = "http://cif-service.example/ToolTipService.svc/cif/";
+			BaseAddress = "https://cif-service.example/ToolTipService.svc/cif/";
 			signaturelabel = "auth";
 			authenticationCode = "AUTH_CODE_PLACEHOLDER";
 		}
@@ -23,7 +23,7 @@ namespace BriveRex
 		{
 			var mgr = Prepare("lookup", company, key);
 			base.SignRequest(mgr, company + key);
-			// Next we want to push our private (and otherwise unknown) key, sending in the clear, so it can be used to encrypt the response.
+			// Next we want to push our private (and otherwise unknown) key, sent over the TLS connection only, so it can be used to encrypt the response.
 			// We send the decoder, invoker will do the encoding lookup core service will do the same before encrypting.
 			string priv = getkeycode();
 			mgr.SetParam("priv", priv);
@@ -34,7 +34,7 @@ namespace BriveRex
 			if (cb == null) return;
 			var mgr = Prepare("lookup", company, key);
 			base.SignRequest(mgr, company + key);
-			// Next we want to push our private (and otherwise unknown) key, sending in the clear, so it can be used to encrypt the response.
+			// Next we want to push our private (and otherwise unknown) key, sent over the TLS connection only, so it can be used to encrypt the response.
 			// We send the decoder, invoker will do the encoding lookup core service will do the same before encrypting.
 			string priv = getkeycode();
 			mgr.SetParam("priv", priv);

@@ -1,6 +1,6 @@
 // Part of the local replacement server: the Central Information (CIF) REST service that 006
 // CIFClient calls at .../cif/lookup/<company>/<key> and .../cif/update/<company> (reached through
-// the server's proxy side). Requests carry the HMAC-SHA256 header CT-PARAM-auth (lowercase hex) keyed by the
+// the server's proxy side, over https only, as the one-time key travels in them). Requests carry the HMAC-SHA256 header CT-PARAM-auth (lowercase hex) keyed by the
 // client's code; replies are encrypted with the one-time key the client sends (priv), as
 // RESTHelper.Privatize does. Records are kept in memory, one <cif key=...> element per company
 // and key, and an update merges its attributes into the record.
@@ -30,6 +30,7 @@ namespace MelneFenServer
 		{
 			var parts = r.Path.Split('/').SkipWhile(p => p != "cif").Skip(1).ToArray();
 			if (parts.Length < 2) return Reply.Text("not found", code: 404);
+			if (!r.Secure) return Reply.Text("<exception>Secure transport required</exception>", "text/xml", 403);
 			string company = parts[1];
 			if (parts[0] == "lookup" && parts.Length == 3)
 			{
