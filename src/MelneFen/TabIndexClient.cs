@@ -20,7 +20,7 @@ namespace MelneFen
         private string url;  
         private string modifyurl; 
 
-        private string authenticationCode = "YOUR_AUTHENTICATION_CODE";
+        private string authenticationCode = MelneFenView.Properties.Settings.Default.BindingsAuthenticationCode;
         private string signaturelabel = "auth"; 
 
         public TabIndexClient()

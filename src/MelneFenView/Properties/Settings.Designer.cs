@@ -2,7 +2,8 @@ namespace MelneFenView.Properties {
     
     /// <summary>
     /// The main UI's user settings: the Report Manager's workbook and template folders (empty: the
-    /// default Documents\MelneFen Reports and the online templates) and AgentView's QuickConfig.
+    /// default Documents\MelneFen Reports and the online templates) and AgentView's QuickConfig;
+    /// the code TabIndexClient signs its binding writes with, set for each installation.
     /// </summary>
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "11.0.0.0")]
@@ -46,6 +47,14 @@ namespace MelneFenView.Properties {
             }
             set {
                 this["QuickConfig"] = value;
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("YOUR_AUTHENTICATION_CODE")]
+        public string BindingsAuthenticationCode {
+            get {
+                return ((string)(this["BindingsAuthenticationCode"]));
             }
         }
     }
